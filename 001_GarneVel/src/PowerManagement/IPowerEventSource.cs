@@ -1,0 +1,10 @@
+using System;
+
+namespace GarneVel.PowerManagement
+{
+    internal interface IPowerEventSource
+    {
+        Action<bool> TriggerPowerSaving { get; set; }
+        void Initialize();
+    }
+}

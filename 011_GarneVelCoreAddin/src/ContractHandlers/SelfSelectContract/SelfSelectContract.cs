@@ -1,0 +1,9 @@
+namespace GarneVel.CoreAddin.ContractHandlers.SelfSelectContract
+{
+    /// <summary>
+    /// Holds no members.
+    /// </summary>
+    public class SelfSelectContract
+    {
+    }
+}

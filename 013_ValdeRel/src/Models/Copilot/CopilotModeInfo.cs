@@ -1,0 +1,66 @@
+using System;
+
+namespace ValdeRel.Models.Copilot
+{
+    /// <summary>
+    /// Copilot数据传输对象
+    /// </summary>
+    public class CopilotModeInfo
+    {
+        /// <summary>
+        /// 相对模型名称
+        /// </summary>
+        public string Name { set; get; }
+        /// <summary>
+        /// 全称模型
+        /// </summary>
+        public string FullName { set; get; }
+        /// <summary>
+        /// 模型创建时间
+        /// </summary>
+        public DateTime? CreateTime { set; get; }
+        /// <summary>
+        /// 部署状态
+        /// </summary>
+        public EnumCopilotStatus Status { set; get; }
+        /// <summary>
+        /// 状态码名称
+        /// </summary>
+        public string StatusName
+        {
+            // Derived from Status, so it is never set directly.
+            get
+            {
+                return Status.ToString();
+            }
+        }
+        /// <summary>
+        /// 进度或处理结果百分比
+        /// </summary>
+        public int Percentage { set; get; } = 0;
+
+        /// <summary>
+        /// 处理开始时间(安装时开始)
+        /// </summary>
+        public DateTime? BeginTime { set; get; }
+        /// <summary>
+        /// 经理结束时间
+        /// </summary>
+        public DateTime? EndTime { set; get; }
+        /// <summary>
+        /// 安装过程相关处理信息
+        /// </summary>
+        public object Report { set; get; }
+        /// <summary>
+        /// 服务器报告，只在百应服务器持久化
+        /// </summary>
+        public object ServerReport { get; set; }
+
+        /// <summary>
+        /// 是否是Copilot功能
+        /// </summary>
+        public bool IsCopilot { set; get; }
+
+    }
+
+}

@@ -1,0 +1,4 @@
+namespace MultimediaAddin.ContractHandlers.Microphone
+{
+    public delegate void MicModeUpdateDelegate();
+}

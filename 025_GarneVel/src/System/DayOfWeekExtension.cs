@@ -1,0 +1,17 @@
+using Evritra.VantageService.Utilities.EventHub.Subscription.SubArgs;
+
+namespace System
+{
+    public static class DayOfWeekExtension
+    {
+        /// <summary>
+        /// Maps by name, ignoring case; if no DaysOfWeek member has the same name, TryParse fails
+        /// and the result is the enum's default value.
+        /// </summary>
+        public static DaysOfWeek ToDaysOfWeek(this DayOfWeek dayOfWeek)
+        {
+            Enum.TryParse(dayOfWeek.ToString(), true, out DaysOfWeek result);
+            return result;
+        }
+    }
+}

@@ -1,0 +1,132 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Pipes;
+using System.Threading;
+using GarneVel.RpcCommon;
+using Evritra.VantageService.Utilities.LogUtil;
+using Evritra.VantageService.Utilities.ProcessUtil;
+
+namespace GarneVel.ConfigService.InteractivePipe
+{
+    /// <summary>
+    /// Starts a helper process and reads newline-delimited messages it writes back through an
+    /// inheritable anonymous pipe.
+    /// </summary>
+    public class InteractivePipeServer : IDisposable
+    {
+        private readonly AnonymousPipeServerStream _stream;
+        private readonly StreamReader _streamReader;
+        private readonly Thread _thread;
+        private readonly Process _process;
+        private bool _monitoring;
+
+        public InteractivePipeServer(string clientFileName, string action)
+        {
+            LogUtil.Logger.Trace("ClientFileName: " + clientFileName + ", Action:" + action);
+            _stream = new AnonymousPipeServerStream(PipeDirection.In, HandleInheritability.Inheritable);
+            _streamReader = new StreamReader(_stream);
+            // The reader thread starts before the child so no output is missed; as a background
+            // thread it does not keep the service alive.
+            _thread = new Thread(MonitorMessage) { Name = "PipeServerMonitor", IsBackground = true };
+            _monitoring = true;
+            _thread.Start();
+            _process = new Process()
+            {
+                StartInfo =
+                {
+                    UseShellExecute = false,
+                    FileName = clientFileName,
+                    Arguments = action + " " + _stream.GetClientHandleAsString()
+                },
+                EnableRaisingEvents = true
+            };
+            _process.Exited += OnProcessOnExited;
+            _process.Start();
+            // Must run after Start: the server's copy of the client handle must be closed, or
+            // ReadLine would never see end of stream once the child exits.
+            _stream.DisposeLocalCopyOfClientHandle();
+        }
+
+        public event EventHandler<string> MessageArrived;
+        public event EventHandler<string> ClientExited;
+
+        public void Dispose()
+        {
+            // Closing the reader unblocks ReadLine so the Join below can return.
+            _monitoring = false;
+            _streamReader.Dispose();
+            _stream.Dispose();
+            _process.Exited -= OnProcessOnExited;
+            _process.Dispose();
+            _thread.Join();
+        }
+
+        private void OnMessageArrived(string e)
+        {
+            try
+            {
+                MessageArrived?.Invoke(this, e);
+            }
+            catch (Exception ex)
+            {
+                LogUtil.Logger.Warn(ex.Message);
+            }
+        }
+
+        private void OnClientExited(string e)
+        {
+            try
+            {
+                ClientExited?.Invoke(this, e);
+            }
+            catch (Exception ex)
+            {
+                LogUtil.Logger.Warn(ex.Message);
+            }
+        }
+
+        private void MonitorMessage()
+        {
+            try
+            {
+                while (_monitoring)
+                {
+                    string x;
+                    // ReadLine returns null at end of stream, then the outer loop keeps reading
+                    // until _monitoring is cleared.
+                    while (_monitoring && (x = _streamReader.ReadLine()) != null)
+                        OnMessageArrived(x);
+                }
+            }
+            catch (Exception ex)
+            {
+                LogUtil.Logger.Warn("Exception while monitor pipe message :" + ex.Message);
+                // A read failure, such as the stream being closed on dispose or exit, is reported
+                // to subscribers as a client exit.
+                OnClientExited(ex.Message);
+            }
+        }
+
+        private void OnProcessOnExited(object sender, EventArgs args)
+        {
+            try
+            {
+                LogUtil.Logger.Warn("Client process exited.");
+                // Closing here ends the reader thread's blocked read when the child exits.
+                _streamReader?.Close();
+                _stream?.Close();
+            }
+            catch (Exception ex)
+            {
+                LogUtil.Logger.Warn("Exception while close pipe stream :" + ex.Message);
+            }
+            finally
+            {
+                // Raised even if closing failed; subscribers may also get a second exit notice
+                // from MonitorMessage.
+                OnClientExited("Client process exited.");
+            }
+        }
+    }
+}
