@@ -2,6 +2,7 @@ using Keyboard_Core;
 using Keyboard_Core.Interfaces;
 using Evritra.CertificateValidation;
 using ThinkKeyboardAddin.PayloadTypes;
+using Vantage.Diagnostics.Framework.HAL.Devices;
 using System;
 using System.IO;
 using System.Xml.Serialization;
@@ -119,7 +120,7 @@ namespace ThinkKeyboardAddin
                     SetHidUsage = _hidKbdMachine.SetBacklightSetting.Usage,
                 };
 
-                bOperationResult = _kbdControl.GetKeyboardBackLightStatus(ref nStatus, ref nHidKbdData);
+                bOperationResult = _kbdControl.GetKeyboardBackLightStatus(out nStatus, ref nHidKbdData);
             }
             catch (Exception)
             {
@@ -215,7 +216,7 @@ namespace ThinkKeyboardAddin
                 // The file is deserialized only when its signature check reports Valid. Any other
                 // status leaves the list null without reading the file.
                 var trustStatus = new XMLFileValidator().GetTrustStatus(strFilePath);
-                if (trustStatus == TrustStatus.Valid)
+                if (trustStatus == TrustStatus.Trusted)
                 {
                     using (StreamReader rea = new StreamReader(strFilePath))
                     {

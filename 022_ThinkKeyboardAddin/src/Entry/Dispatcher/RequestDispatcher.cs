@@ -67,7 +67,7 @@ namespace ThinkKeyboardAddin.Entry.Dispatcher
                 {
                     // How to wait for an async task to finish in a synchronous function:
                     // https://stackoverflow.com/a/17006367
-                    System.Threading.Tasks.Task.Run(() => GetSettingsOnChangeCommand.Handle(req, progressCallback)).Wait();
+                    return System.Threading.Tasks.Task.Run(() => GetSettingsOnChangeCommand.Handle(req, progressCallback)).Result;
                 }
 
                 return new Response { ErrorDesc = req.Contract + "-" + req.Command + " is not supported", ErrorCode = 404, Type = ResponseType.Unknown };

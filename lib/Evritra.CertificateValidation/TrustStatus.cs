@@ -1,0 +1,9 @@
+namespace Evritra.CertificateValidation
+{
+    public enum TrustStatus
+    {
+        Trusted = 0,
+        NotSigned = 1,
+        NotTrusted = 2,
+    }
+}

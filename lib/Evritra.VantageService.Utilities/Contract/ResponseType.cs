@@ -1,0 +1,12 @@
+namespace Evritra.VantageService.Utilities.Contract
+{
+    /// <summary>
+    /// Kind of a reply; sent as its number. 0 is a final result, 1 a progress report.
+    /// </summary>
+    public enum ResponseType
+    {
+        Final = 0,
+        Stage = 1,
+        Unknown = 2,
+    }
+}

@@ -1,0 +1,17 @@
+using Evritra.VantageService.Utilities.SerializeUtil;
+using Newtonsoft.Json;
+
+namespace Evritra.VantageService.Utilities.EventHub.EventArgs
+{
+    /// <summary>
+    /// An event as the event hub carries it: its name and its arguments as JSON.
+    /// </summary>
+    public class Event : Serialization<Event>
+    {
+        [JsonProperty("name")]
+        public string Name { get; set; }
+
+        [JsonProperty("eventArgs")]
+        public string EventArgs { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+using Evritra.VantageService.Utilities.SerializeUtil;
+
+namespace Evritra.VantageService.Utilities.EventHub.EventArgs
+{
+    public class RegistryChangeEventArgs : Serialization<RegistryChangeEventArgs>
+    {
+    }
+}

@@ -1,0 +1,69 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+
+namespace Evritra.VantageService.Utilities.LogUtil
+{
+    /// <summary>
+    /// Process log: each line goes to stderr and to &lt;temp&gt;/Evritra/Logs/&lt;process&gt;.log.
+    /// Callers write either <c>Logger.Info(text)</c> or <c>Logger.Info()?.Invoke(text)</c>.
+    /// </summary>
+    public static class Logger
+    {
+        private static readonly object Sync = new object();
+
+        private static readonly string LogFile = CreateLogFile();
+
+        public static void Trace(string message) => Write("TRACE", message);
+
+        public static void Debug(string message) => Write("DEBUG", message);
+
+        public static void Info(string message) => Write("INFO", message);
+
+        public static void Warn(string message) => Write("WARN", message);
+
+        public static void Error(string message) => Write("ERROR", message);
+
+        public static void Fatal(string message) => Write("FATAL", message);
+
+        public static Action<string> Trace() => Trace;
+
+        public static Action<string> Debug() => Debug;
+
+        public static Action<string> Info() => Info;
+
+        private static string CreateLogFile()
+        {
+            try
+            {
+                var folder = Path.Combine(Path.GetTempPath(), "Evritra", "Logs");
+                Directory.CreateDirectory(folder);
+                return Path.Combine(folder, Process.GetCurrentProcess().ProcessName + ".log");
+            }
+            catch (Exception)
+            {
+                return null;
+            }
+        }
+
+        private static void Write(string level, string message)
+        {
+            var line = $"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} [{level}] {message}";
+            lock (Sync)
+            {
+                Console.Error.WriteLine(line);
+                try
+                {
+                    if (LogFile != null)
+                    {
+                        File.AppendAllText(LogFile, line + Environment.NewLine);
+                    }
+                }
+                catch (Exception)
+                {
+                    // The log is best effort; stderr already has the line.
+                }
+            }
+        }
+    }
+}

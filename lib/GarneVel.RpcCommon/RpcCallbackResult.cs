@@ -1,0 +1,12 @@
+namespace GarneVel.RpcCommon
+{
+    /// <summary>
+    /// What the caller answers to a progress report or a heartbeat.
+    /// </summary>
+    public enum RpcCallbackResult
+    {
+        Success = 0,
+        CancellationPending = 1,
+        RpcListenCanceled = 2,
+    }
+}

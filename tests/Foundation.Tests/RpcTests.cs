@@ -1,0 +1,51 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using GarneVel;
+using GarneVel.RpcCommon;
+using Xunit;
+
+namespace Foundation.Tests
+{
+    public class RpcTests
+    {
+        [Fact]
+        public void RequestGetsReplyWithProgressAndTheCallerPid()
+        {
+            var endpoint = "test." + Guid.NewGuid().ToString("N");
+            var server = new RpcServer(endpoint);
+            var answers = new List<RpcCallbackResult>();
+            Assert.True(server.Start((string request, out string response, uint pid) =>
+            {
+                answers.Add(RpcServer.ReportProgress("half of " + request));
+                answers.Add(RpcServer.MakeHeartBeat());
+                response = "done " + pid;
+                return true;
+            }));
+            try
+            {
+                var progress = new List<string>();
+                var reply = new RpcClient(endpoint).MakeRequest("work", p =>
+                {
+                    progress.Add(p);
+                    return RpcCallbackResult.Success;
+                }, () => RpcCallbackResult.CancellationPending);
+
+                Assert.Equal("done " + Process.GetCurrentProcess().Id, reply);
+                Assert.Equal(new[] { "half of work" }, progress);
+                Assert.Equal("Success,CancellationPending", string.Join(",", answers));
+            }
+            finally
+            {
+                server.Stop();
+            }
+        }
+
+        [Fact]
+        public void UnservedEndpointAnswersServerUnavailable()
+        {
+            var reply = new RpcClient("test.nobody." + Guid.NewGuid().ToString("N")).MakeRequest("{}");
+            Assert.Contains("\"errorcode\":1722", reply);
+        }
+    }
+}
