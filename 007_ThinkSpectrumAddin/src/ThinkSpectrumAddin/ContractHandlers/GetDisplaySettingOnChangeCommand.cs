@@ -8,7 +8,7 @@ using System.Threading;
 namespace ThinkSpectrumAddin.ContractHandlers
 {
     /// <summary>
-    /// A long-running command that reports the current settings, and is meant to push intermediate
+    /// A long-running command that reports the current settings, and pushes intermediate
     /// responses when the shared named event signals a status change.
     /// </summary>
     public class GetDisplaySettingOnChangeCommand
@@ -63,9 +63,9 @@ namespace ThinkSpectrumAddin.ContractHandlers
                         {
                             throw new Exception();
                         }
-                        // The token source is created with the parsed duration, and on this path
-                        // res gets no settings payload.
+                        // The token source's handle is signalled once the parsed duration has passed.
                         CancellationTokenSource tokenSource = new CancellationTokenSource(intermediateResponseDurationValue);
+                        WaitForSettingsChange(progressCallback, request.CancelEventHandle, settingsChangeHandle, tokenSource.Token.WaitHandle, ref res);
                     }
                     else
                     {

@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 
 using ThinkSpectrumAddin.ContractHandlers;
 using Evritra.Modern.Contracts.OLED;
+using NordeVo.PayloadTypes;
 using Evritra.VantageService.Utilities.Contract;
 
 namespace ThinkSpectrumAddin.Entry.Dispatcher
