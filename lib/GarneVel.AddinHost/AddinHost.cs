@@ -4,6 +4,7 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
+using Evritra.VantageService.Utilities.Addin;
 using Evritra.VantageService.Utilities.Contract;
 using Evritra.VantageService.Utilities.EventHub.EventArgs;
 using GarneVel.Addin;
@@ -45,6 +46,7 @@ namespace GarneVel.AddinHost
         public static IAddin LoadAddin(string name, string dllPath)
         {
             var catalog = new AssemblyCatalog(Assembly.LoadFrom(dllPath));
+            AddinEnvironment.Setup(name);
             var container = new CompositionContainer(catalog);
             var addins = container.GetExportedValues<IAddin>().ToList();
             return addins.FirstOrDefault(a => a.Name == name) ?? (addins.Count == 1 ? addins[0] : null);

@@ -72,7 +72,7 @@ namespace Common.ContractHandlers
                     {
                         ErrorDesc = appIdentifier.App.Id + " is not supported",
                         ErrorCode = 404,
-                        Type = ResponseType.END
+                        Type = ResponseType.Final
                     };
             }
 
@@ -105,7 +105,7 @@ namespace Common.ContractHandlers
                     {
                         ErrorDesc = appIdentifier.App.Id + " is not supported",
                         ErrorCode = 404,
-                        Type = ResponseType.END
+                        Type = ResponseType.Final
                     };
             }
 
@@ -139,7 +139,7 @@ namespace Common.ContractHandlers
                 {
                     ErrorDesc = "The action failed.",
                     ErrorCode = 498,
-                    Type = ResponseType.END
+                    Type = ResponseType.Final
                 };
             } // LDI Path
 
@@ -147,7 +147,7 @@ namespace Common.ContractHandlers
             {
                 ErrorDesc = "Success",
                 ErrorCode = 0,
-                Type = ResponseType.END
+                Type = ResponseType.Final
             };
         }
 

@@ -460,7 +460,7 @@ namespace Common.ContractHandlers
             return ErrorCode.Success;
         }
 
-        private MetricDataRecord ConvertToDataRecord(LogEventRequestEx request)
+        internal static MetricDataRecord ConvertToDataRecord(LogEventRequestEx request)
         {
             return new MetricDataRecord
             {
@@ -474,7 +474,7 @@ namespace Common.ContractHandlers
                 EventData = request.EData,
                 FailCount = 0,
                 CreateTime =
-                    DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture),
+                    DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture),
 
                 Extension = Helper.PickExtension(request)
             };

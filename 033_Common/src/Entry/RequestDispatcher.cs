@@ -64,7 +64,7 @@ namespace Common.Entry
                 {
                     ErrorDesc = req.Contract + "-" + req.Command + " is not supported",
                     ErrorCode = 404,
-                    Type = ResponseType.END
+                    Type = ResponseType.Final
                 };
             }
             catch (Exception ex)

@@ -65,5 +65,10 @@ namespace Evritra.VantageService.Utilities.LogUtil
                 }
             }
         }
+
+        /// <summary>
+        /// Every level is written.
+        /// </summary>
+        public static LogLevel CurrentLevel => LogLevel.Trace;
     }
 }

@@ -1,0 +1,6 @@
+namespace Common.MetricsUploader
+{
+    public class NetworkStatusMonitor : INetworkStatusMonitor
+    {
+    }
+}

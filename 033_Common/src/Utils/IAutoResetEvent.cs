@@ -1,0 +1,9 @@
+namespace Common.Utils
+{
+    public interface IAutoResetEvent
+    {
+        bool WaitOne(int millisecondsTimeout);
+
+        bool Set();
+    }
+}

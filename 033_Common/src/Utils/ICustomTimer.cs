@@ -1,0 +1,7 @@
+namespace Common.Utils
+{
+    public interface ICustomTimer
+    {
+        void Sleep(int milliseconds);
+    }
+}
