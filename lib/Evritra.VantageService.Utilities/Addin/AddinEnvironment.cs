@@ -1,12 +1,38 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Evritra.VantageService.Utilities.LogUtil;
+using Newtonsoft.Json;
+
 namespace Evritra.VantageService.Utilities.Addin
 {
     /// <summary>
-    /// What an addin asks of the host that runs it: to be kept running while it has work in the background
-    /// (for a host that ends an idle addin).
+    /// What an addin learns of its environment and asks of the host that runs it.
+    /// Cloud settings (name/value pairs) are null until Setup ran: the settings of addin Name ship beside its
+    /// dll (Name.dll) as Name.CloudSettings.json, a JSON object of strings; Setup finds them through the loaded
+    /// addin assembly. Keep-alive: the addin asks to be kept running while it has work in the background.
     /// </summary>
     public static class AddinEnvironment
     {
+        public static IDictionary<string, string> CloudSettings { get; private set; }
+
         public static bool KeepAliveRequested { get; private set; }
+
+        public static void Setup(string addinName)
+        {
+            var addin = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == addinName);
+            // CodeBase is where the dll was loaded from, also when the runtime shadow-copies it elsewhere.
+            var file = addin == null ? null : Path.Combine(Path.GetDirectoryName(new Uri(addin.CodeBase).LocalPath), addinName + ".CloudSettings.json");
+            try
+            {
+                CloudSettings = JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(file));
+            }
+            catch (Exception e)
+            {
+                Logger.Warn($"no cloud settings for {addinName} ({file}): {e.Message}");
+            }
+        }
 
         public static void RequestKeepAlive()
         {
