@@ -5,7 +5,7 @@ namespace GarneVel.Net.Pqc.Internal
     /// </summary>
     internal enum CurlCode
     {
-        Ok = 0,
+        CURLE_OK = 0,
         UnsupportedProtocol = 1,
         FailedInit = 2,
         UrlMalformat = 3,

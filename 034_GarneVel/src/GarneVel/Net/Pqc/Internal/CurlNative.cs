@@ -83,7 +83,7 @@ namespace GarneVel.Net.Pqc.Internal
         /// </summary>
         internal const int CURLINFO_RESPONSE_CODE = 0x200002;
         internal const int CURLINFO_EFFECTIVE_URL = 0x100001;
-        internal const int CURLINFO_HTTP_VERSION = 0x200026;
+        internal const int CURLINFO_HTTP_VERSION = 0x20002E;
         internal const int CURLINFO_PRIMARY_IP = 0x100020;
         internal const int CURLINFO_PRIMARY_PORT = 0x200028;
 
@@ -116,6 +116,10 @@ namespace GarneVel.Net.Pqc.Internal
         /// </summary>
         private static void LoadNativeDll()
         {
+            // Off Windows the library is found by name through the assembly's dllmap (GarneVel.Net.Pqc.dll.config).
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+                return;
+
             // Location can be empty, for example for an assembly loaded from bytes, so an empty or
             // whitespace result is rejected below.
             var dll = Path.GetDirectoryName(typeof(CurlNative).Assembly.Location);
