@@ -71,6 +71,10 @@ long CreateFile(const char *name, unsigned int access, unsigned int share, void 
 
 int CloseHandle(long handle)
 {
+    if (handle <= 0) {
+        last_error = 6; /* ERROR_INVALID_HANDLE: NULL is never a handle */
+        return 0;
+    }
     return close((int)handle) == 0;
 }
 

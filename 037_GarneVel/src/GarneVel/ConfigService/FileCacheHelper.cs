@@ -12,7 +12,7 @@ namespace GarneVel.ConfigService
         /// Returns true only when the file was written. A failed read counts as empty content, so a
         /// missing file is always written unless the new content is empty.
         /// </summary>
-        public static bool WriteIfChanged(string configContent, string filePath)
+        public static bool WriteIfChanged(this string configContent, string filePath)
         {
             var directoryName = Path.GetDirectoryName(filePath);
             if (directoryName == null || !SystemSecureFolder.CreateFolder(directoryName))
@@ -56,7 +56,7 @@ namespace GarneVel.ConfigService
         /// <summary>
         /// Throws if the file is missing or unreadable; callers handle this.
         /// </summary>
-        public static string ReadCacheContent(string filePath)
+        public static string ReadCacheContent(this string filePath)
         {
             var lockObj = StringLocker.GetLockObject(filePath);
             lock (lockObj)

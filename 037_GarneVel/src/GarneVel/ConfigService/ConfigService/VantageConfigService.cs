@@ -30,9 +30,8 @@ namespace GarneVel.ConfigService.ConfigService
         public VantageConfigService()
         {
             _cache = LoadConfigFromCache(CacheConfigLocation);
-            // LoadConfigFromCache never returns null, but CachedConfig stays null when no cache
-            // file parsed, even though the built-in XML goes into Cache.
-            _config = _cache?.CachedConfig;
+            // With no cache file parsed, the config is the one Cache holds (the built-in XML).
+            _config = _cache?.CachedConfig ?? SerializeUtil.Serialization<VantageConfig>.FromXml(_cache.Cache);
         }
 
 

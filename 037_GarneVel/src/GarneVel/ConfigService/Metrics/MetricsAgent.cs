@@ -7,6 +7,7 @@ using Evritra.VantageService.Utilities.LogUtil;
 using Evritra.VantageService.Utilities.RegistryUtil;
 using Evritra.VantageService.Utilities.TelemetryClient;
 using Evritra.VantageService.Utilities.WinRTHelper;
+using Evritra.CertificateValidation.PInvoke;
 
 namespace GarneVel.ConfigService.Metrics
 {

@@ -1,0 +1,38 @@
+using System;
+using System.IO;
+using System.Linq;
+
+namespace Evritra.VantageService.Utilities.DeviceInformation
+{
+    public class OsInformation
+    {
+        /// <summary>
+        /// The system's name: PRETTY_NAME of /etc/os-release where the system has it, else the platform's own.
+        /// </summary>
+        public string Name
+        {
+            get
+            {
+                try
+                {
+                    if (File.Exists("/etc/os-release"))
+                    {
+                        var line = File.ReadLines("/etc/os-release").FirstOrDefault(l => l.StartsWith("PRETTY_NAME="));
+                        if (line != null)
+                        {
+                            return line.Substring("PRETTY_NAME=".Length).Trim('"');
+                        }
+                    }
+                }
+                catch (Exception)
+                {
+                    // Falls back to the platform's name.
+                }
+
+                return Environment.OSVersion.VersionString;
+            }
+        }
+
+        public string Version => Environment.OSVersion.Version.ToString();
+    }
+}

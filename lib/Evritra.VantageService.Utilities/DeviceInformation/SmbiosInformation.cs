@@ -1,0 +1,55 @@
+using System;
+using System.IO;
+using Microsoft.Win32;
+
+namespace Evritra.VantageService.Utilities.DeviceInformation
+{
+    /// <summary>
+    /// The firmware's (SMBIOS) description of the machine: from /sys/class/dmi/id where the system publishes it,
+    /// else from the BIOS key of the registry. Empty when neither has the value.
+    /// </summary>
+    public class SmbiosInformation
+    {
+        private const string BiosKey = @"HKEY_LOCAL_MACHINE\HARDWARE\DESCRIPTION\System\BIOS";
+
+        public string BiosVersion => Read("bios_version", "BIOSVersion");
+
+        public string BiosDate => Read("bios_date", "BIOSReleaseDate");
+
+        public string Manufacturer => Read("sys_vendor", "SystemManufacturer");
+
+        public string Family => Read("product_family", "SystemFamily");
+
+        public string Brand => Read("product_version", "SystemVersion");
+
+        /// <summary>
+        /// Machine type and model, e.g. 20XWCTO1WW.
+        /// </summary>
+        public string Mtm => Read("product_name", "SystemProductName");
+
+        /// <summary>
+        /// Machine type: the first four characters of the type and model.
+        /// </summary>
+        public string Mt => Mtm.Length >= 4 ? Mtm.Substring(0, 4) : Mtm;
+
+        public string Sku => Read("product_sku", "SystemSKU");
+
+        private static string Read(string dmiFile, string registryValue)
+        {
+            try
+            {
+                var path = Path.Combine("/sys/class/dmi/id", dmiFile);
+                if (File.Exists(path))
+                {
+                    return File.ReadAllText(path).Trim();
+                }
+
+                return Registry.GetValue(BiosKey, registryValue, null)?.ToString() ?? string.Empty;
+            }
+            catch (Exception)
+            {
+                return string.Empty;
+            }
+        }
+    }
+}

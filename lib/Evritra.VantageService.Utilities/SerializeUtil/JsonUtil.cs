@@ -1,0 +1,24 @@
+using System;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace Evritra.VantageService.Utilities.SerializeUtil
+{
+    public static class JsonUtil
+    {
+        /// <summary>
+        /// The JSON text indented for a log; text that is not JSON is returned as it is.
+        /// </summary>
+        public static string Prettify(string json)
+        {
+            try
+            {
+                return string.IsNullOrEmpty(json) ? json : JToken.Parse(json).ToString(Formatting.Indented);
+            }
+            catch (Exception)
+            {
+                return json;
+            }
+        }
+    }
+}
