@@ -12,7 +12,7 @@ namespace Evritra.VantageService.Utilities.LogUtil
     {
         private static readonly object Sync = new object();
 
-        private static readonly string LogFile = CreateLogFile();
+        private static string LogFile = CreateLogFile();
 
         public static void Trace(string message) => Write("TRACE", message);
 
@@ -32,13 +32,13 @@ namespace Evritra.VantageService.Utilities.LogUtil
 
         public static Action<string> Info() => Info;
 
-        private static string CreateLogFile()
+        private static string CreateLogFile(string name = null)
         {
             try
             {
                 var folder = Path.Combine(Path.GetTempPath(), "Evritra", "Logs");
                 Directory.CreateDirectory(folder);
-                return Path.Combine(folder, Process.GetCurrentProcess().ProcessName + ".log");
+                return Path.Combine(folder, (name ?? Process.GetCurrentProcess().ProcessName) + ".log");
             }
             catch (Exception)
             {
@@ -64,6 +64,14 @@ namespace Evritra.VantageService.Utilities.LogUtil
                     // The log is best effort; stderr already has the line.
                 }
             }
+        }
+    
+        /// <summary>
+        /// Names the process's log: later lines go to &lt;temp&gt;/Evritra/Logs/&lt;name&gt;.log.
+        /// </summary>
+        public static void Setup(string name)
+        {
+            LogFile = CreateLogFile(name);
         }
     }
 }

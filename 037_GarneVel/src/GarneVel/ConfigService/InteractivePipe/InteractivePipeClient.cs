@@ -16,7 +16,9 @@ namespace GarneVel.ConfigService.InteractivePipe
 
         public InteractivePipeClient(string pipeHandle)
         {
-            _stream = new AnonymousPipeClientStream(PipeDirection.Out, pipeHandle);
+            _stream = Environment.OSVersion.Platform == PlatformID.Win32NT
+                ? new AnonymousPipeClientStream(PipeDirection.Out, pipeHandle)
+                : OpenUnixPipe(pipeHandle);
             _streamWriter = new StreamWriter(_stream) { AutoFlush = true };
         }
 
@@ -24,10 +26,35 @@ namespace GarneVel.ConfigService.InteractivePipe
         {
             // Waits until the reader has consumed earlier data, so each message is sent only after
             // the previous one has been read.
-            _stream.WaitForPipeDrain();
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+            {
+                _stream.WaitForPipeDrain();
+            }
+
             // One JSON object per line, because the server reads messages with ReadLine.
             _streamWriter.WriteLine(message.ToJson());
             LogUtil.Logger.Debug()?.Invoke("Message sent: " + message.ToIntentedJson());
+        }
+
+        /// <summary>
+        /// Mono closes the descriptors above 2 in a child it starts, so a handle the parent passed is reached
+        /// through the parent's /proc entry; a descriptor this process has (given by a shell) is used as it is.
+        /// Writes to a Unix pipe wait by themselves while the reader is behind.
+        /// </summary>
+        private static AnonymousPipeClientStream OpenUnixPipe(string pipeHandle)
+        {
+            try
+            {
+                return new AnonymousPipeClientStream(PipeDirection.Out, pipeHandle);
+            }
+            catch (Exception e) when (e is UnauthorizedAccessException || e is IOException)
+            {
+                var stat = File.ReadAllText("/proc/self/stat");
+                var parent = stat.Substring(stat.LastIndexOf(')') + 2).Split(' ')[1];
+                var file = new FileStream($"/proc/{parent}/fd/{pipeHandle}", FileMode.Open, FileAccess.Write);
+                return new AnonymousPipeClientStream(PipeDirection.Out,
+                    new Microsoft.Win32.SafeHandles.SafePipeHandle(file.SafeFileHandle.DangerousGetHandle(), false));
+            }
         }
 
         public void Dispose()

@@ -45,7 +45,12 @@ namespace GarneVel.ConfigService.InteractivePipe
             _process.Start();
             // Must run after Start: the server's copy of the client handle must be closed, or
             // ReadLine would never see end of stream once the child exits.
-            _stream.DisposeLocalCopyOfClientHandle();
+            // Off Windows the child opens the handle through this process (see InteractivePipeClient), so the
+            // copy stays until its first message or its exit.
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+            {
+                _stream.DisposeLocalCopyOfClientHandle();
+            }
         }
 
         public event EventHandler<string> MessageArrived;
@@ -96,7 +101,10 @@ namespace GarneVel.ConfigService.InteractivePipe
                     // ReadLine returns null at end of stream, then the outer loop keeps reading
                     // until _monitoring is cleared.
                     while (_monitoring && (x = _streamReader.ReadLine()) != null)
+                    {
+                        _stream.DisposeLocalCopyOfClientHandle();
                         OnMessageArrived(x);
+                    }
                 }
             }
             catch (Exception ex)
@@ -114,6 +122,7 @@ namespace GarneVel.ConfigService.InteractivePipe
             {
                 LogUtil.Logger.Warn("Client process exited.");
                 // Closing here ends the reader thread's blocked read when the child exits.
+                _stream?.DisposeLocalCopyOfClientHandle();
                 _streamReader?.Close();
                 _stream?.Close();
             }

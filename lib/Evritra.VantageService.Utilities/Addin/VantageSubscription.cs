@@ -1,8 +1,7 @@
 using System.Xml.Serialization;
-using Evritra.VantageService.Utilities.Addin;
 using Evritra.VantageService.Utilities.SerializeUtil;
 
-namespace GarneVel.ConfigService.ConfigService.Entity
+namespace Evritra.VantageService.Utilities.Addin
 {
     /// <summary>
     /// subscription.xml: the addins a developer machine subscribes to besides the config's.

@@ -3,7 +3,7 @@ using System.IO;
 using System.Linq;
 using Evritra.VantageService.Utilities.LogUtil;
 
-namespace Evritra.VantageService.Utilities.FileSystemUtil
+namespace Evritra.VantageService.Utilities
 {
     public static class DirectoryUtil
     {
@@ -20,7 +20,7 @@ namespace Evritra.VantageService.Utilities.FileSystemUtil
                     return true;
                 }
 
-                var kept = keep.Select(k => Path.GetFullPath(k).TrimEnd('/', '\\')).ToArray();
+                var kept = (keep ?? new string[0]).Select(k => Path.GetFullPath(k).TrimEnd('/', '\\')).ToArray();
                 var full = Path.GetFullPath(path).TrimEnd('/', '\\');
                 if (!kept.Any(k => k.StartsWith(full, StringComparison.OrdinalIgnoreCase)))
                 {
@@ -47,19 +47,25 @@ namespace Evritra.VantageService.Utilities.FileSystemUtil
         }
 
         /// <summary>
-        /// Copies the folder's files and subfolders into the target folder, overwriting.
+        /// Copies the folder's files and subfolders into the target folder, overwriting; false when a copy fails.
         /// </summary>
-        public static void CopyFolder(string source, string target)
+        public static bool CopyFolder(string source, string target)
         {
-            Directory.CreateDirectory(target);
-            foreach (var file in Directory.GetFiles(source))
+            try
             {
-                File.Copy(file, Path.Combine(target, Path.GetFileName(file)), true);
-            }
+                Directory.CreateDirectory(target);
+                foreach (var file in Directory.GetFiles(source))
+                {
+                    File.Copy(file, Path.Combine(target, Path.GetFileName(file)), true);
+                }
 
-            foreach (var folder in Directory.GetDirectories(source))
+                return Directory.GetDirectories(source)
+                    .All(folder => CopyFolder(folder, Path.Combine(target, Path.GetFileName(folder))));
+            }
+            catch (Exception e)
             {
-                CopyFolder(folder, Path.Combine(target, Path.GetFileName(folder)));
+                Logger.Warn($"CopyFolder {source} to {target}: {e.Message}");
+                return false;
             }
         }
     }
