@@ -6,7 +6,7 @@ using Common.Model.Sql;
 using Common.Utils;
 using Evritra.VantageService.Utilities.Addin;
 using Evritra.VantageService.Utilities.DeviceInformation;
-using Evritra.VantageService.Utilities.DeviceInformation.Device;
+using static Evritra.VantageService.Utilities.DeviceInformation.Device;
 using Evritra.VantageService.Utilities.Impersonate;
 using Evritra.VantageService.Utilities.LogUtil;
 using Evritra.VantageService.Utilities.RegistryUtil;

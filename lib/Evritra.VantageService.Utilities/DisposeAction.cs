@@ -3,9 +3,9 @@ using System;
 namespace Evritra.VantageService.Utilities
 {
     /// <summary>
-    /// Runs the given action once, when disposed (the end of a using block).
+    /// Runs an action when disposed (once), so cleanup can be written as a using block.
     /// </summary>
-    public class DisposeAction : IDisposable
+    public sealed class DisposeAction : IDisposable
     {
         private Action _action;
 
@@ -16,8 +16,7 @@ namespace Evritra.VantageService.Utilities
 
         public void Dispose()
         {
-            _action?.Invoke();
-            _action = null;
+            System.Threading.Interlocked.Exchange(ref _action, null)?.Invoke();
         }
     }
 }

@@ -2,7 +2,7 @@ using Common.Model;
 using Common.Model.AddinManifest.Ludp;
 using Common.Model.Device;
 using Common.Model.Sql;
-using Evritra.VantageService.Utilities.DeviceInformation.Device;
+using static Evritra.VantageService.Utilities.DeviceInformation.Device;
 using Evritra.VantageService.Utilities.Impersonate;
 using Evritra.VantageService.Utilities.LogUtil;
 using Evritra.VantageService.Utilities.RegistryUtil;

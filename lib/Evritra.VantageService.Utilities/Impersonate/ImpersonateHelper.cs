@@ -1,16 +1,44 @@
 using System;
+using System.Security.Principal;
+using Evritra.VantageService.Utilities.ProcessUtil;
 
 namespace Evritra.VantageService.Utilities.Impersonate
 {
     /// <summary>
-    /// Runs the code of a using block as the logged-on user. On Windows the service (running as the system)
-    /// takes the session user's token; here an addin host runs as the user who started it, so there is no other
-    /// identity to take and the block runs unchanged.
+    /// Runs the enclosed code as the logged-on user: on Windows with that user's session token; elsewhere the
+    /// service already runs in the user's session, so the scope is the process itself.
+    /// <see cref="SuccefullyImpersonated"/> tells whether a user session was found.
     /// </summary>
-    public class ImpersonateHelper : IDisposable
+    public sealed class ImpersonateHelper : IDisposable
     {
+        private readonly WindowsImpersonationContext _context;
+
+        public ImpersonateHelper(bool disable = false)
+        {
+            if (disable)
+            {
+                return;
+            }
+
+            var token = IntPtr.Zero;
+            if (!ProcessLauncher.GetUserSessionToken(ref token, activeUserOnly: true))
+            {
+                return;
+            }
+
+            SuccefullyImpersonated = true;
+            if (token != IntPtr.Zero)
+            {
+                _context = WindowsIdentity.Impersonate(token);
+            }
+        }
+
+        public bool SuccefullyImpersonated { get; }
+
         public void Dispose()
         {
+            _context?.Undo();
+            _context?.Dispose();
         }
     }
 }

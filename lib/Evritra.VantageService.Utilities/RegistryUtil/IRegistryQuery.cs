@@ -3,15 +3,18 @@ using System.Collections.Generic;
 namespace Evritra.VantageService.Utilities.RegistryUtil
 {
     /// <summary>
-    /// Registry access by full key path ("HKEY_LOCAL_MACHINE\..." or the short "HKLM\..."); is64Bit picks the
-    /// 64-bit view of the hive.
+    /// Registry values by key path ("HKLM\SOFTWARE\..." or "HKEY_LOCAL_MACHINE\SOFTWARE\..."); the flag chooses the
+    /// 32-bit view of the key (WOW6432Node on 64-bit Windows).
     /// </summary>
     public interface IRegistryQuery
     {
-        string QueryValue(string key, string name, bool is64Bit = false);
+        string QueryValue(string keyPath, string valueName, bool use32BitView = false);
 
-        Dictionary<string, string> QueryAll(string key, bool is64Bit = false);
+        Dictionary<string, string> QueryAll(string keyPath, bool use32BitView = false);
 
-        bool WriteValue(string key, string name, string value, bool is64Bit = false, RegistryValueType type = RegistryValueType.REG_SZ);
+        bool WriteValue(string keyPath, string valueName, object value, bool use32BitView = false,
+            RegistryValueType valueType = RegistryValueType.REG_SZ);
+
+        bool DeleteValue(string keyPath, string valueName, bool use32BitView = false);
     }
 }

@@ -1,86 +1,137 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using Evritra.VantageService.Utilities.LogUtil;
 using Microsoft.Win32;
 
 namespace Evritra.VantageService.Utilities.RegistryUtil
 {
     /// <summary>
-    /// Reads and writes the registry through Microsoft.Win32 (under Mono, its emulated registry). A missing key or
-    /// value reads as null; a failed write returns false.
+    /// Reads and writes registry values through Microsoft.Win32.Registry (under Mono: its registry files).
+    /// Failures are logged and answered with null or false.
     /// </summary>
     public class RegistryHelper : IRegistryQuery
     {
-        private static readonly Dictionary<string, RegistryHive> Hives = new Dictionary<string, RegistryHive>(StringComparer.OrdinalIgnoreCase)
-        {
-            { "HKEY_LOCAL_MACHINE", RegistryHive.LocalMachine },
-            { "HKLM", RegistryHive.LocalMachine },
-            { "HKEY_CURRENT_USER", RegistryHive.CurrentUser },
-            { "HKCU", RegistryHive.CurrentUser },
-            { "HKEY_USERS", RegistryHive.Users },
-            { "HKU", RegistryHive.Users },
-            { "HKEY_CLASSES_ROOT", RegistryHive.ClassesRoot },
-            { "HKCR", RegistryHive.ClassesRoot },
-        };
-
-        public string QueryValue(string key, string name, bool is64Bit = false)
+        public string QueryValue(string keyPath, string valueName, bool use32BitView = false)
         {
             try
             {
-                using (var subKey = Open(key, is64Bit, false))
+                using (var key = OpenKey(keyPath, use32BitView, false))
                 {
-                    return subKey?.GetValue(name)?.ToString();
+                    return key?.GetValue(valueName)?.ToString();
                 }
             }
             catch (Exception e)
             {
-                Logger.Warn($"failed to read {key}\\{name}: {e.Message}");
+                Logger.Warn($"QueryValue {keyPath}\\{valueName}: {e.Message}");
                 return null;
             }
         }
 
-        public Dictionary<string, string> QueryAll(string key, bool is64Bit = false)
+        public Dictionary<string, string> QueryAll(string keyPath, bool use32BitView = false)
         {
             try
             {
-                using (var subKey = Open(key, is64Bit, false))
+                using (var key = OpenKey(keyPath, use32BitView, false))
                 {
-                    return subKey?.GetValueNames().ToDictionary(name => name, name => subKey.GetValue(name)?.ToString());
+                    if (key == null)
+                    {
+                        return null;
+                    }
+
+                    var values = new Dictionary<string, string>();
+                    foreach (var name in key.GetValueNames())
+                    {
+                        values[name] = key.GetValue(name)?.ToString();
+                    }
+
+                    return values;
                 }
             }
             catch (Exception e)
             {
-                Logger.Warn($"failed to read {key}: {e.Message}");
+                Logger.Warn($"QueryAll {keyPath}: {e.Message}");
                 return null;
             }
         }
 
-        public bool WriteValue(string key, string name, string value, bool is64Bit = false, RegistryValueType type = RegistryValueType.REG_SZ)
+        public bool WriteValue(string keyPath, string valueName, object value, bool use32BitView = false,
+            RegistryValueType valueType = RegistryValueType.REG_SZ)
         {
             try
             {
-                using (var subKey = Open(key, is64Bit, true))
+                using (var key = OpenKey(keyPath, use32BitView, true))
                 {
-                    subKey.SetValue(name, value, RegistryValueKind.String);
+                    key.SetValue(valueName, value, ToKind(valueType));
                     return true;
                 }
             }
             catch (Exception e)
             {
-                Logger.Warn($"failed to write {key}\\{name}: {e.Message}");
+                Logger.Warn($"WriteValue {keyPath}\\{valueName}: {e.Message}");
                 return false;
             }
         }
 
-        private static RegistryKey Open(string key, bool is64Bit, bool create)
+        public bool DeleteValue(string keyPath, string valueName, bool use32BitView = false)
         {
-            var separator = key.IndexOf('\\');
-            var hive = Hives[separator < 0 ? key : key.Substring(0, separator)];
-            var path = separator < 0 ? string.Empty : key.Substring(separator + 1).Trim('\\');
-            using (var root = RegistryKey.OpenBaseKey(hive, is64Bit ? RegistryView.Registry64 : RegistryView.Default))
+            try
             {
-                return create ? root.CreateSubKey(path) : root.OpenSubKey(path);
+                using (var key = OpenKey(keyPath, use32BitView, false, true))
+                {
+                    key?.DeleteValue(valueName, false);
+                    return key != null;
+                }
+            }
+            catch (Exception e)
+            {
+                Logger.Warn($"DeleteValue {keyPath}\\{valueName}: {e.Message}");
+                return false;
+            }
+        }
+
+        private static RegistryKey OpenKey(string keyPath, bool use32BitView, bool create, bool writable = false)
+        {
+            var separator = keyPath.IndexOf('\\');
+            var hiveName = separator < 0 ? keyPath : keyPath.Substring(0, separator);
+            var subKey = separator < 0 ? string.Empty : keyPath.Substring(separator + 1);
+            var view = use32BitView ? RegistryView.Registry32 : RegistryView.Default;
+            using (var hive = RegistryKey.OpenBaseKey(ToHive(hiveName), view))
+            {
+                return create ? hive.CreateSubKey(subKey, true) : hive.OpenSubKey(subKey, writable);
+            }
+        }
+
+        private static RegistryHive ToHive(string name)
+        {
+            switch (name.ToUpperInvariant())
+            {
+                case "HKLM":
+                case "HKEY_LOCAL_MACHINE":
+                    return RegistryHive.LocalMachine;
+                case "HKCU":
+                case "HKEY_CURRENT_USER":
+                    return RegistryHive.CurrentUser;
+                case "HKU":
+                case "HKEY_USERS":
+                    return RegistryHive.Users;
+                case "HKCR":
+                case "HKEY_CLASSES_ROOT":
+                    return RegistryHive.ClassesRoot;
+                default:
+                    throw new ArgumentException("Unknown registry hive " + name);
+            }
+        }
+
+        private static RegistryValueKind ToKind(RegistryValueType type)
+        {
+            switch (type)
+            {
+                case RegistryValueType.REG_DWORD:
+                    return RegistryValueKind.DWord;
+                case RegistryValueType.REG_QWORD:
+                    return RegistryValueKind.QWord;
+                default:
+                    return RegistryValueKind.String;
             }
         }
     }

@@ -6,5 +6,7 @@ namespace Evritra.VantageService.Utilities.RegistryUtil
     public enum RegistryValueType
     {
         REG_SZ,
+        REG_DWORD,
+        REG_QWORD,
     }
 }

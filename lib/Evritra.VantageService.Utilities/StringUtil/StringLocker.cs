@@ -3,7 +3,7 @@ using System.Collections.Concurrent;
 namespace Evritra.VantageService.Utilities.StringUtil
 {
     /// <summary>
-    /// One lock object per name, the same object for the same name for the life of the process.
+    /// One lock object per string, so code can lock on a name (a file path, an addin, a key) across instances.
     /// </summary>
     public static class StringLocker
     {
@@ -11,7 +11,7 @@ namespace Evritra.VantageService.Utilities.StringUtil
 
         public static object GetLockObject(string name)
         {
-            return Locks.GetOrAdd(name, _ => new object());
+            return Locks.GetOrAdd(name ?? string.Empty, _ => new object());
         }
     }
 }

@@ -7,6 +7,7 @@ using Evritra.VantageService.Utilities.LogUtil;
 using Evritra.VantageService.Utilities.RegistryUtil;
 using Evritra.VantageService.Utilities.TelemetryClient;
 using Evritra.VantageService.Utilities.WinRTHelper;
+using Evritra.CertificateValidation.PInvoke;
 
 namespace GarneVel.ConfigService.Metrics
 {
@@ -78,11 +79,11 @@ namespace GarneVel.ConfigService.Metrics
             try
             {
                 helper.WriteValue(VantageServiceRegPath, AutoUpdateSessionRegKey,
-                    transcationId, false, RegistryValueType.String);
+                    transcationId, false, RegistryValueType.REG_SZ);
                 // Uploading is activated only if the start time was saved and the event was
                 // logged; Result blocks until logging completes.
                 if (helper.WriteValue(VantageServiceRegPath, LastSessionTime,
-                    DateTime.Now.ToFileTime(), false, RegistryValueType.QWord)
+                    DateTime.Now.ToFileTime(), false, RegistryValueType.REG_QWORD)
                     &&
                     TelemetryLogger.LogEvent("TaskActionV2",
                         new
