@@ -11,6 +11,7 @@ namespace Evritra.VantageService
     using System.Threading.Tasks;
     using GarneVel;
     using GarneVel.ConfigService;
+    using GarneVel.RpcCommon;
     using GarneVel.ConfigService.Hypothesis;
     using GarneVel.ConfigService.Metrics;
     using GarneVel.Utilities.CVHelper;

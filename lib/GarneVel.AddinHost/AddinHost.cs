@@ -161,7 +161,10 @@ namespace GarneVel.AddinHost
             {
                 var request = Request.FromJson(json);
                 request.CallerPid = callerPid;
-                reply = Handle(request) ?? new Response { Type = ResponseType.Final };
+                using (Busy())
+                {
+                    reply = Handle(request) ?? new Response { Type = ResponseType.Final };
+                }
             }
             catch (Exception e)
             {
@@ -171,6 +174,35 @@ namespace GarneVel.AddinHost
 
             response = reply.ToJson();
             return true;
+        }
+
+        private Timer _idleTimer;
+
+        private TimeSpan _idleAfter;
+
+        private int _handling;
+
+        /// <summary>
+        /// After this long without a request (none being handled), the host tells the service it is idle; again
+        /// after each later request.
+        /// </summary>
+        public void ReportIdleAfter(TimeSpan idleAfter)
+        {
+            _idleAfter = idleAfter;
+            _idleTimer = new Timer(_ => AddinEnvironment.ReportIdle(), null, idleAfter, Timeout.InfiniteTimeSpan);
+        }
+
+        private IDisposable Busy()
+        {
+            Interlocked.Increment(ref _handling);
+            _idleTimer?.Change(Timeout.Infinite, Timeout.Infinite);
+            return new Evritra.VantageService.Utilities.DisposeAction(() =>
+            {
+                if (Interlocked.Decrement(ref _handling) == 0)
+                {
+                    _idleTimer?.Change(_idleAfter, Timeout.InfiniteTimeSpan);
+                }
+            });
         }
     }
 }

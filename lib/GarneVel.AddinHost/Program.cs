@@ -27,6 +27,11 @@ namespace GarneVel.AddinHost
             }
 
             var host = new AddinHost(addin);
+            if (args.Length > 4 && uint.TryParse(args[4], out var idleSeconds) && idleSeconds > 0)
+            {
+                host.ReportIdleAfter(TimeSpan.FromSeconds(idleSeconds));
+            }
+
             if (!host.Start(endpoint))
             {
                 Logger.Error($"endpoint {endpoint} is already served");

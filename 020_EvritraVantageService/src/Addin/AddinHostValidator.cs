@@ -10,6 +10,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using Vanara.PInvoke;
+using Evritra.CertificateValidation.PInvoke;
+using ProcessorArchitecture = System.Reflection.ProcessorArchitecture;
 
 namespace Evritra.VantageService.Addin
 {

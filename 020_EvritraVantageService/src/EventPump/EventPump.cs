@@ -201,7 +201,7 @@ namespace Evritra.VantageService.EventPump
             // Counts as on battery only when the status query succeeds and AC is not online; if
             // the query fails, the power cord is assumed to be plugged in.
             var noPowerCord = Kernel32.GetSystemPowerStatus(out var status)
-                              && status.ACLineStatus != Kernel32.AC_STATUS.AC_LINE_ONLINE;
+                              && status.ACLineStatus != Kernel32.AC_STATUS.AC_ONLINE;
 
             // Running-only agents are told first, then the agents that may be launched.
             foreach (var agentName in eventHandlers.GetRunningOnlyAgents(noPowerCord))

@@ -1,7 +1,6 @@
 using System;
 using System.Threading;
 using GarneVel.ConfigService;
-using Evritra.VantageService.Utilities.StateMachine;
 
 namespace Evritra.VantageService.StateMachine
 {

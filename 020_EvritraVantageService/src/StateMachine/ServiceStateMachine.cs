@@ -6,7 +6,6 @@ using Evritra.VantageService.ContractHandler.EventPump;
 using Evritra.VantageService.Utilities;
 using Evritra.VantageService.Utilities.DeviceInformation;
 using Evritra.VantageService.Utilities.RegistryUtil;
-using Evritra.VantageService.Utilities.StateMachine;
 using Stateless;
 
 namespace Evritra.VantageService.StateMachine

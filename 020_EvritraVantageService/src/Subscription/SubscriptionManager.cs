@@ -12,7 +12,6 @@ using Evritra.VantageService.Utilities;
 using Evritra.VantageService.Utilities.Addin;
 using Evritra.VantageService.Utilities.DeviceInformation;
 using Evritra.VantageService.Utilities.LogUtil;
-using Evritra.VantageService.Utilities.StateMachine;
 using Evritra.VantageService.Utilities.StringUtil;
 
 namespace Evritra.VantageService.Subscription

@@ -2,6 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
+using Evritra.VantageService.Utilities.Contract;
+using GarneVel;
 using Evritra.VantageService.Utilities.LogUtil;
 using Newtonsoft.Json;
 
@@ -37,11 +40,45 @@ namespace Evritra.VantageService.Utilities.Addin
         public static void RequestKeepAlive()
         {
             KeepAliveRequested = true;
+            TellService("RequestKeepAlive");
         }
 
         public static void CancelKeepAlive()
         {
             KeepAliveRequested = false;
+            TellService("CancelKeepAlive");
+        }
+
+        /// <summary>
+        /// The addin host has served no request for the time the service gave it: the service may end it.
+        /// </summary>
+        public static void ReportIdle()
+        {
+            TellService("SetIdle");
+        }
+
+        private const string ServiceEndpoint = "8EEFA2E8-D033-4A08-A484-139C0B09371D";
+
+        private static Task _told = Task.CompletedTask;
+
+        /// <summary>
+        /// Tells the service (contract AddinEnvironment, the host found by this process's id) in the background, in
+        /// the order asked, so the addin's request does not wait for the service.
+        /// </summary>
+        private static void TellService(string command)
+        {
+            lock (ServiceEndpoint)
+            {
+                _told = _told.ContinueWith(_ =>
+                {
+                    var reply = Response.FromJson(new RpcClient(ServiceEndpoint).MakeRequest(
+                        new Request { Contract = "AddinEnvironment", Command = command }.ToJson()));
+                    if (reply.ErrorCode != 0)
+                    {
+                        Logger.Warn($"AddinEnvironment {command}: {reply.ErrorCode} {reply.ErrorDesc}");
+                    }
+                });
+            }
         }
     }
 }

@@ -41,5 +41,13 @@ namespace Evritra.VantageService.Utilities.SerializeUtil
                 return writer.ToString();
             }
         }
+
+        /// <summary>
+        /// JSON of this object as the given type (a derived type's own members included).
+        /// </summary>
+        public string ToJson(System.Type type)
+        {
+            return JsonConvert.SerializeObject(this, type, null);
+        }
     }
 }

@@ -98,7 +98,7 @@ namespace Evritra.VantageService.ContractHandler.EventPump
                            Name = "UndelayedSessionChangeEvent",
                            EventArgs = new SessionChangeEventArgs
                                        {
-                                           Trigger = SessionChangeTrigger.Logon,
+                                           Trigger = SessionChangeTrigger.SessionLogon,
                                            SessionId = 1
                                        }.ToJson()
                        };

@@ -246,14 +246,13 @@ namespace Evritra.VantageService.EventPump.KnownEventSource
                                    && item != (DaysOfWeek.Friday | DaysOfWeek.Monday | DaysOfWeek.Saturday | DaysOfWeek.Sunday | DaysOfWeek.Thursday | DaysOfWeek.Tuesday | DaysOfWeek.Wednesday))
                     .ToList(); // exclude Mon - Sun, case it is the same as everyday
 
-                while ((dayOfWeek--) > 0)
+                while ((dayOfWeek--) > 0 && rawItems.Count > 0)
                 {
                     using (var rand = new SecuredRandomGenerator())
                     {
-                        // Next(Count - 1) never yields the last remaining item, and with one item
-                        // left the range is empty; asking for more days than remain can therefore
-                        // fail here.
-                        var index = rand.Next(rawItems.Count - 1);
+                        // Next is max-exclusive, so any remaining item can be drawn; asking for
+                        // more days than the set holds gives every day of it.
+                        var index = rand.Next(rawItems.Count);
                         // Picked days are removed, so each is chosen at most once, e.g. two random
                         // days from Mon/Wed/Fri gives two distinct bits.
                         randomDays |= (int)rawItems[index];
@@ -284,7 +283,7 @@ namespace Evritra.VantageService.EventPump.KnownEventSource
                 RandomDelay = trigger.RandomDelay,
                 RunOnLastDayOfMonth = trigger.DaysOfMonth.Contains(-1),
                 DaysOfMonth = trigger.DaysOfMonth.Where(day => day >= 1 && day <= 31).ToArray(),
-                MonthsOfYear = trigger.MonthsOfYear ?? MonthsOfYear.Default,
+                MonthsOfYear = (MonthsOfTheYear)(trigger.MonthsOfYear ?? MonthsOfYear.Default),
             };
         }
 
@@ -294,9 +293,9 @@ namespace Evritra.VantageService.EventPump.KnownEventSource
             {
                 StartBoundary = trigger.TriggerTime,
                 RandomDelay = trigger.RandomDelay,
-                WeeksOfMonth = trigger.WeeksOfMonth ?? WeeksOfMonth.Default,
-                DaysOfWeek = trigger.DaysOfWeek ?? DaysOfWeek.Default,
-                MonthsOfYear = trigger.MonthsOfYear ?? MonthsOfYear.Default,
+                WeeksOfMonth = (WhichWeek)(trigger.WeeksOfMonth ?? WeeksOfMonth.Default),
+                DaysOfWeek = (DaysOfTheWeek)(trigger.DaysOfWeek ?? DaysOfWeek.Default),
+                MonthsOfYear = (MonthsOfTheYear)(trigger.MonthsOfYear ?? MonthsOfYear.Default),
             };
         }
 

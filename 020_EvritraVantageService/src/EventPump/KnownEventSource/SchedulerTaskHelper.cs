@@ -31,7 +31,7 @@ namespace Evritra.VantageService.EventPump.KnownEventSource
                 {
                     // The task ACL is applied before the null check; Apply ignores null.
                     SchedulerTaskSecurity.Apply(task);
-                    return task == null ? ResultCode.Error : ResultCode.Success;
+                    return task == null ? ResultCode.Error : ResultCode.Succeed;
                 }
             }
             catch (Exception e)

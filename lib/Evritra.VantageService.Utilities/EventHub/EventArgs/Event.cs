@@ -13,5 +13,16 @@ namespace Evritra.VantageService.Utilities.EventHub.EventArgs
 
         [JsonProperty("eventArgs")]
         public string EventArgs { get; set; }
+
+        /// <summary>
+        /// What subscriptions this event reaches (<see cref="Subscription.SubArgs.EventSubArgs.GetEventHashes"/>): a
+        /// scheduled task's run by its task name, any other event by its name.
+        /// </summary>
+        public string[] GetEventHashes()
+        {
+            return Name == "ScheduleEvent"
+                ? new[] { Subscription.SubArgs.ScheduleSubArgs.HashOf(ScheduleEventArgs.FromJson(EventArgs)?.TaskName) }
+                : new[] { Name };
+        }
     }
 }

@@ -4,5 +4,7 @@ namespace Evritra.VantageService.Utilities.EventHub.EventArgs
 {
     public class WlanEventArgs : Serialization<WlanEventArgs>
     {
+        [Newtonsoft.Json.JsonProperty("trigger")]
+        public WlanEventTrigger Trigger { get; set; }
     }
 }

@@ -33,5 +33,16 @@ namespace Evritra.VantageService.Utilities.EventHub.Subscription
         [XmlElement("SubscriptionArgs")]
         [JsonProperty("subscriptionArgs")]
         public string SubscriptionArgsJson { get; set; }
+
+        /// <summary>
+        /// The arguments as the event asks for them: the schedules of a ScheduleEvent subscription, else the event
+        /// by its name.
+        /// </summary>
+        [XmlIgnore]
+        [JsonIgnore]
+        public SubArgs.EventSubArgs EventSubArgs =>
+            Name == "ScheduleEvent"
+                ? (SubArgs.EventSubArgs)(string.IsNullOrEmpty(SubscriptionArgsJson) ? null : JsonConvert.DeserializeObject<SubArgs.ScheduleSubArgs>(SubscriptionArgsJson)) ?? new SubArgs.ScheduleSubArgs()
+                : new SubArgs.CustomEventSubArgs { EventName = Name };
     }
 }

@@ -1,0 +1,8 @@
+namespace Evritra.VantageService.Utilities.EventHub.EventArgs
+{
+    public enum WlanEventTrigger
+    {
+        Connected,
+        Disconnected
+    }
+}

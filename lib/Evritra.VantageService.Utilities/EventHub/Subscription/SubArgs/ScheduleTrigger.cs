@@ -1,0 +1,34 @@
+using System;
+
+namespace Evritra.VantageService.Utilities.EventHub.Subscription.SubArgs
+{
+    /// <summary>
+    /// When a scheduled task runs: from TriggerTime on, by its Type (every DaysIntervals days, on DaysOfWeek every
+    /// WeeksIntervals weeks or RandomDays days drawn from DaysOfWeek, on DaysOfMonth (-1 the last day) or
+    /// WeeksOfMonth in MonthsOfYear, when idle, or a task scheduler XML), each run delayed by up to RandomDelay.
+    /// </summary>
+    public class ScheduleTrigger
+    {
+        public ScheduleTypes Type { get; set; }
+
+        public DateTime TriggerTime { get; set; }
+
+        public TimeSpan RandomDelay { get; set; }
+
+        public short? DaysIntervals { get; set; }
+
+        public int? RandomDays { get; set; }
+
+        public DaysOfWeek? DaysOfWeek { get; set; }
+
+        public short? WeeksIntervals { get; set; }
+
+        public int[] DaysOfMonth { get; set; }
+
+        public MonthsOfYear? MonthsOfYear { get; set; }
+
+        public WeeksOfMonth? WeeksOfMonth { get; set; }
+
+        public string Xml { get; set; }
+    }
+}

@@ -1,0 +1,31 @@
+// Stand-in for Vanara.PInvoke.WTSApi32 (terminal sessions), not served here: this machine has one session, that of
+// the user the service runs as.
+using System;
+
+namespace Vanara.PInvoke
+{
+    public static class WTSApi32
+    {
+        public struct HWTSSERVER
+        {
+            public static readonly HWTSSERVER WTS_CURRENT_SERVER_HANDLE = default(HWTSSERVER);
+        }
+
+        public struct WTS_SESSION_INFO_1
+        {
+            public uint SessionId;
+            public string pSessionName;
+            public string pUserName;
+            public string pDomainName;
+        }
+
+        public static bool WTSEnumerateSessionsEx(HWTSSERVER server, out WTS_SESSION_INFO_1[] sessions)
+        {
+            sessions = new[]
+            {
+                new WTS_SESSION_INFO_1 { SessionId = 1, pSessionName = "Console", pUserName = Environment.UserName, pDomainName = Environment.UserDomainName }
+            };
+            return true;
+        }
+    }
+}
