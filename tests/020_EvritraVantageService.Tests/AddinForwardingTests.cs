@@ -1,0 +1,177 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.Composition;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using Evritra.VantageService;
+using Evritra.VantageService.Addin;
+using Evritra.VantageService.Subscription;
+using Evritra.VantageService.Utilities.Addin;
+using Evritra.VantageService.Utilities.Contract;
+using Evritra.VantageService.Utilities.EventHub.EventArgs;
+using Evritra.VantageService.Utilities.EventHub.Subscription;
+using GarneVel;
+using GarneVel.Addin;
+using Xunit;
+
+namespace ServiceParts.Tests
+{
+    [Export(typeof(IAddin))]
+    public class EchoAddin : AddinBase
+    {
+        private static readonly List<string> Events = new List<string>();
+
+        public override string Name => "EchoAddin";
+
+        public override Response HandleRequest(Request req, Action<Response> progressCallback)
+        {
+            lock (Events)
+            {
+                return new Response { Payload = req.Command == "Get-Events" ? string.Join(",", Events) : "echo " + req.Command + " " + req.Payload };
+            }
+        }
+
+        public override void OnCustomEvents(Event e)
+        {
+            lock (Events)
+            {
+                Events.Add(e.Name);
+            }
+        }
+    }
+
+    /// <summary>
+    /// A request for an addin's contract and an event an addin subscribed to reach an addin host started as the
+    /// service starts it. The host is started directly: the service refuses the unsigned package and host before
+    /// starting one, and named events, through which the host says it is ready, are process-local under Mono; the
+    /// service's AddinHost is given what its constructor gives it once the host is ready.
+    /// </summary>
+    public class AddinForwardingTests
+    {
+        private static bool _pumpStarted;
+
+        public AddinForwardingTests()
+        {
+            ServiceTestEnvironment.Init();
+        }
+
+        private static AddinHost StartHost(string contract, uint idleSeconds)
+        {
+            var manifest = new AddinManifest { Name = "EchoAddin", Version = "1.0.0.0", Contracts = new[] { new AddinContract { Name = contract } } };
+            SubscriptionManager.UpdateAddinMap(manifest);
+            var endpoint = "EchoAddin." + Guid.NewGuid().ToString("N");
+            var exe = Path.Combine(ServiceTestEnvironment.BinFolder, "GarneVel.AddinHost.exe");
+            var arguments = $"EchoAddin {typeof(EchoAddin).Assembly.Location} {endpoint} {ServiceRunningSignal.SignalId} {idleSeconds}";
+            var process = new Evritra.VantageService.Utilities.ProcessUtil.ProcessLauncher().LaunchProcess(exe, arguments, false);
+            var probe = new Request { Contract = contract, Command = "Probe" }.ToJson();
+            for (var i = 0; i < 60 && Response.FromJson(new RpcClient(endpoint).MakeRequest(probe)).ErrorCode == 1722; i++)
+            {
+                Thread.Sleep(500);
+            }
+
+            var host = (AddinHost)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(AddinHost));
+            var fsm = new AddinFsm();
+            Set(host, "<Name>k__BackingField", manifest.Name);
+            Set(host, "<Endpoint>k__BackingField", endpoint);
+            Set(host, "_fsm", fsm);
+            Set(host, "_process", process);
+            Set(host, "_addinUsageCounter", new AddinUsageCounter(10));
+            fsm.Terminating += (EventHandler)Delegate.CreateDelegate(typeof(EventHandler), host, "NotifyAndKill");
+            var hosts = (System.Collections.Concurrent.ConcurrentDictionary<string, AddinHost>)typeof(AddinHostManager)
+                .GetField("AddinHostMap", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            hosts[AddinHostManager.GetUserName(manifest) + "-" + manifest.Name] = host;
+            return host;
+        }
+
+        private static void Set(object target, string field, object value)
+        {
+            typeof(AddinHost).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(target, value);
+        }
+
+        private static Process HostProcess(AddinHost host)
+        {
+            return Process.GetProcessById(host.ProcessId.Value);
+        }
+
+        [Fact]
+        public void ARequestForAnAddinsContractReachesItsHost()
+        {
+            var host = StartHost("Test.Echo", 0);
+            try
+            {
+                var reply = ServiceTestEnvironment.Dispatch("Test.Echo", "Ping", "hello");
+
+                Assert.Equal(0, reply.ErrorCode);
+                Assert.Equal("echo Ping hello", reply.Payload);
+                // The host is known by its process: the addin environment contract finds it.
+                Assert.Equal("EchoAddin", AddinHostManager.GetAddinNameByPid((uint)host.ProcessId.Value));
+                Assert.Equal("EchoAddin", ServiceTestEnvironment.Dispatch("AddinEnvironment", "RequestKeepAlive", pid: (uint)host.ProcessId.Value).Payload);
+            }
+            finally
+            {
+                HostProcess(host).Kill();
+            }
+        }
+
+        [Fact]
+        public void AnEventReachesTheSubscribedAddinThroughThePump()
+        {
+            var host = StartHost("Test.Events", 0);
+            try
+            {
+                var pid = (uint)host.ProcessId.Value;
+                var subscription = new EventSubscription { Name = "TestHappened", NoDelay = true }.ToJson();
+                Assert.Equal(0, ServiceTestEnvironment.Dispatch("GarneVel.EventHub", "RegisterEvent", subscription, pid).ErrorCode);
+                if (!_pumpStarted)
+                {
+                    _pumpStarted = true;
+                    Evritra.VantageService.EventPump.EventPump.Instance.Start();
+                    Evritra.VantageService.EventPump.EventPump.Instance.EventRegistered();
+                }
+
+                ServiceTestEnvironment.Dispatch("GarneVel.EventHub", "FireEvent", new Event { Name = "TestHappened" }.ToJson());
+                ServiceTestEnvironment.Dispatch("GarneVel.EventHub", "FireEvent", new Event { Name = "NobodyListens" }.ToJson());
+
+                string events = null;
+                for (var i = 0; i < 40 && events != "TestHappened"; i++)
+                {
+                    Thread.Sleep(250);
+                    events = ServiceTestEnvironment.Dispatch("Test.Events", "Get-Events").Payload;
+                }
+
+                Assert.Equal("TestHappened", events);
+            }
+            finally
+            {
+                HostProcess(host).Kill();
+            }
+        }
+
+        [Fact]
+        public void AnIdleHostIsEndedWhenNoClientIsConnected()
+        {
+            using (ServiceTestEnvironment.ServeEndpointBehindTrust())
+            {
+                var host = StartHost("Test.Idle", 1);
+                var process = HostProcess(host);
+                try
+                {
+                    // After a second without a request the host tells the service it is idle; with no client
+                    // left, the service asks it to end.
+                    Assert.True(process.WaitForExit(15000));
+                    Assert.False(host.IsAlive);
+                }
+                finally
+                {
+                    if (!process.HasExited)
+                    {
+                        process.Kill();
+                    }
+                }
+            }
+        }
+    }
+}

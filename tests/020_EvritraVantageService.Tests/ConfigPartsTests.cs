@@ -1,0 +1,171 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Text;
+using System.Threading;
+using GarneVel.ConfigService.ConfigService;
+using GarneVel.ConfigService.InteractivePipe;
+using GarneVel.Net.Pqc;
+using GarneVel.Utilities.CVHelper;
+using GarneVel.Utilities.CVHelper.Validation;
+using Xunit;
+
+namespace ServiceParts.Tests
+{
+    /// <summary>
+    /// The config agent (041) over the service's pipe (037), the config service, the trust helpers (035), PQC HTTP (034).
+    /// </summary>
+    public class ConfigPartsTests
+    {
+        private static readonly string Agent = Path.Combine(ServiceTestEnvironment.BinFolder, "ConfigServiceAgent.exe");
+
+        public ConfigPartsTests()
+        {
+            ServiceTestEnvironment.Init();
+        }
+
+        private static List<PipeMessage> RunAgent(string verb)
+        {
+            var messages = new BlockingCollection<PipeMessage>();
+            var exited = new ManualResetEvent(false);
+            using (var server = new InteractivePipeServer(Agent, verb))
+            {
+                server.MessageArrived += (s, m) => messages.Add(Newtonsoft.Json.JsonConvert.DeserializeObject<PipeMessage>(m));
+                server.ClientExited += (s, e) => exited.Set();
+                var received = new List<PipeMessage>();
+                while (received.LastOrDefault()?.Fin == null && messages.TryTake(out var message, TimeSpan.FromSeconds(90)))
+                {
+                    received.Add(message);
+                }
+
+                return received;
+            }
+        }
+
+        [Fact]
+        public void AgentInitSendsTheCloudConfigAndFinOverThePipe()
+        {
+            var messages = RunAgent("/init");
+
+            Assert.NotNull(messages.First().CloudConfig);
+            Assert.Equal("FIN", messages.Last().Fin);
+        }
+
+        [Fact]
+        public void AgentUpdateAsksTheConfigServerAndEndsWithFin()
+        {
+            using (ServiceTestEnvironment.ServeEndpointBehindTrust())
+            {
+                AgentUpdate();
+            }
+        }
+
+        private static void AgentUpdate()
+        {
+            var folder = Path.Combine(ServiceTestEnvironment.ProgramData, "server");
+            var arch = Evritra.VantageService.Utilities.DeviceInformation.Device.Processor.ProcessorArchitecture;
+            Directory.CreateDirectory(Path.Combine(folder, "config"));
+            File.WriteAllText(Path.Combine(folder, "config", arch + ".xml"), "<VantageConfig genTime=\"2030-01-01 00:00:00\" />");
+            var server = new ConfigServer.ConfigServer("http://127.0.0.1:8731/", folder);
+            server.Start();
+            var output = new StringWriter();
+            var console = Console.Out;
+            Console.SetOut(output);
+            try
+            {
+                var messages = RunAgent("/update");
+
+                Assert.NotNull(messages.First().CloudConfig);
+                Assert.Contains(messages, m => m.ApplicableAddins != null && m.ApplicableAddins.Contains("ThinkKeyboardAddin"));
+                Assert.Equal("FIN", messages.Last().Fin);
+                // The online path was taken: the config was asked for (and refused, being unsigned).
+                Assert.Contains($"GET config/{arch}.xml: 200", output.ToString());
+            }
+            finally
+            {
+                Console.SetOut(console);
+                server.Stop();
+            }
+        }
+
+        [Fact]
+        public void ConfigServiceOnACleanMachineGivesTheBuiltInApplicableAddins()
+        {
+            using (var service = new VantageConfigService())
+            {
+                Assert.Equal(new[] { "ThinkKeyboardAddin" }, service.GetApplicableAddins());
+            }
+        }
+
+        [Fact]
+        public void FileHashesAreSha256AndBlake3()
+        {
+            var file = Path.Combine(ServiceTestEnvironment.ProgramData, "abc.txt");
+            File.WriteAllText(file, "abc");
+
+            Assert.Equal("BA7816BF8F01CFEA414140DE5DAE2223B00361A396177A9CB410FF61F20015AD", CvHelper.GetFileHash(file));
+            Assert.True(CvHelper.CheckFileSumBlake3(new[] { file }, "6437b3ac38465133ffb63b75273a8db548c558465d79db03fd359c6cd5bd9d85"));
+            Assert.False(CvHelper.CheckFileSumBlake3(new[] { file }, "af1349b9f5f9a1a6a0404dea36dcc9499bcb25c9adc112b7cc9a93cae41f3262"));
+        }
+
+        [Fact]
+        public void PackageFilesAreLockedBehindTheSignatureCheckAndAMissingOneIsRefused()
+        {
+            var package = Path.Combine(ServiceTestEnvironment.ProgramData, "package", "1.0.0.0");
+            Directory.CreateDirectory(package);
+            File.WriteAllText(Path.Combine(package, "PackageMetaData.xml"),
+                "<PackageMetadata><Assemblies><Assembly Name=\"a.dll\" /><Assembly Name=\"b.dll\" /></Assemblies></PackageMetadata>");
+            File.WriteAllText(Path.Combine(package, "a.dll"), "a");
+
+            // Unsigned metadata is refused; past the signature check a file it names must be there.
+            Assert.False(PackageValidator.ValidatePackage(package));
+            Assert.Throws<FileNotFoundException>(() => PackageValidator.ValidatePackageFolder(package, true));
+
+            File.WriteAllText(Path.Combine(package, "b.dll"), "b");
+            PackageValidator.ValidatePackageFolder(package, true);
+            PackageValidator.ReleasePackage(package);
+        }
+
+        [Fact]
+        public void AnUnsignedCallerIsNotTrusted()
+        {
+            using (var caller = Process.Start(new ProcessStartInfo("sleep", "10") { UseShellExecute = false }))
+            {
+                Assert.False(ProcTrustedStatusHelper.IsTrusted((uint)caller.Id, out _));
+                caller.Kill();
+            }
+        }
+
+        [Fact]
+        public void PqcHttpClientGetsFromALocalServer()
+        {
+            var listener = new HttpListener();
+            listener.Prefixes.Add("http://127.0.0.1:18733/");
+            listener.Start();
+            var serving = System.Threading.Tasks.Task.Run(() =>
+            {
+                var context = listener.GetContext();
+                var body = Encoding.UTF8.GetBytes("hello " + context.Request.Url.AbsolutePath);
+                context.Response.OutputStream.Write(body, 0, body.Length);
+                context.Response.Close();
+            });
+            try
+            {
+                using (var client = PqcHttpClient.Create())
+                {
+                    Assert.Equal("hello /greeting", client.GetStringAsync("http://127.0.0.1:18733/greeting").GetAwaiter().GetResult());
+                }
+
+                serving.Wait(TimeSpan.FromSeconds(10));
+            }
+            finally
+            {
+                listener.Close();
+            }
+        }
+    }
+}
