@@ -51,8 +51,6 @@ namespace ServiceParts.Tests
     /// </summary>
     public class AddinForwardingTests
     {
-        private static bool _pumpStarted;
-
         public AddinForwardingTests()
         {
             ServiceTestEnvironment.Init();
@@ -125,12 +123,7 @@ namespace ServiceParts.Tests
                 var pid = (uint)host.ProcessId.Value;
                 var subscription = new EventSubscription { Name = "TestHappened", NoDelay = true }.ToJson();
                 Assert.Equal(0, ServiceTestEnvironment.Dispatch("GarneVel.EventHub", "RegisterEvent", subscription, pid).ErrorCode);
-                if (!_pumpStarted)
-                {
-                    _pumpStarted = true;
-                    Evritra.VantageService.EventPump.EventPump.Instance.Start();
-                    Evritra.VantageService.EventPump.EventPump.Instance.EventRegistered();
-                }
+                ServiceTestEnvironment.StartEventPump();
 
                 ServiceTestEnvironment.Dispatch("GarneVel.EventHub", "FireEvent", new Event { Name = "TestHappened" }.ToJson());
                 ServiceTestEnvironment.Dispatch("GarneVel.EventHub", "FireEvent", new Event { Name = "NobodyListens" }.ToJson());

@@ -29,8 +29,23 @@ namespace ServiceParts.Tests
             Environment.SetEnvironmentVariable("ProgramData", ProgramData);
         }
 
+        private static readonly Lazy<bool> Pump = new Lazy<bool>(() =>
+        {
+            Evritra.VantageService.EventPump.EventPump.Instance.Start();
+            Evritra.VantageService.EventPump.EventPump.Instance.EventRegistered();
+            return true;
+        });
+
         public static void Init()
         {
+        }
+
+        /// <summary>
+        /// The event pump runs (it is started once per process, as the service starts it once).
+        /// </summary>
+        public static void StartEventPump()
+        {
+            _ = Pump.Value;
         }
 
         /// <summary>

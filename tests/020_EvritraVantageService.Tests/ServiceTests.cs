@@ -7,7 +7,10 @@ using Evritra.VantageService;
 using Evritra.VantageService.EventPump.KnownEventSource;
 using Evritra.VantageService.Utilities.Contract;
 using Evritra.VantageService.Utilities.DeviceInformation;
+using Evritra.VantageService.Utilities.EventHub.EventArgs;
+using Evritra.VantageService.Utilities.EventHub.Subscription;
 using Evritra.VantageService.Utilities.EventHub.Subscription.SubArgs;
+using GarneVel.RpcCommon;
 using GarneVel;
 using Microsoft.Win32.TaskScheduler;
 using Newtonsoft.Json.Linq;
@@ -132,6 +135,37 @@ namespace ServiceParts.Tests
             Assert.Contains(DaysOfTheWeek.Friday, drawn);
             // Asking for more days than the set holds gives the whole set.
             Assert.Equal(DaysOfTheWeek.Monday | DaysOfTheWeek.Friday, draw(3, DaysOfWeek.Monday | DaysOfWeek.Friday));
+        }
+    
+
+        [Fact]
+        public void AListenerGetsTheEventsItSubscribedToAsProgress()
+        {
+            using (ServiceTestEnvironment.ServeEndpointBehindTrust())
+            {
+                var client = new RpcClient(ServiceTestEnvironment.ServiceEndpoint);
+                var subscription = new Request { Contract = "GarneVel.EventHub", Command = "RegisterEvent", Payload = new EventSubscription { Name = "ListenerNews", NoDelay = true }.ToJson() };
+                Assert.Equal(0, Response.FromJson(client.MakeRequest(subscription.ToJson())).ErrorCode);
+                ServiceTestEnvironment.StartEventPump();
+
+                string heard = null;
+                var listening = System.Threading.Tasks.Task.Run(() => client.MakeRequest(
+                    new Request { Contract = "GarneVel.EventHub", Command = "Listen" }.ToJson(),
+                    progress =>
+                    {
+                        heard = Event.FromJson(Response.FromJson(progress).Payload).Name;
+                        return RpcCallbackResult.CancellationPending;
+                    }));
+                for (var i = 0; i < 40 && heard == null; i++)
+                {
+                    System.Threading.Thread.Sleep(250);
+                    Evritra.VantageService.EventPump.EventPump.Instance.FireEvent(new Event { Name = "ListenerNews" });
+                }
+
+                Assert.True(listening.Wait(10000));
+                Assert.Equal("ListenerNews", heard);
+                Assert.Equal(0, Response.FromJson(listening.Result).ErrorCode);
+            }
         }
     }
 }
