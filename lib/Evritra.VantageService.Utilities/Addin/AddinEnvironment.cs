@@ -20,8 +20,6 @@ namespace Evritra.VantageService.Utilities.Addin
     {
         public static IDictionary<string, string> CloudSettings { get; private set; }
 
-        public static bool KeepAliveRequested { get; private set; }
-
         public static void Setup(string addinName)
         {
             var addin = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == addinName);
@@ -39,13 +37,11 @@ namespace Evritra.VantageService.Utilities.Addin
 
         public static void RequestKeepAlive()
         {
-            KeepAliveRequested = true;
             TellService("RequestKeepAlive");
         }
 
         public static void CancelKeepAlive()
         {
-            KeepAliveRequested = false;
             TellService("CancelKeepAlive");
         }
 
@@ -59,6 +55,8 @@ namespace Evritra.VantageService.Utilities.Addin
 
         private const string ServiceEndpoint = "8EEFA2E8-D033-4A08-A484-139C0B09371D";
 
+        private static readonly object Sync = new object();
+
         private static Task _told = Task.CompletedTask;
 
         /// <summary>
@@ -67,7 +65,7 @@ namespace Evritra.VantageService.Utilities.Addin
         /// </summary>
         private static void TellService(string command)
         {
-            lock (ServiceEndpoint)
+            lock (Sync)
             {
                 _told = _told.ContinueWith(_ =>
                 {
