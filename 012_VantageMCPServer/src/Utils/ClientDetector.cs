@@ -36,7 +36,7 @@ namespace VantageMCPServer.Utils
             if(IsBaiying())
             {
                 rpcLogger.Info("Client type detected: Baiying");
-                return ClientType.Baiying;
+                return ClientType.Velvitor;
             }
 
             // 默认视为消费客户端

@@ -37,6 +37,15 @@ namespace VantageMCPServer.Utils
             rpcLogger.Info(message);
         }
 
+        public static void Info(string message) => Log(message);
+
+        public static void Warn(string message)
+        {
+            StdioLog("warn", message);
+
+            rpcLogger.Warn(message);
+        }
+
         public static void Error(string message)
         {
             StdioLog("error",message);

@@ -9,7 +9,6 @@ using System.Text.Json.Nodes;
 using GarneVel.Utilities.CVHelper.Validation;
 using Newtonsoft.Json.Linq;
 using ModelContextProtocol.Protocol;
-using VantageMCPServer.Server;
 
 namespace VantageMCPServer.Utils
 {
@@ -436,12 +435,12 @@ namespace VantageMCPServer.Utils
                 if (DynamicTool.IsDynamicTool(toolConfig))
                 {
                     // For a dynamic tool, a definite Applicable or NotApplicable result decides
-                    // the answer here. Unknown also excludes the tool for now, and the later
+                    // the answer here. InPorgess also excludes the tool for now, and the later
                     // notification handles it. The static check below is still reached for any
                     // other result.
                     var applicableAction = DynamicTool.StartCheckApplicable(toolConfig);
                     // not applicable yet, check later
-                    if (applicableAction == DynamicTool.DynamicToolApplicable.Unknown
+                    if (applicableAction == DynamicTool.DynamicToolApplicable.InPorgess
                         || applicableAction == DynamicTool.DynamicToolApplicable.NotApplicable)
                     {
                         return false;

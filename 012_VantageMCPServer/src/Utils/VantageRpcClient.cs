@@ -13,7 +13,7 @@ namespace VantageMCPServer.Utils
     public sealed class VantageRpcClient
     {
         private static readonly GarneVel.RpcClient RpcClient =
-            new GarneVel.RpcClient("YOUR_RPC_CLIENT_ID");
+            new GarneVel.RpcClient("8EEFA2E8-D033-4A08-A484-139C0B09371D");
 
         private bool _cancel = false;
         public void MakeRequestAsync(string request, Action<string> successCallback, Action<string> errorCallback,
@@ -39,20 +39,20 @@ namespace VantageMCPServer.Utils
                             // next invokes one of these callbacks.
                             if (_cancel)
                             {
-                                return GarneVel.RpcCommon.RpcCallbackResult.Canceled;
+                                return GarneVel.RpcCommon.RpcCallbackResult.CancellationPending;
                             }
 
                             progressCallback(callbackData);
-                            return GarneVel.RpcCommon.RpcCallbackResult.Succeeded;
+                            return GarneVel.RpcCommon.RpcCallbackResult.Success;
                         },
                         () =>
                         {
                             if (_cancel)
                             {
-                                return GarneVel.RpcCommon.RpcCallbackResult.Canceled;
+                                return GarneVel.RpcCommon.RpcCallbackResult.CancellationPending;
                             }
 
-                            return GarneVel.RpcCommon.RpcCallbackResult.Succeeded;
+                            return GarneVel.RpcCommon.RpcCallbackResult.Success;
                         });
                     // An exception thrown by the success callback is caught below and reported
                     // through the error callback as well.

@@ -8,5 +8,6 @@ namespace Evritra.VantageService.Utilities.Contract
         Final = 0,
         Stage = 1,
         Unknown = 2,
+        Success = 3,
     }
 }
