@@ -1,38 +1,33 @@
 using System;
 using System.IO;
-using System.Security.Cryptography.X509Certificates;
+using Mono.Security.Authenticode;
 
 namespace Evritra.CertificateValidation
 {
     /// <summary>
-    /// Checks the Authenticode signature of a file: it is trusted only when the file carries a signature whose
-    /// certificate chains to a root this machine trusts. A file that carries none is not signed.
+    /// Checks the Authenticode signature of a program file: the file's hash must match its signature and the
+    /// signer must chain to a root this machine trusts.
     /// </summary>
     public static class FileValidator
     {
+        private const int NoSignature = 1;
+
         public static TrustStatus GetTrustStatus(string path)
         {
-            if (!File.Exists(path))
-            {
-                return TrustStatus.NotTrusted;
-            }
-
-            X509Certificate2 certificate;
             try
             {
-                certificate = new X509Certificate2(X509Certificate.CreateFromSignedFile(path));
-            }
-            catch (Exception)
-            {
-                return TrustStatus.NotSigned;
-            }
-
-            try
-            {
-                using (var chain = new X509Chain())
+                if (!File.Exists(path))
                 {
-                    return chain.Build(certificate) ? TrustStatus.Trusted : TrustStatus.NotTrusted;
+                    return TrustStatus.NotTrusted;
                 }
+
+                var signature = new AuthenticodeDeformatter(path);
+                if (signature.Reason == NoSignature)
+                {
+                    return TrustStatus.NotSigned;
+                }
+
+                return signature.IsTrusted() ? TrustStatus.Trusted : TrustStatus.NotTrusted;
             }
             catch (Exception)
             {

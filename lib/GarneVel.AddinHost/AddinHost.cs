@@ -4,6 +4,7 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
+using Evritra.VantageService.Utilities.Addin;
 using Evritra.VantageService.Utilities.Contract;
 using Evritra.VantageService.Utilities.EventHub.EventArgs;
 using GarneVel.Addin;
@@ -45,6 +46,7 @@ namespace GarneVel.AddinHost
         public static IAddin LoadAddin(string name, string dllPath)
         {
             var catalog = new AssemblyCatalog(Assembly.LoadFrom(dllPath));
+            AddinEnvironment.Setup(name);
             var container = new CompositionContainer(catalog);
             var addins = container.GetExportedValues<IAddin>().ToList();
             return addins.FirstOrDefault(a => a.Name == name) ?? (addins.Count == 1 ? addins[0] : null);
@@ -159,7 +161,10 @@ namespace GarneVel.AddinHost
             {
                 var request = Request.FromJson(json);
                 request.CallerPid = callerPid;
-                reply = Handle(request) ?? new Response { Type = ResponseType.Final };
+                using (Busy())
+                {
+                    reply = Handle(request) ?? new Response { Type = ResponseType.Final };
+                }
             }
             catch (Exception e)
             {
@@ -169,6 +174,35 @@ namespace GarneVel.AddinHost
 
             response = reply.ToJson();
             return true;
+        }
+
+        private Timer _idleTimer;
+
+        private TimeSpan _idleAfter;
+
+        private int _handling;
+
+        /// <summary>
+        /// After this long without a request (none being handled), the host tells the service it is idle; again
+        /// after each later request.
+        /// </summary>
+        public void ReportIdleAfter(TimeSpan idleAfter)
+        {
+            _idleAfter = idleAfter;
+            _idleTimer = new Timer(_ => AddinEnvironment.ReportIdle(), null, idleAfter, Timeout.InfiniteTimeSpan);
+        }
+
+        private IDisposable Busy()
+        {
+            Interlocked.Increment(ref _handling);
+            _idleTimer?.Change(Timeout.Infinite, Timeout.Infinite);
+            return new Evritra.VantageService.Utilities.DisposeAction(() =>
+            {
+                if (Interlocked.Decrement(ref _handling) == 0)
+                {
+                    _idleTimer?.Change(_idleAfter, Timeout.InfiniteTimeSpan);
+                }
+            });
         }
     }
 }

@@ -8,6 +8,7 @@ namespace Evritra.VantageService.Utilities.Contract
         Final = 0,
         Stage = 1,
         Unknown = 2,
-        Success = 3,
+        ProtocolError = 3,
+        Success = 4,
     }
 }

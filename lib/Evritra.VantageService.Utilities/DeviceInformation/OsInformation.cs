@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 
@@ -9,7 +10,7 @@ namespace Evritra.VantageService.Utilities.DeviceInformation
         /// <summary>
         /// The system's name: PRETTY_NAME of /etc/os-release where the system has it, else the platform's own.
         /// </summary>
-        public string Name
+        public string OsName
         {
             get
             {
@@ -33,6 +34,13 @@ namespace Evritra.VantageService.Utilities.DeviceInformation
             }
         }
 
-        public string Version => Environment.OSVersion.Version.ToString();
+        public string OsFullVersion => Environment.OSVersion.Version.ToString();
+
+        public string CurrentLocale => CultureInfo.CurrentUICulture.Name;
+
+        /// <summary>
+        /// Two-letter region code ("IV" when the user's culture names no region).
+        /// </summary>
+        public string CurrentGeo => RegionInfo.CurrentRegion.TwoLetterISORegionName;
     }
 }

@@ -34,6 +34,34 @@ namespace Evritra.VantageService.Utilities.DeviceInformation
 
         public string Sku => Read("product_sku", "SystemSKU");
 
+        public string SubBrand => Read("product_version", "SystemVersion");
+
+        public string EvritraSerialNumber => Read("product_serial", "SystemSerialNumber");
+
+        /// <summary>
+        /// The system UUID, or the installation's machine id where the UUID can't be read.
+        /// </summary>
+        public string EvritraDeviceId
+        {
+            get
+            {
+                var uuid = Read("product_uuid", "SystemUUID");
+                return uuid.Length > 0 ? uuid : ReadFile("/etc/machine-id");
+            }
+        }
+
+        private static string ReadFile(string path)
+        {
+            try
+            {
+                return File.ReadAllText(path).Trim();
+            }
+            catch (Exception)
+            {
+                return string.Empty;
+            }
+        }
+
         private static string Read(string dmiFile, string registryValue)
         {
             try

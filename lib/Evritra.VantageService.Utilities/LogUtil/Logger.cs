@@ -65,7 +65,12 @@ namespace Evritra.VantageService.Utilities.LogUtil
                 }
             }
         }
-    
+
+        /// <summary>
+        /// Every level is written.
+        /// </summary>
+        public static LogLevel CurrentLevel => LogLevel.Trace;
+
         /// <summary>
         /// Names the process's log: later lines go to &lt;temp&gt;/Evritra/Logs/&lt;name&gt;.log.
         /// </summary>

@@ -13,7 +13,7 @@ namespace Evritra.VantageService.Utilities.RegistryUtil
         Dictionary<string, string> QueryAll(string keyPath, bool use32BitView = false);
 
         bool WriteValue(string keyPath, string valueName, object value, bool use32BitView = false,
-            RegistryValueType valueType = RegistryValueType.String);
+            RegistryValueType valueType = RegistryValueType.REG_SZ);
 
         bool DeleteValue(string keyPath, string valueName, bool use32BitView = false);
     }

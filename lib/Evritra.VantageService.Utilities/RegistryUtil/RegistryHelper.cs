@@ -55,7 +55,7 @@ namespace Evritra.VantageService.Utilities.RegistryUtil
         }
 
         public bool WriteValue(string keyPath, string valueName, object value, bool use32BitView = false,
-            RegistryValueType valueType = RegistryValueType.String)
+            RegistryValueType valueType = RegistryValueType.REG_SZ)
         {
             try
             {
@@ -126,16 +126,10 @@ namespace Evritra.VantageService.Utilities.RegistryUtil
         {
             switch (type)
             {
-                case RegistryValueType.DWord:
+                case RegistryValueType.REG_DWORD:
                     return RegistryValueKind.DWord;
-                case RegistryValueType.QWord:
+                case RegistryValueType.REG_QWORD:
                     return RegistryValueKind.QWord;
-                case RegistryValueType.Binary:
-                    return RegistryValueKind.Binary;
-                case RegistryValueType.MultiString:
-                    return RegistryValueKind.MultiString;
-                case RegistryValueType.ExpandString:
-                    return RegistryValueKind.ExpandString;
                 default:
                     return RegistryValueKind.String;
             }

@@ -1,12 +1,12 @@
 namespace Evritra.VantageService.Utilities.RegistryUtil
 {
+    /// <summary>
+    /// Kind of a value written to the registry, named as the registry names it.
+    /// </summary>
     public enum RegistryValueType
     {
-        String,
-        DWord,
-        QWord,
-        Binary,
-        MultiString,
-        ExpandString,
+        REG_SZ,
+        REG_DWORD,
+        REG_QWORD,
     }
 }

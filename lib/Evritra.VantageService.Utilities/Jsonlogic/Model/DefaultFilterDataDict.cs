@@ -30,8 +30,8 @@ namespace Evritra.VantageService.Utilities.Jsonlogic.Model
             this["Sku"] = smbios.Sku;
             this["Processor"] = Device.Processor.Name;
             this["ProcessorArchitecture"] = Device.Processor.ProcessorArchitecture;
-            this["Os"] = Device.Os.Name;
-            this["OsVersion"] = Device.Os.Version;
+            this["Os"] = Device.Os.OsName;
+            this["OsVersion"] = Device.Os.OsFullVersion;
             this["OsBitness"] = Environment.Is64BitOperatingSystem ? "64" : "32";
             this["Locale"] = CultureInfo.CurrentUICulture.Name;
             this["Region"] = RegionInfo.CurrentRegion.TwoLetterISORegionName;
