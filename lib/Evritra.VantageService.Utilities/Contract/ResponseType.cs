@@ -9,5 +9,6 @@ namespace Evritra.VantageService.Utilities.Contract
         Stage = 1,
         Unknown = 2,
         ProtocolError = 3,
+        Success = 4,
     }
 }
