@@ -7,6 +7,7 @@ namespace Evritra.VantageService.Utilities.Jsonlogic.Model.VersionUtil
     /// <summary>
     /// Versions of installed store apps by package family name (Name_PublisherId): the highest version among the
     /// packages the system's app repository registers (Name_Version_Arch_Resource_PublisherId); null when none is.
+    /// Names compare as the registry compares them: without case.
     /// </summary>
     public class UapAppModel
     {
@@ -29,7 +30,8 @@ namespace Evritra.VantageService.Utilities.Jsonlogic.Model.VersionUtil
                 {
                     return packages?.GetSubKeyNames()
                         .Select(full => full.Split('_'))
-                        .Where(parts => parts.Length == 5 && parts[0] == name && parts[4] == publisherId && Version.TryParse(parts[1], out _))
+                        .Where(parts => parts.Length == 5 && string.Equals(parts[0], name, StringComparison.OrdinalIgnoreCase)
+                            && string.Equals(parts[4], publisherId, StringComparison.OrdinalIgnoreCase) && Version.TryParse(parts[1], out _))
                         .Select(parts => Version.Parse(parts[1]))
                         .OrderByDescending(v => v)
                         .FirstOrDefault()?.ToString();
