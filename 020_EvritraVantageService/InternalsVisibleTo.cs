@@ -1,4 +1,5 @@
 using System.Runtime.CompilerServices;
 
-// The service's tests reach its dispatcher and handlers behind the caller check.
+// The tests of the service and of the MCP server reach its dispatcher and handlers behind the caller check.
 [assembly: InternalsVisibleTo("020_EvritraVantageService.Tests")]
+[assembly: InternalsVisibleTo("012_VantageMCPServer.Tests")]

@@ -1,16 +1,11 @@
 using System;
-using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
-using System.Reflection;
-using System.Runtime.Serialization;
 using System.Threading;
+using Evritra.VantageService;
 using Evritra.VantageService.Addin;
-using Evritra.VantageService.Subscription;
-using Evritra.VantageService.Utilities.Addin;
-using Evritra.VantageService.Utilities.Contract;
-using GarneVel;
 using GarneVel.RpcCommon;
+using ServiceTests.Shared;
 using Xunit;
 
 namespace VantageMCPServer.Tests
@@ -29,70 +24,28 @@ namespace VantageMCPServer.Tests
         /// </summary>
         public static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
 
-        private static readonly Assembly Service = typeof(AddinHost).Assembly;
-
-        private readonly Process _keyboardHost;
+        private readonly AddinHost _keyboardHost;
 
         private readonly RpcServer _service = new RpcServer(Endpoint);
 
         public ServiceFixture()
         {
             Directory.CreateDirectory(Path.GetTempPath());
-            _keyboardHost = StartAddinHost("ThinkKeyboardAddin", "SystemManagement.Keyboard",
-                Root + "/022_ThinkKeyboardAddin/bin/Debug/ThinkKeyboardAddin.dll");
+            _keyboardHost = ServiceAddinHosts.Start(Root + "/lib/GarneVel.AddinHost/bin/Debug/GarneVel.AddinHost.exe", "ThinkKeyboardAddin",
+                Root + "/022_ThinkKeyboardAddin/bin/Debug/ThinkKeyboardAddin.dll", "SystemManagement.Keyboard", 0);
             Assert.True(_service.Start(Dispatch));
         }
 
         public void Dispose()
         {
             _service.Stop();
-            _keyboardHost.Kill();
+            Process.GetProcessById(_keyboardHost.ProcessId.Value).Kill();
         }
 
         private static bool Dispatch(string request, out string response, uint callerPid)
         {
-            var dispatcherType = Service.GetType("Evritra.VantageService.MessageDispatcher");
-            var dispatcher = Activator.CreateInstance(dispatcherType, new ManualResetEventSlim(false), callerPid);
-            var arguments = new object[] { request, null, null };
-            dispatcherType.GetMethod("HandleRequest").Invoke(dispatcher, arguments);
-            response = (string)arguments[2];
+            new MessageDispatcher(new ManualResetEventSlim(false), callerPid).HandleRequest(request, null, out response);
             return true;
-        }
-
-        /// <summary>
-        /// Starts the host with the addin's dll on an endpoint of its own and makes it the service's running host for
-        /// the addin, whose manifest names the contract.
-        /// </summary>
-        private static Process StartAddinHost(string name, string contract, string dll)
-        {
-            var manifest = new AddinManifest { Name = name, Version = "1.0.0.0", Contracts = new[] { new AddinContract { Name = contract } } };
-            SubscriptionManager.UpdateAddinMap(manifest);
-            var endpoint = name + "." + Guid.NewGuid().ToString("N");
-            var process = Process.Start(new ProcessStartInfo("mono", $"{Root}/lib/GarneVel.AddinHost/bin/Debug/GarneVel.AddinHost.exe {name} {dll} {endpoint}")
-            {
-                UseShellExecute = false
-            });
-            var probe = new Request { Contract = contract, Command = "Probe" }.ToJson();
-            for (var i = 0; i < 60 && Response.FromJson(new RpcClient(endpoint).MakeRequest(probe)).ErrorCode == 1722; i++)
-            {
-                Thread.Sleep(500);
-            }
-
-            var host = (AddinHost)FormatterServices.GetUninitializedObject(typeof(AddinHost));
-            Set(host, "<Name>k__BackingField", name);
-            Set(host, "<Endpoint>k__BackingField", endpoint);
-            Set(host, "_fsm", Activator.CreateInstance(Service.GetType("Evritra.VantageService.Addin.AddinFsm"), true));
-            Set(host, "_process", process);
-            Set(host, "_addinUsageCounter", new AddinUsageCounter(10));
-            var manager = Service.GetType("Evritra.VantageService.Addin.AddinHostManager");
-            var hosts = (ConcurrentDictionary<string, AddinHost>)manager.GetField("AddinHostMap", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-            hosts[manager.GetMethod("GetUserName").Invoke(null, new object[] { manifest }) + "-" + name] = host;
-            return process;
-        }
-
-        private static void Set(AddinHost host, string field, object value)
-        {
-            typeof(AddinHost).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(host, value);
         }
     }
 

@@ -4,17 +4,14 @@ using System.ComponentModel.Composition;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
-using Evritra.VantageService;
 using Evritra.VantageService.Addin;
-using Evritra.VantageService.Subscription;
 using Evritra.VantageService.Utilities.Addin;
 using Evritra.VantageService.Utilities.Contract;
 using Evritra.VantageService.Utilities.EventHub.EventArgs;
 using Evritra.VantageService.Utilities.EventHub.Subscription;
-using GarneVel;
 using GarneVel.Addin;
+using ServiceTests.Shared;
 using Xunit;
 
 namespace ServiceParts.Tests
@@ -45,9 +42,7 @@ namespace ServiceParts.Tests
 
     /// <summary>
     /// A request for an addin's contract and an event an addin subscribed to reach an addin host started as the
-    /// service starts it. The host is started directly: the service refuses the unsigned package and host before
-    /// starting one, and named events, through which the host says it is ready, are process-local under Mono; the
-    /// service's AddinHost is given what its constructor gives it once the host is ready.
+    /// service starts it (see ServiceAddinHosts).
     /// </summary>
     public class AddinForwardingTests
     {
@@ -58,35 +53,8 @@ namespace ServiceParts.Tests
 
         private static AddinHost StartHost(string contract, uint idleSeconds)
         {
-            var manifest = new AddinManifest { Name = "EchoAddin", Version = "1.0.0.0", Contracts = new[] { new AddinContract { Name = contract } } };
-            SubscriptionManager.UpdateAddinMap(manifest);
-            var endpoint = "EchoAddin." + Guid.NewGuid().ToString("N");
-            var exe = Path.Combine(ServiceTestEnvironment.BinFolder, "GarneVel.AddinHost.exe");
-            var arguments = $"EchoAddin {typeof(EchoAddin).Assembly.Location} {endpoint} {ServiceRunningSignal.SignalId} {idleSeconds}";
-            var process = new Evritra.VantageService.Utilities.ProcessUtil.ProcessLauncher().LaunchProcess(exe, arguments, false);
-            var probe = new Request { Contract = contract, Command = "Probe" }.ToJson();
-            for (var i = 0; i < 60 && Response.FromJson(new RpcClient(endpoint).MakeRequest(probe)).ErrorCode == 1722; i++)
-            {
-                Thread.Sleep(500);
-            }
-
-            var host = (AddinHost)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(AddinHost));
-            var fsm = new AddinFsm();
-            Set(host, "<Name>k__BackingField", manifest.Name);
-            Set(host, "<Endpoint>k__BackingField", endpoint);
-            Set(host, "_fsm", fsm);
-            Set(host, "_process", process);
-            Set(host, "_addinUsageCounter", new AddinUsageCounter(10));
-            fsm.Terminating += (EventHandler)Delegate.CreateDelegate(typeof(EventHandler), host, "NotifyAndKill");
-            var hosts = (System.Collections.Concurrent.ConcurrentDictionary<string, AddinHost>)typeof(AddinHostManager)
-                .GetField("AddinHostMap", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-            hosts[AddinHostManager.GetUserName(manifest) + "-" + manifest.Name] = host;
-            return host;
-        }
-
-        private static void Set(object target, string field, object value)
-        {
-            typeof(AddinHost).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(target, value);
+            return ServiceAddinHosts.Start(Path.Combine(ServiceTestEnvironment.BinFolder, "GarneVel.AddinHost.exe"), "EchoAddin",
+                typeof(EchoAddin).Assembly.Location, contract, idleSeconds);
         }
 
         private static Process HostProcess(AddinHost host)
