@@ -1,5 +1,3 @@
-using Newtonsoft.Json;
-
 namespace Evritra.VantageService.Utilities.SerializeUtil
 {
     /// <summary>
@@ -14,12 +12,12 @@ namespace Evritra.VantageService.Utilities.SerializeUtil
 
         public static string ToJson(object value)
         {
-            return JsonConvert.SerializeObject(value);
+            return value.ToJson();
         }
 
         public static string ToIntentedJson(object value)
         {
-            return JsonConvert.SerializeObject(value, Formatting.Indented);
+            return value.ToIntentedJson();
         }
     }
 }
