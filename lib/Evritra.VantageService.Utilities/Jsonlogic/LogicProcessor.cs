@@ -35,7 +35,7 @@ namespace Evritra.VantageService.Utilities.Jsonlogic
         private static bool IsInstalled(string name)
         {
             return !string.IsNullOrEmpty(name)
-                && (Device.Registry.QueryAll(@"HKLM\SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\" + name) != null
+                && (Device.Registry.QueryAll(CachedWin32AppModel.UninstallKey + name) != null
                     || new UapAppModel().GetAppxVersion(name) != null);
         }
     }

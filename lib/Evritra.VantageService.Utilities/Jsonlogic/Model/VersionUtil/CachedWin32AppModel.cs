@@ -9,7 +9,7 @@ namespace Evritra.VantageService.Utilities.Jsonlogic.Model.VersionUtil
     /// </summary>
     public class CachedWin32AppModel
     {
-        private const string UninstallKey = @"HKLM\SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\";
+        internal const string UninstallKey = @"HKLM\SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\";
 
         private readonly ConcurrentDictionary<string, string> _versions = new ConcurrentDictionary<string, string>();
 
