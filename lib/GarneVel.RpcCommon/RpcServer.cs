@@ -41,16 +41,7 @@ namespace GarneVel.RpcCommon
             {
                 _listening = CreateInstance();
             }
-            catch (IOException)
-            {
-                if (!RemoveStaleEndpoint())
-                {
-                    return false;
-                }
-
-                _listening = CreateInstance();
-            }
-            catch (UnauthorizedAccessException)
+            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
             {
                 if (!RemoveStaleEndpoint())
                 {
