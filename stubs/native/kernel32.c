@@ -4,14 +4,20 @@
  * assemblies' .config files). Everything else kernel32 offers stays missing, so calls that only tune
  * the process fail as the code already allows.
  * Paths come in Windows form; backslashes are read as separators.
+ * LoadLibrary/LoadLibraryEx/GetProcAddress/FreeLibrary/AddDllDirectory hand on to dlopen/dlsym/dlclose, so code that
+ * loads a vendor module by path at run time loads its stand-in: "<dir>\\Name.dll" is looked for as itself, then as
+ * libName.so or Name.so in its folder, in the folders AddDllDirectory added, and on the library search path.
  */
 #include <dirent.h>
+#include <dlfcn.h>
 #include <errno.h>
 #include <stdio.h>
 #include <fcntl.h>
 #include <stdlib.h>
 #include <string.h>
 #include <unistd.h>
+#include <ctype.h>
+#include <strings.h>
 
 static __thread unsigned int last_error;
 
@@ -123,5 +129,134 @@ int GetSystemPowerStatus(struct system_power_status *status)
         }
     }
     closedir(supplies);
+    return 1;
+}
+
+/* Sets the error both for GetLastError and for Mono's SetLastError (which reads errno). */
+static void set_error(unsigned int error)
+{
+    last_error = error;
+    errno = (int)error;
+}
+
+/* Callers declare these with CharSet.Unicode or Ansi (under one name): a UTF-16 string of ASCII text is read as such. */
+static char *narrow(const void *text)
+{
+    const unsigned char *b = text;
+    if (!(b[0] && !b[1]))
+        return strdup(text);
+    const unsigned short *w = text;
+    size_t n = 0;
+    while (w[n])
+        n++;
+    char *s = malloc(n + 1);
+    for (size_t i = 0; i <= n; i++)
+        s[i] = w[i] < 128 ? (char)w[i] : '?';
+    return s;
+}
+
+#define MAX_DLL_DIRS 32
+static char *dll_dirs[MAX_DLL_DIRS];
+
+static void *open_in(const char *dir, const char *base)
+{
+    char path[4096];
+    const char *forms[] = { "%s%s%s", "%s%slib%s.so", "%s%s%s.so" };
+    char stem[1024];
+    snprintf(stem, sizeof stem, "%s", base);
+    char *dot = strrchr(stem, '.');
+    if (dot && strcasecmp(dot, ".dll") == 0)
+        *dot = 0;
+    for (int lower = 0; lower < 2; lower++) {
+        for (int f = 0; f < 3; f++) {
+            snprintf(path, sizeof path, forms[f], dir ? dir : "", dir ? "/" : "", f == 0 ? base : stem);
+            void *h = (dir || f > 0) ? dlopen(path, RTLD_NOW | RTLD_LOCAL) : NULL;
+            if (h)
+                return h;
+        }
+        for (char *c = stem; *c; c++)
+            *c = (char)tolower((unsigned char)*c);
+    }
+    return NULL;
+}
+
+void *LoadLibraryEx(const void *name, void *file, unsigned int flags)
+{
+    if (!name) {
+        set_error(87); /* ERROR_INVALID_PARAMETER */
+        return NULL;
+    }
+    char *text = narrow(name), *path = unix_path(text);
+    free(text);
+    void *h = strchr(path, '/') ? dlopen(path, RTLD_NOW | RTLD_LOCAL) : NULL;
+    char *slash = strrchr(path, '/');
+    const char *base = slash ? slash + 1 : path;
+    if (!h && slash) {
+        *slash = 0;
+        h = open_in(*path ? path : "/", base);
+    }
+    for (int i = 0; !h && i < MAX_DLL_DIRS; i++)
+        if (dll_dirs[i])
+            h = open_in(dll_dirs[i], base);
+    if (!h)
+        h = open_in(NULL, base);
+    free(path);
+    if (!h)
+        set_error(126); /* ERROR_MOD_NOT_FOUND */
+    return h;
+}
+
+void *LoadLibraryExA(const void *name, void *file, unsigned int flags) { return LoadLibraryEx(name, file, flags); }
+void *LoadLibraryExW(const void *name, void *file, unsigned int flags) { return LoadLibraryEx(name, file, flags); }
+void *LoadLibrary(const void *name) { return LoadLibraryEx(name, NULL, 0); }
+void *LoadLibraryA(const void *name) { return LoadLibraryEx(name, NULL, 0); }
+void *LoadLibraryW(const void *name) { return LoadLibraryEx(name, NULL, 0); }
+
+void *GetProcAddress(void *module, const void *name)
+{
+    if (!module || (unsigned long)name < 0x10000) { /* ordinals are not kept */
+        set_error(127); /* ERROR_PROC_NOT_FOUND */
+        return NULL;
+    }
+    char *symbol = narrow(name);
+    void *f = dlsym(module, symbol);
+    free(symbol);
+    if (!f)
+        set_error(127);
+    return f;
+}
+
+int FreeLibrary(void *module)
+{
+    if (module && dlclose(module) == 0)
+        return 1;
+    set_error(6); /* ERROR_INVALID_HANDLE */
+    return 0;
+}
+
+/* The cookie is the directory's place in the list, plus one. */
+void *AddDllDirectory(const void *directory)
+{
+    char *text = narrow(directory), *dir = unix_path(text);
+    free(text);
+    for (long i = 0; i < MAX_DLL_DIRS; i++)
+        if (!dll_dirs[i]) {
+            dll_dirs[i] = dir;
+            return (void *)(i + 1);
+        }
+    free(dir);
+    set_error(8); /* ERROR_NOT_ENOUGH_MEMORY */
+    return NULL;
+}
+
+int RemoveDllDirectory(void *cookie)
+{
+    long i = (long)cookie - 1;
+    if (i < 0 || i >= MAX_DLL_DIRS || !dll_dirs[i]) {
+        set_error(87);
+        return 0;
+    }
+    free(dll_dirs[i]);
+    dll_dirs[i] = NULL;
     return 1;
 }

@@ -1,0 +1,97 @@
+// Stand-in for WMI (System.Management): an instance (or, with a bare class path, the class) whose properties are
+// read, and whose methods are called, through WmiRepository.
+using System.Linq;
+
+namespace System.Management
+{
+    public class ManagementObject : ManagementBaseObject
+    {
+        private bool _bound;
+
+        internal ManagementObject(string className, bool bound) : base(className)
+        {
+            _bound = bound;
+        }
+
+        public ManagementObject() : base(null)
+        {
+        }
+
+        public ManagementObject(string path) : this(null, new ManagementPath(path), null)
+        {
+        }
+
+        public ManagementObject(string scopeString, string pathString, ObjectGetOptions options)
+            : this(new ManagementScope(scopeString), new ManagementPath(pathString), options)
+        {
+        }
+
+        public ManagementObject(ManagementScope scope, ManagementPath path, ObjectGetOptions options) : base(path?.ClassName)
+        {
+            Scope = scope;
+            Path = path;
+        }
+
+        public ManagementScope Scope { get; set; }
+
+        public ManagementPath Path { get; set; }
+
+        /// <summary>Reads the instance the path names (nothing to read for a class path).</summary>
+        public void Get()
+        {
+            if (_bound)
+                return;
+            var keys = Path?.Keys;
+            if (keys == null || keys.Count == 0)
+            {
+                _bound = true;
+                return;
+            }
+            var found = WmiRepository.GetInstances(Path.ClassName).FirstOrDefault(o =>
+                string.Equals(o.Path?.Path, Path.Path, StringComparison.OrdinalIgnoreCase)
+                || keys.All(k => o.Values.TryGetValue(k.Key, out var v) && string.Equals(Convert.ToString(v), k.Value, StringComparison.OrdinalIgnoreCase)));
+            if (found == null)
+                throw new ManagementException(ManagementStatus.NotFound, "Not found: " + Path.Path);
+            foreach (var p in found.Values)
+                Values[p.Key] = p.Value;
+            _bound = true;
+        }
+
+        public new object this[string propertyName]
+        {
+            get
+            {
+                Get();
+                return base[propertyName];
+            }
+            set => base[propertyName] = value;
+        }
+
+        public ManagementBaseObject GetMethodParameters(string methodName)
+        {
+            Get();
+            return new ManagementBaseObject("__PARAMETERS");
+        }
+
+        public ManagementBaseObject InvokeMethod(string methodName, ManagementBaseObject inParameters, InvokeMethodOptions options)
+        {
+            Get();
+            return WmiRepository.InvokeMethod(ClassName, Path?.Keys.Count > 0 ? this : null, methodName, inParameters);
+        }
+
+        /// <summary>The method called with its arguments in order; out arguments are filled in that order from the reply.</summary>
+        public object InvokeMethod(string methodName, object[] args)
+        {
+            var inParams = new ManagementBaseObject("__PARAMETERS");
+            for (var i = 0; args != null && i < args.Length; i++)
+                inParams.Values["Arg" + i] = args[i];
+            var outParams = InvokeMethod(methodName, inParams, null);
+            var outValues = outParams.Values.Where(p => !p.Key.StartsWith("__") && p.Key != "ReturnValue").Select(p => p.Value).ToList();
+            for (var i = 0; args != null && i < args.Length && i < outValues.Count; i++)
+                args[i] = outValues[i];
+            return outParams.Values.TryGetValue("ReturnValue", out var ret) ? ret : null;
+        }
+
+        public override string ToString() => Path?.Path ?? ClassName;
+    }
+}
