@@ -1,0 +1,20 @@
+// Stand-in for WinRT Windows.Data.Json (over Newtonsoft): a JSON value of any kind.
+namespace Windows.Data.Json
+{
+    public interface IJsonValue
+    {
+        JsonValueType ValueType { get; }
+
+        string Stringify();
+
+        string GetString();
+
+        double GetNumber();
+
+        bool GetBoolean();
+
+        JsonArray GetArray();
+
+        JsonObject GetObject();
+    }
+}
