@@ -1,8 +1,25 @@
 using Evritra.VantageService.Utilities.SerializeUtil;
+using Newtonsoft.Json;
 
 namespace Evritra.VantageService.Utilities.EventHub.EventArgs
 {
+    /// <summary>
+    /// A store app package installed or removed.
+    /// </summary>
+    public enum AppxDeploymentTrigger
+    {
+        Install,
+        Uninstall
+    }
+
     public class AppxDeploymentEventArgs : Serialization<AppxDeploymentEventArgs>
     {
+        [JsonProperty("trigger")]
+        public AppxDeploymentTrigger Trigger { get; set; }
+        /// <summary>
+        /// The package family name of the app.
+        /// </summary>
+        [JsonProperty("appxPfn")]
+        public string AppxPfn { get; set; }
     }
 }

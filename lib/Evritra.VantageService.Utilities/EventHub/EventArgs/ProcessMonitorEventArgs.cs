@@ -1,8 +1,22 @@
 using Evritra.VantageService.Utilities.SerializeUtil;
+using Newtonsoft.Json;
 
 namespace Evritra.VantageService.Utilities.EventHub.EventArgs
 {
+    /// <summary>
+    /// A watched process started or ended.
+    /// </summary>
+    public enum ProcMonitorTrigger
+    {
+        Arrival,
+        Exit
+    }
+
     public class ProcessMonitorEventArgs : Serialization<ProcessMonitorEventArgs>
     {
+        [JsonProperty("trigger")]
+        public ProcMonitorTrigger Trigger { get; set; }
+        [JsonProperty("processFullPath")]
+        public string ProcessFullPath { get; set; }
     }
 }
