@@ -10,5 +10,6 @@ namespace Evritra.VantageService.Utilities.Contract
         Unknown = 2,
         ProtocolError = 3,
         Success = 4,
+        ResultString = 5,
     }
 }
