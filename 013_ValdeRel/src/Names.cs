@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Evritra.VantageService.Utilities;
-using Evritra.VantageService.Utilities.RegUtil;
 
 namespace ValdeRel
 {

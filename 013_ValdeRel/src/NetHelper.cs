@@ -121,7 +121,7 @@ namespace ValdeRel
                 {
                     Name = "NetStatusNotifyEvent",
                     EventArgs = new
-                    r<bool, string>(status == "1" ? true : false, networkTypeName).ToJson()
+                    Tuple<bool, string>(status == "1" ? true : false, networkTypeName).ToJson()
                 });
 
                 if (returnCode != 0)

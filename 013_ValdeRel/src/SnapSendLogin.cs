@@ -1,7 +1,6 @@
 using System;
 using System.Drawing.Imaging;
 using Evritra.VantageService.Utilities.LogUtil;
-using Evritra.VantageService.Utilities.RegUtil;
 using Microsoft.CSharp.RuntimeBinder;
 using Newtonsoft.Json;
 using System.Net.Http;

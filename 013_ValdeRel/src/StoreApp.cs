@@ -1,5 +1,4 @@
 using Evritra.VantageService.Utilities.LogUtil;
-using Evritra.VantageService.Utilities.RegUtil;
 using Microsoft.CSharp.RuntimeBinder;
 
 namespace ValdeRel

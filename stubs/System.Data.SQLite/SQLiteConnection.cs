@@ -2,6 +2,7 @@
 // (over the system libsqlite3); commands and transactions are its ADO.NET classes.
 using System;
 using System.Data.Common;
+using System.Threading.Tasks;
 using Mono.Data.Sqlite;
 
 namespace System.Data.SQLite
@@ -18,6 +19,18 @@ namespace System.Data.SQLite
         public void Open()
         {
             _connection.Open();
+        }
+
+        internal SqliteConnection Inner => _connection;
+
+        public Task OpenAsync()
+        {
+            return _connection.OpenAsync();
+        }
+
+        public void Close()
+        {
+            _connection.Close();
         }
 
         public DbCommand CreateCommand()

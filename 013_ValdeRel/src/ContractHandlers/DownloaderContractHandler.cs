@@ -3,6 +3,7 @@ using ValdeRel.PayloadTypes.DownloaderContract;
 using ValdeRel.PayloadTypes.SettingContract;
 using ValdeRel.Utils;
 using Evritra.VantageService.Utilities;
+using Evritra.VantageService.Utilities.SerializeUtil;
 using Evritra.VantageService.Utilities.Addin;
 using Evritra.VantageService.Utilities.Contract;
 using Evritra.VantageService.Utilities.EventHub;

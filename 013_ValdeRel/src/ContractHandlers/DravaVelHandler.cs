@@ -1,7 +1,7 @@
-using Evritra.CertificateValidation.Extensions;
 using Evritra.VantageService.Utilities;
 using Evritra.VantageService.Utilities.Contract;
 using Evritra.VantageService.Utilities.SerializeUtil;
+using Evritra.VantageService.Utilities.ProcessUtil;
 using ValdeRel.Utils;
 using System;
 using System.Diagnostics;
@@ -300,7 +300,7 @@ namespace ValdeRel.ContractHandlers
                         lock (DravaVelHandler.Locker)
                         {
                             LogUtil.Logger.Info("联想百应 window is closed,canceling login....");
-                            CurrentLoginLid.CloseLoginWindow(0);
+                            CurrentLoginLid.CloseLoginWindow(IntPtr.Zero);
                             CurrentLoginLid.DisposeInstance();
                         }
                     }

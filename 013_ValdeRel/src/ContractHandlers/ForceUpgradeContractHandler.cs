@@ -324,7 +324,7 @@ namespace ValdeRel.ContractHandlers
                 Evritra.VantageService.Utilities.LogUtil.Logger.Info("CheckUpdateRequest Sleep 10000 end");
 
                 //http
-                BaiyingHttpclient httpClient = new BaiyingHttpclient(isAddMd5ToHeader: true, isAddNoticeServerUserToken: false);
+                BaiyingHttpclient httpClient = new BaiyingHttpclient(loadToken: false);
                 //请求体
                 string channel = "pc_pre_install";
                 string uid = CreateUid();

@@ -18,7 +18,7 @@ namespace ValdeRel.ContractHandlers
 {
     public class MessageCantractHandler
     {
-        private static readonly GarneVel.RpcClient.RpcClient RpcClient = new GarneVel.RpcClient.RpcClient("00000000-0000-0000-0000-000000000000");
+        private static readonly GarneVel.RpcClient RpcClient = new GarneVel.RpcClient("00000000-0000-0000-0000-000000000000");
         private const string ToastMessageEventName = "ToastMessageEvent";
         const string appName = @"E046963F.ElbeVo_k1h2ywk1493x8!App";
         public static Response NormalToastMessaage(string payload, Action<Response> progressCallback = null)
@@ -316,7 +316,7 @@ namespace ValdeRel.ContractHandlers
                     return null;
                 }
 
-                using (var client = new BaiyingHttpclient(encrypt: true))
+                using (var client = new BaiyingHttpclient())
                 {
                     string url = GlobalSetting.GetConstUrl("/chatbot-server/guide/getActivityDialogList", GlobalServer.ShopPubGateWayUrl);
                     var res = await client.GetAsync(url);
@@ -425,7 +425,7 @@ namespace ValdeRel.ContractHandlers
                     CommonHelper.WriteUserAppData(toastKey, storageJson);
 
                     // 曝光
-                    BuryInfo buryInfo = new BuryInfo(isBaiying: true)
+                    BuryInfo buryInfo = new BuryInfo(true)
                     {
                         pageName = "pc_notice_pop_up",
                         moduleName = "弹窗曝光",
@@ -475,7 +475,7 @@ namespace ValdeRel.ContractHandlers
                         if (!string.IsNullOrEmpty(buryId))
                         {
                             // 新增-停留时间
-                            BuryInfo.StayTime(new DataResult<string>(buryId));
+                            BuryInfo.StayTime(new DataResult<string> { Success = true, Data = buryId });
                         }
                     }
                     else
@@ -614,7 +614,7 @@ namespace ValdeRel.ContractHandlers
                             }
                         }
                     }
-                    BuryInfo buryInfo = new BuryInfo(isBaiying: true)
+                    BuryInfo buryInfo = new BuryInfo(true)
                     {
                         eventName = "pc_toast_click",
                         moduleName = "弹窗点击",

@@ -9,7 +9,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Windows.Threading;
 using ValdeRel.Models.Ollama;
-using Evritra.VantageService.Utilities.Registry;
 using System.Diagnostics;
 using ValdeRel.Utils;
 

@@ -8,7 +8,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Windows.Threading;
 using ValdeRel.Models.Ollama;
-using Evritra.VantageService.Utilities.Registry;
 using System.Windows;
 using ValdeRel.Utils;
 using ValdeRel.Models.Enums;

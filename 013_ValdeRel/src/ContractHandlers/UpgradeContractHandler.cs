@@ -15,7 +15,7 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Runtime.InteropServices;
 using System.Threading;
-using static Evritra.VantageService.Utilities.ProcessUtil;
+using Evritra.VantageService.Utilities.ProcessUtil;
 
 namespace ValdeRel.ContractHandlers
 {

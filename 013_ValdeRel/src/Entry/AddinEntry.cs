@@ -4,7 +4,6 @@ using GarneVel.Addin;
 using Evritra.VantageService.Utilities;
 using Evritra.VantageService.Utilities.Addin;
 using Evritra.VantageService.Utilities.Contract;
-using ValdeRel.AddinAsyncTask;
 using ValdeRel.Entry.Dispatcher;
 using Evritra.VantageService.Utilities.EventHub.EventArgs;
 using Evritra.VantageService.Utilities.LogUtil;

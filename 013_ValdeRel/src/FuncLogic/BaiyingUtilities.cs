@@ -1,4 +1,3 @@
-using LogUtil = Evritra.VantageService.Utilities.LogUtil;
 using ValdeRel.ContractHandlers;
 using ValdeRel.GlobalData;
 using Newtonsoft.Json.Linq;

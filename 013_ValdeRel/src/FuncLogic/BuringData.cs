@@ -1,4 +1,3 @@
-using LogUtil = Evritra.VantageService.Utilities.LogUtil;
 using Evritra.VantageService.Utilities.SerializeUtil;
 using ValdeRel.ContractHandlers;
 using ValdeRel.GlobalData;

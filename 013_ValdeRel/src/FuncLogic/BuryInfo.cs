@@ -1,4 +1,3 @@
-using LogUtil = Evritra.VantageService.Utilities.LogUtil;
 using ValdeRel.Env;
 using ValdeRel.GlobalData;
 using ValdeRel.Utils;

@@ -21,6 +21,8 @@ namespace Evritra.VantageService.Utilities.Addin
 
         public static AddinSetting CurrentUser { get; } = new AddinSetting(Registry.CurrentUser);
 
+        public static AddinSetting LocalMachine { get; } = new AddinSetting(Registry.LocalMachine);
+
         /// <summary>
         /// The value, or null when none was written.
         /// </summary>
@@ -39,6 +41,16 @@ namespace Evritra.VantageService.Utilities.Addin
             using (var plugin = _hive.CreateSubKey(PluginDataKey + Assembly.GetCallingAssembly().GetName().Name))
             {
                 plugin.SetValue(key, value, RegistryValueKind.String);
+                return true;
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public bool Delete(string key)
+        {
+            using (var plugin = _hive.OpenSubKey(PluginDataKey + Assembly.GetCallingAssembly().GetName().Name, true))
+            {
+                plugin?.DeleteValue(key, false);
                 return true;
             }
         }

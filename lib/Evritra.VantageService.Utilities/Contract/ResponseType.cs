@@ -11,5 +11,15 @@ namespace Evritra.VantageService.Utilities.Contract
         ProtocolError = 3,
         Success = 4,
         ResultString = 5,
+        // The companion addin's kinds: progress is a stage report, the others are final replies.
+        Progress = Stage,
+        String = 6,
+        Struct = 7,
+        Normal = 8,
+        OK = 9,
+        Shortlived = 10,
+        Sync = 11,
+        DownloadCompleted = 12,
+        Cancelable = 13,
     }
 }

@@ -8,6 +8,7 @@ namespace ValdeRel.Models.Enums
         BestPowerEfficiency,
         Balanced,
         BestPerformance,
-        Unknown
+        Unknown,
+        EvritraSensorAccessory
     }
 }

@@ -1,8 +1,5 @@
 #nullable disable
 
-using Evritra.VantageService.Utilities.Algorithm;
-using Evritra.VantageService.Utilities.Serialize;
-using ValdeRel.ChatBLL.PresentModels;
 using System.Security.Cryptography;
 
 namespace ValdeRel.PayloadTypes.DataBaseContract

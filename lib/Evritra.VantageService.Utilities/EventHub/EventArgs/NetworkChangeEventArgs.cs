@@ -4,5 +4,6 @@ namespace Evritra.VantageService.Utilities.EventHub.EventArgs
 {
     public class NetworkChangeEventArgs : Serialization<NetworkChangeEventArgs>
     {
+        public bool IsConnected { get; set; }
     }
 }

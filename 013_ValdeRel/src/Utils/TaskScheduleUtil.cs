@@ -1,0 +1,25 @@
+using Microsoft.Win32.TaskScheduler;
+
+namespace ValdeRel.Utils
+{
+    /// <summary>
+    /// One scheduled task by folder and name, through the task scheduler.
+    /// </summary>
+    public class TaskScheduleUtil
+    {
+        public string TaskFolder { get; set; } = "\\Evritra\\Baiying";
+
+        public string TaskName { get; set; }
+
+        public System.Threading.Tasks.Task DeleteTaskAsync()
+        {
+            return System.Threading.Tasks.Task.Run(() =>
+            {
+                using (var service = new TaskService())
+                {
+                    service.GetFolder(TaskFolder)?.DeleteTask(TaskName, false);
+                }
+            });
+        }
+    }
+}
