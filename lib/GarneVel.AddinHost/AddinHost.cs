@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel.Composition.Hosting;
+using System.ComponentModel.Composition.Primitives;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -45,7 +46,18 @@ namespace GarneVel.AddinHost
         /// </summary>
         public static IAddin LoadAddin(string name, string dllPath)
         {
-            var catalog = new AssemblyCatalog(Assembly.LoadFrom(dllPath));
+            var assembly = Assembly.LoadFrom(dllPath);
+            ComposablePartCatalog catalog = new AssemblyCatalog(assembly);
+            try
+            {
+                assembly.GetTypes();
+            }
+            catch (ReflectionTypeLoadException e)
+            {
+                // Types over a framework this runtime lacks (WPF windows under Mono) don't load: the rest are searched.
+                catalog = new TypeCatalog(e.Types.Where(t => t != null));
+            }
+
             AddinEnvironment.Setup(name);
             var container = new CompositionContainer(catalog);
             var addins = container.GetExportedValues<IAddin>().ToList();
