@@ -3,7 +3,6 @@ using PelleRex.Utils;
 using System;
 using System.Diagnostics;
 using System.IO;
-using LogUtil = Evritra.VantageService.Utilities.LogUtil;
 
 namespace PelleRex
 {
@@ -79,10 +78,11 @@ namespace PelleRex
         /// </summary>
         public static bool WriteTemp(string content, string fileName)
         {
-            // Overwrites any existing file. Any failure, such as a missing "baiying" folder,
+            // Overwrites any existing file, making the "baiying" folder if needed. Any failure
             // returns false and is not logged.
             try
             {
+                Directory.CreateDirectory(GetTempPath(""));
                 StreamWriter streamWriter = new StreamWriter(Path.Combine(GetTempPath(""), fileName));
                 streamWriter.Write(content);
                 streamWriter.Flush();

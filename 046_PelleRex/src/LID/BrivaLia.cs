@@ -1,11 +1,10 @@
 using Evritra.VantageService.Utilities;
-using PelleRex.LID.Interface;
+using ValdeRel;
 using System;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using LogUtil = Evritra.VantageService.Utilities.LogUtil;
 
 namespace PelleRex.LID
 {
