@@ -1,0 +1,182 @@
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Evritra.VantageService.Utilities.Contract;
+using Evritra.VantageService.Utilities.EventHub.EventArgs;
+using GarneVel.Addin;
+using GarneVel.RpcCommon;
+using Microsoft.Win32;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace ValdeRel.Tests
+{
+    /// <summary>
+    /// Drives ValdeRel through the host's entry (HandleRequest, and the event hub request for events). The service's
+    /// event hub is a recorder on the service endpoint, so the events the addin fires can be read.
+    /// </summary>
+    public class ValdeRelAddinTests
+    {
+        private const string UninstallKey = @"SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall\";
+
+        private static readonly string Dll = typeof(Entry.AddinEntry).Assembly.Location;
+
+        private static readonly GarneVel.AddinHost.AddinHost Host =
+            new GarneVel.AddinHost.AddinHost(GarneVel.AddinHost.AddinHost.LoadAddin("ValdeRel", Dll));
+
+        private static readonly ConcurrentQueue<Event> Fired = new ConcurrentQueue<Event>();
+
+        private static readonly bool HubStarted = StartHub();
+
+        /// <summary>
+        /// The endpoint is the service's: while another program holds it (a service or another test run), wait.
+        /// </summary>
+        private static bool StartHub()
+        {
+            var hub = new RpcServer("8EEFA2E8-D033-4A08-A484-139C0B09371D");
+            for (var i = 0; i < 240; i++, Thread.Sleep(500))
+            {
+                if (hub.Start((string request, out string response, uint pid) =>
+                    {
+                        var req = Request.FromJson(request);
+                        if (req.Command == "FireEvent")
+                        {
+                            Fired.Enqueue(Event.FromJson(req.Payload));
+                        }
+
+                        response = new Response().ToJson();
+                        return true;
+                    }))
+                {
+                    return true;
+                }
+            }
+
+            return false;
+        }
+
+        private static Response Send(string contract, string command, string payload) =>
+            Host.Addin.HandleRequest(new Request { Contract = contract, Command = command, Payload = payload }, null);
+
+        private static Event WaitFor(Func<Event, bool> match, int seconds = 20)
+        {
+            Assert.True(HubStarted, "the service endpoint stayed taken");
+            for (var i = 0; i < seconds * 10; i++)
+            {
+                var found = Fired.FirstOrDefault(match);
+                if (found != null)
+                {
+                    return found;
+                }
+
+                Thread.Sleep(100);
+            }
+
+            return null;
+        }
+
+        [Fact]
+        public void WrittenValueIsReadBackUntilDeleted()
+        {
+            Assert.Equal("Succeed", Send("DataAccessContract", "Write", "{\"key\":\"testKey\",\"value\":\"v1\"}").ErrorDesc);
+            Assert.Equal("v1", Send("DataAccessContract", "ReadConfig", "testKey").Payload);
+
+            Send("DataAccessContract", "DeleteConfig", "testKey");
+            Assert.Null(Send("DataAccessContract", "ReadConfig", "testKey").Payload);
+        }
+
+        [Fact]
+        public void AutoStartFollowsTheSettingAndNeedsTheInstalledApp()
+        {
+            using (var key = Registry.LocalMachine.CreateSubKey(@"Software\Evritra\Baiying"))
+            {
+                key.SetValue("installLauncherLocation", "/opt/baiying/ElbeVo.exe");
+            }
+
+            Assert.Equal(0, Send("SettingsContract", "AutoStartOnBoot", "1").ErrorCode);
+            Assert.Equal("{\"status\":true}", Send("SettingsContract", "GetAutoStartStatus", "").Payload);
+            Send("SettingsContract", "AutoStartOnBoot", "0");
+            Assert.Equal("{\"status\":false}", Send("SettingsContract", "GetAutoStartStatus", "").Payload);
+
+            Registry.LocalMachine.DeleteSubKeyTree(@"Software\Evritra\Baiying");
+            Assert.Equal(404, Send("SettingsContract", "AutoStartOnBoot", "1").ErrorCode);
+            Assert.Equal("{\"status\":false}", Send("SettingsContract", "GetAutoStartStatus", "").Payload);
+        }
+
+        [Fact]
+        public void CallerSqlRunsInTheUsersDatabaseAndAFailingTransactionRollsBack()
+        {
+            var user = "t" + Guid.NewGuid().ToString("N");
+            string Sql(string sql, string type) => new JObject { ["UserId"] = user, ["ExeSql"] = sql, ["SqlType"] = type }.ToString();
+
+            Assert.Equal(0, Send("SqliteContract", "CAUDCommand", Sql("CREATE TABLE t(a TEXT);INSERT INTO t VALUES('x')", "Transaction")).ErrorCode);
+            Send("SqliteContract", "CAUDCommand", Sql("INSERT INTO t VALUES('y');INSERT INTO missing VALUES(1)", "Transaction"));
+
+            var rows = JArray.Parse(Send("SqliteContract", "SelectCommand", Sql("SELECT a FROM t", "Common")).Payload);
+            Assert.Equal(new[] { "x" }, rows.Select(r => (string)r["a"]));
+        }
+
+        [Fact]
+        public void UnknownCommandIsRefused()
+        {
+            Assert.Equal(404, Send("DataAccessContract", "Nothing", "").ErrorCode);
+        }
+
+        [Fact]
+        public void InfosTellTheAddinVersion()
+        {
+            var infos = JObject.Parse(Send("CommonContract", "GetInfos", "").Payload);
+            Assert.Equal(typeof(Entry.AddinEntry).Assembly.GetName().Version.ToString(), (string)infos["version"]);
+        }
+
+        [Fact]
+        public void RemovedAppFiresUnloadBaiyingEventAndInstalledAppDoesNot()
+        {
+            var appKey = UninstallKey + Names.AppKeysList[0];
+            Registry.LocalMachine.CreateSubKey(appKey).Dispose();
+            var deployment = new Request { Contract = "GarneVel.EventHub", Command = "EventRecieved", Payload = new Event { Name = "System.Win32AppDeploymentEvent" }.ToJson() };
+
+            Host.Handle(deployment);
+            Assert.Null(WaitFor(e => e.Name == "UnloadBaiyingEvent", 2));
+
+            Registry.LocalMachine.DeleteSubKeyTree(appKey);
+            Host.Handle(deployment);
+            Assert.NotNull(WaitFor(e => e.Name == "UnloadBaiyingEvent"));
+        }
+
+        [Fact]
+        public void AppIsDownloadedFromTheServerWithProgress()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "valderel-server-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(folder, "apps"));
+            File.WriteAllBytes(Path.Combine(folder, "apps", "SoftwareShopSetup.exe"), new byte[200000]);
+            var server = new ConfigServer.ConfigServer("http://127.0.0.1:18613/", folder);
+            server.Start();
+            var downloaded = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "SoftwareShopSetup.exe");
+            File.Delete(downloaded);
+            try
+            {
+                Assert.Equal(0, Send("DownloaderContract", "DownTheApp", "{\"AppName\":\"softwareShop\"}").ErrorCode);
+
+                var done = WaitFor(e => e.Name == "AppStatusNotifyEvent" && (int)JObject.Parse(e.EventArgs)["Status"] == 3);
+                Assert.NotNull(done);
+                Assert.NotNull(WaitFor(e => e.Name == "AppStatusNotifyEvent" && (string)JObject.Parse(e.EventArgs)["Value"] == "100"));
+                Assert.Equal(200000, new FileInfo(downloaded).Length);
+            }
+            finally
+            {
+                server.Stop();
+            }
+        }
+
+        [Fact]
+        public void LoginWithoutItsHelperProgramFails()
+        {
+            var reply = Send("DravaVel", "Login", "");
+            Assert.True(reply.Type == ResponseType.Shortlived, reply.ErrorDesc);
+            Assert.NotEqual(0, reply.ErrorCode);
+        }
+    }
+}
