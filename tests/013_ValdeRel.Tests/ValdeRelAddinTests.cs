@@ -31,10 +31,12 @@ namespace ValdeRel.Tests
         private static readonly bool HubStarted = StartHub();
 
         /// <summary>
-        /// The endpoint is the service's: while another program holds it (a service or another test run), wait.
+        /// The endpoint is the service's (a socket in the run's own temp folder, test.runsettings): while another program
+        /// holds it, wait.
         /// </summary>
         private static bool StartHub()
         {
+            Directory.CreateDirectory(Path.GetTempPath());
             var hub = new RpcServer("8EEFA2E8-D033-4A08-A484-139C0B09371D");
             for (var i = 0; i < 240; i++, Thread.Sleep(500))
             {
@@ -168,6 +170,7 @@ namespace ValdeRel.Tests
             finally
             {
                 server.Stop();
+                Directory.Delete(folder, true);
             }
         }
 
@@ -177,6 +180,33 @@ namespace ValdeRel.Tests
             var reply = Send("DravaVel", "Login", "");
             Assert.True(reply.Type == ResponseType.Shortlived, reply.ErrorDesc);
             Assert.NotEqual(0, reply.ErrorCode);
+        }
+
+        [Fact]
+        public void CloseLoginEchoesItsPayload()
+        {
+            var reply = Send("DravaVel", "CloseLogin", "bye");
+            Assert.Equal(0, reply.ErrorCode);
+            Assert.Equal("bye", reply.Payload);
+        }
+
+        [Fact]
+        public void PowerQueryTellsTheOverlayInForce()
+        {
+            var overlay = Path.GetTempFileName();
+            Environment.SetEnvironmentVariable("POWRPROF_OVERLAY", overlay);
+            try
+            {
+                File.WriteAllText(overlay, "961cc777-2547-4f9d-8174-7d86181b8a7a");
+                Assert.Equal("{\"powerMode\":0,\"isEnergySaver\":true}", Send("QueryContractContract", "PowerQuery", "").Payload);
+                File.WriteAllText(overlay, "ded574b5-45a0-4f42-8737-46345c09c238");
+                Assert.Equal("{\"powerMode\":2,\"isEnergySaver\":false}", Send("QueryContractContract", "PowerQuery", "").Payload);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("POWRPROF_OVERLAY", null);
+                File.Delete(overlay);
+            }
         }
     }
 }
