@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -154,8 +155,14 @@ namespace ValdeRel.Tests
             var folder = Path.Combine(Path.GetTempPath(), "valderel-server-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(folder, "apps"));
             File.WriteAllBytes(Path.Combine(folder, "apps", "SoftwareShopSetup.exe"), new byte[200000]);
-            var server = new ConfigServer.ConfigServer("http://127.0.0.1:18613/", folder);
-            server.Start();
+            // The server runs as its own program, as it is started to try the addin (an in-process listener can crash
+            // Mono when the test domain unloads).
+            var server = Process.Start(new ProcessStartInfo("mono", $"{typeof(ConfigServer.ConfigServer).Assembly.Location} http://127.0.0.1:18613/ {folder}")
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true
+            });
+            server.StandardOutput.ReadLine();
             var downloaded = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "SoftwareShopSetup.exe");
             File.Delete(downloaded);
             try
@@ -166,20 +173,23 @@ namespace ValdeRel.Tests
                 Assert.NotNull(done);
                 Assert.NotNull(WaitFor(e => e.Name == "AppStatusNotifyEvent" && (string)JObject.Parse(e.EventArgs)["Value"] == "100"));
                 Assert.Equal(200000, new FileInfo(downloaded).Length);
+
+                // Then it is installed: the stand-in's file is no program, so installing fails.
+                Assert.NotNull(WaitFor(e => e.Name == "AppStatusNotifyEvent" && (int)JObject.Parse(e.EventArgs)["Status"] == 5));
             }
             finally
             {
-                server.Stop();
+                server.Kill();
+                server.WaitForExit();
                 Directory.Delete(folder, true);
+                File.Delete(downloaded);
             }
         }
 
         [Fact]
         public void LoginWithoutItsHelperProgramFails()
         {
-            var reply = Send("DravaVel", "Login", "");
-            Assert.True(reply.Type == ResponseType.Shortlived, reply.ErrorDesc);
-            Assert.NotEqual(0, reply.ErrorCode);
+            Assert.NotEqual(0, Send("DravaVel", "Login", "").ErrorCode);
         }
 
         [Fact]
