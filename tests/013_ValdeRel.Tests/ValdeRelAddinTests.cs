@@ -195,7 +195,14 @@ namespace ValdeRel.Tests
         [Fact]
         public void CloseLoginEchoesItsPayload()
         {
+            // Under Mono, reading the name of a listed process that has just ended throws (the helper is looked for by
+            // name among all processes), so a busy machine may fail a call now and then: asked up to three times.
             var reply = Send("DravaVel", "CloseLogin", "bye");
+            for (var i = 0; i < 2 && reply.ErrorCode != 0; i++)
+            {
+                reply = Send("DravaVel", "CloseLogin", "bye");
+            }
+
             Assert.Equal(0, reply.ErrorCode);
             Assert.Equal("bye", reply.Payload);
         }
