@@ -225,5 +225,35 @@ namespace ValdeRel.Tests
                 File.Delete(overlay);
             }
         }
+
+        [Fact]
+        public void MeetingsAreJoinedThroughTheMeetingClientAndOnlyWebLinksOpened()
+        {
+            var joined = Path.GetTempFileName();
+            var opened = Path.GetTempFileName();
+            Environment.SetEnvironmentVariable("BYZHUMU_STATE", joined);
+            Environment.SetEnvironmentVariable("SHELL32_OPENED", opened);
+            try
+            {
+                Assert.Equal(0, Send("MeetingContract", "StartMeeting", "{\"MeetingNo\":\"123456\",\"MeetingNick\":\"tester\"}").ErrorCode);
+                for (var i = 0; i < 50 && !File.ReadAllText(joined).Contains("meeting=123456"); i++)
+                {
+                    Thread.Sleep(100);
+                }
+
+                Assert.Contains("nick=tester", File.ReadAllText(joined));
+
+                Assert.Equal(0, Send("LittleBlackContract", "LogOnMeeting", "{\"mtype\":\"tx\",\"mlink\":\"https://meeting.example/j/42\"}").ErrorCode);
+                Assert.NotEqual(0, Send("LittleBlackContract", "LogOnMeeting", "{\"mtype\":\"tx\",\"mlink\":\"file:///etc/passwd\"}").ErrorCode);
+                Assert.Equal("open https://meeting.example/j/42 \n", File.ReadAllText(opened));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("BYZHUMU_STATE", null);
+                Environment.SetEnvironmentVariable("SHELL32_OPENED", null);
+                File.Delete(joined);
+                File.Delete(opened);
+            }
+        }
     }
 }
