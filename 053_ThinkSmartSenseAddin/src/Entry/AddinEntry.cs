@@ -47,7 +47,7 @@ namespace ThinkSmartSenseAddin.Entry
                     return;
                 }
 
-                if (eventArgs.Trigger == AppxDeploymentTrigger.AppArrived)
+                if (eventArgs.Trigger == AppxDeploymentTrigger.Install)
                 {
                     SetHPDSetting setHPDSetting = new SetHPDSetting();
                     setHPDSetting.SetElipticHPDSetting("true");
