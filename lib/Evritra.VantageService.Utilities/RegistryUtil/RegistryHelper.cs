@@ -61,7 +61,7 @@ namespace Evritra.VantageService.Utilities.RegistryUtil
             {
                 using (var key = OpenKey(keyPath, use32BitView, true))
                 {
-                    key.SetValue(valueName, value, ToKind(valueType));
+                    key.SetValue(valueName, valueType == RegistryValueType.REG_SZ ? Convert.ToString(value) : value, ToKind(valueType));
                     return true;
                 }
             }

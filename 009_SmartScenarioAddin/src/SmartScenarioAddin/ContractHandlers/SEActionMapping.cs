@@ -1,5 +1,4 @@
 using Evritra.VantageService.Utilities.Addin;
-using LogUtil = Evritra.VantageService.Utilities.LogUtil;
 using Microsoft.Win32;
 using SmartScenarioAddin.Tool;
 

@@ -12,14 +12,13 @@ using System.Text;
 using GarneVel;
 using Evritra.VantageService.Utilities.RegistryUtil;
 using Evritra.VantageService.Utilities.SerializeUtil;
-using SmartScenarioAddin.EventCenter;
+using EventCenter;
 using SmartScenarioAddin.Tool;
 using Evritra.VantageService.Utilities.Contract;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Evritra.VantageService.Utilities.Addin;
 using Evritra.VantageService.Utilities;
-using SmartScenarioAddin.Properties;
 using Newtonsoft;
 
 namespace SmartScenarioAddin.ContractHandlers

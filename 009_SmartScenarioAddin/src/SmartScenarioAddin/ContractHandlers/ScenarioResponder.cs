@@ -1,6 +1,5 @@
 using System.Threading;
 using Evritra.VantageService.Utilities.Contract;
-using LogUtil = Evritra.VantageService.Utilities.LogUtil;
 using SmartScenarioAddin.Entry.Dispatcher;
 using SmartScenarioAddin.Tool;
 
@@ -25,7 +24,7 @@ namespace SmartScenarioAddin.ContractHandlers {
         ErrorCode = 0,
         ErrorDesc = "Succeed",
         Payload = abilityResult ? "1" : "0",
-        Type = ResponseType.ASYNC_REPLY
+        Type = ResponseType.Success
       };
     }
 
@@ -37,7 +36,7 @@ namespace SmartScenarioAddin.ContractHandlers {
         ErrorCode = 0,
         ErrorDesc = "Succeed",
         Payload = retData,
-        Type = ResponseType.ASYNC_REPLY
+        Type = ResponseType.Success
       };
     }
 
@@ -54,7 +53,7 @@ namespace SmartScenarioAddin.ContractHandlers {
         ErrorCode = 0,
         ErrorDesc = "Succeed",
         Payload = retData,
-        Type = ResponseType.ASYNC_REPLY
+        Type = ResponseType.Success
       };
     }
 
@@ -68,7 +67,7 @@ namespace SmartScenarioAddin.ContractHandlers {
       r.ErrorCode = 0;
       r.ErrorDesc = "Succeed";
       r.Payload = "1";
-      r.Type = ResponseType.ASYNC_REPLY;
+      r.Type = ResponseType.Success;
       // Delays the reply by 100 ms after the reset has been requested.
       Thread.Sleep(100);
       return r;
@@ -82,7 +81,7 @@ namespace SmartScenarioAddin.ContractHandlers {
         ErrorCode = 0,
         ErrorDesc = "Succeed",
         Payload = retData,
-        Type = ResponseType.ASYNC_REPLY
+        Type = ResponseType.Success
       };
     }
 
@@ -94,7 +93,7 @@ namespace SmartScenarioAddin.ContractHandlers {
         ErrorCode = 0,
         ErrorDesc = "Succeed",
         Payload = retData,
-        Type = ResponseType.ASYNC_REPLY
+        Type = ResponseType.Success
       };
     }
 
@@ -107,7 +106,7 @@ namespace SmartScenarioAddin.ContractHandlers {
         ErrorCode = 0,
         ErrorDesc = "Succeed",
         Payload = "0",
-        Type = ResponseType.ASYNC_REPLY
+        Type = ResponseType.Success
       };
     }
 
@@ -119,7 +118,7 @@ namespace SmartScenarioAddin.ContractHandlers {
         ErrorCode = 0,
         ErrorDesc = "Succeed",
         Payload = retData,
-        Type = ResponseType.ASYNC_REPLY
+        Type = ResponseType.Success
       };
     }
 
@@ -132,7 +131,7 @@ namespace SmartScenarioAddin.ContractHandlers {
         ErrorCode = 0,
         ErrorDesc = "Succeed",
         Payload = retData,
-        Type = ResponseType.ASYNC_REPLY
+        Type = ResponseType.Success
       };
     }
 
@@ -144,7 +143,7 @@ namespace SmartScenarioAddin.ContractHandlers {
         ErrorCode = 0,
         ErrorDesc = "Succeed",
         Payload = retData,
-        Type = ResponseType.ASYNC_REPLY
+        Type = ResponseType.Success
       };
     }
 
@@ -160,7 +159,7 @@ namespace SmartScenarioAddin.ContractHandlers {
         ErrorCode = 0,
         ErrorDesc = "Succeed",
         Payload = supportDispatch ? "1" : "0",
-        Type = ResponseType.ASYNC_REPLY
+        Type = ResponseType.Success
       };
     }
   }

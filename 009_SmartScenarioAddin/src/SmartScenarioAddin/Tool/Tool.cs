@@ -1,7 +1,6 @@
 using GarneVel;
 using Evritra.VantageService.Utilities;
 using Evritra.VantageService.Utilities.Contract;
-using Evritra.VantageService.Utilities.Json;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -33,7 +32,7 @@ namespace SmartScenarioAddin.Tool
             else if (IsBaiyingInstalled())
             {
                 LogUtil.Logger.Info("[Vantage Type]: Baiying");
-                return VantageType.Baiying;
+                return VantageType.Velvitor;
             }
             else
             {

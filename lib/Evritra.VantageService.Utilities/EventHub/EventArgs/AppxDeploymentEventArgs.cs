@@ -4,5 +4,6 @@ namespace Evritra.VantageService.Utilities.EventHub.EventArgs
 {
     public class AppxDeploymentEventArgs : Serialization<AppxDeploymentEventArgs>
     {
+        public AppxDeploymentTrigger Trigger { get; set; }
     }
 }

@@ -1,0 +1,161 @@
+/* Stand-in for the scene engine plugin SEScenePlugin64.dll (module F0900), which recognises what the user is doing and
+ * hands each scene's feature settings to the scenario addin. No recogniser runs here: the scene is the one set
+ * (set_mode_*), or, in smart mode, the one an automation_test payload {"stype":N} names. The state (chgtype 2 smart /
+ * 1 manual, stype, recognition on/off, resetenable) is kept in the device-state file $SE_SCENE_STATE (default
+ * <TMPDIR or /tmp>/Evritra/se-scene-state). Each scene change calls the addin back with F0006/scene_state and
+ * EVENT/dispatcher, whose profile lists the scene's settings as plugins/SEScenePlugin/scenes.txt beside this library
+ * names them (lines "<stype> <moduleid>=<value> ..."). Built by standins.targets, mapped by SmartScenarioAddin.dll.config. */
+#define _GNU_SOURCE
+#include <dlfcn.h>
+#include <stdio.h>
+#include <stdlib.h>
+#include <string.h>
+#include <sys/stat.h>
+
+typedef int (*se_callback)(const char *module, const char *action, const char *data, void *response, int len);
+
+static se_callback callback;
+static int chgtype = 2, stype = 3, recog = 1, resetenable = 0;
+
+static const char *state_file(void)
+{
+    static char path[1024];
+    const char *env = getenv("SE_SCENE_STATE"), *tmp = getenv("TMPDIR");
+    if (env && *env)
+        return env;
+    snprintf(path, sizeof path, "%s/Evritra", tmp && *tmp ? tmp : "/tmp");
+    mkdir(path, 0777);
+    strcat(path, "/se-scene-state");
+    return path;
+}
+
+static void load(void)
+{
+    FILE *f = fopen(state_file(), "r");
+    if (f) {
+        if (fscanf(f, "%d %d %d %d", &chgtype, &stype, &recog, &resetenable) != 4)
+            chgtype = 2, stype = 3, recog = 1, resetenable = 0;
+        fclose(f);
+    }
+}
+
+static void save(void)
+{
+    FILE *f = fopen(state_file(), "w");
+    if (f) {
+        fprintf(f, "%d %d %d %d\n", chgtype, stype, recog, resetenable);
+        fclose(f);
+    }
+}
+
+static char *dup_str(const char *s)
+{
+    char *r = malloc(strlen(s) + 1);
+    strcpy(r, s);
+    return r;
+}
+
+/* {"reset":"R","profile":[{"moduleid":"M","value":"V"},...]} for the current scene, from scenes.txt. */
+static void dispatch(int reset)
+{
+    char out[4096], line[1024], path[1024];
+    Dl_info info;
+    int n = snprintf(out, sizeof out, "{\"reset\":\"%d\",\"profile\":[", reset), first = 1;
+    if (dladdr((void *)dispatch, &info) && info.dli_fname) {
+        snprintf(path, sizeof path, "%s", info.dli_fname);
+        char *slash = strrchr(path, '/');
+        strcpy(slash ? slash + 1 : path, "plugins/SEScenePlugin/scenes.txt");
+        FILE *f = fopen(path, "r");
+        while (f && fgets(line, sizeof line, f)) {
+            char *tok = strtok(line, " \t\r\n");
+            if (!tok || atoi(tok) != stype)
+                continue;
+            while ((tok = strtok(NULL, " \t\r\n")) != NULL) {
+                char *eq = strchr(tok, '=');
+                if (!eq)
+                    continue;
+                *eq = 0;
+                n += snprintf(out + n, sizeof out - n, "%s{\"moduleid\":\"%s\",\"value\":\"%s\"}", first ? "" : ",", tok, eq + 1);
+                first = 0;
+            }
+        }
+        if (f)
+            fclose(f);
+    }
+    snprintf(out + n, sizeof out - n, "]}");
+    if (callback)
+        callback("EVENT", "dispatcher", out, NULL, 0);
+}
+
+static void scene_changed(void)
+{
+    char data[128];
+    resetenable = 0;
+    save();
+    snprintf(data, sizeof data, "{\"chgtype\":%d,\"stype\":%d}", chgtype, stype);
+    if (callback)
+        callback("F0006", "scene_state", data, NULL, 0);
+    dispatch(0);
+}
+
+int se_plugin_init(const char *module, se_callback cb)
+{
+    callback = cb;
+    load();
+    return 0;
+}
+
+void *se_plugin_new(int length)
+{
+    return calloc(1, length);
+}
+
+int se_plugin_delete(void *buffer)
+{
+    free(buffer);
+    return 0;
+}
+
+int se_plugin_action(const char *action, const char *data, char **response)
+{
+    static const char *modes[] = { "set_mode_work", "set_mode_study", "set_mode_game", "set_mode_video", NULL,
+                                   "set_mode_meeting", "set_mode_dcc" };
+    char out[256];
+    load();
+    out[0] = 0;
+    for (int i = 0; i < 7; i++) {
+        if (modes[i] && strcmp(action, modes[i]) == 0) {
+            chgtype = 1, stype = i + 3;
+            scene_changed();
+        }
+    }
+    if (strcmp(action, "set_mode_smart") == 0) {
+        chgtype = 2;
+        scene_changed();
+    } else if (strcmp(action, "automation_test") == 0) {
+        const char *s = data ? strstr(data, "\"stype\"") : NULL;
+        if (s && chgtype == 2 && recog) {
+            stype = atoi(strchr(s, ':') + 1);
+            scene_changed();
+        }
+    } else if (strcmp(action, "recog_pause") == 0 || strcmp(action, "recog_restore") == 0) {
+        recog = action[6] == 'r';
+        save();
+    } else if (strcmp(action, "manual_modify") == 0 || strcmp(action, "auto_modify") == 0) {
+        resetenable = 1;
+        save();
+    } else if (strcmp(action, "manual_reset") == 0 || strcmp(action, "auto_reset") == 0) {
+        resetenable = 0;
+        save();
+        dispatch(1);
+    } else if (strcmp(action, "uninstall_resetsetting") == 0) {
+        chgtype = 2, stype = 3, recog = 1, resetenable = 0;
+        remove(state_file());
+    }
+    if (strcmp(action, "ability") == 0)
+        snprintf(out, sizeof out, "{\"items\":{\"chgtype\":%d,\"stype\":%d}}", chgtype, stype);
+    else if (strcmp(action, "get_scene_status") == 0 || strncmp(action, "set_mode_", 9) == 0 || strcmp(action, "automation_test") == 0)
+        snprintf(out, sizeof out, "{\"chgtype\":%d,\"stype\":%d,\"recog\":%d,\"resetenable\":\"%d\"}", chgtype, stype, recog, resetenable);
+    *response = dup_str(out);
+    return 0;
+}
