@@ -31,20 +31,24 @@ static const char *state_file(void)
 
 static void load(void)
 {
+    int c, s, r, e;
     FILE *f = fopen(state_file(), "r");
     if (f) {
-        if (fscanf(f, "%d %d %d %d", &chgtype, &stype, &recog, &resetenable) != 4)
-            chgtype = 2, stype = 3, recog = 1, resetenable = 0;
+        if (fscanf(f, "%d %d %d %d", &c, &s, &r, &e) == 4)
+            chgtype = c, stype = s, recog = r, resetenable = e;
         fclose(f);
     }
 }
 
 static void save(void)
 {
-    FILE *f = fopen(state_file(), "w");
+    char tmp[1100];
+    snprintf(tmp, sizeof tmp, "%s.new", state_file());
+    FILE *f = fopen(tmp, "w");
     if (f) {
         fprintf(f, "%d %d %d %d\n", chgtype, stype, recog, resetenable);
         fclose(f);
+        rename(tmp, state_file());
     }
 }
 

@@ -25,10 +25,11 @@ static const char *state_file(void)
 
 static void load(void)
 {
+    u64 v[6];
     FILE *f = fopen(state_file(), "r");
     if (f) {
-        if (fscanf(f, "%llx %llu %llu %llu %llu %llu", &ability, &gamut, &od, &shadow, &beyond, &display) != 6)
-            ability = 0x708, gamut = od = shadow = beyond = 0, display = 2;
+        if (fscanf(f, "%llx %llu %llu %llu %llu %llu", &v[0], &v[1], &v[2], &v[3], &v[4], &v[5]) == 6)
+            ability = v[0], gamut = v[1], od = v[2], shadow = v[3], beyond = v[4], display = v[5];
         fclose(f);
     }
 }
@@ -39,12 +40,14 @@ static u64 set(u64 *element, u64 value, u64 max)
     if (value > max)
         return 2;
     *element = value;
-    FILE *f = fopen(state_file(), "w");
+    char tmp[1100];
+    snprintf(tmp, sizeof tmp, "%s.new", state_file());
+    FILE *f = fopen(tmp, "w");
     if (!f)
         return 1;
     fprintf(f, "%llx %llu %llu %llu %llu %llu\n", ability, gamut, od, shadow, beyond, display);
     fclose(f);
-    return 0;
+    return rename(tmp, state_file()) == 0 ? 0 : 1;
 }
 
 static u64 get(u64 *out, const u64 *element)

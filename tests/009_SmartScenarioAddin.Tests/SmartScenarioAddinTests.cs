@@ -1,0 +1,73 @@
+using System.Linq;
+using System.Threading;
+using Evritra.VantageService.Utilities.Contract;
+using GarneVel.Addin;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace SmartScenarioAddin.Tests
+{
+    /// <summary>
+    /// Drives Vantage.SmartScenarioAddin through HandleRequest on the addin the host finds in SmartScenarioAddin.dll;
+    /// the scene engine is the stand-in stubs/native/SEScenePlugin64.c, the colour addin answers its dispatches.
+    /// </summary>
+    [Collection("service")]
+    public class SmartScenarioAddinTests
+    {
+        private static readonly IAddin Addin =
+            GarneVel.AddinHost.AddinHost.LoadAddin("SmartScenarioAddin", typeof(Entry.AddinEntry).Assembly.Location);
+
+        private readonly ServiceRouter _service;
+
+        public SmartScenarioAddinTests(ServiceRouter service)
+        {
+            _service = service;
+        }
+
+        private static Response Send(string command, string payload = null) =>
+            Addin.HandleRequest(new Request { Contract = "Vantage.SmartScenarioAddin", Command = command, Payload = payload, CancelEventHandle = new ManualResetEvent(false) }, null);
+
+        [Fact]
+        public void GameModeIsReportedAndDispatchesTheGamingColourScenery()
+        {
+            Assert.Equal(0, Send("SetSceneMode", "3").ErrorCode);
+            Assert.Equal("1", _service.Send("Vantage.SmartEngineColorManager", "GetColorManagerState").Payload);
+
+            Send("SetSceneMode", "5");
+
+            var status = JObject.Parse(Send("GetSceneStatus").Payload);
+            Assert.Equal(1, (int)status["chgtype"]);
+            Assert.Equal(5, (int)status["stype"]);
+            Assert.Equal("3", _service.Send("Vantage.SmartEngineColorManager", "GetColorManagerState").Payload);
+            Assert.Contains(_service.Fired, e => e.Name == "Evritra.SmartScenarioEvent" && (int)JObject.Parse(e.EventArgs)["stype"] == 5);
+            Assert.Contains(_service.Fired, e => e.Name == "Evritra.SmartScenarioDispatcherEvent");
+        }
+
+        [Fact]
+        public void CurrentProfileReportsTheDispatchedSettingsOnlyWhileDispatchIsOn()
+        {
+            Send("SetSceneMode", "9");
+            Assert.Equal("2", (string)JObject.Parse(Send("GetCurrentProfile").Payload)["V2003"]);
+
+            Assert.Equal("0", Send("SetDispatch", "0").Payload);
+            var withoutDispatch = JObject.Parse(Send("GetCurrentProfile").Payload);
+            Send("SetDispatch", "1");
+
+            Assert.Null(withoutDispatch["V2003"]);
+        }
+
+        [Fact]
+        public void ClosedTipsAreNoLongerShown()
+        {
+            Send("CloseTips");
+
+            Assert.Equal(0, (int)JObject.Parse(Send("GetSceneStatus").Payload)["isshowtips"]);
+        }
+
+        [Fact]
+        public void AnUnknownCommandIsNotSupported()
+        {
+            Assert.Equal(404, Send("Fly").ErrorCode);
+        }
+    }
+}
