@@ -31,6 +31,8 @@ namespace SmartScenarioAddin.Tests
             Assert.True(_server.Start(Route));
         }
 
+        public Host ColorHost => _hosts["Vantage.SmartEngineColorManager"];
+
         public Response Send(string contract, string command, string payload = null) =>
             _hosts[contract].Handle(new Request { Contract = contract, Command = command, Payload = payload });
 
