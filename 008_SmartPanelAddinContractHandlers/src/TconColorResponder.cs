@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics.CodeAnalysis;
 using Evritra.VantageService.Utilities.Contract;
-using LogUtil = Evritra.VantageService.Utilities.LogUtil;
 using Microsoft.Win32;
 using SmartPanelAddin.PayloadTypes;
 
@@ -59,8 +58,8 @@ namespace SmartPanelAddin.ContractHandlers
 
             _initRet = TconAgent.Init(ref _ability, isPanelMachine);
 
-            LogUtil.Logger.Info("TconColorResponder---_ability: %d," + _ability.ToString());
-            LogUtil.Logger.Info("TconColorResponder---isPanelMachine: %d," + ACMAgent.GetWhiteListStatus().ToString());
+            LogUtil.Logger.Info("TconColorResponder---_ability: " + _ability.ToString());
+            LogUtil.Logger.Info("TconColorResponder---isPanelMachine: " + ACMAgent.GetWhiteListStatus().ToString());
 
             bool IfSupportYogaMonitor = GetIfSupportYogaMonitor();
 
@@ -126,7 +125,7 @@ namespace SmartPanelAddin.ContractHandlers
 
             result.Factoryreset = 0;
 
-			LogUtil.Logger.Info("TconColorGetAbility-colorAbility %d:" + ability.ToString());
+			LogUtil.Logger.Info("TconColorGetAbility-colorAbility: " + ability.ToString());
 
 			response.Payload = result.ToJson();
 			LogUtil.Logger.Info(response.Payload);

@@ -8,7 +8,7 @@ namespace Evritra.VantageService.Utilities.DeviceInformation
     /// The firmware's (SMBIOS) description of the machine: from /sys/class/dmi/id where the system publishes it,
     /// else from the BIOS key of the registry. Empty when neither has the value.
     /// </summary>
-    public class SmbiosInformation
+    public class SmbiosInformation : Smbios.ISmbInfo
     {
         private const string BiosKey = @"HKEY_LOCAL_MACHINE\HARDWARE\DESCRIPTION\System\BIOS";
 

@@ -1,0 +1,12 @@
+namespace Evritra.VantageService.Utilities.DeviceInformation.Smbios
+{
+    /// <summary>
+    /// The SMBIOS facts of the machine (Device.Smbios).
+    /// </summary>
+    public interface ISmbInfo
+    {
+        string Family { get; }
+
+        string Mt { get; }
+    }
+}
