@@ -11,7 +11,7 @@ using Host = GarneVel.AddinHost.AddinHost;
 namespace SmartScenarioAddin.Tests
 {
     /// <summary>
-    /// The service endpoint as the scene addin reaches it: requests for the colour addin's contract go to that addin
+    /// The service endpoint as the scene addin reaches it: requests for the colour and attention contracts go to their addins
     /// as its host hands them on, fired events are kept, and other contracts are not served (404).
     /// </summary>
     public class ServiceRouter : IDisposable
@@ -28,6 +28,7 @@ namespace SmartScenarioAddin.Tests
         {
             Directory.CreateDirectory(Path.GetTempPath());
             _hosts["Vantage.SmartEngineColorManager"] = new Host(Host.LoadAddin("SmartColorAddin", typeof(SmartColorAddin.Entry.AddinEntry).Assembly.Location));
+            _hosts["SmartAttentionResponder"] = new Host(Host.LoadAddin("SmartPanelAddin", typeof(SmartPanelAddin.Entry.AddinEntry).Assembly.Location));
             Assert.True(_server.Start(Route));
         }
 

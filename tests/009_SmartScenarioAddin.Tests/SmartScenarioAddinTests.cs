@@ -28,10 +28,11 @@ namespace SmartScenarioAddin.Tests
             Addin.HandleRequest(new Request { Contract = "Vantage.SmartScenarioAddin", Command = command, Payload = payload, CancelEventHandle = new ManualResetEvent(false) }, null);
 
         [Fact]
-        public void GameModeIsReportedAndDispatchesTheGamingColourScenery()
+        public void GameModeIsReportedAndDispatchesTheGamingColourSceneryAndAttentionOff()
         {
             Assert.Equal(0, Send("SetSceneMode", "3").ErrorCode);
             Assert.Equal("1", _service.Send("Vantage.SmartEngineColorManager", "GetColorManagerState").Payload);
+            Assert.Equal("2", (string)JObject.Parse(_service.Send("SmartAttentionResponder", "GetAttentionCommand").Payload)["Status"]);
 
             Send("SetSceneMode", "5");
 
@@ -39,6 +40,7 @@ namespace SmartScenarioAddin.Tests
             Assert.Equal(1, (int)status["chgtype"]);
             Assert.Equal(5, (int)status["stype"]);
             Assert.Equal("3", _service.Send("Vantage.SmartEngineColorManager", "GetColorManagerState").Payload);
+            Assert.Equal("1", (string)JObject.Parse(_service.Send("SmartAttentionResponder", "GetAttentionCommand").Payload)["Status"]);
             Assert.Contains(_service.Fired, e => e.Name == "Evritra.SmartScenarioEvent" && (int)JObject.Parse(e.EventArgs)["stype"] == 5);
             Assert.Contains(_service.Fired, e => e.Name == "Evritra.SmartScenarioDispatcherEvent");
         }
@@ -47,7 +49,9 @@ namespace SmartScenarioAddin.Tests
         public void CurrentProfileReportsTheDispatchedSettingsOnlyWhileDispatchIsOn()
         {
             Send("SetSceneMode", "9");
-            Assert.Equal("2", (string)JObject.Parse(Send("GetCurrentProfile").Payload)["V2003"]);
+            var profile = JObject.Parse(Send("GetCurrentProfile").Payload);
+            Assert.Equal("2", (string)profile["V2003"]);
+            Assert.Equal("2", (string)profile["V4010"]);
 
             Assert.Equal("0", Send("SetDispatch", "0").Payload);
             var withoutDispatch = JObject.Parse(Send("GetCurrentProfile").Payload);
