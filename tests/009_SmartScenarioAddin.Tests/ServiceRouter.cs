@@ -22,7 +22,6 @@ namespace SmartScenarioAddin.Tests
 
         public readonly ConcurrentQueue<Event> Fired = new ConcurrentQueue<Event>();
 
-        public readonly ConcurrentQueue<Request> Forwarded = new ConcurrentQueue<Request>();
 
         public ServiceRouter()
         {
@@ -53,7 +52,6 @@ namespace SmartScenarioAddin.Tests
             }
             else if (_hosts.TryGetValue(request.Contract, out var host))
             {
-                Forwarded.Enqueue(request);
                 reply = host.Handle(request);
             }
             else

@@ -60,6 +60,28 @@ namespace SmartScenarioAddin.Tests
             Assert.Null(withoutDispatch["V2003"]);
         }
 
+        /// <summary>
+        /// In smart mode the engine's recognised scene (given here through AutomationTest) is applied, unless
+        /// recognition is paused.
+        /// </summary>
+        [Fact]
+        public void SmartModeFollowsTheRecognisedSceneWhileRecognitionRuns()
+        {
+            Send("SetSceneMode", "2");
+            Assert.Equal(2, (int)JObject.Parse(Send("GetSceneStatus").Payload)["chgtype"]);
+
+            Send("RecogPause");
+            Send("AutomationTest", "{\"stype\":8}");
+            Assert.NotEqual(8, (int)JObject.Parse(Send("GetSceneStatus").Payload)["stype"]);
+
+            Send("RecogRestore");
+            Send("AutomationTest", "{\"stype\":8}");
+            Assert.True(ContractHandlers.ScenarioAgent.Instance.SetSceneModeEventSignal.WaitOne(10000));
+
+            Assert.Equal(8, (int)JObject.Parse(Send("GetSceneStatus").Payload)["stype"]);
+            Assert.Equal("4", _service.Send("Vantage.SmartEngineColorManager", "GetColorManagerState").Payload);
+        }
+
         [Fact]
         public void ClosedTipsAreNoLongerShown()
         {
