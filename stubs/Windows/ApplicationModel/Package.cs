@@ -1,4 +1,4 @@
-// Stand-in for WinRT Windows.ApplicationModel.Package / PackageId (see PackageManager.cs): the members callers use.
+// Stand-in for WinRT Windows.ApplicationModel.Package / PackageId (see Management/Deployment/PackageManager.cs): the members callers use.
 namespace Windows.ApplicationModel
 {
     public class Package
