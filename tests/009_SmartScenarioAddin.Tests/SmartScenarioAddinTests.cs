@@ -83,6 +83,18 @@ namespace SmartScenarioAddin.Tests
         }
 
         [Fact]
+        public void UnloadingTheClientResetsTheEngine()
+        {
+            Send("SetSceneMode", "6");
+
+            Addin.OnCustomEvents(new Evritra.VantageService.Utilities.EventHub.EventArgs.Event { Name = "UnloadBaiyingEvent" });
+
+            var status = JObject.Parse(Send("GetSceneStatus").Payload);
+            Assert.Equal(2, (int)status["chgtype"]);
+            Assert.Equal(3, (int)status["stype"]);
+        }
+
+        [Fact]
         public void ClosedTipsAreNoLongerShown()
         {
             Send("CloseTips");
