@@ -1,7 +1,6 @@
 using GarneVel.Addin;
 using Evritra.VantageService.Utilities.Addin;
 using Evritra.VantageService.Utilities.Contract;
-using Evritra.VantageService.Utilities.Serialize;
 using Evritra.VantageService.Utilities;
 using System;
 using System.Threading.Tasks;

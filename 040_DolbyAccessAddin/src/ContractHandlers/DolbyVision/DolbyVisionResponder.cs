@@ -11,7 +11,6 @@ using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
 using System.Threading.Tasks;
 
-using DolbyAccessAddin.Contracts;
 
 namespace DolbyAccessAddin.ContractHandlers.DolbyVision
 {
@@ -28,7 +27,7 @@ namespace DolbyAccessAddin.ContractHandlers.DolbyVision
                 ErrorCode = 0,
                 ErrorDesc = "Succeed",
                 Payload = string.Empty,
-                Type = ResponseType.Undefined
+                Type = ResponseType.Final
             };
 
             switch (request.Command)

@@ -5,7 +5,6 @@ using Evritra.VantageService.Utilities.EventHub;
 using Evritra.VantageService.Utilities.EventHub.EventArgs;
 using System;
 
-using DolbyAccessAddin.Capability;
 
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

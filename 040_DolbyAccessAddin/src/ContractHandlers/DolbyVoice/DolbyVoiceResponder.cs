@@ -1,4 +1,3 @@
-using DolbyAccessAddin.Capability;
 
 using Dolby.Fusion;
 
@@ -48,7 +47,7 @@ namespace DolbyAccessAddin.ContractHandlers.DolbyVoice
                 ErrorCode = 0,
                 ErrorDesc = "Succeed",
                 Payload = string.Empty,
-                Type = ResponseType.Undefined
+                Type = ResponseType.Final
             };
             // When testing by hand, the mode commands are refused before they reach the
             // connection, while Get-Capability still runs.

@@ -1,7 +1,6 @@
 using DolbyAccessAddin.PayloadTypes;
 using Evritra.VantageService.Utilities;
 using Evritra.VantageService.Utilities.Contract;
-using Evritra.VantageService.Utilities.Serialize;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -23,7 +22,7 @@ namespace DolbyAccessAddin.ContractHandlers.QualcommAudio
                 ErrorCode = 0,
                 ErrorDesc = "Succeed",
                 Payload = string.Empty,
-                Type = ResponseType.ACTION
+                Type = ResponseType.Final
             };
 
             switch (request.Command)

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using GarneVel.AddinInterface;
 using Evritra.VantageService.Utilities;
 using DolbyAccessAddin.PayloadTypes;
 using Newtonsoft.Json;

@@ -2,9 +2,7 @@ using DolbyAccessAddin.ContractHandlers.DolbyVision;
 using System;
 using System.Collections.Generic;
 using Evritra.VantageService.Utilities;
-using Evritra.VantageService.Utilities.Concurrent;
 using Evritra.VantageService.Utilities.Contract;
-using Evritra.VantageService.Utilities.Serialize;
 using Microsoft.Win32;
 using DolbyAccessAddin.ContractHandlers.DolbyVoice;
 using DolbyAccessAddin.ContractHandlers.QualcommAudio;
@@ -67,7 +65,7 @@ namespace DolbyAccessAddin.Entry.Dispatcher
                 {
                     ErrorDesc = $"{req.Contract}-{req.Command} is not supported",
                     ErrorCode = 404,
-                    Type = ResponseType.ACTION
+                    Type = ResponseType.Final
                 };
             }
             catch (Exception e)
