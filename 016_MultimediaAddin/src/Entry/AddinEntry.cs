@@ -86,10 +86,10 @@ namespace MultimediaAddin.Entry
         {
             LogUtil.Logger.Info("OnCustomEvents trigger: " + e?.ToIntentedJson());
             // Performs the same restore sequence as an app uninstall.
-            if ("UnloadVelvitorEvent" == e?.Name)
+            if ("UnloadBaiyingEvent" == e?.Name)
             {
                 LogUtil.Logger.Info(e.ToIntentedJson());
-                LogUtil.Logger.Info("UnloadVelvitorEvent");
+                LogUtil.Logger.Info("UnloadBaiyingEvent");
                 CameraAccess.Instannce?.RestoreDefaultAsync(string.Empty);
                 DolbyAccess.GetInstance()?.AppUninstall();
                 CleanSoundAccess.Instance?.AppUninstall();
@@ -124,7 +124,7 @@ namespace MultimediaAddin.Entry
             LogUtil.Logger.Info("OnSessionChange trigger: " + eventArgs?.ToIntentedJson());
             // On logon, stale plugin and feature registry data is cleared before the singletons
             // are created.
-            if (eventArgs != null && eventArgs.Trigger == SessionChangeTrigger.Logon)
+            if (eventArgs != null && eventArgs.Trigger == SessionChangeTrigger.SessionLogon)
             {
                 CommonRequest.DeletedPluginsRegKey();
                 CommonRequest.RemoveFeatureRegKey();

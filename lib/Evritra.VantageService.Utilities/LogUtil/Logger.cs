@@ -26,6 +26,13 @@ namespace Evritra.VantageService.Utilities.LogUtil
 
         public static void Fatal(string message) => Write("FATAL", message);
 
+        /// <summary>
+        /// The level callers of <c>Logger.Log(Logger.Level.Info, text)</c> name.
+        /// </summary>
+        public enum Level { Trace, Debug, Info, Warn, Error, Fatal }
+
+        public static void Log(Level level, string message) => Write(level.ToString().ToUpperInvariant(), message);
+
         public static Action<string> Trace() => Trace;
 
         public static Action<string> Debug() => Debug;

@@ -1,7 +1,5 @@
 using Evritra.VantageService.Utilities;
-using Evritra.VantageService.Utilities.Command;
 using Evritra.VantageService.Utilities.Contract;
-using Evritra.VantageService.Utilities.CPPInterop;
 using Evritra.VantageService.Utilities.EventHub;
 using Evritra.VantageService.Utilities.EventHub.EventArgs;
 using Evritra.VantageService.Utilities.LogUtil;
@@ -478,7 +476,7 @@ namespace MultimediaAddin.ContractHandlers.CleanSound
                         LogUtil.Logger.Info($"CleanSound: GetAudioProfileStateChange event idx={idx}");
                         // Index 1 is the token's handle, which fires when the duration runs out.
                         if (idx != 0) break; // cancelled or timed out
-                        result = BuildStateResponse(ResponseType.CALLBACK);
+                        result = BuildStateResponse(ResponseType.Stage);
                         reportProgress(result);
                     }
                     result = MakeResponse(string.Empty);
@@ -555,7 +553,7 @@ namespace MultimediaAddin.ContractHandlers.CleanSound
 
         // ---- shared response builder ----
 
-    private Response BuildStateResponse(ResponseType type = ResponseType.OUTPUT)
+    private Response BuildStateResponse(ResponseType type = ResponseType.Final)
         {
             var resp = new CleanSoundSettingsResponse { SettingList = { new SettingList() } };
 
@@ -650,7 +648,7 @@ namespace MultimediaAddin.ContractHandlers.CleanSound
             {
                 return new Response
                 {
-                    Type = ResponseType.OUTPUT,
+                    Type = ResponseType.Final,
                     Payload = "CleanSoundConnection is already init"
                 };
             }
@@ -677,7 +675,7 @@ namespace MultimediaAddin.ContractHandlers.CleanSound
                 {
                     // The counter advances only after a successful callback. A cancel from the
                     // callback resets the status to -1, allowing a new connection.
-                    reportProgress?.Invoke(new Response { Type = ResponseType.CALLBACK, Payload = $"Current progress {count++}" });
+                    reportProgress?.Invoke(new Response { Type = ResponseType.Stage, Payload = $"Current progress {count++}" });
                 }
                 catch (OperationCanceledException)
                 {
@@ -694,7 +692,7 @@ namespace MultimediaAddin.ContractHandlers.CleanSound
 
             return new Response
             {
-                Type = ResponseType.OUTPUT,
+                Type = ResponseType.Final,
                 Payload = $"Final result: {count}"
             };
         }
@@ -833,7 +831,7 @@ namespace MultimediaAddin.ContractHandlers.CleanSound
         /// payload.
         /// </summary>
         private static Response MakeResponse(string payload,
-            ResponseType type = ResponseType.OUTPUT,
+            ResponseType type = ResponseType.Final,
             int errorCode = 0,
             string error = "") => new Response
             {

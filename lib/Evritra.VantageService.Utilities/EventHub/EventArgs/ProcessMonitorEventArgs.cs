@@ -18,5 +18,11 @@ namespace Evritra.VantageService.Utilities.EventHub.EventArgs
         public ProcMonitorTrigger Trigger { get; set; }
         [JsonProperty("processFullPath")]
         public string ProcessFullPath { get; set; }
+
+        /// <summary>
+        /// The package family name of a packaged app's process.
+        /// </summary>
+        [JsonProperty("appxPfn")]
+        public string AppxPfn { get; set; }
     }
 }

@@ -1,4 +1,5 @@
 using Evritra.VantageService.Utilities;
+using Evritra.RuntimeFullPathDllImport;
 using MultimediaAddin.ContractHandlers.Dolby.CoreDolby;
 using System;
 using System.Runtime.InteropServices;
