@@ -50,7 +50,7 @@ namespace MultimediaAddin.ContractHandlers.Support
                 return false;
             }
 
-            CommonRequest.WriteRegString(RegPath, "HealthReport", JsonConvert.SerializeObject(trigger));
+            CommonRequest.WriteRegString(RegPath, "HealthReport", payload);
             return true;
         }
 

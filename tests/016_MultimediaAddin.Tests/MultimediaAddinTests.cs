@@ -1,0 +1,179 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using Evritra.VantageService.Utilities.Contract;
+using Evritra.VantageService.Utilities.EventHub.EventArgs;
+using GarneVel.Addin;
+using GarneVel.RpcCommon;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace MultimediaAddin.Tests
+{
+    /// <summary>
+    /// Drives the contracts of MultimediaAddin through HandleRequest and its On* events on the addin the host finds
+    /// in MultimediaAddin.dll; the devices are the stand-ins in stubs/ over device-state files in a folder of the
+    /// test's own, and the service is a pipe server on its endpoint that records what the addin sends it.
+    /// </summary>
+    public class MultimediaAddinTests : IDisposable
+    {
+        private static readonly string StateDir = Path.Combine(Path.GetTempPath(), "i17-multimedia-" + Guid.NewGuid().ToString("N"));
+
+        private static readonly IAddin Addin = Load();
+
+        private readonly BlockingCollection<Request> _service = new BlockingCollection<Request>();
+
+        private readonly RpcServer _server = new RpcServer("8EEFA2E8-D033-4A08-A484-139C0B09371D");
+
+        public MultimediaAddinTests()
+        {
+            Assert.True(_server.Start((string request, out string response, uint pid) =>
+            {
+                _service.Add(Request.FromJson(request));
+                response = new Response().ToJson();
+                return true;
+            }));
+        }
+
+        public void Dispose() => _server.Stop();
+
+        private static IAddin Load()
+        {
+            Environment.SetEnvironmentVariable("AUDIO_DEVICE_STATE", Path.Combine(StateDir, "audio-devices.ini"));
+            Environment.SetEnvironmentVariable("DOLBY_AUDIO_STATE", Path.Combine(StateDir, "dolby-audio.json"));
+            return GarneVel.AddinHost.AddinHost.LoadAddin("MultimediaAddin", typeof(Entry.AddinEntry).Assembly.Location);
+        }
+
+        private static Response Send(string contract, string command, string payload = null, Action<Response> progress = null) =>
+            Addin.HandleRequest(new Request { Contract = contract, Command = command, Payload = payload }, progress);
+
+        private static string SettingsPayload(params string[] keysAndValues) =>
+            new JObject { ["SettingList"] = new JArray(new JObject { ["Setting"] = Pairs(keysAndValues) }) }.ToString();
+
+        private static string Dictionary(params string[] keysAndValues) =>
+            new JObject { ["keyValueList"] = new JArray(new JObject { ["item"] = Pairs(keysAndValues) }) }.ToString();
+
+        private static JArray Pairs(string[] keysAndValues) =>
+            new JArray(Enumerable.Range(0, keysAndValues.Length / 2).Select(i => new JObject { ["key"] = keysAndValues[2 * i], ["value"] = keysAndValues[2 * i + 1] }));
+
+        private static Dictionary<string, string> Values(Response response, string list = "SettingList", string items = "Setting") =>
+            JObject.Parse(response.Payload)[list][0][items].ToDictionary(s => (string)s["key"], s => (string)s["value"]);
+
+        private static Dictionary<string, string> Items(Response response) => Values(response, "keyValueList", "item");
+
+        [Fact]
+        public void AudioProfileSetIsReadBackAndAChangeIsReportedToTheWatcher()
+        {
+            Assert.Equal("Games", Values(Send("SystemManagement.AudioProfile", "Set-AudioProfileState", SettingsPayload("CurrentAudioProfile", "Games")))["CurrentAudioProfile"]);
+            var state = Values(Send("SystemManagement.AudioProfile", "Get-AudioProfileState"));
+            Assert.Equal("True", state["IsAudioProfileEnabled"]);
+            Assert.Equal("Games", state["CurrentAudioProfile"]);
+
+            var reports = new BlockingCollection<Response>();
+            var watch = Task.Run(() => Send("SystemManagement.AudioProfile", "Get-AudioProfileStateChange", SettingsPayload("Duration", "00:00:04"), reports.Add));
+            Task.Delay(500).Wait();
+            Send("SystemManagement.AudioProfile", "Set-AudioProfileState", SettingsPayload("CurrentAudioProfile", "Music"));
+            Assert.True(reports.TryTake(out var report, 4000));
+            Assert.Equal(ResponseType.Stage, report.Type);
+            Assert.Equal("Music", Values(report)["CurrentAudioProfile"]);
+            Assert.Equal(0, watch.Result.ErrorCode);
+        }
+
+        [Fact]
+        public void CleanSoundModeSetIsReadBack()
+        {
+            Assert.Equal("1", Values(Send("SystemManagement.CleanSound", "Set-AudioProfileState", SettingsPayload("CurrentAudioProfile", "Movie")))["ErrorCode"]);
+            Assert.Equal("Movie", Values(Send("SystemManagement.CleanSound", "Get-AudioProfileState"))["CurrentAudioProfile"]);
+        }
+
+        [Fact]
+        public void CameraPrivacyAndBlurSetAreReadBack()
+        {
+            Assert.Equal("On", Items(Send("SystemManagement.Camera", "Set-Camera-Privacy", Dictionary("Front", "On")))["FrontStatus"]);
+            Assert.Equal("On", Items(Send("SystemManagement.Camera", "Get-Camera-Privacy", Dictionary("Location", "Front")))["Front"]);
+
+            Assert.Equal("0", Items(Send("SystemManagement.Camera", "Set-CameraBGBlurSettings", Dictionary("CameraBGBlurEnabled", "1", "CameraBGBlurMode", "2")))["ErrorCode"]);
+            var blur = Items(Send("SystemManagement.Camera", "Get-CameraBGBlurSettings"));
+            Assert.Equal("1", blur["CameraBGBlurEnabled"]);
+            Assert.Equal("2", blur["CameraBGBlurMode"]);
+        }
+
+        [Fact]
+        public void MicrophoneSettingsSetAreReadBackAndUnknownValuesAreRefused()
+        {
+            var set = Values(Send("SystemManagement.Audio", "Set-MicrophoneSettings", SettingsPayload("CurrentMode", "OnlyMyVoice", "Microphone-KeyboardNoiseSuppression", "1")));
+            Assert.Equal("0", set["ErrorCode"]);
+            var read = Values(Send("SystemManagement.Audio", "Get-MicrophoneSettings"));
+            Assert.Equal("OnlyMyVoice", read["CurrentMode"]);
+            Assert.Equal("1", read["Microphone-KeyboardNoiseSuppression"]);
+
+            var refused = Values(Send("SystemManagement.Audio", "Set-MicrophoneSettings", SettingsPayload("CurrentMode", "Karaoke", "Microphone-VoiceEffect", "7")));
+            Assert.Equal("-1", refused["ErrorCode"]);
+            Assert.Equal("OnlyMyVoice", refused["CurrentMode"]);
+        }
+
+        [Fact]
+        public void AppScenarioFeatureStatusSetIsReadBack()
+        {
+            Assert.Equal("True", Values(Send("SystemManagement.AppScenario", "Set-FeatureStatus", SettingsPayload("FeatureStatus", "True")))["FeatureStatus"]);
+            Assert.Equal("True", Values(Send("SystemManagement.AppScenario", "Get-FeatureStatus"))["FeatureStatus"]);
+            Assert.Equal(-1, Send("SystemManagement.AppScenario", "Set-FeatureStatus", SettingsPayload("FeatureStatus", "maybe")).ErrorCode);
+        }
+
+        [Fact]
+        public void HealthReportScheduleIsRegisteredListedRunAndDeleted()
+        {
+            var schedule = "{\"Type\":\"Weekly\",\"TriggerTime\":\"2026-12-14T09:00:00\",\"DaysOfWeek\":2}";
+            Assert.Equal(0, Send("SystemManagement.SupportSchedule", "Set-HealthReportSchedule", schedule).ErrorCode);
+            Assert.True(_service.TryTake(out var register, 5000));
+            Assert.Equal("RegisterEvent", register.Command);
+            Assert.Contains("EvritraSupportHealthReportSchedule", register.Payload);
+            Assert.Equal("Weekly", (string)JObject.Parse(Send("SystemManagement.SupportSchedule", "Get-HealthReportSchedule").Payload)["Type"]);
+
+            Addin.OnSchedulerEvent(new ScheduleEventArgs { TaskName = "EvritraSupportHealthReportSchedule" });
+            Assert.True(_service.TryTake(out var message, 5000));
+            Assert.Equal("Queue-Message", message.Command);
+
+            Assert.Equal(0, Send("SystemManagement.SupportSchedule", "Delete-HealthReportSchedule").ErrorCode);
+            Assert.True(_service.TryTake(out var unregister, 5000));
+            Assert.Equal("UnRegisterEvent", unregister.Command);
+            Assert.True(string.IsNullOrEmpty(Send("SystemManagement.SupportSchedule", "Get-HealthReportSchedule").Payload));
+            Assert.Equal(-1, Send("SystemManagement.SupportSchedule", "Delete-HealthReportSchedule").ErrorCode);
+        }
+
+        [Fact]
+        public void SupportDataRefreshTimeIsDrawnOnceAndKept()
+        {
+            var first = Send("SystemManagement.SupportSchedule", "Get-WarrantyInfoScheduleInfo").Payload;
+            Assert.InRange((int)JObject.Parse(first)["MinuteOfDay"], 0, 24 * 60 - 1);
+            Assert.Equal(first, Send("SystemManagement.SupportSchedule", "Get-WarrantyInfoScheduleInfo").Payload);
+        }
+
+        [Fact]
+        public void UninstallRestoresTheDefaults()
+        {
+            Send("SystemManagement.AudioProfile", "Set-AudioProfileState", SettingsPayload("IsAudioProfileEnabled", "False", "CurrentAudioProfile", "Voip"));
+            Send("SystemManagement.CleanSound", "Set-AudioProfileState", SettingsPayload("CurrentAudioProfile", "Games"));
+            Send("SystemManagement.Camera", "Set-Camera-Privacy", Dictionary("Front", "On"));
+            Send("SystemManagement.AppScenario", "Set-FeatureStatus", SettingsPayload("FeatureStatus", "True"));
+
+            Addin.OnAppxDeploymentEvent(new AppxDeploymentEventArgs { Trigger = AppxDeploymentTrigger.Uninstall, AppxPfn = "E046963F.EvritraCompanion_k1h2ywk1493x8" });
+
+            var dolby = Values(Send("SystemManagement.AudioProfile", "Get-AudioProfileState"));
+            Assert.Equal("True", dolby["IsAudioProfileEnabled"]);
+            Assert.Equal("Dynamic", dolby["CurrentAudioProfile"]);
+            Assert.Equal("Music", Values(Send("SystemManagement.CleanSound", "Get-AudioProfileState"))["CurrentAudioProfile"]);
+            Assert.Equal("Off", Items(Send("SystemManagement.Camera", "Get-Camera-Privacy", Dictionary("Location", "Front")))["Front"]);
+            Assert.Equal("False", Values(Send("SystemManagement.AppScenario", "Get-FeatureStatus"))["FeatureStatus"]);
+        }
+
+        [Fact]
+        public void UnknownCommandIsNotSupported()
+        {
+            Assert.Equal(404, Send("SystemManagement.Camera", "Get-Foo").ErrorCode);
+        }
+    }
+}
