@@ -13,6 +13,9 @@ using Windows.Foundation;
 
 namespace DolbyAccessAddin.ContractHandlers.QualcommAudio
 {
+    // The WinRT device type, not the framework namespace that the build aliases under the same name.
+    using DeviceInformation = Windows.Devices.Enumeration.DeviceInformation;
+
     public sealed class QualcommMicClient
     {
         // The original instance that is stored as a class variable.
