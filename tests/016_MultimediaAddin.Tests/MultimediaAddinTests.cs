@@ -64,6 +64,22 @@ namespace MultimediaAddin.Tests
 
         private static Dictionary<string, string> Items(Response response) => Values(response, "keyValueList", "item");
 
+        /// <summary>
+        /// The next request the service got with this command (others, such as events the addin fires, are passed).
+        /// </summary>
+        private Request Next(string command)
+        {
+            while (_service.TryTake(out var request, 5000))
+            {
+                if (request.Command == command)
+                {
+                    return request;
+                }
+            }
+
+            return null;
+        }
+
         [Fact]
         public void AudioProfileSetIsReadBackAndAChangeIsReportedToTheWatcher()
         {
@@ -128,18 +144,15 @@ namespace MultimediaAddin.Tests
         {
             var schedule = "{\"Type\":\"Weekly\",\"TriggerTime\":\"2026-12-14T09:00:00\",\"DaysOfWeek\":2}";
             Assert.Equal(0, Send("SystemManagement.SupportSchedule", "Set-HealthReportSchedule", schedule).ErrorCode);
-            Assert.True(_service.TryTake(out var register, 5000));
-            Assert.Equal("RegisterEvent", register.Command);
+            var register = Next("RegisterEvent");
             Assert.Contains("EvritraSupportHealthReportSchedule", register.Payload);
             Assert.Equal("Weekly", (string)JObject.Parse(Send("SystemManagement.SupportSchedule", "Get-HealthReportSchedule").Payload)["Type"]);
 
             Addin.OnSchedulerEvent(new ScheduleEventArgs { TaskName = "EvritraSupportHealthReportSchedule" });
-            Assert.True(_service.TryTake(out var message, 5000));
-            Assert.Equal("Queue-Message", message.Command);
+            Assert.Equal("HealthReportSchedule", (string)JObject.Parse(Next("Queue-Message").Payload)["id"]);
 
             Assert.Equal(0, Send("SystemManagement.SupportSchedule", "Delete-HealthReportSchedule").ErrorCode);
-            Assert.True(_service.TryTake(out var unregister, 5000));
-            Assert.Equal("UnRegisterEvent", unregister.Command);
+            Assert.Contains("EvritraSupportHealthReportSchedule", Next("UnRegisterEvent").Payload);
             Assert.True(string.IsNullOrEmpty(Send("SystemManagement.SupportSchedule", "Get-HealthReportSchedule").Payload));
             Assert.Equal(-1, Send("SystemManagement.SupportSchedule", "Delete-HealthReportSchedule").ErrorCode);
         }
@@ -150,6 +163,25 @@ namespace MultimediaAddin.Tests
             var first = Send("SystemManagement.SupportSchedule", "Get-WarrantyInfoScheduleInfo").Payload;
             Assert.InRange((int)JObject.Parse(first)["MinuteOfDay"], 0, 24 * 60 - 1);
             Assert.Equal(first, Send("SystemManagement.SupportSchedule", "Get-WarrantyInfoScheduleInfo").Payload);
+        }
+
+        [Fact]
+        public void BatteryToastIsScheduledAtLogonAndQueuedWhenItsTaskRuns()
+        {
+            Addin.OnSessionChange(new SessionChangeEventArgs { Trigger = SessionChangeTrigger.SessionLogon });
+            Assert.Contains("EvritraBatteryPartSalesMonthlyToast", Next("RegisterEvent").Payload);
+
+            Addin.OnSchedulerEvent(new ScheduleEventArgs { TaskName = "EvritraBatteryPartSalesMonthlyToast" });
+            Assert.Equal("EvritraBatteryPartSalesMonthlyToast", (string)JObject.Parse(Next("Queue-Message").Payload)["id"]);
+        }
+
+        [Fact]
+        public void BatteryInfoComesFromTheSystemBattery()
+        {
+            var battery = JObject.Parse(Send("SystemManagement.SupportSchedule", "Get-BatteryInfo").Payload);
+            Assert.Equal("BatteryInformation", (string)battery["Capability"]);
+            Assert.Equal("NoActivity", (string)battery["ChargeStatus"]);
+            Assert.Equal(85, (int)battery["EstimatedChargeRemaining"]);
         }
 
         [Fact]
