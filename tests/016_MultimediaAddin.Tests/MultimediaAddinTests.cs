@@ -99,6 +99,25 @@ namespace MultimediaAddin.Tests
         }
 
         [Fact]
+        public void DolbyConnectionBeatsUntilTheCompanionAppExits()
+        {
+            var beats = new BlockingCollection<Response>();
+            var connection = Task.Run(() => Send("SystemManagement.AudioProfile", "Get-DolbyConnection", null, beats.Add));
+            Assert.True(beats.TryTake(out var beat, 8000));
+            Assert.Equal("Current progress 1", beat.Payload);
+            Assert.Equal("DolbyConnection is already init", Send("SystemManagement.AudioProfile", "Get-DolbyConnection").Payload);
+
+            Addin.OnProcMonEvent(new ProcessMonitorEventArgs
+            {
+                Trigger = ProcMonitorTrigger.Exit,
+                ProcessFullPath = @"C:\Program Files\WindowsApps\EvritraCompanion\EvritraCompanion.exe",
+                AppxPfn = "E046963F.EvritraCompanion_k1h2ywk1493x8",
+            });
+            Assert.True(connection.Wait(8000));
+            Assert.Equal("Final result: 2", connection.Result.Payload);
+        }
+
+        [Fact]
         public void CleanSoundModeSetIsReadBack()
         {
             Assert.Equal("1", Values(Send("SystemManagement.CleanSound", "Set-AudioProfileState", SettingsPayload("CurrentAudioProfile", "Movie")))["ErrorCode"]);
