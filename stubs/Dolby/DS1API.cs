@@ -2,7 +2,6 @@
 // engine is not emulated: creating the class fails as on a machine without it (class not registered), so
 // DS1Access reports itself unavailable and the DAX engines answer.
 using System.Runtime.InteropServices;
-using DolbyDAX;
 
 namespace DDPASL
 {
@@ -10,7 +9,6 @@ namespace DDPASL
     {
         public DS1API()
         {
-            DolbyDeviceState.RequireEngine("DS1");
             throw new COMException("Class not registered", unchecked((int)0x80040154));
         }
     }

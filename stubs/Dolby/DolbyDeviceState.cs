@@ -1,6 +1,6 @@
 // Stand-in device state for the Dolby audio engines (DS1, DAX2, DAX3 COM servers and the HSA client), which this
 // machine does not have: one JSON file (DOLBY_AUDIO_STATE, else dolby-audio.json under the temp folder) holding
-// which engine is installed ("engine": DS1, DAX2 or DAX3; default DAX3), whether the HSA service runs ("hsa",
+// which engine is installed ("engine": DAX2 or DAX3, default DAX3; DS1 is not emulated), whether the HSA service runs ("hsa",
 // default true), the switch ("dolbyEnable", default true) and the active profile ("activeProfile", default 0).
 using System;
 using System.IO;
