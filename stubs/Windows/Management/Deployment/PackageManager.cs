@@ -1,21 +1,18 @@
-// Stand-in for WinRT Windows.Management.Deployment.PackageManager (no store app packages here). A user's package is
-// one whose data folder <LocalApplicationData>/Packages/<family name> exists, as Windows keeps one per installed
-// package; so a try can install a package by making that folder. Only the members callers use.
+// Stand-in for WinRT Windows.Management.Deployment.PackageManager: the packages installed for the user, from the
+// WinRT device-state file ("packages").
 using System;
 using System.Collections.Generic;
-using System.IO;
+using System.Linq;
 using Windows.ApplicationModel;
 
 namespace Windows.Management.Deployment
 {
-    public class PackageManager
+    public sealed class PackageManager
     {
-        public IEnumerable<Package> FindPackagesForUser(string userSecurityId, string packageFamilyName)
-        {
-            var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Packages", packageFamilyName);
-            return Directory.Exists(folder)
-                ? new[] { new Package { Id = new PackageId { FamilyName = packageFamilyName } } }
-                : new Package[0];
-        }
+        public IEnumerable<Package> FindPackagesForUser(string userSecurityId, string packageFamilyName) =>
+            (WinRTDeviceState.Get("packages") ?? new Newtonsoft.Json.Linq.JArray())
+                .Where(p => string.Equals((string)p["familyName"], packageFamilyName, StringComparison.OrdinalIgnoreCase))
+                .Select(p => new Package((string)p["familyName"], Version.Parse((string)p["version"] ?? "1.0.0.0")))
+                .ToList();
     }
 }
