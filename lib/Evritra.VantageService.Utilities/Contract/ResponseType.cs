@@ -10,5 +10,8 @@ namespace Evritra.VantageService.Utilities.Contract
         Unknown = 2,
         ProtocolError = 3,
         Success = 4,
+        RawData = 5,
+        MetricResponse = 6,
+        CompletedWithError = 7,
     }
 }

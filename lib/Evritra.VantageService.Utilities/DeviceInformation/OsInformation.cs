@@ -36,6 +36,9 @@ namespace Evritra.VantageService.Utilities.DeviceInformation
 
         public string OsFullVersion => Environment.OSVersion.Version.ToString();
 
+        /// <summary>"win11" from build 22000 on, else "win10".</summary>
+        public string OsSku => Environment.OSVersion.Version.Build >= 22000 ? "win11" : "win10";
+
         public string CurrentLocale => CultureInfo.CurrentUICulture.Name;
 
         /// <summary>

@@ -1,5 +1,7 @@
 using Evritra.VantageService.Utilities.Contract;
 using Evritra.VantageService.Utilities.EventHub.EventArgs;
+using Evritra.VantageService.Utilities.EventHub.Subscription;
+using Evritra.VantageService.Utilities.EventHub.Subscription.SubArgs;
 using GarneVel;
 
 namespace Evritra.VantageService.Utilities.EventHub
@@ -18,6 +20,18 @@ namespace Evritra.VantageService.Utilities.EventHub
         public static int FireCustomEvent(Event customEvent)
         {
             var request = new Request { Contract = "GarneVel.EventHub", Command = "FireEvent", Payload = customEvent.ToJson() };
+            return Response.FromJson(new RpcClient(ServiceEndpoint).MakeRequest(request.ToJson())).ErrorCode;
+        }
+
+        /// <summary>Subscribes this addin to the event its arguments name (service command RegisterEvent).</summary>
+        public static int RegisterEvent(CustomEventSubArgs subArgs) => Subscription("RegisterEvent", subArgs);
+
+        public static int UnRegisterEvent(CustomEventSubArgs subArgs) => Subscription("UnRegisterEvent", subArgs);
+
+        private static int Subscription(string command, CustomEventSubArgs subArgs)
+        {
+            var subscription = new EventSubscription { Name = subArgs.EventName, SubscriptionArgsJson = subArgs.ToJson() };
+            var request = new Request { Contract = "GarneVel.EventHub", Command = command, Payload = subscription.ToJson() };
             return Response.FromJson(new RpcClient(ServiceEndpoint).MakeRequest(request.ToJson())).ErrorCode;
         }
     }

@@ -27,6 +27,8 @@ namespace Evritra.VantageService.Utilities.TelemetryClient
             _appId = appId;
         }
 
+        public Task<bool> LogEvent(string eventName, object data, object options) => LogEvent(eventName, data);
+
         public Task<bool> LogEvent(string eventName, object data)
         {
             return Task.Run(() => Send("LogEvent", JsonConvert.SerializeObject(new

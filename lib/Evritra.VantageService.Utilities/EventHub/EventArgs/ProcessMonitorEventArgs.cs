@@ -18,5 +18,7 @@ namespace Evritra.VantageService.Utilities.EventHub.EventArgs
         public ProcMonitorTrigger Trigger { get; set; }
         [JsonProperty("processFullPath")]
         public string ProcessFullPath { get; set; }
+        [JsonProperty("appxPfn")]
+        public string AppxPfn { get; set; }
     }
 }
