@@ -10,8 +10,9 @@ namespace Evritra.VantageService.Utilities.Contract
         Unknown = 2,
         ProtocolError = 3,
         Success = 4,
-        RawData = 5,
-        MetricResponse = 6,
-        CompletedWithError = 7,
+        ResultString = 5,
+        RawData = 6,
+        MetricResponse = 7,
+        CompletedWithError = 8,
     }
 }
