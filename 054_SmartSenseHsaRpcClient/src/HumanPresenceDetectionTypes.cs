@@ -21,14 +21,14 @@ public enum SensorType : uint
     SensorTypeCVDSP = 4,
 }
 
-public enum ApproachDistanceType : uint
+public enum ApproachDistanceType
 {
     Near = 1,
     Middle = 2,
     Far = 3,
 }
 
-public enum PresenceLeaveDistanceType : uint
+public enum PresenceLeaveDistanceType
 {
     Near = 1,
     Middle = 2,
@@ -36,7 +36,7 @@ public enum PresenceLeaveDistanceType : uint
 }
 
 /// <summary>Lock delay steps after the user leaves (a CVD sensor has the fourth).</summary>
-public enum PresenceLeaveWaitTimeType : uint
+public enum PresenceLeaveWaitTimeType
 {
     Fast = 0,
     Medium = 1,

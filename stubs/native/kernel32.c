@@ -260,3 +260,127 @@ int RemoveDllDirectory(void *cookie)
     dll_dirs[i] = NULL;
     return 1;
 }
+
+/*
+ * Store packages: those the system's app repository registers (HKLM ...\AppModel\Repository\Packages, one key per
+ * full name Name_Version_Arch_Resource_PublisherId, as the lib's UapAppModel and the WinRT PackageManager stand-in
+ * read it), found here in Mono's registry folders (Mono keeps key names lower-cased).
+ */
+#define REPOSITORY "software/classes/local settings/software/microsoft/windows/currentversion/appmodel/repository/packages"
+#define ERROR_INSUFFICIENT_BUFFER 122
+
+static int split_full_name(char *full, char *parts[5])
+{
+    int n = 0;
+    parts[n++] = full;
+    for (char *c = full; *c; c++)
+        if (*c == '_') {
+            if (n == 5)
+                return 0;
+            *c = 0;
+            parts[n++] = c + 1;
+        }
+    return n == 5;
+}
+
+/* The registered full names of family Name_PublisherId, at most max of them. */
+static int find_packages(const char *family, char names[][256], int max)
+{
+    char roots[2][1024];
+    const char *home = getenv("HOME");
+    snprintf(roots[0], sizeof roots[0], "/etc/mono/registry/LocalMachine/%s", REPOSITORY);
+    snprintf(roots[1], sizeof roots[1], "%s/.mono/registry/LocalMachine/%s", home ? home : "", REPOSITORY);
+    const char *sep = strrchr(family, '_');
+    int n = 0;
+    if (!sep)
+        return 0;
+    for (int r = 0; r < 2 && n == 0; r++) {
+        DIR *dir = opendir(roots[r]);
+        struct dirent *e;
+        while (dir && (e = readdir(dir)) && n < max) {
+            char copy[256], *parts[5];
+            snprintf(copy, sizeof copy, "%s", e->d_name);
+            if (split_full_name(copy, parts) && strlen(parts[0]) == (size_t)(sep - family)
+                && strncasecmp(parts[0], family, sep - family) == 0 && strcasecmp(parts[4], sep + 1) == 0)
+                snprintf(names[n++], sizeof names[0], "%s", e->d_name);
+        }
+        if (dir)
+            closedir(dir);
+    }
+    return n;
+}
+
+int FindPackagesByPackageFamily(const void *family, int filters, int *count, unsigned short **full_names,
+                                int *buffer_length, unsigned short *buffer, void *properties)
+{
+    char names[16][256];
+    char *name = narrow(family);
+    int n = find_packages(name, names, 16), needed = 0;
+    free(name);
+    for (int i = 0; i < n; i++)
+        needed += (int)strlen(names[i]) + 1;
+    int room = *buffer_length;
+    *count = n;
+    *buffer_length = needed;
+    if (n == 0)
+        return 0;
+    if (!full_names || !buffer || room < needed)
+        return ERROR_INSUFFICIENT_BUFFER;
+    for (int i = 0; i < n; i++) {
+        full_names[i] = buffer;
+        for (const char *c = names[i]; ; c++) {
+            *buffer++ = (unsigned char)*c;
+            if (!*c)
+                break;
+        }
+    }
+    return 0;
+}
+
+/* PACKAGE_ID: reserved, processorArchitecture, version (revision, build, minor, major), then name, publisher,
+   resourceId and publisherId pointers into the strings that follow it in the buffer. */
+struct package_id {
+    unsigned int reserved, architecture;
+    unsigned short version[4];
+    unsigned short *strings[4];
+};
+
+int PackageIdFromFullName(const void *full_name, int flags, int *buffer_length, void *buffer)
+{
+    char *full = narrow(full_name), *parts[5];
+    unsigned int v[4] = {0, 0, 0, 0};
+    if (!split_full_name(full, parts) || sscanf(parts[1], "%u.%u.%u.%u", &v[0], &v[1], &v[2], &v[3]) < 1) {
+        free(full);
+        return 87; /* ERROR_INVALID_PARAMETER */
+    }
+    const char *strings[4] = {parts[0], "", parts[3], parts[4]};
+    int needed = (int)sizeof(struct package_id);
+    for (int i = 0; i < 4; i++)
+        needed += 2 * ((int)strlen(strings[i]) + 1);
+    int room = *buffer_length;
+    *buffer_length = needed;
+    if (!buffer || room < needed) {
+        free(full);
+        return ERROR_INSUFFICIENT_BUFFER;
+    }
+    struct package_id *id = buffer;
+    const char *arch = parts[2];
+    id->reserved = 0;
+    id->architecture = !strcasecmp(arch, "x86") ? 0 : !strcasecmp(arch, "arm") ? 5 : !strcasecmp(arch, "x64") ? 9
+                     : !strcasecmp(arch, "arm64") ? 12 : 11;
+    id->version[0] = (unsigned short)v[3];
+    id->version[1] = (unsigned short)v[2];
+    id->version[2] = (unsigned short)v[1];
+    id->version[3] = (unsigned short)v[0];
+    unsigned short *w = (unsigned short *)(id + 1);
+    for (int i = 0; i < 4; i++) {
+        id->strings[i] = w;
+        for (const char *c = strings[i]; ; c++) {
+            *w++ = (unsigned char)*c;
+            if (!*c)
+                break;
+        }
+    }
+    free(full);
+    return 0;
+}

@@ -131,7 +131,7 @@ namespace SmartInteractAddin.Entry
             LogUtil.Logger.Info(e.ToIntentedJson());
             // Names are matched exactly. This event resets the same features as the companion
             // uninstall branch, apart from night light.
-            if (e.Name == "UnloadVelvitorEvent")
+            if (e.Name == "UnloadBaiyingEvent")
             {
                 SmartGestureAgent.GetInstance().Reset();
                 PrivacyProtectionAgent.GetInstance().ResetPrivacyProtection();

@@ -1,5 +1,4 @@
 using System;
-using System.Device.Location;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -9,7 +8,6 @@ using System.Xml.Serialization;
 using GarneVel;
 using Evritra.VantageService.Utilities.Contract;
 using Microsoft.Win32;
-using Windows.Storage;
 using Windows.System.UserProfile;
 using System.Security.Cryptography;
 using Evritra.VantageService.Utilities.LogUtil;

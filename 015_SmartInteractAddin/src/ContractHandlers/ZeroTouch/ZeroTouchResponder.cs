@@ -112,10 +112,11 @@ namespace SmartInteractAddin.ContractHandlers.ZeroTouch
                             {
                                 distanceDefinition.leave = JsonConvert.DeserializeObject<Dictionary<string, string>>(ret.Payload);
                             }
-                            // Error fields from the second lookup overwrite the first, so an
-                            // approach failure is hidden when the leave lookup succeeds.
-                            response.ErrorCode = ret.ErrorCode;
-                            response.ErrorDesc = ret.ErrorDesc;
+                            if (response.ErrorCode == 0)
+                            {
+                                response.ErrorCode = ret.ErrorCode;
+                                response.ErrorDesc = ret.ErrorDesc;
+                            }
                         }
 
                         response.Payload = JsonConvert.SerializeObject(distanceDefinition);

@@ -3,7 +3,7 @@ namespace Windows.Data.Xml.Dom
 {
     public sealed class XmlDocument
     {
-        private readonly System.Xml.XmlDocument _document = new System.Xml.XmlDocument();
+        private readonly global::System.Xml.XmlDocument _document = new global::System.Xml.XmlDocument();
 
         public void LoadXml(string xml) => _document.LoadXml(xml);
 

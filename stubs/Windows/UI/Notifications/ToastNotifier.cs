@@ -19,7 +19,7 @@ namespace Windows.UI.Notifications
             {
                 ToastFolder.Show(notification, _appId);
             }
-            catch (Exception e) when (e is System.IO.IOException || e is UnauthorizedAccessException)
+            catch (Exception e) when (e is global::System.IO.IOException || e is UnauthorizedAccessException)
             {
                 notification.RaiseFailed(e);
             }

@@ -1,5 +1,4 @@
 using Evritra.RuntimeFullPathDllImport;
-using Evritra.VantageService.SmartSenseData.Repositories.SQLiteDatabase.PersistentMetrics;
 using Evritra.VantageService.Utilities;
 using Evritra.VantageService.Utilities.EventHub;
 using Evritra.VantageService.Utilities.EventHub.EventArgs;
@@ -292,7 +291,7 @@ namespace SmartInteractAddin.ContractHandlers.EyeCareMode.Utils
             LogUtil.Logger.Info($"RegisterUndelayedSessionChangeEvent, register is : {register}");
             var _subArgs = new UndelayedSessionChangeSubArgs()
             {
-                Triggers = new SessionChangeTrigger[2] { SessionChangeTrigger.SESSION_LOGON, SessionChangeTrigger.SESSION_UNLOCK }
+                Triggers = new SessionChangeTrigger[2] { SessionChangeTrigger.SessionLogon, SessionChangeTrigger.SessionUnlock }
             };
             if (register)
             {
