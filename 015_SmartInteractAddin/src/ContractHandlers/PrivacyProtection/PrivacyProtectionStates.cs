@@ -1,3 +1,10 @@
+using Evritra.ImController.Contracts.SystemManagement.SmartGesture;
+using Evritra.VantageService.Utilities.Addin;
+using Evritra.VantageService.Utilities.DeviceInformation;
+using Newtonsoft.Json;
+using System;
+using System.Linq;
+
 namespace SmartInteractAddin.ContractHandlers.PrivacyProtection
 {
     /// <summary>Whether the fusion (privacy) service supports the features on this machine.</summary>
@@ -22,9 +29,28 @@ namespace SmartInteractAddin.ContractHandlers.PrivacyProtection
 
     public enum CommandErrCode { SUCCESS = 0 }
 
-    /// <summary>Machines on which privacy protection is not shown: SMBIOS machine types in the addin setting "PrivacyProtectionBlockList".</summary>
+    /// <summary>
+    /// Machines on which privacy protection is not shown: the block list of the addin's cloud setting "PrivacyProtection"
+    /// (items filtering the SMBIOS family name or machine type), as the gesture white list is given.
+    /// </summary>
     public static class PrivacyProtectionHelper
     {
-        public static bool IsBlockPrivacyProtectionShow() => EyeCareMode.Utils.MachineAllowList.InList("PrivacyProtectionBlockList");
+        public static bool IsBlockPrivacyProtectionShow()
+        {
+            try
+            {
+                string json = null;
+                AddinEnvironment.CloudSettings?.TryGetValue("PrivacyProtection", out json);
+                var list = json == null ? null : JsonConvert.DeserializeObject<PrivacyProtectionList>(json);
+                return list?.PrivacyProtectionBlackList?.Any(item =>
+                    item.Set.Contains(item.Filter == "FamilyName" ? Device.Smbios.Family : item.Filter == "MTCode" ? Device.Smbios.Mt : null,
+                        StringComparer.CurrentCultureIgnoreCase)) == true;
+            }
+            catch (Exception e)
+            {
+                LogUtil.Logger.Error("IsBlockPrivacyProtectionShow: " + e.Message);
+                return false;
+            }
+        }
     }
 }
