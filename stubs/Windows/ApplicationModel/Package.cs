@@ -1,14 +1,16 @@
-// Stand-in for a WinRT package, read from its full name (see PackageManager).
+// Stand-in for WinRT Windows.ApplicationModel.Package / PackageId (see Management/Deployment/PackageManager.cs): the members callers use.
 using System;
 
 namespace Windows.ApplicationModel
 {
     public class Package
     {
-        public PackageId Id { get; private set; }
+        public PackageId Id { get; set; }
 
+        /// <summary>A package found here is usable.</summary>
         public PackageStatus Status { get; } = new PackageStatus();
 
+        /// <summary>The package a full name Name_Version_Arch_Resource_PublisherId names; null for another form.</summary>
         internal static Package FromFullName(string fullName)
         {
             var parts = fullName.Split('_');
@@ -21,9 +23,7 @@ namespace Windows.ApplicationModel
             {
                 Id = new PackageId
                 {
-                    Name = parts[0],
                     FamilyName = parts[0] + "_" + parts[4],
-                    FullName = fullName,
                     Version = new PackageVersion
                     {
                         Major = (ushort)v.Major, Minor = (ushort)v.Minor, Build = (ushort)Math.Max(v.Build, 0), Revision = (ushort)Math.Max(v.Revision, 0)
@@ -31,5 +31,12 @@ namespace Windows.ApplicationModel
                 }
             };
         }
+    }
+
+    public class PackageId
+    {
+        public string FamilyName { get; set; }
+
+        public PackageVersion Version { get; set; }
     }
 }
