@@ -1,51 +1,41 @@
-// Stand-in for WinRT Windows.ApplicationModel.Package: an installed package's family name, version and status (always
-// healthy).
+// Stand-in for WinRT Windows.ApplicationModel.Package / PackageId (see Management/Deployment/PackageManager.cs): the
+// members callers use.
+using System;
+
 namespace Windows.ApplicationModel
 {
-    public sealed class Package
+    public class Package
     {
-        internal Package(string familyName, System.Version version)
+        internal Package(string familyName, Version version)
         {
-            Id = new PackageId(familyName, new PackageVersion
+            Id = new PackageId
             {
-                Major = (ushort)version.Major,
-                Minor = (ushort)version.Minor,
-                Build = (ushort)version.Build,
-                Revision = (ushort)version.Revision,
-            });
+                FamilyName = familyName,
+                Version = new PackageVersion
+                {
+                    Major = (ushort)version.Major, Minor = (ushort)version.Minor,
+                    Build = (ushort)Math.Max(version.Build, 0), Revision = (ushort)Math.Max(version.Revision, 0)
+                }
+            };
         }
 
         public PackageId Id { get; }
 
+        /// <summary>A package found here is usable.</summary>
         public PackageStatus Status { get; } = new PackageStatus();
-    }
 
-    public sealed class PackageId
-    {
-        internal PackageId(string familyName, PackageVersion version)
+        /// <summary>The package a full name Name_Version_Arch_Resource_PublisherId names; null for another form.</summary>
+        internal static Package FromFullName(string fullName)
         {
-            FamilyName = familyName;
-            Version = version;
+            var parts = fullName.Split('_');
+            return parts.Length == 5 && Version.TryParse(parts[1], out var v) ? new Package(parts[0] + "_" + parts[4], v) : null;
         }
-
-        public string FamilyName { get; }
-
-        public PackageVersion Version { get; }
     }
 
-    public struct PackageVersion
+    public class PackageId
     {
-        public ushort Major;
+        public string FamilyName { get; set; }
 
-        public ushort Minor;
-
-        public ushort Build;
-
-        public ushort Revision;
-    }
-
-    public sealed class PackageStatus
-    {
-        public bool VerifyIsOK() => true;
+        public PackageVersion Version { get; set; }
     }
 }
