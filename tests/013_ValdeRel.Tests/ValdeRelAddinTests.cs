@@ -210,8 +210,8 @@ namespace ValdeRel.Tests
         [Fact]
         public void PowerQueryTellsTheOverlayInForce()
         {
-            var overlay = Path.GetTempFileName();
-            Environment.SetEnvironmentVariable("POWRPROF_OVERLAY", overlay);
+            var overlay = Path.Combine(Path.GetTempPath(), "Evritra", "power-overlay");
+            Directory.CreateDirectory(Path.GetDirectoryName(overlay));
             try
             {
                 File.WriteAllText(overlay, "961cc777-2547-4f9d-8174-7d86181b8a7a");
@@ -221,7 +221,6 @@ namespace ValdeRel.Tests
             }
             finally
             {
-                Environment.SetEnvironmentVariable("POWRPROF_OVERLAY", null);
                 File.Delete(overlay);
             }
         }
