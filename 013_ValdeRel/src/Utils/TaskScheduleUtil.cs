@@ -3,11 +3,12 @@ using Microsoft.Win32.TaskScheduler;
 namespace ValdeRel.Utils
 {
     /// <summary>
-    /// One scheduled task by folder and name, through the task scheduler.
+    /// One scheduled task by folder and name, through the task scheduler; the folder is by default the one the
+    /// service keeps the addins' scheduled tasks in.
     /// </summary>
     public class TaskScheduleUtil
     {
-        public string TaskFolder { get; set; } = "\\Evritra\\Baiying";
+        public string TaskFolder { get; set; } = "\\Evritra\\Vantage\\Schedule";
 
         public string TaskName { get; set; }
 
