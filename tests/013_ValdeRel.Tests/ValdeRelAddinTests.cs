@@ -152,37 +152,86 @@ namespace ValdeRel.Tests
         [Fact]
         public void AppIsDownloadedFromTheServerWithProgress()
         {
-            var folder = Path.Combine(Path.GetTempPath(), "valderel-server-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(Path.Combine(folder, "apps"));
-            File.WriteAllBytes(Path.Combine(folder, "apps", "SoftwareShopSetup.exe"), new byte[200000]);
-            // The server runs as its own program, as it is started to try the addin (an in-process listener can crash
-            // Mono when the test domain unloads).
-            var server = Process.Start(new ProcessStartInfo("mono", $"{typeof(ConfigServer.ConfigServer).Assembly.Location} http://127.0.0.1:18613/ {folder}")
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true
-            });
-            server.StandardOutput.ReadLine();
             var downloaded = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "SoftwareShopSetup.exe");
             File.Delete(downloaded);
-            try
+            using (new Server(("apps/SoftwareShopSetup.exe", new byte[200000])))
             {
-                Assert.Equal(0, Send("DownloaderContract", "DownTheApp", "{\"AppName\":\"softwareShop\"}").ErrorCode);
+                try
+                {
+                    Assert.Equal(0, Send("DownloaderContract", "DownTheApp", "{\"AppName\":\"softwareShop\"}").ErrorCode);
 
-                var done = WaitFor(e => e.Name == "AppStatusNotifyEvent" && (int)JObject.Parse(e.EventArgs)["Status"] == 3);
-                Assert.NotNull(done);
-                Assert.NotNull(WaitFor(e => e.Name == "AppStatusNotifyEvent" && (string)JObject.Parse(e.EventArgs)["Value"] == "100"));
-                Assert.Equal(200000, new FileInfo(downloaded).Length);
+                    var done = WaitFor(e => e.Name == "AppStatusNotifyEvent" && (int)JObject.Parse(e.EventArgs)["Status"] == 3);
+                    Assert.NotNull(done);
+                    Assert.NotNull(WaitFor(e => e.Name == "AppStatusNotifyEvent" && (string)JObject.Parse(e.EventArgs)["Value"] == "100"));
+                    Assert.Equal(200000, new FileInfo(downloaded).Length);
 
-                // Then it is installed: the stand-in's file is no program, so installing fails.
-                Assert.NotNull(WaitFor(e => e.Name == "AppStatusNotifyEvent" && (int)JObject.Parse(e.EventArgs)["Status"] == 5));
+                    // Then it is installed: the stand-in's file is no program, so installing fails.
+                    Assert.NotNull(WaitFor(e => e.Name == "AppStatusNotifyEvent" && (int)JObject.Parse(e.EventArgs)["Status"] == 5));
+                }
+                finally
+                {
+                    File.Delete(downloaded);
+                }
             }
-            finally
+        }
+
+        [Fact]
+        public void CopilotInstallerIsDownloadedFromTheServerTheSettingNames()
+        {
+            // %LOCALAPPDATA%\Temp, which a Windows profile has.
+            var temp = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Temp");
+            Directory.CreateDirectory(temp);
+            var config = "{\"code\":0,\"data\":{\"officeai-pc\":{\"version\":\"1.0.0\",\"src\":\"http://127.0.0.1:18613/apps/OfficeAISetup.exe\"}}}";
+            using (new Server(("app-version-manage-server/version/queryNewVersion", System.Text.Encoding.UTF8.GetBytes(config)), ("apps/OfficeAISetup.exe", new byte[50000])))
             {
-                server.Kill();
-                server.WaitForExit();
-                Directory.Delete(folder, true);
-                File.Delete(downloaded);
+                Send("DataAccessContract", "Write", "{\"key\":\"env\",\"value\":\"local\"}");
+                Send("DataAccessContract", "Write", "{\"key\":\"serverUrl\",\"value\":\"http://127.0.0.1:18613\"}");
+                try
+                {
+                    Assert.Equal("{\"Status\":\"DownloadFinished\"}", Send("CopilotContract", "CopilotDownload", "").Payload);
+                    Assert.Equal(50000, new FileInfo(Path.Combine(temp, "BYCopilotSetup.exe")).Length);
+                }
+                finally
+                {
+                    Send("DataAccessContract", "DeleteConfig", "env");
+                    Send("DataAccessContract", "DeleteConfig", "serverUrl");
+                    File.Delete(Path.Combine(temp, "BYCopilotSetup.exe"));
+                }
+            }
+        }
+
+        /// <summary>
+        /// The web server stand-in over a folder of the given files, run as its own program, as it is started to try the
+        /// addin (an in-process listener can crash Mono when the test domain unloads).
+        /// </summary>
+        private sealed class Server : IDisposable
+        {
+            private readonly string _folder = Path.Combine(Path.GetTempPath(), "valderel-server-" + Guid.NewGuid().ToString("N"));
+
+            private readonly Process _process;
+
+            public Server(params (string Path, byte[] Content)[] files)
+            {
+                foreach (var file in files)
+                {
+                    var path = Path.Combine(_folder, file.Path);
+                    Directory.CreateDirectory(Path.GetDirectoryName(path));
+                    File.WriteAllBytes(path, file.Content);
+                }
+
+                _process = Process.Start(new ProcessStartInfo("mono", $"{typeof(ConfigServer.ConfigServer).Assembly.Location} http://127.0.0.1:18613/ {_folder}")
+                {
+                    UseShellExecute = false,
+                    RedirectStandardOutput = true
+                });
+                _process.StandardOutput.ReadLine();
+            }
+
+            public void Dispose()
+            {
+                _process.Kill();
+                _process.WaitForExit();
+                Directory.Delete(_folder, true);
             }
         }
 

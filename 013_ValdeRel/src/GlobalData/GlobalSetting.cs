@@ -60,6 +60,7 @@ namespace ValdeRel.GlobalData
                         case "test": _EnvData = new EnvTest(); break;
                         case "dev": _EnvData = new EnvDev(); break;
                         case "alldev": _EnvData = new EnvDev(); break;
+                        case "local": _EnvData = new EnvLocal(); break;
                         default: _EnvData = new EnvProd(); break;
                     }
                 }
@@ -81,6 +82,7 @@ namespace ValdeRel.GlobalData
                 case "uat": return new EnvUat();
                 case "test": return new EnvTest();
                 case "dev": return new EnvDev();
+                case "local": return new EnvLocal();
                 default: return new EnvProd();
             }
         }
