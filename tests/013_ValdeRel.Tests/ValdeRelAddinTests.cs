@@ -150,6 +150,25 @@ namespace ValdeRel.Tests
         }
 
         [Fact]
+        public void RegistryChangesAreForwardedAndTheLlmRuntimeKeyTellsItsState()
+        {
+            var runtimeKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\{44E83376-CE68-45EB-8FC1-393500EB558C}_is1";
+            Registry.CurrentUser.CreateSubKey(runtimeKey).Dispose();
+            try
+            {
+                var change = new Event { Name = "RegistryChangeEvent", EventArgs = new RegistryChangeEventArgs { KeyPath = (@"HKEY_CURRENT_USER\" + runtimeKey).ToUpper() }.ToJson() };
+                Host.Handle(new Request { Contract = "GarneVel.EventHub", Command = "EventRecieved", Payload = change.ToJson() });
+
+                Assert.NotNull(WaitFor(e => e.Name == "CustomRegistryChangeEvent"));
+                Assert.NotNull(WaitFor(e => e.Name == "OllamaStatusChange" && (int)JObject.Parse(e.EventArgs)["Status"] == 2));
+            }
+            finally
+            {
+                Registry.CurrentUser.DeleteSubKeyTree(runtimeKey);
+            }
+        }
+
+        [Fact]
         public void AppIsDownloadedFromTheServerWithProgress()
         {
             var downloaded = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "SoftwareShopSetup.exe");
