@@ -188,12 +188,10 @@ namespace ValdeRel.Entry.Dispatcher
                     {
                         networkType = "Wireless80211";
                     }
-                    // Because of this branch, an up Ethernet adapter gives "Wireless80211"
-                    // whenever no type was set earlier or the earlier type was Wireless80211. So
-                    // "Ethernet" is never the result.
+                    // An up Ethernet adapter gives "Ethernet" unless a wireless one was seen first.
                     if (ni.NetworkInterfaceType == NetworkInterfaceType.Ethernet)
                     {
-                        if (networkType == "Unknown" || networkType == "Wireless80211")
+                        if (networkType == "Wireless80211")
                         {
                             networkType = "Wireless80211";
                         } else
