@@ -81,8 +81,13 @@ namespace SmartInteractAddin.Tests
 
                 Assert.Equal("true", set.Payload);
                 Assert.Equal(3, (int)Payload(Send("SystemManagement.ZeroTouch", "Get-Settings"))["approachDistance"]);
-                Assert.True(fired.TryTake(out var changed, TimeSpan.FromSeconds(10)));
-                Assert.Equal("SystemManagement.ZeroTouch.SettingsChangedEvent", changed.Name);
+                // Other processes on this machine may fire events to the endpoint too: wait for this one.
+                Event changed;
+                do
+                {
+                    Assert.True(fired.TryTake(out changed, TimeSpan.FromSeconds(10)));
+                }
+                while (changed.Name != "SystemManagement.ZeroTouch.SettingsChangedEvent");
                 Assert.Equal(3, (int)JObject.Parse(changed.EventArgs)["approachDistance"]);
             }
             finally
