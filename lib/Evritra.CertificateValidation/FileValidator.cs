@@ -34,5 +34,15 @@ namespace Evritra.CertificateValidation
                 return TrustStatus.NotTrusted;
             }
         }
+
+        /// <summary>
+        /// Whether a system security catalog signs the file, and which catalog files do. This machine keeps no
+        /// catalog database (CatRoot), so no catalog signs anything here.
+        /// </summary>
+        public static bool IsCatalogSigned(string path, out string[] catalogs)
+        {
+            catalogs = new string[0];
+            return false;
+        }
     }
 }

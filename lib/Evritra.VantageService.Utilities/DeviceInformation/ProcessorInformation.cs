@@ -20,6 +20,11 @@ namespace Evritra.VantageService.Utilities.DeviceInformation
         }
 
         /// <summary>
+        /// The processor's instruction set as the OS names it: X86, X64, ARM, ARM64.
+        /// </summary>
+        public string ProcessorType => RuntimeInformation.OSArchitecture.ToString().ToUpperInvariant();
+
+        /// <summary>
         /// The processor's model name.
         /// </summary>
         public string Name

@@ -17,7 +17,7 @@ namespace ThinkKBDAddin.ContractHandlers.KBDManagerHandler
             bool isMicMuteSettingsExist = false;
             int micMuteValue = 0;
 
-            isMicMuteSettingsExist =F4MuteAgent.Instance.Initialize(out micMuteValue);
+            isMicMuteSettingsExist =F4MuteAgent.Instance.Initialize(ref micMuteValue);
             var response = new MicMuteSettingsResponse()
             {
                 Result = isMicMuteSettingsExist,
@@ -26,7 +26,7 @@ namespace ThinkKBDAddin.ContractHandlers.KBDManagerHandler
             };
 
 
-            return new Response { Type = ResponseType.Object, Payload = JsonConvert.SerializeObject(response), ErrorCode = 0, ErrorDesc = "Success" };
+            return new Response { Type = ResponseType.Success, Payload = JsonConvert.SerializeObject(response), ErrorCode = 0, ErrorDesc = "Success" };
 
         }
     }

@@ -1,10 +1,10 @@
 using System;
 using System.Reflection;
 using System.Security.Cryptography.X509Certificates;
+using TrustStatus = Evritra.CertificateValidation.TrustStatus;
 using CommonFunc;
 using Evritra.CertificateValidation;
 using Evritra.VantageService.Utilities;
-using Evritra.VantageService.Utilities.AddInSupport;
 using Evritra.VantageService.Utilities.DeviceInformation;
 using Evritra.VantageService.Utilities.DeviceInformation.Smbios;
 

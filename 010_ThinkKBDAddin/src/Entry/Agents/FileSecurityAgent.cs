@@ -3,6 +3,7 @@ using Microsoft.Win32;
 using System;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using TrustStatus = Evritra.CertificateValidation.TrustStatus;
 
 
 namespace ThinkKBDAddin.Entry.Agents
@@ -123,7 +124,7 @@ namespace ThinkKBDAddin.Entry.Agents
                 string[] catalogSignatures;
                 // Catalog signatures are looked up even when the direct check already succeeded.
                 FileValidator.IsCatalogSigned(filePath, out catalogSignatures);
-                if (trustStatus == TrustStatus.SUCCESS)
+                if (trustStatus == TrustStatus.Trusted)
                 {
                     return true;
                 }
@@ -134,7 +135,7 @@ namespace ThinkKBDAddin.Entry.Agents
                     foreach (var catalogFile in catalogSignatures)
                     {
                         TrustStatus trustStatusFromCat = FileValidator.GetTrustStatus(catalogFile);
-                        if (trustStatusFromCat == TrustStatus.SUCCESS)
+                        if (trustStatusFromCat == TrustStatus.Trusted)
                         {
                             return true;
                         }

@@ -19,4 +19,39 @@ namespace ThinkKBDAddin.Entry.Agents
         FNLock = 0x02,
         None = 0x03
     }
+
+    /// <summary>
+    /// Watches the folder the client names for the files its special-key helper writes there, one watch at a time.
+    /// </summary>
+    class SpecialKeyHelperAgent
+    {
+        public static SpecialKeyHelperAgent Instance { get; } = new SpecialKeyHelperAgent();
+
+        private System.IO.FileSystemWatcher _watcher;
+
+        public string SpecialKeyFileDirectory { get; set; }
+
+        public bool IsMonitorRunning()
+        {
+            return _watcher != null && _watcher.EnableRaisingEvents;
+        }
+
+        public bool StartMonitor()
+        {
+            try
+            {
+                _watcher?.Dispose();
+                _watcher = new System.IO.FileSystemWatcher(SpecialKeyFileDirectory);
+                _watcher.Created += (sender, e) => LogUtil.Logger.Info("Special key file: " + e.FullPath);
+                _watcher.EnableRaisingEvents = true;
+                return true;
+            }
+            catch (System.Exception ex)
+            {
+                LogUtil.Logger.Error("StartMonitor: " + ex.Message);
+                _watcher = null;
+                return false;
+            }
+        }
+    }
 }
