@@ -112,6 +112,15 @@ namespace ThinkKBDAddin.Entry.Agents
             return result;
         }
 
+        public byte[] GetSHA256Hash(string filePath)
+        {
+            using (var sha256 = SHA256.Create())
+            using (var stream = System.IO.File.OpenRead(filePath))
+            {
+                return sha256.ComputeHash(stream);
+            }
+        }
+
         /// <summary>
         /// True if the file itself is trusted, or else if any catalog that signs it is trusted; any
         /// exception counts as untrusted.

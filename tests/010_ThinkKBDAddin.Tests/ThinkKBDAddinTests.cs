@@ -1,0 +1,169 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using Evritra.VantageService.Utilities.Contract;
+using GarneVel.Addin;
+using Microsoft.Win32;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace ThinkKBDAddin.Tests
+{
+    /// <summary>
+    /// Drives ThinkKBDAddin through HandleRequest on the addin the host finds in ThinkKBDAddin.dll. The base utility
+    /// driver can't pass the signature check here, so what it reports stays off.
+    /// </summary>
+    [Collection("registry")]
+    public class ThinkKBDAddinTests
+    {
+        private const string UdkNode = @"SOFTWARE\Evritra\Evritra Settings KBDMgr\UserDefinedKey";
+
+        private static readonly IAddin Addin =
+            GarneVel.AddinHost.AddinHost.LoadAddin("ThinkKBDAddin", typeof(Entry.AddinEntry).Assembly.Location);
+
+        private static JToken Send(string contract, string command, string payload = "")
+        {
+            var response = Addin.HandleRequest(new Request { Contract = contract, Command = command, Payload = payload }, null);
+            Assert.Equal(0, response.ErrorCode);
+            return response.Payload.Length == 0 ? null : JToken.Parse(response.Payload);
+        }
+
+        [Fact]
+        public void CapabilityListsEveryKeyOffWithoutATrustedDriver()
+        {
+            var items = Send("KBDManagerHandler", "GetKBDCapability")["List"]["Items"].ToDictionary(i => (string)i["key"], i => (string)i["value"]);
+
+            Assert.Equal("2", items["KeyboardVersion"]);
+            Assert.Equal("False", items["FnLock"]);
+            Assert.Equal("False", items["UserDefinedKey"]);
+            Assert.Equal(16, items.Count);
+        }
+
+        [Fact]
+        public void F4MuteStatusReadsTheMuteMethodButTheKeyboardIsNotSupported()
+        {
+            const string node = "SOFTWARE\\\\Evritra\\\\MicMute";
+            using (var key = Registry.CurrentUser.CreateSubKey(node))
+                key.SetValue("MuteMethod", 1);
+            try
+            {
+                var status = Send("KBDManagerHandler", "GetF4MuteKeyStatus");
+                Assert.Equal(1, (int)status["MicMuteValue"]);
+                Assert.True((bool)status["Result"]);
+
+                var capability = Send("KBDManagerHandler", "GetF4MuteKeyCapability");
+                Assert.False((bool)capability["Result"]);
+                Assert.Equal(1, (int)capability["ErrorCode"]);
+            }
+            finally
+            {
+                Registry.CurrentUser.DeleteSubKeyTree(@"SOFTWARE\Evritra\MicMute", false);
+            }
+        }
+
+        [Fact]
+        public void VoipHotkeysNeedTheDriver()
+        {
+            var settings = Send("KBDManagerHandler", "GetHotkeyVOIPSettings");
+
+            Assert.False((bool)settings["Capability"]);
+            Assert.Equal(-1, (int)settings["KeyboardVersion"]);
+            Assert.Empty(settings["Items"]);
+        }
+
+        [Fact]
+        public void SpecialKeyMonitorStartsAndItsHelperIsEndedByProcessId()
+        {
+            var started = Send("KBDManagerHandler", "StartSpecialKeyMonitor", new JObject { ["Path"] = Path.GetTempPath() }.ToString());
+            Assert.Equal("0", (string)started["ErrorCode"]);
+
+            using (var helper = Process.Start(new ProcessStartInfo("sleep", "60") { UseShellExecute = false }))
+            {
+                var end = new JObject { ["ProcessID"] = helper.Id.ToString() }.ToString();
+                Assert.Equal("0", (string)Send("KBDManagerHandler", "EndSpecialKeyMonitor", end)["ErrorCode"]);
+                Assert.True(helper.WaitForExit(5000));
+                Assert.Equal("1", (string)Send("KBDManagerHandler", "EndSpecialKeyMonitor", end)["ErrorCode"]);
+            }
+        }
+
+        [Fact]
+        public void DeletingTheLastApplicationOfAKeyDeletesTheKey()
+        {
+            foreach (var id in new[] { "{a}", "{b}" })
+                using (var key = Registry.CurrentUser.CreateSubKey(UdkNode + @"\1\LaunchAppFile\" + id))
+                    key.SetValue("DisplayName", id);
+
+            Func<string, string> delete = id => new JObject
+            {
+                ["UDKTypeList"] = new JArray(new JObject { ["Items"] = new JArray(new JObject
+                {
+                    ["UDKSettingsList"] = new JArray(new JObject { ["Items"] = new JArray(new JObject { ["key"] = "UserDefinedKeyType", ["value"] = "1" }) }),
+                    ["UDKFileList"] = new JArray(new JObject { ["Items"] = new JArray(new JObject { ["key"] = id }) }),
+                }) }),
+            }.ToString();
+
+            Assert.Equal("0", (string)Send("KBDManagerHandler", "DeleteUserDefinedKeyApplication", delete("{a}"))["ErrorCode"]);
+            using (var key = Registry.CurrentUser.OpenSubKey(UdkNode + @"\1\LaunchAppFile"))
+                Assert.Equal(new[] { "{b}" }, key.GetSubKeyNames());
+
+            Send("KBDManagerHandler", "DeleteUserDefinedKeyApplication", delete("{b}"));
+            Assert.Null(Registry.CurrentUser.OpenSubKey(UdkNode + @"\1"));
+        }
+
+        [Fact]
+        public void QuickCleanLockIsStartedOnlyForATrustedProgramAndReportsItsTime()
+        {
+            Registry.CurrentUser.DeleteSubKeyTree(@"SOFTWARE\Evritra\QuickClean", false);
+            Assert.Equal("False", (string)Send("QuickCleanHandler", "GetIsSupport")["Value"]);
+
+            var set = Send("QuickCleanHandler", "SetLockTime", new JObject { ["Key"] = "SetLockTime", ["Value"] = "20" }.ToString());
+            Assert.Equal("20", (string)set["Value"]);
+            Assert.Equal("False", (string)Send("QuickCleanHandler", "GetLockState")["Value"]);
+
+            // The unsigned stand-in is refused above; started as the addin starts a trusted one, it holds the lock.
+            var program = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "GarneVel.CleanYourDevice.exe");
+            using (var locker = Process.Start(new ProcessStartInfo("mono", "\"" + program + "\" 20") { UseShellExecute = false, RedirectStandardOutput = true }))
+            {
+                locker.StandardOutput.ReadLine();
+                try
+                {
+                    Assert.Equal("True", (string)Send("QuickCleanHandler", "GetLockState")["Value"]);
+                    Assert.InRange(int.Parse((string)Send("QuickCleanHandler", "GetTimeRemaining")["Value"]), 15, 20);
+                }
+                finally
+                {
+                    if (!locker.HasExited)
+                        locker.Kill();
+                    Registry.CurrentUser.DeleteSubKeyTree(@"SOFTWARE\Evritra\QuickClean", false);
+                }
+            }
+        }
+
+        [Fact]
+        public void QuickCleanPolicyOfOneForbidsIt()
+        {
+            const string node = @"SOFTWARE\Policies\Evritra\Commercial Vantage";
+            try
+            {
+                using (var key = Registry.LocalMachine.CreateSubKey(node))
+                    key.SetValue("page.cleanYourDevice", "1");
+                Assert.False(CommonFunc.RegistryPolicyHelper.IsQuickCleanAllowedByPolicy());
+                using (var key = Registry.LocalMachine.CreateSubKey(node))
+                    key.SetValue("page.cleanYourDevice", 0);
+                Assert.True(CommonFunc.RegistryPolicyHelper.IsQuickCleanAllowedByPolicy());
+            }
+            finally
+            {
+                Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Policies\Evritra", false);
+            }
+        }
+
+        [Fact]
+        public void UnknownCommandIsNotSupported()
+        {
+            var response = Addin.HandleRequest(new Request { Contract = "QuickCleanHandler", Command = "Nope" }, null);
+            Assert.Equal(404, response.ErrorCode);
+        }
+    }
+}
