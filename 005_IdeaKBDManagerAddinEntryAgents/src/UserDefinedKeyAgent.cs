@@ -233,6 +233,7 @@ namespace IdeaKBDManagerAddin.Entry.Agents
                 if (candidateProcess != null)
                 {
                     candidateProcess.Kill();
+                    ret = true;
                 }
             }
             catch (Exception)

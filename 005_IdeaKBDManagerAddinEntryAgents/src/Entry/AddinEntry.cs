@@ -1,0 +1,19 @@
+using System;
+using System.ComponentModel.Composition;
+using GarneVel.Addin;
+using Evritra.VantageService.Utilities.Addin;
+using Evritra.VantageService.Utilities.Contract;
+
+namespace IdeaKBDManagerAddin.Entry
+{
+    [Export(typeof(IAddin))]
+    public class AddinEntry : AddinBase
+    {
+        public override string Name { get { return "IdeaKBDManagerAddin"; } }
+
+        public override Response HandleRequest(Request req, Action<Response> progressCallback)
+        {
+            return RequestDispatcher.HandleRequest(req, progressCallback);
+        }
+    }
+}
