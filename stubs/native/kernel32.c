@@ -260,3 +260,23 @@ int RemoveDllDirectory(void *cookie)
     dll_dirs[i] = NULL;
     return 1;
 }
+
+/* Long form of a path (UTF-16): paths here have no short 8.3 names, so an existing path is its own long form. */
+unsigned int GetLongPathNameW(const unsigned short *path, unsigned short *buffer, unsigned int size)
+{
+    char *text = narrow(path), *s = unix_path(text);
+    int found = access(s, F_OK) == 0;
+    free(text);
+    free(s);
+    if (!found) {
+        set_error(2); /* ERROR_FILE_NOT_FOUND */
+        return 0;
+    }
+    size_t n = 0;
+    while (path[n])
+        n++;
+    if (size <= n)
+        return (unsigned int)n + 1;
+    memcpy(buffer, path, (n + 1) * sizeof *path);
+    return (unsigned int)n;
+}
