@@ -11,5 +11,8 @@ namespace Evritra.VantageService.Utilities.Contract
         ProtocolError = 3,
         Success = 4,
         ResultString = 5,
+        RawData = 6,
+        MetricResponse = 7,
+        CompletedWithError = 8,
     }
 }
