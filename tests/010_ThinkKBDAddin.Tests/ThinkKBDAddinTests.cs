@@ -160,6 +160,68 @@ namespace ThinkKBDAddin.Tests
         }
 
         [Fact]
+        public void AudioCuesFollowTheDriverVersionAndKeepTheirSettings()
+        {
+            Assert.Empty(Send("AudioCueSettings", "GetCapability"));
+            var driver = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "tphkload", "bin")).FullName;
+            File.WriteAllText(Path.Combine(driver, "TPHKLOAD.dll"), "unsigned");
+            File.WriteAllText(Path.Combine(driver, "..", "fn.inf"), "[Version]\nDriverVer = 05/01/2024, 10.16.2.0\n");
+            using (var key = Registry.LocalMachine.CreateSubKey(@"SYSTEM\CurrentControlSet\Services\TPHKLOAD\Settings"))
+                key.SetValue(null, Path.Combine(driver, "TPHKLOAD.dll"));
+            try
+            {
+                // The version comes from the driver's INF; cues 0-2 would need the (untrusted) driver itself.
+                Assert.Equal(new[] { 3, 4, 5, 6, 7, 8, 9 }, Send("AudioCueSettings", "GetCapability").Select(c => (int)c));
+            }
+            finally
+            {
+                Registry.LocalMachine.DeleteSubKeyTree(@"SYSTEM\CurrentControlSet\Services\TPHKLOAD", false);
+            }
+
+            var set = new JArray(new JObject { ["sub_id"] = -1, ["enable"] = 1 }, new JObject { ["sub_id"] = 3, ["enable"] = 1, ["type"] = 1 });
+            Assert.True((bool)Send("AudioCueSettings", "SetStatus", set.ToString()));
+            var status = Send("AudioCueSettings", "GetStatus");
+            Assert.Equal(11, status.Count());
+            Assert.Equal(1, (int)status[0]["enable"]);
+            Assert.Equal(1, (int)status[4]["enable"]);
+            Assert.Equal(1, (int)status[4]["type"]);
+            Assert.Equal(0, (int)status[5]["enable"]);
+            Registry.CurrentUser.DeleteSubKeyTree(@"Software\Evritra\HotkeyAudioCue", false);
+        }
+
+        [Fact]
+        public void AudioCueSoundAndSpeechArePlayed()
+        {
+            // Without a sound card, ALSA's null device takes the sound.
+            if (!Directory.Exists("/dev/snd"))
+            {
+                var config = Path.Combine(Path.GetTempPath(), "alsa-null.conf");
+                File.WriteAllText(config, "pcm.!default { type null }\n");
+                Environment.SetEnvironmentVariable("ALSA_CONFIG_PATH", config);
+            }
+            const string tokens = @"SOFTWARE\Microsoft\Speech_OneCore\Voices\Tokens";
+            using (var token = Registry.LocalMachine.CreateSubKey(tokens + @"\TTS_enUS_Test"))
+            using (var attributes = token.CreateSubKey("Attributes"))
+            {
+                token.SetValue(null, "Test voice - English (United States)");
+                attributes.SetValue("Language", "409");
+            }
+            try
+            {
+                Assert.True((bool)Send("AudioCueSettings", "PlayAudioCues", "[{\"sub_id\":3,\"enable\":1,\"type\":0}]"));
+                Assert.False((bool)Send("AudioCueSettings", "PlayAudioCues", "[{\"sub_id\":12,\"enable\":1,\"type\":0}]"));
+                Assert.True((bool)Send("AudioCueSettings", "PlayAudioCues", "[{\"sub_id\":1,\"enable\":1,\"type\":1}]"));
+                using (var cue = Registry.CurrentUser.OpenSubKey(@"Software\Evritra\HotkeyAudioCue"))
+                    Assert.Equal("TTS_enUS_Test", (string)cue.GetValue("TTSToken"), ignoreCase: true);
+            }
+            finally
+            {
+                Registry.LocalMachine.DeleteSubKeyTree(tokens + @"\TTS_enUS_Test", false);
+                Registry.CurrentUser.DeleteSubKeyTree(@"Software\Evritra\HotkeyAudioCue", false);
+            }
+        }
+
+        [Fact]
         public void UnknownCommandIsNotSupported()
         {
             var response = Addin.HandleRequest(new Request { Contract = "QuickCleanHandler", Command = "Nope" }, null);

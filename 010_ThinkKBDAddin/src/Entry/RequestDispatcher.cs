@@ -30,6 +30,13 @@ namespace ThinkKBDAddin.Entry
                     [nameof(EndSpecialKeyMonitor)] = EndSpecialKeyMonitor.Handle,
                     [nameof(DeleteUserDefinedKeyApplication)] = DeleteUserDefinedKeyApplication.Handle,
                 },
+                [KBDManagerContractConstants.Get.AudioCueContractName] = new Dictionary<string, CommandHandler>
+                {
+                    [nameof(AudioCueSettings.GetCapability)] = AudioCueSettings.GetCapability,
+                    [nameof(AudioCueSettings.GetStatus)] = AudioCueSettings.GetStatus,
+                    [nameof(AudioCueSettings.SetStatus)] = AudioCueSettings.SetStatus,
+                    [nameof(AudioCueSettings.PlayAudioCues)] = AudioCueSettings.PlayAudioCues,
+                },
                 [QuickCleanConstants.Get.ContractName] = new Dictionary<string, CommandHandler>
                 {
                     [QuickCleanConstants.Get.CommandName_GetIsSupport] = GetIsSupport.Handle,

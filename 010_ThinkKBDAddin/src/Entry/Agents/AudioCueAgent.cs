@@ -6,14 +6,12 @@ using System.IO;
 using System.Linq;
 using System.Media;
 using System.Windows;
-using ThinkKBDAddin.PayloadTypes.AudioCue;
 using System.Reflection;
 using Evritra.VantageService.Utilities.LogUtil;
 using GarneVel.CleanYourDevice.Utilities;
 using Evritra.VantageService.Utilities.SerializeUtil;
 using Windows.Media.SpeechSynthesis;
 using Windows.Storage.Streams;
-using System.Runtime.InteropServices.WindowsRuntime;
 
 namespace ThinkKBDAddin.Entry.Agents
 {
