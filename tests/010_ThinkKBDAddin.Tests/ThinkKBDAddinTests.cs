@@ -155,7 +155,7 @@ namespace ThinkKBDAddin.Tests
             }
             finally
             {
-                Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Policies\Evritra", false);
+                Registry.LocalMachine.DeleteSubKeyTree(node, false);
             }
         }
 
