@@ -3,6 +3,7 @@ using Microsoft.Win32;
 using System;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using TrustStatus = Evritra.CertificateValidation.TrustStatus;
 
 
 namespace ThinkKBDAddin.Entry.Agents
@@ -111,6 +112,15 @@ namespace ThinkKBDAddin.Entry.Agents
             return result;
         }
 
+        public byte[] GetSHA256Hash(string filePath)
+        {
+            using (var sha256 = SHA256.Create())
+            using (var stream = System.IO.File.OpenRead(filePath))
+            {
+                return sha256.ComputeHash(stream);
+            }
+        }
+
         /// <summary>
         /// True if the file itself is trusted, or else if any catalog that signs it is trusted; any
         /// exception counts as untrusted.
@@ -123,7 +133,7 @@ namespace ThinkKBDAddin.Entry.Agents
                 string[] catalogSignatures;
                 // Catalog signatures are looked up even when the direct check already succeeded.
                 FileValidator.IsCatalogSigned(filePath, out catalogSignatures);
-                if (trustStatus == TrustStatus.SUCCESS)
+                if (trustStatus == TrustStatus.Trusted)
                 {
                     return true;
                 }
@@ -134,7 +144,7 @@ namespace ThinkKBDAddin.Entry.Agents
                     foreach (var catalogFile in catalogSignatures)
                     {
                         TrustStatus trustStatusFromCat = FileValidator.GetTrustStatus(catalogFile);
-                        if (trustStatusFromCat == TrustStatus.SUCCESS)
+                        if (trustStatusFromCat == TrustStatus.Trusted)
                         {
                             return true;
                         }
