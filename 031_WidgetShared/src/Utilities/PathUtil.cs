@@ -1,4 +1,5 @@
 using Evritra.VantageService.Utilities;
+using System.IO;
 using System.Reflection;
 
 namespace WidgetShared.Utilities
@@ -19,14 +20,13 @@ namespace WidgetShared.Utilities
 			{
 				return null;
 			}
-			// Throws if the location has no backslash, because LastIndexOf then returns -1.
-			string strDirectoryPath = strExePath.Substring(0, strExePath.LastIndexOf('\\'));
+			string strDirectoryPath = strExePath.Substring(0, strExePath.LastIndexOf(Path.DirectorySeparatorChar));
 
-			if (!strDirectoryPath.Contains("\\ObnoRo") && !strDirectoryPath.Contains("\\ObnoRo"))
+			if (!strDirectoryPath.Contains(Path.DirectorySeparatorChar + HostName))
 			{
 				// The folder returned here ends with a backslash, while the folder in
 				// GetWidgetHostExePath does not.
-				strDirectoryPath = strDirectoryPath + "\\" + HostName + "\\";
+				strDirectoryPath = strDirectoryPath + Path.DirectorySeparatorChar + HostName + Path.DirectorySeparatorChar;
 			}
 			
 			LogUtil.Logger.Info("Widget host folder: " + strDirectoryPath);
@@ -41,14 +41,14 @@ namespace WidgetShared.Utilities
 				return null;
 			}
 
-			string strDirectoryPath = strExePath.Substring(0, strExePath.LastIndexOf('\\'));
+			string strDirectoryPath = strExePath.Substring(0, strExePath.LastIndexOf(Path.DirectorySeparatorChar));
 	
-			if (!strDirectoryPath.Contains("\\ObnoRo") && !strDirectoryPath.Contains("\\ObnoRo"))
+			if (!strDirectoryPath.Contains(Path.DirectorySeparatorChar + HostName))
 			{
-				strDirectoryPath = strDirectoryPath + "\\" + HostName;
+				strDirectoryPath = strDirectoryPath + Path.DirectorySeparatorChar + HostName;
 			}
 			
-			string retPath = strDirectoryPath + "\\" + HostExeName;
+			string retPath = strDirectoryPath + Path.DirectorySeparatorChar + HostExeName;
 			LogUtil.Logger.Info("Widget host path: " + retPath);
 			return retPath;
 		}

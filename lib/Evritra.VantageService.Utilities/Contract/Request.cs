@@ -18,6 +18,12 @@ namespace Evritra.VantageService.Utilities.Contract
         [JsonProperty("command")]
         public string Command { get; set; }
 
+        /// <summary>
+        /// The calling client's name (for example "baiyingwidget"), for handlers that serve each client apart.
+        /// </summary>
+        [JsonProperty("clientId")]
+        public string ClientId { get; set; }
+
         [JsonProperty("payload")]
         public string Payload { get; set; }
 

@@ -1,5 +1,7 @@
 using Evritra.VantageService.Utilities.Contract;
 using Evritra.VantageService.Utilities.EventHub.EventArgs;
+using Evritra.VantageService.Utilities.EventHub.Subscription;
+using Evritra.VantageService.Utilities.EventHub.Subscription.SubArgs;
 using GarneVel;
 
 namespace Evritra.VantageService.Utilities.EventHub
@@ -20,5 +22,37 @@ namespace Evritra.VantageService.Utilities.EventHub
             var request = new Request { Contract = "GarneVel.EventHub", Command = "FireEvent", Payload = customEvent.ToJson() };
             return Response.FromJson(new RpcClient(ServiceEndpoint).MakeRequest(request.ToJson())).ErrorCode;
         }
-    }
+    
+        /// <summary>
+        /// Subscribes the calling addin to a custom event by its name; returns the hub's error code (0 when taken).
+        /// </summary>
+        public static int RegisterCustomEvent(EventSubscription subscription)
+        {
+            return Send("RegisterEvent", subscription);
+        }
+
+        public static int UnRegisterCustomEvent(EventSubscription subscription)
+        {
+            return Send("UnRegisterEvent", subscription);
+        }
+
+        /// <summary>
+        /// Subscribes to the event the arguments name, delivered at once, with the arguments as the subscription's own.
+        /// </summary>
+        public static int RegisterEvent(CustomEventSubArgs subArgs)
+        {
+            return Send("RegisterEvent", new EventSubscription { Name = subArgs.EventName, NoDelay = true, SubscriptionArgsJson = subArgs.ToJson() });
+        }
+
+        public static int UnRegisterEvent(CustomEventSubArgs subArgs)
+        {
+            return Send("UnRegisterEvent", new EventSubscription { Name = subArgs.EventName, NoDelay = true, SubscriptionArgsJson = subArgs.ToJson() });
+        }
+
+        private static int Send(string command, EventSubscription subscription)
+        {
+            var request = new Request { Contract = "GarneVel.EventHub", Command = command, Payload = subscription.ToJson() };
+            return Response.FromJson(new RpcClient(ServiceEndpoint).MakeRequest(request.ToJson())).ErrorCode;
+        }
+}
 }
