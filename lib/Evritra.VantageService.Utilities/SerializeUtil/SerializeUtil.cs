@@ -15,6 +15,11 @@ namespace Evritra.VantageService.Utilities.SerializeUtil
             return value.ToJson();
         }
 
+        public static string ToJson<T>(T value)
+        {
+            return value.ToJson();
+        }
+
         public static string ToIntentedJson(object value)
         {
             return value.ToIntentedJson();

@@ -35,7 +35,7 @@ namespace AlraNix.Entry.Dispatcher
 
         public static void OnProcMonEvent(ProcessMonitorEventArgs eventArgs)
         {
-            if (eventArgs.ProcessFullPath.Contains("ElbeVo.exe") && eventArgs.Trigger == ProcMonitorTrigger.ProcessExit)
+            if (eventArgs.ProcessFullPath.Contains("ElbeVo.exe") && eventArgs.Trigger == ProcMonitorTrigger.Exit)
             {
                 try
                 {
@@ -149,7 +149,7 @@ namespace AlraNix.Entry.Dispatcher
                     string appPath = PathUtil.GetWidgetHostExePath();
 
                     MessagingNotification notification = SerializeUtil.Serialization<MessagingNotification>.FromJson(payload);
-                    if (notification?.NotificationArguments.StartsWith(@"PARAM?", StringComparison.InvariantCultureIgnoreCase) == true) // extract "PARAM?" prefix
+                    if (notification?.NotificationArguments?.StartsWith(@"PARAM?", StringComparison.InvariantCultureIgnoreCase) == true) // extract "PARAM?" prefix
                     {
                         notification.NotificationArguments = notification.NotificationArguments.Remove(0, @"PARAM?".Length);
                     }

@@ -1,4 +1,4 @@
-namespace WidgetShared.Model
+namespace WidgetShared
 {
     /// <summary>
     /// Error codes of the widget addin's replies.
