@@ -22,32 +22,39 @@ namespace AlraNix.Tests
     {
         private static readonly IAddin Addin = GarneVel.AddinHost.AddinHost.LoadAddin("AlraNix", typeof(Entry.AddinEntry).Assembly.Location);
 
-        private static readonly BlockingCollection<Request> HostRequests = new BlockingCollection<Request>();
-
-        static AlraNixTests()
+        /// <summary>
+        /// Serves the widget host endpoint while the action runs (the host is ObnoRo's, so held only that long);
+        /// returns the one request that reached it.
+        /// </summary>
+        private static Request HostRequestDuring(System.Action action)
         {
-            new RpcServer(AddinConstant.EvritraWidgetHostRpcEndPoint).Start((string request, out string response, uint pid) =>
+            var requests = new BlockingCollection<Request>();
+            var server = new RpcServer(AddinConstant.EvritraWidgetHostRpcEndPoint);
+            server.Start((string request, out string response, uint pid) =>
             {
-                HostRequests.Add(Request.FromJson(request));
+                requests.Add(Request.FromJson(request));
                 response = new Response { Type = ResponseType.Final }.ToJson();
                 return true;
             });
+            try
+            {
+                action();
+                Assert.True(requests.TryTake(out var received, 10000));
+                return received;
+            }
+            finally
+            {
+                server.Stop();
+            }
         }
 
         private static Response Send(string command, string payload = null) =>
             Addin.HandleRequest(new Request { Contract = "BaiyingWidget", Command = command, Payload = payload, CancelEventHandle = new ManualResetEvent(false) }, null);
 
-        private static Request NextHostRequest()
-        {
-            Assert.True(HostRequests.TryTake(out var request, 10000));
-            return request;
-        }
-
         [Fact]
         public void DisableAsksTheHostToQuit()
         {
-            Assert.Equal(0, Send("Disable").ErrorCode);
-            var request = NextHostRequest();
+            var request = HostRequestDuring(() => Assert.Equal(0, Send("Disable").ErrorCode));
             Assert.Equal("EvritraWidgetHostController", request.Contract);
             Assert.Equal("Quit", request.Command);
         }
@@ -55,8 +62,7 @@ namespace AlraNix.Tests
         [Fact]
         public void CustomEventsReachTheHostUnderContractObnoRo()
         {
-            Addin.OnCustomEvents(new Event { Name = "Baiying.ThemeUpdated", EventArgs = "{\"dark\":true}" });
-            var request = NextHostRequest();
+            var request = HostRequestDuring(() => Addin.OnCustomEvents(new Event { Name = "Baiying.ThemeUpdated", EventArgs = "{\"dark\":true}" }));
             Assert.Equal("ObnoRo", request.Contract);
             Assert.Equal("Baiying.ThemeUpdated", request.Command);
             Assert.Equal("{\"dark\":true}", request.Payload);
@@ -103,6 +109,7 @@ namespace AlraNix.Tests
 
             var ui = Path.Combine(PathUtil.GetWidgetHostDir(), "UI");
             Directory.CreateDirectory(ui);
+            File.Delete(Path.Combine(ui, "wui-testwidget.zip"));
             using (var zip = ZipFile.Open(Path.Combine(ui, "wui-testwidget.zip"), ZipArchiveMode.Create))
             {
                 zip.CreateEntry("wui-testwidget/index.html");
