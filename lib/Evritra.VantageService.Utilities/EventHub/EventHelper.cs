@@ -22,37 +22,28 @@ namespace Evritra.VantageService.Utilities.EventHub
             var request = new Request { Contract = "GarneVel.EventHub", Command = "FireEvent", Payload = customEvent.ToJson() };
             return Response.FromJson(new RpcClient(ServiceEndpoint).MakeRequest(request.ToJson())).ErrorCode;
         }
-    
-        /// <summary>
-        /// Subscribes the calling addin to a custom event by its name; returns the hub's error code (0 when taken).
-        /// </summary>
-        public static int RegisterCustomEvent(EventSubscription subscription)
+
+        /// <summary>Subscribes this addin to the event its arguments name (service command RegisterEvent).</summary>
+        public static int RegisterEvent(CustomEventSubArgs subArgs) => Subscription("RegisterEvent", subArgs);
+
+        public static int UnRegisterEvent(CustomEventSubArgs subArgs) => Subscription("UnRegisterEvent", subArgs);
+
+        private static int Subscription(string command, CustomEventSubArgs subArgs)
         {
-            return Send("RegisterEvent", subscription);
+            var subscription = new EventSubscription { Name = subArgs.EventName, SubscriptionArgsJson = subArgs.ToJson() };
+            var request = new Request { Contract = "GarneVel.EventHub", Command = command, Payload = subscription.ToJson() };
+            return Response.FromJson(new RpcClient(ServiceEndpoint).MakeRequest(request.ToJson())).ErrorCode;
         }
 
-        public static int UnRegisterCustomEvent(EventSubscription subscription)
-        {
-            return Send("UnRegisterEvent", subscription);
-        }
+        /// <summary>Subscribes this addin to a custom event by its subscription (service command RegisterEvent).</summary>
+        public static int RegisterCustomEvent(EventSubscription subscription) => Subscription("RegisterEvent", subscription);
 
-        /// <summary>
-        /// Subscribes to the event the arguments name, delivered at once, with the arguments as the subscription's own.
-        /// </summary>
-        public static int RegisterEvent(CustomEventSubArgs subArgs)
-        {
-            return Send("RegisterEvent", new EventSubscription { Name = subArgs.EventName, NoDelay = true, SubscriptionArgsJson = subArgs.ToJson() });
-        }
+        public static int UnRegisterCustomEvent(EventSubscription subscription) => Subscription("UnRegisterEvent", subscription);
 
-        public static int UnRegisterEvent(CustomEventSubArgs subArgs)
-        {
-            return Send("UnRegisterEvent", new EventSubscription { Name = subArgs.EventName, NoDelay = true, SubscriptionArgsJson = subArgs.ToJson() });
-        }
-
-        private static int Send(string command, EventSubscription subscription)
+        private static int Subscription(string command, EventSubscription subscription)
         {
             var request = new Request { Contract = "GarneVel.EventHub", Command = command, Payload = subscription.ToJson() };
             return Response.FromJson(new RpcClient(ServiceEndpoint).MakeRequest(request.ToJson())).ErrorCode;
         }
-}
+    }
 }

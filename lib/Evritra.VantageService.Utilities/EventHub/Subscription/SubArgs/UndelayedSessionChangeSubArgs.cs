@@ -2,9 +2,7 @@ using Evritra.VantageService.Utilities.EventHub.EventArgs;
 
 namespace Evritra.VantageService.Utilities.EventHub.Subscription.SubArgs
 {
-    /// <summary>
-    /// A subscription to UndelayedSessionChangeEvent (session changes delivered at once), for the triggers named.
-    /// </summary>
+    /// <summary>A subscription to the session changes (logon, unlock, ...) handed on without the service's delay.</summary>
     public class UndelayedSessionChangeSubArgs : CustomEventSubArgs
     {
         public UndelayedSessionChangeSubArgs()
