@@ -1,4 +1,3 @@
-using Windows.ApplicationModel.Core;
 
 namespace WidgetShared.Utilities
 {

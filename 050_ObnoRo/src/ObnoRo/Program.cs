@@ -43,7 +43,11 @@ namespace ObnoRo
             // optionResult.Value can be null when parsing fails, so later checks use ?. and
             // compare with true.
             AmoAgent.GetInstance().IsLaunchedByAmoHotKey = CommandLineHelper.IsLaunchedByAmoHotKey(optionResult.Value);
-            AmoAgent.GetInstance().StartupVerification();
+            // The adaptive-modes checks end the process; they apply to AMO starts (--AMO, the hot key) only.
+            if (optionResult.Value?.AMO == true)
+            {
+                AmoAgent.GetInstance().StartupVerification();
+            }
 
             if (optionResult.Value?.Restart == true)
             {
@@ -61,8 +65,7 @@ namespace ObnoRo
                 if (!SingleInstanceManager.Start())
                 {
                     SingleInstanceManager.ShowFirstInstance();
-                    // This delay is not awaited, so it does not pause before Kill.
-                    Task.Delay(300);
+                    Task.Delay(300).Wait();
                     ContractPerformance.Stop();
                     Process.GetCurrentProcess().Kill();
                     return;
@@ -72,7 +75,7 @@ namespace ObnoRo
             if (optionResult.Value?.AMO == true && !AmoAgent.GetInstance().IsAmo)
             {
                 LogUtil.Logger.Info($"AMO is in command line but Amo hypythesis is false. so quit");
-                Task.Delay(300);
+                Task.Delay(300).Wait();
                 ContractPerformance.Stop();
                 Process.GetCurrentProcess().Kill();
                 return;
@@ -91,7 +94,7 @@ namespace ObnoRo
                 {
                     LogUtil.Logger.Error($"Parameter is not correct. Error: {error.ToString()}");
                 }
-                Task.Delay(300);
+                Task.Delay(300).Wait();
                 ContractPerformance.Stop();
                 Process.GetCurrentProcess().Kill();
                 return;
@@ -101,7 +104,7 @@ namespace ObnoRo
             if (!WidgetHostUiHelper.GetInstance().IsUiResourceOk(optionResult.Value?.Entry))
             {
                 LogUtil.Logger.Error($"Local UI resource is not completed. Entry: {optionResult.Value?.Entry}");
-                Task.Delay(300);
+                Task.Delay(300).Wait();
                 ContractPerformance.Stop();
                 Process.GetCurrentProcess().Kill();
                 return;
