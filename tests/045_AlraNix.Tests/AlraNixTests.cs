@@ -52,10 +52,13 @@ namespace AlraNix.Tests
             Addin.HandleRequest(new Request { Contract = "BaiyingWidget", Command = command, Payload = payload, CancelEventHandle = new ManualResetEvent(false) }, null);
 
         [Fact]
-        public void DisableAsksTheHostToQuit()
+        public void DisableAndTheShellsExitAskTheHostToQuit()
         {
             var request = HostRequestDuring(() => Assert.Equal(0, Send("Disable").ErrorCode));
             Assert.Equal("EvritraWidgetHostController", request.Contract);
+            Assert.Equal("Quit", request.Command);
+
+            request = HostRequestDuring(() => Addin.OnProcMonEvent(new ProcessMonitorEventArgs { ProcessFullPath = @"C:\Program Files\ElbeVo\ElbeVo.exe", Trigger = ProcMonitorTrigger.Exit }));
             Assert.Equal("Quit", request.Command);
         }
 
