@@ -93,10 +93,9 @@ namespace Evritra.Messaging.Desktop.Agent
             {
                 // viewName must be a full type name inside the UI assembly, for example
                 // Constants.MessageDisplayView.WindowType.
-                var window = new Window(Assembly.Load(Constants.MessageDisplayView.AssemblyName).GetType(viewName));
-
                 try
                 {
+                    var window = new Window(Assembly.Load(Constants.MessageDisplayView.AssemblyName).GetType(viewName));
                     window.ShowDialog();                    
                 }
                 catch (Exception ex)

@@ -84,7 +84,7 @@ namespace Evritra.Messaging.Desktop.Agent.Services
                 // a late result for the same id finds nothing to update.
                 _queue.TryDequeue(out msg);
 
-                result = msg.Result;
+                result = msg?.Result;
                 _semaphoreSlim.Release();
             }
 
@@ -119,7 +119,7 @@ namespace Evritra.Messaging.Desktop.Agent.Services
             {
                 _slRecsQueue.TryDequeue(out msg);
 
-                result = msg.Result;
+                result = msg?.Result;
                 _semaphoreSlimSlRecs.Release();
             }
 
@@ -152,15 +152,15 @@ namespace Evritra.Messaging.Desktop.Agent.Services
         {
             if (SLRecs.SLRecsSettingsAgent.GetInstance().IsSLRecsMessage(id))
             {
-                if (_queue.FirstOrDefault()?.SLRecsMessage != null)
+                if (_slRecsQueue.FirstOrDefault()?.SLRecsMessage != null)
                 {
-                    var message = _queue.FirstOrDefault(x => x.SLRecsMessage.Id == id);
+                    var message = _slRecsQueue.FirstOrDefault(x => x.SLRecsMessage.Id == id);
 
                     if (message != null)
                     {
                         message.Result = result;
 
-                        if(message.WaitHandle.CurrentCount > 0)
+                        if(message.WaitHandle.CurrentCount == 0)
                         {
                             Logger.Log(Logger.LogSeverity.Info, "Trying to release semaphore");
                             message.WaitHandle?.Release();
