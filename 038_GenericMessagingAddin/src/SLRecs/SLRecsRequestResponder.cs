@@ -1,9 +1,7 @@
 using GenericMessagingAddin.PayloadTypes.Messaging;
 using GenericMessagingAddin.PayloadTypes.Messaging.QueueMessageCommand;
 using GenericMessagingAddin.Services;
-using GenericMessagingAddin.Services.Daily;
 using GenericMessagingAddin.Shared;
-using GenericMessagingAddin.Shared.Settings;
 using GenericMessagingAddin.Utilities;
 using Evritra.VantageService.Utilities;
 using Newtonsoft.Json.Linq;

@@ -1,5 +1,6 @@
 using GenericMessagingAddin.Model;
 using GenericMessagingAddin.PayloadTypes.Messaging;
+using ForwardMessageInvocationCommand = GenericMessagingAddin.PayloadTypes.Messaging.ForwardMessageInvocationCommand;
 using GenericMessagingAddin.Services.Cloud;
 using GenericMessagingAddin.Services.Repositories.Messages;
 using GenericMessagingAddin.Shared.CoreTypes.Contracts.Messaging;

@@ -6,6 +6,7 @@ using GenericMessagingAddin.Shared;
 using GenericMessagingAddin.Shared.Telemetry;
 using GenericMessagingAddin.Shared.Utilities.Patterns.Ioc;
 using GenericMessagingAddin.SLRecs;
+using SLRecs;
 using Evritra.VantageService.Utilities;
 using System;
 using System.Collections.Concurrent;

@@ -88,7 +88,7 @@ namespace Windows.Data.Json
         /// <summary>JSON text as a token, strings kept as written (no dates read out of them).</summary>
         internal static JToken ParseToken(string text)
         {
-            using (var reader = new JsonTextReader(new System.IO.StringReader(text)) { DateParseHandling = DateParseHandling.None })
+            using (var reader = new JsonTextReader(new global::System.IO.StringReader(text)) { DateParseHandling = DateParseHandling.None })
             {
                 var token = JToken.ReadFrom(reader);
                 if (reader.Read())

@@ -26,7 +26,7 @@ namespace Windows.UI.Notifications
             get
             {
                 var path = Environment.GetEnvironmentVariable("TOAST_FOLDER");
-                return string.IsNullOrEmpty(path) ? System.IO.Path.Combine(System.IO.Path.GetTempPath(), "Evritra", "toasts") : path;
+                return string.IsNullOrEmpty(path) ? global::System.IO.Path.Combine(global::System.IO.Path.GetTempPath(), "Evritra", "toasts") : path;
             }
         }
 
@@ -34,7 +34,7 @@ namespace Windows.UI.Notifications
         {
             var id = $"{DateTime.UtcNow:yyyyMMddHHmmssfff}-{Interlocked.Increment(ref _count)}-{Name(appId)}-{Name(toast.Tag ?? "toast")}";
             Directory.CreateDirectory(Path);
-            File.WriteAllText(System.IO.Path.Combine(Path, id + ".xml"), toast.Content.GetXml());
+            File.WriteAllText(global::System.IO.Path.Combine(Path, id + ".xml"), toast.Content.GetXml());
             lock (Sync)
             {
                 toast.Id = id;
@@ -50,7 +50,7 @@ namespace Windows.UI.Notifications
                 if (toast.Id == null || !Shown.Remove(toast.Id))
                     return;
             }
-            File.Delete(System.IO.Path.Combine(Path, toast.Id + ".xml"));
+            File.Delete(global::System.IO.Path.Combine(Path, toast.Id + ".xml"));
             toast.RaiseDismissed(ToastDismissalReason.ApplicationHidden);
         }
 
@@ -65,7 +65,7 @@ namespace Windows.UI.Notifications
                     Shown.Remove(t.Id);
             }
             foreach (var t in removed)
-                File.Delete(System.IO.Path.Combine(Path, t.Id + ".xml"));
+                File.Delete(global::System.IO.Path.Combine(Path, t.Id + ".xml"));
             if (tag == null && group == null && Directory.Exists(Path))
                 foreach (var file in Directory.GetFiles(Path, "*.xml"))
                     File.Delete(file);
@@ -93,7 +93,7 @@ namespace Windows.UI.Notifications
                 {
                     continue; // still being written
                 }
-                var id = System.IO.Path.GetFileNameWithoutExtension(file);
+                var id = global::System.IO.Path.GetFileNameWithoutExtension(file);
                 ToastNotification toast;
                 lock (Sync)
                     Shown.TryGetValue(id, out toast);
@@ -106,7 +106,7 @@ namespace Windows.UI.Notifications
                 {
                     lock (Sync)
                         Shown.Remove(id);
-                    File.Delete(System.IO.Path.Combine(Path, id + ".xml"));
+                    File.Delete(global::System.IO.Path.Combine(Path, id + ".xml"));
                     toast.RaiseDismissed(Enum.TryParse(answer, true, out ToastDismissalReason reason) ? reason : ToastDismissalReason.UserCanceled);
                 }
             }

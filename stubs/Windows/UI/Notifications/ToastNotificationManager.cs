@@ -5,7 +5,7 @@ namespace Windows.UI.Notifications
     {
         public static ToastNotificationHistory History { get; } = new ToastNotificationHistory();
 
-        public static ToastNotifier CreateToastNotifier() => new ToastNotifier(System.AppDomain.CurrentDomain.FriendlyName);
+        public static ToastNotifier CreateToastNotifier() => new ToastNotifier(global::System.AppDomain.CurrentDomain.FriendlyName);
 
         public static ToastNotifier CreateToastNotifier(string applicationId) => new ToastNotifier(applicationId);
     }

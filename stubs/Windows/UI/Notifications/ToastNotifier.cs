@@ -19,12 +19,27 @@ namespace Windows.UI.Notifications
             {
                 ToastFolder.Show(notification, _appId);
             }
-            catch (Exception e) when (e is System.IO.IOException || e is UnauthorizedAccessException)
+            catch (Exception e) when (e is global::System.IO.IOException || e is UnauthorizedAccessException)
             {
                 notification.RaiseFailed(e);
             }
         }
 
         public void Hide(ToastNotification notification) => ToastFolder.Hide(notification);
+
+        /// <summary>
+        /// The user's choice for the app, as Windows keeps it: HKCU ...\Notifications\Settings\&lt;app id&gt; Enabled = 0
+        /// turns its toasts off.
+        /// </summary>
+        public NotificationSetting Setting
+        {
+            get
+            {
+                using (var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Notifications\Settings\" + _appId))
+                {
+                    return key?.GetValue("Enabled") is int enabled && enabled == 0 ? NotificationSetting.DisabledForApplication : NotificationSetting.Enabled;
+                }
+            }
+        }
     }
 }

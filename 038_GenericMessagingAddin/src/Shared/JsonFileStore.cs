@@ -1,0 +1,41 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using Newtonsoft.Json;
+
+namespace GenericMessagingAddin.Shared
+{
+    /// <summary>
+    /// A list kept in one JSON file of the addin's data folder; each change is written at once, under one lock.
+    /// </summary>
+    public class JsonFileStore<T>
+    {
+        private readonly string _file;
+        private readonly object _sync = new object();
+
+        public JsonFileStore(string fileName)
+        {
+            _file = Path.Combine(AddinData.Folder, fileName);
+        }
+
+        public List<T> Read()
+        {
+            lock (_sync)
+            {
+                return File.Exists(_file) ? JsonConvert.DeserializeObject<List<T>>(File.ReadAllText(_file)) ?? new List<T>() : new List<T>();
+            }
+        }
+
+        /// <summary>Reads the list, lets change alter it and writes it back; returns what change returned.</summary>
+        public TResult Update<TResult>(Func<List<T>, TResult> change)
+        {
+            lock (_sync)
+            {
+                var items = Read();
+                var result = change(items);
+                File.WriteAllText(_file, JsonConvert.SerializeObject(items, Formatting.Indented));
+                return result;
+            }
+        }
+    }
+}

@@ -1,0 +1,12 @@
+// Stand-in for WinRT Windows.UI.Notifications: whether an app's toasts may show (see ToastNotifier.Setting).
+namespace Windows.UI.Notifications
+{
+    public enum NotificationSetting
+    {
+        Enabled = 0,
+        DisabledForApplication = 1,
+        DisabledForUser = 2,
+        DisabledByGroupPolicy = 3,
+        DisabledByManifest = 4,
+    }
+}
