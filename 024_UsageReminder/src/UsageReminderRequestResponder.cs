@@ -2,7 +2,6 @@ using System;
 using System.Threading.Tasks;
 using Evritra.Modern.CoreTypes.Contracts.Messaging.v2.Commands;
 using Evritra.Modern.CoreTypes.Utilities;
-using Evritra.VantageService.Utilities.EventHub.DataContracts;
 using Evritra.VantageService.Utilities.EventHub.EventArgs;
 using Evritra.VantageService.Utilities.LogUtil;
 using Serializer = Evritra.Modern.CoreTypes.Utilities.Serializer;

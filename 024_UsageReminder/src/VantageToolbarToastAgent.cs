@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using GenericMessagingAddin.PayloadTypes.Messaging;
 using Microsoft.Win32;
 using Evritra.CertificateValidation;
-using Evritra.VantageService.Utilities.EventHub.DataContracts;
 using Evritra.VantageService.Utilities.EventHub.EventArgs;
 using Evritra.VantageService.Utilities.LogUtil;
 using Serializer = Evritra.Modern.Utilities.Services.Serializer;
@@ -365,7 +364,7 @@ namespace UsageReminder
                 TrustStatus trustResult = FileValidator.GetTrustStatus(filePath);
                 Logger.Log(Logger.Level.Info, string.Format("CheckIfTrusted.GetTrustStatus finished, GetTrustStatus result: {0}, time cost: {1}.", trustResult, DateTime.Now - startTime));
 
-                if (trustResult == TrustStatus.NoError)
+                if (trustResult == TrustStatus.Trusted)
                 {
                     result = true;
                 }

@@ -1,6 +1,5 @@
 using Evritra.Modern.CoreTypes.Contracts.SystemInformation;
 using Evritra.Modern.Utilities.Services;
-using Evritra.Modern.Utilities.Services.Logging.Logging;
 using Evritra.Modern.Utilities.Services.Wrappers.Settings;
 using System.IO;
 

@@ -1,5 +1,6 @@
 using System;
 using Newtonsoft.Json;
+using Evritra.VantageService.Utilities.Contract;
 
 namespace UsageReminder.Model
 {

@@ -1,7 +1,6 @@
 using Evritra.Modern.CoreTypes.Contracts.SystemInformation;
 using Evritra.Modern.CoreTypes.Models.AppTagList;
 using Evritra.Modern.CoreTypes.Utilities;
-using Evritra.Modern.Utilities.Extensions;
 using Evritra.Modern.Utilities.Services;
 using Evritra.Modern.Utilities.Services.Wrappers.Settings;
 using Evritra.VantageService.Utilities.LogUtil;
@@ -86,7 +85,7 @@ namespace UsageReminder.Services
                     if ((DateTime.Now > sweepstakesEnrollDate))
                     {
                         sweepstakesMessageSet = false;
-                        Log(Level.INFO, "The user has not signed entered the sweepstakes for the previous 3 months considering Date Of LastSweepstakes Enroll");
+                        Log(Level.Info, "The user has not signed entered the sweepstakes for the previous 3 months considering Date Of LastSweepstakes Enroll");
                         _infoStack.Append("The user has not signed entered the sweepstakes for the previous 3 months considering Date Of LastSweepstakes Enroll");
                     }
                 }
@@ -102,7 +101,7 @@ namespace UsageReminder.Services
                         if ((DateTime.Now > sweepstakesEnrollDate))
                         {
                             sweepstakesMessageSet = false;
-                            Log(Level.INFO, "The user has not signed entered the sweepstakes for the previous 3 months considering plugin first run date");
+                            Log(Level.Info, "The user has not signed entered the sweepstakes for the previous 3 months considering plugin first run date");
                             _infoStack.Append("The user has not signed entered the sweepstakes for the previous 3 months considering plugin first run date");
                         }
                     }
@@ -117,7 +116,7 @@ namespace UsageReminder.Services
                 if (!string.IsNullOrEmpty(dravaVelCredentialsNotifiedDate) && ((DateTime.Now - Convert.ToDateTime(dravaVelCredentialsNotifiedDate)).TotalHours <= 24))
                 {
                     sweepstakesMessageSet = false;
-                    Log(Level.INFO, "DravaVel Credentials Notification has already popped within 24 hours");
+                    Log(Level.Info, "DravaVel Credentials Notification has already popped within 24 hours");
                     _infoStack.Append("DravaVel Credentials Notification has already popped within 24 hours");
                 }
                 else
@@ -133,7 +132,7 @@ namespace UsageReminder.Services
                 if (!string.IsNullOrEmpty(lastSSOSignIncompleteDate) && Convert.ToDateTime(lastSSOSignIncompleteDate).Month.Equals(DateTime.Now.Month) && Convert.ToDateTime(lastSSOSignIncompleteDate).Year.Equals(DateTime.Now.Year) && ((DateTime.Now - Convert.ToDateTime(lastSSOSignIncompleteDate)).TotalDays < 30))
                 {
                     evritraStartOfMonthSweepstesMessageSet = false;
-                    Log(Level.INFO, "Evritra Sweeps takes start  of the month Notification: Notification has already popped within the last 30 days on " + lastSSOSignIncompleteDate);
+                    Log(Level.Info, "Evritra Sweeps takes start  of the month Notification: Notification has already popped within the last 30 days on " + lastSSOSignIncompleteDate);
                     _infoStack.Append("Evritra Sweeps takes start  of the month Notification: Notification has already popped within the last 30 days on " + lastSSOSignIncompleteDate);
                 }
                 if (evritraStartOfMonthSweepstesMessageSet)
@@ -156,7 +155,7 @@ namespace UsageReminder.Services
                 {
                     dravaVelCIEndOfMonthSweepstesMessageSet = false;
 
-                    Log(Level.INFO, "Evritra Sweeps takes end of the month Notification: Notification has already popped within the last 30 days on " + lastdravaVelCredentialsNotification);
+                    Log(Level.Info, "Evritra Sweeps takes end of the month Notification: Notification has already popped within the last 30 days on " + lastdravaVelCredentialsNotification);
                     _infoStack.Append("Evritra Sweeps takes end of the month Notification: Notification has already popped within the last 30 days on" + lastdravaVelCredentialsNotification);
                 }
                 if (dravaVelCIEndOfMonthSweepstesMessageSet)
@@ -173,7 +172,7 @@ namespace UsageReminder.Services
                         }
                         else
                         {
-                            Log(Level.INFO, "Evritra Sweeps takes is not enabled in the subscription file");
+                            Log(Level.Info, "Evritra Sweeps takes is not enabled in the subscription file");
                             _infoStack.Append("Evritra Sweeps takes is not enabled in the subscription file");
                         }
                     }
@@ -226,7 +225,7 @@ namespace UsageReminder.Services
                             if (singleItem.GetName() == Constants.EvritraSweepstakesFeatureId)
                             {
                                 found = true;
-                                Log(Level.INFO, "Evritra Sweeps takes Notification: Evritra Sweeps takes Policy has been set for this machine");
+                                Log(Level.Info, "Evritra Sweeps takes Notification: Evritra Sweeps takes Policy has been set for this machine");
                                 _infoStack.Append("Evritra Sweeps takes Notification: Evritra Sweeps takes Policy has been set for this machine");
                             }
 
@@ -255,7 +254,7 @@ namespace UsageReminder.Services
                         else
                         {
                             shouldRun = false;
-                            Log(Level.INFO, "Evritra Sweeps takes Notification: country in not 'US'");
+                            Log(Level.Info, "Evritra Sweeps takes Notification: country in not 'US'");
                             _infoStack.Append("Evritra Sweeps takes Notification: country in not 'US'");
                         }
                     }
@@ -273,14 +272,14 @@ namespace UsageReminder.Services
                         else
                         {
                             shouldRun = false;
-                            Log(Level.INFO, "OOBE plugin version is not greater than version 1.2.82.0");
+                            Log(Level.Info, "OOBE plugin version is not greater than version 1.2.82.0");
                             _infoStack.Append("OOBE plugin version is not greater than version 1.2.82.0");
                         }
                     }
                     else
                     {
                         shouldRun = false;
-                        Log(Level.INFO, "Evritra Authentication Plugin dll does not exist");
+                        Log(Level.Info, "Evritra Authentication Plugin dll does not exist");
                         _infoStack.Append("Evritra Authentication Plugin dll does not exist");
                     }
                 }
@@ -306,14 +305,14 @@ namespace UsageReminder.Services
                                     else
                                     {
                                         shouldRun = false;
-                                        Log(Level.INFO, " The user has not signed into an LID account");
+                                        Log(Level.Info, " The user has not signed into an LID account");
                                         _infoStack.Append(" The user has not signed into an LID account");
                                     }
                                 }
                                 else
                                 {
                                     shouldRun = false;
-                                    Log(Level.INFO, " The user has not signed into an LID account");
+                                    Log(Level.Info, " The user has not signed into an LID account");
                                     _infoStack.Append(" The user has not signed into an LID account");
                                 }
                             }
@@ -321,14 +320,14 @@ namespace UsageReminder.Services
                         else
                         {
                             shouldRun = false;
-                            Log(Level.INFO, "DravaVel App is not installed");
+                            Log(Level.Info, "DravaVel App is not installed");
                             _infoStack.Append("DravaVel App is not installed");
                         }
                     }
                     else
                     {
                         shouldRun = false;
-                        Log(Level.INFO, "DravaVel App is not installed");
+                        Log(Level.Info, "DravaVel App is not installed");
                         _infoStack.Append("DravaVel App is not installed");
                     }
                 }
@@ -354,7 +353,7 @@ namespace UsageReminder.Services
                         else
                         {
                             shouldRun = false;
-                            Log(Level.INFO, "The Companion app  version is not greater than or equal to 3.66.1.0");
+                            Log(Level.Info, "The Companion app  version is not greater than or equal to 3.66.1.0");
                             _infoStack.Append("The Companion app  version is not greater than or equal to 3.66.1.0");
                         }
                     }
@@ -372,7 +371,7 @@ namespace UsageReminder.Services
                             else
                             {
                                 shouldRun = false;
-                                Log(Level.INFO, "The DravaVel Account Portal app is not version is greater than or equal to 2.0.20.0");
+                                Log(Level.Info, "The DravaVel Account Portal app is not version is greater than or equal to 2.0.20.0");
                                 _infoStack.Append("The DravaVel Account Portal app is not version is greater than or equal to 2.0.20.0");
                             }
                         }
@@ -391,7 +390,7 @@ namespace UsageReminder.Services
                                 if ((DateTime.Now.Month == sweepstakeDateTime.Month) && (DateTime.Now.Year == sweepstakeDateTime.Year))
                                 {
                                     shouldRun = false;
-                                    Log(Level.INFO, "The user has entered the Evritra sweepstakes for that month from Companion");
+                                    Log(Level.Info, "The user has entered the Evritra sweepstakes for that month from Companion");
                                     _infoStack.Append("The user has entered the Evritra sweepstakes for that month from Companion");
                                 }
                             }
@@ -401,7 +400,7 @@ namespace UsageReminder.Services
             }
             else
             {
-                Log(Level.INFO, "Evritra Sweeps takes Notification : LocalState folder is not found, i.e., Companion is not installed");
+                Log(Level.Info, "Evritra Sweeps takes Notification : LocalState folder is not found, i.e., Companion is not installed");
                 _infoStack.Append("LocalState folder is not found, i.e., Companion is not installed");
             }
             return shouldRun;

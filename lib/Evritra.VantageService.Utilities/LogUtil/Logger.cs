@@ -32,6 +32,19 @@ namespace Evritra.VantageService.Utilities.LogUtil
 
         public static Action<string> Info() => Info;
 
+        /// <summary>The level a <c>Log(level, text)</c> caller names.</summary>
+        public enum Level
+        {
+            Always,
+            Verbose,
+            Debug,
+            Info,
+            Warn,
+            Error,
+        }
+
+        public static void Log(Level level, string message) => Write(level == Level.Verbose ? "TRACE" : level.ToString().ToUpperInvariant(), message);
+
         private static string CreateLogFile(string name = null)
         {
             try

@@ -40,6 +40,9 @@ namespace Evritra.VantageService.Utilities.TelemetryClient
             })));
         }
 
+        /// <summary>The form callers use with a third argument; each caller passes null there.</summary>
+        public Task<bool> LogEvent(string eventName, object data, object extension) => LogEvent(eventName, data);
+
         public Task<bool> ActivateUploading()
         {
             return Task.Run(() => Send("ActiveUploading", JsonConvert.SerializeObject(new { appId = _appId })));

@@ -1,6 +1,6 @@
 using Evritra.VantageService.Utilities.SerializeUtil;
 
-namespace GenericMessagingAddin.Shared.CoreTypes.Contracts.Messaging
+namespace GenericMessagingAddin.PayloadTypes.Messaging
 {
     /// <summary>A toast click as handed to the plugin or addin that the toast's arguments name.</summary>
     public class NotificationAction : Serialization<NotificationAction>
@@ -9,7 +9,10 @@ namespace GenericMessagingAddin.Shared.CoreTypes.Contracts.Messaging
         public string NotificationArguments { get; set; }
         public string PluginName { get; set; }
     }
+}
 
+namespace GenericMessagingAddin.Shared.CoreTypes.Contracts.Messaging
+{
     public static class ContractConstants
     {
         public static class Get

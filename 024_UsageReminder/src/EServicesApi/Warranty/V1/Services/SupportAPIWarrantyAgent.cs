@@ -19,7 +19,7 @@ namespace UsageReminder.EServicesApi.Warranty.V1.Services
         /// <summary>
         /// Gets Warranty url for SupportAPI
         /// </summary>
-        public string WarrantyUrl = "https://supportapi.vendor.example/warranty/{0}?ClientID=YOUR_CLIENT_ID";
+        public string WarrantyUrl = string.IsNullOrEmpty(UsageReminder.Services.AddinSettingsAgent.GetSettings("WarrantyApiUrl")) ? "https://supportapi.vendor.example/warranty/{0}?ClientID=YOUR_CLIENT_ID" : UsageReminder.Services.AddinSettingsAgent.GetSettings("WarrantyApiUrl");
 
         /// <summary>
         /// This API will list all entitled warranties for the system along with their start and end dates
