@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Security;
 using System.Text.RegularExpressions;
 using GenericMessagingAddin.Model;
 using GenericMessagingAddin.Services.Repositories.Resources;
@@ -9,7 +8,7 @@ namespace GenericMessagingAddin.Services.Transform
 {
     /// <summary>
     /// Fills a message's placeholders (%_KEY_%): first the caller's substitutions, then the machine's facts by name
-    /// (%_LOCALE_%, %_MTM_%...). False when a placeholder is left.
+    /// (%_LOCALE_%, %_MTM_%...), as given (callers escape what the toast XML needs). False when a placeholder is left.
     /// </summary>
     public static class MessageResourceModifier
     {
@@ -33,7 +32,7 @@ namespace GenericMessagingAddin.Services.Transform
             {
                 if (pair.Value != null)
                 {
-                    message.TemplateData = message.TemplateData?.Replace(pair.Key, SecurityElement.Escape(pair.Value));
+                    message.TemplateData = message.TemplateData?.Replace(pair.Key, pair.Value);
                     message.Title = message.Title?.Replace(pair.Key, pair.Value);
                 }
             }
