@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using Evritra.VantageService.Utilities.Contract;
+using Evritra.VantageService.Utilities.Addin;
 using GarneVel.Addin;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -28,6 +29,7 @@ namespace GenericMessagingAddin.Tests
             Environment.SetEnvironmentVariable("ProgramData", Root);
             Environment.SetEnvironmentVariable("TOAST_FOLDER", Toasts);
             Environment.SetEnvironmentVariable("APPX_PACKAGES_FOLDER", Path.Combine(Root, "packages"));
+            Environment.SetEnvironmentVariable("LAUNCH_LOG", Path.Combine(Root, "launched.txt"));
             Directory.CreateDirectory(Path.Combine(Root, "packages", Companion));
             new ConfigServer.ConfigServer("http://127.0.0.1:8735/", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cms")).Start();
             Addin = GarneVel.AddinHost.AddinHost.LoadAddin("GenericMessagingAddin", typeof(Entry.AddinEntry).Assembly.Location);
@@ -42,13 +44,19 @@ namespace GenericMessagingAddin.Tests
 
         private static JToken Json(Response response) => JToken.Parse(response.Payload);
 
-        private static string WaitForToast(string text)
+        /// <summary>The toast shown with the text; answered, if asked, as one left unseen, so the addin's queue goes on.</summary>
+        private static string WaitForToast(string text, bool answer = false)
         {
             for (var i = 0; i < 100; i++)
             {
                 var file = Directory.Exists(Toasts) ? Directory.GetFiles(Toasts, "*.xml").FirstOrDefault(f => File.ReadAllText(f).Contains(text)) : null;
                 if (file != null)
                 {
+                    if (answer)
+                    {
+                        File.WriteAllText(Path.ChangeExtension(file, ".dismissed"), "TimedOut");
+                    }
+
                     return file;
                 }
 
@@ -132,7 +140,7 @@ namespace GenericMessagingAddin.Tests
             var response = Send("SystemManagement.Messaging", "Queue-Message",
                 "{\"Id\":\"5f0c2b8e-7a43-4c1e-9d2a-3e6b1c0a9f11\",\"AssociatedApp\":\"" + Companion + "\",\"Resources\":[{\"Key\":\"%_USER_%\",\"Value\":\"Ann\"}]}");
             Assert.Equal(0, (int)Json(response)["Result"]);
-            Assert.NotNull(WaitForToast("Hello Ann"));
+            Assert.NotNull(WaitForToast("Hello Ann", true));
             Assert.Equal(1, (int)Json(Send("SystemManagement.Messaging", "Queue-Message", "{\"Id\":\"" + Guid.NewGuid() + "\",\"AssociatedApp\":\"" + Companion + "\"}"))["Result"]);
         }
 
@@ -146,6 +154,23 @@ namespace GenericMessagingAddin.Tests
             var added = listed.Single(n => (string)n["Id"] == "c2608931-a756-49ba-b8e0-85406fa76b43");
             Assert.Equal("InappMessageTile", (string)added["Category"]);
             Assert.Equal("Connected to Cafe", (string)added["Title"]);
+        }
+
+        [Fact]
+        public void ToastClickLaunchesItsProtocol()
+        {
+            var response = Send("SystemManagement.Messaging", "Forward-MessageInvocation",
+                "{'arguments':'evritra-vantage3:system-updates?notificationid=3706C6B6-FC4A-4A7A-9570-5A2B52721A61&buttonClicked=Launch&activationType=protocol'}");
+            Assert.Equal(0, response.ErrorCode);
+            Assert.Contains("evritra-vantage3:system-updates?notificationid=3706C6B6", File.ReadAllText(Path.Combine(Root, "launched.txt")));
+            Assert.Equal("Parameter is invalid.", Send("SystemManagement.Messaging", "Forward-MessageInvocation", "").ErrorDesc);
+        }
+
+        [Fact]
+        public void DailyEventShowsTheMessagesNobodyAskedFor()
+        {
+            ((AddinBase)Addin).OnSchedulerEvent(new Evritra.VantageService.Utilities.EventHub.EventArgs.ScheduleEventArgs { TaskName = "GenericMessagingAddin.Daily" });
+            Assert.NotNull(WaitForToast("Keep your device up to date.", true));
         }
     }
 }
