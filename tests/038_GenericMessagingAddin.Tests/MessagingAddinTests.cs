@@ -172,5 +172,32 @@ namespace GenericMessagingAddin.Tests
             ((AddinBase)Addin).OnSchedulerEvent(new Evritra.VantageService.Utilities.EventHub.EventArgs.ScheduleEventArgs { TaskName = "GenericMessagingAddin.Daily" });
             Assert.NotNull(WaitForToast("Keep your device up to date.", true));
         }
+
+        [Fact]
+        public void DesktopMessageIsHandedToTheDesktopAgentsWindow()
+        {
+            var manager = Evritra.Messaging.Desktop.Agent.Services.MessageManager.GetInstance();
+            Send("SystemManagement.Messaging", "Queue-Message", "{\"Id\":\"2c9d7e31-5a4b-4f0c-b6e2-8d1f3a5c7e90\",\"AssociatedApp\":\"" + Companion + "\"}");
+            // The message window (WPF, not here) pulls the message and sets the user's choice.
+            Assert.True(SpinWait.SpinUntil(() => manager.GetNextMessage() != null, 15000));
+            var message = manager.GetNextMessage();
+            Assert.Equal("Keep your battery healthy", message.Header);
+            manager.SetResult(message.Id, new Evritra.Messaging.Desktop.Agent.Model.DesktopResult { DesktopDisplayResult = Evritra.Messaging.Desktop.Agent.Model.DesktopDisplayResult.DisplayedAndClicked });
+
+            // The showing is recorded as clicked (transaction type 3).
+            Assert.True(SpinWait.SpinUntil(() => Transactions().Any(t => (string)t["MessageId"] == "2c9d7e31-5a4b-4f0c-b6e2-8d1f3a5c7e90" && (int)t["Type"] == 3), 5000));
+        }
+
+        private static JArray Transactions()
+        {
+            try
+            {
+                return JArray.Parse(File.ReadAllText(Path.Combine(Root, "Evritra", "Vantage", "Messaging", "transactions.json")));
+            }
+            catch (Exception ex) when (ex is IOException || ex is Newtonsoft.Json.JsonException)
+            {
+                return new JArray();
+            }
+        }
     }
 }
