@@ -32,8 +32,10 @@ namespace UsageReminder.Tests
             Environment.SetEnvironmentVariable("ProgramData", Root);
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "local"));
             Environment.SetEnvironmentVariable("TOAST_FOLDER", Toasts);
-            Environment.SetEnvironmentVariable("APPX_PACKAGES_FOLDER", Path.Combine(Root, "packages"));
-            Directory.CreateDirectory(Path.Combine(Root, "packages", Companion));
+            // The companion app is installed.
+            Environment.SetEnvironmentVariable("WINRT_DEVICE_STATE", Path.Combine(Root, "winrt-device-state.json"));
+            Directory.CreateDirectory(Root);
+            File.WriteAllText(Path.Combine(Root, "winrt-device-state.json"), "{\"packages\":[{\"familyName\":\"" + Companion + "\",\"version\":\"1.0.0.0\"}]}");
             // Setup finds the settings beside the loaded UsageReminder.dll.
             _ = typeof(UsageReminderRequestResponder).Assembly;
             AddinEnvironment.Setup("UsageReminder");

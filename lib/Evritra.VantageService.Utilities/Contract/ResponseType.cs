@@ -11,6 +11,9 @@ namespace Evritra.VantageService.Utilities.Contract
         ProtocolError = 3,
         Success = 4,
         ResultString = 5,
-        Payload = 6,
+        RawData = 6,
+        MetricResponse = 7,
+        CompletedWithError = 8,
+        Payload = 9,
     }
 }

@@ -26,24 +26,18 @@ namespace Evritra.VantageService.Utilities.LogUtil
 
         public static void Fatal(string message) => Write("FATAL", message);
 
+        /// <summary>
+        /// The level callers of <c>Logger.Log(Logger.Level.Info, text)</c> name.
+        /// </summary>
+        public enum Level { Trace, Debug, Info, Warn, Error, Fatal, Always, Verbose }
+
+        public static void Log(Level level, string message) => Write(level.ToString().ToUpperInvariant(), message);
+
         public static Action<string> Trace() => Trace;
 
         public static Action<string> Debug() => Debug;
 
         public static Action<string> Info() => Info;
-
-        /// <summary>The level a <c>Log(level, text)</c> caller names.</summary>
-        public enum Level
-        {
-            Always,
-            Verbose,
-            Debug,
-            Info,
-            Warn,
-            Error,
-        }
-
-        public static void Log(Level level, string message) => Write(level == Level.Verbose ? "TRACE" : level.ToString().ToUpperInvariant(), message);
 
         private static string CreateLogFile(string name = null)
         {

@@ -27,6 +27,8 @@ namespace Evritra.VantageService.Utilities.TelemetryClient
             _appId = appId;
         }
 
+        public Task<bool> LogEvent(string eventName, object data, object options) => LogEvent(eventName, data);
+
         public Task<bool> LogEvent(string eventName, object data)
         {
             return Task.Run(() => Send("LogEvent", JsonConvert.SerializeObject(new
@@ -39,9 +41,6 @@ namespace Evritra.VantageService.Utilities.TelemetryClient
                 time = DateTime.UtcNow.ToString("o"),
             })));
         }
-
-        /// <summary>The form callers use with a third argument; each caller passes null there.</summary>
-        public Task<bool> LogEvent(string eventName, object data, object extension) => LogEvent(eventName, data);
 
         public Task<bool> ActivateUploading()
         {

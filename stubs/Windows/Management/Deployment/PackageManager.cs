@@ -1,36 +1,30 @@
-// Stand-in for WinRT Windows.Management.Deployment.PackageManager: the app packages installed are the folders of the
-// packages folder (environment variable APPX_PACKAGES_FOLDER, default <temp>/Evritra/packages), each named by its
-// package family name; none when the folder is absent.
+// Stand-in for WinRT Windows.Management.Deployment.PackageManager (no store app packages here). A user's packages are
+// those the system's app repository registers (HKLM ...\AppModel\Repository\Packages, one key per full name
+// Name_Version_Arch_Resource_PublisherId, as the lib's UapAppModel and the kernel32 stand-in read it) and those the
+// WinRT device-state file lists ("packages"), each with its version. Only the members callers use.
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
+using Microsoft.Win32;
 using Windows.ApplicationModel;
 
 namespace Windows.Management.Deployment
 {
     public sealed class PackageManager
     {
-        public static string Folder
-        {
-            get
-            {
-                var path = Environment.GetEnvironmentVariable("APPX_PACKAGES_FOLDER");
-                return string.IsNullOrEmpty(path) ? Path.Combine(Path.GetTempPath(), "Evritra", "packages") : path;
-            }
-        }
+        private const string RepositoryKey =
+            @"Software\Classes\Local Settings\Software\Microsoft\Windows\CurrentVersion\AppModel\Repository\Packages";
 
-        /// <summary>The packages of the family given (the user is not told apart here).</summary>
         public IEnumerable<Package> FindPackagesForUser(string userSecurityId, string packageFamilyName)
         {
-            if (!Directory.Exists(Folder))
+            List<Package> packages;
+            using (var repository = Registry.LocalMachine.OpenSubKey(RepositoryKey))
             {
-                return Enumerable.Empty<Package>();
+                packages = (repository?.GetSubKeyNames() ?? new string[0]).Select(Package.FromFullName).Where(p => p != null).ToList();
             }
-
-            return Directory.GetDirectories(Folder).Select(Path.GetFileName)
-                .Where(name => string.Equals(name, packageFamilyName, StringComparison.OrdinalIgnoreCase))
-                .Select(name => new Package(name)).ToList();
+            packages.AddRange((WinRTDeviceState.Get("packages") ?? new Newtonsoft.Json.Linq.JArray())
+                .Select(p => new Package((string)p["familyName"], Version.Parse((string)p["version"] ?? "1.0.0.0"))));
+            return packages.Where(p => string.Equals(p.Id.FamilyName, packageFamilyName, StringComparison.OrdinalIgnoreCase)).ToList();
         }
     }
 }
