@@ -80,12 +80,23 @@ namespace UsageReminder.Tests
                 state.DeleteValue(Constants.RegistryLastAppLaunchDate, false);
             }
 
-            var server = new RpcServer("8EEFA2E8-D033-4A08-A484-139C0B09371D");
-            Assert.True(server.Start((string request, out string response, uint pid) =>
+            // One service endpoint per machine: wait while another test project serves it.
+            RpcServer server = null;
+            for (var i = 0; i < 240 && server == null; i++)
             {
-                new MessageDispatcher(new ManualResetEventSlim(false), pid).HandleRequest(request, null, out response);
-                return true;
-            }));
+                server = new RpcServer("8EEFA2E8-D033-4A08-A484-139C0B09371D");
+                if (!server.Start((string request, out string response, uint pid) =>
+                {
+                    new MessageDispatcher(new ManualResetEventSlim(false), pid).HandleRequest(request, null, out response);
+                    return true;
+                }))
+                {
+                    server = null;
+                    Thread.Sleep(500);
+                }
+            }
+
+            Assert.NotNull(server);
             try
             {
                 var host = ServiceAddinHosts.Start(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "GarneVel.AddinHost.exe"), "GenericMessagingAddin",
