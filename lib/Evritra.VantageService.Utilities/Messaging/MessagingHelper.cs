@@ -6,24 +6,28 @@ using Newtonsoft.Json.Linq;
 
 namespace Evritra.VantageService.Utilities.Messaging
 {
-    /// <summary>Queues a message (a toast) to the messaging addin through the service: SystemManagement.Messaging / Queue-Message.</summary>
+    /// <summary>
+    /// Hands a message to the messaging addin (GenericMessagingAddin), through the service, to be shown when it may.
+    /// </summary>
     public static class MessagingHelper
     {
         private const string ServiceEndpoint = "8EEFA2E8-D033-4A08-A484-139C0B09371D";
 
-        /// <summary>True when the messaging addin took the message.</summary>
+        /// <summary>
+        /// Sends SystemManagement.Messaging / Queue-Message for the message <paramref name="id"/> of the app
+        /// <paramref name="associatedApp"/> (a package family name), with the texts substituted into it; true when
+        /// the messaging addin took it.
+        /// </summary>
         public static bool QueueMessage(string id, Dictionary<string, string> resources, string associatedApp)
         {
-            var payload = new JObject
+            var payload = new JObject { ["id"] = id, ["associatedApp"] = associatedApp };
+            if (resources != null)
             {
-                ["Id"] = id,
-                ["AssociatedApp"] = associatedApp,
-                ["Resources"] = new JArray((resources ?? new Dictionary<string, string>()).Select(r => new JObject { ["Key"] = r.Key, ["Value"] = r.Value })),
-            };
-            var reply = Response.FromJson(new RpcClient(ServiceEndpoint).MakeRequest(
-                new Request { Contract = "SystemManagement.Messaging", Command = "Queue-Message", Payload = payload.ToString() }.ToJson()));
-            LogUtil.Logger.Info($"Queue-Message {id}: {reply?.ErrorCode} {reply?.Payload}");
-            return reply != null && reply.ErrorCode == 0 && !string.IsNullOrEmpty(reply.Payload) && (int?)JObject.Parse(reply.Payload)["Result"] == 0;
+                payload["resources"] = new JArray(resources.Select(r => new JObject { ["key"] = r.Key, ["value"] = r.Value }));
+            }
+
+            var request = new Request { Contract = "SystemManagement.Messaging", Command = "Queue-Message", Payload = payload.ToString() };
+            return Response.FromJson(new RpcClient(ServiceEndpoint).MakeRequest(request.ToJson()))?.ErrorCode == 0;
         }
     }
 }

@@ -83,7 +83,7 @@ namespace GenericMessagingAddin.Services.Evaluation
     /// <summary>
     /// The quiet period after the first run (OOBE): for the apps the setting OobeQuietPeriodApps names, while the
     /// limit is on (HKCU, per app; on unless set off), their messages do not show for OobeQuietPeriodDays (7) days
-    /// after the addin first ran.
+    /// after the first of them was evaluated (FirstRun, HKCU).
     /// </summary>
     public class OOBEQuietPeriodAgent
     {
