@@ -28,9 +28,11 @@ namespace GenericMessagingAddin.Tests
         {
             Environment.SetEnvironmentVariable("ProgramData", Root);
             Environment.SetEnvironmentVariable("TOAST_FOLDER", Toasts);
-            Environment.SetEnvironmentVariable("APPX_PACKAGES_FOLDER", Path.Combine(Root, "packages"));
+            // The companion app is installed.
+            Environment.SetEnvironmentVariable("WINRT_DEVICE_STATE", Path.Combine(Root, "winrt-device-state.json"));
             Environment.SetEnvironmentVariable("LAUNCH_LOG", Path.Combine(Root, "launched.txt"));
-            Directory.CreateDirectory(Path.Combine(Root, "packages", Companion));
+            Directory.CreateDirectory(Root);
+            File.WriteAllText(Path.Combine(Root, "winrt-device-state.json"), "{\"packages\":[{\"familyName\":\"" + Companion + "\",\"version\":\"1.0.0.0\"}]}");
             new ConfigServer.ConfigServer("http://127.0.0.1:8735/", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cms")).Start();
             Addin = GarneVel.AddinHost.AddinHost.LoadAddin("GenericMessagingAddin", typeof(Entry.AddinEntry).Assembly.Location);
             // The first run starts the companion app's quiet period; these tests show toasts after it.
