@@ -97,9 +97,10 @@ namespace UsageReminder.Tests
             }
 
             Assert.NotNull(server);
+            Evritra.VantageService.Addin.AddinHost host = null;
             try
             {
-                var host = ServiceAddinHosts.Start(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "GarneVel.AddinHost.exe"), "GenericMessagingAddin",
+                host = ServiceAddinHosts.Start(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "GarneVel.AddinHost.exe"), "GenericMessagingAddin",
                     typeof(GenericMessagingAddin.Entry.AddinEntry).Assembly.Location, "SystemManagement.Messaging", 0);
                 Dispatch("SystemManagement.Messaging", "SetOobeQuietPeriodToastLimitState", "{\"AppId\":\"" + Companion + "\",\"Enabled\":false}");
 
@@ -115,6 +116,10 @@ namespace UsageReminder.Tests
             finally
             {
                 server.Stop();
+                if (host?.ProcessId != null)
+                {
+                    System.Diagnostics.Process.GetProcessById(host.ProcessId.Value).Kill();
+                }
             }
         }
 
