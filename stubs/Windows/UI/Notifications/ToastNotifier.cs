@@ -26,5 +26,20 @@ namespace Windows.UI.Notifications
         }
 
         public void Hide(ToastNotification notification) => ToastFolder.Hide(notification);
+
+        /// <summary>
+        /// The user's choice for the app, as Windows keeps it: HKCU ...\Notifications\Settings\&lt;app id&gt; Enabled = 0
+        /// turns its toasts off.
+        /// </summary>
+        public NotificationSetting Setting
+        {
+            get
+            {
+                using (var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Notifications\Settings\" + _appId))
+                {
+                    return key?.GetValue("Enabled") is int enabled && enabled == 0 ? NotificationSetting.DisabledForApplication : NotificationSetting.Enabled;
+                }
+            }
+        }
     }
 }
