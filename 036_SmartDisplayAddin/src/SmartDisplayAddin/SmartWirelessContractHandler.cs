@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using GarneVel.Addin ;
 using Newtonsoft.Json;
-using SerializeUtil = Evritra.VantageService.Utilities.SerializeUtil;
 
 namespace SmartDisplayAddin
 {
@@ -241,11 +240,7 @@ namespace SmartDisplayAddin
         public int Status { get; set; }
     }
 
-    /// <summary>
-    /// The base type argument is SmartWirelessEventArgs, not this class, so the inherited helpers
-    /// are typed to that class.
-    /// </summary>
-    public class WiFiRecoveryStatusChangeEvent : SerializeUtil.Serialization<SmartWirelessEventArgs>
+    public class WiFiRecoveryStatusChangeEvent : SerializeUtil.Serialization<WiFiRecoveryStatusChangeEvent>
     {
         [JsonProperty("step")]
         public int Step { get; set; }

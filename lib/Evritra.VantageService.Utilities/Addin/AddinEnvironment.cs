@@ -35,9 +35,13 @@ namespace Evritra.VantageService.Utilities.Addin
             }
         }
 
-        public static void RequestKeepAlive()
+        /// <summary>
+        /// Asks the service to keep this host running; true once the request is on its way.
+        /// </summary>
+        public static bool RequestKeepAlive()
         {
             TellService("RequestKeepAlive");
+            return true;
         }
 
         public static void CancelKeepAlive()

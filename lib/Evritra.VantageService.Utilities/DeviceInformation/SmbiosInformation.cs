@@ -39,6 +39,12 @@ namespace Evritra.VantageService.Utilities.DeviceInformation
         public string EvritraSerialNumber => Read("product_serial", "SystemSerialNumber");
 
         /// <summary>
+        /// The chassis type the firmware reports (SMBIOS type 3); Unknown where it can't be read.
+        /// </summary>
+        public Smbios.Model.EnclosureType EvritraEnclosureType =>
+            int.TryParse(Read("chassis_type", "EnclosureType"), out var type) ? (Smbios.Model.EnclosureType)type : Smbios.Model.EnclosureType.Unknown;
+
+        /// <summary>
         /// The system UUID, or the installation's machine id where the UUID can't be read.
         /// </summary>
         public string EvritraDeviceId

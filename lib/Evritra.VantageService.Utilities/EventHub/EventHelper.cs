@@ -1,5 +1,6 @@
 using Evritra.VantageService.Utilities.Contract;
 using Evritra.VantageService.Utilities.EventHub.EventArgs;
+using Evritra.VantageService.Utilities.EventHub.Subscription;
 using GarneVel;
 
 namespace Evritra.VantageService.Utilities.EventHub
@@ -18,6 +19,25 @@ namespace Evritra.VantageService.Utilities.EventHub
         public static int FireCustomEvent(Event customEvent)
         {
             var request = new Request { Contract = "GarneVel.EventHub", Command = "FireEvent", Payload = customEvent.ToJson() };
+            return Response.FromJson(new RpcClient(ServiceEndpoint).MakeRequest(request.ToJson())).ErrorCode;
+        }
+
+        /// <summary>
+        /// Subscribes the calling addin to a custom event by its name; returns the hub's error code (0 when taken).
+        /// </summary>
+        public static int RegisterCustomEvent(EventSubscription subscription)
+        {
+            return Send("RegisterEvent", subscription);
+        }
+
+        public static int UnRegisterCustomEvent(EventSubscription subscription)
+        {
+            return Send("UnRegisterEvent", subscription);
+        }
+
+        private static int Send(string command, EventSubscription subscription)
+        {
+            var request = new Request { Contract = "GarneVel.EventHub", Command = command, Payload = subscription.ToJson() };
             return Response.FromJson(new RpcClient(ServiceEndpoint).MakeRequest(request.ToJson())).ErrorCode;
         }
     }

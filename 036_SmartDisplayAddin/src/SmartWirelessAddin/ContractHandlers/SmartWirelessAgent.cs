@@ -1,4 +1,3 @@
-using GarneVel.AddinInterface;
 using SmartDisplayAddin.ContractHandlers.AddinMgr;
 using SmartDisplayAddin.AddinStatusMgrHandlers;
 using Microsoft.Win32;
@@ -19,8 +18,6 @@ using Newtonsoft.Json.Linq;
 using System.Collections.Generic;
 using static SmartWirelessAddin.ContractHandlers.SmartWirelessAgent;
 using RpcClient = GarneVel.RpcClient;
-using LogUtil = Evritra.VantageService.Utilities.LogUtil;
-using DeviceTags = Evritra.VantageService.Utilities.DeviceInformation.Device.Tag.DeviceTags;
 using EventHelper = Evritra.VantageService.Utilities.EventHub.EventHelper;
 using EventSubscription = Evritra.VantageService.Utilities.EventHub.Subscription.EventSubscription;
 using Event = Evritra.VantageService.Utilities.EventHub.EventArgs.Event;
@@ -783,8 +780,7 @@ namespace SmartWirelessAddin.ContractHandlers
             Request req = new Request();
             req.Contract = "SystemManagement.WiFiSecurity";
             req.Command = "Get-State";
-            // This payload begins with a key and no opening brace, and it is sent as written.
-            req.Payload = "\"SettingList\":[{\"key\":\"AppPfn\",\"value\":\"E046963F.EvritraCompanion_k1h2ywk1493x8\"},{\"key\": \"ResponseDuration\",\"value\": \"00:00:00\"}]}";
+            req.Payload = "{\"SettingList\":[{\"key\":\"AppPfn\",\"value\":\"E046963F.EvritraCompanion_k1h2ywk1493x8\"},{\"key\": \"ResponseDuration\",\"value\": \"00:00:00\"}]}";
 
             LogUtil.Logger.Info("before ask WifiSecure rpcClient.MakeRequest(" + req.ToJson() + ")");
             string resp = rpcClient.MakeRequest(req.ToJson());
@@ -1262,7 +1258,7 @@ namespace SmartWirelessAddin.ContractHandlers
         /// </summary>
         public string StartSEGameTool()
         {
-            bool supportSEGameTool = DeviceTags.ContainsKey("System.Profile.Gaming");
+            bool supportSEGameTool = DeviceInformation.Device.Tag.DeviceTags.ContainsKey("System.Profile.Gaming");
 
             string result = "true";
             if (!supportSEGameTool)

@@ -27,7 +27,7 @@ namespace SmartWirelessAddin.ContractHandlers
                 ErrorCode = 0,
                 ErrorDesc = "Succeed",
                 Payload = string.Empty,
-                Type = ResponseType.Async
+                Type = ResponseType.Final
             };
             return response;
 
@@ -67,7 +67,7 @@ namespace SmartWirelessAddin.ContractHandlers
                 ErrorCode = bStatus ? 0 : -1,
                 ErrorDesc = bStatus ? "Succeed" : "NetCardDisable",
                 Payload = string.Empty,
-                Type = ResponseType.Async
+                Type = ResponseType.Final
             };
 
             var isRepairOn = new WiFiRecoveryStateResponse();
@@ -106,7 +106,7 @@ namespace SmartWirelessAddin.ContractHandlers
                 ErrorCode = 0,
                 ErrorDesc = "Succeed",
                 Payload = SmartWirelessAgent.GetInstance().StartSEGameTool(),
-                Type = ResponseType.Async
+                Type = ResponseType.Final
             };
             Logger.Info(response.Payload); 
             return response;
@@ -121,7 +121,7 @@ namespace SmartWirelessAddin.ContractHandlers
                 ErrorCode = 0,
                 ErrorDesc = "Succeed",
                 Payload = string.Empty,
-                Type = ResponseType.Async
+                Type = ResponseType.Final
             };
 
             // Only the exact strings "1"/"true" and "0"/"false" are accepted. The match is
@@ -205,7 +205,7 @@ namespace SmartWirelessAddin.ContractHandlers
                             ErrorCode = 0,
                             ErrorDesc = "Succeed",
                             Payload = ScanResult.ToJson(),
-                            Type = ResponseType.Async
+                            Type = ResponseType.Final
                         };
                         return response;
                     }
@@ -220,7 +220,7 @@ namespace SmartWirelessAddin.ContractHandlers
                     ErrorCode = 0,
                     ErrorDesc = "Succeed",
                     Payload = "{}",
-                    Type = ResponseType.Async
+                    Type = ResponseType.Final
                 };
                 ScanResult.IsWorking = false;
                 return end;
@@ -241,7 +241,7 @@ namespace SmartWirelessAddin.ContractHandlers
                     ErrorCode = 0,
                     ErrorDesc = "Succeed",
                     Payload = ScanResult.ToJson(),
-                    Type = ResponseType.Async
+                    Type = ResponseType.Final
                 };
                 return response;
             }
@@ -256,7 +256,7 @@ namespace SmartWirelessAddin.ContractHandlers
                 ErrorCode = 0,
                 ErrorDesc = "Succeed",
                 Payload = string.Empty,
-                Type = ResponseType.Async
+                Type = ResponseType.Final
             };
 
             return response;
@@ -292,7 +292,7 @@ namespace SmartWirelessAddin.ContractHandlers
                     ErrorCode = 0,
                     ErrorDesc = "Succeed",
                     Payload = "false",
-                    Type = ResponseType.Async
+                    Type = ResponseType.Final
                 };
 
                 return response;
@@ -306,7 +306,7 @@ namespace SmartWirelessAddin.ContractHandlers
                 ErrorCode = 0,
                 ErrorDesc = "Succeed",
                 Payload = "true",
-                Type = ResponseType.Async
+                Type = ResponseType.Final
             };
 
             return response2;
@@ -343,7 +343,7 @@ namespace SmartWirelessAddin.ContractHandlers
                 ErrorCode = 0,
                 ErrorDesc = "Succeed",
                 Payload = status ? "{\"status\":\"open\"}" : "{\"status\":\"close\"}",
-                Type = ResponseType.Async
+                Type = ResponseType.Final
             };
             return response;
         }
@@ -373,7 +373,7 @@ namespace SmartWirelessAddin.ContractHandlers
                 ErrorCode = 0,
                 ErrorDesc = "Succeed",
                 Payload = string.Empty,
-                Type = ResponseType.Async
+                Type = ResponseType.Final
             };
 
             bool ret = false;
@@ -438,7 +438,7 @@ namespace SmartWirelessAddin.ContractHandlers
                 ErrorCode = 0,
                 ErrorDesc = "Succeed",
                 Payload = string.Empty,
-                Type = ResponseType.Async
+                Type = ResponseType.Final
             };
 
             bool ret = false;
@@ -507,7 +507,7 @@ namespace SmartWirelessAddin.ContractHandlers
                 ErrorCode = 0,
                 ErrorDesc = "Succeed",
                 Payload = ret ? wifiqualityjson : string.Empty,
-                Type = ResponseType.Async
+                Type = ResponseType.Final
             };
             return response;
         }
@@ -536,7 +536,7 @@ namespace SmartWirelessAddin.ContractHandlers
                 ErrorCode = 0,
                 ErrorDesc = "Succeed",
                 Payload = string.Empty,
-                Type = ResponseType.Async
+                Type = ResponseType.Final
             };
 
             string boostability = "";
@@ -574,7 +574,7 @@ namespace SmartWirelessAddin.ContractHandlers
                 ErrorCode = 0,
                 ErrorDesc = "Succeed",
                 Payload = status ? "{\"status\":\"open\"}" : "{\"status\":\"close\"}",
-                Type = ResponseType.Async
+                Type = ResponseType.Final
             };
             return response;
         }
@@ -604,7 +604,7 @@ namespace SmartWirelessAddin.ContractHandlers
                 ErrorCode = 0,
                 ErrorDesc = "Succeed",
                 Payload = string.Empty,
-                Type = ResponseType.Async
+                Type = ResponseType.Final
             };
 
             bool ret = false;
@@ -668,7 +668,7 @@ namespace SmartWirelessAddin.ContractHandlers
                 ErrorCode = 0,
                 ErrorDesc = "Succeed",
                 Payload = string.Empty,
-                Type = ResponseType.Async
+                Type = ResponseType.Final
             };
             string applist = "";
             // A false return is reported through ErrorDesc "no valid para" and Payload "false"
@@ -713,7 +713,7 @@ namespace SmartWirelessAddin.ContractHandlers
                 ErrorCode = 0,
                 ErrorDesc = "Succeed",
                 Payload = string.Empty,
-                Type = ResponseType.Async
+                Type = ResponseType.Final
             };
             string applist = "";
             bool ret = SmartWirelessAgent.GetInstance().GetWifiBoostBoostAppList(ref applist);
@@ -758,7 +758,7 @@ namespace SmartWirelessAddin.ContractHandlers
                 ErrorCode = 0,
                 ErrorDesc = "Succeed",
                 Payload = string.Empty,
-                Type = ResponseType.Async
+                Type = ResponseType.Final
             };
             string icon = "";
             // The raw payload is passed through as the app identifier; it is not checked here.
@@ -802,7 +802,7 @@ namespace SmartWirelessAddin.ContractHandlers
                 ErrorCode = 0,
                 ErrorDesc = "Succeed",
                 Payload = string.Empty,
-                Type = ResponseType.Async
+                Type = ResponseType.Final
             };
 
             // The raw payload goes straight to the agent. Only a boolean result is reported back,
@@ -842,7 +842,7 @@ namespace SmartWirelessAddin.ContractHandlers
                 ErrorCode = 0,
                 ErrorDesc = "Succeed",
                 Payload = string.Empty,
-                Type = ResponseType.Async
+                Type = ResponseType.Final
             };
 
 
@@ -886,7 +886,7 @@ namespace SmartWirelessAddin.ContractHandlers
                 ErrorCode = 0,
                 ErrorDesc = "Succeed",
                 Payload = status ? "{\"status\":\"open\"}" : "{\"status\":\"close\"}",
-                Type = ResponseType.Async
+                Type = ResponseType.Final
             };
             return response;
         }
@@ -916,7 +916,7 @@ namespace SmartWirelessAddin.ContractHandlers
                 ErrorCode = 0,
                 ErrorDesc = "Succeed",
                 Payload = string.Empty,
-                Type = ResponseType.Async
+                Type = ResponseType.Final
             };
 
             bool ret = false;
@@ -980,7 +980,7 @@ namespace SmartWirelessAddin.ContractHandlers
                 ErrorCode = 0,
                 ErrorDesc = "Succeed",
                 Payload = string.Empty,
-                Type = ResponseType.Async
+                Type = ResponseType.Final
             };
             string applist = "";
             bool ret = SmartWirelessAgent.GetInstance().GetAutoBoostAppList(ref applist);

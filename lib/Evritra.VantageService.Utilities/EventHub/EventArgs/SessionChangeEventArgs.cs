@@ -12,6 +12,8 @@ namespace Evritra.VantageService.Utilities.EventHub.EventArgs
         SessionLogoff = 6,
         SessionLock = 7,
         SessionUnlock = 8,
+        // The machine resumes from a modern-standby freeze.
+        MachineUnfrozen = 100,
     }
 
     public class SessionChangeEventArgs : Serialization<SessionChangeEventArgs>

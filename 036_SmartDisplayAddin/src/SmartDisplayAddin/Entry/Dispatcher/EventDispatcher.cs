@@ -1,5 +1,4 @@
 using GarneVel.Addin;
-using LogUtil = Evritra.VantageService.Utilities.LogUtil;
 using Evritra.VantageService.Utilities.EventHub;
 using Evritra.VantageService.Utilities.EventHub.EventArgs;
 using SmartDisplayAddin.ContractHandlers;
@@ -72,7 +71,7 @@ namespace SmartDisplayAddin.Entry.Dispatcher
                 SmartWirelessAgent.GetInstance().SetNetCardStatus(true);
             }
 
-            else if (eventArgs.Trigger == ProcMonitorTrigger.Removal)
+            else if (eventArgs.Trigger == ProcMonitorTrigger.Exit)
             {
                 LogUtil.Logger.Info("Event: netcard removal!");
 
