@@ -812,9 +812,7 @@ namespace RenveVel
                 wlanResult = WiFiManager.GetWlanResultAsync().Result;
 
                 LogUtil.Logger.Info($"GetNetworkAssessmentListAsync: Get current connected WiFi is {wlanResult?.Network?.Ssid}");
-                // If wlanResult is null, wlanResult?.ScanNetworks is null and the foreach throws
-                // NullReferenceException; the ?. operators do not prevent it.
-                foreach (var network in wlanResult?.ScanNetworks)
+                foreach (var network in wlanResult?.ScanNetworks ?? new List<Network>())
                 {
                     // A network counts as connected when its SSID matches exactly; different
                     // networks that share the connected SSID are all marked connected.
@@ -897,13 +895,14 @@ namespace RenveVel
                 result.Add(Network2NetworkHistory(network));
             }
 
-            // This description is built but never logged.
             string description = string.Format(
                 EventFactory.Constants.TaskResultDescFormatForGetNetworkHistoryList,
                 filter.PeriodType,
                 filter.PeriodNumber,
                 filter.RemoveDuplicate,
                 result.Count);
+            EventLogger.Instance.Log(EventFactory.CreateTaskActionEvent(
+                "Get-WiFiHistory", "request", string.Empty, string.Empty, 0.ToString(), description, string.Empty));
 
             return Task.FromResult(result);
         }

@@ -50,6 +50,15 @@ namespace Evritra.VantageService.Utilities.Addin
         }
 
         /// <summary>
+        /// Ends the addin's host process (the service starts it again when a request or event comes for it).
+        /// </summary>
+        public static void Exit()
+        {
+            Logger.Info("the addin asked its host to exit");
+            Environment.Exit(0);
+        }
+
+        /// <summary>
         /// The addin host has served no request for the time the service gave it: the service may end it.
         /// </summary>
         public static void ReportIdle()
