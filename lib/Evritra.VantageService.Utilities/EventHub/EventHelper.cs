@@ -1,6 +1,7 @@
 using Evritra.VantageService.Utilities.Contract;
 using Evritra.VantageService.Utilities.EventHub.EventArgs;
 using Evritra.VantageService.Utilities.EventHub.Subscription;
+using Evritra.VantageService.Utilities.EventHub.Subscription.SubArgs;
 using GarneVel;
 
 namespace Evritra.VantageService.Utilities.EventHub
@@ -22,18 +23,25 @@ namespace Evritra.VantageService.Utilities.EventHub
             return Response.FromJson(new RpcClient(ServiceEndpoint).MakeRequest(request.ToJson())).ErrorCode;
         }
 
+        /// <summary>Subscribes this addin to the event its arguments name (service command RegisterEvent).</summary>
+        public static int RegisterEvent(CustomEventSubArgs subArgs) => Subscription("RegisterEvent", subArgs);
+
+        public static int UnRegisterEvent(CustomEventSubArgs subArgs) => Subscription("UnRegisterEvent", subArgs);
+
+        private static int Subscription(string command, CustomEventSubArgs subArgs)
+        {
+            var subscription = new EventSubscription { Name = subArgs.EventName, SubscriptionArgsJson = subArgs.ToJson() };
+            var request = new Request { Contract = "GarneVel.EventHub", Command = command, Payload = subscription.ToJson() };
+            return Response.FromJson(new RpcClient(ServiceEndpoint).MakeRequest(request.ToJson())).ErrorCode;
+        }
+    
+
         /// <summary>
         /// Subscribes the calling addin to a custom event by its name; returns the hub's error code (0 when taken).
         /// </summary>
-        public static int RegisterCustomEvent(EventSubscription subscription)
-        {
-            return Send("RegisterEvent", subscription);
-        }
+        public static int RegisterCustomEvent(EventSubscription subscription) => Send("RegisterEvent", subscription);
 
-        public static int UnRegisterCustomEvent(EventSubscription subscription)
-        {
-            return Send("UnRegisterEvent", subscription);
-        }
+        public static int UnRegisterCustomEvent(EventSubscription subscription) => Send("UnRegisterEvent", subscription);
 
         private static int Send(string command, EventSubscription subscription)
         {
