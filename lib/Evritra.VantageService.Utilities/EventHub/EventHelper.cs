@@ -34,7 +34,6 @@ namespace Evritra.VantageService.Utilities.EventHub
             var request = new Request { Contract = "GarneVel.EventHub", Command = command, Payload = subscription.ToJson() };
             return Response.FromJson(new RpcClient(ServiceEndpoint).MakeRequest(request.ToJson())).ErrorCode;
         }
-    
 
         /// <summary>
         /// Subscribes the calling addin to a custom event by its name; returns the hub's error code (0 when taken).
