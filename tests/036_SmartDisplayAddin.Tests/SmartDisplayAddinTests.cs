@@ -38,6 +38,16 @@ namespace SmartDisplayAddin.Tests
         }
 
         [Fact]
+        public void CameraStateSetIsReadBack()
+        {
+            Send("Vantage.SmartEngineCamera", "SetAvatarState", "{\"F2006\":{\"F20062\":1}}");
+
+            var state = JObject.Parse(Send("Vantage.SmartEngineCamera", "GetCameraState").Payload);
+
+            Assert.Equal(1, (int)state["F2006"]["F20062"]);
+        }
+
+        [Fact]
         public void BoostedAppIsListed()
         {
             Assert.Equal("{\"status\":true}", Send("Vantage.SmartWireless", "Set-BoostApp", "{\"name\":\"game.exe\",\"path\":\"C:\\\\Games\\\\game.exe\"}").Payload);
