@@ -58,6 +58,21 @@ namespace SmartDisplayAddin.Tests
         }
 
         /// <summary>
+        /// The scene engine's apps to boost (its L1/L2 change) are the auto-boost list until it leaves smart mode.
+        /// </summary>
+        [Fact]
+        public void AutoBoostListFollowsTheSceneEngine()
+        {
+            Addin.OnCustomEvents(new Evritra.VantageService.Utilities.EventHub.EventArgs.Event { Name = "Evritra.SmartScenarioL1L2ChangeEvent", EventArgs = "[{\"name\":\"game.exe\"}]" });
+            var listed = Send("Vantage.SmartWireless", "Get-AutoBoostAppList").Payload;
+
+            Addin.OnCustomEvents(new Evritra.VantageService.Utilities.EventHub.EventArgs.Event { Name = "Evritra.SmartScenarioAutoManualModeChangeEvent", EventArgs = "{\"stype\":5}" });
+
+            Assert.Equal("game.exe", (string)JArray.Parse(listed)[0]["name"]);
+            Assert.Empty(JArray.Parse(Send("Vantage.SmartWireless", "Get-AutoBoostAppList").Payload));
+        }
+
+        /// <summary>
         /// The camera plugin is not signed: the addin reports no ability and does not call it.
         /// </summary>
         [Fact]
