@@ -1,4 +1,7 @@
 using System.Linq;
+using System.Threading;
+using Microsoft.Win32;
+using Evritra.VantageService.Utilities.Contract;
 using Evritra.VantageService.Utilities.EventHub.EventArgs;
 using Newtonsoft.Json.Linq;
 using RenveVel.Model;
@@ -59,6 +62,38 @@ namespace SmartDisplayAddin.Tests
             var history = JArray.Parse(_service.Send("GetNetworkHistoryListAsync", filter).Payload);
 
             Assert.Equal("HomeNet", (string)history.Single()["WiFiName"]);
+        }
+
+        /// <summary>
+        /// Connecting to a network the SDK finds suspicious, with the companion app installed, shows the yellow toast for it
+        /// (through the messaging addin) and records it.
+        /// </summary>
+        [Fact]
+        public void ConnectingToASuspiciousNetworkShowsTheYellowToast()
+        {
+            const string package = @"Software\Classes\Local Settings\Software\Microsoft\Windows\CurrentVersion\AppModel\Repository\Packages\E046963F.EvritraCompanion_10.2202.1.0_x64__k1h2ywk1493x8";
+            Registry.LocalMachine.CreateSubKey(package).Close();
+            _service.ConnectTo("FreeAirport");
+            try
+            {
+                _service.WiFiSecurity.Addin.OnWlanEvent(new WlanEventArgs { Trigger = WlanEventTrigger.Connected });
+
+                Request toast = null;
+                for (var i = 0; i < 50 && toast == null; i++)
+                {
+                    Thread.Sleep(200);
+                    toast = _service.NotServed.FirstOrDefault(r => r.Command == "Queue-Message" && r.Payload.Contains("FreeAirport"));
+                }
+
+                Assert.Equal(PluginConstants.Get.NotificationIDYellowNetworkConnected, (string)JObject.Parse(toast.Payload)["id"]);
+                Assert.Contains(UserDataAgent.Instance.GetMessageHistory().Networks, n => n.Ssid == "FreeAirport" && n.Records.Any(r => r.Level == AssessmentLevel.Yellow));
+            }
+            finally
+            {
+                _service.ConnectTo("HomeNet");
+                _service.WiFiSecurity.Addin.OnWlanEvent(new WlanEventArgs { Trigger = WlanEventTrigger.Disconnected });
+                Registry.LocalMachine.DeleteSubKey(package, false);
+            }
         }
 
         /// <summary>

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.IO;
 using Evritra.VantageService.Utilities.Contract;
 using GarneVel.RpcCommon;
@@ -17,16 +18,23 @@ namespace SmartDisplayAddin.Tests
 
         public readonly Host WiFiSecurity;
 
+        public readonly ConcurrentQueue<Request> NotServed = new ConcurrentQueue<Request>();
+
         public ServiceRouter()
         {
             Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "Evritra"));
+            ConnectTo("HomeNet");
+            WiFiSecurity = new Host(Host.LoadAddin("RenveVel", typeof(RenveVel.Entry.AddinEntry).Assembly.Location));
+            Assert.True(_server.Start(Route));
+        }
+
+        public void ConnectTo(string ssid)
+        {
             File.WriteAllText(WiFiNetworks.StateFile,
-                "{\"interface\":\"6B1E2F3A-0C4D-4E5F-8A9B-1C2D3E4F5A6B\",\"connected\":\"HomeNet\",\"networks\":[" +
+                "{\"interface\":\"6B1E2F3A-0C4D-4E5F-8A9B-1C2D3E4F5A6B\",\"connected\":\"" + ssid + "\",\"networks\":[" +
                 "{\"ssid\":\"HomeNet\",\"explanations\":[]}," +
                 "{\"ssid\":\"CafeFree\",\"explanations\":[\"OpenSecurityProtocol\",\"CaptivePortal\"]}," +
                 "{\"ssid\":\"FreeAirport\",\"explanations\":[\"EvilTwin\"]}]}");
-            WiFiSecurity = new Host(Host.LoadAddin("RenveVel", typeof(RenveVel.Entry.AddinEntry).Assembly.Location));
-            Assert.True(_server.Start(Route));
         }
 
         public Response Send(string command, string payload = null) =>
@@ -40,6 +48,11 @@ namespace SmartDisplayAddin.Tests
         private bool Route(string json, out string response, uint callerPid)
         {
             var request = Request.FromJson(json);
+            if (request.Contract != "SystemManagement.WiFiSecurity")
+            {
+                NotServed.Enqueue(request);
+            }
+
             var reply = request.Contract == "SystemManagement.WiFiSecurity"
                 ? WiFiSecurity.Handle(request)
                 : new Response { ErrorCode = 404, ErrorDesc = request.Contract + " is not served" };
