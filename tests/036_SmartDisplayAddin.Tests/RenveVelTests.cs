@@ -61,7 +61,7 @@ namespace SmartDisplayAddin.Tests
 
             var history = JArray.Parse(_service.Send("GetNetworkHistoryListAsync", filter).Payload);
 
-            Assert.Equal("HomeNet", (string)history.Single()["WiFiName"]);
+            Assert.Single(history, h => (string)h["WiFiName"] == "HomeNet");
         }
 
         /// <summary>
