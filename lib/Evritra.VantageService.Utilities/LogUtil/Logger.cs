@@ -29,7 +29,7 @@ namespace Evritra.VantageService.Utilities.LogUtil
         /// <summary>
         /// The level callers of <c>Logger.Log(Logger.Level.Info, text)</c> name.
         /// </summary>
-        public enum Level { Trace, Debug, Info, Warn, Error, Fatal }
+        public enum Level { Trace, Debug, Info, Warn, Error, Fatal, Always, Verbose }
 
         public static void Log(Level level, string message) => Write(level.ToString().ToUpperInvariant(), message);
 
