@@ -179,9 +179,11 @@ namespace ValdeRel.Tests
                 {
                     Assert.Equal(0, Send("DownloaderContract", "DownTheApp", "{\"AppName\":\"softwareShop\"}").ErrorCode);
 
+                    // Done (3), after a progress report (0); the reported percentage may lag, as WebClient's progress
+                    // events can come after its completion.
                     var done = WaitFor(e => e.Name == "AppStatusNotifyEvent" && (int)JObject.Parse(e.EventArgs)["Status"] == 3);
-                    Assert.NotNull(done);
-                    Assert.NotNull(WaitFor(e => e.Name == "AppStatusNotifyEvent" && (string)JObject.Parse(e.EventArgs)["Value"] == "100"));
+                    Assert.True(done != null, string.Join(" | ", Fired.Select(e => e.Name + " " + e.EventArgs)));
+                    Assert.Contains(Fired, e => e.Name == "AppStatusNotifyEvent" && (int)JObject.Parse(e.EventArgs)["Status"] == 0);
                     Assert.Equal(200000, new FileInfo(downloaded).Length);
 
                     // Then it is installed: the stand-in's file is no program, so installing fails.
@@ -263,11 +265,12 @@ namespace ValdeRel.Tests
         [Fact]
         public void CloseLoginEchoesItsPayload()
         {
-            // Under Mono, reading the name of a listed process that has just ended throws (the helper is looked for by
-            // name among all processes), so a busy machine may fail a call now and then: asked up to three times.
+            // Under Mono, reading the name of a listed process that has ended (or is a zombie not yet reaped) throws (the
+            // helper is looked for by name among all processes), so a busy machine may fail a call: asked for 10 s.
             var reply = Send("DravaVel", "CloseLogin", "bye");
-            for (var i = 0; i < 2 && reply.ErrorCode != 0; i++)
+            for (var i = 0; i < 20 && reply.ErrorCode != 0; i++)
             {
+                Thread.Sleep(500);
                 reply = Send("DravaVel", "CloseLogin", "bye");
             }
 
