@@ -20,7 +20,7 @@ namespace QUAVAREN.WMD.Models
         public int Ability { get; }
 
         public FeatureSetting() { }
-        internal FeatureSetting(int ablility) {
+        public FeatureSetting(int ablility) {
             this.Ability = ablility;
         }
     }
