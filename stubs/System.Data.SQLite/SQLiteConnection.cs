@@ -15,6 +15,11 @@ namespace System.Data.SQLite
             _connection = new SqliteConnection(connectionString);
         }
 
+        public static void CreateFile(string databaseFileName)
+        {
+            IO.File.Create(databaseFileName).Dispose();
+        }
+
         public void Open()
         {
             _connection.Open();
