@@ -218,6 +218,14 @@ namespace Vanara.PInvoke
             return error.Succeeded && reason != 0 ? new Win32Error(Win32Error.ERROR_BAD_PROFILE) : error;
         }
 
+        public static Win32Error WlanSetProfileEapXmlUserData(SafeHWLANSESSION clientHandle, Guid interfaceGuid, string profileName, uint flags,
+            string eapXmlUserData, IntPtr reserved)
+        {
+            bool found = false;
+            Win32Error error = Call(clientHandle, () => found = WlanDeviceState.SetUserData(interfaceGuid, profileName, eapXmlUserData));
+            return error.Succeeded && !found ? new Win32Error(Win32Error.ERROR_NOT_FOUND) : error;
+        }
+
         public static Win32Error WlanDeleteProfile(SafeHWLANSESSION clientHandle, Guid interfaceGuid, string profileName, IntPtr reserved)
         {
             bool found = false;

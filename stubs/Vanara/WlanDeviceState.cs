@@ -177,6 +177,22 @@ namespace Vanara.PInvoke
             });
         }
 
+        /// <summary>Keeps the password of the EAP user data as the profile's key (802.1X networks check it as the key).</summary>
+        public static bool SetUserData(Guid id, string name, string eapXmlUserData)
+        {
+            string password = XElement.Parse(eapXmlUserData).Descendants().FirstOrDefault(e => e.Name.LocalName == "Password")?.Value;
+            return Change(state =>
+            {
+                JToken profile = Interface(state, id)["profiles"]?[name];
+                if (profile == null)
+                {
+                    return false;
+                }
+                profile["key"] = password;
+                return true;
+            });
+        }
+
         public static bool DeleteProfile(Guid id, string name)
         {
             return Change(state => ((JObject)Interface(state, id)["profiles"])?.Remove(name) == true);

@@ -1,6 +1,7 @@
 using QUAVAREN.WMD.Logger;
 using QUAVAREN.WMD.Models;
 using QUAVAREN.WMD.SRV;
+using Evritra.Device.CertificateValidation;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

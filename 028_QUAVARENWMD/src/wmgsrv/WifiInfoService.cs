@@ -526,7 +526,7 @@ namespace QUAVAREN.WMD.wmgsrv
                     LogDebug("WifiOperator", "Start Get WifiInfo List\n");
                     // Channel data and per-interface score managers are rebuilt on every call, so
                     // scores reflect only this scan and never accumulate across calls.
-                    WifiManager.ChannelManager.Clear();
+                    ChannelManager.Clear();
                     foreach (KeyValuePair<Guid, ChannelScoreManager> item in m_ChannelScoreManagerDic)
                     {
                         if (item.Value != null)
@@ -657,7 +657,7 @@ namespace QUAVAREN.WMD.wmgsrv
                             }
                             tmpchannelScoreManager.PrintChannelScores((logstr) =>
                             {
-                                LogSpecail.Log(logstr, SpecailFunctions.GetWifiList);
+                                LogSpecail.Log(logstr, SpecailFunctions.WifiInfo);
                             });
                         }
                     }
@@ -712,7 +712,7 @@ namespace QUAVAREN.WMD.wmgsrv
                     try
                     {
                         LogDebug("WifiOperator", "Start Get WifiInfo List\n");
-                        WifiManager.ChannelManager.Clear();
+                        ChannelManager.Clear();
 
                         foreach (KeyValuePair<Guid, ChannelScoreManager> item in m_ChannelScoreManagerDic)
                         {
@@ -785,7 +785,7 @@ namespace QUAVAREN.WMD.wmgsrv
                                 }
                                 tmpchannelScoreManager.PrintChannelScores((logstr) =>
                                 {
-                                    LogSpecail.Log(logstr, SpecailFunctions.GetWifiList);
+                                    LogSpecail.Log(logstr, SpecailFunctions.WifiInfo);
                                 });
                             }
                         }

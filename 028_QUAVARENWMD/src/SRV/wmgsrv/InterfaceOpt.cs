@@ -13,7 +13,6 @@ using static System.Collections.Specialized.BitVector32;
 using System.Runtime.InteropServices.ComTypes;
 using Evritra.Device.CertificateValidation;
 using static WifiManager.Interop.NativeMethods;
-using static QUAVAREN.WMD.SRV.wmgsrv.WifiInfo;
 using static System.Net.Mime.MediaTypeNames;
 
 namespace QUAVAREN.WMD.SRV.wmgsrv

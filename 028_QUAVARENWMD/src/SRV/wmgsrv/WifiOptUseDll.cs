@@ -8,6 +8,7 @@ using System.Text;
 using System.Threading.Tasks;
 using WifiManager;
 using WifiManager.Win32.BaseMethod;
+using Wireless = WifiManager.Wireless;
 
 namespace QUAVAREN.WMD.SRV.wmgsrv
 {
