@@ -265,7 +265,7 @@ namespace QUAVAREN.WMD.PriImpt
                         {
                             // The release sits in finally so that every continue path also frees
                             // the per-item COM object.
-                            if (item != null) Marshal.ReleaseComObject(item);
+                            if (item != null && Marshal.IsComObject(item)) Marshal.ReleaseComObject(item);
                         }
                     }
                 }
@@ -278,9 +278,9 @@ namespace QUAVAREN.WMD.PriImpt
             {
                 // COM objects are released in reverse order of acquisition, so the children go
                 // before their parent.
-                if (shell_items != null) Marshal.ReleaseComObject(shell_items);
-                if (shell_folder != null) Marshal.ReleaseComObject(shell_folder);
-                if (shell != null) Marshal.ReleaseComObject(shell);
+                if (shell_items != null && Marshal.IsComObject(shell_items)) Marshal.ReleaseComObject(shell_items);
+                if (shell_folder != null && Marshal.IsComObject(shell_folder)) Marshal.ReleaseComObject(shell_folder);
+                if (shell != null && Marshal.IsComObject(shell)) Marshal.ReleaseComObject(shell);
             }
 
             return result;

@@ -31,8 +31,8 @@ namespace QUAVAREN.WMD.PriImpt
 
 
         /// <summary>
-        /// The policy name and the application match condition are both proname + ".exe", so
-        /// proname must be given without an extension. p2 is sent only when the flag is set.
+        /// The policy name and the application match condition are both proname with ".exe"
+        /// (added when missing). p2 is sent only when the flag is set.
         /// </summary>
         internal static string DoNewPriWith2p(string proname, int pri, int p2, bool isSet8021p = false)
         {
@@ -47,9 +47,7 @@ namespace QUAVAREN.WMD.PriImpt
                 //'-PriorityValue8021Action'
                 string key_8021 = commands.GetString(23);
 
-                // Appending ".exe" here means a name that already ends in ".exe" becomes
-                // "x.exe.exe".
-                string key_name_value = proname + ".exe";
+                string key_name_value = proname.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) ? proname : proname + ".exe";
                 string key_AppPathNameMatchCondition = commands.GetString(29);
                 string key_policystore_value = commands.GetString(28);
                 
@@ -93,7 +91,7 @@ namespace QUAVAREN.WMD.PriImpt
                 string key_policystore = commands.GetString(21);
                 //'-DSCPAction'
                 string key_8021action = commands.GetString(22);
-                string key_name = proname + ".exe";
+                string key_name = proname.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) ? proname : proname + ".exe";
                 //'-PriorityValue8021Action'
                 string key_DSCPAction = commands.GetString(23);
 
@@ -135,7 +133,7 @@ namespace QUAVAREN.WMD.PriImpt
                 //'-Confirm'
                 string key_confirm = commands.GetString(24);
                 string key_policystore_value = commands.GetString(28);
-                string key_name = proname + ".exe";
+                string key_name = proname.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) ? proname : proname + ".exe";
                 string key_AppPathNameMatchCondition = commands.GetString(29);
 
                 return RunScript(new PriCommand()
