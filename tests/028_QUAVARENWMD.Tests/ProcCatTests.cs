@@ -30,7 +30,7 @@ namespace QUAVAREN.WMD.Tests
                 var self = new ProcessModel { Name = name };
                 var stranger = new ProcessModel { Name = "no-such-process" };
                 new ProcessClassifyManager().ClassifyProcesses(new List<ProcessModel> { self, stranger });
-                for (int i = 0; i < 100 && self.CategoryId == 0; i++)
+                for (int i = 0; i < 100 && self.Priority == 0; i++)
                 {
                     Thread.Sleep(100);
                 }
