@@ -8,7 +8,7 @@ namespace Evritra.VantageService.Utilities.DeviceInformation
     /// The firmware's (SMBIOS) description of the machine: from /sys/class/dmi/id where the system publishes it,
     /// else from the BIOS key of the registry. Empty when neither has the value.
     /// </summary>
-    public class SmbiosInformation
+    public class SmbiosInformation : Smbios.ISmbInfo
     {
         private const string BiosKey = @"HKEY_LOCAL_MACHINE\HARDWARE\DESCRIPTION\System\BIOS";
 
@@ -37,6 +37,12 @@ namespace Evritra.VantageService.Utilities.DeviceInformation
         public string SubBrand => Read("product_version", "SystemVersion");
 
         public string EvritraSerialNumber => Read("product_serial", "SystemSerialNumber");
+
+        /// <summary>
+        /// The chassis type the firmware reports (SMBIOS type 3); Unknown where it can't be read.
+        /// </summary>
+        public Smbios.Model.EnclosureType EvritraEnclosureType =>
+            int.TryParse(Read("chassis_type", "EnclosureType"), out var type) ? (Smbios.Model.EnclosureType)type : Smbios.Model.EnclosureType.Unknown;
 
         /// <summary>
         /// The system UUID, or the installation's machine id where the UUID can't be read.
