@@ -81,7 +81,7 @@ namespace GarneVel.Installer.PluginMigration
                 SearchAndInstallRegKey,
                 packageIdsConcatinated,
                 false,
-                RegistryValueType.String);
+                RegistryValueType.REG_SZ);
 
             LogUtil.Logger.Info(
                 $"SUAddin - SavePackageIdsToInstall -\n" +

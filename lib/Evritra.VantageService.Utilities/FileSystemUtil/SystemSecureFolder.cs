@@ -53,5 +53,17 @@ namespace Evritra.VantageService.Utilities.FileSystemUtil
         {
             return CreateFolder(path);
         }
+
+        /// <summary>
+        /// Makes the local system the folder's owner. Throws where the file system keeps no owners or access lists
+        /// (callers catch it).
+        /// </summary>
+        public static void SetDirectoryOwnerSystem(string path)
+        {
+            var folder = new DirectoryInfo(path);
+            var security = folder.GetAccessControl();
+            security.SetOwner(new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null));
+            folder.SetAccessControl(security);
+        }
     }
 }
