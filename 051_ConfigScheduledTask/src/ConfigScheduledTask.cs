@@ -9,6 +9,7 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Xml;
+using TrustStatus = Evritra.CertificateValidation.TrustStatus;
 
 namespace ConfigScheduledTask
 {
@@ -157,7 +158,7 @@ namespace ConfigScheduledTask
                     temponceXmlDoc.XmlResolver = null;
                     temponceXmlDoc.LoadXml(tempOnceXMLString);
 
-                    bool isValid = (validator.GetTrustStatus(temponceXmlDoc) == TrustStatus.Valid);
+                    bool isValid = (validator.GetTrustStatus(temponceXmlDoc) == TrustStatus.Trusted);
 
                     if (isValid)
                     { 
@@ -222,7 +223,7 @@ namespace ConfigScheduledTask
                     tempweekXmlDoc.XmlResolver = null;
                     tempweekXmlDoc.LoadXml(tempWeeklyXMLString);
 
-                    bool isValid = (validator.GetTrustStatus(tempweekXmlDoc) == TrustStatus.Valid);
+                    bool isValid = (validator.GetTrustStatus(tempweekXmlDoc) == TrustStatus.Trusted);
 
                     if (isValid)
                     {
@@ -422,7 +423,7 @@ namespace ConfigScheduledTask
                 tempXmlDoc.XmlResolver = null;
                 tempXmlDoc.LoadXml(tempXMLString);
 
-                bool isValid = (validator.GetTrustStatus(tempXmlDoc) == TrustStatus.Valid);
+                bool isValid = (validator.GetTrustStatus(tempXmlDoc) == TrustStatus.Trusted);
 
                 if (isValid)
                 {
