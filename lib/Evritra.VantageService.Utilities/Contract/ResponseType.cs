@@ -14,5 +14,6 @@ namespace Evritra.VantageService.Utilities.Contract
         RawData = 6,
         MetricResponse = 7,
         CompletedWithError = 8,
+        Payload = 9,
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for WinRT Windows.Data.Xml.Dom: an XML document (a toast's content), over System.Xml.
+// Stand-in for WinRT Windows.Data.Xml.Dom: an XML document (a toast's content), over global::System.Xml.
 namespace Windows.Data.Xml.Dom
 {
     public sealed class XmlDocument
