@@ -35,14 +35,27 @@ namespace Evritra.VantageService.Utilities.Addin
             }
         }
 
-        public static void RequestKeepAlive()
+        /// <summary>
+        /// Asks the service to keep this host running; true once the request is on its way.
+        /// </summary>
+        public static bool RequestKeepAlive()
         {
             TellService("RequestKeepAlive");
+            return true;
         }
 
         public static void CancelKeepAlive()
         {
             TellService("CancelKeepAlive");
+        }
+
+        /// <summary>
+        /// Ends the addin's host process (the service starts it again when a request or event comes for it).
+        /// </summary>
+        public static void Exit()
+        {
+            Logger.Info("the addin asked its host to exit");
+            Environment.Exit(0);
         }
 
         /// <summary>

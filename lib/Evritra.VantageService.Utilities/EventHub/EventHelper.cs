@@ -34,5 +34,16 @@ namespace Evritra.VantageService.Utilities.EventHub
             var request = new Request { Contract = "GarneVel.EventHub", Command = command, Payload = subscription.ToJson() };
             return Response.FromJson(new RpcClient(ServiceEndpoint).MakeRequest(request.ToJson())).ErrorCode;
         }
+
+        /// <summary>Subscribes this addin to a custom event by its subscription (service command RegisterEvent).</summary>
+        public static int RegisterCustomEvent(EventSubscription subscription) => Subscription("RegisterEvent", subscription);
+
+        public static int UnRegisterCustomEvent(EventSubscription subscription) => Subscription("UnRegisterEvent", subscription);
+
+        private static int Subscription(string command, EventSubscription subscription)
+        {
+            var request = new Request { Contract = "GarneVel.EventHub", Command = command, Payload = subscription.ToJson() };
+            return Response.FromJson(new RpcClient(ServiceEndpoint).MakeRequest(request.ToJson())).ErrorCode;
+        }
     }
 }
