@@ -4,7 +4,8 @@ using Evritra.CertificateValidation;
 namespace Evritra.Device.CertificateValidation
 {
     /// <summary>
-    /// Whether the calling component's own file carries a valid, trusted signature; callers run their helper programs
+    /// (Kept in 028: a namespace Evritra.Device in the shared lib would hide Evritra.VantageService...Device from
+    /// code in the Evritra namespaces.) Whether the calling component's own file carries a valid, trusted signature; callers run their helper programs
     /// only when it does.
     /// </summary>
     public static class VerifySignatureHelper
