@@ -64,6 +64,40 @@ namespace QUAVAREN.WMD.Tests
             Assert.Equal("00:00:00:00:00:00", wifi.GetCurrentBssId());
         }
 
+        private sealed class Listener : NorveFen.IWifiScanCompeletedHandler, NorveFen.IWifiCurrentApScoreHandler
+        {
+            public readonly System.Threading.ManualResetEventSlim Scanned = new System.Threading.ManualResetEventSlim();
+            public readonly System.Collections.Concurrent.BlockingCollection<BssNetworkInfo> Scores = new System.Collections.Concurrent.BlockingCollection<BssNetworkInfo>();
+
+            public void OnScanCompeleted(int state) => Scanned.Set();
+
+            public void OnCurrentApScoreChangedHandler(BssNetworkInfo info) => Scores.Add(info);
+        }
+
+        [Fact]
+        public void NotifiesScanCompletionAndPollsTheConnectedApScore()
+        {
+            var wifi = WifiInfoService.GetInstance();
+            wifi.Stop();
+            wifi.Start();
+            var listener = new Listener();
+            wifi.RegistryScanCompeleted(listener);
+            wifi.RegistryCurrentApScoreChanged(200, listener);
+            try
+            {
+                wifi.ScanNetworksAsync(TimeSpan.FromSeconds(5));
+                Assert.True(listener.Scanned.Wait(5000));
+                Assert.True(listener.Scores.TryTake(out BssNetworkInfo current, 10000));
+                Assert.Equal("02:00:5e:00:00:11", current.BssId);
+                Assert.InRange(current.Score, 1, 100);
+            }
+            finally
+            {
+                wifi.UnRegistryCurrentApScoreChanged();
+                wifi.UnRegistryScanCompeleted();
+            }
+        }
+
         [Fact]
         public void WithoutWlanServiceTheListIsEmptyAndTheErrorIsQueued()
         {
