@@ -5,7 +5,7 @@ using System.Runtime.InteropServices;
 
 namespace Vanara.PInvoke
 {
-    public static class AdvApi32
+    public static partial class AdvApi32
     {
         public delegate void PFN_SC_NOTIFY_CALLBACK(IntPtr pParameter);
 

@@ -59,5 +59,42 @@ namespace Vanara.PInvoke
             previous = WLAN_NOTIFICATION_SOURCE.WLAN_NOTIFICATION_SOURCE_NONE;
             return new Win32Error(Win32Error.ERROR_INVALID_HANDLE);
         }
+
+        public struct WLAN_INTERFACE_INFO
+        {
+            public Guid InterfaceGuid;
+            public string strInterfaceDescription;
+        }
+
+        public struct WLAN_BSS_ENTRY
+        {
+            public uint uPhyId;
+            public byte[] dot11Bssid;
+            public byte dot11BssType;
+            public uint dot11BssPhyType;
+            public int lRssi;
+            public uint uLinkQuality;
+            public bool bInRegDomain;
+            public ushort usBeaconPeriod;
+            public ulong ullTimestamp;
+            public ulong ullHostTimestamp;
+            public ushort usCapabilityInformation;
+            public uint ulChCenterFrequency;
+            public ushort[] wlanRateSet;
+            public byte[] informationElements;
+        }
+
+        // No client handle opens here (see WlanOpenHandle), so no interface or network list is ever read.
+        public static Win32Error WlanEnumInterfaces(SafeHWLANSESSION clientHandle, out WLAN_INTERFACE_INFO[] interfaces)
+        {
+            interfaces = new WLAN_INTERFACE_INFO[0];
+            return new Win32Error(Win32Error.ERROR_INVALID_HANDLE);
+        }
+
+        public static Win32Error WlanGetNetworkBssList(SafeHWLANSESSION clientHandle, Guid interfaceGuid, out WLAN_BSS_ENTRY[] entries)
+        {
+            entries = new WLAN_BSS_ENTRY[0];
+            return new Win32Error(Win32Error.ERROR_INVALID_HANDLE);
+        }
     }
 }

@@ -11,5 +11,6 @@ namespace Evritra.VantageService.Utilities.Contract
         ProtocolError = 3,
         Success = 4,
         ResultString = 5,
+        Event = 6,
     }
 }

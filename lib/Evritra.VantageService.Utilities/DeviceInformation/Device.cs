@@ -18,5 +18,7 @@ namespace Evritra.VantageService.Utilities.DeviceInformation
         public static TagInformation Tag { get; } = new TagInformation();
 
         public static IRegistryQuery Registry { get; } = new RegistryHelper();
+
+        public static MemoryInformation MemoryUsage => new MemoryInformation();
     }
 }

@@ -77,6 +77,11 @@ namespace Evritra.VantageService.Utilities.ProcessUtil
             return LaunchUserProcessOnSession(exe, arguments, GetLoggedInUserSessionId(), null, false, true);
         }
 
+        public Process LaunchUserProcess(string exe, string arguments, string workingDirectory, bool waitForExit, bool interactive)
+        {
+            return LaunchUserProcessOnSession(exe, arguments, GetLoggedInUserSessionId(), workingDirectory, waitForExit, interactive);
+        }
+
         public void Dispose()
         {
         }

@@ -16,5 +16,7 @@ namespace Evritra.VantageService.Utilities.RegistryUtil
             RegistryValueType valueType = RegistryValueType.REG_SZ);
 
         bool DeleteValue(string keyPath, string valueName, bool use32BitView = false);
+
+        string[] QuerySubKeys(string keyPath, bool use32BitView = false);
     }
 }

@@ -89,6 +89,22 @@ namespace Evritra.VantageService.Utilities.RegistryUtil
             }
         }
 
+        public string[] QuerySubKeys(string keyPath, bool use32BitView = false)
+        {
+            try
+            {
+                using (var key = OpenKey(keyPath, use32BitView, false))
+                {
+                    return key?.GetSubKeyNames();
+                }
+            }
+            catch (Exception e)
+            {
+                Logger.Warn($"QuerySubKeys {keyPath}: {e.Message}");
+                return null;
+            }
+        }
+
         private static RegistryKey OpenKey(string keyPath, bool use32BitView, bool create, bool writable = false)
         {
             var separator = keyPath.IndexOf('\\');

@@ -8,5 +8,6 @@ namespace Evritra.VantageService.Utilities.RegistryUtil
         REG_SZ,
         REG_DWORD,
         REG_QWORD,
+        String = REG_SZ,
     }
 }

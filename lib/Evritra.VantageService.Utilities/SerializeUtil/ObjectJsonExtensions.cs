@@ -16,5 +16,10 @@ namespace Evritra.VantageService.Utilities.SerializeUtil
         {
             return JsonConvert.SerializeObject(value, Formatting.Indented);
         }
+
+        public static string ToIntentedJson<T>(this T value)
+        {
+            return JsonConvert.SerializeObject(value, Formatting.Indented);
+        }
     }
 }

@@ -21,5 +21,10 @@ namespace Evritra.VantageService.Utilities.EventHub.EventArgs
         /// </summary>
         [JsonProperty("appxPfn")]
         public string AppxPfn { get; set; }
+        /// <summary>
+        /// The user the package was deployed for.
+        /// </summary>
+        [JsonProperty("user")]
+        public string User { get; set; }
     }
 }

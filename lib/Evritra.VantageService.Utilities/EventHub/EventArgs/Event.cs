@@ -20,9 +20,15 @@ namespace Evritra.VantageService.Utilities.EventHub.EventArgs
         /// </summary>
         public string[] GetEventHashes()
         {
-            return Name == "ScheduleEvent"
+            return EventHashes ?? (Name == "ScheduleEvent"
                 ? new[] { Subscription.SubArgs.ScheduleSubArgs.HashOf(ScheduleEventArgs.FromJson(EventArgs)?.TaskName) }
-                : new[] { Name };
+                : new[] { Name });
         }
+
+        /// <summary>
+        /// The subscriptions the event reaches when its sender names them; null for those of its name.
+        /// </summary>
+        [JsonProperty("eventHashes")]
+        public string[] EventHashes { get; set; }
     }
 }

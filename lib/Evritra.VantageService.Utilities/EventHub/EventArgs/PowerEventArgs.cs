@@ -4,5 +4,7 @@ namespace Evritra.VantageService.Utilities.EventHub.EventArgs
 {
     public class PowerEventArgs : Serialization<PowerEventArgs>
     {
+        [Newtonsoft.Json.JsonProperty("trigger")]
+        public PowerTrigger Trigger { get; set; }
     }
 }
