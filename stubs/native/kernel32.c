@@ -4,14 +4,20 @@
  * assemblies' .config files). Everything else kernel32 offers stays missing, so calls that only tune
  * the process fail as the code already allows.
  * Paths come in Windows form; backslashes are read as separators.
+ * LoadLibrary/LoadLibraryEx/GetProcAddress/FreeLibrary/AddDllDirectory hand on to dlopen/dlsym/dlclose, so code that
+ * loads a vendor module by path at run time loads its stand-in: "<dir>\\Name.dll" is looked for as itself, then as
+ * libName.so or Name.so in its folder, in the folders AddDllDirectory added, and on the library search path.
  */
 #include <dirent.h>
+#include <dlfcn.h>
 #include <errno.h>
 #include <stdio.h>
 #include <fcntl.h>
 #include <stdlib.h>
 #include <string.h>
 #include <unistd.h>
+#include <ctype.h>
+#include <strings.h>
 
 static __thread unsigned int last_error;
 
@@ -124,4 +130,257 @@ int GetSystemPowerStatus(struct system_power_status *status)
     }
     closedir(supplies);
     return 1;
+}
+
+/* Sets the error both for GetLastError and for Mono's SetLastError (which reads errno). */
+static void set_error(unsigned int error)
+{
+    last_error = error;
+    errno = (int)error;
+}
+
+/* Callers declare these with CharSet.Unicode or Ansi (under one name): a UTF-16 string of ASCII text is read as such. */
+static char *narrow(const void *text)
+{
+    const unsigned char *b = text;
+    if (!(b[0] && !b[1]))
+        return strdup(text);
+    const unsigned short *w = text;
+    size_t n = 0;
+    while (w[n])
+        n++;
+    char *s = malloc(n + 1);
+    for (size_t i = 0; i <= n; i++)
+        s[i] = w[i] < 128 ? (char)w[i] : '?';
+    return s;
+}
+
+#define MAX_DLL_DIRS 32
+static char *dll_dirs[MAX_DLL_DIRS];
+
+static void *open_in(const char *dir, const char *base)
+{
+    char path[4096];
+    const char *forms[] = { "%s%s%s", "%s%slib%s.so", "%s%s%s.so" };
+    char stem[1024];
+    snprintf(stem, sizeof stem, "%s", base);
+    char *dot = strrchr(stem, '.');
+    if (dot && strcasecmp(dot, ".dll") == 0)
+        *dot = 0;
+    for (int lower = 0; lower < 2; lower++) {
+        for (int f = 0; f < 3; f++) {
+            snprintf(path, sizeof path, forms[f], dir ? dir : "", dir ? "/" : "", f == 0 ? base : stem);
+            void *h = (dir || f > 0) ? dlopen(path, RTLD_NOW | RTLD_LOCAL) : NULL;
+            if (h)
+                return h;
+        }
+        for (char *c = stem; *c; c++)
+            *c = (char)tolower((unsigned char)*c);
+    }
+    return NULL;
+}
+
+void *LoadLibraryEx(const void *name, void *file, unsigned int flags)
+{
+    if (!name) {
+        set_error(87); /* ERROR_INVALID_PARAMETER */
+        return NULL;
+    }
+    char *text = narrow(name), *path = unix_path(text);
+    free(text);
+    void *h = strchr(path, '/') ? dlopen(path, RTLD_NOW | RTLD_LOCAL) : NULL;
+    char *slash = strrchr(path, '/');
+    const char *base = slash ? slash + 1 : path;
+    if (!h && slash) {
+        *slash = 0;
+        h = open_in(*path ? path : "/", base);
+    }
+    for (int i = 0; !h && i < MAX_DLL_DIRS; i++)
+        if (dll_dirs[i])
+            h = open_in(dll_dirs[i], base);
+    if (!h)
+        h = open_in(NULL, base);
+    free(path);
+    if (!h)
+        set_error(126); /* ERROR_MOD_NOT_FOUND */
+    return h;
+}
+
+void *LoadLibraryExA(const void *name, void *file, unsigned int flags) { return LoadLibraryEx(name, file, flags); }
+void *LoadLibraryExW(const void *name, void *file, unsigned int flags) { return LoadLibraryEx(name, file, flags); }
+void *LoadLibrary(const void *name) { return LoadLibraryEx(name, NULL, 0); }
+void *LoadLibraryA(const void *name) { return LoadLibraryEx(name, NULL, 0); }
+void *LoadLibraryW(const void *name) { return LoadLibraryEx(name, NULL, 0); }
+
+void *GetProcAddress(void *module, const void *name)
+{
+    if (!module || (unsigned long)name < 0x10000) { /* ordinals are not kept */
+        set_error(127); /* ERROR_PROC_NOT_FOUND */
+        return NULL;
+    }
+    char *symbol = narrow(name);
+    void *f = dlsym(module, symbol);
+    free(symbol);
+    if (!f)
+        set_error(127);
+    return f;
+}
+
+int FreeLibrary(void *module)
+{
+    if (module && dlclose(module) == 0)
+        return 1;
+    set_error(6); /* ERROR_INVALID_HANDLE */
+    return 0;
+}
+
+/* The cookie is the directory's place in the list, plus one. */
+void *AddDllDirectory(const void *directory)
+{
+    char *text = narrow(directory), *dir = unix_path(text);
+    free(text);
+    for (long i = 0; i < MAX_DLL_DIRS; i++)
+        if (!dll_dirs[i]) {
+            dll_dirs[i] = dir;
+            return (void *)(i + 1);
+        }
+    free(dir);
+    set_error(8); /* ERROR_NOT_ENOUGH_MEMORY */
+    return NULL;
+}
+
+int RemoveDllDirectory(void *cookie)
+{
+    long i = (long)cookie - 1;
+    if (i < 0 || i >= MAX_DLL_DIRS || !dll_dirs[i]) {
+        set_error(87);
+        return 0;
+    }
+    free(dll_dirs[i]);
+    dll_dirs[i] = NULL;
+    return 1;
+}
+
+/*
+ * Store packages: those the system's app repository registers (HKLM ...\AppModel\Repository\Packages, one key per
+ * full name Name_Version_Arch_Resource_PublisherId, as the lib's UapAppModel and the WinRT PackageManager stand-in
+ * read it), found here in Mono's registry folders (Mono keeps key names lower-cased).
+ */
+#define REPOSITORY "software/classes/local settings/software/microsoft/windows/currentversion/appmodel/repository/packages"
+#define ERROR_INSUFFICIENT_BUFFER 122
+
+static int split_full_name(char *full, char *parts[5])
+{
+    int n = 0;
+    parts[n++] = full;
+    for (char *c = full; *c; c++)
+        if (*c == '_') {
+            if (n == 5)
+                return 0;
+            *c = 0;
+            parts[n++] = c + 1;
+        }
+    return n == 5;
+}
+
+/* The registered full names of family Name_PublisherId, at most max of them. */
+static int find_packages(const char *family, char names[][256], int max)
+{
+    char roots[2][1024];
+    const char *home = getenv("HOME");
+    snprintf(roots[0], sizeof roots[0], "/etc/mono/registry/LocalMachine/%s", REPOSITORY);
+    snprintf(roots[1], sizeof roots[1], "%s/.mono/registry/LocalMachine/%s", home ? home : "", REPOSITORY);
+    const char *sep = strrchr(family, '_');
+    int n = 0;
+    if (!sep)
+        return 0;
+    for (int r = 0; r < 2 && n == 0; r++) {
+        DIR *dir = opendir(roots[r]);
+        struct dirent *e;
+        while (dir && (e = readdir(dir)) && n < max) {
+            char copy[256], *parts[5];
+            snprintf(copy, sizeof copy, "%s", e->d_name);
+            if (split_full_name(copy, parts) && strlen(parts[0]) == (size_t)(sep - family)
+                && strncasecmp(parts[0], family, sep - family) == 0 && strcasecmp(parts[4], sep + 1) == 0)
+                snprintf(names[n++], sizeof names[0], "%s", e->d_name);
+        }
+        if (dir)
+            closedir(dir);
+    }
+    return n;
+}
+
+int FindPackagesByPackageFamily(const void *family, int filters, int *count, unsigned short **full_names,
+                                int *buffer_length, unsigned short *buffer, void *properties)
+{
+    char names[16][256];
+    char *name = narrow(family);
+    int n = find_packages(name, names, 16), needed = 0;
+    free(name);
+    for (int i = 0; i < n; i++)
+        needed += (int)strlen(names[i]) + 1;
+    int room = *buffer_length;
+    *count = n;
+    *buffer_length = needed;
+    if (n == 0)
+        return 0;
+    if (!full_names || !buffer || room < needed)
+        return ERROR_INSUFFICIENT_BUFFER;
+    for (int i = 0; i < n; i++) {
+        full_names[i] = buffer;
+        for (const char *c = names[i]; ; c++) {
+            *buffer++ = (unsigned char)*c;
+            if (!*c)
+                break;
+        }
+    }
+    return 0;
+}
+
+/* PACKAGE_ID: reserved, processorArchitecture, version (revision, build, minor, major), then name, publisher,
+   resourceId and publisherId pointers into the strings that follow it in the buffer. */
+struct package_id {
+    unsigned int reserved, architecture;
+    unsigned short version[4];
+    unsigned short *strings[4];
+};
+
+int PackageIdFromFullName(const void *full_name, int flags, int *buffer_length, void *buffer)
+{
+    char *full = narrow(full_name), *parts[5];
+    unsigned int v[4] = {0, 0, 0, 0};
+    if (!split_full_name(full, parts) || sscanf(parts[1], "%u.%u.%u.%u", &v[0], &v[1], &v[2], &v[3]) < 1) {
+        free(full);
+        return 87; /* ERROR_INVALID_PARAMETER */
+    }
+    const char *strings[4] = {parts[0], "", parts[3], parts[4]};
+    int needed = (int)sizeof(struct package_id);
+    for (int i = 0; i < 4; i++)
+        needed += 2 * ((int)strlen(strings[i]) + 1);
+    int room = *buffer_length;
+    *buffer_length = needed;
+    if (!buffer || room < needed) {
+        free(full);
+        return ERROR_INSUFFICIENT_BUFFER;
+    }
+    struct package_id *id = buffer;
+    const char *arch = parts[2];
+    id->reserved = 0;
+    id->architecture = !strcasecmp(arch, "x86") ? 0 : !strcasecmp(arch, "arm") ? 5 : !strcasecmp(arch, "x64") ? 9
+                     : !strcasecmp(arch, "arm64") ? 12 : 11;
+    id->version[0] = (unsigned short)v[3];
+    id->version[1] = (unsigned short)v[2];
+    id->version[2] = (unsigned short)v[1];
+    id->version[3] = (unsigned short)v[0];
+    unsigned short *w = (unsigned short *)(id + 1);
+    for (int i = 0; i < 4; i++) {
+        id->strings[i] = w;
+        for (const char *c = strings[i]; ; c++) {
+            *w++ = (unsigned char)*c;
+            if (!*c)
+                break;
+        }
+    }
+    free(full);
+    return 0;
 }

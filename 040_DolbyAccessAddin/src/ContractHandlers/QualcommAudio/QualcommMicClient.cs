@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using GarneVel.AddinInterface;
 using Evritra.VantageService.Utilities;
 using DolbyAccessAddin.PayloadTypes;
 using Newtonsoft.Json;
@@ -14,6 +13,9 @@ using Windows.Foundation;
 
 namespace DolbyAccessAddin.ContractHandlers.QualcommAudio
 {
+    // The WinRT device type, not the framework namespace that the build aliases under the same name.
+    using DeviceInformation = Windows.Devices.Enumeration.DeviceInformation;
+
     public sealed class QualcommMicClient
     {
         // The original instance that is stored as a class variable.
