@@ -120,9 +120,17 @@ namespace Vanara.PInvoke
         private static string Snapshot(string path, bool subtree)
         {
             var text = new StringBuilder();
-            using (var key = Open(path))
+            try
             {
-                Append(key, subtree, text);
+                using (var key = Open(path))
+                {
+                    Append(key, subtree, text);
+                }
+            }
+            catch (Exception e)
+            {
+                // A key this registry can't read (Mono has no HKEY_USERS subkeys) reads as empty.
+                text.Append(e.GetType().Name);
             }
 
             return text.ToString();

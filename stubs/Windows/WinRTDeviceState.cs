@@ -5,6 +5,7 @@
 //   "audioCapture":   { "default": endpoint id, "devices": [{ "id", "name" }] }  (one internal microphone array)
 //   "audioModules":   { endpoint id: [{ "classId", "displayName", "instanceId" }] }  (the Qualcomm EC, NS, SF modules)
 //   "moduleValues":   { classId: value the module holds }  (EC 1, NS 0, SF 3)
+//   "bluetooth":      Bluetooth devices [{ "id", "name", "isConnected" }]  (none)
 //   "dolbyVision":    { "mode": picture mode, "modes": [names] }  (DV_Dark; DV_Dark, DV_Bright, DV_Vivid)
 using System;
 using System.IO;

@@ -13,8 +13,6 @@ using GarneVel.CoreAddin.CustomEvents.BleAdsChangeEvent.FSM;
 using GarneVel.CoreAddin.DeviceTags;
 using GarneVel.CoreAddin.EventMonitor;
 using GarneVel.CoreAddin.Metrics;
-using GarneVel.CoreAddin.Metrics.DAChannels;
-using GarneVel.CoreAddin.Metrics.DAChannels.Online;
 using GarneVel.CoreAddin.WebView2;
 using Evritra.VantageService.Utilities;
 using Evritra.VantageService.Utilities.Contract;
@@ -29,7 +27,6 @@ using System.Threading.Tasks;
 using Vanara.PInvoke;
 using GarneVel.CoreAddin.ContractHandlers.UpdateOffline.Utilities;
 using Evritra.VantageService.Utilities.Addin;
-using Evritra.VantageService.Utilities.FileWatcher;
 using SleepStateTriggers = GarneVel.CoreAddin.CustomEvents.BleAdsChangeEvent.FSM.SleepStateTriggers;
 using PowerStateTriggers = GarneVel.CoreAddin.CustomEvents.BleAdsChangeEvent.FSM.PowerStateTriggers;
 using AdapterStateManager = GarneVel.CoreAddin.CustomEvents.AcAdapterEvent.AdapterStateManager;
@@ -116,7 +113,7 @@ namespace GarneVel.CoreAddin.Entry
             Logger.Info("OnAppxDeploymentEvent: User: " + eventArgs?.User + ", Pfn: " + eventArgs?.AppxPfn);
             switch (eventArgs?.Trigger)
             {
-                case AppxDeploymentTrigger.AppxInstalled:
+                case AppxDeploymentTrigger.Install:
                     WebView2UdfPreheat.CreateWebView2Udf();
                     break;
             }
@@ -196,7 +193,7 @@ namespace GarneVel.CoreAddin.Entry
             Logger.Info(string.Format("OnWlanEvent: Trigger: {0}", eventArgs?.Trigger));
             switch (eventArgs?.Trigger)
             {
-                case WlanEventTrigger.WlanConnect:
+                case WlanEventTrigger.Connected:
                     // Connect and disconnect events are confirmed against the live interface
                     // state, so a stale event for one adapter does not stop monitoring while
                     // another Wi-Fi adapter is still up.
@@ -207,7 +204,7 @@ namespace GarneVel.CoreAddin.Entry
                     }
                     
                     break;
-                case WlanEventTrigger.WlanDisconnect:
+                case WlanEventTrigger.Disconnected:
                     if (!IsWifiConnected())
                     {
                         WlanInfoMonitor.Stop();

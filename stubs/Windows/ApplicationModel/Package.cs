@@ -21,6 +21,10 @@ namespace Windows.ApplicationModel
 
         public PackageId Id { get; }
 
+        /// <summary>Packages are installed under &lt;ProgramFiles&gt;\WindowsApps\&lt;family name&gt; here.</summary>
+        public Windows.Storage.StorageFolder InstalledLocation => new Windows.Storage.StorageFolder(global::System.IO.Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "WindowsApps", Id.FamilyName));
+
         /// <summary>A package found here is usable.</summary>
         public PackageStatus Status { get; } = new PackageStatus();
 

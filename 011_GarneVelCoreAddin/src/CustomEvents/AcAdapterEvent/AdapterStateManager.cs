@@ -206,17 +206,17 @@ namespace GarneVel.CoreAddin.CustomEvents.AcAdapterEvent
 
                 // Unplugging clears the stored id, so the next plug-in counts as a new attach
                 // rather than a change.
-                if (powerStatus.ACLineStatus == Kernel32.AC_STATUS.AC_LINE_OFFLINE)
+                if (powerStatus.ACLineStatus == Kernel32.AC_STATUS.AC_OFFLINE)
                 {
                     ClearAdapter();
                     return;
                 }
 
-                if (powerStatus.ACLineStatus == Kernel32.AC_STATUS.AC_LINE_ONLINE)
+                if (powerStatus.ACLineStatus == Kernel32.AC_STATUS.AC_ONLINE)
                 {
                     // An attached event fires only on an offline-to-online transition; a first
                     // notification with no stored status fires nothing.
-                    if (prevStatus == Kernel32.AC_STATUS.AC_LINE_OFFLINE)
+                    if (prevStatus == Kernel32.AC_STATUS.AC_OFFLINE)
                     {
                         PrepareAttachedEvent();
                     }
@@ -247,7 +247,7 @@ namespace GarneVel.CoreAddin.CustomEvents.AcAdapterEvent
                 {
                     LogUtil.Logger.Trace($"Current Power Status: {powerStatus.ACLineStatus}");
                     SaveLastAcLineStatus(powerStatus.ACLineStatus);
-                    if (powerStatus.ACLineStatus == Kernel32.AC_STATUS.AC_LINE_OFFLINE)
+                    if (powerStatus.ACLineStatus == Kernel32.AC_STATUS.AC_OFFLINE)
                     {
                         ClearAdapter();
                         return;

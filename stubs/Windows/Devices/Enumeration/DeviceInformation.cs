@@ -22,6 +22,13 @@ namespace Windows.Devices.Enumeration
 
         public string Name { get; }
 
+        public IReadOnlyDictionary<string, object> Properties { get; internal set; } = new Dictionary<string, object>();
+
+        public static DeviceWatcher CreateWatcher(string aqsFilter, IEnumerable<string> additionalProperties, DeviceInformationKind kind)
+        {
+            return new DeviceWatcher(aqsFilter);
+        }
+
         public static IAsyncOperation<DeviceInformationCollection> FindAllAsync(string aqsFilter)
         {
             var devices = aqsFilter == MediaDevice.AudioCaptureSelector

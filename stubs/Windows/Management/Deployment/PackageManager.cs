@@ -15,6 +15,11 @@ namespace Windows.Management.Deployment
         private const string RepositoryKey =
             @"Software\Classes\Local Settings\Software\Microsoft\Windows\CurrentVersion\AppModel\Repository\Packages";
 
+        public IEnumerable<Package> FindPackages(string packageFamilyName)
+        {
+            return FindPackagesForUser(null, packageFamilyName);
+        }
+
         public IEnumerable<Package> FindPackagesForUser(string userSecurityId, string packageFamilyName)
         {
             List<Package> packages;

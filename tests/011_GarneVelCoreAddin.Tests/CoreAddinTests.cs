@@ -1,0 +1,212 @@
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Evritra.VantageService.Utilities.Contract;
+using Evritra.VantageService.Utilities.EventHub.EventArgs;
+using GarneVel.Addin;
+using GarneVel.RpcCommon;
+using Microsoft.Win32;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace GarneVel.CoreAddin.Tests
+{
+    /// <summary>
+    /// Drives VantageCoreAddin through HandleRequest on the addin the host finds in VantageCoreAddin.dll. Its data
+    /// lives under a ProgramData of the test run; the events it fires reach a stand-in of the service's event hub on
+    /// the service endpoint; the web-app config server, named in the cloud settings, is a listener of the test.
+    /// </summary>
+    [Collection("core")]
+    public class CoreAddinTests
+    {
+        private const string ServiceEndpoint = "8EEFA2E8-D033-4A08-A484-139C0B09371D";
+        private const string ConfigPrefix = "http://127.0.0.1:8762/";
+        private static readonly string Root = Path.Combine(Path.GetTempPath(), "core-tests-" + Guid.NewGuid().ToString("N"));
+        private static readonly BlockingCollection<Event> Fired = new BlockingCollection<Event>();
+        private static readonly IAddin Addin = Load();
+
+        private static IAddin Load()
+        {
+            Environment.SetEnvironmentVariable("ProgramData", Path.Combine(Root, "ProgramData"));
+            var dll = typeof(Entry.AddinEntry).Assembly.Location;
+            var clients = new[] { new { Id = "Baiying", Name = "Baiying", FetchServer = ConfigPrefix.TrimEnd('/') } };
+            File.WriteAllText(Path.ChangeExtension(dll, "CloudSettings.json"),
+                JsonConvert.SerializeObject(new { SupportedClients = JsonConvert.SerializeObject(clients) }));
+            var hub = new RpcServer(ServiceEndpoint);
+            Assert.True(hub.Start((string request, out string response, uint pid) =>
+            {
+                var req = Request.FromJson(request);
+                if (req.Contract == "GarneVel.EventHub" && req.Command == "FireEvent")
+                {
+                    Fired.Add(Event.FromJson(req.Payload));
+                }
+
+                response = new Response().ToJson();
+                return true;
+            }));
+            return GarneVel.AddinHost.AddinHost.LoadAddin("VantageCoreAddin", dll);
+        }
+
+        private static Response Send(string contract, string command, string payload = null, string clientId = null)
+        {
+            return Addin.HandleRequest(new Request
+            {
+                Contract = contract, Command = command, Payload = payload, ClientId = clientId, CancelEventHandle = new ManualResetEvent(false)
+            }, null);
+        }
+
+        private static Event WaitFor(string name, TimeSpan timeout)
+        {
+            var end = DateTime.UtcNow + timeout;
+            while (Fired.TryTake(out var ev, end - DateTime.UtcNow > TimeSpan.Zero ? end - DateTime.UtcNow : TimeSpan.Zero))
+            {
+                if (ev.Name == name)
+                {
+                    return ev;
+                }
+            }
+
+            return null;
+        }
+
+        [Fact]
+        public void SettingWrittenIsReadBackListedAndGoneWithItsTable()
+        {
+            var setting = "{\"Key\":\"Uid\",\"Component\":\"Shell\",\"UserName\":\"Uid\",\"Value\":\"abc\"}";
+            Assert.Equal("Succeed", Send("GarneVel.AddinSetting", "WriteSetting", setting).ErrorDesc);
+
+            var read = Send("GarneVel.AddinSetting", "ReadSetting", "{\"Key\":\"Uid\",\"Component\":\"Shell\",\"UserName\":\"Uid\"}");
+            Assert.Equal("abc", (string)JObject.Parse(read.Payload)["Value"]);
+            var all = JArray.Parse(Send("GarneVel.AddinSetting", "ReadAllSettings", "{\"Component\":\"Shell\",\"UserName\":\"Uid\"}").Payload);
+            Assert.Equal("Uid", (string)all.Single()["Key"]);
+
+            Assert.Equal(0, Send("GarneVel.AddinSetting", "DeleteTable", "{\"Component\":\"Shell\"}").ErrorCode);
+            Assert.Equal(404, Send("GarneVel.AddinSetting", "ReadSetting", "{\"Key\":\"Uid\",\"Component\":\"Shell\",\"UserName\":\"Uid\"}").ErrorCode);
+            Assert.Equal(400, Send("GarneVel.AddinSetting", "WriteSetting", "{\"Key\":\"Uid\"}").ErrorCode);
+        }
+
+        [Fact]
+        public void SubtreeSetIsTheSubtreeReadAndKeysOutsideTheListStayUnwritten()
+        {
+            var key = @"HKCU\SOFTWARE\Evritra\CoreTests\" + Guid.NewGuid().ToString("N");
+            var outside = @"HKCU\SOFTWARE\Other\CoreTests";
+            var payload = new JObject
+            {
+                ["keyList"] = new JArray(
+                    new JObject { ["location"] = key + @"\Child", ["keyChildren"] = new JArray(new JObject { ["type"] = 0, ["name"] = "Mode", ["value"] = "On" }) },
+                    new JObject { ["location"] = outside, ["keyChildren"] = new JArray(new JObject { ["type"] = 0, ["name"] = "Mode", ["value"] = "On" }) })
+            }.ToString();
+
+            Assert.Equal("Succeed", Send("SystemUtilities.Registry-Get-KeyChildren", "Set-KeyChildren", payload).ErrorDesc);
+
+            var read = Send("SystemUtilities.Registry-Get-KeyChildren", "Get-KeyChildren", "{\"keyList\":[{\"location\":\"" + key.Replace(@"\", @"\\") + "\"}]}");
+            var child = JObject.Parse(read.Payload)["keyList"].Single(k => string.Equals((string)k["location"], key + @"\Child", StringComparison.OrdinalIgnoreCase));
+            Assert.Equal("On", (string)child["keyChildren"].Single(c => (string)c["name"] == "Mode")["value"]);
+            Assert.Null(Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Other\CoreTests"));
+        }
+
+        [Fact]
+        public void WatchedRegistryValueChangeIsFiredAsRegistryChangeEvent()
+        {
+            var sub = @"SOFTWARE\Evritra\CoreTests\Watch" + Guid.NewGuid().ToString("N");
+            Registry.CurrentUser.CreateSubKey(sub).SetValue("State", "1");
+            var keys = "{\"Keys\":[{\"KeyPath\":\"HKCU\\\\" + sub.Replace(@"\", @"\\") + "\",\"ValueName\":\"State\"}]}";
+            Assert.Equal(0, Send("GarneVel.RegistryEvent", "SubscribeRegChange", keys).ErrorCode);
+
+            Registry.CurrentUser.CreateSubKey(sub).SetValue("State", "2");
+
+            var args = RegistryChangeEventArgs.FromJson(WaitFor("RegistryChangeEvent", TimeSpan.FromSeconds(10))?.EventArgs);
+            Assert.Equal("State", args.ValueName);
+            Assert.Equal("1", args.OldValue);
+            Assert.Equal("2", args.NewValue);
+            Send("GarneVel.RegistryEvent", "UnSubscribeRegChange", keys);
+        }
+
+        [Fact]
+        public void DeviceInfoReportsThisMachine()
+        {
+            var memory = JObject.Parse(Send("VantageService.DeviceInfo", "Get-MemoryUsage").Payload);
+            Assert.Equal((long)new Microsoft.VisualBasic.Devices.ComputerInfo().TotalPhysicalMemory, (long)memory["totalSizeInBytes"]);
+
+            var disks = JObject.Parse(Send("VantageService.DeviceInfo", "Get-DiskInfo").Payload)["disks"].Single();
+            Assert.Contains(disks["partitions"], p => (string)p["driveLetter"] == "/" && (long)p["sizeInBytes"] == new DriveInfo("/").TotalSize);
+
+            var machine = JObject.Parse(Send("VantageService.DeviceInfo", "Get-DeviceInfo").Payload);
+            Assert.False(string.IsNullOrEmpty((string)machine["cpu"]["name"]));
+            Assert.Equal((long)memory["totalSizeInBytes"], (long)machine["memorys"].Single()["sizeInBytes"]);
+        }
+
+        [Fact]
+        public void MonitoredBleDeviceStartsTheScanAndReleasingItStopsIt()
+        {
+            Assert.Equal("[\"aa:bb\"]", Send("Vantage.BleDeviceMonitor", "Start", "[\"aa:bb\"]").Payload);
+            Assert.Equal("\"Scanning\"", Send("Vantage.BleDeviceMonitor", "ResetBleScan").Payload);
+
+            Assert.Equal("[]", Send("Vantage.BleDeviceMonitor", "Stop", "[\"aa:bb\"]").Payload);
+            Assert.Equal("\"Off\"", Send("Vantage.BleDeviceMonitor", "ResetBleScan").Payload);
+            Assert.Equal(400, Send("Vantage.BleDeviceMonitor", "Start").ErrorCode);
+        }
+
+        [Fact]
+        public void FirstStartIsInTheQuietPeriod()
+        {
+            Assert.True((bool)JObject.Parse(Send("VantageService.OOBE", "Calc-QuietPeriod").Payload)["isQuietPeriod"]);
+        }
+
+        [Fact]
+        public void TriggerUpdateFetchesTheClientConfigAndRefusesItUnsigned()
+        {
+            var requested = new BlockingCollection<string>();
+            var server = new System.Net.HttpListener();
+            server.Prefixes.Add(ConfigPrefix);
+            server.Start();
+            new Thread(() =>
+            {
+                // Both downloaders (the primary and the legacy fallback) ask for the config.
+                while (server.IsListening)
+                {
+                    var context = server.GetContext();
+                    requested.Add(context.Request.Url.AbsolutePath);
+                    var xml = System.Text.Encoding.UTF8.GetBytes("<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<WebAppConfig>\n  <Groups />\n</WebAppConfig>\n");
+                    context.Response.OutputStream.Write(xml, 0, xml.Length);
+                    context.Response.Close();
+                }
+            }) { IsBackground = true }.Start();
+
+            Assert.Equal(498, Send("Vantage.UpdateUI", "TriggerUpdate").ErrorCode);
+            Assert.Equal("Can not get the WebApp's latest subscription.", Send("Vantage.UpdateUI", "TriggerUpdate", clientId: "Baiying").ErrorDesc);
+            Assert.True(requested.TryTake(out var path, 1000));
+            Assert.Equal("/enm/vantage30/service/appconfig/baiying.xml", path);
+            server.Stop();
+        }
+
+        [Fact]
+        public void PowerSourceChangeAndResumeAreFiredToTheEventHub()
+        {
+            Addin.OnPowerEvent(new PowerEventArgs { Trigger = PowerTrigger.PowerSettingChange });
+            Assert.NotNull(WaitFor("PowerStatusChangeEvent", TimeSpan.FromSeconds(10)));
+
+            Addin.OnPowerEvent(new PowerEventArgs { Trigger = PowerTrigger.SystemResume });
+            Assert.Equal(PowerTrigger.SystemResume, PowerEventArgs.FromJson(WaitFor("SystemResumeEvent", TimeSpan.FromSeconds(10)).EventArgs).Trigger);
+        }
+
+        [Fact]
+        public void SelfSelectionUpdatedIsReadBackAndFired()
+        {
+            Send("CustomerInfo.SelfSelect", "Update-Config", "{\"segment\":\"SMB\",\"smbRole\":\"Owner\",\"customtags\":\"t1\"}");
+
+            Assert.Equal("SMB", (string)JObject.Parse(Send("CustomerInfo.SelfSelect", "Get-Config").Payload)["segment"]);
+            Assert.Equal("Owner", (string)JObject.Parse(WaitFor("SelfSelectChanged", TimeSpan.FromSeconds(10)).EventArgs)["smbRole"]);
+        }
+
+        [Fact]
+        public void UnknownCommandAndMissingWlanServiceAreErrors()
+        {
+            Assert.Equal(404, Send("Vantage.Components", "Foo").ErrorCode);
+            Assert.Equal(1062, Send("System.Utilities.CoreWlan", "Get-WlanBSSList").ErrorCode);
+        }
+    }
+}
