@@ -30,6 +30,7 @@ namespace GarneVel.CoreAddin.Tests
 
         private static IAddin Load()
         {
+            Directory.CreateDirectory(Path.GetTempPath());
             Environment.SetEnvironmentVariable("ProgramData", Path.Combine(Root, "ProgramData"));
             var dll = typeof(Entry.AddinEntry).Assembly.Location;
             var clients = new[] { new { Id = "Baiying", Name = "Baiying", FetchServer = ConfigPrefix.TrimEnd('/') } };

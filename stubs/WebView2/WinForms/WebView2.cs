@@ -63,7 +63,10 @@ namespace Microsoft.Web.WebView2.WinForms
                         CoreWebView2.Navigate(_source.ToString());
                 }
 
-                if (context != null)
+                // On the control's own thread: Mono's WinForms context can hand a post to another UI thread's loop.
+                if (IsHandleCreated)
+                    BeginInvoke((Action)(() => Complete(null)));
+                else if (context != null)
                     context.Post(Complete, null);
                 else
                     Complete(null);
