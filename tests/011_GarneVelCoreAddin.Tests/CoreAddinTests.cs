@@ -24,6 +24,7 @@ namespace GarneVel.CoreAddin.Tests
     {
         private const string ServiceEndpoint = "8EEFA2E8-D033-4A08-A484-139C0B09371D";
         private const string ConfigPrefix = "http://127.0.0.1:8762/";
+        private const string UninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall";
         private static readonly string Root = Path.Combine(Path.GetTempPath(), "core-tests-" + Guid.NewGuid().ToString("N"));
         private static readonly BlockingCollection<Event> Fired = new BlockingCollection<Event>();
         private static readonly IAddin Addin = Load();
@@ -32,6 +33,12 @@ namespace GarneVel.CoreAddin.Tests
         {
             Directory.CreateDirectory(Path.GetTempPath());
             Environment.SetEnvironmentVariable("ProgramData", Path.Combine(Root, "ProgramData"));
+            Environment.SetEnvironmentVariable("WMI_DEVICE_STATE", Path.Combine(Root, "wmi-device-state.json"));
+            Directory.CreateDirectory(Root);
+            File.WriteAllText(Path.Combine(Root, "wmi-device-state.json"), "{\"Evritra_BiosSetting\":{\"instances\":[" +
+                "{\"InstanceName\":\"0_0\",\"CurrentSetting\":\"SecureWipe,Enable\"},{\"InstanceName\":\"0_1\",\"CurrentSetting\":\"LogoDIY,Enable\"}]}}");
+            // The uninstall keys the addin watches are opened as it starts.
+            Registry.LocalMachine.CreateSubKey(UninstallKey).Dispose();
             var dll = typeof(Entry.AddinEntry).Assembly.Location;
             var clients = new[] { new { Id = "Baiying", Name = "Baiying", FetchServer = ConfigPrefix.TrimEnd('/') } };
             File.WriteAllText(Path.ChangeExtension(dll, "CloudSettings.json"),
@@ -201,6 +208,27 @@ namespace GarneVel.CoreAddin.Tests
 
             Assert.Equal("SMB", (string)JObject.Parse(Send("CustomerInfo.SelfSelect", "Get-Config").Payload)["segment"]);
             Assert.Equal("Owner", (string)JObject.Parse(WaitFor("SelfSelectChanged", TimeSpan.FromSeconds(10)).EventArgs)["smbRole"]);
+        }
+
+        [Fact]
+        public void BiosFunctionsAreThoseTheFirmwareListsSettingsFor()
+        {
+            var functions = JObject.Parse(Send("Vantage.CoreBiosAssistant", "Get-SupportFunction").Payload);
+
+            Assert.True((bool)functions["secureWipe"]);
+            Assert.True((bool)functions["logoDIY"]);
+            Assert.False((bool)functions["interruptMenu"]);
+        }
+
+        [Fact]
+        public void ProgramInstalledUnderTheUninstallKeyIsFiredAsWin32AppDeploymentEvent()
+        {
+            var app = UninstallKey + @"\CoreTestApp" + Guid.NewGuid().ToString("N");
+            Thread.Sleep(1000);
+            Registry.LocalMachine.CreateSubKey(app).SetValue("DisplayName", "Core Test App");
+
+            Assert.NotNull(WaitFor("System.Win32AppDeploymentEvent", TimeSpan.FromSeconds(10)));
+            Registry.LocalMachine.DeleteSubKeyTree(app);
         }
 
         [Fact]
