@@ -34,12 +34,6 @@ namespace Evritra.VantageService.Utilities.Contract
         public uint CallerPid { get; set; }
 
         /// <summary>
-        /// The client app the request is made for (its web-app updates are kept per client).
-        /// </summary>
-        [JsonProperty("clientId")]
-        public string ClientId { get; set; }
-
-        /// <summary>
         /// Set by the addin host when the caller cancels or goes away; long calls wait on it.
         /// </summary>
         [JsonIgnore]
