@@ -76,13 +76,6 @@ namespace Vanara.PInvoke
             wlan_interface_state_disconnected = 4
         }
 
-        public struct WLAN_INTERFACE_INFO
-        {
-            public Guid InterfaceGuid;
-            public string strInterfaceDescription;
-            public WLAN_INTERFACE_STATE isState;
-        }
-
         public struct WLAN_AVAILABLE_NETWORK
         {
             public string strProfileName;
@@ -92,18 +85,6 @@ namespace Vanara.PInvoke
             public bool bSecurityEnabled;
             public uint dot11DefaultAuthAlgorithm;
             public uint dot11DefaultCipherAlgorithm;
-        }
-
-        public struct WLAN_BSS_ENTRY
-        {
-            public string dot11Ssid;
-            public byte[] dot11Bssid;
-            public int dot11BssType;
-            public int dot11BssPhyType;
-            public int lRssi;
-            public uint uLinkQuality;
-            public uint ulChCenterFrequency;
-            public byte[] InformationElements;
         }
 
         public struct WLAN_CONNECTION_ATTRIBUTES
@@ -277,10 +258,12 @@ namespace Vanara.PInvoke
         {
             public Guid InterfaceGuid;
             public string strInterfaceDescription;
+            public WLAN_INTERFACE_STATE isState;
         }
 
         public struct WLAN_BSS_ENTRY
         {
+            public string dot11Ssid;
             public uint uPhyId;
             public byte[] dot11Bssid;
             public byte dot11BssType;
@@ -297,17 +280,15 @@ namespace Vanara.PInvoke
             public byte[] informationElements;
         }
 
-        // No client handle opens here (see WlanOpenHandle), so no interface or network list is ever read.
+        // The short forms some callers use: the interfaces, and every BSS an interface sees.
         public static Win32Error WlanEnumInterfaces(SafeHWLANSESSION clientHandle, out WLAN_INTERFACE_INFO[] interfaces)
         {
-            interfaces = new WLAN_INTERFACE_INFO[0];
-            return new Win32Error(Win32Error.ERROR_INVALID_HANDLE);
+            return WlanEnumInterfaces(clientHandle, IntPtr.Zero, out interfaces);
         }
 
         public static Win32Error WlanGetNetworkBssList(SafeHWLANSESSION clientHandle, Guid interfaceGuid, out WLAN_BSS_ENTRY[] entries)
         {
-            entries = new WLAN_BSS_ENTRY[0];
-            return new Win32Error(Win32Error.ERROR_INVALID_HANDLE);
+            return WlanGetNetworkBssList(clientHandle, interfaceGuid, null, 3, false, IntPtr.Zero, out entries);
         }
     }
 }

@@ -111,11 +111,12 @@ namespace Vanara.PInvoke
                     dot11Ssid = (string)n["ssid"] ?? "",
                     dot11Bssid = Mac((string)b["bssid"]),
                     dot11BssType = 1,
-                    dot11BssPhyType = (int?)b["phy"] ?? 7,
+                    dot11BssPhyType = (uint?)b["phy"] ?? 7,
                     lRssi = (int)b["rssi"],
                     uLinkQuality = (uint?)b["linkQuality"] ?? (uint)Quality((int)b["rssi"]),
                     ulChCenterFrequency = (uint)b["frequency"],
-                    InformationElements = b["ies"] != null ? Convert.FromBase64String((string)b["ies"]) : BuildIes(b)
+                    usBeaconPeriod = 100,
+                    informationElements = b["ies"] != null ? Convert.FromBase64String((string)b["ies"]) : BuildIes(b)
                 })).ToArray();
         }
 

@@ -57,13 +57,13 @@ namespace WifiManager
                     Ssid = b.dot11Ssid,
                     BssType = (BssType)b.dot11BssType,
                     Bssid = b.dot11Bssid.ToMacString(),
-                    PHYType = b.dot11BssPhyType,
+                    PHYType = (int)b.dot11BssPhyType,
                     SignalStrength = b.lRssi,
                     LinkQuality = (int)b.uLinkQuality,
                     Frequency = (int)b.ulChCenterFrequency,
                     Band = band,
                     Channel = (int)channel,
-                    TypeN = ParseTypeN(b.dot11BssPhyType, b.InformationElements)
+                    TypeN = ParseTypeN((int)b.dot11BssPhyType, b.informationElements)
                 };
             })).ToList();
         }
