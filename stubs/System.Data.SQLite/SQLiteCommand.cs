@@ -1,4 +1,5 @@
-// Stand-in for System.Data.SQLite's SQLiteCommand: a Mono.Data.Sqlite command on the stand-in connection.
+// Stand-in for System.Data.SQLite's SQLiteCommand: a Mono.Data.Sqlite command on the connection.
+using System;
 using System.Data.Common;
 using System.Threading.Tasks;
 using Mono.Data.Sqlite;
@@ -7,6 +8,8 @@ namespace System.Data.SQLite
 {
     public class SQLiteCommand : IDisposable
     {
+        internal readonly SqliteCommand Command;
+
         private SQLiteTransaction _transaction;
 
         public SQLiteCommand(SQLiteConnection connection) : this(null, connection)
@@ -15,15 +18,17 @@ namespace System.Data.SQLite
 
         public SQLiteCommand(string commandText, SQLiteConnection connection)
         {
-            Inner = new SqliteCommand(commandText, connection.Inner);
+            Command = (SqliteCommand)connection.CreateCommand();
+            Command.CommandText = commandText;
+            Parameters = new SQLiteParameterCollection(Command);
         }
 
-        internal SqliteCommand Inner { get; }
+        public SQLiteParameterCollection Parameters { get; }
 
         public string CommandText
         {
-            get => Inner.CommandText;
-            set => Inner.CommandText = value;
+            get => Command.CommandText;
+            set => Command.CommandText = value;
         }
 
         public SQLiteTransaction Transaction
@@ -32,23 +37,33 @@ namespace System.Data.SQLite
             set
             {
                 _transaction = value;
-                Inner.Transaction = (SqliteTransaction)value?.Inner;
+                Command.Transaction = (SqliteTransaction)value?.Inner;
             }
         }
 
         public Task<int> ExecuteNonQueryAsync()
         {
-            return Inner.ExecuteNonQueryAsync();
+            return Command.ExecuteNonQueryAsync();
         }
 
         public Task<DbDataReader> ExecuteReaderAsync()
         {
-            return Inner.ExecuteReaderAsync();
+            return Command.ExecuteReaderAsync();
+        }
+
+        public int ExecuteNonQuery()
+        {
+            return Command.ExecuteNonQuery();
+        }
+
+        public object ExecuteScalar()
+        {
+            return Command.ExecuteScalar();
         }
 
         public void Dispose()
         {
-            Inner.Dispose();
+            Command.Dispose();
         }
     }
 }

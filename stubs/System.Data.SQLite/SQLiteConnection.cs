@@ -16,12 +16,15 @@ namespace System.Data.SQLite
             _connection = new SqliteConnection(connectionString);
         }
 
+        public static void CreateFile(string databaseFileName)
+        {
+            IO.File.Create(databaseFileName).Dispose();
+        }
+
         public void Open()
         {
             _connection.Open();
         }
-
-        internal SqliteConnection Inner => _connection;
 
         public Task OpenAsync()
         {

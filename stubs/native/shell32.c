@@ -1,9 +1,21 @@
-/* Stand-in for the shell's ShellExecute: this machine has no desktop shell, so opening an item writes the operation
- * and the item (a meeting link, say) to $SHELL32_OPENED, else ~/.config/shell32/opened, where a try can read it.
- * Answers as the shell does on success (a value above 32). */
+/* Stand-in for shell32.dll's SHGetLocalizedName: no file here carries a localized name (no desktop.ini resources), so
+ * it fails as Windows does for such a file, and callers use the file name.
+ * And for ShellExecute: this machine has no desktop shell, so opening an item writes the operation and the item (a
+ * meeting link, say) to $SHELL32_OPENED, else ~/.config/shell32/opened, where a try can read it. Answers as the shell
+ * does on success (a value above 32). */
+#include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
-#include <stdint.h>
+
+int32_t SHGetLocalizedName(const uint16_t *path, uint16_t *resModule, int32_t cch, int32_t *resId)
+{
+    (void)path;
+    if (resModule && cch > 0)
+        resModule[0] = 0;
+    if (resId)
+        *resId = 0;
+    return (int32_t)0x80004005; /* E_FAIL */
+}
 
 intptr_t ShellExecute(void *window, const char *operation, const char *file, const char *parameters, const char *directory, int show)
 {
