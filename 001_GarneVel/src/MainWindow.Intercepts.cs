@@ -6,7 +6,6 @@ using Newtonsoft.Json.Linq;
 using System.Windows.Controls;
 using System.Linq;
 using System.Windows;
-using GarneVelBootstrapper;
 using Microsoft.Web.WebView2.Wpf;
 using Features.Metrics.Helper;
 

@@ -1,8 +1,6 @@
 using ElbeVo.Interfaces.Interfaces.BaiyingInterfaces;
 using ElbeVo.Interfaces.Models;
-using GarneVel.Business;
 using GarneVel.Dependency;
-using GarneVel.Features.Data;
 using GarneVel.InjectionObject;
 using GarneVel.Protocol;
 using GarneVel.ViewModel;
@@ -41,6 +39,7 @@ using System.Windows.Media;
 using System.ComponentModel;
 using Windows.UI.ViewManagement;
 using Navigation = System.Windows.Navigation;
+using SplashScreen = System.Windows.SplashScreen;
 using Windows.System;
 using Microsoft.Win32;
 
@@ -114,7 +113,7 @@ namespace GarneVel
 
         public MainWindow()
         {
-            Vantage.Utilities.LogUtil.Logger.Info($"[Startup] MainWindow ctor started: {DateTime.Now:O}");
+            LogUtil.Logger.Info($"[Startup] MainWindow ctor started: {DateTime.Now:O}");
 
             // The memory monitor starts before InitializeComponent. It is a background thread that
             // frees memory every 300 s and never stops the process from exiting.
@@ -150,7 +149,7 @@ namespace GarneVel
             _snaplayoutHelper = new SnapLayoutHelper(this, btnMaximize);
             BaiyingPlugin.Instance.MainwindowPlugin?.OnMainWindowInitialize(this);
 
-            Vantage.Utilities.LogUtil.Logger.Info($"[Startup] MainWindow ctor ended: {DateTime.Now:O}");
+            LogUtil.Logger.Info($"[Startup] MainWindow ctor ended: {DateTime.Now:O}");
         }
 
 
@@ -185,7 +184,7 @@ namespace GarneVel
         }
         private void ShowSplashScreen()
         {
-            Vantage.Utilities.LogUtil.Logger.Info($"[Startup] ShowSplashScreen called: {DateTime.Now:O}");
+            LogUtil.Logger.Info($"[Startup] ShowSplashScreen called: {DateTime.Now:O}");
             string[] commands = Environment.GetCommandLineArgs();
             // Autostart and tray launches show no splash and mark the launch as already done. The
             // 15 s fallback timer is never created.
@@ -244,7 +243,7 @@ namespace GarneVel
                     }
 
                     _splashScreen?.Close(TimeSpan.Zero);
-                    Vantage.Utilities.LogUtil.Logger.Info($"[Startup] ShowSplashScreen closed: {DateTime.Now:O}");
+                    LogUtil.Logger.Info($"[Startup] ShowSplashScreen closed: {DateTime.Now:O}");
                 });
                 _splashTimer?.Dispose();
             }, null, MaxSplashTime, Timeout.Infinite);
@@ -283,11 +282,11 @@ namespace GarneVel
                       await Task.Delay(10000); // 10s after start, release the memory
                       MemoryUsageHelper.FreeVantageMemory();
 
-                      Vantage.Utilities.LogUtil.Logger.Info("Delay to FreeBaiyingMemory after one min");
+                      LogUtil.Logger.Info("Delay to FreeBaiyingMemory after one min");
                   }
                   catch (Exception ex)
                   {
-                      Vantage.Utilities.LogUtil.Logger.Error("Delay to FreeBaiyingMemory Error" + ex.Message);
+                      LogUtil.Logger.Error("Delay to FreeBaiyingMemory Error" + ex.Message);
                   }
               });
         }
@@ -309,7 +308,7 @@ namespace GarneVel
                 // sleep between frees.
                 while (!resetEvent.Wait(TimeSpan.FromSeconds(300)))
                 {
-                    Vantage.Utilities.LogUtil.Logger.Info("ShellPerformanceLog: FreeMemory in schedule");
+                    LogUtil.Logger.Info("ShellPerformanceLog: FreeMemory in schedule");
 
                     // Free memory
                     MemoryUsageHelper.FreeVantageMemory();
@@ -361,7 +360,7 @@ namespace GarneVel
         {
             if (string.IsNullOrWhiteSpace(colorStr))
             {
-                Vantage.Utilities.LogUtil.Logger.Warn("Border color is null or empty");
+                LogUtil.Logger.Warn("Border color is null or empty");
                 return;
             }
 
@@ -371,7 +370,7 @@ namespace GarneVel
             }
             catch (Exception exp)
             {
-                Vantage.Utilities.LogUtil.Logger.Warn($"Tried to convert color failed, invalid color {colorStr}, error: {exp.Message}");
+                LogUtil.Logger.Warn($"Tried to convert color failed, invalid color {colorStr}, error: {exp.Message}");
             }
         }
 
@@ -478,7 +477,7 @@ namespace GarneVel
             }
             catch (Exception ex)
             {
-                Vantage.Utilities.LogUtil.Logger.Error("fixWebviewScaleRatio error:" + ex.Message);
+                LogUtil.Logger.Error("fixWebviewScaleRatio error:" + ex.Message);
             }
         }
 
@@ -514,7 +513,7 @@ namespace GarneVel
                     _isLaunchStart = true;
                     CloseSplashScreen();
                 }
-                Vantage.Utilities.LogUtil.Logger.Info("MianWindow start args:" + args?.Arguments);
+                LogUtil.Logger.Info("MianWindow start args:" + args?.Arguments);
                 // Tray-only activation leaves the window hidden. The service is told to detach so
                 // that the next launch can pick up a newer shell.
                 if (args?.Arguments == "Start_to_tray")
@@ -547,16 +546,16 @@ namespace GarneVel
                         {
                             _killWebViewAction.Run();
                         }
-                        Vantage.Utilities.LogUtil.Logger.Info("RestoreMainWindow SilenceUpgradeAddinRequest 1");
+                        LogUtil.Logger.Info("RestoreMainWindow SilenceUpgradeAddinRequest 1");
                         UpgradeBusiness.SilenceUpgradeAddinRequest();
-                        Vantage.Utilities.LogUtil.Logger.Info("RestoreMainWindow SilenceUpgradeAddinRequest 2");
+                        LogUtil.Logger.Info("RestoreMainWindow SilenceUpgradeAddinRequest 2");
                     }
 
                     return;
                 }
 
                 // Open main window exactly normal
-                Vantage.Utilities.LogUtil.Logger.Info("MianWindow start execute by");
+                LogUtil.Logger.Info("MianWindow start execute by");
                 // The first real open after launch puts the window in the taskbar and centers it
                 // on the primary screen. It was parked off-screen until now.
                 if (_isLaunchStart)
@@ -659,7 +658,7 @@ namespace GarneVel
                 // https://github.com/dotnet/wpf/issues/4710
                 // GetDpiForMonitor sometimes has an error like "Error	HRESULT E_FAIL has been returned from a call to a COM component".
                 // For safety, get windows' dpi and use it if error.
-                Vantage.Utilities.LogUtil.Logger.Warn("Failed to get DPI scaling factor, falling back to get current window's dpi");
+                LogUtil.Logger.Warn("Failed to get DPI scaling factor, falling back to get current window's dpi");
                 dpi = VisualTreeHelper.GetDpi(this);
             }
 
@@ -744,19 +743,19 @@ namespace GarneVel
                                 //Memory usage optimization
                                 home.ActiveNewWindowHandler -= w.MainWindow_Active;
 
-                                Vantage.Utilities.LogUtil.Logger.Trace("Start Dispose webview" + webview2.GetHashCode());
+                                LogUtil.Logger.Trace("Start Dispose webview" + webview2.GetHashCode());
                                 // Blocks until the home page reports its WebView initialized, so
                                 // that a WebView still being created is not disposed halfway.
                                 home.WebViewInitializedEvent.WaitOne();
                                 webview2?.Dispose();
                                 newwebview2?.Dispose();
-                                Vantage.Utilities.LogUtil.Logger.Trace("End Dispose webview" + webview2.GetHashCode());
+                                LogUtil.Logger.Trace("End Dispose webview" + webview2.GetHashCode());
                             }
                         }
                     }
                     catch (Exception e)
                     {
-                        Vantage.Utilities.LogUtil.Logger.Error(e.Message);
+                        LogUtil.Logger.Error(e.Message);
                     }
                 }
             }, DispatcherPriority.Normal);
@@ -781,14 +780,14 @@ namespace GarneVel
             }
             catch(Exception ex)
             {
-                Vantage.Utilities.LogUtil.Logger.Error("Try to hide window error:" + ex.Message);
+                LogUtil.Logger.Error("Try to hide window error:" + ex.Message);
 
             }
         }
 
         private void SystemEvents_DisplaySettingsChanged(object sender, EventArgs e)
         {
-            Vantage.Utilities.LogUtil.Logger.Info("Display settings changed, repositioning window");
+            LogUtil.Logger.Info("Display settings changed, repositioning window");
 
             // A window still parked off-screen is not recentered. A minimized window is recentered
             // when it is next restored to Normal.
@@ -812,14 +811,14 @@ namespace GarneVel
                 return;
             }
 
-            Vantage.Utilities.LogUtil.Logger.Info($"Dispose tray window. reason={reason}");
+            LogUtil.Logger.Info($"Dispose tray window. reason={reason}");
             try
             {
                 _trayWindow.DisposeSafely();
             }
             catch (Exception ex)
             {
-                Vantage.Utilities.LogUtil.Logger.Warn($"Dispose tray window failed. {ex.Message}");
+                LogUtil.Logger.Warn($"Dispose tray window failed. {ex.Message}");
                 // If disposal throws, Closed may never fire, so the references are cleared here
                 // instead.
                 ClearTrayWindowReferences();
@@ -846,7 +845,7 @@ namespace GarneVel
         {
             if (this.WindowState == WindowState.Normal)
             {
-                Vantage.Utilities.LogUtil.Logger.Info("Window restored, repositioning after minimize");
+                LogUtil.Logger.Info("Window restored, repositioning after minimize");
                 RepositionWindow();
                 // Runs once. It unsubscribes after the first restore to Normal.
                 StateChanged -= OnRestoreRecenter;
@@ -870,22 +869,22 @@ namespace GarneVel
                         fixWebviewScaleRatio();
                     }
 
-                    Vantage.Utilities.LogUtil.Logger.Info("Window repositioned successfully");
+                    LogUtil.Logger.Info("Window repositioned successfully");
                 }
                 catch (Exception ex)
                 {
-                    Vantage.Utilities.LogUtil.Logger.Error($"Failed to reposition window: {ex}");
+                    LogUtil.Logger.Error($"Failed to reposition window: {ex}");
                 }
             }, DispatcherPriority.ContextIdle);
         }
 
         private void MainWindow_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
-            Vantage.Utilities.LogUtil.Logger.Info($"MainWindow_IsVisibleChanged, IsVisible: {IsVisible}");
+            LogUtil.Logger.Info($"MainWindow_IsVisibleChanged, IsVisible: {IsVisible}");
             if (_isLaunchStart && !this.IsVisible)
             {
                 this.IsVisibleChanged -= MainWindow_IsVisibleChanged;
-                Vantage.Utilities.LogUtil.Logger.Info("Start to kill web view action");
+                LogUtil.Logger.Info("Start to kill web view action");
                 _killWebViewAction.Run();
             }
         }
@@ -906,7 +905,7 @@ namespace GarneVel
             }
             catch (Exception ex)
             {
-                Vantage.Utilities.LogUtil.Logger.Error("error when click to show window " + ex.Message);
+                LogUtil.Logger.Error("error when click to show window " + ex.Message);
             }
         }
 
@@ -932,7 +931,7 @@ namespace GarneVel
             }
             catch (Exception ex)
             {
-                Vantage.Utilities.LogUtil.Logger.Error("OpenWndFromNotifyIcon error: " + ex.Message);
+                LogUtil.Logger.Error("OpenWndFromNotifyIcon error: " + ex.Message);
             }
         }
         public static bool IsInTaskBar(System.Drawing.Point p)
@@ -1060,7 +1059,7 @@ namespace GarneVel
                     }
                     catch (Exception ex)
                     {
-                        Vantage.Utilities.LogUtil.Logger.Warn($"Show tray window failed, fallback to context menu. {ex.Message}");
+                        LogUtil.Logger.Warn($"Show tray window failed, fallback to context menu. {ex.Message}");
                         ShowNotifyIconContextMenu();
                     }
                 }
@@ -1073,7 +1072,7 @@ namespace GarneVel
 
         private void EnsureNotifyIconPopupWindow()
         {
-            Vantage.Utilities.LogUtil.Logger.Info("EnsureNotifyIconPopupWindow");
+            LogUtil.Logger.Info("EnsureNotifyIconPopupWindow");
             if (_trayWindow != null)
             {
                 return;
@@ -1083,7 +1082,7 @@ namespace GarneVel
             AttachTrayWindowHandlers(_trayWindow);
             _trayWindow.UpdateStatusText();
             App.TrayWindow = _trayWindow;
-            Vantage.Utilities.LogUtil.Logger.Info("TrayWindow created and event handlers attached");
+            LogUtil.Logger.Info("TrayWindow created and event handlers attached");
         }
 
         private void AttachTrayWindowHandlers(TrayWindow trayWindow)
@@ -1111,7 +1110,7 @@ namespace GarneVel
             }
 
             ClearTrayWindowReferences();
-            Vantage.Utilities.LogUtil.Logger.Info("TrayWindow closed and references cleared");
+            LogUtil.Logger.Info("TrayWindow closed and references cleared");
         }
         private void TrayWindow_OpenRequested(object sender, EventArgs e)
         {
@@ -1130,14 +1129,14 @@ namespace GarneVel
 
         private void ShowTrayWindow()
         {
-            Vantage.Utilities.LogUtil.Logger.Info("ShowTrayWindow called");
+            LogUtil.Logger.Info("ShowTrayWindow called");
             // Read before EnsureNotifyIconPopupWindow, which may create the window. A newly
             // created window always counts as not yet shown, so it gets positioned.
             var alreadyShown = _trayWindow != null && _trayWindow.IsVisible;
             EnsureNotifyIconPopupWindow();
             if (!alreadyShown)
             {
-                Vantage.Utilities.LogUtil.Logger.Info("The traywindow already shown, updating position");
+                LogUtil.Logger.Info("The traywindow already shown, updating position");
                 _trayWindow?.UpdatePosition();
             }
             _trayWindow?.ShowWithSlideAnimation();
@@ -1176,7 +1175,7 @@ namespace GarneVel
                 // The _contextMenu will missing the openWidgetMenuItem randomly, I guess it is complete object not ready at the very beginning
                 // Check the hypothesis and see if we should display the open widget entry so that we can have the _contextMenu.Items ready.
                 CheckIfShouldDisplayShowWidgetMenuItem();
-                Vantage.Utilities.LogUtil.Logger.Info("NotifyIcon_Click CheckIfShouldDisplayShowWidgetMenuItem finished");
+                LogUtil.Logger.Info("NotifyIcon_Click CheckIfShouldDisplayShowWidgetMenuItem finished");
 
                 // force update the style, don't know why it can't "dynamically" work, but this is currently the only way
                 _contextMenu.Style = null;
@@ -1192,7 +1191,7 @@ namespace GarneVel
                 _contextMenu.HorizontalOffset = 0;
                 _contextMenu.VerticalOffset = isGlobalMenu ? 0 : -4;
                 _contextMenu.IsOpen = true;
-                Vantage.Utilities.LogUtil.Logger.Info("NotifyIcon_Click _contextMenu open");
+                LogUtil.Logger.Info("NotifyIcon_Click _contextMenu open");
                 var presentationSource = System.Windows.PresentationSource.FromVisual(_contextMenu) as System.Windows.Interop.HwndSource;
                 if (presentationSource != null)
                 {
@@ -1204,7 +1203,7 @@ namespace GarneVel
             }
             catch (Exception ex)
             {
-                Vantage.Utilities.LogUtil.Logger.Warn($"Show notify icon context menu failed. {ex.Message}");
+                LogUtil.Logger.Warn($"Show notify icon context menu failed. {ex.Message}");
             }
         }       
         
@@ -1247,7 +1246,7 @@ namespace GarneVel
             }
             catch (Exception ex)
             {
-                Vantage.Utilities.LogUtil.Logger.Warn(ex.Message);
+                LogUtil.Logger.Warn(ex.Message);
             }
         }
 
@@ -1276,7 +1275,7 @@ namespace GarneVel
             // The plugins and the view model are shut down before the notify icon is disposed, and
             // the service is detached before the add-in process is killed.
             BaiyingPlugin.Instance.AppPlugin?.ExitApp();
-            Vantage.Utilities.LogUtil.Logger.Info("Enter Exit()");
+            LogUtil.Logger.Info("Enter Exit()");
             this.Hide();
             MainViewModel.Instance.Dispose();
             BaiyingPlugin.Instance.Unload();
@@ -1286,21 +1285,21 @@ namespace GarneVel
             
             try
             {
-                Vantage.Utilities.LogUtil.Logger.Info("Enter MainWindow_ClosedApp() - StopMonitor");
+                LogUtil.Logger.Info("Enter MainWindow_ClosedApp() - StopMonitor");
                 VantageAPI.Instance.AudioClient.StopMonitor();
             }
             catch (Exception ex)
             {
-                Vantage.Utilities.LogUtil.Logger.Warn(ex.Message);
+                LogUtil.Logger.Warn(ex.Message);
             }
 
-            Vantage.Utilities.LogUtil.Logger.Info("Enter MainWindow_ClosedApp() - Detach");
+            LogUtil.Logger.Info("Enter MainWindow_ClosedApp() - Detach");
             NotifyServcie("Detach");
 
-            Vantage.Utilities.LogUtil.Logger.Info("Enter MainWindow_ClosedApp() - killProcess");
+            LogUtil.Logger.Info("Enter MainWindow_ClosedApp() - killProcess");
             KillProcess();
 
-            Vantage.Utilities.LogUtil.Logger.Info("Enter MainWindow_ClosedApp() - Exit");
+            LogUtil.Logger.Info("Enter MainWindow_ClosedApp() - Exit");
         }
 
         public void Exit()
@@ -1340,7 +1339,7 @@ namespace GarneVel
             }
             catch (Exception e)
             {
-                Vantage.Utilities.LogUtil.Logger.Error("Get Process error" + e.Message);
+                LogUtil.Logger.Error("Get Process error" + e.Message);
             }
         }
 
@@ -1352,14 +1351,14 @@ namespace GarneVel
         {
             try
             {
-                Vantage.Utilities.LogUtil.Logger.Info("NotifyService " + command);
+                LogUtil.Logger.Info("NotifyService " + command);
                 var request = new Request() { Contract = "Dependency", Command = command };
                 var vantageService = new GarneVel.RpcClient("8EEFA2E8-D033-4A08-A484-139C0B09371D");
                 vantageService.MakeRequest(request.ToJson());
             }
             catch (System.Exception ex)
             {
-                Vantage.Utilities.LogUtil.Logger.Warn($"Notify VantageService error, ErrMsg: {ex.Message}");
+                LogUtil.Logger.Warn($"Notify VantageService error, ErrMsg: {ex.Message}");
             }
         }
 
@@ -1418,7 +1417,7 @@ namespace GarneVel
                 // check repeats on the next tick.
                 if (ConsentDialogHelper.IsConsentDialogVisible())
                 {
-                    Vantage.Utilities.LogUtil.Logger.Info("Skip entering low energy mode because a consent dialog is visible.");
+                    LogUtil.Logger.Info("Skip entering low energy mode because a consent dialog is visible.");
                     return;
                 }
                 if (RegisterHelper.GetAlwaysShowAppSetting())
@@ -1426,17 +1425,17 @@ namespace GarneVel
                     if (BaiyingPlugin.Instance.MainwindowPlugin?.SizeToTrayInterceptState ?? false) // 此功能关闭或者非大件不走这个分支
                     {
                         StopFreezeBaiYingTimer();
-                        Vantage.Utilities.LogUtil.Logger.Info("BaiYing is in SizeToTrayInterceptState, no need to enter low energy mode.");
+                        LogUtil.Logger.Info("BaiYing is in SizeToTrayInterceptState, no need to enter low energy mode.");
                         return;
                     }
                 }
-                Vantage.Utilities.LogUtil.Logger.Info("BaiYing is going to enter low energy mode since it lost focus for a long time. ");
+                LogUtil.Logger.Info("BaiYing is going to enter low energy mode since it lost focus for a long time. ");
 
                 // Stopped before hiding, so it fires only once per period of inactivity.
                 StopFreezeBaiYingTimer();
                 if (!this.IsVisible)
                 {
-                    Vantage.Utilities.LogUtil.Logger.Info("BaiYing window is not visible, already in low energy mode, skip kill webview, hide window, popup toast message.");
+                    LogUtil.Logger.Info("BaiYing window is not visible, already in low energy mode, skip kill webview, hide window, popup toast message.");
                 }
                 else
                 {
@@ -1466,7 +1465,7 @@ namespace GarneVel
             }
             catch (Exception e)
             {
-                Vantage.Utilities.LogUtil.Logger.Error(e.Message);
+                LogUtil.Logger.Error(e.Message);
             }
         }
 
@@ -1501,7 +1500,7 @@ namespace GarneVel
             {
                 if (App.HasUserDisbaledNotifyMinimization())
                 {
-                    Vantage.Utilities.LogUtil.Logger.Info("No need to notify user since user has disabled the minimization notification.");
+                    LogUtil.Logger.Info("No need to notify user since user has disabled the minimization notification.");
                     return;
                 }
 
@@ -1516,11 +1515,11 @@ namespace GarneVel
                     Payload = messageStr
                 };
                 var toastResponse = rpcClient.MakeRequest(toastRequest.ToJson());
-                Vantage.Utilities.LogUtil.Logger.Info($"PopupFreezeBaiYingToastMessage: Response: {toastResponse}");
+                LogUtil.Logger.Info($"PopupFreezeBaiYingToastMessage: Response: {toastResponse}");
             }
             catch (Exception e)
             {
-                Vantage.Utilities.LogUtil.Logger.Error("Exception while PopupFreezeBaiYingToastMessage. ErrMsg:" + e.Message);
+                LogUtil.Logger.Error("Exception while PopupFreezeBaiYingToastMessage. ErrMsg:" + e.Message);
             }
         }
 
@@ -1589,7 +1588,7 @@ namespace GarneVel
                     }
                     catch (Exception e)
                     {
-                        Vantage.Utilities.LogUtil.Logger.Warn($"metric warning: {e.Message}");
+                        LogUtil.Logger.Warn($"metric warning: {e.Message}");
                     }
                 }, cancelTokenSource.Token);
             }, null, DispatcherPriority.Normal);
@@ -1617,11 +1616,11 @@ namespace GarneVel
                 {
                     var response = rpcClient.MakeRequest(request.ToJson());
                     DeliveryHelper.SendWithLudpAndUserInsight(VantageShellMetricsCreator.CreateFeatureClickMetric("OpenWidgetMenuItem", "ContextMenu"));
-                    Vantage.Utilities.LogUtil.Logger.Info($"OpenWidget response: {response}");
+                    LogUtil.Logger.Info($"OpenWidget response: {response}");
                 }
                 catch (Exception exp)
                 {
-                    Vantage.Utilities.LogUtil.Logger.Error($"OpenWidget error: {exp.Message}");
+                    LogUtil.Logger.Error($"OpenWidget error: {exp.Message}");
                 }
             });
         }
@@ -1642,11 +1641,11 @@ namespace GarneVel
                 try
                 {
                     var response = rpcClient.MakeRequest(request.ToJson());
-                    Vantage.Utilities.LogUtil.Logger.Info($"OpenWidget response: {response}");
+                    LogUtil.Logger.Info($"OpenWidget response: {response}");
                 }
                 catch (Exception exp)
                 {
-                    Vantage.Utilities.LogUtil.Logger.Error($"OpenWidget error: {exp.Message}");
+                    LogUtil.Logger.Error($"OpenWidget error: {exp.Message}");
                 }
             });
         }

@@ -1,5 +1,5 @@
 using Evritra.CertificateValidation;
-using GarneVel.RpcServer;
+using GarneVel.RpcCommon;
 using Evritra.VantageService.Utilities;
 using Evritra.VantageService.Utilities.SerializeUtil;
 using Evritra.VantageService.Utilities.WinRTHelper;
@@ -17,9 +17,6 @@ using Microsoft.Toolkit.Uwp.Notifications;
 using Windows.ApplicationModel.Activation;
 using Windows.Foundation.Collections;
 using ElbeVo.Interfaces;
-using GarneVel.RpcClient;
-using RpcResultPayload = ElbeVo.Interfaces.RpcProtocol.RpcResultPayload;
-using UiRequestPayload = ElbeVo.Interfaces.RpcProtocol.UiRequestPayload;
 using Utilities;
 
 namespace GarneVel

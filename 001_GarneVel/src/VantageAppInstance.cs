@@ -1,4 +1,4 @@
-using GarneVel.RpcServer;
+using GarneVel.RpcCommon;
 using Evritra.VantageService.Utilities;
 using Evritra.VantageService.Utilities.WinRTHelper;
 using System;

@@ -1,8 +1,6 @@
 using System.Linq;
 using GarneVel;
 using Evritra.VantageService.Utilities.Contract;
-using GarneVel.Interfaces;
-using GarneVel.Installer;
 using Newtonsoft.Json.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;

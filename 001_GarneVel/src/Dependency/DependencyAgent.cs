@@ -1,5 +1,4 @@
 using Features.Metrics.Helper;
-using GarneVel.RpcClient;
 using GarneVel.RpcCommon;
 using System;
 using System.Diagnostics;
@@ -17,8 +16,6 @@ using GarneVel.Config;
 using GarneVel.InjectionObject;
 using Windows.Data.Json;
 using SettingsAgent = GarneVel.Features.Storage.SettingsAgent;
-using LogUtil = Evritra.VantageService.Utilities.LogUtil;
-using GarneVel.ViewModel.AppModule;
 using System.Diagnostics.Metrics;
 using GarneVel.Features.Metrics.Services;
 using System.Windows.Threading;

@@ -1,4 +1,3 @@
-using GarneVel.RpcClient;
 using Evritra.VantageService.Utilities;
 using Evritra.VantageService.Utilities.Contract;
 using System;

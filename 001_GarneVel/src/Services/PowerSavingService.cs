@@ -1,7 +1,6 @@
 using System;
 using ElbeVo.Interfaces.Interfaces.ShellInterfaces;
 using GarneVel.PowerManagement;
-using LogUtil = Evritra.VantageService.Utilities.LogUtil;
 
 
 namespace GarneVel.Services

@@ -14,7 +14,6 @@ using HttpRequestMessage = System.Net.Http.HttpRequestMessage;
 using Uri = System.Uri;
 using System.Collections.Generic;
 using System.Linq;
-using GarneVel.Config.OnlineConfigs;
 using System.Diagnostics;
 using GarneVel.Features.Network;
 using GarneVel.InjectionObject;

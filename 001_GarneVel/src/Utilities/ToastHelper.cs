@@ -3,7 +3,6 @@ using Microsoft.Toolkit.Uwp.Notifications;
 using System.Text.Json;
 using GarneVel.Models;
 using Evritra.VantageService.Utilities.LogUtil;
-using GarneVel.Messages;
 using System;
 using Newtonsoft.Json;
 

@@ -1,4 +1,4 @@
-using CoreAudio;
+using NAudio.CoreAudioApi;
 using Evritra.VantageService.Utilities;
 using Evritra.VantageService.Utilities.SerializeUtil;
 using ElbeVo.Interfaces;
@@ -8,7 +8,6 @@ using GarneVel.Dependency;
 using GarneVel.Features.Metrics;
 using GarneVel.Features.Metrics.MetricEventCreator;
 using GarneVel.InjectionObject;
-using GarneVel.UserControls;
 using GarneVel.Utilities;
 using System;
 using System.Threading;

@@ -17,7 +17,7 @@ using GarneVel.Features.Metrics.MetricEventCreator;
 using GarneVel.Features.Metrics.Services;
 using GarneVel.InjectionObject;
 using GarneVel.InjectionObject.Components;
-using GarneVel.InjectionObject.Components.HotkeyWrapper;
+using static GarneVel.InjectionObject.Components.HotkeyWrapper;
 using GarneVel.InjectionObject.Components.RpcClients;
 using GarneVel.Utilities;
 using Microsoft.Web.WebView2.Core;

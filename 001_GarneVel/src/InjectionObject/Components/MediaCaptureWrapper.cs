@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using GarneVel.InjectionObject.Components.Shared;
-using GarneVel.ViewModels.Network;
 using GarneVel.Utilities.COM;
 using Windows.Foundation;
 using Windows.Media.Capture;

@@ -2,7 +2,7 @@ using System;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using GarneVel.Protocol.Protocol;
-using RpcClient = GarneVel.RpcClient.RpcClient;
+using RpcClient = GarneVel.RpcClient;
 using Windows.ApplicationModel.Activation;
 using Evritra.VantageService.Utilities;
 

@@ -8,7 +8,6 @@ using Windows.ApplicationModel.Core;
 using Windows.Foundation;
 using Windows.UI.Core;
 using Windows.UI.Popups;
-using GarneVel.CoreBusiness.View;
 using System.IO;
 using System.Runtime.Serialization;
 using System.Xml;

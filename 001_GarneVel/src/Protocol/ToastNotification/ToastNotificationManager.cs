@@ -1,4 +1,3 @@
-using ElbeVo.Interfaces.Common;
 using GarneVel.Config;
 using GarneVel.Dependency;
 using GarneVel.InjectionObject;

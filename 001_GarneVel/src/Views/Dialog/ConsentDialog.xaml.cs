@@ -3,7 +3,6 @@ using System.ComponentModel;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using ElbeVo.Class;
 using GarneVel.ViewModel;
 using Evritra.VantageService.Utilities;
 

@@ -1,5 +1,4 @@
 using System.Runtime.CompilerServices;
-using ElbeVo.Class;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;

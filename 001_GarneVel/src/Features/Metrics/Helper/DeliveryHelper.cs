@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using GarneVel.Features.Metrics;
+using MetricEventCreator = GarneVel.Features.Metrics.MetricEventCreator;
 using Features.Metrics;
 using Features.Metrics.Models;
 using Evritra.VantageService.Utilities;

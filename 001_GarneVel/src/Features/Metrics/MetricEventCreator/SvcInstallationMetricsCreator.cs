@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Threading.Tasks;
 using Features.Metrics.Models;
 using Evritra.VantageService.Utilities;
-using Evritra.VantageService.Utilities.Metrics;
 using GarneVel.Dependency;
 using GarneVel.Features.Metrics.Services;
 using GarneVel.Features.Storage;

@@ -1,4 +1,3 @@
-using Features.Metrics.Interface;
 using Features.Metrics.Models;
 using GarneVel.Features.Metrics.Helper;
 using GarneVel.Features.Metrics.Models;

@@ -1,4 +1,4 @@
-using CoreAudio;
+using NAudio.CoreAudioApi;
 using GarneVel.InjectionObject.Components.Shared;
 using Evritra.VantageService.Utilities;
 using System;

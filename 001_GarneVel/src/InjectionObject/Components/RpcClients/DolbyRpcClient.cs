@@ -17,8 +17,8 @@ namespace GarneVel.InjectionObject.Components.RpcClients
     {
         private static readonly object SynObject = new object();
         private static DolbyRpcClient _instance = null;
-        private RpcClient _rpcClient;
-        private RpcClient.DolbyIntermediateResponseHandler _callbackDelegate;
+        private DolbyClient.RpcClient _rpcClient;
+        private DolbyClient.RpcClient.DolbyIntermediateResponseHandler _callbackDelegate;
         private bool _bSupported = false;
         private bool _isDynamicSupported;
         private int _errorCode = 0;
@@ -33,10 +33,10 @@ namespace GarneVel.InjectionObject.Components.RpcClients
             {
                 try
                 {
-                    _rpcClient = new RpcClient();
+                    _rpcClient = new DolbyClient.RpcClient();
                     // The delegate is kept in a field so it stays alive for as long as native code
                     // may call it.
-                    _callbackDelegate = new RpcClient.DolbyIntermediateResponseHandler(TheCallback);
+                    _callbackDelegate = new DolbyClient.RpcClient.DolbyIntermediateResponseHandler(TheCallback);
                     _errorCode = _rpcClient.Initialize(_callbackDelegate);
                     if (_errorCode == 0)
                     {

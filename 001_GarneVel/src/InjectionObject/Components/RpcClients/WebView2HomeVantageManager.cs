@@ -1,11 +1,8 @@
 using GarneVel;
 using GarneVel.RpcCommon;
-using Evritra.VantageService.Share.Contract.Tray;
 using Evritra.VantageService.Utilities;
 using Evritra.VantageService.Utilities.Contract;
-using ElbeVo.AddinUtilities;
 using GarneVel.InjectionObject.Components.RpcClients;
-using GarneVel.UIManagers.Helpers;
 using GarneVel.Utilities;
 using GarneVel.Utilities.COM;
 using Newtonsoft.Json;

@@ -1,0 +1,7 @@
+namespace Evritra.Uds.ClientEvents
+{
+    public class EnvironmentContext
+    {
+        public string SessionID { get; set; }
+    }
+}
