@@ -1080,7 +1080,7 @@ namespace GarneVel
 
             _trayWindow = new TrayWindow();
             AttachTrayWindowHandlers(_trayWindow);
-            _trayWindow.UpdateStatusText();
+            _trayWindow.UpdateStatusText(null, null);
             App.TrayWindow = _trayWindow;
             LogUtil.Logger.Info("TrayWindow created and event handlers attached");
         }

@@ -66,7 +66,7 @@ namespace GarneVel
         {
             try
             {
-                var client = new GarneVel.RpcClient.RpcClient(_key);
+                var client = new GarneVel.RpcClient(_key);
                 client.MakeRequest(activatedEventArgs.ToJson());
             }
             catch (Exception e)

@@ -22,9 +22,16 @@ namespace Dolby.Fusion
         private static string StateFile =>
             Environment.GetEnvironmentVariable("DOLBY_FUSION_STATE") ?? Path.Combine(Path.GetTempPath(), "Evritra", "dolby-fusion.json");
 
-        public void OpenRPCEndpoint()
+        /// <summary>Opens the endpoint; 0 means success.</summary>
+        public long OpenRPCEndpoint()
         {
             _open = true;
+            return 0;
+        }
+
+        public void CloseRPCEndpoint()
+        {
+            _open = false;
         }
 
         public void GetVersionNumber(out int major, out int minor, out int build, out int revision)
@@ -93,6 +100,11 @@ namespace Dolby.Fusion
             {
                 _callbacks.Add(callback);
             }
+        }
+
+        public void UnregisterCallback()
+        {
+            _callbacks.Clear();
         }
 
         private static IEnumerable<string> Names(string payload)

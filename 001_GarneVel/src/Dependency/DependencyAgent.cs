@@ -556,7 +556,7 @@ namespace GarneVel.Dependency
             // are enabled. Otherwise they need stored error-report consent, or the dialog below.
             if (installationStatus == SvcInstallationStatus.Success || MetricsDeliveryService.Instance.MetricsEnabled)
             {
-                var installationEvent = await SvcInstallationMetricsCreator.ConstructInstallationMetrics(installationStatus);
+                var installationEvent = await SvcInstallationMetricsCreator.ConstructInstallationMetrics(installationStatus, false);
                 if (installationEvent != null)
                 {
                     DeliveryHelper.SendWithShell(installationEvent);

@@ -19,8 +19,8 @@ namespace GarneVel.Helper
                 DismissAllConsentDialogs();
             }
             return await ConsentDialogUX3.ShowAsync(
-                Resources.CTAConsent_Title, Resources.CTAConsent_Content,
-                Resources.YesBtnTxt, Resources.NoBtnTxt, IconType.None);
+                Resources.Resources.CTAConsent_Title, Resources.Resources.CTAConsent_Content,
+                Resources.Resources.YesBtnTxt, Resources.Resources.NoBtnTxt, IconType.None);
         }
 
         /// <summary>
@@ -34,8 +34,8 @@ namespace GarneVel.Helper
                 DismissAllConsentDialogs();
             }
             return await ConsentDialogUX3.ShowAsync(
-                Resources.AskForReportError_Title, Resources.AskForReportError_Content,
-                Resources.YesBtnTxt, Resources.NoBtnTxt, IconType.Warning);
+                Resources.Resources.AskForReportError_Title, Resources.Resources.AskForReportError_Content,
+                Resources.Resources.YesBtnTxt, Resources.Resources.NoBtnTxt, IconType.Warning);
         }
 
         /// <summary>
@@ -49,8 +49,8 @@ namespace GarneVel.Helper
                 DismissAllConsentDialogs();
             }
             return await ConsentDialogUX3.ShowAsync(
-                Resources.PluginInitializedFailed_Title, Resources.PluginInitializedFailed_Content,
-                Resources.YesBtnTxt, Resources.NoBtnTxt, IconType.Warning);
+                Resources.Resources.PluginInitializedFailed_Title, Resources.Resources.PluginInitializedFailed_Content,
+                Resources.Resources.YesBtnTxt, Resources.Resources.NoBtnTxt, IconType.Warning);
         }
 
         /// <summary>
@@ -71,16 +71,16 @@ namespace GarneVel.Helper
             string consentContent = string.Empty;
             if (!status.IsVantageSvcReady)
             {
-                consentContent = Resources.AllowInstallingVantageSvc_Content;
+                consentContent = Resources.Resources.AllowInstallingVantageSvc_Content;
             }
             if (!status.IsWebView2RuntimeReady)
             {
-                consentContent += Resources.AllowInstallingWv2Runtime_Content;
+                consentContent += Resources.Resources.AllowInstallingWv2Runtime_Content;
             }
 
             return await ConsentDialogUX3.ShowAsync(
-                Resources.AllowInstallingDependency_Title, consentContent,
-                Resources.AllowInstallingDependency_OKBtnTxt, Resources.AllowInstallingDependency_NoBtnTxt, IconType.None);
+                Resources.Resources.AllowInstallingDependency_Title, consentContent,
+                Resources.Resources.AllowInstallingDependency_OKBtnTxt, Resources.Resources.AllowInstallingDependency_NoBtnTxt, IconType.None);
         }
 
         /// <summary>

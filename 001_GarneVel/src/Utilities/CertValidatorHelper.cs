@@ -9,6 +9,7 @@ using System.IO.Compression;
 using System.Threading;
 using System.Threading.Tasks;
 using static Evritra.CertificateValidation.FileValidator;
+using GarneVel.Utilities.CVHelper.Validation;
 
 namespace GarneVel.Utilities
 {
@@ -43,7 +44,7 @@ namespace GarneVel.Utilities
             {
                 return false;
             }
-            return Evritra.CertificateValidation.FileValidator.GetTrustStatus(filePath) == Evritra.CertificateValidation.TrustStatus.Success;
+            return Evritra.CertificateValidation.FileValidator.GetTrustStatus(filePath) == Evritra.CertificateValidation.TrustStatus.Trusted;
         }
 
         public bool ValidateNativeLibFiles()
@@ -113,7 +114,7 @@ namespace GarneVel.Utilities
             var certOk = await new CertValidator().ValidateCertificate(url, timeout);
 
             sw.Stop();
-            ThreadPool.QueueUserWorkItem(_ => DeliveryHelper.SendWithShell(MetricEventCreator.AppLaunchMetricsCreator.CreateCertPinDoneEvent(url,sw.ElapsedMilliseconds, certOk)));
+            ThreadPool.QueueUserWorkItem(_ => DeliveryHelper.SendWithShell(GarneVel.Features.Metrics.MetricEventCreator.AppLaunchMetricsCreator.CreateCertPinDoneEvent(url,sw.ElapsedMilliseconds, certOk)));
 
             return certOk;
         }

@@ -20,5 +20,11 @@ namespace GarneVel.Utilities
         {
             _timer.Change(_delayMs, Timeout.Infinite);
         }
+
+        /// <summary>Drops a pending run.</summary>
+        public void Cancel()
+        {
+            _timer.Change(Timeout.Infinite, Timeout.Infinite);
+        }
     }
 }

@@ -36,6 +36,16 @@ namespace Evritra.VantageService.Utilities.DeviceInformation
 
         public string OsFullVersion => Environment.OSVersion.Version.ToString();
 
+        /// <summary>"64" or "32", the bitness of the operating system.</summary>
+        public string OsBitness => Environment.Is64BitOperatingSystem ? "64" : "32";
+
+        /// <summary>
+        /// Whether Windows runs in S mode (the code-integrity policy requires store apps only).
+        /// </summary>
+        public bool IsSMode =>
+            Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_MACHINE\System\CurrentControlSet\Control\CI\Policy", "SkuPolicyRequired", 0) is int required
+            && required == 1;
+
         /// <summary>"win11" from build 22000 on, else "win10".</summary>
         public string OsSku => Environment.OSVersion.Version.Build >= 22000 ? "win11" : "win10";
 

@@ -34,6 +34,11 @@ namespace Evritra.VantageService.Utilities.DeviceInformation
 
         public string Sku => Read("product_sku", "SystemSKU");
 
+        /// <summary>
+        /// The embedded controller's firmware release ("major.minor"); empty where the firmware doesn't say.
+        /// </summary>
+        public string EcVersion => Read("ec_firmware_release", "ECFirmwareMajorRelease");
+
         public string SubBrand => Read("product_version", "SystemVersion");
 
         public string EvritraSerialNumber => Read("product_serial", "SystemSerialNumber");

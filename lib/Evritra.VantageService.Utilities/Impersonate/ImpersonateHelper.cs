@@ -35,6 +35,15 @@ namespace Evritra.VantageService.Utilities.Impersonate
 
         public bool SuccefullyImpersonated { get; }
 
+        /// <summary>Whether this process runs as the local system account.</summary>
+        public static bool IsSystem()
+        {
+            using (var identity = WindowsIdentity.GetCurrent())
+            {
+                return identity.IsSystem;
+            }
+        }
+
         public void Dispose()
         {
             _context?.Undo();

@@ -20,5 +20,23 @@ namespace Evritra.VantageService.Utilities.SerializeUtil
                 return json;
             }
         }
+
+        /// <summary>Whether the text parses as JSON.</summary>
+        public static bool IsJson(string text)
+        {
+            if (string.IsNullOrWhiteSpace(text))
+            {
+                return false;
+            }
+            try
+            {
+                JToken.Parse(text);
+                return true;
+            }
+            catch (JsonReaderException)
+            {
+                return false;
+            }
+        }
     }
 }

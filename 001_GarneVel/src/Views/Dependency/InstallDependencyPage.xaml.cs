@@ -202,7 +202,7 @@ namespace GarneVel.Views.Dependency
                 UseShellExecute = true
             });
 
-            _ = DependencyAgent.NotifyDependenciesDownloadClicked();            
+            DependencyAgent.NotifyDependenciesDownloadClicked();            
         }
 
         private void OnDependencyProgressReported(object sender, string e)

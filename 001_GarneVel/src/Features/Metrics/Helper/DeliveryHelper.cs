@@ -138,7 +138,7 @@ namespace Features.Metrics.Helper
                             dataJson: "",
                             name: "BackgroundLaunch",
                             group: "",
-                            sendExist: true).ConfigureAwait(continueOnCapturedContext: false);
+                            isForce: true).ConfigureAwait(continueOnCapturedContext: false);
                         break;
                     case MetricEventCreator.AppLaunchType.StartFromTray:
                         _ = UserInsightService.Instance.SendUserInsight(
@@ -146,7 +146,7 @@ namespace Features.Metrics.Helper
                             dataJson: "",
                             name: "ForegroundLaunchtray",
                             group: "",
-                            sendExist: true).ConfigureAwait(continueOnCapturedContext: false);
+                            isForce: true).ConfigureAwait(continueOnCapturedContext: false);
                         break;
                     case MetricEventCreator.AppLaunchType.StartFromOtherEntry:
                         _ = UserInsightService.Instance.SendUserInsight(
@@ -154,7 +154,7 @@ namespace Features.Metrics.Helper
                             dataJson: "",
                             name: "ForegroundLaunch",
                             group: "",
-                            sendExist: true).ConfigureAwait(continueOnCapturedContext: false);
+                            isForce: true).ConfigureAwait(continueOnCapturedContext: false);
                         break;
                     case MetricEventCreator.AppLaunchType.StartToTray:
                         _ = UserInsightService.Instance.SendUserInsight(
@@ -162,7 +162,7 @@ namespace Features.Metrics.Helper
                             dataJson: "",
                             name: "BackgroundLaunchOTA",
                             group: "",
-                            sendExist: true).ConfigureAwait(continueOnCapturedContext: false);
+                            isForce: true).ConfigureAwait(continueOnCapturedContext: false);
                         break;
                 }
 
@@ -204,13 +204,13 @@ namespace Features.Metrics.Helper
                     }.ToJson(),
                     name: "Exist",
                     group: null,
-                    sendExist: true).ConfigureAwait(continueOnCapturedContext: false);
+                    isForce: true).ConfigureAwait(continueOnCapturedContext: false);
 
                 // The timestamp is written without waiting for the send to finish, so a failed
                 // send still counts as today's report.
                 GarneVel.Features.Storage.SettingsAgent.SetValue
                 (
-                    group: "MetricsFeature",
+                    container: "MetricsFeature",
                     key: "LastSendExistUserInsightTime",
                     value: DateTime.Now
                 );
@@ -232,7 +232,7 @@ namespace Features.Metrics.Helper
             {
                 try
                 {
-                    await UserInsightService.Instance.SendUserInsight(action, dataJson, name, group, sendExist: false);
+                    await UserInsightService.Instance.SendUserInsight(action, dataJson, name, group, isForce: false);
                 }
                 catch (Exception ex)
                 {

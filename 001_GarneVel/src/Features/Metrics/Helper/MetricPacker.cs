@@ -54,7 +54,7 @@ namespace GarneVel.Features.Metrics.Helper
             if (metricEvent.EventData is Dictionary<string, object>)
                 eventData = (Dictionary<string, object>)metricEvent.EventData;
             else
-                eventData = ToDictionary<string, object>(metricEvent.EventData);
+                eventData = (Dictionary<string, object>)ToDictionary<string, object>(metricEvent.EventData);
 
             if (eventData == null) return null;
 

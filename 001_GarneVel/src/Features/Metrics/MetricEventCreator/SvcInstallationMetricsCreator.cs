@@ -65,12 +65,12 @@ namespace GarneVel.Features.Metrics.MetricEventCreator
             MetricEvent finishEvent = await CreateEvent(status, message);
             // Assumes the saved event contains these keys. A missing key throws
             // KeyNotFoundException to the caller.
-            finishEvent.EventData["OriginVersion"] = previousMetricEvent.EventData["OriginVersion"];
+            ((dynamic)finishEvent.EventData)["OriginVersion"] = ((dynamic)previousMetricEvent.EventData)["OriginVersion"];
             // The finish event takes the original start time, so StartTime and EndTime span the
             // whole install.
-            finishEvent.EventData["StartTime"] = previousMetricEvent.EventData["StartTime"];
-            finishEvent.EventData["AskForReportError"] = askForConsent;
-            previousMetricEvent.EventData["AskForReportError"] = askForConsent;
+            ((dynamic)finishEvent.EventData)["StartTime"] = ((dynamic)previousMetricEvent.EventData)["StartTime"];
+            ((dynamic)finishEvent.EventData)["AskForReportError"] = askForConsent;
+            ((dynamic)previousMetricEvent.EventData)["AskForReportError"] = askForConsent;
             return new MetricEvent[] { previousMetricEvent, finishEvent };
         }
 
