@@ -242,7 +242,7 @@ namespace GarneVel.Features.Metrics.Helper
                 "GarneVel.AddinSetting",
                 "ReadSetting",
                 "{\"Key\":\"Uid\",\"Component\":\"Shell\",\"UserName\":\"Uid\"}");
-            var rpcClient = new RpcClient("<RPC_CLIENT_APP_KEY>");
+            var rpcClient = new RpcClient("8EEFA2E8-D033-4A08-A484-139C0B09371D");
 
             try
             {
@@ -278,7 +278,7 @@ namespace GarneVel.Features.Metrics.Helper
                 "GarneVel.AddinSetting",
                 "WriteSetting",
                 "{\"Key\":\"Uid\",\"Component\":\"Shell\",\"UserName\":\"Uid\",\"Value\":\"" + uid + "\"}");
-            var rpcClient = new RpcClient("<RPC_CLIENT_APP_KEY>");
+            var rpcClient = new RpcClient("8EEFA2E8-D033-4A08-A484-139C0B09371D");
 
             try
             {
