@@ -87,7 +87,7 @@ namespace GarneVel
             // hang.
             if (!waiter.Wait(TimeSpan.FromSeconds(1)))
             {
-                LogUtil.Logger.Fatal("Stopping RpcServer timed out for 3 seconds, killing process now!");
+                LogUtil.Logger.Fatal("Stopping RpcServer timed out for 1 second, killing process now!");
                 Thread.Sleep(100);
                 Process.GetCurrentProcess().Kill();
             }
