@@ -1,14 +1,26 @@
+using Evritra.VantageService.Utilities.DeviceInformation;
 using GarneVel.Features.Storage;
 
 namespace GarneVel.Utilities
 {
     /// <summary>
-    /// Whether the user agreed that the app may use the internet (the CTA consent): the "CTA"/"UserAgreeInternet"
-    /// setting, which the consent dialog's answer stores; no answer counts as consent.
+    /// Whether the app may use the internet. A machine without the "System.Profile.CTA" applicability tag may (as the
+    /// service decides its own outbound rule); on a CTA-tagged machine only once the user agreed, which the
+    /// "CTA"/"UserAgreeInternet" setting records.
     /// </summary>
     public static class CtaTagDetector
     {
-        public static bool UserAgreeInternet =>
-            !bool.TryParse(SettingsAgent.GetValue("CTA", "UserAgreeInternet")?.ToString(), out var agreed) || agreed;
+        public static bool UserAgreeInternet
+        {
+            get
+            {
+                var tags = Device.Tag.DeviceTags;
+                if (tags == null || !tags.ContainsKey("System.Profile.CTA"))
+                {
+                    return true;
+                }
+                return bool.TryParse(SettingsAgent.GetValue("CTA", "UserAgreeInternet")?.ToString(), out var agreed) && agreed;
+            }
+        }
     }
 }
