@@ -3,31 +3,33 @@ using Microsoft.Win32;
 namespace GarneVel.Utilities
 {
     /// <summary>
-    /// The main window's auto-hide settings under HKCU\Software\Evritra\Baiying: AlwaysShowApp (1 keeps the window),
-    /// AutoHideTime (minutes before it hides itself).
+    /// The main window's auto-hide settings beside the app's other values under HKCU\Software\Evritra\Baiying (text
+    /// values, as the others): "always-show-app" ("1" keeps the window up), "auto-hide-time" (minutes before it hides).
     /// </summary>
     public static class RegisterHelper
     {
         private const string Key = @"HKEY_CURRENT_USER\Software\Evritra\Baiying";
         private const int DefaultAutoHideMinutes = 30;
 
-        /// <summary>On the first start, the window is set to stay (auto-hide off) unless a setting exists.</summary>
+        /// <summary>Until the user sets it, the window stays up: auto-hide is off by default.</summary>
         public static void DisableAutoHideInDefault()
         {
-            if (Registry.GetValue(Key, "AlwaysShowApp", null) == null)
+            if (Registry.GetValue(Key, "always-show-app", null) == null)
             {
-                Registry.SetValue(Key, "AlwaysShowApp", 1, RegistryValueKind.DWord);
+                Registry.SetValue(Key, "always-show-app", "1");
             }
         }
 
         public static bool GetAlwaysShowAppSetting()
         {
-            return Registry.GetValue(Key, "AlwaysShowApp", 0) is int value && value == 1;
+            return Registry.GetValue(Key, "always-show-app", null)?.ToString() == "1";
         }
 
         public static double GetAutoHideTimeSetting()
         {
-            return Registry.GetValue(Key, "AutoHideTime", DefaultAutoHideMinutes) is int minutes && minutes > 0 ? minutes : DefaultAutoHideMinutes;
+            return int.TryParse(Registry.GetValue(Key, "auto-hide-time", null)?.ToString(), out var minutes) && minutes > 0
+                ? minutes
+                : DefaultAutoHideMinutes;
         }
     }
 }
