@@ -8,10 +8,5 @@ namespace GarneVel.RpcCommon
         Success = 0,
         CancellationPending = 1,
         RpcListenCanceled = 2,
-
-        // Other spellings callers use: OK and ContinueReceiving go on like Success, QuitCommunication ends like RpcListenCanceled.
-        OK = Success,
-        ContinueReceiving = Success,
-        QuitCommunication = RpcListenCanceled,
     }
 }
