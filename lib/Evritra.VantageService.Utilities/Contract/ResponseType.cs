@@ -16,8 +16,7 @@ namespace Evritra.VantageService.Utilities.Contract
         CompletedWithError = 8,
         Payload = 9,
         Event = 10,
-        // The companion addin's kinds: progress is a stage report, the others are final replies.
-        Progress = Stage,
+        // The companion addin's kinds of final replies.
         String = 11,
         Struct = 12,
         Normal = 13,
