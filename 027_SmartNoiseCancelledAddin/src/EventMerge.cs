@@ -1,4 +1,3 @@
-using NAudio.MediaFoundation;
 using System;
 using System.Timers;
 using Timer = System.Timers.Timer;

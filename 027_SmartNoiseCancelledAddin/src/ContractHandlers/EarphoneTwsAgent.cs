@@ -20,8 +20,6 @@ using Evritra.VantageService.Utilities.TelemetryClient;
 using Evritra.VantageService.Utilities.DeviceInformation;
 using System.Diagnostics;
 using Evritra.VantageService.Utilities.Messaging;
-using LogUtil = Evritra.VantageService.Utilities.LogUtil;
-using SerializeUtil = Evritra.VantageService.Utilities.SerializeUtil;
 
 namespace SmartNoiseCancelledAddin.ContractHandlers
 {
@@ -1971,8 +1969,8 @@ namespace SmartNoiseCancelledAddin.ContractHandlers
             AddinEnvironment.Setup("SmartNoiseCancelledAddin");
             if (on)
             {
-                bool nRet = AddinEnvironment.RequestKeepAlive();
-                LogUtil.Logger.Info("Exec RequestKeepAlive(),ret is: " + nRet.ToString());
+                AddinEnvironment.RequestKeepAlive();
+                LogUtil.Logger.Info("Exec RequestKeepAlive()");
             }
             else
             {

@@ -5,7 +5,6 @@ using Newtonsoft.Json.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Evritra.VantageService.Utilities.Contract;
-using Evritra.VantageService.Utilities.DataCollection;
 using Evritra.VantageService.Utilities.LogUtil;
 using Evritra.VantageService.Utilities.Addin;
 using Evritra.VantageService.Utilities.RegistryUtil;
@@ -637,11 +636,10 @@ namespace SmartNoiseCancelledAddin.ContractHandlers
 
             if (on)
             {
-                // The flag is set before the request is made, so the return value of
-                // RequestKeepAlive does not affect the cached state.
+                // The flag is set before the request is made.
                 _isInKeepalive = true;
-                var ret = AddinEnvironment.RequestKeepAlive();
-                LogUtil.Logger.Info("Exec RequestKeepAlive(),ret is: " + ret.ToString());              
+                AddinEnvironment.RequestKeepAlive();
+                LogUtil.Logger.Info("Exec RequestKeepAlive()");              
 
                 return;
             }

@@ -7,7 +7,6 @@ using Evritra.VantageService.Utilities.Contract;
 using Evritra.VantageService.Utilities.EventHub.EventArgs;
 using SmartNoiseCancelledAddin.ContractHandlers;
 using SmartNoiseCancelledAddin.Entry.Dispatcher;
-using LogUtil = Evritra.VantageService.Utilities.LogUtil;
 
 namespace SmartNoiseCancelledAddin.Entry;
 
@@ -27,13 +26,11 @@ public class AddinEntry : AddinBase
 
     public override void OnAppxDeploymentEvent(AppxDeploymentEventArgs eventArgs)
     {
-        // The dispatcher runs first. On uninstall it also calls EarphoneTwsAgent.Uninstall, so
-        // both paths reach that call.
+        // The dispatcher runs first; on uninstall it resets the earphone plugin (EarphoneTwsAgent.Uninstall).
         EventDispatcher.OnAppxDeploymentEvent(eventArgs);
         if (eventArgs.Trigger == AppxDeploymentTrigger.Uninstall)
         {
             SmartNoiseCancelledAgent.GetInstance().Reset();
-            EarphoneTwsAgent.Instance.Uninstall();
         }
 
         if (eventArgs.Trigger == AppxDeploymentTrigger.Install)
@@ -59,12 +56,10 @@ public class AddinEntry : AddinBase
     {
         LogUtil.Logger.Info(string.Format("OnSessionChange: eventArgs.Trigger is:{0},SessionChangeTrigger.SessionLogon is:{1}",
             (object)eventArgs.Trigger, (object)SessionChangeTrigger.SessionLogon));
-        // Written on every session change, whatever the trigger. The inline note ties the value to
-        // SessionLogon.
-        var data = 5; //SessionChangeTrigger.SessionLogon
-        EarphoneTwsAgent.Instance.SaveSessionValueToReg(data);
         if (eventArgs.Trigger == SessionChangeTrigger.SessionLogon)
         {
+            var data = 5; //SessionChangeTrigger.SessionLogon
+            EarphoneTwsAgent.Instance.SaveSessionValueToReg(data);
             LogUtil.Logger.Info("SessionLogon do taptopair recovery.");
 
             EarphoneTwsAgent.Instance.InitSmartShareRegistry();

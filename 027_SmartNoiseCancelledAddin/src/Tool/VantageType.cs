@@ -1,4 +1,3 @@
-using Evritra.VantageService.Utilities.EnumExtension;
 using Microsoft.Win32;
 using Evritra.VantageService.Utilities.LogUtil;
 using SmartNoiseCancelledAddin.ContractHandlers;

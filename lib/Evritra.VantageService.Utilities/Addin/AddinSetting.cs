@@ -21,6 +21,8 @@ namespace Evritra.VantageService.Utilities.Addin
 
         public static AddinSetting CurrentUser { get; } = new AddinSetting(Registry.CurrentUser);
 
+        public static AddinSetting LocalMachine { get; } = new AddinSetting(Registry.LocalMachine);
+
         /// <summary>
         /// The value, or null when none was written.
         /// </summary>

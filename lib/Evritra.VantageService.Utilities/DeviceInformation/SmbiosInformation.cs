@@ -36,6 +36,12 @@ namespace Evritra.VantageService.Utilities.DeviceInformation
 
         public string SubBrand => Read("product_version", "SystemVersion");
 
+        /// <summary>
+        /// The enclosure (chassis) type; Unknown where it can't be read.
+        /// </summary>
+        public Smbios.Model.EnclosureType EvritraEnclosureType =>
+            int.TryParse(Read("chassis_type", "ChassisType"), out var type) ? (Smbios.Model.EnclosureType)type : Smbios.Model.EnclosureType.Unknown;
+
         public string EvritraSerialNumber => Read("product_serial", "SystemSerialNumber");
 
         /// <summary>

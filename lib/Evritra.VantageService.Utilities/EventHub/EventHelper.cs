@@ -3,6 +3,7 @@ using Evritra.VantageService.Utilities.EventHub.EventArgs;
 using Evritra.VantageService.Utilities.EventHub.Subscription;
 using Evritra.VantageService.Utilities.EventHub.Subscription.SubArgs;
 using GarneVel;
+using GarneVel.RpcCommon;
 
 namespace Evritra.VantageService.Utilities.EventHub
 {
@@ -27,6 +28,27 @@ namespace Evritra.VantageService.Utilities.EventHub
         public static int RegisterEvent(CustomEventSubArgs subArgs) => Subscription("RegisterEvent", subArgs);
 
         public static int UnRegisterEvent(CustomEventSubArgs subArgs) => Subscription("UnRegisterEvent", subArgs);
+
+        /// <summary>Subscribes this caller to the event the subscription names.</summary>
+        public static int RegisterCustomEvent(EventSubscription subscription)
+        {
+            var request = new Request { Contract = "GarneVel.EventHub", Command = "RegisterEvent", Payload = subscription.ToJson() };
+            return Response.FromJson(new RpcClient(ServiceEndpoint).MakeRequest(request.ToJson())).ErrorCode;
+        }
+
+        /// <summary>
+        /// Listens, on a thread of its own, for the events this caller's subscriptions reach (service command
+        /// Listen): each is handed to <paramref name="onEvent"/> until it answers other than Success.
+        /// </summary>
+        public static void Listen(System.Func<Event, RpcCallbackResult> onEvent)
+        {
+            new System.Threading.Thread(() =>
+            {
+                var request = new Request { Contract = "GarneVel.EventHub", Command = "Listen" };
+                new RpcClient(ServiceEndpoint).MakeRequest(request.ToJson(),
+                    progress => onEvent(Event.FromJson(Response.FromJson(progress).Payload)));
+            }) { IsBackground = true }.Start();
+        }
 
         private static int Subscription(string command, CustomEventSubArgs subArgs)
         {

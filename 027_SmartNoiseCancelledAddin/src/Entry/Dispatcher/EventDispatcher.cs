@@ -2,7 +2,6 @@ using System;
 using Evritra.VantageService.Utilities.EventHub.EventArgs;
 using SmartNoiseCancelledAddin.ContractHandlers;
 using Event = Evritra.VantageService.Utilities.EventHub.EventArgs.Event;
-using LogUtil = Evritra.VantageService.Utilities.LogUtil;
 
 namespace SmartNoiseCancelledAddin.Entry.Dispatcher;
 
@@ -95,9 +94,8 @@ public static class EventDispatcher
 
     public static void OnRegistryChange(RegistryChangeEventArgs eventArgs)
     {
-        // Key path and value names are compared with ordinal equality, so the host must send
-        // exactly this casing.
-        if (eventArgs.KeyPath == "HKEY_LOCAL_MACHINE\\SOFTWARE\\WOW6432NODE\\ELEVOCSTATUS\\SELFLERNNING")
+        // The key path is compared ignoring case (registry paths are); value names must match exactly.
+        if (string.Equals(eventArgs.KeyPath, "HKEY_LOCAL_MACHINE\\SOFTWARE\\WOW6432NODE\\ELEVOCSTATUS\\SELFLERNNING", StringComparison.OrdinalIgnoreCase))
         {
             if (eventArgs.ValueName == "Opened")
             {

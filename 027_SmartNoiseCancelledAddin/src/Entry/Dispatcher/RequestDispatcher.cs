@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Evritra.VantageService.Utilities.Contract;
 using SmartNoiseCancelledAddin.ContractHandlers;
 using SmartNoiseCancelledAddin.Entry.Reflection;
-using LogUtil = Evritra.VantageService.Utilities.LogUtil;
 
 namespace SmartNoiseCancelledAddin.Entry.Dispatcher;
 
@@ -88,7 +87,7 @@ public static class RequestDispatcher
             {
                 ErrorDesc = req.Contract + "-" + req.Command + " is not supported",
                 ErrorCode = 404,
-                Type = ResponseType.Invalid
+                Type = ResponseType.Unknown
             };
         }
         catch (Exception ex)
