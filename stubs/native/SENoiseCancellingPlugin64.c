@@ -19,8 +19,8 @@ static const char *keys[NINT] = { "ability", "microphone_mode", "speaker_mode", 
                                   "is_support_shared_mode", "issupport_spacial", "voiceid_enabled", "vendorid",
                                   "auto_record_switch", "auto_record_staus" };
 static const int defaults[NINT] = { 1, 0, 0, 0, 0, 1, 1, 1, 4, 0, 0 };
-/* The range each setting takes (microphone modes 0-3, the rest on/off). */
-static const int maxima[NINT] = { 1, 3, 1, 1, 1, 1, 1, 1, 99, 1, 1 };
+/* The range each setting takes (microphone modes up to 10, the rest on/off). */
+static const int maxima[NINT] = { 1, 10, 1, 1, 1, 1, 1, 1, 99, 1, 1 };
 static int v[NINT];
 
 static const char *state_file(void)
