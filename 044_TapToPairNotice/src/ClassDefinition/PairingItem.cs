@@ -459,5 +459,7 @@ namespace TapToPairNotice.ClassDefinition
         Connected = 4,          // 연결됨
         Cancel = 5,             // 취소
         CancelEnd = 6,          // 취소완료
+        Unpair = 7,
+        Unknown = 8,
     }
 }

@@ -1,4 +1,4 @@
-using GarneVel.RpcClient;
+using GarneVel;
 using GarneVel.RpcCommon;
 using Evritra.VantageService.Utilities.Contract;
 using Evritra.VantageService.Utilities.EventHub;

@@ -14,7 +14,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using TapToPairNotice.ClassDefinition;
-using TapToPairNotice.ConstDefine;
 using TapToPairNotice.Control;
 using TapToPairNotice.Helper;
 using TapToPairNotice.ViewModels;
