@@ -211,6 +211,14 @@ namespace SmartNoiseCancelledAddin.Tests
         }
 
         [Fact]
+        public void AnUnlockIsNotTakenForALogon()
+        {
+            Fire("SessionChangeEvent", new SessionChangeEventArgs { Trigger = SessionChangeTrigger.SessionUnlock }.ToJson());
+
+            Assert.Null(Registry.GetValue(@"HKEY_CURRENT_USER\Software\Evritra\VantageService\AddinData\SmartNoiseCancellingAddin\EarphoneTWS", "CurrentSessionValue", null));
+        }
+
+        [Fact]
         public void AnUnknownCommandIsNotSupported()
         {
             var reply = Send(Tws, "GetVantageType");
