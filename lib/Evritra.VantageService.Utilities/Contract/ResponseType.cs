@@ -14,5 +14,7 @@ namespace Evritra.VantageService.Utilities.Contract
         RawData = 6,
         MetricResponse = 7,
         CompletedWithError = 8,
+        Payload = 9,
+        Event = 10,
     }
 }

@@ -36,13 +36,13 @@ namespace Evritra.VantageService.Utilities.DeviceInformation
 
         public string SubBrand => Read("product_version", "SystemVersion");
 
+        public string EvritraSerialNumber => Read("product_serial", "SystemSerialNumber");
+
         /// <summary>
-        /// The enclosure (chassis) type; Unknown where it can't be read.
+        /// The chassis type the firmware reports (SMBIOS type 3); Unknown where it can't be read.
         /// </summary>
         public Smbios.Model.EnclosureType EvritraEnclosureType =>
-            int.TryParse(Read("chassis_type", "ChassisType"), out var type) ? (Smbios.Model.EnclosureType)type : Smbios.Model.EnclosureType.Unknown;
-
-        public string EvritraSerialNumber => Read("product_serial", "SystemSerialNumber");
+            int.TryParse(Read("chassis_type", "EnclosureType"), out var type) ? (Smbios.Model.EnclosureType)type : Smbios.Model.EnclosureType.Unknown;
 
         /// <summary>
         /// The system UUID, or the installation's machine id where the UUID can't be read.

@@ -29,13 +29,6 @@ namespace Evritra.VantageService.Utilities.EventHub
 
         public static int UnRegisterEvent(CustomEventSubArgs subArgs) => Subscription("UnRegisterEvent", subArgs);
 
-        /// <summary>Subscribes this caller to the event the subscription names.</summary>
-        public static int RegisterCustomEvent(EventSubscription subscription)
-        {
-            var request = new Request { Contract = "GarneVel.EventHub", Command = "RegisterEvent", Payload = subscription.ToJson() };
-            return Response.FromJson(new RpcClient(ServiceEndpoint).MakeRequest(request.ToJson())).ErrorCode;
-        }
-
         /// <summary>
         /// Listens, on a thread of its own, for the events this caller's subscriptions reach (service command
         /// Listen): each is handed to <paramref name="onEvent"/> until it answers other than Success.
@@ -53,6 +46,17 @@ namespace Evritra.VantageService.Utilities.EventHub
         private static int Subscription(string command, CustomEventSubArgs subArgs)
         {
             var subscription = new EventSubscription { Name = subArgs.EventName, SubscriptionArgsJson = subArgs.ToJson() };
+            var request = new Request { Contract = "GarneVel.EventHub", Command = command, Payload = subscription.ToJson() };
+            return Response.FromJson(new RpcClient(ServiceEndpoint).MakeRequest(request.ToJson())).ErrorCode;
+        }
+
+        /// <summary>Subscribes this addin to a custom event by its subscription (service command RegisterEvent).</summary>
+        public static int RegisterCustomEvent(EventSubscription subscription) => Subscription("RegisterEvent", subscription);
+
+        public static int UnRegisterCustomEvent(EventSubscription subscription) => Subscription("UnRegisterEvent", subscription);
+
+        private static int Subscription(string command, EventSubscription subscription)
+        {
             var request = new Request { Contract = "GarneVel.EventHub", Command = command, Payload = subscription.ToJson() };
             return Response.FromJson(new RpcClient(ServiceEndpoint).MakeRequest(request.ToJson())).ErrorCode;
         }

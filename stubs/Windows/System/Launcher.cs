@@ -1,28 +1,40 @@
-// Stand-in for WinRT Windows.System.Launcher: no protocol handlers are registered here, so each URI launched is
-// written, one line per launch, to launched-uris.txt in the launch folder (environment variable LAUNCH_FOLDER,
-// default <temp>/Evritra/launched), where a try reads what would have opened.
+// Stand-in for WinRT Windows.System.Launcher: a URI launched (a protocol that opens an app) is written as a line,
+// with the package asked for, to the launch log (environment variable LAUNCH_LOG, default <temp>/Evritra/launched.txt).
 using System;
 using System.IO;
 using System.Threading.Tasks;
-using Windows.Foundation;
 
 namespace Windows.System
 {
+    public sealed class LauncherOptions
+    {
+        public string TargetApplicationPackageFamilyName { get; set; }
+    }
+
     public static class Launcher
     {
         private static readonly object Sync = new object();
 
-        public static IAsyncOperation<bool> LaunchUriAsync(Uri uri)
+        public static string LogFile
         {
-            var folder = Environment.GetEnvironmentVariable("LAUNCH_FOLDER");
-            folder = string.IsNullOrEmpty(folder) ? Path.Combine(Path.GetTempPath(), "Evritra", "launched") : folder;
+            get
+            {
+                var path = Environment.GetEnvironmentVariable("LAUNCH_LOG");
+                return string.IsNullOrEmpty(path) ? Path.Combine(Path.GetTempPath(), "Evritra", "launched.txt") : path;
+            }
+        }
+
+        public static Task<bool> LaunchUriAsync(Uri uri) => LaunchUriAsync(uri, null);
+
+        public static Task<bool> LaunchUriAsync(Uri uri, LauncherOptions options)
+        {
             lock (Sync)
             {
-                Directory.CreateDirectory(folder);
-                File.AppendAllText(Path.Combine(folder, "launched-uris.txt"), uri.OriginalString + Environment.NewLine);
+                Directory.CreateDirectory(Path.GetDirectoryName(LogFile));
+                File.AppendAllText(LogFile, uri.AbsoluteUri + " " + options?.TargetApplicationPackageFamilyName + Environment.NewLine);
             }
 
-            return new AsyncOperation<bool>(Task.FromResult(true));
+            return Task.FromResult(true);
         }
     }
 }

@@ -1,11 +1,10 @@
 using Evritra.VantageService.Utilities.SerializeUtil;
-using Newtonsoft.Json;
 
 namespace Evritra.VantageService.Utilities.EventHub.EventArgs
 {
     public class PowerEventArgs : Serialization<PowerEventArgs>
     {
-        [JsonProperty("trigger")]
+        [Newtonsoft.Json.JsonProperty("trigger")]
         public PowerTrigger Trigger { get; set; }
     }
 }

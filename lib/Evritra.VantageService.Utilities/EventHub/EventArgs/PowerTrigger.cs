@@ -1,12 +1,20 @@
 namespace Evritra.VantageService.Utilities.EventHub.EventArgs
 {
     /// <summary>
-    /// What a power event tells, numbered as Windows numbers its power broadcasts (PBT_*) where it has one.
+    /// What a power event reports: a power setting (AC/DC source) change, resume, suspend, shutdown, modern standby
+    /// entry and exit, the switch to low battery, and hibernation, suspend and standby being entered.
     /// </summary>
     public enum PowerTrigger
     {
-        EnterSuspend = 4,
-        EnterStandby = 5,
-        Hibernate = 0x100,
+        PowerSettingChange,
+        SystemResume,
+        SystemSuspend,
+        Shutdown,
+        ModernStandbyEnter,
+        ModernStandbyInactive,
+        SwitchToLowBattery,
+        Hibernate,
+        EnterSuspend,
+        EnterStandby
     }
 }
