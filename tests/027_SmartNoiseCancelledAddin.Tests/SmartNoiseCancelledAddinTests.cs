@@ -20,7 +20,7 @@ namespace SmartNoiseCancelledAddin.Tests
     {
         private const string Bios = @"HARDWARE\DESCRIPTION\System\BIOS";
 
-        /// <summary>The topmost key of the BIOS key's path that the tests created, removed afterwards.</summary>
+        /// <summary>When the tests set the family: the topmost key of the BIOS key's path they created (the BIOS key if none).</summary>
         private readonly string _created;
 
         public Machine()
@@ -34,11 +34,12 @@ namespace SmartNoiseCancelledAddin.Tests
             if (Registry.GetValue(@"HKEY_LOCAL_MACHINE\" + Bios, "SystemFamily", null) == null)
             {
                 var parts = Bios.Split('\\');
-                for (var i = 1; i <= parts.Length && _created == null; i++)
+                _created = Bios;
+                for (var i = 1; i <= parts.Length && _created == Bios; i++)
                 {
                     using (var key = Registry.LocalMachine.OpenSubKey(string.Join("\\", parts.Take(i))))
                     {
-                        _created = key == null ? string.Join("\\", parts.Take(i)) : null;
+                        _created = key == null ? string.Join("\\", parts.Take(i)) : Bios;
                     }
                 }
 
@@ -57,7 +58,18 @@ namespace SmartNoiseCancelledAddin.Tests
         {
             if (_created != null)
             {
-                Registry.LocalMachine.DeleteSubKeyTree(_created, false);
+                // Only the family set here goes; the keys too when no other test has written values there meanwhile.
+                int? left;
+                using (var bios = Registry.LocalMachine.OpenSubKey(Bios, true))
+                {
+                    bios?.DeleteValue("SystemFamily", false);
+                    left = bios?.ValueCount;
+                }
+
+                if (left == 0)
+                {
+                    Registry.LocalMachine.DeleteSubKeyTree(_created, false);
+                }
             }
 
             Registry.CurrentUser.DeleteSubKeyTree(@"Software\Evritra\VantageService\AddinData\SmartNoiseCancellingAddin", false);
