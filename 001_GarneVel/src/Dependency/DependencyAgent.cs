@@ -1,5 +1,4 @@
 using Features.Metrics.Helper;
-using GarneVel.RpcClient;
 using GarneVel.RpcCommon;
 using System;
 using System.Diagnostics;
@@ -17,8 +16,6 @@ using GarneVel.Config;
 using GarneVel.InjectionObject;
 using Windows.Data.Json;
 using SettingsAgent = GarneVel.Features.Storage.SettingsAgent;
-using LogUtil = Evritra.VantageService.Utilities.LogUtil;
-using GarneVel.ViewModel.AppModule;
 using System.Diagnostics.Metrics;
 using GarneVel.Features.Metrics.Services;
 using System.Windows.Threading;
@@ -559,7 +556,7 @@ namespace GarneVel.Dependency
             // are enabled. Otherwise they need stored error-report consent, or the dialog below.
             if (installationStatus == SvcInstallationStatus.Success || MetricsDeliveryService.Instance.MetricsEnabled)
             {
-                var installationEvent = await SvcInstallationMetricsCreator.ConstructInstallationMetrics(installationStatus);
+                var installationEvent = await SvcInstallationMetricsCreator.ConstructInstallationMetrics(installationStatus, false);
                 if (installationEvent != null)
                 {
                     DeliveryHelper.SendWithShell(installationEvent);
@@ -645,7 +642,7 @@ namespace GarneVel.Dependency
                 // ContinueReceiving, so only the final response ends the request.
                 if (response.Equals("HeartBeat"))
                 {
-                    return RpcCallbackResult.ContinueReceiving;
+                    return RpcCallbackResult.Success;
                 }
                 else
                 {
@@ -674,7 +671,7 @@ namespace GarneVel.Dependency
                 LogUtil.Logger.Error("Exception while OnVantageServiceInstallationProcess. ErrMsg: " + ex.Message);
             }
 
-            return RpcCallbackResult.ContinueReceiving;
+            return RpcCallbackResult.Success;
         }
 
         /// <summary>
