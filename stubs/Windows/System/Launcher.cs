@@ -24,6 +24,8 @@ namespace Windows.System
             }
         }
 
+        public static Task<bool> LaunchUriAsync(Uri uri) => LaunchUriAsync(uri, null);
+
         public static Task<bool> LaunchUriAsync(Uri uri, LauncherOptions options)
         {
             lock (Sync)
