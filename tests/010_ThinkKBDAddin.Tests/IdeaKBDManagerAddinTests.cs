@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
@@ -16,7 +15,7 @@ namespace IdeaKBDManagerAddin.Tests
     /// IdeaKBDManagerAddin.dll; the application picker opens on an X display (Xvfb when none is set).
     /// </summary>
     [Collection("registry")]
-    public class IdeaKBDManagerAddinTests
+    public class IdeaKBDManagerAddinTests : IClassFixture<ServiceTests.Shared.XvfbDisplay>
     {
         private const string UdkNode = @"SOFTWARE\Evritra\Evritra Settings KBDMgr\UserDefinedKey";
 
@@ -63,13 +62,6 @@ namespace IdeaKBDManagerAddin.Tests
         [Fact]
         public void ApplicationPickedInTheSelectorIsStoredWithItsSecurityInfo()
         {
-            Process xvfb = null;
-            if (Environment.GetEnvironmentVariable("DISPLAY") == null)
-            {
-                xvfb = Process.Start(new ProcessStartInfo("Xvfb", ":91 -nolisten tcp") { UseShellExecute = false });
-                Thread.Sleep(1000);
-                Environment.SetEnvironmentVariable("DISPLAY", ":91");
-            }
             var program = typeof(IdeaKBDManagerAddinTests).Assembly.Location;
             using (var app = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths\kbdtry.exe"))
                 app.SetValue(null, program);
@@ -109,7 +101,6 @@ namespace IdeaKBDManagerAddin.Tests
             {
                 Registry.CurrentUser.DeleteSubKeyTree(@"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths\kbdtry.exe", false);
                 Send("Uninstall");
-                xvfb?.Kill();
             }
         }
     }
