@@ -43,18 +43,18 @@ namespace GarneVel.ConfigService.InteractivePipe
         /// </summary>
         private static AnonymousPipeClientStream OpenUnixPipe(string pipeHandle)
         {
-            try
+            // Mono hands a child only its standard handles (0-2); the same number above them is a file of the child's
+            // own, so any other handle is the parent's, opened through /proc.
+            if (int.TryParse(pipeHandle, out var handle) && handle <= 2)
             {
                 return new AnonymousPipeClientStream(PipeDirection.Out, pipeHandle);
             }
-            catch (Exception e) when (e is UnauthorizedAccessException || e is IOException)
-            {
-                var stat = File.ReadAllText("/proc/self/stat");
-                var parent = stat.Substring(stat.LastIndexOf(')') + 2).Split(' ')[1];
-                var file = new FileStream($"/proc/{parent}/fd/{pipeHandle}", FileMode.Open, FileAccess.Write);
-                return new AnonymousPipeClientStream(PipeDirection.Out,
-                    new Microsoft.Win32.SafeHandles.SafePipeHandle(file.SafeFileHandle.DangerousGetHandle(), false));
-            }
+
+            var stat = File.ReadAllText("/proc/self/stat");
+            var parent = stat.Substring(stat.LastIndexOf(')') + 2).Split(' ')[1];
+            var file = new FileStream($"/proc/{parent}/fd/{pipeHandle}", FileMode.Open, FileAccess.Write);
+            return new AnonymousPipeClientStream(PipeDirection.Out,
+                new Microsoft.Win32.SafeHandles.SafePipeHandle(file.SafeFileHandle.DangerousGetHandle(), false));
         }
 
         public void Dispose()
