@@ -33,7 +33,7 @@ using Tvsu.Beans;
 using Tvsu.Beans.ADPolicy;
 using Tvsu.Engine;
 using Tvsu.Environment;
-using Tvsu.Logic.ProgressThread;
+using static Tvsu.Logic.ProgressThread;
 using Tvsu.UpdateHistory.Telemetry;
 using Tvsu.Util;
 using Tvt.UpdateReliabilityMetrics.Utilities;

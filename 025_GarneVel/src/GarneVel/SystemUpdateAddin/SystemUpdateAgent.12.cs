@@ -6,7 +6,7 @@ using System;
 using System.Collections;
 using System.Threading.Tasks;
 using Tvsu.Environment;
-using Tvsu.Logic.ProgressThread;
+using static Tvsu.Logic.ProgressThread;
 using Tvsu.Util;
 using Tvt.Util;
 using Tvt.Util.Enum;

@@ -35,7 +35,7 @@ using Tvsu.UpdateHistory;
 using Tvsu.Util;
 using Tvt.Util;
 using Tvt.Util.Enum;
-using static GarneVel.SystemUpdateAddin.ScheduleUpdate.ScheduleUpdateXML;
+using GarneVel.SystemUpdateAddin.ScheduleUpdate.ScheduleUpdateXML;
 using static Tvsu.Logic.ProgressThread;
 using Ca = GarneVel.SystemUpdateAddin.Config.CommandArgsConfig;
 using Cmd = GarneVel.SystemUpdateAddin.Cmd.Constants;

@@ -23,7 +23,7 @@ using Tvsu.Beans;
 using Tvsu.Configure;
 using Tvsu.DAL;
 using Tvsu.Engine;
-using Tvsu.Logic.ProgressThread;
+using static Tvsu.Logic.ProgressThread;
 using Tvsu.UpdateHistory;
 using Tvsu.Util;
 using Tvt.Common;

@@ -33,7 +33,7 @@ using Tvsu.Environment;
 using Tvsu.Logic;
 using Tvsu.Logic.Delegate;
 using Tvsu.Util;
-using Tvsu.Util.MetricEventFactory;
+using static Tvsu.Util.MetricEventFactory;
 using Tvt.ConfigScheduledTask;
 using Tvt.FileDownloader;
 using Tvt.Util;

@@ -21,7 +21,7 @@ using Evritra.VantageService.Utilities.LogUtil;
 using Evritra.VantageService.Utilities.RegistryUtil;
 using Newtonsoft.Json;
 using Tvt.Util.Enum;
-using Tvsu.Logic.ProgressThread;
+using static Tvsu.Logic.ProgressThread;
 using Tvsu.Nls;
 using Tvsu.Util;
 using Tvsu.Util.Upgradinator;
