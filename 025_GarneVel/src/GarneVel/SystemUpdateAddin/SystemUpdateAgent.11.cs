@@ -376,7 +376,7 @@ namespace GarneVel.SystemUpdateAddin
                         ScheduleUpdateXML.SchedulePackageType scheduleSystemUpdateType = ScheduleUpdateXML.SchedulePackageType.All;
                         string scheduledSystemUpdateType = scheduleSystemUpdateType.ToString();
 
-                        ScheduleUpdateXML.RecommendedSwitch scheduleRecommendedUpdatesOnly = ScheduleUpdateXML.RecommendedSwitch.OFF;
+                        ScheduleUpdateXML.RecommendedSwitch scheduleRecommendedUpdatesOnly = ScheduleUpdateXML.RecommendedSwitch.Off;
                         string scheduleRecommendedUpdatesOnlyStr = scheduleRecommendedUpdatesOnly.ToString();
 
                         Dictionary<string, ScheduleUpdateXML.PackageTypeSwitch> scheduleUpdateTyoe = new Dictionary<string, ScheduleUpdateXML.PackageTypeSwitch>();

@@ -1030,7 +1030,7 @@ namespace Tvsu.Sdk
                 // false.
                 if (File.Exists(_UpdateScheduleXmlPath))
                 {
-                    string schedulerAbility = ScheduleSwitch.ON.ToString();
+                    string schedulerAbility = ScheduleSwitch.On.ToString().ToUpper();
                     string content = XElement.Load(_UpdateScheduleXmlPath).ToString();
                     SetScheduleRequest item = Tvt.Util.Serializer.Deserialize<SetScheduleRequest>(content);
                     // Each recognised name overwrites its ref value, so for a repeated name the
@@ -1071,7 +1071,7 @@ namespace Tvsu.Sdk
                     // The first scheduler run forces true even when the schedule file turns the
                     // scheduler off. The scheduler ability is compared in upper case with the enum
                     // name.
-                    isneedupdate = (schedulerAbility.ToString().ToUpper() == ScheduleSwitch.ON.ToString() || isFirstTimeScheduler) ? true : false;
+                    isneedupdate = (schedulerAbility.ToString().ToUpper() == ScheduleSwitch.On.ToString().ToUpper() || isFirstTimeScheduler) ? true : false;
                 }
             }
             catch (Exception ex)

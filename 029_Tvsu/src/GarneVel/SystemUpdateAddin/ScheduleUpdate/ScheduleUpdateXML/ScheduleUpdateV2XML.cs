@@ -7,6 +7,8 @@ namespace GarneVel.SystemUpdateAddin.ScheduleUpdate.ScheduleUpdateXML
 
 	public enum ScheduleFrequency {
 
+		Daily,
+
 		Weekly,
 
 		Monthly,
@@ -27,6 +29,8 @@ namespace GarneVel.SystemUpdateAddin.ScheduleUpdate.ScheduleUpdateXML
 
 	public enum SchedulePackageType {
 
+		All,
+
 		Critical,
 
 		CriticalAndRecommended,
@@ -34,22 +38,22 @@ namespace GarneVel.SystemUpdateAddin.ScheduleUpdate.ScheduleUpdateXML
 
 	public enum ScheduleUpdateFilterType {
 
-		Severity,
+		MatchForV1,
 
-		PackageType,
+		MatchForV2,
 	}
 
 	public enum ScheduleSwitch {
 
-		ON,
+		On,
 
-		OFF,
+		Off,
 	}
 
 	public enum RecommendedSwitch {
 
 		ON,
 
-		OFF,
+		Off,
 	}
 }
