@@ -1,0 +1,101 @@
+using System;
+using System.Xml.Serialization;
+
+namespace Tvt.XmlPackageProcessor
+{
+    /// <summary>
+    /// A package descriptor of the update catalogue (one XML file per package): what it is, how urgent, what it
+    /// needs afterwards, its files and how it installs.
+    /// </summary>
+    [XmlRoot("Package")]
+    public class Package
+    {
+        [XmlAttribute("id")] public string Id { get; set; }
+        [XmlAttribute("name")] public string Name { get; set; }
+        [XmlAttribute("version")] public string Version { get; set; }
+        [XmlAttribute("hide")] public bool Hide { get; set; }
+
+        /// <summary>The version installed on this machine (set by detection; empty when none is).</summary>
+        [XmlIgnore] public string InstalledVersion { get; set; } = string.Empty;
+
+        /// <summary>The folder (URL or path) the package's files are in.</summary>
+        [XmlElement("Path")] public string Path { get; set; }
+
+        [XmlElement("ReleaseDate")] public DateTime ReleaseDate { get; set; }
+        [XmlElement("Vendor")] public VendorElement Vendor { get; set; } = new VendorElement();
+        [XmlElement("PackageType")] public PackageTypeElement PackageType { get; set; }
+        [XmlElement("Severity")] public SeverityElement Severity { get; set; }
+        [XmlElement("Reboot")] public RebootElement Reboot { get; set; }
+        [XmlElement("Brand")] public BrandElement Brand { get; set; }
+        [XmlArray("Restrictions"), XmlArrayItem("Restriction")] public string[] Restriction { get; set; } = new string[0];
+        [XmlElement("Viewer")] public ViewerElement Viewer { get; set; } = new ViewerElement();
+        [XmlElement("Files")] public FilesElement Files { get; set; } = new FilesElement();
+        [XmlElement("Install")] public InstallElement Install { get; set; } = new InstallElement();
+    }
+
+    public class VendorElement
+    {
+        [XmlText] public string VendorValue { get; set; }
+    }
+
+    public class PackageTypeElement
+    {
+        [XmlAttribute("type")] public PackageType Type { get; set; }
+    }
+
+    public class SeverityElement
+    {
+        [XmlAttribute("type")] public SeverityType Type { get; set; }
+    }
+
+    public class RebootElement
+    {
+        [XmlAttribute("type")] public RebootType Type { get; set; }
+    }
+
+    public class BrandElement
+    {
+        [XmlAttribute("type")] public Brand Type { get; set; }
+    }
+
+    /// <summary>The message shown before the install.</summary>
+    public class ViewerElement
+    {
+        [XmlElement("Text")] public string Hl_Text { get; set; }
+    }
+
+    /// <summary>One file of a package: its name, size and SHA-256 hash.</summary>
+    public class PackageFile
+    {
+        [XmlElement("Name")] public string Name { get; set; }
+        [XmlElement("Size")] public long Size { get; set; }
+        [XmlElement("CRC")] public string CRC { get; set; }
+    }
+
+    public class FilesElement
+    {
+        [XmlArray("Installer"), XmlArrayItem("File")] public PackageFile[] Installers { get; set; } = new PackageFile[0];
+        [XmlArray("Readme"), XmlArrayItem("File")] public PackageFile[] Readmes { get; set; } = new PackageFile[0];
+        [XmlArray("License"), XmlArrayItem("File")] public PackageFile[] Licenses { get; set; } = new PackageFile[0];
+        [XmlArray("External"), XmlArrayItem("File")] public PackageFile[] Externals { get; set; } = new PackageFile[0];
+        [XmlArray("AppIcon"), XmlArrayItem("File")] public PackageFile[] AppIcons { get; set; } = new PackageFile[0];
+    }
+
+    /// <summary>How the package installs: an installer command run in the package's download folder.</summary>
+    public enum InstallType
+    {
+        cmd,
+        inf,
+    }
+
+    public class InstallElement
+    {
+        [XmlAttribute("type")] public InstallType Type { get; set; }
+        [XmlElement("Cmdline")] public CmdlineElement[] Cmdline { get; set; } = new CmdlineElement[0];
+    }
+
+    public class CmdlineElement
+    {
+        [XmlText] public string Commad { get; set; }
+    }
+}
