@@ -31,6 +31,12 @@ namespace Tvt.XmlPackageProcessor
         [XmlElement("Viewer")] public ViewerElement Viewer { get; set; } = new ViewerElement();
         [XmlElement("Files")] public FilesElement Files { get; set; } = new FilesElement();
         [XmlElement("Install")] public InstallElement Install { get; set; } = new InstallElement();
+
+        /// <summary>The rules that tell the package is for this machine (none: it is).</summary>
+        [XmlElement("Dependencies")] public Tvt.DataTypes.DetectInstallType Dependencies { get; set; }
+
+        /// <summary>The rules that tell the package is already installed.</summary>
+        [XmlElement("DetectInstall")] public Tvt.DataTypes.DetectInstallType DetectInstall { get; set; }
     }
 
     public class VendorElement
