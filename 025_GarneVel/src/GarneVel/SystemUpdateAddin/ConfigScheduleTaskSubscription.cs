@@ -31,10 +31,10 @@ namespace GarneVel.SystemUpdateAddin
         /// </summary>
         static string appDataFoler = string.Empty;
 
-        public static string WeeklyTaskName = "ZenviDex_WeeklyTask";
-        public static string DeferTaskName = "ZenviDex_DeferTask";
-        public static string OnceTaskName = "ZenviDex_TVSUUpdateTask_Once";
-        public static string PendingUpdateOnceTaskName = "ZenviDex_PendingUpdateTask_Once";
+        public static string WeeklyTaskName = "EvritraSystemUpdateAddin_WeeklyTask";
+        public static string DeferTaskName = "EvritraSystemUpdateAddin_DeferTask";
+        public static string OnceTaskName = "EvritraSystemUpdateAddin_TVSUUpdateTask_Once";
+        public static string PendingUpdateOnceTaskName = "EvritraSystemUpdateAddin_PendingUpdateTask_Once";
         /// <summary>
         /// Full scheduler path for the pending-update task. It is used when that task's conditions
         /// are updated.
@@ -63,7 +63,7 @@ namespace GarneVel.SystemUpdateAddin
             }
 
             var commonAppData = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-            appDataFoler = Path.Combine(commonAppData, @"Evritra\Vantage\AddinData\ZenviDex\session\");
+            appDataFoler = Path.Combine(commonAppData, @"Evritra\Vantage\AddinData\EvritraSystemUpdateAddin\session\");
             return appDataFoler;
         }
 
@@ -194,9 +194,9 @@ namespace GarneVel.SystemUpdateAddin
                 RegistryHelper regHelper = new RegistryHelper();
                 regHelper.WriteValue("HKLM\\SOFTWARE\\Evritra\\SystemUpdateAddin\\scheduler", "OnceTaskCreated", "True");
 
-                ConfigScheduledTask.ConfigScheduledTask.UpdateScheduleTaskConditions("Evritra\\Vantage\\Schedule\\ZenviDex_TVSUUpdateTask_Once", true, true);
+                ConfigScheduledTask.ConfigScheduledTask.UpdateScheduleTaskConditions("Evritra\\Vantage\\Schedule\\EvritraSystemUpdateAddin_TVSUUpdateTask_Once", true, true);
                 // Creating the one-time task also reapplies conditions to the weekly task.
-                ConfigScheduledTask.ConfigScheduledTask.UpdateScheduleTaskConditions("Evritra\\Vantage\\Schedule\\ZenviDex_WeeklyTask", true, true);
+                ConfigScheduledTask.ConfigScheduledTask.UpdateScheduleTaskConditions("Evritra\\Vantage\\Schedule\\EvritraSystemUpdateAddin_WeeklyTask", true, true);
 
                 UpdateRunOnceScheduledTaskStatus();
             }
@@ -262,12 +262,12 @@ namespace GarneVel.SystemUpdateAddin
                 if (strEnabled.ToLowerInvariant() == "false")
                 {
                     ConfigScheduledTask.ConfigScheduledTask.Execute(new string[] { DISABLE });
-                    ConfigScheduledTask.ConfigScheduledTask.UpdateScheduleTaskConditions("Evritra\\Vantage\\Schedule\\ZenviDex_WeeklyTask", true, true);
+                    ConfigScheduledTask.ConfigScheduledTask.UpdateScheduleTaskConditions("Evritra\\Vantage\\Schedule\\EvritraSystemUpdateAddin_WeeklyTask", true, true);
                 }
                 else
                 {
                     ConfigScheduledTask.ConfigScheduledTask.Execute(new string[] { ENABLE });
-                    ConfigScheduledTask.ConfigScheduledTask.UpdateScheduleTaskConditions("Evritra\\Vantage\\Schedule\\ZenviDex_WeeklyTask", true, true);
+                    ConfigScheduledTask.ConfigScheduledTask.UpdateScheduleTaskConditions("Evritra\\Vantage\\Schedule\\EvritraSystemUpdateAddin_WeeklyTask", true, true);
                 }
             }
             else
@@ -294,7 +294,7 @@ namespace GarneVel.SystemUpdateAddin
 
             ScheduleSubscription subscription = new ScheduleSubscription
             {
-                TaskName = "ZenviDex_WeeklyTask",
+                TaskName = "EvritraSystemUpdateAddin_WeeklyTask",
                 Triggers = new ScheduleTrigger[]
                 {
                     scheduleTrigger

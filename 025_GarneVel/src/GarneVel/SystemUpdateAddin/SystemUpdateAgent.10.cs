@@ -67,8 +67,8 @@ namespace GarneVel.SystemUpdateAddin
         private static string _IgnoredDriversJsonPath = EnvironmentManager.GetAppDataFolder() + @"session\IgnoredDrivers.json";
         private static string _SentMetricOfPackage = EnvironmentManager.GetAppDataFolder() + @"session\ProblematicUpdates.xml";
         private static string _ScheduleTaskPath = @"\Evritra\Vantage\Schedule";
-        private static string _ScheduleTaskName = "ZenviDex_TVSUUpdateTask";
-        private static string _ScheduleWeeklyTaskName = "ZenviDex_WeeklyTask";
+        private static string _ScheduleTaskName = "EvritraSystemUpdateAddin_TVSUUpdateTask";
+        private static string _ScheduleWeeklyTaskName = "EvritraSystemUpdateAddin_WeeklyTask";
         private static bool _isInstanceRunning = false;
         private static object thisLock = new object();
         private static bool _IsReportProgress = false;

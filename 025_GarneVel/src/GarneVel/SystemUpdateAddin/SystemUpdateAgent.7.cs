@@ -399,12 +399,12 @@ namespace GarneVel.SystemUpdateAddin
 
         #region check directory permission for general download folder
         /// <summary>
-        /// check the permission for ProgramData/Evritra/Vantage/AddinData/ZenviDex/GeneralDownload
+        /// check the permission for ProgramData/Evritra/Vantage/AddinData/EvritraSystemUpdateAddin/GeneralDownload
         /// </summary>
         public void CheckDirectoryPermission()
         {
             Utilities.SetDirectoryPermission();
-            Utilities.CheckDirectoryPermission(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"Evritra\Vantage\AddinData\ZenviDex\GeneralDownload"));
+            Utilities.CheckDirectoryPermission(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"Evritra\Vantage\AddinData\EvritraSystemUpdateAddin\GeneralDownload"));
         }
 
         #endregion

@@ -20,7 +20,7 @@ namespace GarneVel.SystemUpdateAddin.PayloadTypes
         [XmlArrayItem("RecordItem")]
         public RecordItem[] RecordItems { get; set; }
         private static string SessionRecordPath = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData),
-        @"Evritra\Vantage\AddinData\ZenviDex\session\SessionRecord.xml");
+        @"Evritra\Vantage\AddinData\EvritraSystemUpdateAddin\session\SessionRecord.xml");
 
         /// <summary>
         /// Shared lock so a read never sees a half-written file and two setters cannot drop each

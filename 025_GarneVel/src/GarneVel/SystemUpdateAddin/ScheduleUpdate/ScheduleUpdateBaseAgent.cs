@@ -18,7 +18,7 @@ namespace GarneVel.SystemUpdateAddin.ScheduleUpdate
 {
     public abstract class ScheduleUpdateBaseAgent
     {
-        public const String ScheduleWeeklyTaskName = "ZenviDex_WeeklyTask";
+        public const String ScheduleWeeklyTaskName = "EvritraSystemUpdateAddin_WeeklyTask";
         public const String ScheduleTaskPath = "\\Evritra\\Vantage\\Schedule";
         public static String ScheduleTaskFullPath
         {
