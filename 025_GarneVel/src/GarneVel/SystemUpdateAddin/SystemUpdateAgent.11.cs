@@ -432,7 +432,7 @@ namespace GarneVel.SystemUpdateAddin
                     tmpResult.UpdateInfo = result.UpdateInfo;
 
                     UpateTaskListDataBase.Instance.SetCheckForUpdatesResult(tmpResult);
-                    UpateTaskListDataBase.Instance.SetUpdateTaskStage(UpdateTaskStage.IDLE);
+                    UpateTaskListDataBase.Instance.SetUpdateTaskStage(UpdateTaskStage.Idle);
                 }
                 else
                 {

@@ -145,7 +145,7 @@ namespace GarneVel.SystemUpdateAddin
                     DeferralContext.Instance().Clear();
                     await this.DownloadAndInstallUpdatesAndHandleResult(data, 0, clientId, null, true);
                 }
-                else if (UpateTaskListDataBase.Instance.GetUpdateTaskStage() == UpdateTaskStage.Searching.ToString() &&
+                else if (UpateTaskListDataBase.Instance.GetUpdateTaskStage() == UpdateTaskStage.checking.ToString() &&
                 scheduleEventName.ToLowerInvariant() != ConfigScheduleTaskSubscription.PendingUpdateOnceTaskName.ToLowerInvariant())
                 {
 

@@ -349,14 +349,14 @@ namespace GarneVel.SystemUpdateAddin
                                     // is still added.
                                     switch (status)
                                     {
-                                        case UpdateTaskStatus.Installed:
+                                        case UpdateTaskStatus.installed:
                                             ri_item.actionResult = DownloadInstallResult.Success.ToString();
                                             break;
-                                        case UpdateTaskStatus.DownloadFailed:
+                                        case UpdateTaskStatus.downloadfailed:
                                             ri_item.actionResult = DownloadInstallResult.DownloadFailed.ToString();
                                             bFailed = true;
                                             break;
-                                        case UpdateTaskStatus.InstallFailed:
+                                        case UpdateTaskStatus.installfailed:
                                             ri_item.actionResult = DownloadInstallResult.InstallFailed.ToString();
                                             bFailed = true;
                                             break;

@@ -316,7 +316,7 @@ namespace GarneVel.SystemUpdateAddin
             new UpdateHistoryManager().SaveUpdateHistory(updt, "Canceled");
             DataBase.Instance.ChangeInstallDate(updt, false);
             DataBase.Instance.ChangeStatus(updt, UpdateStatus.InstalledFailed);
-            UpateTaskListDataBase.Instance.ChangeUpdateTaskStatus(updt.Id, Tvsu.Engine.UpdateTaskStatus.InstallFailed, true);
+            UpateTaskListDataBase.Instance.ChangeUpdateTaskStatus(updt.Id, Tvsu.Engine.UpdateTaskStatus.installfailed, true);
             Tvsu.Util.KeyProcessLogger.Instance.SetCurrentInstallingPackageInfo(updt.Id, updt.Source, updt.Package.Reboot.Type, updt.Package.Version, updt.Title);
             Tvsu.Util.KeyProcessLogger.Instance.LogFailInfo("The update package installation was aborted due to unplugged power");
 

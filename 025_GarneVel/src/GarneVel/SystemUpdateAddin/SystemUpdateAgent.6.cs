@@ -601,7 +601,7 @@ namespace GarneVel.SystemUpdateAddin
                 }
 
                 // With no task in progress, any leftover BITS download jobs are removed.
-                if (Tvsu.Engine.UpdateTaskStage.none.ToString() == task_stage)
+                if (Tvsu.Engine.UpdateTaskStage.None.ToString() == task_stage)
                 {
                     BITSDownloader.ClearAllJobs();
                 }
@@ -629,7 +629,7 @@ namespace GarneVel.SystemUpdateAddin
                          Tvsu.Engine.UpdateTaskStage.finishedForceInstall.ToString() == task_stage)
                 {
                     // Stages that need no further work from here are reset to none.
-                    UpateTaskListDataBase.Instance.SetUpdateTaskStage(UpdateTaskStage.none);
+                    UpateTaskListDataBase.Instance.SetUpdateTaskStage(UpdateTaskStage.None);
                 }
 
             }

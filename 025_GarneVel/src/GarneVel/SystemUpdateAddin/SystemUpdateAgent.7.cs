@@ -76,7 +76,7 @@ namespace GarneVel.SystemUpdateAddin
                 // Canceling and rolled-back stages are reported to the client as NoOperation.
                 if (Tvsu.Engine.UpdateTaskStage.DownloadOrInstallCanceling.ToString() == status || Tvsu.Engine.UpdateTaskStage.Rolledback.ToString() == status)
                 {
-                    sysupdatestatusresponse.status = Tvsu.Engine.UpdateTaskStage.NoOperation.ToString();
+                    sysupdatestatusresponse.status = Tvsu.Engine.UpdateTaskStage.None.ToString();
                 }
                 else
                 {
@@ -142,7 +142,7 @@ namespace GarneVel.SystemUpdateAddin
                 }
                 // The package list and check result are added only while progress is being
                 // reported or a download or install is running.
-                if (_IsReportProgress || Tvsu.Engine.UpdateTaskStage.Installing.ToString() == status || Tvsu.Engine.UpdateTaskStage.Downloading.ToString() == status)
+                if (_IsReportProgress || Tvsu.Engine.UpdateTaskStage.installing.ToString() == status || Tvsu.Engine.UpdateTaskStage.downloading.ToString() == status)
                 {
                     if (PROGRESS_TYPE.SearchProgress != progresstype && PROGRESS_TYPE.None != progresstype)
                     {
@@ -164,14 +164,14 @@ namespace GarneVel.SystemUpdateAddin
                 {
                     // With no progress type, a running install keeps its cached percent; in every
                     // other None case the cache is reset to 0.
-                    if (PROGRESS_TYPE.None == progresstype && Tvsu.Engine.UpdateTaskStage.Installing.ToString() == status && GetInstanceRunningValue())
+                    if (PROGRESS_TYPE.None == progresstype && Tvsu.Engine.UpdateTaskStage.installing.ToString() == status && GetInstanceRunningValue())
                     {
                         int percent = UpateTaskListDataBase.Instance.GetCachedInstallPercent();
                         InstallProgress installProgress = new InstallProgress();
                         installProgress.ProgressinPercentage = percent.ToString();
                         sysupdatestatusresponse.installprogress = installProgress;
                     }
-                    else if (PROGRESS_TYPE.None == progresstype && (Tvsu.Engine.UpdateTaskStage.Installing.ToString() != status || !GetInstanceRunningValue()))
+                    else if (PROGRESS_TYPE.None == progresstype && (Tvsu.Engine.UpdateTaskStage.installing.ToString() != status || !GetInstanceRunningValue()))
                     {
                         UpateTaskListDataBase.Instance.SetCachedInstallPercent(0);
                     }
@@ -222,7 +222,7 @@ namespace GarneVel.SystemUpdateAddin
                     packageitem.PackageState = localstatus;
                     // After a restart, an item still marked Installing is reported as Installing
                     // whatever GetStatusStringForResponse maps it to.
-                    if (item.Status == UpdateTaskStatus.Installing.ToString() && SystemStateManager.IsSystemRestarted())
+                    if (item.Status == UpdateTaskStatus.installing.ToString() && SystemStateManager.IsSystemRestarted())
                     {
                         packageitem.PackageState = UpdateStatusValue.Installing;
                     }

@@ -86,7 +86,7 @@ namespace GarneVel.SystemUpdateAddin
                             {
                                 // Stage and status list are reset only when the cancel succeeded.
                                 // On failure they keep their current values.
-                                UpateTaskListDataBase.Instance.SetUpdateTaskStage(UpdateTaskStage.notstarted);
+                                UpateTaskListDataBase.Instance.SetUpdateTaskStage(UpdateTaskStage.Idle);
                                 UpateTaskListDataBase.Instance.ClearUpdateStatusList();
                             }
                             // Blocks the request thread, polling every 100 ms with no time limit,
@@ -158,7 +158,7 @@ namespace GarneVel.SystemUpdateAddin
                     Tvsu.Logic.PluginController.Instance.Cancel("Search");
                     Set_IsInstancesRunning(false);
                 }
-                else if (UpdateTaskStage.install.ToString() == currentStage)
+                else if (UpdateTaskStage.installing.ToString() == currentStage)
                 {
                     // An install is not cancelled, only flagged. On resume this flag makes the
                     // handler skip the re-check.

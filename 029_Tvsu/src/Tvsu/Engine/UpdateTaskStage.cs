@@ -5,11 +5,18 @@ namespace Tvsu.Engine
     /// </summary>
     public enum UpdateTaskStage
     {
-        idle,
+        Idle,
         checking,
         downloading,
         installing,
         manualchecking,
         cmdchecking,
+        None,
+        resolvedependency,
+        needDownload,
+        finishedInstall,
+        finishedForceInstall,
+        Rolledback,
+        DownloadOrInstallCanceling,
     }
 }
