@@ -2,6 +2,7 @@
 // (over the system libsqlite3); commands and transactions are its ADO.NET classes.
 using System;
 using System.Data.Common;
+using System.Threading.Tasks;
 using Mono.Data.Sqlite;
 
 namespace System.Data.SQLite
@@ -15,9 +16,24 @@ namespace System.Data.SQLite
             _connection = new SqliteConnection(connectionString);
         }
 
+        public static void CreateFile(string databaseFileName)
+        {
+            IO.File.Create(databaseFileName).Dispose();
+        }
+
         public void Open()
         {
             _connection.Open();
+        }
+
+        public Task OpenAsync()
+        {
+            return _connection.OpenAsync();
+        }
+
+        public void Close()
+        {
+            _connection.Close();
         }
 
         public DbCommand CreateCommand()
