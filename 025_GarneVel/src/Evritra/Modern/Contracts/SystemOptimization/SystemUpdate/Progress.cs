@@ -73,3 +73,37 @@ namespace Evritra.Modern.Contracts.SystemOptimization.SystemUpdate
         [JsonProperty("packageSize")] public string PackageSize { get; set; }
     }
 }
+
+namespace Evritra.Modern.Contracts.SystemOptimization.SystemUpdate
+{
+    /// <summary>The detection part of the status reply (after a restart).</summary>
+    public sealed class DetectInstallProgress
+    {
+        [JsonProperty("progressinPercentage")] public string ProgressinPercentage { get; set; }
+    }
+
+    /// <summary>
+    /// Get-Status reply: the task stage and status code, the progress of each part, the task's packages, whether a
+    /// restart is needed, the last check for updates and what started the task.
+    /// </summary>
+    public sealed class SystemUpdateStatusResponse : Serialization<SystemUpdateStatusResponse>
+    {
+        [JsonProperty("status")] public string status { get; set; }
+        [JsonProperty("statusCode")] public string StatusCode { get; set; }
+        [JsonProperty("pluginVersion")] public string pluginVersion { get; set; }
+        [JsonProperty("searchProgress")] public SearchProgress searchprogress { get; set; }
+        [JsonProperty("downloadProgress")] public DownloadProgress downloadprogress { get; set; }
+        [JsonProperty("installProgress")] public InstallProgress installprogress { get; set; }
+        [JsonProperty("detectInstallProgress")] public DetectInstallProgress detectInstallProgress { get; set; }
+        [JsonProperty("itemList")] public PackageItem[] itemlist { get; set; }
+        [JsonProperty("rebootNeeded")] public bool RebootNeeded { get; set; }
+        [JsonProperty("checkForUpdatesResult")] public CheckForUpdatesResult checkforupdatesresult { get; set; }
+        [JsonProperty("trigger"), JsonConverter(typeof(Newtonsoft.Json.Converters.StringEnumConverter))] public Tvsu.Util.MetricEventFactory.Constants.Trigger trigger { get; set; }
+    }
+
+    /// <summary>The answer of a download-and-install control (cancel) to the caller.</summary>
+    public sealed class ControlProgressResponse : Serialization<ControlProgressResponse>
+    {
+        [JsonProperty("status")] public string Status { get; set; }
+    }
+}
