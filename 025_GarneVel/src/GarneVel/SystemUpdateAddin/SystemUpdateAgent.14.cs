@@ -407,7 +407,7 @@ namespace GarneVel.SystemUpdateAddin
                                 }
                                 else
                                 {
-                                    downloadAndInstallResponse.Status = Convert.ToUInt32(ResultStatus.Success).ToString();
+                                    downloadAndInstallResponse.Status = Convert.ToUInt32(ResultStatus.Successful).ToString();
                                 }
                                 downloadAndInstallResponse.UpdateResultItem = ri;
                             }
@@ -423,7 +423,7 @@ namespace GarneVel.SystemUpdateAddin
                             // RebootNeeded is set only for installed updates whose reboot type is
                             // Reboot or Pending. Otherwise it keeps its default.
                             if (updateTaskResult.Item1 != null && updateTaskResult.Item1.Count(u => (u.Package.Reboot.Type == RebootType.Reboot || u.Package.Reboot.Type == RebootType.Pending) &&
-                                u.Status == UpdateStatus.Installed) > 0)
+                                u.Status == UpdateStatus.INSTALL_SUCCESSFUL) > 0)
                             {
                                 downloadAndInstallResponse.RebootNeeded = true;
                             }

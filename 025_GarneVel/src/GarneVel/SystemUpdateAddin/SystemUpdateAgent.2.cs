@@ -65,7 +65,7 @@ namespace GarneVel.SystemUpdateAddin
                     // is.
                     updateInformationRequestXml.Language = "en";
                     UpdateInformationResponse updatesRspXml = await SystemUpdate_GetAvailableUpdates(updateInformationRequestXml, null, ExecuteType.Remote, true, true, null);
-                    sdk.GetUpdatesByStatus(UpdateStatus.FINISH);
+                    sdk.GetUpdatesByStatus(UpdateStatus.INSTALL_SUCCESSFUL);
                     // An empty or missing scan result leaves Status, count and UpdateInfo unset.
                     // Success is reported whenever the scan returned at least one update, even if
                     // none of them counts.
@@ -123,10 +123,10 @@ namespace GarneVel.SystemUpdateAddin
                     LogUtil.Logger.Info(String.Format("GetCriticalUpdateNumber,UseCachedValue.\r\n{0}", DateTime.Now));
                     // The available list only feeds the never-checked test below. Counting uses
                     // the checked list.
-                    Update[] updatesForDisplay = sdk.GetUpdatesByStatus(UpdateStatus.AVAILABLE);
-                    Update[] updatesForInstall = sdk.GetUpdatesByStatus(UpdateStatus.CHECKED);
+                    Update[] updatesForDisplay = sdk.GetUpdatesByStatus(UpdateStatus.CANDIDATE);
+                    Update[] updatesForInstall = sdk.GetUpdatesByStatus(UpdateStatus.PICK_LIST);
                     Tvsu.Coreq.CoreqProcessor cp = new Tvsu.Coreq.CoreqProcessor();
-                    Update[] allUpdatesList = sdk.GetUpdatesByStatus(UpdateStatus.FINISH);
+                    Update[] allUpdatesList = sdk.GetUpdatesByStatus(UpdateStatus.INSTALL_SUCCESSFUL);
                     // Counting works on the list DependPackageCheck returns, not on the raw
                     // checked list.
                     updatesForInstall = cp.DependPackageCheck(updatesForInstall);
@@ -334,13 +334,13 @@ namespace GarneVel.SystemUpdateAddin
             string strstatus = "Unknown";
             switch (status)
             {
-                case UpdateStatus.FINISH:
+                case UpdateStatus.INSTALL_SUCCESSFUL:
                     strstatus = "Installed";
                     break;
                 case UpdateStatus.CANCELED:
                     strstatus = "Canceled";
                     break;
-                case UpdateStatus.INST_FAILED:
+                case UpdateStatus.INSTALL_FAILED:
                 case UpdateStatus.CU_FAILED:
                     strstatus = "Failed";
                     break;
@@ -496,7 +496,7 @@ namespace GarneVel.SystemUpdateAddin
                 // History is the union of finished, install-failed, CU-failed and canceled
                 // updates, exactly the statuses ParseStatus names.
                 Update[] allUpdateList = Tvsu.Util.Tools.JoinLists(
-                    Tvsu.Util.Tools.JoinLists(sdk.GetUpdatesByStatus(UpdateStatus.FINISH), sdk.GetUpdatesByStatus(UpdateStatus.INST_FAILED)),
+                    Tvsu.Util.Tools.JoinLists(sdk.GetUpdatesByStatus(UpdateStatus.INSTALL_SUCCESSFUL), sdk.GetUpdatesByStatus(UpdateStatus.INSTALL_FAILED)),
                     Tvsu.Util.Tools.JoinLists(sdk.GetUpdatesByStatus(UpdateStatus.CU_FAILED), sdk.GetUpdatesByStatus(UpdateStatus.CANCELED)));
 
                 if (allUpdateList != null)

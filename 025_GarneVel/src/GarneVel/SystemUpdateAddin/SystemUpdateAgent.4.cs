@@ -555,14 +555,14 @@ namespace GarneVel.SystemUpdateAddin
                 {
                     // Only forced, zero and delayed reboot packages are checked for a repeat
                     // install.
-                    if (update.PackageRebootType.Equals(Tvt.XmlPackageProcessor.RebootType.forced.ToString()) ||
-                        update.PackageRebootType.Equals(Tvt.XmlPackageProcessor.RebootType.zero.ToString()) ||
-                        update.PackageRebootType.Equals(Tvt.XmlPackageProcessor.RebootType.delayed.ToString()))
+                    if (update.PackageRebootType.Equals(Tvt.XmlPackageProcessor.RebootType.Forced.ToString()) ||
+                        update.PackageRebootType.Equals(Tvt.XmlPackageProcessor.RebootType.NONE.ToString()) ||
+                        update.PackageRebootType.Equals(Tvt.XmlPackageProcessor.RebootType.Delayed.ToString()))
                     {
                         if (history.ContainsKey(update.PackageID))
                         {
                             var updateHistory = history[update.PackageID];
-                            if (updateHistory.Status.Equals(Tvsu.UpdateHistory.UpdateHistoryRecorder.ParseStatus(Tvsu.Beans.UpdateStatus.Installed)) ||
+                            if (updateHistory.Status.Equals(Tvsu.UpdateHistory.UpdateHistoryRecorder.ParseStatus(Tvsu.Beans.UpdateStatus.INSTALL_SUCCESSFUL)) ||
                                 updateHistory.Status.Equals(Tvsu.UpdateHistory.UpdateHistoryRecorder.ParseStatus(Tvsu.Beans.UpdateStatus.DISM_Success_REBOOT_REQUIRED)))
                             {
                                 // A missing Crc is computed from the description file and written
@@ -654,7 +654,7 @@ namespace GarneVel.SystemUpdateAddin
                                 list.Add(AvailableupdateList[packageid]);
                             }
                             // Bypass the policy of type filter if the update is critical
-                            else if (AvailableupdateList[packageid].Package.Severity.Type == Tvt.XmlPackageProcessor.SeverityType.Critical)
+                            else if (AvailableupdateList[packageid].Package.Severity.Type == Tvt.XmlPackageProcessor.SeverityType.CRITICAL)
                             {
                                 list.Add(AvailableupdateList[packageid]);
                             }

@@ -311,11 +311,11 @@ namespace GarneVel.SystemUpdateAddin
             }
 
             // Children are recorded before their parent.
-            updt.Status = UpdateStatus.InstalledFailed;
+            updt.Status = UpdateStatus.INSTALL_FAILED;
             updt.InstallDate = DateTime.Now.Ticks;
             new UpdateHistoryManager().SaveUpdateHistory(updt, "Canceled");
             DataBase.Instance.ChangeInstallDate(updt, false);
-            DataBase.Instance.ChangeStatus(updt, UpdateStatus.InstalledFailed);
+            DataBase.Instance.ChangeStatus(updt, UpdateStatus.INSTALL_FAILED);
             UpateTaskListDataBase.Instance.ChangeUpdateTaskStatus(updt.Id, Tvsu.Engine.UpdateTaskStatus.installfailed, true);
             Tvsu.Util.KeyProcessLogger.Instance.SetCurrentInstallingPackageInfo(updt.Id, updt.Source, updt.Package.Reboot.Type, updt.Package.Version, updt.Title);
             Tvsu.Util.KeyProcessLogger.Instance.LogFailInfo("The update package installation was aborted due to unplugged power");
@@ -816,7 +816,7 @@ namespace GarneVel.SystemUpdateAddin
                                 requestXml.UpdateId.Value.Any(updateId => r.Id.IndexOf(updateId, StringComparison.OrdinalIgnoreCase) >= 0)
                                     && (r.Status == Tvsu.Beans.UpdateStatus.AvailableForPrefetch
                                         || r.Status == Tvsu.Beans.UpdateStatus.FinishedPrefetch
-                                        || ((r.Package.Reboot.Type == RebootType.Forced || isForContract) && r.Status != Tvsu.Beans.UpdateStatus.Installed)
+                                        || ((r.Package.Reboot.Type == RebootType.Forced || isForContract) && r.Status != Tvsu.Beans.UpdateStatus.INSTALL_SUCCESSFUL)
                                         || r.Status == Tvsu.Beans.UpdateStatus.Unknown
                                         || r.Status == Tvsu.Beans.UpdateStatus.PrefetchFailed));
 

@@ -49,7 +49,7 @@ namespace GarneVel.SystemUpdateAddin
             SystemUpdateStatusResponse sysupdatestatusresponse = new SystemUpdateStatusResponse();
             // The status code starts as Success. It is overwritten in order by canceled-install,
             // canceled-check and Failure, so the last matching condition wins.
-            sysupdatestatusresponse.StatusCode = Convert.ToUInt32(ProgressThread.ResultStatus.Success).ToString();
+            sysupdatestatusresponse.StatusCode = Convert.ToUInt32(ProgressThread.ResultStatus.Successful).ToString();
             // The canceled-install code is reported only when the caller passes options that ask
             // for the scheduled-update status to be checked; with null options it is skipped.
             if (systemUpdateOptions != null && SystemUpdateOptions.ConfigOptionsOrDefault(systemUpdateOptions).CheckScheduleUpdateStatus)

@@ -373,11 +373,11 @@ namespace GarneVel.SystemUpdateAddin
                     switch (result)
                     {
                         case "Success":
-                            status = UpdateStatus.INSTALL_SUCCESS;
+                            status = UpdateStatus.INSTALL_SUCCESSFUL;
                             saveStatus = "InstallSuccess";
                             break;
                         case "InstallFailed":
-                            status = UpdateStatus.INSTALL_FAIL;
+                            status = UpdateStatus.INSTALL_FAILED;
                             saveStatus = "InstallFailed";
                             break;
                         case "Canceled":
@@ -385,7 +385,7 @@ namespace GarneVel.SystemUpdateAddin
                             saveStatus = "Canceled";
                             break;
                         case "DownloadFailed":
-                            status = UpdateStatus.DOWNLOAD_FAIL;
+                            status = UpdateStatus.DOWNLOAD_FAILED;
                             saveStatus = "DownloadFailed";
                             break;
                         default:

@@ -48,5 +48,14 @@ namespace Tvsu.Beans
         INSTALL_PAUSE_CANCEL_DEFERRED,
         DOWNLOAD_FAILED,
         CANCELED,
+        NOT_INSTALLED,
+        CU_FAILED,
+        DISM_Success_REBOOT_REQUIRED,
+        RollbackSuccess,
+        AvailableForPrefetch,
+        FinishedPrefetch,
+        PrefetchFailed,
+        NotApplicable,
+        Unknown,
     }
 }

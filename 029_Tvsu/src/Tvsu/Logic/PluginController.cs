@@ -110,7 +110,7 @@ namespace Tvsu.Logic
                     _updates = found.ToArray();
                 }
                 Report(progress, SEARCH_STEP.Finished, 100);
-                return found.Count > 0 ? ResultStatus.SUCCESS : ResultStatus.NO_UPDATES;
+                return found.Count > 0 ? ResultStatus.Successful : ResultStatus.NO_UPDATES;
             }
             catch (Exception ex) when (ex is WebException || ex is IOException)
             {

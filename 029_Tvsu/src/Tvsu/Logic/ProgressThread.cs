@@ -7,11 +7,25 @@ namespace Tvsu.Logic
     {
         public enum ResultStatus
         {
-            SUCCESS = 0,
+            Successful = 0,
             NO_UPDATES = 1,
             NO_CONNECTION = 2,
             CANCELLED = 3,
             UNKNOWN = 4,
+            INVALID_XML_INPUT = 5,
+            COMPLETED = 6,
+            SUCCESS_REBOOT_Required = 7,
+            SuccessfulNotNeed = 8,
+            SearchCancel = 9,
+            Failure = 10,
+            TaskStatusOk = 11,
+            TaskStatusError = 12,
+            CancelDownloadAndInstallation = 13,
+            DeferDownloadAndInstallation = 14,
+            DownloadAndInstallationFailed = 15,
+            ExceptionDownloadAndInstall = 16,
+            CancelInstallSuccessful = 17,
+            CancelCheckUpdateSuccessful = 18,
         }
 
         /// <summary>The state of a download-and-install run.</summary>

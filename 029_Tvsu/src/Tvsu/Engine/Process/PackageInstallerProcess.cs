@@ -1213,7 +1213,7 @@ namespace Tvsu.Engine.Process
 
             if (equalsConditionCodesForBeginStr.Contains(iRet.ToString()))
             {
-                if (upd.Package.Name.ToLower().StartsWith("bios_") || upd.Package.PackageType.Type == Tvt.XmlPackageProcessor.PackageType.BIOSUPDATE)
+                if (upd.Package.Name.ToLower().StartsWith("bios_") || upd.Package.PackageType.Type == Tvt.XmlPackageProcessor.PackageType.BIOS)
                 {
                     IsCancel = true;
                 }
@@ -1221,7 +1221,7 @@ namespace Tvsu.Engine.Process
 
             if (fsFailureCodes.Contains(iRet.ToString()))
             {
-                if (upd.Package.Name.ToLower().StartsWith("fw_") || upd.Package.PackageType?.Type == Tvt.XmlPackageProcessor.PackageType.FLASHBIOSUPDATE)
+                if (upd.Package.Name.ToLower().StartsWith("fw_") || upd.Package.PackageType?.Type == Tvt.XmlPackageProcessor.PackageType.FIRMWARE)
                     IsCancel = true;
             }
 
@@ -1232,7 +1232,7 @@ namespace Tvsu.Engine.Process
                     case Tvt.XmlPackageProcessor.Brand.THINKCENTRE:
                         if (equalsConditionCodesForBeginStrBios.Contains(iRet.ToString()))
                         {
-                            if (upd.Package.Name.ToLower().StartsWith("bios_") || upd.Package.PackageType.Type == Tvt.XmlPackageProcessor.PackageType.BIOSUPDATE)
+                            if (upd.Package.Name.ToLower().StartsWith("bios_") || upd.Package.PackageType.Type == Tvt.XmlPackageProcessor.PackageType.BIOS)
                             {
                                 IsCancel = true;
                             }
