@@ -6,7 +6,7 @@ using System;
 using System.Collections;
 using System.Threading.Tasks;
 using Tvsu.Environment;
-using Tvsu.Logic.ProgressThread;
+using static Tvsu.Logic.ProgressThread;
 using Tvsu.Util;
 using Tvt.Util;
 using Tvt.Util.Enum;
@@ -145,7 +145,7 @@ namespace GarneVel.SystemUpdateAddin
                     DeferralContext.Instance().Clear();
                     await this.DownloadAndInstallUpdatesAndHandleResult(data, 0, clientId, null, true);
                 }
-                else if (UpateTaskListDataBase.Instance.GetUpdateTaskStage() == UpdateTaskStage.Searching.ToString() &&
+                else if (UpateTaskListDataBase.Instance.GetUpdateTaskStage() == UpdateTaskStage.checking.ToString() &&
                 scheduleEventName.ToLowerInvariant() != ConfigScheduleTaskSubscription.PendingUpdateOnceTaskName.ToLowerInvariant())
                 {
 
