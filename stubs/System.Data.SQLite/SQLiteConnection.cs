@@ -20,6 +20,16 @@ namespace System.Data.SQLite
             _connection.Open();
         }
 
+        public static void CreateFile(string databaseFileName)
+        {
+            SqliteConnection.CreateFile(databaseFileName);
+        }
+
+        public void Close()
+        {
+            _connection.Close();
+        }
+
         public DbCommand CreateCommand()
         {
             return _connection.CreateCommand();

@@ -75,8 +75,12 @@ long CreateFile(const char *name, unsigned int access, unsigned int share, void 
     return fd;
 }
 
+static int close_event(long handle);
+
 int CloseHandle(long handle)
 {
+    if (close_event(handle))
+        return 1;
     if (handle <= 0) {
         last_error = 6; /* ERROR_INVALID_HANDLE: NULL is never a handle */
         return 0;
@@ -403,4 +407,63 @@ unsigned int GetLongPathNameW(const unsigned short *path, unsigned short *buffer
         return (unsigned int)n + 1;
     memcpy(buffer, path, (n + 1) * sizeof *path);
     return (unsigned int)n;
+}
+
+/* Events (CreateEvent/SetEvent/ResetEvent/CloseHandle): a flag in this process (names are not shared across
+ * processes here); the handle is its slot plus EVENT_BASE, apart from file descriptors. */
+#define MAX_EVENTS 1024
+#define EVENT_BASE 0x45560000L
+static struct { int used, manual, signaled; } events[MAX_EVENTS];
+
+long CreateEvent(void *security, int manual_reset, int initial_state, const void *name)
+{
+    for (long i = 0; i < MAX_EVENTS; i++)
+        if (!__sync_lock_test_and_set(&events[i].used, 1)) {
+            events[i].manual = manual_reset;
+            events[i].signaled = initial_state;
+            return EVENT_BASE + i;
+        }
+    set_error(8); /* ERROR_NOT_ENOUGH_MEMORY */
+    return 0;
+}
+
+long CreateEventW(void *security, int manual_reset, int initial_state, const void *name) { return CreateEvent(security, manual_reset, initial_state, name); }
+long CreateEventA(void *security, int manual_reset, int initial_state, const void *name) { return CreateEvent(security, manual_reset, initial_state, name); }
+
+static int event_slot(long handle)
+{
+    long i = handle - EVENT_BASE;
+    return i >= 0 && i < MAX_EVENTS && events[i].used ? (int)i : -1;
+}
+
+int SetEvent(long handle)
+{
+    int i = event_slot(handle);
+    if (i < 0) {
+        set_error(6);
+        return 0;
+    }
+    events[i].signaled = 1;
+    return 1;
+}
+
+int ResetEvent(long handle)
+{
+    int i = event_slot(handle);
+    if (i < 0) {
+        set_error(6);
+        return 0;
+    }
+    events[i].signaled = 0;
+    return 1;
+}
+
+static int close_event(long handle)
+{
+    int i = event_slot(handle);
+    if (i < 0)
+        return 0;
+    events[i].signaled = 0;
+    __sync_lock_release(&events[i].used);
+    return 1;
 }

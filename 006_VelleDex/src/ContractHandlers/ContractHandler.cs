@@ -553,6 +553,18 @@ namespace VelleDex.ContractHandlers
 
     public abstract class EventBase
     {
+        /// <summary>
+        /// Values of EventType: system events (logon, resume), the events started by the addin itself (start, manual
+        /// scan), app launch and exit, and issues detected.
+        /// </summary>
+        public static class EventTypes
+        {
+            public const int SYSTEM_EVENT_TYPE = 1;
+            public const int STARTUP_EVENT_TYPE = 2;
+            public const int APP_EVENT_TYPE = 3;
+            public const int ISSUE_EVENT_TYPE = 1001;
+        }
+
         public string EventId { get; set; }
         public string EventName { get; set; }
         public int EventType { get; set; }

@@ -3,7 +3,6 @@ using System.Diagnostics.CodeAnalysis;
 using GarneVel;
 using Evritra.VantageService.Utilities.Addin;
 using Evritra.VantageService.Utilities.Contract;
-using Evritra.VantageService.Utilities.EventHub.EventSubscriber;
 using Evritra.VantageService.Utilities.LogUtil;
 using VelleDex.ContractHandlers;
 using Evritra.VantageService.Utilities.EventHub.EventArgs;
@@ -136,7 +135,6 @@ namespace VelleDex.Entry
 
                 LogUtil.Logger.Info("Policy XML path: " + _policyXmlPath);
                 LogUtil.Logger.Info("Modules path: " + _modulesPath);
-                LogUtil.Logger.Info("Database path: " + _databasePath);
 
                 // Load policies
                 if (File.Exists(_policyXmlPath))
@@ -156,6 +154,7 @@ namespace VelleDex.Entry
                 // Initialize issue repository (database)
 
                 _databasePath = CommonConfig.DetermineDatabasePath();
+                LogUtil.Logger.Info("Database path: " + _databasePath);
                 _issueRepository.Initialize(_databasePath, true);
                 LogUtil.Logger.Info("Issue repository (database) initialized");
 
@@ -363,12 +362,9 @@ namespace VelleDex.Entry
 
             PowerTrigger trigger = eventArgs.Trigger;
 
-            // Only these resume triggers dispatch the "S3Resume" event. All other power triggers
+            // Only the resume trigger dispatches the "S3Resume" event. All other power triggers
             // are ignored after the capability and policy checks.
-            if (trigger == PowerTrigger.PBT_APMRESUMEAUTOMATIC               /* APMRESUMEAUTOMATIC */||
-                trigger == PowerTrigger.PBT_APMRESUMESUSPEND              /* APMRESUMESUSPEND */  ||
-                trigger == (PowerTrigger)23                                                       ||
-                trigger == PowerTrigger.PBT_APMRESUMECRITICAL             /* APMRESUMECRITICAL */)
+            if (trigger == PowerTrigger.SystemResume                     /* the service's resume (APMRESUME*) */)
             {
                 LogUtil.Logger.Info("OnPowerEvent ResumeSuspend  detected");
                 var sessionEvent = new SystemEvent

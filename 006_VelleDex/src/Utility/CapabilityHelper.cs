@@ -1,4 +1,3 @@
-using VelleDex.Service;
 using Evritra.VantageService.Utilities.DeviceInformation;
 using Evritra.VantageService.Utilities.LogUtil;
 using System;
@@ -19,7 +18,7 @@ namespace VelleDex.Utility
         {
 			bool machineFixSupport = false;
 			ClientType clientType = ClientDetector.GetClientType();
-			if (clientType == ClientType.VANTAGE)
+			if (clientType == ClientType.Vantage)
 			{
 				if (!HYPHelper.IsBaiyingSupport())
 				{

@@ -1,9 +1,8 @@
-using GarneVel.RpcClient;
+using GarneVel;
 using Evritra.VantageService.Utilities;
 using Evritra.VantageService.Utilities.LogUtil;
 using VelleDex.DevFilter;
 using Evritra.VantageService.Utilities.Contract;
-using VelleDex.Service;
 using Evritra.VantageService.Utilities.SerializeUtil;
 
 

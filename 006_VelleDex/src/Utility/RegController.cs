@@ -17,7 +17,15 @@ namespace VelleDex.Utility
         {
             using (ImpersonateHelper impersonateHeper = new ImpersonateHelper())
             {
-                return WindowsIdentity.GetCurrent().User?.ToString();
+                try
+                {
+                    return WindowsIdentity.GetCurrent().User?.ToString();
+                }
+                catch (System.NotImplementedException)
+                {
+                    // Mono has no SIDs: the user's hive is then HKEY_CURRENT_USER (see UserKeyPath).
+                    return null;
+                }
             }
             
         }
@@ -29,7 +37,7 @@ namespace VelleDex.Utility
         public static string GetRegValue(string rootPath, string sid, string subKeyPath, string regName)
         {
             RegistryHelper regHelper = new RegistryHelper();
-            string keyPath = rootPath + "\\" + sid + "\\" + subKeyPath;
+            string keyPath = UserKeyPath(rootPath, sid, subKeyPath);
             string regValue = regHelper.QueryValue(keyPath, regName, false);
             if (null != regValue)
             {
@@ -50,7 +58,7 @@ namespace VelleDex.Utility
         public static bool SetRegValue(string rootPath, string sid, string subKeyPath, string regName, object regvalue, RegistryValueType type)
         {
             RegistryHelper regHelper = new RegistryHelper();
-            string keyPath = rootPath + "\\" + sid + "\\" + subKeyPath;
+            string keyPath = UserKeyPath(rootPath, sid, subKeyPath);
             bool ret = regHelper.WriteValue(keyPath, regName, regvalue,true, type);
             if (ret)
             {
@@ -63,6 +71,14 @@ namespace VelleDex.Utility
                 return false;
             }
            
+        }
+
+        /// <summary>
+        /// "root\\sid\\subKeyPath"; without a SID (Mono) the current user's own hive, which HKEY_USERS\\sid names on Windows.
+        /// </summary>
+        private static string UserKeyPath(string rootPath, string sid, string subKeyPath)
+        {
+            return sid == null && rootPath == UsersRootPath ? "HKEY_CURRENT_USER\\" + subKeyPath : rootPath + "\\" + sid + "\\" + subKeyPath;
         }
 
         /// <summary>

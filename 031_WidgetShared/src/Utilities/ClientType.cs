@@ -1,0 +1,11 @@
+namespace WidgetShared.Utilities
+{
+    /// <summary>
+    /// The client app installed beside the service: the Vantage app (consumer or commercial) or Baiying.
+    /// </summary>
+    public enum ClientType
+    {
+        Vantage,
+        Baiying
+    }
+}
