@@ -429,7 +429,7 @@ namespace AudioDeviceChangeWindow
             // Run metrics collection in background to avoid blocking UI thread
             Task.Run(() =>
             {
-                MetricsHelper.EventLogger.Instance.LogItemLoadedEvent(issueId, action, param, ItemParent);
+                VelleDex.MetricsHelper.EventLogger.Instance.LogItemLoadedEvent(issueId, action, param, ItemParent);
             });
         }
     }
