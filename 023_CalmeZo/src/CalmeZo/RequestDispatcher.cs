@@ -15,11 +15,10 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using Evritra.VantageService.Utilities.SerializeUtil;
-using GarneVel.RpcClient;
+using GarneVel;
 using System.Diagnostics.CodeAnalysis;
 using Evritra.VantageService.Utilities.Addin;
 using Microsoft.Win32;
-using WidgetShared.WidgetNotifications;
 
 namespace CalmeZo
 {
@@ -90,12 +89,12 @@ namespace CalmeZo
         private static Response HandleSetMFFeature(string payload, Action<Response> progressCallback)
         {
             var response = new Response();
-            response.Type = ResponseType.KOfflineFinalPayload;
+            response.Type = ResponseType.Final;
 
             if (!CapabilityHelper.IsSupportMachineFix())
             {
                 LogUtil.Logger.Info($"Not support Machine Fix Feature");
-                return new Response { ErrorCode = 0, ErrorDesc = "Not support Machine Fix Feature", Type = ResponseType.KOfflineFinalPayload };
+                return new Response { ErrorCode = 0, ErrorDesc = "Not support Machine Fix Feature", Type = ResponseType.Final };
             }
             var body = new FeatureSetInfo();
 
@@ -107,12 +106,12 @@ namespace CalmeZo
             catch (Exception ex)
             {
                 LogUtil.Logger.Error($"Error deserializing HandleSetMFFeature: {ex.Message}");
-                return new Response { ErrorCode = 400, ErrorDesc = $"Invalid HandleSetMFFeature format: {ex.Message}", Type = ResponseType.KOfflineFinalPayload };
+                return new Response { ErrorCode = 400, ErrorDesc = $"Invalid HandleSetMFFeature format: {ex.Message}", Type = ResponseType.Final };
             }
             if (body == null)
             {
                 LogUtil.Logger.Error("HandleSetMFFeature is null after deserialization.");
-                return new Response { ErrorCode = 400, ErrorDesc = "Invalid HandleSetMFFeature format: Deserialized object is null", Type = ResponseType.KOfflineFinalPayload };
+                return new Response { ErrorCode = 400, ErrorDesc = "Invalid HandleSetMFFeature format: Deserialized object is null", Type = ResponseType.Final };
             }
 
             /// save registry for user switch.
@@ -131,7 +130,7 @@ namespace CalmeZo
             {
                 try
                 {
-                    var rpcClient = new GarneVel.RpcClient.RpcClient("8EEFA2E8-D033-4A08-A484-139C0B09371D");
+                    var rpcClient = new GarneVel.RpcClient("8EEFA2E8-D033-4A08-A484-139C0B09371D");
                     // Get MF Capability
                     Request req = new Request
                     {
@@ -217,7 +216,7 @@ namespace CalmeZo
         private static Response HandleSetAppNoticePolicy(string payload, Action<Response> progressCallback)
         {
             var response = new Response();
-            response.Type = ResponseType.KOfflineFinalPayload;
+            response.Type = ResponseType.Final;
             List<NoticePolicy> noticePolicies;
             try
             {
@@ -227,12 +226,12 @@ namespace CalmeZo
             catch (Exception ex)
             {
                 LogUtil.Logger.Error($"Error deserializing HandleSetAppNoticePolicy: {ex.Message}");
-                return new Response { ErrorCode = 400, ErrorDesc = $"Invalid HandleSetAppNoticePolicy format: {ex.Message}", Type = ResponseType.KOfflineFinalPayload };
+                return new Response { ErrorCode = 400, ErrorDesc = $"Invalid HandleSetAppNoticePolicy format: {ex.Message}", Type = ResponseType.Final };
             }
             if (noticePolicies == null)
             {
                 LogUtil.Logger.Error("GetIssueDBRequest is null after deserialization.");
-                return new Response { ErrorCode = 400, ErrorDesc = "Invalid GetHistory format: Deserialized object is null", Type = ResponseType.KOfflineFinalPayload };
+                return new Response { ErrorCode = 400, ErrorDesc = "Invalid GetHistory format: Deserialized object is null", Type = ResponseType.Final };
             }
 
             var noticePolicyRepository = NoticePolicyRepository.GetInstance();
@@ -257,7 +256,7 @@ namespace CalmeZo
         private static Response HandleGetAppNoticePolicy(string payload, Action<Response> progressCallback)
         {
             var response = new Response();
-            response.Type = ResponseType.KOfflineFinalPayload;
+            response.Type = ResponseType.Final;
             var noticePolicyRepository = NoticePolicyRepository.GetInstance();
             var noticePolicies = noticePolicyRepository.GetAll();
             response.ErrorCode = 0;
@@ -269,7 +268,7 @@ namespace CalmeZo
         private static Response HandleGetHistoryIssues(string payload, Action<Response> progressCallback = null)
         {
             var response = new Response();
-            response.Type = ResponseType.KOfflineFinalPayload;
+            response.Type = ResponseType.Final;
             GetIssueDBRequest getIssueDBRequest;
             try
             {
@@ -279,12 +278,12 @@ namespace CalmeZo
             catch (Exception ex)
             {
                 LogUtil.Logger.Error($"Error deserializing GetHistory: {ex.Message}");
-                return new Response { ErrorCode = 400, ErrorDesc = $"Invalid GetHistory format: {ex.Message}", Type = ResponseType.KOfflineFinalPayload };
+                return new Response { ErrorCode = 400, ErrorDesc = $"Invalid GetHistory format: {ex.Message}", Type = ResponseType.Final };
             }
             if (getIssueDBRequest == null)
             {
                 LogUtil.Logger.Error("GetIssueDBRequest is null after deserialization.");
-                return new Response { ErrorCode = 400, ErrorDesc = "Invalid GetHistory format: Deserialized object is null", Type = ResponseType.KOfflineFinalPayload };
+                return new Response { ErrorCode = 400, ErrorDesc = "Invalid GetHistory format: Deserialized object is null", Type = ResponseType.Final };
             }
 
             DateTime currentTime = DateTime.Now;
@@ -675,7 +674,7 @@ namespace CalmeZo
                     ErrorMessage = errorMessage ?? string.Empty
                 };
 
-                var rpcClient = new GarneVel.RpcClient.RpcClient("8EEFA2E8-D033-4A08-A484-139C0B09371D");
+                var rpcClient = new GarneVel.RpcClient("8EEFA2E8-D033-4A08-A484-139C0B09371D");
                 var req = new Request
                 {
                     Contract = ContractConstants.Get.ContractName,
@@ -828,7 +827,7 @@ namespace CalmeZo
         private static Response HandleIssueNotification(string payload, Action<Response> progressCallback= null)
         {
             Response response = new Response();
-            response.Type = ResponseType.KOfflineFinalPayload;
+            response.Type = ResponseType.Final;
 
             try
             {
@@ -952,14 +951,14 @@ namespace CalmeZo
             catch (Exception ex)
             {
                 LogUtil.Logger.Error($"Error handling issue fix request: {ex.Message}");
-                return new Response() { ErrorCode = ex.HResult, ErrorDesc = ex.Message, Type = ResponseType.KOfflineFinalPayload };
+                return new Response() { ErrorCode = ex.HResult, ErrorDesc = ex.Message, Type = ResponseType.Final };
             }
         }
 
         private static Response HandleGetRepairAverageTime(string payload, Action<Response> progressCallback = null)
         {
             var response = new Response();
-            response.Type = ResponseType.KOfflineFinalPayload;
+            response.Type = ResponseType.Final;
             GetIssueDBRequest getIssueDBRequest;
             try
             {
@@ -969,12 +968,12 @@ namespace CalmeZo
             catch (Exception ex)
             {
                 LogUtil.Logger.Error($"Error deserializing HandleGetRepairAverageTime: {ex.Message}");
-                return new Response { ErrorCode = 400, ErrorDesc = $"Invalid HandleGetRepairAverageTime format: {ex.Message}", Type = ResponseType.KOfflineFinalPayload };
+                return new Response { ErrorCode = 400, ErrorDesc = $"Invalid HandleGetRepairAverageTime format: {ex.Message}", Type = ResponseType.Final };
             }
             if (getIssueDBRequest == null)
             {
                 LogUtil.Logger.Error("GetIssueDBRequest is null after deserialization.");
-                return new Response { ErrorCode = 400, ErrorDesc = "Invalid HandleGetRepairAverageTime format: Deserialized object is null", Type = ResponseType.KOfflineFinalPayload };
+                return new Response { ErrorCode = 400, ErrorDesc = "Invalid HandleGetRepairAverageTime format: Deserialized object is null", Type = ResponseType.Final };
             }
 
             DateTime currentTime = DateTime.Now;
@@ -1038,7 +1037,7 @@ namespace CalmeZo
                     return ContractHandlerMap[req.Contract][req.Command](req.Payload, progressCallback);
                 }
 
-                return new Response() { ErrorDesc = req.Contract + "-" + req.Command + " is not supported", ErrorCode = 404, Type = ResponseType.KOfflineFinalPayload };
+                return new Response() { ErrorDesc = req.Contract + "-" + req.Command + " is not supported", ErrorCode = 404, Type = ResponseType.Final };
             }
             catch (Exception e)
             {

@@ -34,6 +34,21 @@ namespace Evritra.VantageService.Utilities.DeviceInformation
             }
         }
 
+        /// <summary>
+        /// When the system was set up: Windows' InstallDate (seconds since 1970, UTC) where the registry has it, else
+        /// when this installation's machine id was written.
+        /// </summary>
+        public DateTime FirstRunDate
+        {
+            get
+            {
+                var installDate = Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion", "InstallDate", null);
+                return installDate != null
+                    ? new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(Convert.ToInt64(installDate)).ToLocalTime()
+                    : File.GetLastWriteTime("/etc/machine-id");
+            }
+        }
+
         public string OsFullVersion => Environment.OSVersion.Version.ToString();
 
         /// <summary>"win11" from build 22000 on, else "win10".</summary>

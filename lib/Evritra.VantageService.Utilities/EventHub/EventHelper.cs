@@ -35,6 +35,20 @@ namespace Evritra.VantageService.Utilities.EventHub
             return Response.FromJson(new RpcClient(ServiceEndpoint).MakeRequest(request.ToJson())).ErrorCode;
         }
 
+        /// <summary>Schedules the tasks of <paramref name="subArgs"/> for this addin (service command RegisterEvent).</summary>
+        public static int RegisterEvent(ScheduleSubArgs subArgs) => Subscription("RegisterEvent", new EventSubscription
+        {
+            Name = "ScheduleEvent",
+            SubscriptionArgsJson = Newtonsoft.Json.JsonConvert.SerializeObject(subArgs),
+        });
+
+        /// <summary>Drops this addin's schedule of the task <paramref name="taskName"/> (service command UnRegisterEvent).</summary>
+        public static int UnRegisterScheduleEvent(string taskName) => Subscription("UnRegisterEvent", new EventSubscription
+        {
+            Name = "ScheduleEvent",
+            SubscriptionArgsJson = Newtonsoft.Json.JsonConvert.SerializeObject(new ScheduleSubArgs { Schedules = new[] { new ScheduleSubscription { TaskName = taskName } } }),
+        });
+
         /// <summary>Subscribes this addin to a custom event by its subscription (service command RegisterEvent).</summary>
         public static int RegisterCustomEvent(EventSubscription subscription) => Subscription("RegisterEvent", subscription);
 

@@ -9,13 +9,13 @@ namespace GarneVel.CMS
     /// Request body with lowercase "data" and "version" JSON names. Data carries a
     /// MessageQueueRequest from the messaging contract.
     /// </summary>
-    public class AddCMSNotificationRequest : VantageService.Utilities.SerializeUtil.Serialization<AddCMSNotificationRequest>
+    public class AddCMSNotificationRequest : Evritra.VantageService.Utilities.SerializeUtil.Serialization<AddCMSNotificationRequest>
     {
         /// <summary>
         /// Gets or sets Data
         /// </summary>
         [JsonProperty("data")]
-        public VantageService.Utilities.Contract.Messaging.MessageQueueRequest Data { get; set; }
+        public Evritra.VantageService.Utilities.Contract.Messaging.MessageQueueRequest Data { get; set; }
 
         /// <summary>
         /// Gets or sets Version

@@ -30,5 +30,15 @@ namespace Evritra.VantageService.Utilities.EventHub.Subscription.SubArgs
         public WeeksOfMonth? WeeksOfMonth { get; set; }
 
         public string Xml { get; set; }
+
+        /// <summary>A trigger every <paramref name="daysInterval"/> days from <paramref name="startTime"/>, started up to
+        /// <paramref name="randomDelay"/> late.</summary>
+        public static ScheduleTrigger CreateDailyTrigger(string startTime, string randomDelay, int daysInterval) => new ScheduleTrigger
+        {
+            Type = ScheduleTypes.Daily,
+            TriggerTime = DateTime.Parse(startTime),
+            RandomDelay = TimeSpan.Parse(randomDelay),
+            DaysIntervals = (short)daysInterval,
+        };
     }
 }
