@@ -15,14 +15,14 @@ namespace System.Data.SQLite
             _connection = new SqliteConnection(connectionString);
         }
 
+        public static void CreateFile(string databaseFileName)
+        {
+            IO.File.Create(databaseFileName).Dispose();
+        }
+
         public void Open()
         {
             _connection.Open();
-        }
-
-        public static void CreateFile(string databaseFileName)
-        {
-            SqliteConnection.CreateFile(databaseFileName);
         }
 
         public void Close()

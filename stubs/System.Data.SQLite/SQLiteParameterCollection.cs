@@ -16,5 +16,13 @@ namespace System.Data.SQLite
         {
             _command.Parameters.AddWithValue(parameterName, value);
         }
+
+        public void AddRange(SQLiteParameter[] values)
+        {
+            foreach (var p in values)
+            {
+                _command.Parameters.AddWithValue(p.ParameterName, p.Value);
+            }
+        }
     }
 }

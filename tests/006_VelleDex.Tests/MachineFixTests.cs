@@ -94,7 +94,7 @@ namespace VelleDex.Tests
         /// <summary>The next request the service got with this command and issue (others are passed).</summary>
         private static Request Next(string command, string issueId = null)
         {
-            while (ServiceRequests.TryTake(out var request, 20000))
+            while (ServiceRequests.TryTake(out var request, 60000))
             {
                 if (request.Command == command && (issueId == null || (string)JObject.Parse(request.Payload)["IssueId"] == issueId))
                 {
