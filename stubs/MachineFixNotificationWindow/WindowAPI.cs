@@ -1,7 +1,8 @@
-// Stand-in for the machine fix notification window that CalmeZo drives (047's WPF + WebView2 window, which does not
-// run here): the window's issues, added or updated by NotificationId as the web page keeps them, and its theme are
-// written to notification-window.json in the CalmeZo log folder (%LOCALAPPDATA%\Evritra\Vantage\logs\CalmeZo), where
-// a try can read what the popup shows. No user answers here, so a notification returns once it is shown.
+// Stand-in for 047's MachineFixNotificationWindow.WindowAPI (047_MelneTor/src/MachineFixNotificationWindow/WindowAPI.cs:
+// the WPF + WebView2 notification window, net8.0-windows, compiled here and not run), for CalmeZo under Mono: the
+// window's issues, added or updated by NotificationId as its page keeps them, and its theme are written to
+// notification-window.json in the CalmeZo log folder (%LOCALAPPDATA%\Evritra\Vantage\logs\CalmeZo), where a try can
+// read what the popup shows. No user answers here, so a notification returns once it is shown.
 using System;
 using System.Collections.Generic;
 using System.IO;

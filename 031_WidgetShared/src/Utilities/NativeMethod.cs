@@ -46,7 +46,23 @@ namespace WidgetShared.Utilities
             return Call(() => SendNotifyMessageNative(hWnd, msg, wParam, lParam), 0);
         }
 
-        private static int Call(Func<int> call, int failed)
+        [DllImport("user32.dll", EntryPoint = "GetWindowLongPtrW")]
+        private static extern IntPtr GetWindowLongPtrNative(IntPtr hWnd, int nIndex);
+
+        [DllImport("user32.dll", EntryPoint = "SetWindowLongPtrW")]
+        private static extern IntPtr SetWindowLongPtrNative(IntPtr hWnd, int nIndex, IntPtr dwNewLong);
+
+        public static IntPtr GetWindowLongPtr(IntPtr hWnd, int nIndex)
+        {
+            return Call(() => GetWindowLongPtrNative(hWnd, nIndex), IntPtr.Zero);
+        }
+
+        public static IntPtr SetWindowLongPtr(IntPtr hWnd, int nIndex, IntPtr dwNewLong)
+        {
+            return Call(() => SetWindowLongPtrNative(hWnd, nIndex, dwNewLong), IntPtr.Zero);
+        }
+
+        private static T Call<T>(Func<T> call, T failed)
         {
             try
             {

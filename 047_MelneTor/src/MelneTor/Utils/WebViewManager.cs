@@ -1,4 +1,3 @@
-using GarneVel.RpcClient.Tabs;
 using MelneTor.InjectionObject.Components.RpcClients;
 using Microsoft.Web.WebView2.Core;
 using Newtonsoft.Json;

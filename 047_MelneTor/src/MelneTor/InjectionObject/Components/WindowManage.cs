@@ -5,7 +5,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Windows;
 using WidgetShared.Utilities;
-using static MelneTor.MachineFixNotificationWindow.WebMessageHandler;
+using static MachineFixNotificationWindow.WebMessageHandler;
 
 namespace MelneTor.InjectionObject.Components
 {
@@ -107,7 +107,7 @@ namespace MelneTor.InjectionObject.Components
         {
             if (!MachineFixNotificationWindow.WebMessageHandler._isShow)
             {
-                Logger.Log(Logger.Level.Warn, "[WindowManage] WidgetApp.MainWnd is null; cannot dispatch event to JS callbacks");
+                Logger.Log(Logger.Level.Warn, "[WindowManage] The notification window is not shown; cannot dispatch event to JS callbacks");
                 return;
             }
 
