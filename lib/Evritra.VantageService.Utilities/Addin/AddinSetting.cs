@@ -44,5 +44,15 @@ namespace Evritra.VantageService.Utilities.Addin
                 return true;
             }
         }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public bool Delete(string key)
+        {
+            using (var plugin = _hive.OpenSubKey(PluginDataKey + Assembly.GetCallingAssembly().GetName().Name, true))
+            {
+                plugin?.DeleteValue(key, false);
+                return true;
+            }
+        }
     }
 }

@@ -16,5 +16,14 @@ namespace Evritra.VantageService.Utilities.Contract
         CompletedWithError = 8,
         Payload = 9,
         Event = 10,
+        // The companion addin's kinds of final replies.
+        String = 11,
+        Struct = 12,
+        Normal = 13,
+        OK = 14,
+        Shortlived = 15,
+        Sync = 16,
+        DownloadCompleted = 17,
+        Cancelable = 18,
     }
 }
