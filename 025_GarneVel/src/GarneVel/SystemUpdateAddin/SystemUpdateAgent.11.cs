@@ -11,8 +11,8 @@ using System.Runtime.Serialization.Json;
 using GarneVel.SystemUpdateAddin.Config;
 using GarneVel.SystemUpdateAddin.ScheduleUpdate;
 using Evritra.Modern.Contracts.SystemOptimization.SystemUpdate;
-using Tvsu.Logic.ProgressThread;
-using Tvsu.Logic.ProgressThread.ProgressInformation;
+using static Tvsu.Logic.ProgressThread;
+using static Tvsu.Logic.ProgressThread.ProgressInformation;
 using Tvsu.Beans;
 using Tvsu.Util;
 using Tvt.DataProcessor;
@@ -83,7 +83,7 @@ namespace GarneVel.SystemUpdateAddin
                     // go through the confirm options. Every ID in updatelist must be a key in
                     // AvailableupdateList, or the indexer throws and the whole action ends in the
                     // catch.
-                    var updatesRebootDelayed = updatelist.Where(s => AvailableupdateList[s].Package.Reboot.Type != RebootType.Force && AvailableupdateList[s].Package.Reboot.Type != RebootType.Forcedshutdown).ToArray();
+                    var updatesRebootDelayed = updatelist.Where(s => AvailableupdateList[s].Package.Reboot.Type != RebootType.Forced && AvailableupdateList[s].Package.Reboot.Type != RebootType.Forcedshutdown).ToArray();
                     var confirmOptions = new ConfirmOptions
                     {
                         SupportDefer = supportDefer,
@@ -376,7 +376,7 @@ namespace GarneVel.SystemUpdateAddin
                         ScheduleUpdateXML.SchedulePackageType scheduleSystemUpdateType = ScheduleUpdateXML.SchedulePackageType.All;
                         string scheduledSystemUpdateType = scheduleSystemUpdateType.ToString();
 
-                        ScheduleUpdateXML.RecommendedSwitch scheduleRecommendedUpdatesOnly = ScheduleUpdateXML.RecommendedSwitch.OFF;
+                        ScheduleUpdateXML.RecommendedSwitch scheduleRecommendedUpdatesOnly = ScheduleUpdateXML.RecommendedSwitch.Off;
                         string scheduleRecommendedUpdatesOnlyStr = scheduleRecommendedUpdatesOnly.ToString();
 
                         Dictionary<string, ScheduleUpdateXML.PackageTypeSwitch> scheduleUpdateTyoe = new Dictionary<string, ScheduleUpdateXML.PackageTypeSwitch>();
@@ -416,7 +416,7 @@ namespace GarneVel.SystemUpdateAddin
                     // When nothing matched the filter, the result is rewritten as
                     // NoUpdateAvailable, so the idle-state record saved below does not list
                     // updates the schedule skipped.
-                    result.Status = Convert.ToUInt32(ResultStatus.NoUpdateAvailable).ToString();
+                    result.Status = Convert.ToUInt32(ResultStatus.NO_UPDATES).ToString();
                     result.UpdateInfo = null;
                 }
             }
@@ -432,7 +432,7 @@ namespace GarneVel.SystemUpdateAddin
                     tmpResult.UpdateInfo = result.UpdateInfo;
 
                     UpateTaskListDataBase.Instance.SetCheckForUpdatesResult(tmpResult);
-                    UpateTaskListDataBase.Instance.SetUpdateTaskStage(UpdateTaskStage.IDLE);
+                    UpateTaskListDataBase.Instance.SetUpdateTaskStage(UpdateTaskStage.Idle);
                 }
                 else
                 {
@@ -486,7 +486,7 @@ namespace GarneVel.SystemUpdateAddin
                             continue;
                         }
 
-                        if (updateInfo.Package.Reboot.Type == RebootType.Force ||
+                        if (updateInfo.Package.Reboot.Type == RebootType.Forced ||
                             updateInfo.Package.Reboot.Type == RebootType.Delayed)
                         {
                             if (update.actionResult == success_state)

@@ -23,7 +23,7 @@ using Tvsu.Beans;
 using Tvsu.Configure;
 using Tvsu.DAL;
 using Tvsu.Engine;
-using Tvsu.Logic.ProgressThread;
+using static Tvsu.Logic.ProgressThread;
 using Tvsu.UpdateHistory;
 using Tvsu.Util;
 using Tvt.Common;
@@ -199,7 +199,7 @@ namespace GarneVel.SystemUpdateAddin
                     LaterContext.Instance().ResetClickedLaterCount();
                     break;
                 case SUMessageBox.Win32DialogResult.NO_Cancel:
-                    NewMetricCollection.ClickRebootNotification(Tvsu.Util.MetricEventFactory.Constants.RebootNotificationAction.PostpohneAndRemind, LaterContext.Instance().ClickedLaterCount);
+                    NewMetricCollection.ClickRebootNotification(Tvsu.Util.MetricEventFactory.Constants.RebootNotificationAction.PostponeAndRemind, LaterContext.Instance().ClickedLaterCount);
                     LaterContext.Instance().ResetClickedLaterCount();
                     break;
                 case SUMessageBox.Win32DialogResult.Close:
@@ -311,12 +311,12 @@ namespace GarneVel.SystemUpdateAddin
             }
 
             // Children are recorded before their parent.
-            updt.Status = UpdateStatus.InstalledFailed;
+            updt.Status = UpdateStatus.INSTALL_FAILED;
             updt.InstallDate = DateTime.Now.Ticks;
             new UpdateHistoryManager().SaveUpdateHistory(updt, "Canceled");
             DataBase.Instance.ChangeInstallDate(updt, false);
-            DataBase.Instance.ChangeStatus(updt, UpdateStatus.InstalledFailed);
-            UpateTaskListDataBase.Instance.ChangeUpdateTaskStatus(updt.Id, Tvsu.Engine.UpdateTaskStatus.InstallFailed, true);
+            DataBase.Instance.ChangeStatus(updt, UpdateStatus.INSTALL_FAILED);
+            UpateTaskListDataBase.Instance.ChangeUpdateTaskStatus(updt.Id, Tvsu.Engine.UpdateTaskStatus.installfailed, true);
             Tvsu.Util.KeyProcessLogger.Instance.SetCurrentInstallingPackageInfo(updt.Id, updt.Source, updt.Package.Reboot.Type, updt.Package.Version, updt.Title);
             Tvsu.Util.KeyProcessLogger.Instance.LogFailInfo("The update package installation was aborted due to unplugged power");
 
@@ -816,7 +816,7 @@ namespace GarneVel.SystemUpdateAddin
                                 requestXml.UpdateId.Value.Any(updateId => r.Id.IndexOf(updateId, StringComparison.OrdinalIgnoreCase) >= 0)
                                     && (r.Status == Tvsu.Beans.UpdateStatus.AvailableForPrefetch
                                         || r.Status == Tvsu.Beans.UpdateStatus.FinishedPrefetch
-                                        || ((r.Package.Reboot.Type == RebootType.Forced || isForContract) && r.Status != Tvsu.Beans.UpdateStatus.Installed)
+                                        || ((r.Package.Reboot.Type == RebootType.Forced || isForContract) && r.Status != Tvsu.Beans.UpdateStatus.INSTALL_SUCCESSFUL)
                                         || r.Status == Tvsu.Beans.UpdateStatus.Unknown
                                         || r.Status == Tvsu.Beans.UpdateStatus.PrefetchFailed));
 
