@@ -1,4 +1,5 @@
-// Stand-in for System.Data.SQLite's SQLiteCommand: a Mono.Data.Sqlite command on the connection.
+// Stand-in for System.Data.SQLite's SQLiteCommand: a Mono.Data.Sqlite command on the connection; its errors come out
+// as SQLiteException.
 using System;
 using System.Data.Common;
 using System.Threading.Tasks;
@@ -53,17 +54,34 @@ namespace System.Data.SQLite
 
         public int ExecuteNonQuery()
         {
-            return Command.ExecuteNonQuery();
+            return Run(() => Command.ExecuteNonQuery());
         }
 
         public object ExecuteScalar()
         {
-            return Command.ExecuteScalar();
+            return Run(() => Command.ExecuteScalar());
+        }
+
+        public SQLiteDataReader ExecuteReader()
+        {
+            return Run(() => new SQLiteDataReader(Command.ExecuteReader()));
         }
 
         public void Dispose()
         {
             Command.Dispose();
+        }
+
+        private static T Run<T>(Func<T> action)
+        {
+            try
+            {
+                return action();
+            }
+            catch (SqliteException e)
+            {
+                throw new SQLiteException(e.Message, e);
+            }
         }
     }
 }

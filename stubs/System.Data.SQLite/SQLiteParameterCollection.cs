@@ -12,6 +12,11 @@ namespace System.Data.SQLite
             _command = command;
         }
 
+        public void AddWithValue(string parameterName, object value)
+        {
+            _command.Parameters.AddWithValue(parameterName, value);
+        }
+
         public void AddRange(SQLiteParameter[] values)
         {
             foreach (var p in values)
