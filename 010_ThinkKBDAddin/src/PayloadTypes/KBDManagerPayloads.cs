@@ -29,6 +29,9 @@ namespace ThinkKBDAddin.PayloadTypes
         public string KbdHiddenKeyPerformanceMode { get; private set; }
         public string KbdHiddenKeyPrivacyFilter { get; private set; }
         public string KbdHiddenKeyUSBC { get; private set; }
+        public string CommandNameGetKBDManagerSettings { get; private set; }
+        public string Select { get; private set; }
+        public string UserDefinedKeyActionType { get; private set; }
 
         public static KBDManagerContractConstants Get { get; } = new KBDManagerContractConstants
         {
@@ -52,6 +55,9 @@ namespace ThinkKBDAddin.PayloadTypes
             KbdHiddenKeyPerformanceMode = "KbdHiddenKeyPerformanceMode",
             KbdHiddenKeyPrivacyFilter = "KbdHiddenKeyPrivacyFilter",
             KbdHiddenKeyUSBC = "KbdHiddenKeyUSBC",
+            CommandNameGetKBDManagerSettings = "GetKBDManagerSettings",
+            Select = "Select",
+            UserDefinedKeyActionType = "UserDefinedKeyActionType",
         };
     }
 

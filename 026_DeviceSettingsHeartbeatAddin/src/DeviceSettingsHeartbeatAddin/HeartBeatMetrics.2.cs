@@ -1,4 +1,3 @@
-using GarneVel.AddinInterface;
 using Evritra.VantageService.Utilities;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -9,7 +8,7 @@ using System.Text;
 
 namespace DeviceSettingsHeartbeatAddin
 {
-    public partial class HeartBeatMetrics: Addin
+    public partial class HeartBeatMetrics
     {
 		#region SmartFeature
 
@@ -323,7 +322,7 @@ namespace DeviceSettingsHeartbeatAddin
 
 				// A null result_HYP makes FromJson fail, and the catch then returns false. Any
 				// failure here counts as "experiment off".
-				var responseHYP = SerializeUtil.Serialization<Model.DevFilterResponse>.FromJson(Serialization<Response>.FromJson(result_HYP).Payload);
+				var responseHYP = SerializeUtil.Serialization<SmartInteractAddin.PayloadTypes.Hypothesis.DevFilterResponse>.FromJson(Serialization<Response>.FromJson(result_HYP).Payload);
 
 				if (responseHYP.Result != null)
 				{
@@ -643,10 +642,6 @@ namespace DeviceSettingsHeartbeatAddin
 			return batteryCount;
 		}
 
-		private async static void ThinkBatteryInformation()
-		{
-			
-		}
 		#endregion IdeaTab
 
 		#region SmartEngine

@@ -1,33 +1,12 @@
-using DeviceSettingsHeartbeatAddin.Model.BatteryMgmt;
-using DeviceSettingsHeartbeatAddin.Model.DiagnosisResultQueryInfo;
-using DeviceSettingsHeartbeatAddin.Model.Power;
-using DeviceSettingsHeartbeatAddin.Model.SmartCommandCenter;
 using DeviceSettingsHeartbeatAddin.Services;
 using HeartbeatMetrics.Model;
-using HeartbeatMetrics.Model.ChargingMode;
-using HeartbeatMetrics.Model.CorlorEnchancement;
-using HeartbeatMetrics.Model.DisplayConfig.Setting;
-using HeartbeatMetrics.Model.Oled;
-using HeartbeatMetrics.Model.OsdHotkey;
-using HeartbeatMetrics.Model.OutlookQuickBooster;
-using HeartbeatMetrics.Model.OutlookSmartBooster;
-using HeartbeatMetrics.Model.PageDown;
-using HeartbeatMetrics.Model.PersonalizeSettings;
-using HeartbeatMetrics.Model.PointingDevice;
-using HeartbeatMetrics.Model.PowerDashboard;
-using HeartbeatMetrics.Model.PowerMode;
-using HeartbeatMetrics.Model.PrimaryOSDetection;
-using HeartbeatMetrics.Model.SmartGesture;
-using HeartbeatMetrics.Model.SuspendResume;
-using HeartbeatMetrics.Model.ThinkKBDManager;
-using HeartbeatMetrics.Model.VantageTool;
-using GarneVel.AddinInterface;
-using GarneVel.AiNoiseCancellationRpcClient;
-using GarneVel.PowerRpcClient;
+using ThinkKBDAddin.PayloadTypes;
 using Evritra.VantageService.Utilities;
 using Evritra.VantageService.Utilities.DeviceInformation;
 using SmartSenseHsaRpcClient;
 using System;
+using Evritra.Modern.Contracts.Power;
+using SmartInteractAddin.MetricsCapability;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -352,7 +331,7 @@ namespace DeviceSettingsHeartbeatAddin
                     var sResponse = Serialization<Response>.FromJson(Response).Payload;
                     if (sResponse != null)
                     {
-                        var responseModel = Newtonsoft.Json.JsonConvert.DeserializeObject<HeartbeatMetrics.Model.SmartGesture.SGSettingsResponse>(sResponse);
+                        var responseModel = Newtonsoft.Json.JsonConvert.DeserializeObject<Evritra.ImController.Contracts.SystemManagement.SmartGesture.SGSettingsResponse>(sResponse);
 
                         if (responseModel != null && responseModel.SettingList != null)
                         {
@@ -447,7 +426,7 @@ namespace DeviceSettingsHeartbeatAddin
                     if (string.IsNullOrEmpty(sResponse))
                         return;
 
-                    var responseModel = Newtonsoft.Json.JsonConvert.DeserializeObject<Model.PrecisionTouchPad.TouchPadResponse>(sResponse);
+                    var responseModel = Newtonsoft.Json.JsonConvert.DeserializeObject<Evritra.ImController.Contracts.SystemManagement.PrecisionTouchpad.ResponsePayload>(sResponse);
 
                     if (responseModel == null || !responseModel.Support)
                         return;
@@ -557,7 +536,7 @@ namespace DeviceSettingsHeartbeatAddin
             return capabilityList.Any(o => o.key == itemName && EqualCultureIgnoreCase(o.value, true.ToString()));
         }
 
-        private static bool ThinkKBDManager_ExistItem(List<HeartbeatMetrics.Model.ThinkKBDManager.Capability> capabilityList, string itemName)
+        private static bool ThinkKBDManager_ExistItem(List<ThinkKBDAddin.PayloadTypes.Capability> capabilityList, string itemName)
         {
             return capabilityList.Any(o => o.key == itemName && EqualCultureIgnoreCase(o.value, true.ToString()));
         }
@@ -909,7 +888,7 @@ namespace DeviceSettingsHeartbeatAddin
         /// GetCapabilityMetrics, whose catch then drops every capability entry. Null is returned
         /// when the service is unavailable, when the response is null, or when the payload is null.
         /// </summary>
-        private static List<HeartbeatMetrics.Model.Power.Capability> GetDolbyCapabilityMetrics()
+        private static List<SmartInteractAddin.MetricsCapability.Capability> GetDolbyCapabilityMetrics()
         {
             var Request = new Request
             {
@@ -946,7 +925,7 @@ namespace DeviceSettingsHeartbeatAddin
         /// Same pattern as GetDolbyCapabilityMetrics, on the BatteryMgmt contract: exceptions
         /// propagate to the caller, and every failure path returns null.
         /// </summary>
-        private static List<HeartbeatMetrics.Model.Power.Capability> GetIdeaNotebookCapabilityMetrics()
+        private static List<SmartInteractAddin.MetricsCapability.Capability> GetIdeaNotebookCapabilityMetrics()
         {
             var Request = new Request
             {

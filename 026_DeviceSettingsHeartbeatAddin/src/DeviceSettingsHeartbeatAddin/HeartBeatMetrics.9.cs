@@ -6,6 +6,7 @@ using Evritra.VantageService.Utilities.DeviceInformation.Smbios;
 using Evritra.VantageService.Utilities.DeviceInformation.Smbios.Model;
 using Newtonsoft.Json;
 using System;
+using SmartInteractAddin.MetricsCapability;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
@@ -13,7 +14,6 @@ using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using System.Threading;
-using DeviceSettingsHeartbeatAddin.Model.BatteryMgmt;
 using SmartInteractAddin.ContractHandlers.EyeCareMode.Utils;
 using Microsoft.Win32;
 
@@ -161,7 +161,7 @@ namespace DeviceSettingsHeartbeatAddin
         /// <summary>
         /// Reports BIOS version, MTM, family and an OS label read from SMBIOS and the OS.
         /// </summary>
-        private static List<HeartbeatMetrics.Model.Power.Capability> GetMachineInfoMetrics()
+        private static List<SmartInteractAddin.MetricsCapability.Capability> GetMachineInfoMetrics()
         {
             ISmbInfo SmbInfo = Device.Smbios;
             IWindowsInfo IwindowsInfo = Device.Os;
@@ -183,21 +183,21 @@ namespace DeviceSettingsHeartbeatAddin
 
             // CurrentOSVersion stays null when the device is not in S Mode and the SKU is neither
             // win10 nor win11.
-            List<HeartbeatMetrics.Model.Power.Capability> intentList = new List<HeartbeatMetrics.Model.Power.Capability>
+            List<SmartInteractAddin.MetricsCapability.Capability> intentList = new List<SmartInteractAddin.MetricsCapability.Capability>
             {
-                new HeartbeatMetrics.Model.Power.Capability()
+                new SmartInteractAddin.MetricsCapability.Capability()
                 {
                     Key = "BiosVersion", Value = SmbInfo.BiosVersion
                 },
-                new HeartbeatMetrics.Model.Power.Capability()
+                new SmartInteractAddin.MetricsCapability.Capability()
                 {
                     Key = "MTM", Value = SmbInfo.Mtm
                 },
-                new HeartbeatMetrics.Model.Power.Capability()
+                new SmartInteractAddin.MetricsCapability.Capability()
                 {
                     Key = "FamilyName", Value = SmbInfo.Family
                 },
-                new HeartbeatMetrics.Model.Power.Capability()
+                new SmartInteractAddin.MetricsCapability.Capability()
                 {
                     Key = "CurrentOSVersion", Value = OSVersion
                 }
@@ -206,7 +206,7 @@ namespace DeviceSettingsHeartbeatAddin
             return intentList;
         }
 
-        private static List<HeartbeatMetrics.Model.Power.Capability> GetToolbarInfoMetrics()
+        private static List<SmartInteractAddin.MetricsCapability.Capability> GetToolbarInfoMetrics()
         {
             bool isQuickSettingExeInstalled = false;
             bool needRebootToCompleteInstallation = false;
@@ -215,30 +215,30 @@ namespace DeviceSettingsHeartbeatAddin
             // The false starting values here are what report an incomplete install.
             GetToolbarInstallStatus(ref isQuickSettingExeInstalled, ref isToolbarCompletelyInstalled, ref needRebootToCompleteInstallation);
 
-            List<HeartbeatMetrics.Model.Power.Capability> capaList1 = new List<HeartbeatMetrics.Model.Power.Capability>
+            List<SmartInteractAddin.MetricsCapability.Capability> capaList1 = new List<SmartInteractAddin.MetricsCapability.Capability>
             {
-                new HeartbeatMetrics.Model.Power.Capability()
+                new SmartInteractAddin.MetricsCapability.Capability()
                 {
                     Key = "IsIdeaNotebookAddinInstalled", Value = IsIdeaNotebookAddinInstalled().ToString()
                 },
-                new HeartbeatMetrics.Model.Power.Capability()
+                new SmartInteractAddin.MetricsCapability.Capability()
                 {
                     Key = "IsQuickSettingExeInstalled", Value = isQuickSettingExeInstalled.ToString()
                 },
-                new HeartbeatMetrics.Model.Power.Capability()
+                new SmartInteractAddin.MetricsCapability.Capability()
                 {
                     Key = "IsToolbarCompletelyInstalled", Value = isToolbarCompletelyInstalled.ToString()
                 },
-                new HeartbeatMetrics.Model.Power.Capability()
+                new SmartInteractAddin.MetricsCapability.Capability()
                 {
                     Key = "NeedRebootToCompleteInstallation", Value = needRebootToCompleteInstallation.ToString()
                 }
             };
 
             // The PowerMgr process check is reported only for Vantage-branded devices.
-            if (Device.Smbios.Brand == BrandType.Vantage)
+            if (Device.Smbios.Brand == BrandType.Vantage.ToString())
             {
-                capaList1.Add(new HeartbeatMetrics.Model.Power.Capability()
+                capaList1.Add(new SmartInteractAddin.MetricsCapability.Capability()
                 {
                     Key = "IsPowerNBatteryDriverRunning",
                     Value = IsPowerNBatteryDriverRunning().ToString()
@@ -249,13 +249,13 @@ namespace DeviceSettingsHeartbeatAddin
             // is absent from HKCR.
             if (!IsToolbarAddinRegistered())
             {
-                capaList1.Add(new HeartbeatMetrics.Model.Power.Capability()
+                capaList1.Add(new SmartInteractAddin.MetricsCapability.Capability()
                 {
                     Key = "IsPCManagerInstalled",
                     Value = IsConflictWithPCManager().ToString()
                 });
 
-                capaList1.Add(new HeartbeatMetrics.Model.Power.Capability()
+                capaList1.Add(new SmartInteractAddin.MetricsCapability.Capability()
                 {
                     Key = "IsCommercialVantageInstalled",
                     Value = IsCommercialVantageInstalled().ToString()
@@ -265,11 +265,11 @@ namespace DeviceSettingsHeartbeatAddin
             return capaList1;
         }
 
-        private static List<HeartbeatMetrics.Model.Power.Capability> GetBatteryWidgetInfoMetrics()
+        private static List<SmartInteractAddin.MetricsCapability.Capability> GetBatteryWidgetInfoMetrics()
         {
-            List<HeartbeatMetrics.Model.Power.Capability> capaList = new List<HeartbeatMetrics.Model.Power.Capability>
+            List<SmartInteractAddin.MetricsCapability.Capability> capaList = new List<SmartInteractAddin.MetricsCapability.Capability>
             {
-                new HeartbeatMetrics.Model.Power.Capability()
+                new SmartInteractAddin.MetricsCapability.Capability()
                 {
                     Key = "IsBatteryWidgetAddinInstalled", Value = IsBatteryWidgetAddinInstalled().ToString()
                 },
@@ -278,7 +278,7 @@ namespace DeviceSettingsHeartbeatAddin
             // The settings widget entry is reported only when the battery widget manifest exists.
             if (IsBatteryWidgetAddinInstalled())
             {
-                capaList.Add(new HeartbeatMetrics.Model.Power.Capability()
+                capaList.Add(new SmartInteractAddin.MetricsCapability.Capability()
                 {
                     Key = "IsSettingsWidgetAddinInstalled", Value = IsSettingsWidgetAddinInstalled().ToString()
                 });
@@ -292,7 +292,7 @@ namespace DeviceSettingsHeartbeatAddin
         /// null response, a null payload, or an error code that IsServiceRPCNotAavailable flags.
         /// Callers cannot tell these cases apart.
         /// </summary>
-        private static List<HeartbeatMetrics.Model.Power.Capability> GetECMMetrics()
+        private static List<SmartInteractAddin.MetricsCapability.Capability> GetECMMetrics()
         {
             Request req = new Request()
             {
@@ -331,7 +331,7 @@ namespace DeviceSettingsHeartbeatAddin
         /// <summary>
         /// Same flow as GetECMMetrics for the PrivacyProtection contract.
         /// </summary>
-        private static List<HeartbeatMetrics.Model.Power.Capability> GetPrivacyProtectionMetrics()
+        private static List<SmartInteractAddin.MetricsCapability.Capability> GetPrivacyProtectionMetrics()
         {
             Request req = new Request()
             {
@@ -365,7 +365,7 @@ namespace DeviceSettingsHeartbeatAddin
         /// <summary>
         /// Same flow as GetECMMetrics for the ZeroTouch contract.
         /// </summary>
-        private static List<HeartbeatMetrics.Model.Power.Capability> GetCVDSPZeroTouchMetrics()
+        private static List<SmartInteractAddin.MetricsCapability.Capability> GetCVDSPZeroTouchMetrics()
         {
             Request req = new Request()
             {
@@ -439,8 +439,8 @@ namespace DeviceSettingsHeartbeatAddin
                 var geoCountry = GetRegionCodeOfHomeGeographic();
                 isGeographyChina = EqualOrdinalIgnoreCase(geoCountry, "cn");
 
-                BrandType brand = Device.Smbios.Brand;
-                isConsumerDevice = brand == BrandType.YOGA || brand == BrandType.Evritra; // Only Consumer machine
+                string brand = Device.Smbios.Brand;
+                isConsumerDevice = brand == BrandType.YOGA.ToString() || brand == BrandType.Evritra.ToString(); // Only Consumer machine
             }
             catch (Exception)
             {
@@ -706,7 +706,7 @@ namespace DeviceSettingsHeartbeatAddin
         /// Adds "&lt;addinName&gt;Version" from the InstalledAddin_&lt;addinName&gt; device tag,
         /// for example "BatteryWidgetAddinVersion". An add-in without a tag adds nothing.
         /// </summary>
-        private static void GetAddinVersion(string addinName, ref List<HeartbeatMetrics.Model.Power.Capability> capaList)
+        private static void GetAddinVersion(string addinName, ref List<SmartInteractAddin.MetricsCapability.Capability> capaList)
         {
             // Get addin version from devicetags
             var deviceTags = Device.Tag.DeviceTags;
@@ -716,7 +716,7 @@ namespace DeviceSettingsHeartbeatAddin
                 if (deviceTags.ContainsKey(tagName))
                 {
                     var addinVersion = deviceTags[tagName];
-                    capaList.Add(new HeartbeatMetrics.Model.Power.Capability()
+                    capaList.Add(new SmartInteractAddin.MetricsCapability.Capability()
                     {
                         Key = addinName + "Version", Value = addinVersion
                     });
@@ -727,9 +727,9 @@ namespace DeviceSettingsHeartbeatAddin
         /// <summary>
         /// Entries appear in this call order, and only for add-ins that have a tag.
         /// </summary>
-        private static List<HeartbeatMetrics.Model.Power.Capability> GetAllAddinsVersions()
+        private static List<SmartInteractAddin.MetricsCapability.Capability> GetAllAddinsVersions()
         {
-            List<HeartbeatMetrics.Model.Power.Capability> capaList = new List<HeartbeatMetrics.Model.Power.Capability>();
+            List<SmartInteractAddin.MetricsCapability.Capability> capaList = new List<SmartInteractAddin.MetricsCapability.Capability>();
 
 
             // Get addin version from devicetags

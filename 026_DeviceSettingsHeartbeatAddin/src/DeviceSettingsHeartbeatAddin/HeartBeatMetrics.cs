@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
-using Evritra.PackageManagement.Contracts;
 using GarneVel;
-using DeviceSettingsHeartbeatAddin.Serialization;
-using DeviceSettingsHeartbeatAddin.Services.EventLogger;
+using static DeviceSettingsHeartbeatAddin.Services.EventLogger;
 using System.Management;
 using Evritra.VantageService.Utilities; //Logger
 using System.Threading;
@@ -11,10 +9,9 @@ using Microsoft.Win32;
 using System.ComponentModel;
 using Newtonsoft.Json;
 using DeviceSettingsHeartbeatAddin.Model;
+using SmartInteractAddin.PayloadTypes.Hypothesis;
 using System.Threading.Tasks;
 using DeviceSettingsHeartbeatAddin.Model.SEMetrics;
-using Evritra.DeviceFilter.Settings;
-using Evritra.PowerRpcClient;
 using CalmeZo.ContractHandlers;
 
 namespace DeviceSettingsHeartbeatAddin
@@ -606,7 +603,7 @@ namespace DeviceSettingsHeartbeatAddin
                             SEMetricsResponse seMetricsResponse = JsonConvert.DeserializeObject<SEMetricsResponse>(responsePayload);
                             if (seMetricsResponse != null && seMetricsResponse.SettingList != null)
                             {
-                                foreach (Setting setting in seMetricsResponse.SettingList)
+                                foreach (Model.SEMetrics.Setting setting in seMetricsResponse.SettingList)
                                 {
                                     // Source is compared ordinally and case-sensitively. Settings
                                     // from any other source are dropped.

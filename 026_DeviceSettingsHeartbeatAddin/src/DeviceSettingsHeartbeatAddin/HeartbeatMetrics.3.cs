@@ -393,7 +393,7 @@ namespace DeviceSettingsHeartbeatAddin
                     var ideaUserDefinedKeyPayload = Serialization<HeartBeatMetrics.Response>.FromJson(responseIdeaUserDefinedKey).Payload;
                     if (ideaUserDefinedKeyPayload != null)
                     {
-                        var userDefinedKeyResponse = Newtonsoft.Json.JsonConvert.DeserializeObject<HeartbeatMetrics.Model.IdeaKBDManager.UserDefinedKeyResponse>(ideaUserDefinedKeyPayload);
+                        var userDefinedKeyResponse = Newtonsoft.Json.JsonConvert.DeserializeObject<IdeaKBDManagerAddin.PayloadTypes.UserDefinedKey.UserDefinedKeyResponsePayload>(ideaUserDefinedKeyPayload);
                         // Support must be exactly the string "1", and both the outer and first
                         // inner lists must be non-empty, before the list is indexed. Any other
                         // lists after the first are ignored.
@@ -642,7 +642,7 @@ namespace DeviceSettingsHeartbeatAddin
                         if (response != null && response.SettingList != null)
                         {
                             // find whether Get capability has Quick Charge and Storage Charge;
-                            Setting setting = response.SettingList.FirstOrDefault(o => o.Key == "Supported-BatteryChargeMode");
+                            var setting = response.SettingList.FirstOrDefault(o => o.Key == "Supported-BatteryChargeMode");
                             // Without the supported-modes setting, neither key is added.
                             if (setting != null)
                             {
@@ -666,7 +666,7 @@ namespace DeviceSettingsHeartbeatAddin
 
                                 // according to current setting, to determine state
                                 // if capability not have setting, then no need send current state
-                                Setting settingCurrentMode = response.SettingList.FirstOrDefault(o => o.Key == "BatteryChargeMode");
+                                var settingCurrentMode = response.SettingList.FirstOrDefault(o => o.Key == "BatteryChargeMode");
                                 // The current mode is read only after the capabilities, because
                                 // each state below is written only for a supported feature.
                                 if (settingCurrentMode != null)
@@ -787,7 +787,7 @@ namespace DeviceSettingsHeartbeatAddin
                         BatteryMgmtResponse response = Newtonsoft.Json.JsonConvert.DeserializeObject<BatteryMgmtResponse>(payload);
                         if (response?.SettingList != null)
                         {
-                            Setting setting = response.SettingList.FirstOrDefault(o => o.Key == "BatteryTemporaryMode");
+                            var setting = response.SettingList.FirstOrDefault(o => o.Key == "BatteryTemporaryMode");
 
                             if (setting != null)
                             {

@@ -11,20 +11,11 @@ using Evritra.VantageService.Utilities.DeviceInformation;
 using Evritra.Modern.Contracts.PowerProfile;
 using Evritra.Modern.Contracts.Display;
 using OLED = Evritra.Modern.Contracts.OLED;
-using Evritra.Modern.Contracts.SystemHealth;
-using Evritra.Modern.Contracts.SystemUpdate;
-using Evritra.Modern.DefaultContracts.Power;
-using Evritra.Modern.Addins.Power;
-using Evritra.Modern.Interfaces.Power;
-using GarneVel.PowerRpcClient;
-using GarneVel.SmartSenseRpcClient;
 using Newtonsoft.Json;
 using Microsoft.Win32;
 using EnclosureType = Evritra.VantageService.Utilities.DeviceInformation.Smbios.Model.EnclosureType;
 using BrandType = Evritra.VantageService.Utilities.DeviceInformation.Smbios.Model.BrandType;
-using Microsoft.SyncDashboard.DeviceContracts;
 using System.Linq.Expressions;
-using VantageService.Utilities;
 using VisionProtectionContract;
 
 namespace DeviceSettingsHeartbeatAddin
@@ -85,22 +76,22 @@ namespace DeviceSettingsHeartbeatAddin
                                     // portable enclosure. On other devices nothing is recorded,
                                     // though the battery-mode and rapid-charge fields are still
                                     // checked.
-                                    if (DeviceInformation.Device.Smbios.Brand == BrandType.EvritraYoga)
+                                    if (DeviceInformation.Device.Smbios.Brand == BrandType.EvritraYoga.ToString())
                                     {
                                         AddItemForVanNBaiying("Features.HardwareSettings.Power.AlwaysOnUSB.Mode", "ChargeFromShutdown");
                                     }
-                                    else if (DeviceInformation.Device.Smbios.Brand == BrandType.Evritra && DeviceInformation.Device.Smbios.EvritraEnclosureType == EnclosureType.Portable)
+                                    else if (DeviceInformation.Device.Smbios.Brand == BrandType.Evritra.ToString() && DeviceInformation.Device.Smbios.EvritraEnclosureType == EnclosureType.Portable)
                                     {
                                         AddItemForVanNBaiying("Features.HardwareSettings.Power.PowerUse.UsbChargeWhenHibernationAndShutOffCheckBox", "Check");
                                     }
                                 }
                                 else if (oPowerProfileReponse.USBChargingModeStatus == USBChargingModeStatusType.AlwaysOnDisabled)
                                 {
-                                    if (DeviceInformation.Device.Smbios.Brand == BrandType.EvritraYoga)
+                                    if (DeviceInformation.Device.Smbios.Brand == BrandType.EvritraYoga.ToString())
                                     {
                                         AddItemForVanNBaiying("Features.HardwareSettings.Power.AlwaysOnUSB.Mode", "Off");
                                     }
-                                    else if (DeviceInformation.Device.Smbios.Brand == BrandType.Evritra && DeviceInformation.Device.Smbios.EvritraEnclosureType == EnclosureType.Portable)
+                                    else if (DeviceInformation.Device.Smbios.Brand == BrandType.Evritra.ToString() && DeviceInformation.Device.Smbios.EvritraEnclosureType == EnclosureType.Portable)
                                     {
                                         AddItemForVanNBaiying("Features.HardwareSettings.Power.PowerUse.UsbChargeWhenHibernationAndShutOffCheckBox", "Uncheck");
                                     }
@@ -663,8 +654,8 @@ namespace DeviceSettingsHeartbeatAddin
             {
                 Request poRequest = new Request
                 {
-                    Contract = OLED.OLEDContractConstants.Get.ContractName,
-                    Command = OLED.OLEDContractConstants.Get.CommandNameGetDisplaySettings,
+                    Contract = NordeVo.PayloadTypes.OLEDContractConstants.Get.ContractName,
+                    Command = NordeVo.PayloadTypes.OLEDContractConstants.Get.CommandNameGetDisplaySettings,
                     Payload = ""
                 };
 

@@ -42,6 +42,7 @@ namespace CalmeZo.ContractHandlers
         public string CommandNameSetAppNoticePolicy { get; private set; }
 
         public string CommandNameGetAppNoticePolicy { get; private set; }
+        public string CommandNameGetFeatureStatus { get; private set; }
 
         public string MFSettingRegPath { get; private set; }
 
@@ -78,6 +79,7 @@ namespace CalmeZo.ContractHandlers
                     constants.CommandNameGetMachineFixFeature = "Get-MachineFixFeature";
                     constants.CommandNameSetAppNoticePolicy = "Set-AppNoticePolicy";
                     constants.CommandNameGetAppNoticePolicy = "Get-AppNoticePolicy";
+                    constants.CommandNameGetFeatureStatus = "Get-FeatureStatus";
                     // MFScanRegPath is never set here, so it stays null.
                     constants.MFSettingRegPath = @"HKEY_CURRENT_USER\Software\Evritra\VantageService\AddinData\CalmeZo\Settings";
                     contractConstants = constants;

@@ -8,5 +8,9 @@ namespace Evritra.VantageService.Utilities.DeviceInformation.Smbios
         string Family { get; }
 
         string Mt { get; }
+
+        string Mtm { get; }
+
+        string BiosVersion { get; }
     }
 }

@@ -8,5 +8,6 @@ namespace Evritra.VantageService.Utilities.DeviceInformation.Smbios.Model
         Unknown = 0,
         OptiarcDesktop = 3,
         OptiarcTower = 7,
+        Portable = 8,
     }
 }

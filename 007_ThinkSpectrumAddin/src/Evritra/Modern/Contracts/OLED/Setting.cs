@@ -8,5 +8,11 @@ namespace Evritra.Modern.Contracts.OLED
         public string key { get; set; }
 
         public string value { get; set; }
+
+        /// <summary>What starts a dimmer setting's timer (None, KeyMouseIdleHalf, ...), as the heartbeat reads it.</summary>
+        public string trigger { get; set; }
+
+        /// <summary>A dimmer setting's timer in seconds.</summary>
+        public string timer { get; set; }
     }
 }
