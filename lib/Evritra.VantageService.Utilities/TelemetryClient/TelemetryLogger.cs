@@ -31,14 +31,15 @@ namespace Evritra.VantageService.Utilities.TelemetryClient
 
         public Task<bool> LogEvent(string eventName, object data)
         {
+            // The fields the telemetry contract reads (AppKey, EData, EventDate); it takes the logged-on user as the SID.
             return Task.Run(() => Send("LogEvent", JsonConvert.SerializeObject(new
             {
-                appId = _appId,
-                appName = _appName,
-                appVersion = _appVersion,
-                eventName,
-                eventData = JsonConvert.SerializeObject(data),
-                time = DateTime.UtcNow.ToString("o"),
+                AppKey = _appId,
+                AppName = _appName,
+                AppVersion = _appVersion,
+                EventName = eventName,
+                EData = JsonConvert.SerializeObject(data),
+                EventDate = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:sszzz"),
             })));
         }
 

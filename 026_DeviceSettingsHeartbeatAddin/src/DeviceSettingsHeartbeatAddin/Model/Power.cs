@@ -102,9 +102,16 @@ namespace HeartbeatMetrics.Model.BatteryInformation
 
 namespace DeviceSettingsHeartbeatAddin.Model.IdeaFnCtrlSwap
 {
+    /// <summary>
+    /// The reply of SystemManagement.FnCtrlSwap Get-FnCtrlSwap (SelveZo's BiosSettings): supported when the BIOS
+    /// answered the function, on when Fn and Ctrl are swapped.
+    /// </summary>
     public class FnCtrlResponse
     {
+        [JsonProperty("CommandStatus")]
         public bool Support { get; set; }
+
+        [JsonProperty("FnCtrlSwaped")]
         public int Status { get; set; }
     }
 }

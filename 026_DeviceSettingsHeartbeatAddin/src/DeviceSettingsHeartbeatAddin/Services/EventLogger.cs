@@ -8,8 +8,10 @@ using SmartInteractAddin.MetricsCapability;
 namespace DeviceSettingsHeartbeatAddin.Services
 {
     /// <summary>
-    /// Hands the heartbeat's metrics to telemetry: one telemetry app per metrics scope. A settings report goes out
-    /// as the event "DeviceSettings", the capability list as the event "Capability" of the Vantage scope.
+    /// Hands the heartbeat's metrics to telemetry: one telemetry app per metrics scope, the Baiying scope as the
+    /// app baiying (whose metrics toggle is HKCU Software\Evritra\Metrics baiying), the others as the companion app
+    /// (toggle com.evritra.companion). A settings report goes out as the event "DeviceSettings", the capability list
+    /// as the event "Capability" of the Vantage scope.
     /// </summary>
     public class EventLogger
     {
@@ -49,7 +51,9 @@ namespace DeviceSettingsHeartbeatAddin.Services
                     if (!_loggers.TryGetValue(metricsApp, out logger))
                     {
                         var version = typeof(EventLogger).Assembly.GetName().Version?.ToString() ?? "0.0.0.0";
-                        logger = _loggers[metricsApp] = new TelemetryLogger("DeviceSettingsHeartbeat." + metricsApp, version, "DeviceSettingsHeartbeatAddin");
+                        logger = _loggers[metricsApp] = metricsApp == MetricsApp.Baiying
+                            ? new TelemetryLogger("baiying", version, "baiying")
+                            : new TelemetryLogger("DeviceSettingsHeartbeat." + metricsApp, version, "com.evritra.companion");
                     }
                 }
 
