@@ -4,3 +4,4 @@ using System.Runtime.CompilerServices;
 [assembly: InternalsVisibleTo("020_EvritraVantageService.Tests")]
 [assembly: InternalsVisibleTo("012_VantageMCPServer.Tests")]
 [assembly: InternalsVisibleTo("024_UsageReminder.Tests")]
+[assembly: InternalsVisibleTo("026_DeviceSettingsHeartbeatAddin.Tests")]

@@ -1,0 +1,161 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Evritra.VantageService;
+using Evritra.VantageService.Utilities.Contract;
+using Evritra.VantageService.Utilities.DeviceInformation;
+using Evritra.VantageService.Utilities.EventHub.EventArgs;
+using GarneVel.Addin;
+using GarneVel.RpcCommon;
+using Microsoft.Win32;
+using Newtonsoft.Json.Linq;
+using ServiceTests.Shared;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace DeviceSettingsHeartbeatAddin.Tests
+{
+    /// <summary>
+    /// The heartbeat addin as its host loads it. Its scheduled run asks the service endpoint, served here behind the
+    /// service's caller check, which forwards to the BIOS assistant (021) and the telemetry addin (018) in addin hosts
+    /// started as the service starts them; the telemetry addin uploads to the telemetry server stand-in. Service data
+    /// (the hypothesis groups drawn for this machine) and the BIOS (WMI stand-in) are files of the test run.
+    /// </summary>
+    public class HeartbeatAddinTests
+    {
+        private const string Endpoint = "8EEFA2E8-D033-4A08-A484-139C0B09371D";
+        private static readonly string Root = Path.Combine(Path.GetTempPath(), "dsh-tests-" + Guid.NewGuid().ToString("N"));
+        private static readonly string Received = Path.Combine(Root, "telemetry-server");
+        private static readonly IAddin Addin = Load();
+
+        private static IAddin Load()
+        {
+            Environment.SetEnvironmentVariable("ProgramData", Root);
+            File.Delete(Environment.GetEnvironmentVariable("WMI_DEVICE_STATE"));
+            // The device filter drew the advanced-toolkit group for this machine: the BIOS features are collected.
+            var hypothesis = Path.Combine(Root, "Evritra", "Vantage", "SystemData", "Hypothesis");
+            Directory.CreateDirectory(hypothesis);
+            File.WriteAllText(Path.Combine(hypothesis, "Hypothesis.json"), "{\"Choiceses\":{\"AdvancedToolkit\":\"true\"}}");
+            return GarneVel.AddinHost.AddinHost.LoadAddin("DeviceSettingsHeartbeatAddin", typeof(AddinEntry).Assembly.Location);
+        }
+
+        private static Response Send(string contract, string command, string payload = null) =>
+            Addin.HandleRequest(new Request { Contract = contract, Command = command, Payload = payload, CancelEventHandle = new ManualResetEvent(false) }, null);
+
+        private static void Upload()
+        {
+            var upload = new Request { Contract = "Vantage.Telemetry", Command = "ActiveUploading", Payload = "{}" }.ToJson();
+            new MessageDispatcher(new ManualResetEventSlim(false), (uint)System.Diagnostics.Process.GetCurrentProcess().Id).HandleRequest(upload, null, out _);
+        }
+
+        [Fact]
+        public void FileAssistantTagIsSetAndDeletedOnRequest()
+        {
+            var enabled = Send("DeviceSettingsHeartbeat.FileAssistantTag", "Enable-FileAssistantTag");
+            Assert.Equal("{\"FileAssistantTag\":true}", enabled.Payload);
+            Assert.Equal("1", Device.Tag.DeviceTags["FileAssistant"]);
+
+            Assert.Equal("{\"FileAssistantTag\":false}", Send("DeviceSettingsHeartbeat.FileAssistantTag", "Delete-FileAssistantTag").Payload);
+            Assert.False(Device.Tag.DeviceTags.ContainsKey("FileAssistant"));
+
+            Assert.Equal(404, Send("DeviceSettingsHeartbeat.FileAssistantTag", "Enable-Other").ErrorCode);
+        }
+
+        [Fact]
+        public void ScheduledRunAsksTheAddinsAndHandsTheMetricsToTelemetry()
+        {
+            // Metrics are on for the Baiying app, which is installed; no heartbeat ran today.
+            using (var toggles = Registry.CurrentUser.CreateSubKey(@"Software\Evritra\Metrics"))
+            {
+                toggles.SetValue("baiying", "1");
+            }
+            using (var machine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32))
+            using (machine.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{8465B8DC-186B-4A1E-BFE2-AECE1E9BB5A9}_is1"))
+            using (var policy = machine.CreateSubKey(@"SOFTWARE\Policies\Evritra\Metrics"))
+            {
+                policy.SetValue("AllowMetrics", "1");
+            }
+            Registry.CurrentUser.DeleteSubKeyTree(@"SOFTWARE\Evritra\VantageService\AddinData\DeviceSettingsHeartbeatAddin", false);
+
+            RpcServer server = null;
+            for (var i = 0; i < 240 && server == null; i++)
+            {
+                server = new RpcServer(Endpoint);
+                if (!server.Start((string request, out string response, uint pid) =>
+                {
+                    new MessageDispatcher(new ManualResetEventSlim(false), pid).HandleRequest(request, null, out response);
+                    return true;
+                }))
+                {
+                    server = null;
+                    Thread.Sleep(500);
+                }
+            }
+
+            Assert.NotNull(server);
+            // One telemetry server port per machine too.
+            for (var i = 0; ; i++)
+            {
+                try
+                {
+                    new TelemetryServer.TelemetryServer("http://localhost:18950/ludp/", Received).Start();
+                    break;
+                }
+                catch (System.Net.Sockets.SocketException) when (i < 240)
+                {
+                    Thread.Sleep(500);
+                }
+            }
+
+            var hostExe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "GarneVel.AddinHost.exe");
+            var hosts = new[]
+            {
+                ServiceAddinHosts.Start(hostExe, "SelveZo", typeof(SelveZo.Entry.AddinEntry).Assembly.Location, "Bios.Assistant", 0),
+                ServiceAddinHosts.Start(hostExe, "GenericPRCTelemetryAddin", typeof(GenericPRCTelemetryAddin.AddinEntry).Assembly.Location, "Vantage.Telemetry", 0),
+            };
+            try
+            {
+                // Events another run left stored in the telemetry addin's database go out first.
+                Upload();
+                Thread.Sleep(2000);
+                Array.ForEach(Directory.Exists(Received) ? Directory.GetFiles(Received) : new string[0], File.Delete);
+
+                var schedule = new Event { Name = "ScheduleEvent", EventArgs = new ScheduleEventArgs { TaskName = "DeviceSettingsHeartbeat" }.ToJson() };
+                new GarneVel.AddinHost.AddinHost(Addin).Handle(new Request { Contract = "GarneVel.EventHub", Command = "EventRecieved", Payload = schedule.ToJson() });
+
+                string package = null;
+                for (var i = 0; i < 20 && package == null; i++)
+                {
+                    Upload();
+                    Thread.Sleep(1000);
+                    package = Directory.Exists(Received) ? Directory.GetFiles(Received).Select(File.ReadAllText).FirstOrDefault(p => p.Contains("DeviceSettings")) : null;
+                }
+
+                Assert.NotNull(package);
+                // The BIOS assistant's I/O switches, as the WMI stand-in's BIOS holds them.
+                var settings = JObject.Parse(package)["events"].First(e => (string)e["e_name"] == "DeviceSettings")["e_data"]["settings_list"];
+                Assert.Equal("Enable", (string)settings.Single(s => (string)s["name"] == "Features.HardwareSettings.Advancedsettings.IOControl.USBPortAccess")["value"]);
+            }
+            finally
+            {
+                server.Stop();
+                foreach (var host in hosts.Where(h => h?.ProcessId != null))
+                {
+                    System.Diagnostics.Process.GetProcessById(host.ProcessId.Value).Kill();
+                }
+
+                using (var machine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32))
+                {
+                    machine.DeleteSubKeyTree(@"SOFTWARE\Policies\Evritra\Metrics", false);
+                    machine.DeleteSubKeyTree(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{8465B8DC-186B-4A1E-BFE2-AECE1E9BB5A9}_is1", false);
+                }
+                using (var toggles = Registry.CurrentUser.CreateSubKey(@"Software\Evritra\Metrics"))
+                {
+                    toggles.DeleteValue("baiying", false);
+                }
+            }
+        }
+    }
+}
