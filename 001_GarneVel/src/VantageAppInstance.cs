@@ -1,4 +1,4 @@
-using GarneVel.RpcServer;
+using GarneVel.RpcCommon;
 using Evritra.VantageService.Utilities;
 using Evritra.VantageService.Utilities.WinRTHelper;
 using System;
@@ -66,7 +66,7 @@ namespace GarneVel
         {
             try
             {
-                var client = new GarneVel.RpcClient.RpcClient(_key);
+                var client = new GarneVel.RpcClient(_key);
                 client.MakeRequest(activatedEventArgs.ToJson());
             }
             catch (Exception e)
@@ -87,7 +87,7 @@ namespace GarneVel
             // hang.
             if (!waiter.Wait(TimeSpan.FromSeconds(1)))
             {
-                LogUtil.Logger.Fatal("Stopping RpcServer timed out for 3 seconds, killing process now!");
+                LogUtil.Logger.Fatal("Stopping RpcServer timed out for 1 second, killing process now!");
                 Thread.Sleep(100);
                 Process.GetCurrentProcess().Kill();
             }

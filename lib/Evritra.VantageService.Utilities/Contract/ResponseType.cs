@@ -15,5 +15,6 @@ namespace Evritra.VantageService.Utilities.Contract
         MetricResponse = 7,
         CompletedWithError = 8,
         Payload = 9,
+        Event = 10,
     }
 }

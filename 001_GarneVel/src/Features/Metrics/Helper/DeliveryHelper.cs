@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using GarneVel.Features.Metrics;
+using MetricEventCreator = GarneVel.Features.Metrics.MetricEventCreator;
 using Features.Metrics;
 using Features.Metrics.Models;
 using Evritra.VantageService.Utilities;
@@ -137,7 +138,7 @@ namespace Features.Metrics.Helper
                             dataJson: "",
                             name: "BackgroundLaunch",
                             group: "",
-                            sendExist: true).ConfigureAwait(continueOnCapturedContext: false);
+                            isForce: true).ConfigureAwait(continueOnCapturedContext: false);
                         break;
                     case MetricEventCreator.AppLaunchType.StartFromTray:
                         _ = UserInsightService.Instance.SendUserInsight(
@@ -145,7 +146,7 @@ namespace Features.Metrics.Helper
                             dataJson: "",
                             name: "ForegroundLaunchtray",
                             group: "",
-                            sendExist: true).ConfigureAwait(continueOnCapturedContext: false);
+                            isForce: true).ConfigureAwait(continueOnCapturedContext: false);
                         break;
                     case MetricEventCreator.AppLaunchType.StartFromOtherEntry:
                         _ = UserInsightService.Instance.SendUserInsight(
@@ -153,7 +154,7 @@ namespace Features.Metrics.Helper
                             dataJson: "",
                             name: "ForegroundLaunch",
                             group: "",
-                            sendExist: true).ConfigureAwait(continueOnCapturedContext: false);
+                            isForce: true).ConfigureAwait(continueOnCapturedContext: false);
                         break;
                     case MetricEventCreator.AppLaunchType.StartToTray:
                         _ = UserInsightService.Instance.SendUserInsight(
@@ -161,7 +162,7 @@ namespace Features.Metrics.Helper
                             dataJson: "",
                             name: "BackgroundLaunchOTA",
                             group: "",
-                            sendExist: true).ConfigureAwait(continueOnCapturedContext: false);
+                            isForce: true).ConfigureAwait(continueOnCapturedContext: false);
                         break;
                 }
 
@@ -203,13 +204,13 @@ namespace Features.Metrics.Helper
                     }.ToJson(),
                     name: "Exist",
                     group: null,
-                    sendExist: true).ConfigureAwait(continueOnCapturedContext: false);
+                    isForce: true).ConfigureAwait(continueOnCapturedContext: false);
 
                 // The timestamp is written without waiting for the send to finish, so a failed
                 // send still counts as today's report.
                 GarneVel.Features.Storage.SettingsAgent.SetValue
                 (
-                    group: "MetricsFeature",
+                    container: "MetricsFeature",
                     key: "LastSendExistUserInsightTime",
                     value: DateTime.Now
                 );
@@ -231,7 +232,7 @@ namespace Features.Metrics.Helper
             {
                 try
                 {
-                    await UserInsightService.Instance.SendUserInsight(action, dataJson, name, group, sendExist: false);
+                    await UserInsightService.Instance.SendUserInsight(action, dataJson, name, group, isForce: false);
                 }
                 catch (Exception ex)
                 {
