@@ -49,20 +49,6 @@ namespace Evritra.VantageService.Utilities.DeviceInformation
         /// <summary>"win11" from build 22000 on, else "win10".</summary>
         public string OsSku => Environment.OSVersion.Version.Build >= 22000 ? "win11" : "win10";
 
-        /// <summary>
-        /// True when the system only runs store apps (S mode): the code-integrity policy requires a SKU policy.
-        /// </summary>
-        public bool IsSMode
-        {
-            get
-            {
-                using (var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\CI\Policy"))
-                {
-                    return key?.GetValue("SkuPolicyRequired") is int required && required == 1;
-                }
-            }
-        }
-
         public string CurrentLocale => CultureInfo.CurrentUICulture.Name;
 
         /// <summary>
