@@ -34,10 +34,11 @@ namespace DeviceSettingsHeartbeatAddin.Tests
         {
             Environment.SetEnvironmentVariable("ProgramData", Root);
             File.Delete(Environment.GetEnvironmentVariable("WMI_DEVICE_STATE"));
-            // The device filter drew the advanced-toolkit group for this machine: the BIOS features are collected.
+            // The device filter drew the advanced-toolkit group for this machine (the BIOS features are collected) and
+            // the file-assistant group (the tag is set).
             var hypothesis = Path.Combine(Root, "Evritra", "Vantage", "SystemData", "Hypothesis");
             Directory.CreateDirectory(hypothesis);
-            File.WriteAllText(Path.Combine(hypothesis, "Hypothesis.json"), "{\"Choiceses\":{\"AdvancedToolkit\":\"true\"}}");
+            File.WriteAllText(Path.Combine(hypothesis, "Hypothesis.json"), "{\"Choiceses\":{\"AdvancedToolkit\":\"true\",\"FileAssistantTag\":\"true\"}}");
             return GarneVel.AddinHost.AddinHost.LoadAddin("DeviceSettingsHeartbeatAddin", typeof(AddinEntry).Assembly.Location);
         }
 
@@ -78,6 +79,7 @@ namespace DeviceSettingsHeartbeatAddin.Tests
                 policy.SetValue("AllowMetrics", "1");
             }
             Registry.CurrentUser.DeleteSubKeyTree(@"SOFTWARE\Evritra\VantageService\AddinData\DeviceSettingsHeartbeatAddin", false);
+            Send("DeviceSettingsHeartbeat.FileAssistantTag", "Delete-FileAssistantTag");
 
             RpcServer server = null;
             for (var i = 0; i < 240 && server == null; i++)
@@ -133,6 +135,7 @@ namespace DeviceSettingsHeartbeatAddin.Tests
                     package = Directory.Exists(Received) ? Directory.GetFiles(Received).Select(File.ReadAllText).FirstOrDefault(p => p.Contains("DeviceSettings")) : null;
                 }
 
+                Assert.True(Device.Tag.DeviceTags.ContainsKey("FileAssistant"));
                 Assert.NotNull(package);
                 // The BIOS assistant's I/O switches, as the WMI stand-in's BIOS holds them.
                 var settings = JObject.Parse(package)["events"].First(e => (string)e["e_name"] == "DeviceSettings")["e_data"]["settings_list"];
