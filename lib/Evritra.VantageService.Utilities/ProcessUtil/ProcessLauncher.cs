@@ -77,7 +77,11 @@ namespace Evritra.VantageService.Utilities.ProcessUtil
             return LaunchUserProcessOnSession(exe, arguments, GetLoggedInUserSessionId(), null, false, true);
         }
 
-        public Process LaunchUserProcess(string exe, string arguments, string workingDirectory, bool waitForExit, bool interactive)
+        /// <summary>
+        /// interactive before waitForExit: callers launch with (…, true, false) and then wait for the program themselves
+        /// (025) or look for it running (013).
+        /// </summary>
+        public Process LaunchUserProcess(string exe, string arguments, string workingDirectory, bool interactive, bool waitForExit)
         {
             return LaunchUserProcessOnSession(exe, arguments, GetLoggedInUserSessionId(), workingDirectory, waitForExit, interactive);
         }

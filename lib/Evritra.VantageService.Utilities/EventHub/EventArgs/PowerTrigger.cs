@@ -2,7 +2,7 @@ namespace Evritra.VantageService.Utilities.EventHub.EventArgs
 {
     /// <summary>
     /// What a power event reports: a power setting (AC/DC source) change, resume, suspend, shutdown, modern standby
-    /// entry and exit, and the switch to low battery.
+    /// entry and exit, the switch to low battery, and hibernation, suspend and standby being entered.
     /// </summary>
     public enum PowerTrigger
     {
@@ -12,6 +12,9 @@ namespace Evritra.VantageService.Utilities.EventHub.EventArgs
         Shutdown,
         ModernStandbyEnter,
         ModernStandbyInactive,
-        SwitchToLowBattery
+        SwitchToLowBattery,
+        Hibernate,
+        EnterSuspend,
+        EnterStandby
     }
 }
