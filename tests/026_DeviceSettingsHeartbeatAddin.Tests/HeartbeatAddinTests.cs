@@ -33,6 +33,7 @@ namespace DeviceSettingsHeartbeatAddin.Tests
         private static IAddin Load()
         {
             Environment.SetEnvironmentVariable("ProgramData", Root);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "local"));
             File.Delete(Environment.GetEnvironmentVariable("WMI_DEVICE_STATE"));
             // The device filter drew the advanced-toolkit group for this machine (the BIOS features are collected) and
             // the file-assistant group (the tag is set).
@@ -62,6 +63,29 @@ namespace DeviceSettingsHeartbeatAddin.Tests
             Assert.False(Device.Tag.DeviceTags.ContainsKey("FileAssistant"));
 
             Assert.Equal(404, Send("DeviceSettingsHeartbeat.FileAssistantTag", "Enable-Other").ErrorCode);
+        }
+
+        [Fact]
+        public void PowerAndYogaModeChangesAreKeptForTheEngagementData()
+        {
+            var data = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Evritra", "Vantage", "AddinData",
+                "DeviceSettingsHeartbeatAddin", "UserEngagementData");
+            Addin.OnCustomEvents(new Event { Name = "PowerStatusChangeEvent" });
+            Assert.Contains("\"PowerSource\":\"AC\"", File.ReadAllText(Path.Combine(data, "power.json")));
+
+            // Tablet mode (2) is timed from its change until the next one.
+            Func<string, string, RegistryChangeEventArgs> mode = (from, to) =>
+                new RegistryChangeEventArgs { KeyPath = @"HKEY_LOCAL_MACHINE\SOFTWARE\Evritra\MoccaMode", ValueName = "Mode", OldValue = from, NewValue = to };
+            Addin.OnRegistryChange(mode("1", "2"));
+            Addin.OnRegistryChange(mode("2", "3"));
+            string yoga = null;
+            for (var i = 0; i < 50 && (yoga == null || !yoga.Contains("\"2\"")); i++)
+            {
+                Thread.Sleep(100);
+                yoga = File.Exists(Path.Combine(data, "yogamode.json")) ? File.ReadAllText(Path.Combine(data, "yogamode.json")) : null;
+            }
+
+            Assert.Contains("\"2\":", yoga);
         }
 
         [Fact]
