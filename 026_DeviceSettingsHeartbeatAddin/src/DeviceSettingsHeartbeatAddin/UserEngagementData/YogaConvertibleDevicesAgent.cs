@@ -54,10 +54,17 @@ namespace DeviceSettingsHeartbeatAddin.UserEngagementData
         {
             int mode = _currentMode;
             var cancel = _taskCancel = new CancellationTokenSource();
-            _task = Task.Run(() =>
+            _task = Task.Run(async () =>
             {
                 var started = DateTime.UtcNow;
-                cancel.Token.WaitHandle.WaitOne();
+                try
+                {
+                    await Task.Delay(Timeout.Infinite, cancel.Token);
+                }
+                catch (TaskCanceledException)
+                {
+                }
+
                 AddSeconds(mode, (long)(DateTime.UtcNow - started).TotalSeconds);
             });
         }
