@@ -5,7 +5,7 @@ using System.Linq;
 
 namespace Evritra.VantageService.Utilities.DeviceInformation
 {
-    public class OsInformation
+    public class OsInformation : OS.IWindowsInfo
     {
         /// <summary>
         /// The system's name: PRETTY_NAME of /etc/os-release where the system has it, else the platform's own.
