@@ -653,7 +653,8 @@ namespace ThinkSmartSenseAddin
                 {
                     return value;
                 }
-                value.Value = @"0x" + Convert.ToUInt32(registryKeyPSC.GetValue("Setting", 0)).ToString("x8");
+                // A DWORD reads as an int: a mask with bit 31 (AC) set is negative, so it is taken bit for bit.
+                value.Value = @"0x" + unchecked((uint)Convert.ToInt32(registryKeyPSC.GetValue("Setting", 0))).ToString("x8");
             }
             catch (Exception)
             {
