@@ -22,6 +22,8 @@ namespace SmartScenarioAddin.Tests
         public SmartScenarioAddinTests(ServiceRouter service)
         {
             _service = service;
+            // Dispatch is a user setting kept in the registry: each test starts with it on, whatever a try left.
+            Send("SetDispatch", "1");
         }
 
         private static Response Send(string command, string payload = null) =>
