@@ -169,6 +169,9 @@ namespace GarneVel.RpcCommon
 
                 new Thread(() => Serve(pipe)) { IsBackground = true }.Start();
             }
+
+            // A listener made as Stop came would take callers that nobody serves.
+            _listening?.Dispose();
         }
 
         private void Serve(NamedPipeServerStream pipe)
