@@ -13,5 +13,17 @@ namespace System
             Enum.TryParse(dayOfWeek.ToString(), true, out DaysOfWeek result);
             return result;
         }
+
+        /// <summary>The days these flags hold, Sunday first.</summary>
+        public static System.Collections.Generic.IEnumerable<DayOfWeek> ToDayOfWeek(this DaysOfWeek daysOfWeek)
+        {
+            for (var day = DayOfWeek.Sunday; day <= DayOfWeek.Saturday; day++)
+            {
+                if (((int)daysOfWeek & (1 << (int)day)) != 0)
+                {
+                    yield return day;
+                }
+            }
+        }
     }
 }

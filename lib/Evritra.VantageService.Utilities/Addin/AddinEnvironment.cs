@@ -20,8 +20,12 @@ namespace Evritra.VantageService.Utilities.Addin
     {
         public static IDictionary<string, string> CloudSettings { get; private set; }
 
+        /// <summary>The addin this host serves (null until Setup ran).</summary>
+        public static string Name { get; private set; }
+
         public static void Setup(string addinName)
         {
+            Name = addinName;
             var addin = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == addinName);
             // CodeBase is where the dll was loaded from, also when the runtime shadow-copies it elsewhere.
             var file = addin == null ? null : Path.Combine(Path.GetDirectoryName(new Uri(addin.CodeBase).LocalPath), addinName + ".CloudSettings.json");

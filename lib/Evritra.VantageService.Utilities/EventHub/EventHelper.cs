@@ -4,6 +4,7 @@ using Evritra.VantageService.Utilities.EventHub.Subscription;
 using Evritra.VantageService.Utilities.EventHub.Subscription.SubArgs;
 using GarneVel;
 using GarneVel.RpcCommon;
+using System.Linq;
 
 namespace Evritra.VantageService.Utilities.EventHub
 {
@@ -48,6 +49,30 @@ namespace Evritra.VantageService.Utilities.EventHub
             var subscription = new EventSubscription { Name = subArgs.EventName, SubscriptionArgsJson = subArgs.ToJson() };
             var request = new Request { Contract = "GarneVel.EventHub", Command = command, Payload = subscription.ToJson() };
             return Response.FromJson(new RpcClient(ServiceEndpoint).MakeRequest(request.ToJson())).ErrorCode;
+        }
+
+        /// <summary>Has the service run this scheduled task and send ScheduleEvent (service command RegisterEvent).</summary>
+        public static int RegisterEvent(ScheduleSubscription schedule) =>
+            UnRegisterEvent(new ScheduleSubArgs { Schedules = new[] { schedule } }, "RegisterEvent");
+
+        public static int UnRegisterEvent(ScheduleSubArgs subArgs, string command = "UnRegisterEvent") =>
+            Subscription(command, new EventSubscription { Name = "ScheduleEvent", SubscriptionArgsJson = subArgs.ToJson() });
+
+        /// <summary>Drops the scheduled task of this name.</summary>
+        public static int UnRegisterScheduleEvent(string taskName) =>
+            UnRegisterEvent(new ScheduleSubArgs { Schedules = new[] { new ScheduleSubscription { TaskName = taskName } } });
+
+        /// <summary>This addin's subscriptions, as the service keeps them (EventPump/&lt;addin&gt;.xml), or null.</summary>
+        public static EventSubscription[] GetEventSubscription()
+        {
+            var file = System.IO.Path.Combine(VantageConfigUtil.ServiceConfigRoot, "EventPump", Addin.AddinEnvironment.Name + ".xml");
+            if (!System.IO.File.Exists(file))
+            {
+                return null;
+            }
+
+            return System.Xml.Linq.XDocument.Load(file).Descendants("EventSubscription")
+                .Select(element => EventSubscription.FromXml(element.ToString())).ToArray();
         }
 
         /// <summary>Subscribes this addin to a custom event by its subscription (service command RegisterEvent).</summary>

@@ -43,7 +43,7 @@ namespace Microsoft.Win32.TaskScheduler
                 var weeklyTrigger = trigger as WeeklyTrigger;
 
                 result.ScheduleFrequencyState = ScheduleFrequency.Weekly;
-                result.DayOfWeekState = weeklyTrigger.DaysOfWeek;
+                result.DayOfWeekState = (DaysOfWeek)weeklyTrigger.DaysOfWeek;
                 // Fields that belong to other trigger kinds are set to null so the XML does not
                 // carry values left over from the defaults.
                 result.WeeksOfMonthState = null;
@@ -55,7 +55,7 @@ namespace Microsoft.Win32.TaskScheduler
                 var monthlyTrigger = trigger as MonthlyTrigger;
 
                 result.ScheduleFrequencyState = ScheduleFrequency.Monthly;
-                result.MonthOfYearState = monthlyTrigger.MonthsOfYear;
+                result.MonthOfYearState = (MonthsOfYear)monthlyTrigger.MonthsOfYear;
                 result.DaysOfMonth = monthlyTrigger.DaysOfMonth;
                 result.DayOfWeekState = null;
                 result.WeeksOfMonthState = null;
@@ -67,10 +67,10 @@ namespace Microsoft.Win32.TaskScheduler
                 // Both monthly trigger kinds map to Monthly; they differ only in whether
                 // DaysOfMonth or DayOfWeek with WeeksOfMonth is filled in.
                 result.ScheduleFrequencyState = ScheduleFrequency.Monthly;
-                result.MonthOfYearState = monthlyDOWTrigger.MonthsOfYear;
+                result.MonthOfYearState = (MonthsOfYear)monthlyDOWTrigger.MonthsOfYear;
                 result.DaysOfMonth = null;
-                result.DayOfWeekState = monthlyDOWTrigger.DaysOfWeek;
-                result.WeeksOfMonthState = monthlyDOWTrigger.WeeksOfMonth;
+                result.DayOfWeekState = (DaysOfWeek)monthlyDOWTrigger.DaysOfWeek;
+                result.WeeksOfMonthState = (WeeksOfMonth)monthlyDOWTrigger.WeeksOfMonth;
             }
 
             return result;

@@ -30,5 +30,26 @@ namespace Evritra.VantageService.Utilities.EventHub.Subscription.SubArgs
         public WeeksOfMonth? WeeksOfMonth { get; set; }
 
         public string Xml { get; set; }
+
+        /// <summary>Every <paramref name="daysInterval"/> days from <paramref name="triggerTime"/>, delayed by up to
+        /// <paramref name="randomDelay"/> (hh:mm:ss).</summary>
+        public static ScheduleTrigger CreateDailyTrigger(string triggerTime, string randomDelay = "00:00:00", short daysInterval = 1)
+        {
+            return new ScheduleTrigger
+            {
+                Type = ScheduleTypes.Daily, TriggerTime = DateTime.Parse(triggerTime), RandomDelay = TimeSpan.Parse(randomDelay),
+                DaysIntervals = daysInterval
+            };
+        }
+
+        /// <summary>Every week on <paramref name="daysOfWeek"/> at the time of day of <paramref name="triggerTime"/>.</summary>
+        public static ScheduleTrigger CreateWeeklyTrigger(string triggerTime, string randomDelay, DaysOfWeek daysOfWeek)
+        {
+            return new ScheduleTrigger
+            {
+                Type = ScheduleTypes.Weekly, TriggerTime = DateTime.Parse(triggerTime), RandomDelay = TimeSpan.Parse(randomDelay),
+                DaysOfWeek = daysOfWeek, WeeksIntervals = 1
+            };
+        }
     }
 }
