@@ -5,7 +5,7 @@ using System.Linq;
 
 namespace Evritra.VantageService.Utilities.DeviceInformation
 {
-    public class OsInformation
+    public class OsInformation : OS.IWindowsInfo
     {
         /// <summary>
         /// The system's name: PRETTY_NAME of /etc/os-release where the system has it, else the platform's own.
@@ -31,6 +31,21 @@ namespace Evritra.VantageService.Utilities.DeviceInformation
                 }
 
                 return Environment.OSVersion.VersionString;
+            }
+        }
+
+        /// <summary>
+        /// When the system was set up: Windows' InstallDate (seconds since 1970, UTC) where the registry has it, else
+        /// when this installation's machine id was written.
+        /// </summary>
+        public DateTime FirstRunDate
+        {
+            get
+            {
+                var installDate = Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion", "InstallDate", null);
+                return installDate != null
+                    ? new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(Convert.ToInt64(installDate)).ToLocalTime()
+                    : File.GetLastWriteTime("/etc/machine-id");
             }
         }
 

@@ -51,16 +51,29 @@ namespace Evritra.VantageService.Utilities.EventHub
             return Response.FromJson(new RpcClient(ServiceEndpoint).MakeRequest(request.ToJson())).ErrorCode;
         }
 
-        /// <summary>Has the service run this scheduled task and send ScheduleEvent (service command RegisterEvent).</summary>
-        public static int RegisterEvent(ScheduleSubscription schedule) =>
-            UnRegisterEvent(new ScheduleSubArgs { Schedules = new[] { schedule } }, "RegisterEvent");
+        /// <summary>Schedules the tasks of <paramref name="subArgs"/> for this addin (service command RegisterEvent).</summary>
+        public static int RegisterEvent(ScheduleSubArgs subArgs) => Subscription("RegisterEvent", new EventSubscription
+        {
+            Name = "ScheduleEvent",
+            SubscriptionArgsJson = Newtonsoft.Json.JsonConvert.SerializeObject(subArgs),
+        });
 
-        public static int UnRegisterEvent(ScheduleSubArgs subArgs, string command = "UnRegisterEvent") =>
-            Subscription(command, new EventSubscription { Name = "ScheduleEvent", SubscriptionArgsJson = subArgs.ToJson() });
+        /// <summary>Drops this addin's schedule of the task <paramref name="taskName"/> (service command UnRegisterEvent).</summary>
+        public static int UnRegisterScheduleEvent(string taskName) => Subscription("UnRegisterEvent", new EventSubscription
+        {
+            Name = "ScheduleEvent",
+            SubscriptionArgsJson = Newtonsoft.Json.JsonConvert.SerializeObject(new ScheduleSubArgs { Schedules = new[] { new ScheduleSubscription { TaskName = taskName } } }),
+        });
 
-        /// <summary>Drops the scheduled task of this name.</summary>
-        public static int UnRegisterScheduleEvent(string taskName) =>
-            UnRegisterEvent(new ScheduleSubArgs { Schedules = new[] { new ScheduleSubscription { TaskName = taskName } } });
+        /// <summary>Schedules one task for this addin (service command RegisterEvent).</summary>
+        public static int RegisterEvent(ScheduleSubscription schedule) => RegisterEvent(new ScheduleSubArgs { Schedules = new[] { schedule } });
+
+        /// <summary>Drops this addin's schedules of the tasks of <paramref name="subArgs"/> (service command UnRegisterEvent).</summary>
+        public static int UnRegisterEvent(ScheduleSubArgs subArgs) => Subscription("UnRegisterEvent", new EventSubscription
+        {
+            Name = "ScheduleEvent",
+            SubscriptionArgsJson = Newtonsoft.Json.JsonConvert.SerializeObject(subArgs),
+        });
 
         /// <summary>This addin's subscriptions, as the service keeps them (EventPump/&lt;addin&gt;.xml), or null.</summary>
         public static EventSubscription[] GetEventSubscription()

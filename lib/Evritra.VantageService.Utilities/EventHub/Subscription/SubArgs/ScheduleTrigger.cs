@@ -31,25 +31,24 @@ namespace Evritra.VantageService.Utilities.EventHub.Subscription.SubArgs
 
         public string Xml { get; set; }
 
-        /// <summary>Every <paramref name="daysInterval"/> days from <paramref name="triggerTime"/>, delayed by up to
-        /// <paramref name="randomDelay"/> (hh:mm:ss).</summary>
-        public static ScheduleTrigger CreateDailyTrigger(string triggerTime, string randomDelay = "00:00:00", short daysInterval = 1)
+        /// <summary>A trigger every <paramref name="daysInterval"/> days from <paramref name="startTime"/>, started up to
+        /// <paramref name="randomDelay"/> late.</summary>
+        public static ScheduleTrigger CreateDailyTrigger(string startTime, string randomDelay = "00:00:00", int daysInterval = 1) => new ScheduleTrigger
         {
-            return new ScheduleTrigger
-            {
-                Type = ScheduleTypes.Daily, TriggerTime = DateTime.Parse(triggerTime), RandomDelay = TimeSpan.Parse(randomDelay),
-                DaysIntervals = daysInterval
-            };
-        }
+            Type = ScheduleTypes.Daily,
+            TriggerTime = DateTime.Parse(startTime),
+            RandomDelay = TimeSpan.Parse(randomDelay),
+            DaysIntervals = (short)daysInterval,
+        };
 
         /// <summary>Every week on <paramref name="daysOfWeek"/> at the time of day of <paramref name="triggerTime"/>.</summary>
-        public static ScheduleTrigger CreateWeeklyTrigger(string triggerTime, string randomDelay, DaysOfWeek daysOfWeek)
+        public static ScheduleTrigger CreateWeeklyTrigger(string triggerTime, string randomDelay, DaysOfWeek daysOfWeek) => new ScheduleTrigger
         {
-            return new ScheduleTrigger
-            {
-                Type = ScheduleTypes.Weekly, TriggerTime = DateTime.Parse(triggerTime), RandomDelay = TimeSpan.Parse(randomDelay),
-                DaysOfWeek = daysOfWeek, WeeksIntervals = 1
-            };
-        }
+            Type = ScheduleTypes.Weekly,
+            TriggerTime = DateTime.Parse(triggerTime),
+            RandomDelay = TimeSpan.Parse(randomDelay),
+            DaysOfWeek = daysOfWeek,
+            WeeksIntervals = 1,
+        };
     }
 }
