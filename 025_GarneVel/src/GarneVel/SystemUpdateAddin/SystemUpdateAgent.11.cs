@@ -447,7 +447,7 @@ namespace GarneVel.SystemUpdateAddin
         /// post-install restart notification must be shown. The instance-running flag is cleared
         /// for contract callers only when no restart countdown was started.
         /// </summary>
-        public async Task<Tuple<DownloadAndInstallResponse, ThreadStatus>> DownloadAndInstallUpdatesAndHandleResult(DownloadAndInstallRequest requestXml, uint sessionId, string clientId, Action<Evritra.VantageService.Utilities.Contract.Response> intermediateResponseFunction, ConfirmOptions confirmOptions, bool isForContract = false)
+        public async System.Threading.Tasks.Task<Tuple<DownloadAndInstallResponse, ThreadStatus>> DownloadAndInstallUpdatesAndHandleResult(DownloadAndInstallRequest requestXml, uint sessionId, string clientId, Action<Evritra.VantageService.Utilities.Contract.Response> intermediateResponseFunction, ConfirmOptions confirmOptions, bool isForContract = false)
         {
             Tuple<DownloadAndInstallResponse, ThreadStatus> updateResult = null;
             bool needReboot = false;

@@ -17,7 +17,6 @@ using GarneVel.SystemUpdateAddin.ScheduleUpdate;
 using GarneVel.SystemUpdateAddin.Test;
 using GarneVel.SystemUpdateAddin.Test.Local.Test;
 using GarneVel.SystemUpdateAddin.Tools;
-using Microsoft.Win32.TaskScheduler;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

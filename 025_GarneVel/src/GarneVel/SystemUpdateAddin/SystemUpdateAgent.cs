@@ -36,8 +36,7 @@ namespace GarneVel.SystemUpdateAddin
 {
     public partial class SystemUpdateAgent
     {
-        public delegate void getAvailableUpdatesDelegate(out System.Collections.Generic.Dictionary<System.String, Tvsu.Beans.Update> UpdateListResult);
-        public delegate ControlProgressResponse downloadAndinstallDelegate(string[]updatelist, bool isCancel);
+        // getAvailableUpdatesDelegate and downloadAndinstallDelegate: the ones built are in SystemUpdateAgent.14.cs (Response callbacks, as .3 and .14 make them).
 
         private TriggerType _triggerType;
 
