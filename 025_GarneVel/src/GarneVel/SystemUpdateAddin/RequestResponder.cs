@@ -8,9 +8,6 @@ using Evritra.VantageService.Utilities;
 using Evritra.VantageService.Utilities.Contract;
 using Evritra.VantageService.Utilities.RegistryUtil;
 using Evritra.VantageService.Utilities.EventHub.Subscription.SubArgs;
-using LogUtil = Evritra.VantageService.Utilities;
-using SerializeUtil = Evritra.VantageService.Utilities.SerializeUtil;
-using ProcessUtil = Evritra.VantageService.Utilities.ProcessUtil;
 using EventHub = Evritra.VantageService.Utilities.EventHub;
 using System;
 using System.Collections.Concurrent;
@@ -94,7 +91,7 @@ namespace GarneVel.SystemUpdateAddin
             catch (Exception ex)
             {
                 var info = string.Format("Exception while creating a RequestReponder:  \r\n exception info:{0}", ex.ToString());
-                LogUtil.LogUtil.Logger.Info(info);
+                LogUtil.Logger.Info(info);
                 SendRequestReponderExceptionMetric("SUAddin - RequestReponder: General Exception - " + info);
             }
         }
@@ -104,7 +101,7 @@ namespace GarneVel.SystemUpdateAddin
         /// </summary>
         private void WriteAddinExistRegistry()
         {
-            LogUtil.LogUtil.Logger.Info("WriteAddinExitRegistry...");
+            LogUtil.Logger.Info("WriteAddinExitRegistry...");
             try
             {
                 RegistryHelper registryHelper = new RegistryHelper();
@@ -116,12 +113,12 @@ namespace GarneVel.SystemUpdateAddin
                         RegistryValueType.REG_SZ);
                 }
 
-                LogUtil.LogUtil.Logger.Info("ZenviDexExist key was created in registry on " +
+                LogUtil.Logger.Info("ZenviDexExist key was created in registry on " +
                                             _PluginApplicableRegPath);
             }
             catch (Exception e)
             {
-                LogUtil.LogUtil.Logger.Info("When WriteAddinExitRegistry got exception:" + e.Message);
+                LogUtil.Logger.Info("When WriteAddinExitRegistry got exception:" + e.Message);
             }
         }
         private void UnRegisterNetworkEvent()
@@ -176,7 +173,7 @@ namespace GarneVel.SystemUpdateAddin
             }
             catch (Exception ex)
             {
-                LogUtil.LogUtil.Logger.Error("Got exception with (" + payload + "). ErrMsg: " + ex.Message);
+                LogUtil.Logger.Error("Got exception with (" + payload + "). ErrMsg: " + ex.Message);
             }
 
             return response;
@@ -199,7 +196,7 @@ namespace GarneVel.SystemUpdateAddin
             }
             catch (Exception ex)
             {
-                LogUtil.LogUtil.Logger.Error("Got exception when calling rebootnow. ErrMsg: " + ex.Message);
+                LogUtil.Logger.Error("Got exception when calling rebootnow. ErrMsg: " + ex.Message);
             }
             return response;
         }
@@ -232,7 +229,7 @@ namespace GarneVel.SystemUpdateAddin
             }
             catch (Exception ex)
             {
-                LogUtil.LogUtil.Logger.Error("Got exception. ErrMsg: " + ex.Message);
+                LogUtil.Logger.Error("Got exception. ErrMsg: " + ex.Message);
             }
 
             return response;
@@ -270,7 +267,7 @@ namespace GarneVel.SystemUpdateAddin
             }
             catch (Exception ex)
             {
-                LogUtil.LogUtil.Logger.Error("Got exception. ErrMsg: " + ex.Message);
+                LogUtil.Logger.Error("Got exception. ErrMsg: " + ex.Message);
             }
             return response;
         }
@@ -375,7 +372,7 @@ namespace GarneVel.SystemUpdateAddin
             }
             catch (Exception ex)
             {
-                LogUtil.LogUtil.Logger.Error("Got exception with (" + payload + "). ErrMsg: " + ex.Message);
+                LogUtil.Logger.Error("Got exception with (" + payload + "). ErrMsg: " + ex.Message);
             }
             return response;
         }
@@ -708,7 +705,7 @@ namespace GarneVel.SystemUpdateAddin
             }
             catch (Exception ex)
             {
-                LogUtil.LogUtil.Logger.Error("Got exception with (" + payload + "). ErrMsg: " + ex.Message);
+                LogUtil.Logger.Error("Got exception with (" + payload + "). ErrMsg: " + ex.Message);
             }
 
             return response;
@@ -745,7 +742,7 @@ namespace GarneVel.SystemUpdateAddin
             }
             catch (Exception ex)
             {
-                LogUtil.LogUtil.Logger.Error("Got exception with (" + payload + "). ErrMsg: " + ex.Message);
+                LogUtil.Logger.Error("Got exception with (" + payload + "). ErrMsg: " + ex.Message);
             }
 
             return response;
@@ -782,7 +779,7 @@ namespace GarneVel.SystemUpdateAddin
             }
             catch (Exception ex)
             {
-                LogUtil.LogUtil.Logger.Error("Got exception with (" + payload + "). ErrMsg: " + ex.Message);
+                LogUtil.Logger.Error("Got exception with (" + payload + "). ErrMsg: " + ex.Message);
             }
 
             return response;
@@ -813,7 +810,7 @@ namespace GarneVel.SystemUpdateAddin
             }
             catch (Exception e)
             {
-                LogUtil.LogUtil.Logger.Error($"Throws exception when handling the Do-UnloadPlugin Request");
+                LogUtil.Logger.Error($"Throws exception when handling the Do-UnloadPlugin Request");
                 // A failed unload still returns ErrorCode 0; the failure shows only in ErrorDesc
                 // and in the exception message carried as the payload.
                 response = new Response
@@ -869,7 +866,7 @@ namespace GarneVel.SystemUpdateAddin
             }
             catch (Exception ex)
             {
-                LogUtil.LogUtil.Logger.Error("Got exception with (" + payload + "). ErrMsg: " + ex.Message);
+                LogUtil.Logger.Error("Got exception with (" + payload + "). ErrMsg: " + ex.Message);
             }
 
             return Task.FromResult(response);
@@ -896,7 +893,7 @@ namespace GarneVel.SystemUpdateAddin
             }
             catch (Exception ex)
             {
-                LogUtil.LogUtil.Logger.Error("Got exception with (" + payload + "). ErrMsg: " + ex.Message);
+                LogUtil.Logger.Error("Got exception with (" + payload + "). ErrMsg: " + ex.Message);
             }
 
             return response;
@@ -922,7 +919,7 @@ namespace GarneVel.SystemUpdateAddin
             }
             catch (Exception ex)
             {
-                LogUtil.LogUtil.Logger.Error("Got exception. ErrMsg: " + ex.Message);
+                LogUtil.Logger.Error("Got exception. ErrMsg: " + ex.Message);
             }
 
             return Task.FromResult(response);
@@ -948,7 +945,7 @@ namespace GarneVel.SystemUpdateAddin
             }
             catch (Exception ex)
             {
-                LogUtil.LogUtil.Logger.Error("Got exception. ErrMsg: " + ex.Message);
+                LogUtil.Logger.Error("Got exception. ErrMsg: " + ex.Message);
             }
 
             return Task.FromResult(response);
@@ -974,7 +971,7 @@ namespace GarneVel.SystemUpdateAddin
             }
             catch (Exception ex)
             {
-                LogUtil.LogUtil.Logger.Error("Got exception. ErrMsg: " + ex.Message);
+                LogUtil.Logger.Error("Got exception. ErrMsg: " + ex.Message);
             }
 
             return Task.FromResult(response);
@@ -1007,7 +1004,7 @@ namespace GarneVel.SystemUpdateAddin
             }
             catch (Exception ex)
             {
-                LogUtil.LogUtil.Logger.Error("Got exception. ErrMsg: " + ex.Message);
+                LogUtil.Logger.Error("Got exception. ErrMsg: " + ex.Message);
             }
 
             return response;
@@ -1062,7 +1059,7 @@ namespace GarneVel.SystemUpdateAddin
                         // Blocks until the helper exits, so the badge is cleared before the search
                         // begins.
                         pclientMessageBox.WaitForExit();
-                        LogUtil.LogUtil.Logger.Info($"Sent ClearBadges request, exit code: {pclientMessageBox.ExitCode}.");
+                        LogUtil.Logger.Info($"Sent ClearBadges request, exit code: {pclientMessageBox.ExitCode}.");
                     }
                 }
 
@@ -1071,7 +1068,7 @@ namespace GarneVel.SystemUpdateAddin
                 // SendProgressMsgIfInstanceIsRunning.
                 if (_systemUpdateAgent.Get_IsInstancesRunning())
                 {
-                    LogUtil.LogUtil.Logger.Info(string.Format($"Get_AvailableUpdates instances is running!"));
+                    LogUtil.Logger.Info(string.Format($"Get_AvailableUpdates instances is running!"));
                     result.Status = Convert.ToUInt32(Tvsu.Logic.ProgressThread.ResultStatus.Successful).ToString();
                     result.UpdateInfo = new UpdateInformation[] { };
                     _systemUpdateAgent.SendProgressMsgIfInstanceIsRunning(progressCallback, SystemUpdateAgent.MSG_TYPE.GetAvailableUpdate);
@@ -1106,7 +1103,7 @@ namespace GarneVel.SystemUpdateAddin
             }
             catch (Exception ex)
             {
-                LogUtil.LogUtil.Logger.Error("Got exception with (" + payload + "). ErrMsg: " + ex.Message);
+                LogUtil.Logger.Error("Got exception with (" + payload + "). ErrMsg: " + ex.Message);
             }
             // Every path that reaches here reports ErrorCode 0 and "Succeed", including after an
             // exception; result is then whatever was assigned before the failure, possibly the
@@ -1134,7 +1131,7 @@ namespace GarneVel.SystemUpdateAddin
             }
             catch (Exception ex)
             {
-                LogUtil.LogUtil.Logger.Info(string.Format("Exception TranslateToUpdateResultList :{0}", ex.ToString()));
+                LogUtil.Logger.Info(string.Format("Exception TranslateToUpdateResultList :{0}", ex.ToString()));
             }
             return checkForUpdatesResult;
         }
@@ -1159,7 +1156,7 @@ namespace GarneVel.SystemUpdateAddin
                 }
                 if (_systemUpdateAgent.Get_IsInstancesRunning())
                 {
-                    LogUtil.LogUtil.Logger.Info(string.Format($"Do_DownloadAndInstallUpdates instances is running!"));
+                    LogUtil.Logger.Info(string.Format($"Do_DownloadAndInstallUpdates instances is running!"));
                     result.Status = Convert.ToUInt32(Tvsu.Logic.ProgressThread.ResultStatus.Successful).ToString();
                     result.UpdateResultItem = new ResultItem[] { };
                     _systemUpdateAgent.SendProgressMsgIfInstanceIsRunning(progressCallback, SystemUpdateAgent.MSG_TYPE.DownloadAndInstall);
@@ -1176,7 +1173,7 @@ namespace GarneVel.SystemUpdateAddin
             }
             catch (Exception ex)
             {
-                LogUtil.LogUtil.Logger.Info(string.Format("An unknown error occurred in DownloadAndInstallUpdates Time!{0}", ex));
+                LogUtil.Logger.Info(string.Format("An unknown error occurred in DownloadAndInstallUpdates Time!{0}", ex));
             }
 
             Response response = new Response
@@ -1213,7 +1210,7 @@ namespace GarneVel.SystemUpdateAddin
             }
             catch (Exception ex)
             {
-                LogUtil.LogUtil.Logger.Error("Got exception. ErrMsg: " + ex.Message);
+                LogUtil.Logger.Error("Got exception. ErrMsg: " + ex.Message);
             }
 
             return Task.FromResult(response);
@@ -1246,7 +1243,7 @@ namespace GarneVel.SystemUpdateAddin
             }
             catch (Exception ex)
             {
-                LogUtil.LogUtil.Logger.Error("Got exception with (" + payload + "). ErrMsg: " + ex.Message);
+                LogUtil.Logger.Error("Got exception with (" + payload + "). ErrMsg: " + ex.Message);
             }
 
             return Task.FromResult(response);
@@ -1281,7 +1278,7 @@ namespace GarneVel.SystemUpdateAddin
             }
             catch (Exception ex)
             {
-                LogUtil.LogUtil.Logger.Error("Got exception with (" + payload + "). ErrMsg: " + ex.Message);
+                LogUtil.Logger.Error("Got exception with (" + payload + "). ErrMsg: " + ex.Message);
             }
 
             return response;
@@ -1319,7 +1316,7 @@ namespace GarneVel.SystemUpdateAddin
             {
                 // Failures are only logged, so a bad policy read neither aborts construction nor
                 // escapes the registry event handler.
-                LogUtil.LogUtil.Logger.Warn("SUAddin - Exception while updating ad policy settings. Message: " + ex.Message);
+                LogUtil.Logger.Warn("SUAddin - Exception while updating ad policy settings. Message: " + ex.Message);
             }
         }
 
@@ -1332,11 +1329,11 @@ namespace GarneVel.SystemUpdateAddin
             // IsUnSupportSystemUpdteByHypothesis returns true.
             if (_systemUpdateAgent.IsUnSupportSystemUpdteByHypothesis())
             {
-                LogUtil.LogUtil.Logger.Info("OnScheduleEvent hypothesis controls is turn off!");
+                LogUtil.Logger.Info("OnScheduleEvent hypothesis controls is turn off!");
                 return;
             }
 
-            LogUtil.LogUtil.Logger.Info($"OnScheduleEvent start, ScheduleEventArgs:{eventArgs.TaskName}");
+            LogUtil.Logger.Info($"OnScheduleEvent start, ScheduleEventArgs:{eventArgs.TaskName}");
             // Fire-and-forget: the handler returns at once, and exceptions from the scheduled work
             // are not observed here.
             Task.Run(() =>
@@ -1350,7 +1347,7 @@ namespace GarneVel.SystemUpdateAddin
             // Registry key path contains Hive name, needs trimming.
             string keyPath = eventArgs.KeyPath.Substring(eventArgs.KeyPath.IndexOf('\\') + 1);
 
-            LogUtil.LogUtil.Logger.Info($"OnRegistryChangeEvent start! RegistryChangeEventArgs:{keyPath}");
+            LogUtil.Logger.Info($"OnRegistryChangeEvent start! RegistryChangeEventArgs:{keyPath}");
 
             // Only the two policy key paths trigger a refresh; the comparison ignores case because
             // registry paths are case-insensitive.
@@ -1366,7 +1363,7 @@ namespace GarneVel.SystemUpdateAddin
                 }
             }
 
-            LogUtil.LogUtil.Logger.Info(string.Format($"OnRegistryChangeEvent end!"));
+            LogUtil.Logger.Info(string.Format($"OnRegistryChangeEvent end!"));
         }
 
         /// <summary>
@@ -1376,12 +1373,12 @@ namespace GarneVel.SystemUpdateAddin
         {
             if (_systemUpdateAgent.IsUnSupportSystemUpdteByHypothesis())
             {
-                LogUtil.LogUtil.Logger.Info("OnUserLoginEvent hypothesis controls is turn off!");
+                LogUtil.Logger.Info("OnUserLoginEvent hypothesis controls is turn off!");
                 return;
             }
 
 
-            LogUtil.LogUtil.Logger.Info("OnUserLoginEvent start!");
+            LogUtil.Logger.Info("OnUserLoginEvent start!");
             // Set metrics preference
             _systemUpdateAgent.SetMetricsPreference();
             // The schedule subscription is recreated at login before the login work is queued.
@@ -1395,7 +1392,7 @@ namespace GarneVel.SystemUpdateAddin
 
         public void OnLaunchSystemUpdateAddinEvent()
         {
-            LogUtil.LogUtil.Logger.Info("OnLaunchSystemUpdateAddinEvent start!");
+            LogUtil.Logger.Info("OnLaunchSystemUpdateAddinEvent start!");
             // Set metrics preference
             _systemUpdateAgent.SetMetricsPreference();
             _systemUpdateAgent.CreateScheduleSubscription();
@@ -1429,7 +1426,7 @@ namespace GarneVel.SystemUpdateAddin
             // Device connected is not a dock
             if (!USBDevInfo.Instance.DeviceIsASupportedDock(deviceId))
             {
-                LogUtil.LogUtil.Logger.Info("DeviceName: " + eventArgs.DeviceName + ", DeviceId: " + deviceId +
+                LogUtil.Logger.Info("DeviceName: " + eventArgs.DeviceName + ", DeviceId: " + deviceId +
                                  " is not a supported dock");
                 return;
             }
@@ -1453,7 +1450,7 @@ namespace GarneVel.SystemUpdateAddin
                 USBDevInfo.Instance.SerialNumber = tempString.Substring(tempString.LastIndexOf("#") + 1);            
             }
 
-            LogUtil.LogUtil.Logger.Info("Start Dock auto update.");
+            LogUtil.Logger.Info("Start Dock auto update.");
 
             DockAutoUpdate dockAutoUpdate = new DockAutoUpdate(aDPolicyAgentWrapper, systemUpdateAgentWrapper);
             Task.Run(() =>
@@ -1484,7 +1481,7 @@ namespace GarneVel.SystemUpdateAddin
             }
             catch (Exception ex)
             {
-                LogUtil.LogUtil.Logger.Error("Got exception. ErrMsg: " + ex.Message);
+                LogUtil.Logger.Error("Got exception. ErrMsg: " + ex.Message);
             }
 
             return Task.FromResult(response);
@@ -1510,7 +1507,7 @@ namespace GarneVel.SystemUpdateAddin
             }
             catch (Exception ex)
             {
-                LogUtil.LogUtil.Logger.Error("Got exception. ErrMsg: " + ex.Message);
+                LogUtil.Logger.Error("Got exception. ErrMsg: " + ex.Message);
             }
 
             return response;
@@ -1543,7 +1540,7 @@ namespace GarneVel.SystemUpdateAddin
             }
             catch (Exception ex)
             {
-                LogUtil.LogUtil.Logger.Error("Got exception with (" + payload + "). ErrMsg: " + ex.Message);
+                LogUtil.Logger.Error("Got exception with (" + payload + "). ErrMsg: " + ex.Message);
             }
 
             return response;
@@ -1576,7 +1573,7 @@ namespace GarneVel.SystemUpdateAddin
             }
             catch (Exception ex)
             {
-                LogUtil.LogUtil.Logger.Error("Got exception with (" + payload + "). ErrMsg: " + ex.Message);
+                LogUtil.Logger.Error("Got exception with (" + payload + "). ErrMsg: " + ex.Message);
                 // Unlike the other handlers, a failure here returns error code 1 with the
                 // exception message instead of null.
                 return new Response
@@ -1650,7 +1647,7 @@ namespace GarneVel.SystemUpdateAddin
 
             catch(Exception ex)
             {
-                LogUtil.LogUtil.Logger.Error("DoAutoUpdate exception : " + ex.ToString());
+                LogUtil.Logger.Error("DoAutoUpdate exception : " + ex.ToString());
             }
 
             return response;
@@ -1684,7 +1681,7 @@ namespace GarneVel.SystemUpdateAddin
 
             catch (Exception ex)
             {
-                LogUtil.LogUtil.Logger.Error("GetGroupPolicyInfo exception : " + ex.ToString());
+                LogUtil.Logger.Error("GetGroupPolicyInfo exception : " + ex.ToString());
             }
 
             return response;
@@ -1718,7 +1715,7 @@ namespace GarneVel.SystemUpdateAddin
 
             catch (Exception ex)
             {
-                LogUtil.LogUtil.Logger.Error("DoRollbackUpdate exception : " + ex.ToString());
+                LogUtil.Logger.Error("DoRollbackUpdate exception : " + ex.ToString());
             }
 
             return response;

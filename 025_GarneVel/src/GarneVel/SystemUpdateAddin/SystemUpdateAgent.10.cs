@@ -47,7 +47,6 @@ using UpdateStatus = Tvsu.Beans.UpdateStatus;
 using System.Xml.XPath;
 using DriverSync.Commands;
 using Evritra.VantageService.Utilities.BugCatcher;
-using static GarneVel.SystemUpdateAddin.Source.MethodTimeoutHandler;
 using Evritra.VantageService.Rpc.Contract.SensorPackageHandler;
 
 namespace GarneVel.SystemUpdateAddin

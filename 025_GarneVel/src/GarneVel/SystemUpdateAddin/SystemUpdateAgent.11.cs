@@ -12,7 +12,6 @@ using GarneVel.SystemUpdateAddin.Config;
 using GarneVel.SystemUpdateAddin.ScheduleUpdate;
 using Evritra.Modern.Contracts.SystemOptimization.SystemUpdate;
 using static Tvsu.Logic.ProgressThread;
-using static Tvsu.Logic.ProgressThread.ProgressInformation;
 using Tvsu.Beans;
 using Tvsu.Util;
 using Tvt.DataProcessor;

@@ -36,15 +36,6 @@ using Tvt.Util;
 using Tvt.Util.Enum;
 using GarneVel.SystemUpdateAddin.ScheduleUpdate.ScheduleUpdateXML;
 using static Tvsu.Logic.ProgressThread;
-using Ca = GarneVel.SystemUpdateAddin.Config.CommandArgsConfig;
-using Cmd = GarneVel.SystemUpdateAddin.Cmd.Constants;
-using mc = GarneVel.SystemUpdateAddin.My.Config;
-using ms = GarneVel.SystemUpdateAddin.My.Config.MetaSettings;
-using R = GarneVel.SystemUpdateAddin.Resources.EmbeddedResources;
-using SysUpdConstants = Tvsu.Util.Constants;
-using TaskState = Tvsu.Logic.TaskState;
-using UpdateHistoryMessages = Evritra.VantageService.Utilities.Messages.UpdateHistory;
-using Env = global::GarneVel.Utilities.Environment;
 
 namespace GarneVel.SystemUpdateAddin
 {

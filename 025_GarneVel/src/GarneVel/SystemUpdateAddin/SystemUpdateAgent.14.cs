@@ -24,7 +24,6 @@ using Evritra.VantageService.Utilities.Contract.DataContainer;
 using Evritra.Modern.CommonLibrary.TelemetryProxy;
 using Evritra.Modern.CommonLibrary.TelemetryProxy.Contract.SystemUpdate;
 using Tvt.XmlPackageProcessor;
-using TvsuConstant = Tvsu.Util.Constant;
 using ThreadStatus = Tvsu.Logic.ProgressThread.ThreadStatus;
 using ResultStatus = Tvsu.Logic.ProgressThread.ResultStatus;
 using Microsoft.Win32;
