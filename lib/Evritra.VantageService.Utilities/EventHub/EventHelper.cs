@@ -4,6 +4,7 @@ using Evritra.VantageService.Utilities.EventHub.Subscription;
 using Evritra.VantageService.Utilities.EventHub.Subscription.SubArgs;
 using GarneVel;
 using GarneVel.RpcCommon;
+using System.Linq;
 
 namespace Evritra.VantageService.Utilities.EventHub
 {
@@ -63,6 +64,29 @@ namespace Evritra.VantageService.Utilities.EventHub
             Name = "ScheduleEvent",
             SubscriptionArgsJson = Newtonsoft.Json.JsonConvert.SerializeObject(new ScheduleSubArgs { Schedules = new[] { new ScheduleSubscription { TaskName = taskName } } }),
         });
+
+        /// <summary>Schedules one task for this addin (service command RegisterEvent).</summary>
+        public static int RegisterEvent(ScheduleSubscription schedule) => RegisterEvent(new ScheduleSubArgs { Schedules = new[] { schedule } });
+
+        /// <summary>Drops this addin's schedules of the tasks of <paramref name="subArgs"/> (service command UnRegisterEvent).</summary>
+        public static int UnRegisterEvent(ScheduleSubArgs subArgs) => Subscription("UnRegisterEvent", new EventSubscription
+        {
+            Name = "ScheduleEvent",
+            SubscriptionArgsJson = Newtonsoft.Json.JsonConvert.SerializeObject(subArgs),
+        });
+
+        /// <summary>This addin's subscriptions, as the service keeps them (EventPump/&lt;addin&gt;.xml), or null.</summary>
+        public static EventSubscription[] GetEventSubscription()
+        {
+            var file = System.IO.Path.Combine(VantageConfigUtil.ServiceConfigRoot, "EventPump", Addin.AddinEnvironment.Name + ".xml");
+            if (!System.IO.File.Exists(file))
+            {
+                return null;
+            }
+
+            return System.Xml.Linq.XDocument.Load(file).Descendants("EventSubscription")
+                .Select(element => EventSubscription.FromXml(element.ToString())).ToArray();
+        }
 
         /// <summary>Subscribes this addin to a custom event by its subscription (service command RegisterEvent).</summary>
         public static int RegisterCustomEvent(EventSubscription subscription) => Subscription("RegisterEvent", subscription);

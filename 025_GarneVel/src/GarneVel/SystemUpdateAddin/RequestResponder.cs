@@ -8,9 +8,6 @@ using Evritra.VantageService.Utilities;
 using Evritra.VantageService.Utilities.Contract;
 using Evritra.VantageService.Utilities.RegistryUtil;
 using Evritra.VantageService.Utilities.EventHub.Subscription.SubArgs;
-using LogUtil = Evritra.VantageService.Utilities;
-using SerializeUtil = Evritra.VantageService.Utilities.SerializeUtil;
-using ProcessUtil = Evritra.VantageService.Utilities.ProcessUtil;
 using EventHub = Evritra.VantageService.Utilities.EventHub;
 using System;
 using System.Collections.Concurrent;
@@ -65,7 +62,7 @@ namespace GarneVel.SystemUpdateAddin
         {
             ErrorCode = 1,
             ErrorDesc = "Parameter is invalid.",
-            Type = ResponseType.ValueSet,
+            Type = ResponseType.Final,
         };
 
         private const string _PluginApplicableRegPath = @"HKLM\SOFTWARE\Evritra\ImController\Applicability\Tags";
@@ -94,7 +91,7 @@ namespace GarneVel.SystemUpdateAddin
             catch (Exception ex)
             {
                 var info = string.Format("Exception while creating a RequestReponder:  \r\n exception info:{0}", ex.ToString());
-                LogUtil.LogUtil.Logger.Info(info);
+                LogUtil.Logger.Info(info);
                 SendRequestReponderExceptionMetric("SUAddin - RequestReponder: General Exception - " + info);
             }
         }
@@ -104,7 +101,7 @@ namespace GarneVel.SystemUpdateAddin
         /// </summary>
         private void WriteAddinExistRegistry()
         {
-            LogUtil.LogUtil.Logger.Info("WriteAddinExitRegistry...");
+            LogUtil.Logger.Info("WriteAddinExitRegistry...");
             try
             {
                 RegistryHelper registryHelper = new RegistryHelper();
@@ -116,12 +113,12 @@ namespace GarneVel.SystemUpdateAddin
                         RegistryValueType.REG_SZ);
                 }
 
-                LogUtil.LogUtil.Logger.Info("ZenviDexExist key was created in registry on " +
+                LogUtil.Logger.Info("ZenviDexExist key was created in registry on " +
                                             _PluginApplicableRegPath);
             }
             catch (Exception e)
             {
-                LogUtil.LogUtil.Logger.Info("When WriteAddinExitRegistry got exception:" + e.Message);
+                LogUtil.Logger.Info("When WriteAddinExitRegistry got exception:" + e.Message);
             }
         }
         private void UnRegisterNetworkEvent()
@@ -170,13 +167,13 @@ namespace GarneVel.SystemUpdateAddin
                         ErrorCode = 0,
                         ErrorDesc = launchSuccess ? "Succeed" : "Failed",
                         Payload = string.Empty,
-                        Type = ResponseType.ValueSet
+                        Type = ResponseType.Final
                     };
                 }
             }
             catch (Exception ex)
             {
-                LogUtil.LogUtil.Logger.Error("Got exception with (" + payload + "). ErrMsg: " + ex.Message);
+                LogUtil.Logger.Error("Got exception with (" + payload + "). ErrMsg: " + ex.Message);
             }
 
             return response;
@@ -194,12 +191,12 @@ namespace GarneVel.SystemUpdateAddin
                     ErrorCode = 0,
                     ErrorDesc = restartResult ? "Succeed" : "Failed",
                     Payload = string.Empty,
-                    Type = ResponseType.ValueSet
+                    Type = ResponseType.Final
                 };
             }
             catch (Exception ex)
             {
-                LogUtil.LogUtil.Logger.Error("Got exception when calling rebootnow. ErrMsg: " + ex.Message);
+                LogUtil.Logger.Error("Got exception when calling rebootnow. ErrMsg: " + ex.Message);
             }
             return response;
         }
@@ -227,12 +224,12 @@ namespace GarneVel.SystemUpdateAddin
                     ErrorCode = 0,
                     ErrorDesc = "Succeed",
                     Payload = result.ToJson(),
-                    Type = ResponseType.ValueSet
+                    Type = ResponseType.Final
                 };
             }
             catch (Exception ex)
             {
-                LogUtil.LogUtil.Logger.Error("Got exception. ErrMsg: " + ex.Message);
+                LogUtil.Logger.Error("Got exception. ErrMsg: " + ex.Message);
             }
 
             return response;
@@ -265,12 +262,12 @@ namespace GarneVel.SystemUpdateAddin
                     ErrorCode = 0,
                     ErrorDesc = "Succeed",
                     Payload = result.ToJson(),
-                    Type = ResponseType.ValueSet
+                    Type = ResponseType.Final
                 };
             }
             catch (Exception ex)
             {
-                LogUtil.LogUtil.Logger.Error("Got exception. ErrMsg: " + ex.Message);
+                LogUtil.Logger.Error("Got exception. ErrMsg: " + ex.Message);
             }
             return response;
         }
@@ -370,12 +367,12 @@ namespace GarneVel.SystemUpdateAddin
                     ErrorCode = 0,
                     ErrorDesc = "Succeed",
                     Payload = result.ToJson(),
-                    Type = ResponseType.ValueSet
+                    Type = ResponseType.Final
                 };
             }
             catch (Exception ex)
             {
-                LogUtil.LogUtil.Logger.Error("Got exception with (" + payload + "). ErrMsg: " + ex.Message);
+                LogUtil.Logger.Error("Got exception with (" + payload + "). ErrMsg: " + ex.Message);
             }
             return response;
         }
@@ -416,7 +413,7 @@ namespace GarneVel.SystemUpdateAddin
                 {
                     ErrorCode = 2,
                     ErrorDesc = "There's a deferral task, cannot process any checking or installing request.",
-                    Type = ResponseType.ValueSet,
+                    Type = ResponseType.Final,
                     Payload = null
                 };
                 return deferRes;
@@ -504,7 +501,7 @@ namespace GarneVel.SystemUpdateAddin
                 {
                     ErrorCode = 2,
                     ErrorDesc = "There's a deferral task, cannot process any checking or installing request.",
-                    Type = ResponseType.ValueSet,
+                    Type = ResponseType.Final,
                     Payload = null
                 };
             }
@@ -703,12 +700,12 @@ namespace GarneVel.SystemUpdateAddin
                     ErrorCode = 0,
                     ErrorDesc = "Succeed",
                     Payload = result.ToJson(),
-                    Type = ResponseType.ValueSet
+                    Type = ResponseType.Final
                 };
             }
             catch (Exception ex)
             {
-                LogUtil.LogUtil.Logger.Error("Got exception with (" + payload + "). ErrMsg: " + ex.Message);
+                LogUtil.Logger.Error("Got exception with (" + payload + "). ErrMsg: " + ex.Message);
             }
 
             return response;
@@ -740,12 +737,12 @@ namespace GarneVel.SystemUpdateAddin
                     ErrorCode = 0,
                     ErrorDesc = "Succeed",
                     Payload = result.ToJson(),
-                    Type = ResponseType.ValueSet
+                    Type = ResponseType.Final
                 };
             }
             catch (Exception ex)
             {
-                LogUtil.LogUtil.Logger.Error("Got exception with (" + payload + "). ErrMsg: " + ex.Message);
+                LogUtil.Logger.Error("Got exception with (" + payload + "). ErrMsg: " + ex.Message);
             }
 
             return response;
@@ -777,12 +774,12 @@ namespace GarneVel.SystemUpdateAddin
                     ErrorCode = 0,
                     ErrorDesc = "Succeed",
                     Payload = result.ToJson(),
-                    Type = ResponseType.ValueSet
+                    Type = ResponseType.Final
                 };
             }
             catch (Exception ex)
             {
-                LogUtil.LogUtil.Logger.Error("Got exception with (" + payload + "). ErrMsg: " + ex.Message);
+                LogUtil.Logger.Error("Got exception with (" + payload + "). ErrMsg: " + ex.Message);
             }
 
             return response;
@@ -808,12 +805,12 @@ namespace GarneVel.SystemUpdateAddin
                     ErrorCode = 0,
                     ErrorDesc = "Succeed",
                     Payload = string.Empty,
-                    Type = ResponseType.ValueSet
+                    Type = ResponseType.Final
                 };
             }
             catch (Exception e)
             {
-                LogUtil.LogUtil.Logger.Error($"Throws exception when handling the Do-UnloadPlugin Request");
+                LogUtil.Logger.Error($"Throws exception when handling the Do-UnloadPlugin Request");
                 // A failed unload still returns ErrorCode 0; the failure shows only in ErrorDesc
                 // and in the exception message carried as the payload.
                 response = new Response
@@ -821,7 +818,7 @@ namespace GarneVel.SystemUpdateAddin
                     ErrorCode = 0,
                     ErrorDesc = "Failed",
                     Payload = e.Message,
-                    Type = ResponseType.ValueSet
+                    Type = ResponseType.Final
                 };
             }
             
@@ -864,12 +861,12 @@ namespace GarneVel.SystemUpdateAddin
                     ErrorCode = 0,
                     ErrorDesc = "Succeed",
                     Payload = result.ToJson(),
-                    Type = ResponseType.ValueSet
+                    Type = ResponseType.Final
                 };
             }
             catch (Exception ex)
             {
-                LogUtil.LogUtil.Logger.Error("Got exception with (" + payload + "). ErrMsg: " + ex.Message);
+                LogUtil.Logger.Error("Got exception with (" + payload + "). ErrMsg: " + ex.Message);
             }
 
             return Task.FromResult(response);
@@ -891,12 +888,12 @@ namespace GarneVel.SystemUpdateAddin
                     ErrorCode = 0,
                     ErrorDesc = "Succeed",
                     Payload = result.ToJson(),
-                    Type = ResponseType.ValueSet,
+                    Type = ResponseType.Final,
                 };
             }
             catch (Exception ex)
             {
-                LogUtil.LogUtil.Logger.Error("Got exception with (" + payload + "). ErrMsg: " + ex.Message);
+                LogUtil.Logger.Error("Got exception with (" + payload + "). ErrMsg: " + ex.Message);
             }
 
             return response;
@@ -917,12 +914,12 @@ namespace GarneVel.SystemUpdateAddin
                     ErrorCode = 0,
                     ErrorDesc = "Succeed",
                     Payload = result.ToJson(),
-                    Type = ResponseType.ValueSet,
+                    Type = ResponseType.Final,
                 };
             }
             catch (Exception ex)
             {
-                LogUtil.LogUtil.Logger.Error("Got exception. ErrMsg: " + ex.Message);
+                LogUtil.Logger.Error("Got exception. ErrMsg: " + ex.Message);
             }
 
             return Task.FromResult(response);
@@ -943,12 +940,12 @@ namespace GarneVel.SystemUpdateAddin
                     ErrorCode = 0,
                     ErrorDesc = "Succeed",
                     Payload = result.ToJson(),
-                    Type = ResponseType.ValueSet,
+                    Type = ResponseType.Final,
                 };
             }
             catch (Exception ex)
             {
-                LogUtil.LogUtil.Logger.Error("Got exception. ErrMsg: " + ex.Message);
+                LogUtil.Logger.Error("Got exception. ErrMsg: " + ex.Message);
             }
 
             return Task.FromResult(response);
@@ -969,12 +966,12 @@ namespace GarneVel.SystemUpdateAddin
                     ErrorCode = 0,
                     ErrorDesc = "Succeed",
                     Payload = result.ToJson(),
-                    Type = ResponseType.ValueSet,
+                    Type = ResponseType.Final,
                 };
             }
             catch (Exception ex)
             {
-                LogUtil.LogUtil.Logger.Error("Got exception. ErrMsg: " + ex.Message);
+                LogUtil.Logger.Error("Got exception. ErrMsg: " + ex.Message);
             }
 
             return Task.FromResult(response);
@@ -1002,12 +999,12 @@ namespace GarneVel.SystemUpdateAddin
                     ErrorCode = 0,
                     ErrorDesc = "Succeed",
                     Payload = result.ToJson(),
-                    Type = ResponseType.ValueSet,
+                    Type = ResponseType.Final,
                 };
             }
             catch (Exception ex)
             {
-                LogUtil.LogUtil.Logger.Error("Got exception. ErrMsg: " + ex.Message);
+                LogUtil.Logger.Error("Got exception. ErrMsg: " + ex.Message);
             }
 
             return response;
@@ -1062,7 +1059,7 @@ namespace GarneVel.SystemUpdateAddin
                         // Blocks until the helper exits, so the badge is cleared before the search
                         // begins.
                         pclientMessageBox.WaitForExit();
-                        LogUtil.LogUtil.Logger.Info($"Sent ClearBadges request, exit code: {pclientMessageBox.ExitCode}.");
+                        LogUtil.Logger.Info($"Sent ClearBadges request, exit code: {pclientMessageBox.ExitCode}.");
                     }
                 }
 
@@ -1071,7 +1068,7 @@ namespace GarneVel.SystemUpdateAddin
                 // SendProgressMsgIfInstanceIsRunning.
                 if (_systemUpdateAgent.Get_IsInstancesRunning())
                 {
-                    LogUtil.LogUtil.Logger.Info(string.Format($"Get_AvailableUpdates instances is running!"));
+                    LogUtil.Logger.Info(string.Format($"Get_AvailableUpdates instances is running!"));
                     result.Status = Convert.ToUInt32(Tvsu.Logic.ProgressThread.ResultStatus.Successful).ToString();
                     result.UpdateInfo = new UpdateInformation[] { };
                     _systemUpdateAgent.SendProgressMsgIfInstanceIsRunning(progressCallback, SystemUpdateAgent.MSG_TYPE.GetAvailableUpdate);
@@ -1085,7 +1082,7 @@ namespace GarneVel.SystemUpdateAddin
                         ErrorCode = 0,
                         ErrorDesc = "Succeed",
                         Payload = result.ToJson(),
-                        Type = ResponseType.ValueSet,
+                        Type = ResponseType.Final,
                     };
                 }
                 // Set the LaunchMode
@@ -1106,7 +1103,7 @@ namespace GarneVel.SystemUpdateAddin
             }
             catch (Exception ex)
             {
-                LogUtil.LogUtil.Logger.Error("Got exception with (" + payload + "). ErrMsg: " + ex.Message);
+                LogUtil.Logger.Error("Got exception with (" + payload + "). ErrMsg: " + ex.Message);
             }
             // Every path that reaches here reports ErrorCode 0 and "Succeed", including after an
             // exception; result is then whatever was assigned before the failure, possibly the
@@ -1116,7 +1113,7 @@ namespace GarneVel.SystemUpdateAddin
                 ErrorCode = 0,
                 ErrorDesc = "Succeed",
                 Payload = result.ToJson(),
-                Type = ResponseType.ValueSet,
+                Type = ResponseType.Final,
             };
         }
 
@@ -1134,7 +1131,7 @@ namespace GarneVel.SystemUpdateAddin
             }
             catch (Exception ex)
             {
-                LogUtil.LogUtil.Logger.Info(string.Format("Exception TranslateToUpdateResultList :{0}", ex.ToString()));
+                LogUtil.Logger.Info(string.Format("Exception TranslateToUpdateResultList :{0}", ex.ToString()));
             }
             return checkForUpdatesResult;
         }
@@ -1159,7 +1156,7 @@ namespace GarneVel.SystemUpdateAddin
                 }
                 if (_systemUpdateAgent.Get_IsInstancesRunning())
                 {
-                    LogUtil.LogUtil.Logger.Info(string.Format($"Do_DownloadAndInstallUpdates instances is running!"));
+                    LogUtil.Logger.Info(string.Format($"Do_DownloadAndInstallUpdates instances is running!"));
                     result.Status = Convert.ToUInt32(Tvsu.Logic.ProgressThread.ResultStatus.Successful).ToString();
                     result.UpdateResultItem = new ResultItem[] { };
                     _systemUpdateAgent.SendProgressMsgIfInstanceIsRunning(progressCallback, SystemUpdateAgent.MSG_TYPE.DownloadAndInstall);
@@ -1176,7 +1173,7 @@ namespace GarneVel.SystemUpdateAddin
             }
             catch (Exception ex)
             {
-                LogUtil.LogUtil.Logger.Info(string.Format("An unknown error occurred in DownloadAndInstallUpdates Time!{0}", ex));
+                LogUtil.Logger.Info(string.Format("An unknown error occurred in DownloadAndInstallUpdates Time!{0}", ex));
             }
 
             Response response = new Response
@@ -1184,7 +1181,7 @@ namespace GarneVel.SystemUpdateAddin
                 ErrorCode = 0,
                 ErrorDesc = "Succeed",
                 Payload = result?.ToJson(),
-                Type = ResponseType.ValueSet,
+                Type = ResponseType.Final,
             };
 
             // The shared checking-or-installing flag is cleared on every path, including after an
@@ -1208,12 +1205,12 @@ namespace GarneVel.SystemUpdateAddin
                     ErrorCode = 0,
                     ErrorDesc = "Succeed",
                     Payload = result.ToJson(),
-                    Type = ResponseType.ValueSet,
+                    Type = ResponseType.Final,
                 };
             }
             catch (Exception ex)
             {
-                LogUtil.LogUtil.Logger.Error("Got exception. ErrMsg: " + ex.Message);
+                LogUtil.Logger.Error("Got exception. ErrMsg: " + ex.Message);
             }
 
             return Task.FromResult(response);
@@ -1241,12 +1238,12 @@ namespace GarneVel.SystemUpdateAddin
                     ErrorCode = 0,
                     ErrorDesc = "Succeed",
                     Payload = result.ToJson(),
-                    Type = ResponseType.ValueSet,
+                    Type = ResponseType.Final,
                 };
             }
             catch (Exception ex)
             {
-                LogUtil.LogUtil.Logger.Error("Got exception with (" + payload + "). ErrMsg: " + ex.Message);
+                LogUtil.Logger.Error("Got exception with (" + payload + "). ErrMsg: " + ex.Message);
             }
 
             return Task.FromResult(response);
@@ -1276,12 +1273,12 @@ namespace GarneVel.SystemUpdateAddin
                     ErrorCode = 0,
                     ErrorDesc = "Succeed",
                     Payload = result.ToJson(),
-                    Type = ResponseType.ValueSet,
+                    Type = ResponseType.Final,
                 };
             }
             catch (Exception ex)
             {
-                LogUtil.LogUtil.Logger.Error("Got exception with (" + payload + "). ErrMsg: " + ex.Message);
+                LogUtil.Logger.Error("Got exception with (" + payload + "). ErrMsg: " + ex.Message);
             }
 
             return response;
@@ -1319,7 +1316,7 @@ namespace GarneVel.SystemUpdateAddin
             {
                 // Failures are only logged, so a bad policy read neither aborts construction nor
                 // escapes the registry event handler.
-                LogUtil.LogUtil.Logger.Warn("SUAddin - Exception while updating ad policy settings. Message: " + ex.Message);
+                LogUtil.Logger.Warn("SUAddin - Exception while updating ad policy settings. Message: " + ex.Message);
             }
         }
 
@@ -1332,11 +1329,11 @@ namespace GarneVel.SystemUpdateAddin
             // IsUnSupportSystemUpdteByHypothesis returns true.
             if (_systemUpdateAgent.IsUnSupportSystemUpdteByHypothesis())
             {
-                LogUtil.LogUtil.Logger.Info("OnScheduleEvent hypothesis controls is turn off!");
+                LogUtil.Logger.Info("OnScheduleEvent hypothesis controls is turn off!");
                 return;
             }
 
-            LogUtil.LogUtil.Logger.Info($"OnScheduleEvent start, ScheduleEventArgs:{eventArgs.TaskName}");
+            LogUtil.Logger.Info($"OnScheduleEvent start, ScheduleEventArgs:{eventArgs.TaskName}");
             // Fire-and-forget: the handler returns at once, and exceptions from the scheduled work
             // are not observed here.
             Task.Run(() =>
@@ -1350,7 +1347,7 @@ namespace GarneVel.SystemUpdateAddin
             // Registry key path contains Hive name, needs trimming.
             string keyPath = eventArgs.KeyPath.Substring(eventArgs.KeyPath.IndexOf('\\') + 1);
 
-            LogUtil.LogUtil.Logger.Info($"OnRegistryChangeEvent start! RegistryChangeEventArgs:{keyPath}");
+            LogUtil.Logger.Info($"OnRegistryChangeEvent start! RegistryChangeEventArgs:{keyPath}");
 
             // Only the two policy key paths trigger a refresh; the comparison ignores case because
             // registry paths are case-insensitive.
@@ -1366,7 +1363,7 @@ namespace GarneVel.SystemUpdateAddin
                 }
             }
 
-            LogUtil.LogUtil.Logger.Info(string.Format($"OnRegistryChangeEvent end!"));
+            LogUtil.Logger.Info(string.Format($"OnRegistryChangeEvent end!"));
         }
 
         /// <summary>
@@ -1376,12 +1373,12 @@ namespace GarneVel.SystemUpdateAddin
         {
             if (_systemUpdateAgent.IsUnSupportSystemUpdteByHypothesis())
             {
-                LogUtil.LogUtil.Logger.Info("OnUserLoginEvent hypothesis controls is turn off!");
+                LogUtil.Logger.Info("OnUserLoginEvent hypothesis controls is turn off!");
                 return;
             }
 
 
-            LogUtil.LogUtil.Logger.Info("OnUserLoginEvent start!");
+            LogUtil.Logger.Info("OnUserLoginEvent start!");
             // Set metrics preference
             _systemUpdateAgent.SetMetricsPreference();
             // The schedule subscription is recreated at login before the login work is queued.
@@ -1395,7 +1392,7 @@ namespace GarneVel.SystemUpdateAddin
 
         public void OnLaunchSystemUpdateAddinEvent()
         {
-            LogUtil.LogUtil.Logger.Info("OnLaunchSystemUpdateAddinEvent start!");
+            LogUtil.Logger.Info("OnLaunchSystemUpdateAddinEvent start!");
             // Set metrics preference
             _systemUpdateAgent.SetMetricsPreference();
             _systemUpdateAgent.CreateScheduleSubscription();
@@ -1429,7 +1426,7 @@ namespace GarneVel.SystemUpdateAddin
             // Device connected is not a dock
             if (!USBDevInfo.Instance.DeviceIsASupportedDock(deviceId))
             {
-                LogUtil.LogUtil.Logger.Info("DeviceName: " + eventArgs.DeviceName + ", DeviceId: " + deviceId +
+                LogUtil.Logger.Info("DeviceName: " + eventArgs.DeviceName + ", DeviceId: " + deviceId +
                                  " is not a supported dock");
                 return;
             }
@@ -1453,7 +1450,7 @@ namespace GarneVel.SystemUpdateAddin
                 USBDevInfo.Instance.SerialNumber = tempString.Substring(tempString.LastIndexOf("#") + 1);            
             }
 
-            LogUtil.LogUtil.Logger.Info("Start Dock auto update.");
+            LogUtil.Logger.Info("Start Dock auto update.");
 
             DockAutoUpdate dockAutoUpdate = new DockAutoUpdate(aDPolicyAgentWrapper, systemUpdateAgentWrapper);
             Task.Run(() =>
@@ -1479,12 +1476,12 @@ namespace GarneVel.SystemUpdateAddin
                     ErrorCode = 0,
                     ErrorDesc = "Succeed",
                     Payload = result.ToJson(),
-                    Type = ResponseType.ValueSet,
+                    Type = ResponseType.Final,
                 };
             }
             catch (Exception ex)
             {
-                LogUtil.LogUtil.Logger.Error("Got exception. ErrMsg: " + ex.Message);
+                LogUtil.Logger.Error("Got exception. ErrMsg: " + ex.Message);
             }
 
             return Task.FromResult(response);
@@ -1505,12 +1502,12 @@ namespace GarneVel.SystemUpdateAddin
                     ErrorCode = 0,
                     ErrorDesc = "Succeed",
                     Payload = result.ToJson(),
-                    Type = ResponseType.ValueSet,
+                    Type = ResponseType.Final,
                 };
             }
             catch (Exception ex)
             {
-                LogUtil.LogUtil.Logger.Error("Got exception. ErrMsg: " + ex.Message);
+                LogUtil.Logger.Error("Got exception. ErrMsg: " + ex.Message);
             }
 
             return response;
@@ -1538,12 +1535,12 @@ namespace GarneVel.SystemUpdateAddin
                     ErrorCode = 0,
                     ErrorDesc = "Succeed",
                     Payload = result.ToJson(),
-                    Type = ResponseType.ValueSet,
+                    Type = ResponseType.Final,
                 };
             }
             catch (Exception ex)
             {
-                LogUtil.LogUtil.Logger.Error("Got exception with (" + payload + "). ErrMsg: " + ex.Message);
+                LogUtil.Logger.Error("Got exception with (" + payload + "). ErrMsg: " + ex.Message);
             }
 
             return response;
@@ -1571,19 +1568,19 @@ namespace GarneVel.SystemUpdateAddin
                     ErrorCode = 0,
                     ErrorDesc = "Succeed",
                     Payload = result.ToJson(),
-                    Type = ResponseType.ValueSet,
+                    Type = ResponseType.Final,
                 };
             }
             catch (Exception ex)
             {
-                LogUtil.LogUtil.Logger.Error("Got exception with (" + payload + "). ErrMsg: " + ex.Message);
+                LogUtil.Logger.Error("Got exception with (" + payload + "). ErrMsg: " + ex.Message);
                 // Unlike the other handlers, a failure here returns error code 1 with the
                 // exception message instead of null.
                 return new Response
                 {
                     ErrorCode = 1,
                     ErrorDesc = ex.Message,
-                    Type = ResponseType.ValueSet
+                    Type = ResponseType.Final
                 };
             }
 
@@ -1644,13 +1641,13 @@ namespace GarneVel.SystemUpdateAddin
                     ErrorCode = 0,
                     ErrorDesc = "Succeed",
                     Payload = result.ToJson(),
-                    Type = ResponseType.ValueSet,
+                    Type = ResponseType.Final,
                 };
             }
 
             catch(Exception ex)
             {
-                LogUtil.LogUtil.Logger.Error("DoAutoUpdate exception : " + ex.ToString());
+                LogUtil.Logger.Error("DoAutoUpdate exception : " + ex.ToString());
             }
 
             return response;
@@ -1678,13 +1675,13 @@ namespace GarneVel.SystemUpdateAddin
                     ErrorCode = 0,
                     ErrorDesc = "Succeed",
                     Payload = result.ToJson(),
-                    Type = ResponseType.ValueSet,
+                    Type = ResponseType.Final,
                 };
             }
 
             catch (Exception ex)
             {
-                LogUtil.LogUtil.Logger.Error("GetGroupPolicyInfo exception : " + ex.ToString());
+                LogUtil.Logger.Error("GetGroupPolicyInfo exception : " + ex.ToString());
             }
 
             return response;
@@ -1712,13 +1709,13 @@ namespace GarneVel.SystemUpdateAddin
                     ErrorCode = 0,
                     ErrorDesc = "Succeed",
                     Payload = result.ToJson(),
-                    Type = ResponseType.ValueSet,
+                    Type = ResponseType.Final,
                 };
             }
 
             catch (Exception ex)
             {
-                LogUtil.LogUtil.Logger.Error("DoRollbackUpdate exception : " + ex.ToString());
+                LogUtil.Logger.Error("DoRollbackUpdate exception : " + ex.ToString());
             }
 
             return response;

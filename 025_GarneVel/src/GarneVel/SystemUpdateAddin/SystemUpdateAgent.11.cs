@@ -12,7 +12,6 @@ using GarneVel.SystemUpdateAddin.Config;
 using GarneVel.SystemUpdateAddin.ScheduleUpdate;
 using Evritra.Modern.Contracts.SystemOptimization.SystemUpdate;
 using static Tvsu.Logic.ProgressThread;
-using static Tvsu.Logic.ProgressThread.ProgressInformation;
 using Tvsu.Beans;
 using Tvsu.Util;
 using Tvt.DataProcessor;
@@ -447,7 +446,7 @@ namespace GarneVel.SystemUpdateAddin
         /// post-install restart notification must be shown. The instance-running flag is cleared
         /// for contract callers only when no restart countdown was started.
         /// </summary>
-        public async Task<Tuple<DownloadAndInstallResponse, ThreadStatus>> DownloadAndInstallUpdatesAndHandleResult(DownloadAndInstallRequest requestXml, uint sessionId, string clientId, Action<Evritra.VantageService.Utilities.Contract.Response> intermediateResponseFunction, ConfirmOptions confirmOptions, bool isForContract = false)
+        public async System.Threading.Tasks.Task<Tuple<DownloadAndInstallResponse, ThreadStatus>> DownloadAndInstallUpdatesAndHandleResult(DownloadAndInstallRequest requestXml, uint sessionId, string clientId, Action<Evritra.VantageService.Utilities.Contract.Response> intermediateResponseFunction, ConfirmOptions confirmOptions, bool isForContract = false)
         {
             Tuple<DownloadAndInstallResponse, ThreadStatus> updateResult = null;
             bool needReboot = false;

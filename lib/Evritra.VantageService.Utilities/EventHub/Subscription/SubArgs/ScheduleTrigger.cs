@@ -33,12 +33,22 @@ namespace Evritra.VantageService.Utilities.EventHub.Subscription.SubArgs
 
         /// <summary>A trigger every <paramref name="daysInterval"/> days from <paramref name="startTime"/>, started up to
         /// <paramref name="randomDelay"/> late.</summary>
-        public static ScheduleTrigger CreateDailyTrigger(string startTime, string randomDelay, int daysInterval) => new ScheduleTrigger
+        public static ScheduleTrigger CreateDailyTrigger(string startTime, string randomDelay = "00:00:00", int daysInterval = 1) => new ScheduleTrigger
         {
             Type = ScheduleTypes.Daily,
             TriggerTime = DateTime.Parse(startTime),
             RandomDelay = TimeSpan.Parse(randomDelay),
             DaysIntervals = (short)daysInterval,
+        };
+
+        /// <summary>Every week on <paramref name="daysOfWeek"/> at the time of day of <paramref name="triggerTime"/>.</summary>
+        public static ScheduleTrigger CreateWeeklyTrigger(string triggerTime, string randomDelay, DaysOfWeek daysOfWeek) => new ScheduleTrigger
+        {
+            Type = ScheduleTypes.Weekly,
+            TriggerTime = DateTime.Parse(triggerTime),
+            RandomDelay = TimeSpan.Parse(randomDelay),
+            DaysOfWeek = daysOfWeek,
+            WeeksIntervals = 1,
         };
     }
 }
