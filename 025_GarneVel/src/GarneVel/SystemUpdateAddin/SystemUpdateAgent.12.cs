@@ -24,7 +24,7 @@ namespace GarneVel.SystemUpdateAddin
         /// not return early, including after an exception, so it always releases the instance flag,
         /// keep-alive and add-in.
         /// </summary>
-        private async void OnScheduleEvent(string scheduleEventName)
+        private async void OnScheduleEventV2(string scheduleEventName)
         {
             LogUtil.Logger.Info(string.Format("OnScheduleEvent() Start:{0}", scheduleEventName));
             try

@@ -26,7 +26,6 @@ using Tvsu.Engine;
 using static Tvsu.Logic.ProgressThread;
 using Tvsu.UpdateHistory;
 using Tvsu.Util;
-using Tvt.Common;
 using Tvt.DataTypes;
 using Tvt.Util;
 using Tvt.XmlPackageProcessor;
@@ -38,7 +37,7 @@ namespace GarneVel.SystemUpdateAddin
     public partial class SystemUpdateAgent
     {
         // download and install
-        public async Task DownloadAndInstallAction(string[] updatelist, bool supportDefer = false, bool forDockFirmware = false, Action<SystemUpdateOptions>[] systemUpdateOptions = null,
+        public async Task DownloadAndInstallActionV1(string[] updatelist, bool supportDefer = false, bool forDockFirmware = false, Action<SystemUpdateOptions>[] systemUpdateOptions = null,
             bool supportLater = false, TriggerType triggerType = TriggerType.Unknown, bool autoClose = true, bool downloadBeforeConfirm = false)
         {
             var availableUpdateList = await GetAvailableUpdateList(updatelist);
@@ -631,7 +630,7 @@ namespace GarneVel.SystemUpdateAddin
             return ret;
         }       
       
-        public async Task<ThreadStatus> DownloadAndInstallUpdatesByList(string[] updatelist, ConfirmOptions confirmOptions = null)
+        public async Task<ThreadStatus> DownloadAndInstallUpdatesByListV1(string[] updatelist, ConfirmOptions confirmOptions = null)
         {
             var availableupdateList = await GetAvailableUpdateList(updatelist);
 
