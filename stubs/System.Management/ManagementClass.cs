@@ -16,5 +16,8 @@ namespace System.Management
         }
 
         public ManagementObjectCollection GetInstances() => new ManagementObjectCollection(WmiRepository.GetInstances(ClassName));
+
+        /// <summary>A new instance of this class, stored by its Put.</summary>
+        public ManagementObject CreateInstance() => new ManagementObject(ClassName, true) { Scope = Scope };
     }
 }

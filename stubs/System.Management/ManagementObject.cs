@@ -67,6 +67,21 @@ namespace System.Management
             set => base[propertyName] = value;
         }
 
+        /// <summary>Stores this instance in the state file's class, replacing the one with the same InstanceName.</summary>
+        public ManagementPath Put()
+        {
+            var row = new Newtonsoft.Json.Linq.JObject();
+            foreach (var p in Values.Where(p => !p.Key.StartsWith("__")))
+                row[p.Key] = p.Value == null ? null : Newtonsoft.Json.Linq.JToken.FromObject(p.Value);
+            WmiRepository.Update(ClassName, rows =>
+            {
+                foreach (var old in rows.Where(r => row["InstanceName"] != null && string.Equals((string)r["InstanceName"], (string)row["InstanceName"], StringComparison.OrdinalIgnoreCase)).ToList())
+                    old.Remove();
+                rows.Add(row);
+            });
+            return Path;
+        }
+
         public ManagementBaseObject GetMethodParameters(string methodName)
         {
             Get();

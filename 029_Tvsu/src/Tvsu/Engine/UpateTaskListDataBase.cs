@@ -263,6 +263,8 @@ namespace Tvsu.Engine
 
         public void SetInstallTimeInXml(DateTime time) => Change(i => i.InstallTime = time.ToString("s"));
 
+        public string GetInstallTime() => Read(i => i.InstallTime);
+
         public void SetInstallTimeInRegistry(DateTime time)
         {
             using (var key = Registry.LocalMachine.CreateSubKey(Tvsu.Environment.EnvironmentManager.PreferencesKey))

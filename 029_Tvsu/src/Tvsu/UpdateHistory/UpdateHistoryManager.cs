@@ -1,0 +1,60 @@
+using System;
+using System.IO;
+using System.Management;
+using Evritra.VantageService.Utilities;
+using Tvsu.Beans;
+
+namespace Tvsu.UpdateHistory
+{
+    /// <summary>
+    /// The engine's log of what happened to each update (applicable, installed, failed, canceled...), one line per
+    /// event in the session folder's UpdateHistory.log, and the export of the installed-update history
+    /// (UpdateHistoryRecorder) to the WMI class Evritra_SystemUpdateHistory for management tools.
+    /// </summary>
+    public class UpdateHistoryManager
+    {
+        public const string WmiClass = "Evritra_SystemUpdateHistory";
+
+        private static readonly object _sync = new object();
+
+        public static string LogPath => Path.Combine(Tvsu.Environment.EnvironmentManager.GetAppDataFolder(), "session", "UpdateHistory.log");
+
+        public void SaveUpdateHistory(Update update, string status, string detail = "")
+        {
+            if (update == null)
+            {
+                return;
+            }
+            string line = string.Join("\t", DateTime.Now.ToString("s"), update.Id, update.Title, update.Package?.Version, status, detail);
+            lock (_sync)
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(LogPath));
+                File.AppendAllText(LogPath, line.Replace("\n", " ") + System.Environment.NewLine);
+            }
+        }
+
+        public void ExportUpdateHistoryToWmi()
+        {
+            try
+            {
+                using (var history = new ManagementClass(@"root\Evritra\SystemUpdate", WmiClass, null))
+                {
+                    foreach (var entry in UpdateHistoryRecorder.Instance.GetUpdateHistory())
+                    {
+                        var instance = history.CreateInstance();
+                        instance["InstanceName"] = entry.Id;
+                        instance["PackageName"] = entry.PackageName;
+                        instance["Version"] = entry.Version;
+                        instance["Status"] = entry.Status;
+                        instance["InstallDate"] = new DateTime(entry.InstallDate).ToString("s");
+                        instance.Put();
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                LogUtil.Logger.Info("ExportUpdateHistoryToWmi: " + ex.Message);
+            }
+        }
+    }
+}
