@@ -57,6 +57,9 @@ namespace Tvsu.Beans
         /// <summary>Install (or decline) time, in ticks.</summary>
         public long InstallDate { get; set; }
 
+        /// <summary>The package's severity, as text.</summary>
+        public string Severity => Package?.Severity?.Type.ToString();
+
         public long DeferredDate { get; set; }
 
         public bool IngoreUpdate { get; set; }

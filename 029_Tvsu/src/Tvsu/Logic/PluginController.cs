@@ -312,7 +312,7 @@ namespace Tvsu.Logic
             progress?.Invoke(new SEARCH_PROGRESS_INFO { CurrentStep = step, Percentage = percentage });
         }
 
-        private static string Combine(string root, string name)
+        internal static string Combine(string root, string name)
         {
             if (Uri.IsWellFormedUriString(root, UriKind.Absolute) && !root.StartsWith("file:", StringComparison.OrdinalIgnoreCase))
             {
@@ -321,7 +321,7 @@ namespace Tvsu.Logic
             return Path.Combine(root.StartsWith("file:", StringComparison.OrdinalIgnoreCase) ? new Uri(root).LocalPath : root, name);
         }
 
-        private static string ReadText(string location)
+        internal static string ReadText(string location)
         {
             if (File.Exists(location))
             {

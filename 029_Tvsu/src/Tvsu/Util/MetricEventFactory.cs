@@ -25,6 +25,7 @@ namespace Tvsu.Util
                 InScheduler,
                 SystemResume,
                 FromLogon,
+                user_interface,
             }
 
             public enum TaskResult
@@ -59,6 +60,9 @@ namespace Tvsu.Util
         /// <summary>The parameters of an exception event for an update that failed the same way as the last time.</summary>
         public class NotMatchWithLastTimeExceptionTaskParams : ExceptionEventTaskParams
         {
+            public string PackageID { get; set; }
+
+            public string PreviousVersion { get; set; }
         }
     }
 
@@ -99,9 +103,9 @@ namespace Tvsu.Util
             Send("CheckForUpdates", new { launchMode, totalUpdates, taskParams, duration, taskResult, updates });
         }
 
-        public static void Exception(MetricEventFactory.ExceptionEventTaskParams taskParams)
+        public static void Exception(MetricEventFactory.ExceptionEventTaskParams taskParams, string launchMode = null)
         {
-            Send("Exception", taskParams);
+            Send("Exception", new { taskParams, launchMode });
         }
 
         public static void ClickRebootNotification(MetricEventFactory.Constants.RebootNotificationAction action, int laterCount)

@@ -29,6 +29,39 @@ namespace Tvsu.Util
 
         public string MACAddress { get; private set; } = string.Empty;
 
+        public static string SupportedDocksFile => System.IO.Path.Combine(Tvsu.Environment.EnvironmentManager.GetAppDataFolder(), "SupportedDocks.json");
+
+        /// <summary>Fetches the list of supported docks (SupportedDocks.json) from the update server into the data folder.</summary>
+        public static void DownloadSupportedDocsJsonFile()
+        {
+            try
+            {
+                string json = Tvsu.Logic.PluginController.ReadText(Tvsu.Logic.PluginController.Combine(Tvsu.Environment.EnvironmentManager.Instance.SelectionServer, "SupportedDocks.json"));
+                Newtonsoft.Json.JsonConvert.DeserializeObject<SupportedDock[]>(json);
+                System.IO.File.WriteAllText(SupportedDocksFile, json);
+            }
+            catch (Exception ex)
+            {
+                LogUtil.Logger.Info("DownloadSupportedDocsJsonFile: " + ex.Message);
+            }
+        }
+
+        /// <summary>The supported docks last fetched (none when never fetched).</summary>
+        public static SupportedDock[] GetLocalListSupportedDocks()
+        {
+            try
+            {
+                return System.IO.File.Exists(SupportedDocksFile)
+                    ? Newtonsoft.Json.JsonConvert.DeserializeObject<SupportedDock[]>(System.IO.File.ReadAllText(SupportedDocksFile)) ?? new SupportedDock[0]
+                    : new SupportedDock[0];
+            }
+            catch (Exception ex)
+            {
+                LogUtil.Logger.Info("GetLocalListSupportedDocks: " + ex.Message);
+                return new SupportedDock[0];
+            }
+        }
+
         /// <summary>A USB device id (or its PnP device id) of a dock this engine updates.</summary>
         public bool DeviceIsASupportedDock(string deviceId)
         {
@@ -106,5 +139,13 @@ namespace Tvsu.Util
                 return string.Empty;
             }
         }
+    }
+
+    /// <summary>One entry of the supported docks list.</summary>
+    public class SupportedDock
+    {
+        public string machine_type { get; set; }
+
+        public string name { get; set; }
     }
 }
