@@ -74,6 +74,24 @@ namespace Tvsu.Environment
         public bool IsDownloadFailedStatusSupported => ReadBool("DownloadFailedStatusSupported", true);
 
         /// <summary>Whether the package-type policy (the *Checked settings) filters the updates.</summary>
+        /// <summary>YES when the administrator disabled the engine.</summary>
+        public string Disable => Read("Disable", "NO");
+
+        /// <summary>Whether readme and licence files are taken without checking their hash and size.</summary>
+        public bool IgnoreRMLicCRCSize => ReadBool("IgnoreRMLicCRCSize", false);
+
+        /// <summary>This machine's operating system, its language and its machine type-model.</summary>
+        public string QOS => System.Environment.OSVersion.VersionString;
+
+        public string QOSLang => System.Globalization.CultureInfo.InstalledUICulture.Name;
+
+        public string MTM => Read("MTM", string.Empty);
+
+        /// <summary>Ends the engine's use of its settings (they are read anew on each access, so nothing is held).</summary>
+        public void closeEM()
+        {
+        }
+
         public bool PackageTypeFilterEnabled => ReadBool("PackageTypeFilterEnabled", false);
 
         /// <summary>The package-type policy of automatic updates: on, off, or not set (null).</summary>

@@ -227,7 +227,7 @@ namespace Tvsu.Logic
                 progress?.Invoke(info);
                 if (update.Status != UpdateStatus.DOWNLOAD_FAILED)
                 {
-                    update.Status = Install(update) ? UpdateStatus.INSTALL_SUCCESSFUL : UpdateStatus.INSTALL_FAILED;
+                    update.Status = Install(update, out _) ? UpdateStatus.INSTALL_SUCCESSFUL : UpdateStatus.INSTALL_FAILED;
                     update.InstallDate = DateTime.Now.Ticks;
                     Tvsu.UpdateHistory.UpdateHistoryRecorder.Instance.RecordUpdateInstallationResult(update, update.Status);
                 }
@@ -268,8 +268,9 @@ namespace Tvsu.Logic
         }
 
         /// <summary>Runs the package's install command in its folder, once each installer file is signed by a trusted signer.</summary>
-        private static bool Install(Update update)
+        internal static bool Install(Update update, out int exitCode)
         {
+            exitCode = -1;
             foreach (FileToDownloadBean file in update.GetInstallerFiles())
             {
                 var trust = FileValidator.GetTrustStatus(file.LocalPath);
@@ -303,6 +304,7 @@ namespace Tvsu.Logic
                     process.Kill();
                     return false;
                 }
+                exitCode = process.ExitCode;
                 return process.ExitCode == 0;
             }
         }
@@ -333,7 +335,7 @@ namespace Tvsu.Logic
             }
         }
 
-        private static void Fetch(string location, string localFile)
+        internal static void Fetch(string location, string localFile)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(localFile));
             if (File.Exists(location))

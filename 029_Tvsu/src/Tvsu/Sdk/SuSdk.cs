@@ -16,8 +16,6 @@ using IBM.TVT.AppModule.BreakLogo;
 using IBM.TVT.RuntimeInfo;
 using IBM.TVT.Site;
 using Evritra.Modern.Contracts.SystemOptimization.SystemUpdate;
-using GarneVel.RpcClient.VantageSystemUpdate;
-using GarneVel.RpcClient;
 using GarneVel.SystemUpdateAddin;
 using GarneVel.SystemUpdateAddin.ScheduleUpdate;
 using GarneVel.SystemUpdateAddin.ScheduleUpdate.ScheduleUpdateXML;
@@ -26,7 +24,6 @@ using System.Management;
 using Evritra.VantageService.Utilities;
 using System.ServiceProcess;
 using Newtonsoft.Json;
-using Evritra.Modern.Contracts.SystemOptimization.SystemUpdate.OfflineUpdate;
 using Tvsu.Util;
 
 namespace Tvsu.Sdk

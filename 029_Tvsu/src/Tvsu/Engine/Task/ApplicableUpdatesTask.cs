@@ -1,0 +1,26 @@
+using System.Collections.Generic;
+using Evritra.Modern.Contracts.SystemOptimization.SystemUpdate;
+using Tvsu.Engine.Process;
+
+namespace Tvsu.Engine.Task
+{
+    /// <summary>Finds the updates for this machine (the response).</summary>
+    public class ApplicableUpdatesTask : Task
+    {
+        private readonly Tvt.Util.Enum.ExecuteType _executeType;
+        private readonly bool _isCmdNeedFilter;
+        private readonly AutoUpdateRequest _request;
+
+        public ApplicableUpdatesTask(Tvt.Util.Enum.ExecuteType executeType, bool isCmdNeedFilter, AutoUpdateRequest request)
+        {
+            _executeType = executeType;
+            _isCmdNeedFilter = isCmdNeedFilter;
+            _request = request;
+        }
+
+        protected override IEnumerable<AbstractProcess> Processes()
+        {
+            yield return EngineSteps.Search(_executeType, _isCmdNeedFilter, _request);
+        }
+    }
+}

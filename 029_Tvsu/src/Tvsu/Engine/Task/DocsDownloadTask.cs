@@ -1,0 +1,21 @@
+using System.Collections.Generic;
+using Tvsu.Engine.Process;
+
+namespace Tvsu.Engine.Task
+{
+    /// <summary>Fetches the readme and licence files of the requested updates.</summary>
+    public class DocsDownloadTask : Task
+    {
+        private readonly bool _ignoreCrcAndSize;
+
+        public DocsDownloadTask(bool ignoreCrcAndSize)
+        {
+            _ignoreCrcAndSize = ignoreCrcAndSize;
+        }
+
+        protected override IEnumerable<AbstractProcess> Processes()
+        {
+            yield return EngineSteps.DownloadDocs(_ignoreCrcAndSize);
+        }
+    }
+}

@@ -1,0 +1,22 @@
+using System.Collections.Generic;
+using Tvsu.Engine.Process;
+using Tvt.FileDownloader;
+
+namespace Tvsu.Engine.Task
+{
+    /// <summary>Downloads the requested updates without installing them (the response: those downloaded).</summary>
+    public class DownloadUpdatesTask : Task
+    {
+        private readonly downloadingDelegate _downloading;
+
+        public DownloadUpdatesTask(downloadingDelegate downloading, bool report)
+        {
+            _downloading = report ? downloading : null;
+        }
+
+        protected override IEnumerable<AbstractProcess> Processes()
+        {
+            yield return EngineSteps.Download(_downloading);
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Tvsu.UNC_Authenticator
+{
+    public interface IUncAuthenticator
+    {
+        bool Connect(string path);
+    }
+}

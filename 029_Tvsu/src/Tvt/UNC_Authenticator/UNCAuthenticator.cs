@@ -1,0 +1,31 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using Evritra.VantageService.Utilities;
+
+namespace Tvt.UNC_Authenticator
+{
+    /// <summary>Connects to a network share (\\server\share) so its folders can be read: runs <c>net use</c> for it.</summary>
+    public class UNCAuthenticator
+    {
+        public bool Connect(string path)
+        {
+            if (Directory.Exists(path))
+            {
+                return true;
+            }
+            try
+            {
+                using (var process = Process.Start(new ProcessStartInfo("net", "use \"" + path + "\"") { UseShellExecute = false, CreateNoWindow = true }))
+                {
+                    process.WaitForExit(60000);
+                }
+            }
+            catch (Exception ex)
+            {
+                LogUtil.Logger.Info("UNCAuthenticator: " + path + ": " + ex.Message);
+            }
+            return Directory.Exists(path);
+        }
+    }
+}
