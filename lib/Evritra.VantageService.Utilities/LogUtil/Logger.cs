@@ -55,6 +55,11 @@ namespace Evritra.VantageService.Utilities.LogUtil
 
         private static void Write(string level, string message)
         {
+            if (_level == LogLevel.Off || (System.Enum.TryParse(level, true, out LogLevel named) && named > _level))
+            {
+                return;
+            }
+
             var line = $"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} [{level}] {message}";
             lock (Sync)
             {
@@ -73,10 +78,26 @@ namespace Evritra.VantageService.Utilities.LogUtil
             }
         }
 
+        private static LogLevel _level = LogLevel.Trace;
+
         /// <summary>
-        /// Every level is written.
+        /// The most detailed level written (every level unless a caller set another); Off writes nothing.
         /// </summary>
-        public static LogLevel CurrentLevel => LogLevel.Trace;
+        public static LogLevel CurrentLevel => _level;
+
+        public static void SetLevel(LogLevel level) => _level = level;
+
+        /// <summary>
+        /// Later lines go to the writer's file, at most as detailed as <paramref name="level"/>.
+        /// </summary>
+        public static void Setup(FileWriter writer, LogLevel level)
+        {
+            lock (Sync)
+            {
+                LogFile = writer.Open();
+                _level = level;
+            }
+        }
 
         /// <summary>
         /// Names the process's log: later lines go to &lt;temp&gt;/Evritra/Logs/&lt;name&gt;.log.

@@ -409,6 +409,14 @@ namespace GarneVel.SystemUpdateAddin
             }
         }
 
+        /// <summary>
+        /// Scheduled update tasks don't run while the policy turns automatic updates off.
+        /// </summary>
+        public bool IsPolicyDisabled(string scheduleTaskName)
+        {
+            return IsAutoUpdateEnabled == false;
+        }
+
         private string GetCommercialAdPolicyRegistryStringValue(string valueKey)
         {
             string ret = null;

@@ -63,6 +63,7 @@ namespace Evritra.Modern.Contracts.SystemOptimization.SystemUpdate
     {
         [JsonProperty("status")] public string Status { get; set; }
         [JsonProperty("criticalUpdateNumber")] public string CriticalUpdateNumber { get; set; }
+        [JsonProperty("updateList")] public UpdateInformation[] UpdateInfo { get; set; }
     }
 
     /// <summary>Get-FreeDiskSpace reply.</summary>
@@ -87,5 +88,23 @@ namespace Evritra.Modern.Contracts.SystemOptimization.SystemUpdate
         [JsonProperty("noReboot")] public bool NoReboot { get; set; }
         [JsonProperty("enableLog")] public bool EnableLog { get; set; }
         [JsonProperty("infoType")] public string InfoType { get; set; }
+
+        /// <summary>Package ids to install (none: all the run finds).</summary>
+        [JsonProperty("include")] public string[] Include { get; set; }
+
+        /// <summary>Package ids never to install.</summary>
+        [JsonProperty("exclude")] public string[] Exclude { get; set; }
+
+        /// <summary>Reboot types to install (none: all).</summary>
+        [JsonProperty("rebootType")] public string[] RebootType { get; set; }
+
+        /// <summary>Package types to install (none: all).</summary>
+        [JsonProperty("packageType")] public string[] PackageType { get; set; }
+    }
+
+    /// <summary>What Get-GroupPolicyInfo can report.</summary>
+    public enum InfoType
+    {
+        IsAutoUpdateControlByGP,
     }
 }

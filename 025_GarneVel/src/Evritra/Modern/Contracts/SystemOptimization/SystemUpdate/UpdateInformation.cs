@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Xml.Serialization;
 using Evritra.Modern.SystemOptimizationTypes.Contracts.SystemUpdate;
 using Evritra.VantageService.Utilities.SerializeUtil;
@@ -47,6 +49,20 @@ namespace Evritra.Modern.Contracts.SystemOptimization.SystemUpdate
         [JsonProperty("category")] public string Category { get; set; }
         [JsonProperty("crc")] public string Crc { get; set; }
         [JsonProperty("packageDescPath")] public string PackageDescPath { get; set; }
+
+        /// <summary>
+        /// Whether an automatic run's filters take this package: its id in Include (when given) and not in Exclude,
+        /// its reboot type and package type among those asked (when given). No request takes every package.
+        /// </summary>
+        public bool IsRequestedPackage(AutoUpdateRequest request)
+        {
+            bool In(string[] list, string value) => list.Any(x => string.Equals(x?.Trim(), value, StringComparison.OrdinalIgnoreCase));
+            return request == null
+                || ((request.Include == null || request.Include.Length == 0 || In(request.Include, PackageID))
+                    && (request.Exclude == null || !In(request.Exclude, PackageID))
+                    && (request.RebootType == null || request.RebootType.Length == 0 || In(request.RebootType, PackageRebootType))
+                    && (request.PackageType == null || request.PackageType.Length == 0 || In(request.PackageType, PackageType)));
+        }
     }
 
     /// <summary>
