@@ -2,20 +2,21 @@ using System;
 
 namespace GarneVel.SystemUpdateAddin.ScheduleUpdate
 {
+    /// <summary>The state of the scheduled update run.</summary>
+    public enum ScheduleUpdateStatus
+    {
+        Idle,
+        Running,
+        ManualSearchStarted,
+        DownloadAndInstallCanceled,
+    }
+
     /// <summary>
     /// Whether a scheduled update run is in progress, and what stopped it: a manual search started meanwhile, or the
     /// user cancelled its download and install. Status checks (Get-Status) report from it.
     /// </summary>
     public sealed class ScheduleUpdateStatusManager
     {
-        public enum ScheduleUpdateStatus
-        {
-            Idle,
-            Running,
-            ManualSearchStarted,
-            DownloadAndInstallCanceled,
-        }
-
         private static readonly Lazy<ScheduleUpdateStatusManager> _instance = new Lazy<ScheduleUpdateStatusManager>(() => new ScheduleUpdateStatusManager());
 
         private readonly object _sync = new object();
