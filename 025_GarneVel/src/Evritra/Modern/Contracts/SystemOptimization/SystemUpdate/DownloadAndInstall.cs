@@ -5,7 +5,7 @@ namespace Evritra.Modern.Contracts.SystemOptimization.SystemUpdate
 {
     /// <summary>One package of a Do-DownloadAndInstallUpdates request and what to do with it (the action names of
     /// the addin's download-install actions).</summary>
-    public sealed class UpdateItem
+    public sealed class Item
     {
         [JsonProperty("packageID")] public string PackageID { get; set; }
         [JsonProperty("action")] public string action { get; set; }
@@ -15,7 +15,7 @@ namespace Evritra.Modern.Contracts.SystemOptimization.SystemUpdate
     /// <summary>Do-DownloadAndInstallUpdates request (as 023 sends it).</summary>
     public sealed class DownloadAndInstallRequest : Serialization<DownloadAndInstallRequest>
     {
-        [JsonProperty("updateList")] public UpdateItem[] UpdateItem { get; set; }
+        [JsonProperty("updateList")] public Item[] UpdateItem { get; set; }
         [JsonProperty("appName")] public string AppName { get; set; }
     }
 
