@@ -27,7 +27,6 @@ using Tvsu.Environment;
 using GarneVel.SystemUpdateAddin.Cmd;
 using Tvt.TxLib;
 using Tvsu.Engine;
-using Serilog.Events;
 using Tvsu.Util.Telemetry;
 using Evritra.VantageService.Utilities.deps.Microsoft.Extensions.DependencyInjection;
 using Evritra.VantageService.Utilities;
