@@ -83,10 +83,27 @@ namespace Tvsu.Beans
             }
         }
 
-        public string GetXmlDescriptorFile()
+        /// <summary>The package's descriptor file (one FileToDownloadBean).</summary>
+        public ArrayList GetXmlDescriptorFile()
         {
-            return Path.Combine(LocalPath ?? string.Empty, FileName ?? string.Empty);
+            return new ArrayList
+            {
+                new FileToDownloadBean
+                {
+                    ServerPath = (ServerURL ?? string.Empty).TrimEnd('/') + "/" + FileName,
+                    LocalPath = Path.Combine(LocalPath ?? string.Empty, FileName ?? string.Empty),
+                    CRC = XMLSHA256,
+                    Size = XMLFileSize,
+                },
+            };
         }
+
+        /// <summary>The package's install command and the return codes that mean the user canceled.</summary>
+        public InstallCommands GetInstallCommands => new InstallCommands
+        {
+            InstallCommand = Package?.Install?.Cmdline?.FirstOrDefault()?.Commad?.Trim(),
+            RCcancel = Package?.Install?.RCcancel ?? string.Empty,
+        };
 
         /// <summary>The version detection found installed.</summary>
         public string GetDetectVersion()

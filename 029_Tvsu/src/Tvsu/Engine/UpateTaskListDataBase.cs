@@ -156,8 +156,13 @@ namespace Tvsu.Engine
 
         public void ClearUpdateStatusList() => Change(i => i.UpdateStatusList = new UpdateStatusItem[0]);
 
-        public void ChangeUpdateTaskStatus(string packageId, UpdateTaskStatus status, bool save = true)
+        public void ChangeUpdateTaskStatus(string packageId, UpdateTaskStatus status, bool save = true, bool isRebootNeeded = false)
         {
+            // An installed package that needs a restart waits for it.
+            if (isRebootNeeded && status == UpdateTaskStatus.installed)
+            {
+                status = UpdateTaskStatus.pendingreboot;
+            }
             Change(i =>
             {
                 foreach (var item in i.UpdateStatusList.Where(s => s.PackageID == packageId))

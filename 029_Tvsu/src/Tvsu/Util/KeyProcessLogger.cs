@@ -63,9 +63,9 @@ namespace Tvsu.Util
             LogUtil.Logger.Info($"KeyProcess: package {CurrentPackage} returned {returnCode}");
         }
 
-        public void LogFailInfo(string message, Exception exception)
+        public void LogFailInfo(string message, string detail = null)
         {
-            LogUtil.Logger.Error($"KeyProcess: {CurrentPhase}/{CurrentSubPhase} {CurrentPackage}: {message} {exception}");
+            LogUtil.Logger.Error($"KeyProcess: {CurrentPhase}/{CurrentSubPhase} {CurrentPackage}: {message} {detail}");
         }
     }
 

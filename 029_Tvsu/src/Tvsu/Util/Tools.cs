@@ -15,6 +15,13 @@ namespace Tvsu.Util
             return (first ?? new Update[0]).Concat(second ?? new Update[0]).ToArray();
         }
 
+        /// <summary>Whether this is Windows 8 or 8.1 (NT 6.2 or 6.3).</summary>
+        public static bool IsWin8()
+        {
+            var os = System.Environment.OSVersion;
+            return os.Platform == PlatformID.Win32NT && os.Version.Major == 6 && (os.Version.Minor == 2 || os.Version.Minor == 3);
+        }
+
         public static bool IsNetworkAvailable()
         {
             return NetworkInterface.GetIsNetworkAvailable();

@@ -97,6 +97,8 @@ namespace Tvt.XmlPackageProcessor
     public class InstallElement
     {
         [XmlAttribute("type")] public InstallType Type { get; set; }
+        /// <summary>Return codes (comma-separated, ranges as a-b) by which the installer says the user canceled.</summary>
+        [XmlAttribute("rccancel")] public string RCcancel { get; set; }
         [XmlElement("Cmdline")] public CmdlineElement[] Cmdline { get; set; } = new CmdlineElement[0];
     }
 

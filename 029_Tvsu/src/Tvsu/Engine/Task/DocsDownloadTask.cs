@@ -13,9 +13,12 @@ namespace Tvsu.Engine.Task
             _ignoreCrcAndSize = ignoreCrcAndSize;
         }
 
+        /// <summary>True for the readme files, false for the licence files.</summary>
+        public bool Readme { get; set; } = true;
+
         protected override IEnumerable<AbstractProcess> Processes()
         {
-            yield return EngineSteps.DownloadDocs(_ignoreCrcAndSize);
+            yield return EngineSteps.DownloadDocs(_ignoreCrcAndSize, Readme);
         }
     }
 }

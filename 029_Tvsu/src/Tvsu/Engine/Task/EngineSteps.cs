@@ -54,15 +54,15 @@ namespace Tvsu.Engine.Task
             });
         }
 
-        /// <summary>Fetches the readme and licence files of the requested updates.</summary>
-        public static EngineProcess DownloadDocs(bool ignoreCrcAndSize)
+        /// <summary>Fetches the readme (or licence) files of the requested updates.</summary>
+        public static EngineProcess DownloadDocs(bool ignoreCrcAndSize, bool readme)
         {
             return new EngineProcess("DocsDownloadProcess", p =>
             {
                 var updates = Updates(p.Session.UpdateRequest).ToArray();
                 foreach (var update in updates)
                 {
-                    foreach (FileToDownloadBean file in update.GetReadmeFiles().Cast<FileToDownloadBean>().Concat(update.GetLicenseFiles().Cast<FileToDownloadBean>()))
+                    foreach (FileToDownloadBean file in (readme ? update.GetReadmeFiles() : update.GetLicenseFiles()).Cast<FileToDownloadBean>())
                     {
                         PluginController.Fetch(file.ServerPath, file.LocalPath);
                         if (!ignoreCrcAndSize && !Tvt.Util.EnvironmentUtilities.CheckCrc(file.LocalPath, file.CRC))

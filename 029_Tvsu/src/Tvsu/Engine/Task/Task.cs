@@ -18,9 +18,9 @@ namespace Tvsu.Engine.Task
 
         public Session Session { get; } = new Session();
 
-        public Update[] Request { set { Session.UpdateRequest = value == null ? null : new ArrayList(value); } }
+        public IList Request { set { Session.UpdateRequest = value == null ? null : new ArrayList(value); } }
 
-        public Update[] Deferred { set { Session.DeferredUpdates = value == null ? null : new ArrayList(value); } }
+        public IList Deferred { set { Session.DeferredUpdates = value == null ? null : new ArrayList(value); } }
 
         public object Response => Session.UpdateResponse;
 

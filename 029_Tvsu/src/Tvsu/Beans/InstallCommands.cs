@@ -1,0 +1,10 @@
+namespace Tvsu.Beans
+{
+    /// <summary>How a package installs: its command, and the return codes by which it says the user canceled.</summary>
+    public class InstallCommands
+    {
+        public string InstallCommand { get; set; }
+
+        public string RCcancel { get; set; }
+    }
+}
