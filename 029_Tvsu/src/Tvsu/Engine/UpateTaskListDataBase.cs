@@ -278,6 +278,50 @@ namespace Tvsu.Engine
             }
         }
 
+        /// <summary>The trigger of the task being set up (the agent's trigger kind).</summary>
+        public static Enum triggerType { get; set; }
+
+        /// <summary>The prefetch tasks waiting to install (in memory, in the order they came).</summary>
+        public List<UpdateTask> updateTaskList { get; } = new List<UpdateTask>();
+
+        public void AddUpdateTaskToPrefetchTaskList(object owner, UpdateTask task)
+        {
+            lock (_sync)
+            {
+                updateTaskList.Add(task);
+            }
+        }
+
+        /// <summary>Adds the package to the current task, waiting for its download (once).</summary>
+        public void AddUpdateTask(string packageId, bool save)
+        {
+            Change(i =>
+            {
+                if (!i.UpdateStatusList.Any(s => s.PackageID == packageId))
+                {
+                    i.UpdateStatusList = i.UpdateStatusList.Concat(new[] { new UpdateStatusItem { PackageID = packageId, Status = UpdateTaskStatus.WaitingDownload.ToString() } }).ToArray();
+                }
+            });
+        }
+
+        /// <summary>The saved updates (last search) with these ids, in the ids' order.</summary>
+        public System.Threading.Tasks.Task<List<Update>> GetPackageListForDownloadByUpateIDList(string[] packageIds)
+        {
+            var updates = new Dictionary<string, Update>();
+            var folders = new Dictionary<Update, string>();
+            PluginDataBase.Instance.GetPluginDataBase(ref updates, ref folders);
+            return System.Threading.Tasks.Task.FromResult((packageIds ?? new string[0]).Where(updates.ContainsKey).Select(id => updates[id]).ToList());
+        }
+
+        /// <summary>Forgets what the last installer ran (its name, result, whether it ran).</summary>
+        public void ResetInstallerCmdArgs()
+        {
+            var env = Tvsu.Environment.EnvironmentManager.Instance;
+            env.IsInstallerExecuted = false;
+            env.InstallerName = string.Empty;
+            env.InstallResultDesc = string.Empty;
+        }
+
         /// <summary>Keeps a package's metric values for the event sent at the end of the run.</summary>
         public void CacheMetricData(string packageId, string downloadSize, string downloadTime, string success, string reason)
         {

@@ -476,7 +476,7 @@ namespace Tvsu.Engine.Process
 
             // The ContinueAfterReboot Run value is removed whenever a package fails or is
             // cancelled. This keeps a failed chain from resuming after reboot.
-            RegistryUtilities.DeleteRegName(RegistryUtilities.REGUTIL_KEYS.REGUTIL_KEY_HKEY_LOCAL_MACHINE, @"SOFTWARE\Microsoft\Windows\CurrentVersion\Run\", CONTINUE_AFTER_REBOOT, false);
+            RegistryUtilities.DeleteRegName(RegistryUtilities.REGUTIL_KEYS.LocalMachine, @"SOFTWARE\Microsoft\Windows\CurrentVersion\Run\", CONTINUE_AFTER_REBOOT, false);
 
             if (File.Exists(fileOriginSCF))
             {
