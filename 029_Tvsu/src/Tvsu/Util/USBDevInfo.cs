@@ -140,12 +140,4 @@ namespace Tvsu.Util
             }
         }
     }
-
-    /// <summary>One entry of the supported docks list.</summary>
-    public class SupportedDock
-    {
-        public string machine_type { get; set; }
-
-        public string name { get; set; }
-    }
 }

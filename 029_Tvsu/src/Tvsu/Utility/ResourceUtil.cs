@@ -11,10 +11,4 @@ namespace Tvsu.Utility
 
         public string GetString(string name) => Tvsu.Util.NotificationManager.GetStringFromNLSRepository(name);
     }
-
-    /// <summary>Names of the texts read through ResourceUtil.</summary>
-    public static class ConstResourceUtil
-    {
-        public const string Security_Reboot_Tip_Required_flagged = "Security_Reboot_Tip_Required_flagged";
-    }
 }

@@ -1,0 +1,10 @@
+namespace Tvsu.Util
+{
+    /// <summary>One entry of the supported docks list.</summary>
+    public class SupportedDock
+    {
+        public string machine_type { get; set; }
+
+        public string name { get; set; }
+    }
+}
