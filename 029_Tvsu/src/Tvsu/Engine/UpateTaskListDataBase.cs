@@ -83,7 +83,7 @@ namespace Tvsu.Engine
 
         public static string FilePath => Path.Combine(Tvsu.Environment.EnvironmentManager.GetAppDataFolder(), "session", FileName);
 
-        private UpateTaskListDataBase()
+        public UpateTaskListDataBase()
         {
             _info = Load() ?? new UpateTaskListInfo { Stage = UpdateTaskStage.Idle.ToString() };
         }

@@ -10,7 +10,7 @@ namespace Tvt.Util
     /// </summary>
     public static class Serializer
     {
-        public static string Serialize(object value)
+        public static string Serialize<T>(T value)
         {
             if (value == null)
             {
