@@ -121,7 +121,8 @@ namespace Tvsu.Engine
 
         public void SetUpdateTaskSessionId(uint sessionId) => Change(i => i.SessionId = sessionId);
 
-        public uint GetUpdateTaskSessionId() => Read(i => i.SessionId);
+        /// <summary>The session the task was started for, or "" when none was.</summary>
+        public string GetUpdateTaskSessionId() => Read(i => i.SessionId == 0 ? string.Empty : i.SessionId.ToString());
 
         public string GetUpdateTaskAppName() => Read(i => i.AppName) ?? string.Empty;
 

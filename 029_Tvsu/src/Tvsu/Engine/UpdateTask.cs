@@ -47,7 +47,9 @@ namespace Tvsu.Engine
             {
                 return false;
             }
-            PreviousSessionId = _db.GetUpdateTaskSessionId();
+            uint previous;
+            uint.TryParse(_db.GetUpdateTaskSessionId(), out previous);
+            PreviousSessionId = previous;
             var updates = _db.GetPackageListForDownloadByUpateIDList(UpdateId).Result.ToArray();
             _db.CreateUpdateTaskListBeforeDownloadAndInstall(updates, _sessionId);
             Tvsu.Logic.PluginController.Instance.DownLoadAndInstallUpdates(new Update[0], updates, null).ContinueWith(t =>

@@ -92,8 +92,31 @@ namespace Tvt.Util
     /// <summary>
     /// The client apps and client ids that are cloud (store) apps, as the Clients key lists them (';'-separated).
     /// </summary>
-    public class ClientItemList
+    public class ClientItemList : IEnumerable<ClientItem>
     {
+        /// <summary>The known clients: the values of the Clients\ClientIds key, each a client id whose data is its app name.</summary>
+        public IEnumerator<ClientItem> GetEnumerator()
+        {
+            var items = new List<ClientItem>();
+            try
+            {
+                using (var key = Registry.LocalMachine.OpenSubKey(EnvironmentUtilities.ClientsKey + @"\ClientIds"))
+                {
+                    foreach (string clientId in key?.GetValueNames() ?? new string[0])
+                    {
+                        items.Add(new ClientItem { ClientId = clientId, AppName = key.GetValue(clientId)?.ToString() });
+                    }
+                }
+            }
+            catch (Exception)
+            {
+                // An unreadable key lists no clients, as ReadClients does.
+            }
+            return items.GetEnumerator();
+        }
+
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+
         public bool ContainsCloudApp(string appName) => Contains("CloudApps", appName);
 
         public bool ContainsCloudClientId(string clientId) => Contains("CloudClientIds", clientId);
