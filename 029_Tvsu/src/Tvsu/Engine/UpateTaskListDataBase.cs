@@ -101,7 +101,7 @@ namespace Tvsu.Engine
                 case UpdateTaskStatus.WaitingDownload: return "WaitingDownload";
                 case UpdateTaskStatus.WaitingInstall:
                 case UpdateTaskStatus.pendinginstall: return "WaitingInstall";
-                case UpdateTaskStatus.installing: return "Installing";
+                case UpdateTaskStatus.installing: return UpdateStatusValue.Installing;
                 case UpdateTaskStatus.installed:
                 case UpdateTaskStatus.IsSucceeded:
                 case UpdateTaskStatus.Completed: return "Success";
