@@ -19,5 +19,11 @@ namespace GarneVel.SystemUpdateAddin
             bool containInvariant = sourceValues != null && sourceValues.Count() > 0 && sourceValues.Any(value => value.InvariantEquals(targetValue));
             return containInvariant;
         }
+
+        /// <summary>The absolute value, as an unsigned number (int.MinValue included).</summary>
+        public static uint Abs(this int value)
+        {
+            return (uint)System.Math.Abs((long)value);
+        }
     }
 }
