@@ -8,7 +8,7 @@ using Newtonsoft.Json;
 namespace GarneVel.SystemUpdateAddin.Hypothesis
 {
     /// <summary>
-    /// Whether each companion app's update dialog is cancelled in do-not-disturb, from the hypothesis groups the
+    /// Whether each companion app's update dialog is cancelled in do-not-disturb, and whether installers time out, from the hypothesis groups the
     /// service's device filter draws for this machine (asked once, on first use; unanswered: false).
     /// </summary>
     public class HypothesisSettings
@@ -26,6 +26,7 @@ namespace GarneVel.SystemUpdateAddin.Hypothesis
                 LE_CancelUpdateDueToDND = IsTrue(groups?.LE_CancelUpdateDueToDND);
                 Baiying_CancelUpdateDueToDND = IsTrue(groups?.Baiying_CancelUpdateDueToDND);
                 LDO_CancelUpdateDueToDND = IsTrue(groups?.LDO_CancelUpdateDueToDND);
+                EnableSystemUpdateTimeoutHandling = IsTrue(groups?.EnableSystemUpdateTimeoutHandling);
             }
             catch (Exception e)
             {
@@ -42,6 +43,9 @@ namespace GarneVel.SystemUpdateAddin.Hypothesis
         public bool Baiying_CancelUpdateDueToDND { get; }
 
         public bool LDO_CancelUpdateDueToDND { get; }
+
+        /// <summary>Whether installers of packages that need no immediate restart are stopped after a timeout.</summary>
+        public bool EnableSystemUpdateTimeoutHandling { get; }
 
         private static bool IsTrue(string value) => bool.TryParse(value, out var b) && b;
     }

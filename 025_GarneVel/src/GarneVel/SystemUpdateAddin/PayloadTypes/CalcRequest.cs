@@ -48,5 +48,7 @@ namespace GarneVel.SystemUpdateAddin.PayloadTypes
         public string Baiying_CancelUpdateDueToDND { get; set; }
 
         public string LDO_CancelUpdateDueToDND { get; set; }
+
+        public string EnableSystemUpdateTimeoutHandling { get; set; }
     }
 }
