@@ -10,6 +10,7 @@ using System.Collections.Generic;
 using System.Runtime.Serialization.Json;
 using GarneVel.SystemUpdateAddin.Config;
 using GarneVel.SystemUpdateAddin.ScheduleUpdate;
+using ScheduleUpdateXML = GarneVel.SystemUpdateAddin.ScheduleUpdate.ScheduleUpdateXML;
 using Evritra.Modern.Contracts.SystemOptimization.SystemUpdate;
 using static Tvsu.Logic.ProgressThread;
 using Tvsu.Beans;

@@ -35,6 +35,7 @@ using Tvsu.Util;
 using Tvt.Util;
 using Tvt.Util.Enum;
 using GarneVel.SystemUpdateAddin.ScheduleUpdate.ScheduleUpdateXML;
+using ScheduleUpdateXML = GarneVel.SystemUpdateAddin.ScheduleUpdate.ScheduleUpdateXML;
 using static Tvsu.Logic.ProgressThread;
 
 namespace GarneVel.SystemUpdateAddin
