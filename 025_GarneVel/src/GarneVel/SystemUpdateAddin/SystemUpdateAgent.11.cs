@@ -65,10 +65,10 @@ namespace GarneVel.SystemUpdateAddin
                 bool needsDetect = false;
                 string[] towUserSelections = null;
                 // SeparateListByRebootType returns an ID-keyed map of the available updates.
-                // Through its out parameter it also returns the subset that can be installed
+                // Through its ref parameter it also returns the subset that can be installed
                 // without the restart prompt. needsDetect decides whether the restart-delayed
                 // dialog is offered later.
-                var AvailableupdateList = SeparateListByRebootType(updatelist, out towUserSelections, out needsDetect, out containsMsECriticalPackage, out containsRebootRequiredPackage);
+                var AvailableupdateList = SeparateListByRebootType(updatelist, ref towUserSelections, ref needsDetect, ref containsMsECriticalPackage, ref containsRebootRequiredPackage);
 
                 // The disk space check runs before any branch downloads, so both the confirm-first
                 // path and the two-pass path are covered by it.

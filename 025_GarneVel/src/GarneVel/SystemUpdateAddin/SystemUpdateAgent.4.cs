@@ -331,7 +331,7 @@ namespace GarneVel.SystemUpdateAddin
                 // Set only after the guards above pass and just before the search starts.
                 GarneVel.SystemUpdateAddin.SystemUpdateAddin.ExecuteUpdateTask = true;
                 await SearchAndDownloadInstallUpdates(
-                    executeType: Tvt.Util.Enum.ExecuteType.ScheduledTask,
+                    Tvt.Util.Enum.ExecuteType.ScheduledTask,
                     systemUpdateOptions: GetScheduleUpdateOptions(),
                     supportLater: IsDeferTaskCreatedByLDM(),
                     triggerType: SystemUpdateAgent.TriggerType.Schedule);
@@ -414,12 +414,12 @@ namespace GarneVel.SystemUpdateAddin
             bool downloadBeforeConfirm = false)
         {
             // Any pending stop is cancelled and the status response reset before cached defer
-            // requests are handled. The reset response is then handed to the download.
+            // requests are handled. The search and the download then run with every parameter.
             CancelStopHandleDownloadNInstall();
             SetStackTraceString();
             ResetCurrentStatusResponse();
             _DeferUpdatesAgent.HandlingCachedDeferRequests();
-            await DownloadAndInstallByParam(executeType, supportDefer, CurrentStatusResponse, systemUpdateOptions, autoUpdateRequest, supportLater, autoClose, downloadBeforeConfirm);
+            await SearchAndDownloadInstallUpdates(triggerType, executeType, clientId, autoUpdateRequest, DockId, supportDefer, systemUpdateOptions, supportLater, autoClose, downloadBeforeConfirm);
         }
 
         public void HandleDockWMI(Evritra.Modern.Contracts.SystemOptimization.SystemUpdate.UpdateInformationResponse availableUpdates, string DockId)

@@ -326,7 +326,7 @@ namespace GarneVel.SystemUpdateAddin
                 try
                 {
                     var helpper = new RegistryHelper();
-                    var value = helpper.QueryValue(regPath, regName, showException: false);
+                    var value = helpper.QueryValue(regPath, regName);
                     LogUtil.Logger.Info("RunSearchAndInstall_FromPluginMigration - value: " + value);
                     // A missing, empty or whitespace-only value means there is nothing to resume.
                     if (string.IsNullOrWhiteSpace(value))
@@ -337,7 +337,7 @@ namespace GarneVel.SystemUpdateAddin
                     var packageIds = value.Split(';');
 
                     // remove key right now
-                    helpper.DeleteValue(regPath, regName, showException: false);
+                    helpper.DeleteValue(regPath, regName);
 
                     // run search and install (with interruption)
                     RunSearchAndInstall_PluginMigration(packageIds);
@@ -364,7 +364,7 @@ namespace GarneVel.SystemUpdateAddin
 
             // Fire and forget: the caller returns at once and the search and install goes on in
             // the background.
-            _ = Task.Run(async () => await SearchAndDownloadInstallUpdates(ExecuteType.InstallOnlyEx, packageIds: packageIds));
+            _ = Task.Run(async () => await SearchAndDownloadInstallUpdates(ExecuteType.InstallOnlyEx, autoUpdateRequest: new AutoUpdateRequest { Include = packageIds.ToArray() }));
         }
 
         #region preinstall
@@ -418,8 +418,7 @@ namespace GarneVel.SystemUpdateAddin
                             Action<Config.SystemUpdateOptions>[] options = GetScheduleUpdateOptions();
 
                             await SearchAndDownloadInstallUpdates(ExecuteType.PreInstall, null, allow,
-                                                                  options, request: request, clientId: clientId, downloadOnlyNow: false, triggerType: TriggerType.SUHelper,
-                                                                  ignoreDownloadBeforeConfirm: false,
+                                                                  options, autoUpdateRequest: request, clientId: clientId, triggerType: TriggerType.SUHelper,
                                                                   downloadBeforeConfirm: _ADPolicyAgentWrapper.DownloadBeforeConfirm);
                         }
                         catch (Exception e)
@@ -543,8 +542,7 @@ namespace GarneVel.SystemUpdateAddin
                         Action<Config.SystemUpdateOptions>[] options = GetScheduleUpdateOptions();
 
                         await SearchAndDownloadInstallUpdates(ExecuteType.PreInstall, null, allow,
-                                                              options, request: request, clientId: clientId, downloadOnlyNow: false, triggerType: TriggerType.SUHelper,
-                                                              ignoreDownloadBeforeConfirm: false,
+                                                              options, autoUpdateRequest: request, clientId: clientId, triggerType: TriggerType.SUHelper,
                                                               downloadBeforeConfirm: _ADPolicyAgentWrapper.DownloadBeforeConfirm);
                     }
                     catch (Exception e)
