@@ -1096,7 +1096,7 @@ namespace GarneVel.SystemUpdateAddin
                 result = await _systemUpdateAgent.SystemUpdate_GetAvailableUpdates(request, progressCallback, executeType);
                 UpateTaskListDataBase.Instance.SetCheckForUpdatesResult(TranslateToCheckForUpdatesResult(result));
                 UpateTaskListDataBase.Instance.SetUpdateTaskStage(UpdateTaskStage.Idle);
-                _systemUpdateAgent.SendSystemUpdateStatusResponse(SystemUpdateAgent.PROGRESS_TYPE.None, string.Empty, null);
+                _systemUpdateAgent.SendSystemUpdateStatusResponse(SystemUpdateAgent.PROGRESS_TYPE.None, string.Empty, null, null, null);
                 // The running flag is cleared only on the success path; if the search throws, it
                 // stays set and later calls take the already-running branch above.
                 _systemUpdateAgent.Set_IsInstancesRunning(false);

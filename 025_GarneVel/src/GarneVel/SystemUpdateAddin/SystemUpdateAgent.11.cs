@@ -147,7 +147,7 @@ namespace GarneVel.SystemUpdateAddin
                                     // The in-memory deferred list is cleared, and the scheduled
                                     // defer task is deleted through the "DELETEDEFER" command.
                                     _DeferUpdatesAgent?.Clear();
-                                    ConfigScheduleTaskSubscription.Execute("DELETEDEFER");
+                                    ConfigScheduleTaskSubscription.Execute(new[] { "DELETEDEFER" });
                                 }
 
                                 // Restart-delayed packages may be filtered out here when the PC is

@@ -53,13 +53,13 @@ namespace GarneVel.SystemUpdateAddin
                     LogUtil.Logger.Info("OnScheduleEvent: Vantage not installed!");
                     SendMetricWhenScheduleTaskDidNotRun("SUAddin - OnScheduleEvent: Vantage not installed! error while starting schedule task");
                     Set_IsInstancesRunning(false);
-                    UnloadAddin(closeAddin: false);
+                    UnloadAddin(false);
                     return;
                 }
 
                 if (scheduleEventName.ToLowerInvariant() == ConfigScheduleTaskSubscription.PendingUpdateOnceTaskName.ToLowerInvariant())
                 {
-                    ConfigScheduleTaskSubscription.Execute("DELETE_PENDING_ONCE");
+                    ConfigScheduleTaskSubscription.Execute(new[] { "DELETE_PENDING_ONCE" });
                 }
 
                 if (string.Compare(scheduleEventName, ConfigScheduleTaskSubscription.OnceTaskName) == 0)
@@ -102,7 +102,7 @@ namespace GarneVel.SystemUpdateAddin
 
                 if (scheduleEventName.ToLowerInvariant() == ConfigScheduleTaskSubscription.DeferTaskName.ToLowerInvariant())
                 {
-                    ConfigScheduleTaskSubscription.Execute("DELETEDEFER");
+                    ConfigScheduleTaskSubscription.Execute(new[] { "DELETEDEFER" });
                 }
                 else if (scheduleEventName.ToLowerInvariant() == ConfigScheduleTaskSubscription.OnceTaskName.ToLowerInvariant())
                 {
@@ -114,10 +114,10 @@ namespace GarneVel.SystemUpdateAddin
                         Set_IsInstancesRunning(false);
                         ConfigScheduleTaskSubscription.UpdateRunOnceScheduledTaskStatus();
                         ScheduleUpdateStatusManager.Instance.OnScheduleUpdateStop();
-                        UnloadAddin(closeAddin: false);
+                        UnloadAddin(false);
                         return;
                     }
-                    ConfigScheduleTaskSubscription.Execute("DELETEONCE");
+                    ConfigScheduleTaskSubscription.Execute(new[] { "DELETEONCE" });
                 }
 
                 // Set Trigger Mode
@@ -162,7 +162,7 @@ namespace GarneVel.SystemUpdateAddin
                             Set_IsInstancesRunning(false);
                             CancelKeepAlive();
                             ScheduleUpdateStatusManager.Instance.OnScheduleUpdateStop();
-                            UnloadAddin(closeAddin: false);
+                            UnloadAddin(false);
                             return;
                         }
                         else if (_ScheduleUpdateAgent.IsDeferTaskExist())
@@ -213,7 +213,7 @@ namespace GarneVel.SystemUpdateAddin
             Set_IsInstancesRunning(false);
             CancelKeepAlive();
             ScheduleUpdateStatusManager.Instance.OnScheduleUpdateStop();
-            UnloadAddin(closeAddin: false);
+            UnloadAddin(false);
         }
 
         /// <summary>

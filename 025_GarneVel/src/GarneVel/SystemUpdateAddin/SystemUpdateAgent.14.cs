@@ -255,7 +255,7 @@ namespace GarneVel.SystemUpdateAddin
                         // whether the run went on. A false Item3 is reported as a user cancel
                         // below.
                         var updateTaskResult =
-                              await StartDownLoadAndInstall(downloadArray, installArray, downloadAndInstallArray, confirmOptions);
+                              await StartDownLoadAndInstall(downloadAndInstallArray.Concat(installArray).ToArray(), downloadArray, confirmOptions);
                         var updateTaskStatus = UpateTaskListDataBase.Instance.GetUpdateStatusList();
 
                         installArray = updateTaskResult.Item1;
@@ -485,7 +485,10 @@ namespace GarneVel.SystemUpdateAddin
             DockAttachEvent,
             SUHelper,
             PendingTask,
-            RunonceTask
+            RunonceTask,
+            Schedule,
+            Prefetch,
+            PrefetchForContract
         }
 
         public enum MSG_TYPE

@@ -71,14 +71,14 @@ namespace GarneVel.SystemUpdateAddin
                 // Validation failures return INVALID_XML_INPUT without touching the store.
                 if (request == null || request.PnpIds == null || request.PnpIds.Count == 0)
                 {
-                    response.Status = (uint)ResultStatus.INVALID_XML_INPUT;
+                    response.Status = (int)ResultStatus.INVALID_XML_INPUT;
                     response.ErrorInfo = "Invalid request: PnP IDs list is empty or null";
                     LogUtil.Logger.Error(response.ErrorInfo);
                     return response;
                 }
                 if (string.IsNullOrEmpty(request.Version))
                 {
-                    response.Status = (uint)ResultStatus.INVALID_XML_INPUT;
+                    response.Status = (int)ResultStatus.INVALID_XML_INPUT;
                     response.ErrorInfo = "Invalid request: Version is empty or null";
                     LogUtil.Logger.Error(response.ErrorInfo);
                     return response;
@@ -96,13 +96,13 @@ namespace GarneVel.SystemUpdateAddin
                 _IgnoredDriverStore.Set(currentIgnoredDrivers);
                 LogUtil.Logger.Info(string.Format("Ignored drivers settings saved successfully. PackageID: {0}, PnP IDs count: {1}, Version: {2}",
                     request.PackageID, request.PnpIds.Count, request.Version));
-                response.Status = (uint)ResultStatus.Successful;
+                response.Status = (int)ResultStatus.Successful;
                 response.ErrorInfo = string.Empty;
             }
             catch (Exception ex)
             {
                 LogUtil.Logger.Error("Exception in SetIgnoredDriver: " + ex.Message);
-                response.Status = (uint)ResultStatus.UNKNOWN;
+                response.Status = (int)ResultStatus.UNKNOWN;
                 response.ErrorInfo = "Unknown exception occurred: " + ex.Message;
             }
             return response;

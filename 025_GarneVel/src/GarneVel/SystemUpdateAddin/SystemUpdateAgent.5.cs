@@ -771,7 +771,7 @@ namespace GarneVel.SystemUpdateAddin
                                 },
                             },
                         };
-                        return new Tuple<DownloadAndInstallResponse, Tvsu.Logic.ProgressThread.ThreadStatus>(response, null);
+                        return new Tuple<DownloadAndInstallResponse, Tvsu.Logic.ProgressThread.ThreadStatus>(response, ThreadStatus.idle);
                     }
 
                     // The intermediate response goes out before any check runs, so the caller may
@@ -876,7 +876,7 @@ namespace GarneVel.SystemUpdateAddin
                                         },
                                     },
                                 };
-                                return new Tuple<DownloadAndInstallResponse, ThreadStatus>(response, null);
+                                return new Tuple<DownloadAndInstallResponse, ThreadStatus>(response, ThreadStatus.idle);
                             }
 
                             Tvsu.Engine.UpateTaskListDataBase.Instance.AddUpdateTaskToPrefetchTaskList(null, updattask);
@@ -896,7 +896,7 @@ namespace GarneVel.SystemUpdateAddin
                                         },
                                     },
                                 };
-                                return new Tuple<DownloadAndInstallResponse, ThreadStatus>(response, null);
+                                return new Tuple<DownloadAndInstallResponse, ThreadStatus>(response, ThreadStatus.idle);
                             }
                             
                             // Blocks this pool thread in 3-second steps for as long as IsJumpGuide
@@ -926,7 +926,7 @@ namespace GarneVel.SystemUpdateAddin
                                         },
                                     },
                                 };
-                                return new Tuple<DownloadAndInstallResponse, ThreadStatus>(response, null);
+                                return new Tuple<DownloadAndInstallResponse, ThreadStatus>(response, ThreadStatus.idle);
                             }
                             
                             // The download is started and not awaited here.
@@ -1042,7 +1042,7 @@ namespace GarneVel.SystemUpdateAddin
                                     },
                                 },
                             };
-                            return new Tuple<DownloadAndInstallResponse, Tvsu.Logic.ProgressThread.ThreadStatus>(response, null);
+                            return new Tuple<DownloadAndInstallResponse, Tvsu.Logic.ProgressThread.ThreadStatus>(response, ThreadStatus.idle);
                         }
                     }
                     // End of Display a pop-up dialog for user-selectable update packages.
@@ -1203,7 +1203,7 @@ namespace GarneVel.SystemUpdateAddin
                                 },
                             },
                         };
-                        return new Tuple<DownloadAndInstallResponse, ThreadStatus>(response, null);
+                        return new Tuple<DownloadAndInstallResponse, ThreadStatus>(response, ThreadStatus.idle);
                     }
                     finally
                     {
@@ -1243,7 +1243,7 @@ namespace GarneVel.SystemUpdateAddin
                                 },
                             },
                         }
-                    }, null);
+                    }, ThreadStatus.idle);
                 }
             });
         }

@@ -546,7 +546,7 @@ namespace GarneVel.SystemUpdateAddin
 
                     infoResponse.TotalNumber = UpateTaskListDataBase.Instance.GetUpdateStatusList()?.Length.ToString();
 
-                    SendSystemUpdateStatusResponse(PROGRESS_TYPE.DownloadProgress, "0", null, infoResponse);
+                    SendSystemUpdateStatusResponse(PROGRESS_TYPE.DownloadProgress, "0", null, infoResponse, null);
                 }
             }
             else if (Tvsu.Engine.UpdateTaskStage.installing.ToString() == taskStage)

@@ -105,7 +105,7 @@ namespace GarneVel.SystemUpdateAddin
                     // logged by the catch below, leaving an empty response.
                     _IsReportProgress = requestXml.reportProgress.ToUpper() == "TRUE" ? true : false;
 
-                    string strSessionId = UpateTaskListDataBase.Instance.GetUpdateTaskSessionId();
+                    string strSessionId = UpateTaskListDataBase.Instance.GetUpdateTaskSessionId().ToString();
 
                     bool isError = false;
                     EnvironmentManager.CurrentUapVersion = GetCurrentVantageVersion(ref isError);
