@@ -19,6 +19,7 @@ using Tvt.XmlPackageProcessor;
 using Tvsu.Nls;
 using Tvsu.UpdateHistory;
 using Tvt.Util.Enum;
+using Modern = Evritra.Modern;
 
 namespace GarneVel.SystemUpdateAddin
 {

@@ -23,6 +23,7 @@ using Tvsu.Beans;
 using Tvsu.Configure;
 using Tvsu.DAL;
 using Tvsu.Engine;
+using Tvsu.Logic;
 using static Tvsu.Logic.ProgressThread;
 using Tvsu.UpdateHistory;
 using Tvsu.Util;
