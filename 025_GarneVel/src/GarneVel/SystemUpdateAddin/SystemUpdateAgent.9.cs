@@ -364,7 +364,7 @@ namespace GarneVel.SystemUpdateAddin
 
             // Fire and forget: the caller returns at once and the search and install goes on in
             // the background.
-            _ = Task.Run(async () => await SearchAndDownloadInstallUpdates(ExecuteType.InstallOnlyEx, autoUpdateRequest: new AutoUpdateRequest { Include = packageIds.ToArray() }));
+            _ = Task.Run(async () => await SearchAndDownloadInstallUpdates(ExecuteType.Advanced_Scheduler, autoUpdateRequest: new AutoUpdateRequest { Include = packageIds.ToArray() }));
         }
 
         #region preinstall
