@@ -10,6 +10,7 @@ using System.Collections.Generic;
 using System.Runtime.Serialization.Json;
 using GarneVel.SystemUpdateAddin.Config;
 using GarneVel.SystemUpdateAddin.ScheduleUpdate;
+using ScheduleUpdateXML = GarneVel.SystemUpdateAddin.ScheduleUpdate.ScheduleUpdateXML;
 using Evritra.Modern.Contracts.SystemOptimization.SystemUpdate;
 using static Tvsu.Logic.ProgressThread;
 using Tvsu.Beans;
@@ -64,10 +65,10 @@ namespace GarneVel.SystemUpdateAddin
                 bool needsDetect = false;
                 string[] towUserSelections = null;
                 // SeparateListByRebootType returns an ID-keyed map of the available updates.
-                // Through its out parameter it also returns the subset that can be installed
+                // Through its ref parameter it also returns the subset that can be installed
                 // without the restart prompt. needsDetect decides whether the restart-delayed
                 // dialog is offered later.
-                var AvailableupdateList = SeparateListByRebootType(updatelist, out towUserSelections, out needsDetect, out containsMsECriticalPackage, out containsRebootRequiredPackage);
+                var AvailableupdateList = SeparateListByRebootType(updatelist, ref towUserSelections, ref needsDetect, ref containsMsECriticalPackage, ref containsRebootRequiredPackage);
 
                 // The disk space check runs before any branch downloads, so both the confirm-first
                 // path and the two-pass path are covered by it.
@@ -146,7 +147,7 @@ namespace GarneVel.SystemUpdateAddin
                                     // The in-memory deferred list is cleared, and the scheduled
                                     // defer task is deleted through the "DELETEDEFER" command.
                                     _DeferUpdatesAgent?.Clear();
-                                    ConfigScheduleTaskSubscription.Execute("DELETEDEFER");
+                                    ConfigScheduleTaskSubscription.Execute(new[] { "DELETEDEFER" });
                                 }
 
                                 // Restart-delayed packages may be filtered out here when the PC is

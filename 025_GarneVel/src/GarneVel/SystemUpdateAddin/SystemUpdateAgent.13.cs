@@ -35,6 +35,7 @@ using Tvsu.Util;
 using Tvt.Util;
 using Tvt.Util.Enum;
 using GarneVel.SystemUpdateAddin.ScheduleUpdate.ScheduleUpdateXML;
+using ScheduleUpdateXML = GarneVel.SystemUpdateAddin.ScheduleUpdate.ScheduleUpdateXML;
 using static Tvsu.Logic.ProgressThread;
 
 namespace GarneVel.SystemUpdateAddin
@@ -217,7 +218,7 @@ namespace GarneVel.SystemUpdateAddin
                     HandleDockWMI(responseXml, DockId);
                 }
 
-                await DownloadAndInstallByParam(executeType, supportDefer, responseXml, systemUpdateOptions, autoUpdateRequest, supportLater, autoClose, downloadBeforeConfirm);
+                await DownloadAndInstallActionForSchedulerUpdate(supportDefer, executeType, autoUpdateRequest, responseXml, systemUpdateOptions, supportLater, autoClose, downloadBeforeConfirm);
             }
             catch (Exception ex)
             {
