@@ -9,55 +9,45 @@ namespace Tvsu.Engine
 {
     /// <summary>
     /// The engine's updates with their states (status, install date, matched hardware id). They are the updates
-    /// the last search saved (PluginDataBase, in the session folder); each change is saved there at once.
+    /// the last search saved (PluginDataBase, in the session folder): each call reads them there, and each change
+    /// is saved there at once, so the store always shows the latest search.
     /// </summary>
     public sealed class DataBase
     {
         private static readonly Lazy<DataBase> _instance = new Lazy<DataBase>(() => new DataBase());
 
         private readonly object _sync = new object();
-        private Dictionary<string, Update> _updates = new Dictionary<string, Update>();
-        private Dictionary<Update, string> _folders = new Dictionary<Update, string>();
 
-        /// <summary>When set, loading starts from no updates (the saved ones are dropped).</summary>
+        /// <summary>When set, the next LoadUpdateData drops the saved updates.</summary>
         public static bool bClear { get; set; }
 
         public static DataBase Instance => _instance.Value;
 
         private DataBase()
         {
-            LoadUpdateData();
         }
 
         public void LoadUpdateData()
         {
-            lock (_sync)
+            if (bClear)
             {
-                _updates = new Dictionary<string, Update>();
-                _folders = new Dictionary<Update, string>();
-                if (!bClear)
-                {
-                    PluginDataBase.Instance.GetPluginDataBase(ref _updates, ref _folders);
-                }
+                Use(true, (updates, folders) => { updates.Clear(); folders.Clear(); return 0; });
             }
         }
 
         /// <summary>The stored copy of the update (the same id), or the update itself when none is stored.</summary>
         public Update GetUpdate(Update update)
         {
-            lock (_sync)
+            return Use(false, (updates, folders) =>
             {
                 Update stored;
-                return update != null && update.Id != null && _updates.TryGetValue(update.Id, out stored) ? stored : update;
-            }
+                return update != null && update.Id != null && updates.TryGetValue(update.Id, out stored) ? stored : update;
+            });
         }
 
         public ArrayList GetUpdateWithStatus(UpdateStatus status)
         {
-            lock (_sync)
-            {
-                return new ArrayList(_updates.Values.Where(u => u.Status == status).ToList());
-            }
+            return Use(false, (updates, folders) => new ArrayList(updates.Values.Where(u => u.Status == status).ToList()));
         }
 
         public void ChangeStatus(Update update, UpdateStatus status) => Change(update, u => u.Status = status);
@@ -66,37 +56,44 @@ namespace Tvsu.Engine
         public void ChangeInstallDate(Update update, bool clear) => Change(update, u => u.InstallDate = clear ? 0 : DateTime.Now.Ticks);
 
         /// <summary>Records the hardware id the update was matched to (its first PnP id), or clears it.</summary>
-        public void ChangeHardwareId(Update update, bool clear) => Change(update, u => u.HardwareId = clear ? null : u.PnpIds?.FirstOrDefault());
+        public void ChangeHardwareId(Update update, bool clear)
+        {
+            string hardwareId = clear || update == null ? null : update.HardwareId ?? update.PnpIds?.FirstOrDefault();
+            Change(update, u => u.HardwareId = hardwareId);
+        }
 
         /// <summary>Whether a package that forces a restart is installed and waits for that restart.</summary>
         public bool IsRebootTaskpendingForForcePackage()
         {
-            lock (_sync)
-            {
-                return _updates.Values.Any(u => u.Package?.Reboot?.Type == RebootType.Forced &&
-                    (u.Status == UpdateStatus.INSTALL_PENDING || u.Status == UpdateStatus.INSTALL_AFTER_REBOOT || u.Status == UpdateStatus.DISM_Success_REBOOT_REQUIRED));
-            }
+            return Use(false, (updates, folders) => updates.Values.Any(u => u.Package?.Reboot?.Type == RebootType.Forced &&
+                (u.Status == UpdateStatus.INSTALL_PENDING || u.Status == UpdateStatus.INSTALL_AFTER_REBOOT || u.Status == UpdateStatus.DISM_Success_REBOOT_REQUIRED)));
         }
 
-        public void ReloadUpdates(Update[] updates)
+        public void ReloadUpdates(Update[] reload)
         {
-            lock (_sync)
+            Use(true, (updates, folders) =>
             {
-                _updates = (updates ?? new Update[0]).GroupBy(u => u.Id).ToDictionary(g => g.Key, g => g.First());
-                _folders = _updates.Values.ToDictionary(u => u, u => u.LocalPath);
-                Save();
-            }
+                updates.Clear();
+                folders.Clear();
+                foreach (var update in (reload ?? new Update[0]).Where(u => u.Id != null))
+                {
+                    updates[update.Id] = update;
+                    folders[update] = update.LocalPath;
+                }
+                return 0;
+            });
         }
 
         public void DeleteExpiredAndNotSupportedUpdates() => Remove(u => u.Status == UpdateStatus.EXPIRED || u.Status == UpdateStatus.NOT_SUPPORTED);
 
         public void DeletePauseUpdates() => Remove(u => u.Status == UpdateStatus.INSTALL_PAUSE_CANCEL || u.Status == UpdateStatus.INSTALL_PAUSE_CANCEL_DEFERRED);
 
+        /// <summary>Waits until a change in progress is saved (each change is saved at once; nothing else is held).</summary>
         public void ShutDownDataBase()
         {
             lock (_sync)
             {
-                Save();
+                // Taking the lock is the wait: a change in progress holds it until it is saved.
             }
         }
 
@@ -106,34 +103,45 @@ namespace Tvsu.Engine
             {
                 return;
             }
-            lock (_sync)
+            change(update);
+            Use(true, (updates, folders) =>
             {
-                change(update);
                 Update stored;
-                if (update.Id != null && _updates.TryGetValue(update.Id, out stored) && !ReferenceEquals(stored, update))
+                if (update.Id != null && updates.TryGetValue(update.Id, out stored))
                 {
                     change(stored);
                 }
-                Save();
-            }
+                return 0;
+            });
         }
 
         private void Remove(Func<Update, bool> which)
         {
-            lock (_sync)
+            Use(true, (updates, folders) =>
             {
-                foreach (var update in _updates.Values.Where(which).ToList())
+                foreach (var update in updates.Values.Where(which).ToList())
                 {
-                    _updates.Remove(update.Id);
-                    _folders.Remove(update);
+                    updates.Remove(update.Id);
+                    folders.Remove(update);
                 }
-                Save();
-            }
+                return 0;
+            });
         }
 
-        private void Save()
+        private T Use<T>(bool save, Func<Dictionary<string, Update>, Dictionary<Update, string>, T> work)
         {
-            PluginDataBase.Instance.SavePluginDatabase(_updates, _folders);
+            lock (_sync)
+            {
+                var updates = new Dictionary<string, Update>();
+                var folders = new Dictionary<Update, string>();
+                PluginDataBase.Instance.GetPluginDataBase(ref updates, ref folders);
+                T result = work(updates, folders);
+                if (save)
+                {
+                    PluginDataBase.Instance.SavePluginDatabase(updates, folders);
+                }
+                return result;
+            }
         }
     }
 }
