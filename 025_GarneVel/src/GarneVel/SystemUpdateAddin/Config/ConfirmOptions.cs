@@ -1,6 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
 using Tvsu.Beans;
+using Tvsu.Engine;
+using Tvt.XmlPackageProcessor;
 
 namespace GarneVel.SystemUpdateAddin.Config
 {
@@ -9,6 +13,18 @@ namespace GarneVel.SystemUpdateAddin.Config
     /// cancelled scheduled install.</summary>
     public class ConfirmOptions
     {
+        public ConfirmOptions()
+        {
+        }
+
+        public ConfirmOptions(bool supportDefer, bool supportSilient, bool supportLater, Enum triggerType)
+        {
+            SupportDefer = supportDefer;
+            shouldSupportSilient = supportSilient;
+            SupportLater = supportLater;
+            this.triggerType = triggerType;
+        }
+
         public bool SupportDefer { get; set; }
 
         public bool SupportLater { get; set; }
@@ -24,5 +40,44 @@ namespace GarneVel.SystemUpdateAddin.Config
         public bool DetectDND { get; set; }
 
         public Action CancelScheduleUpdateHandler { get; set; }
+
+        /// <summary>Install without asking (as an automatic update).</summary>
+        public bool shouldSupportSilient { get; set; }
+
+        /// <summary>What started the run (the agent's trigger kinds).</summary>
+        public Enum triggerType { get; set; }
+
+        /// <summary>Whether installing uses up one deferral.</summary>
+        public bool decreaseDefercount { get; set; } = true;
+
+        /// <summary>Whether the dialog lists only the packages that need a restart.</summary>
+        public bool shouldOnlyShowRebootPackage { get; set; } = true;
+
+        /// <summary>The answer of the last update dialog shown.</summary>
+        public SUMessageBox.Win32DialogResult LastShowMessageBoxResult => UpateTaskListDataBase.MessageBoxResult;
+
+        /// <summary>The listed updates any of the force-install queries takes (all of them when there are no queries).</summary>
+        public Task<string[]> FilterForceListActions(string[] updatelist, Dictionary<string, Update> availableUpdateList, IEnumerable<Func<Update, bool>> forceInstallQueryActions)
+        {
+            var queries = forceInstallQueryActions?.ToList() ?? new List<Func<Update, bool>>();
+            return Task.FromResult(Known(updatelist, availableUpdateList).Where(id => queries.Count == 0 || queries.Any(q => q(availableUpdateList[id]))).ToArray());
+        }
+
+        /// <summary>The listed updates that need a restart (forced or delayed), when only those are shown; else all known ones.</summary>
+        public Task<string[]> FilterForceRebootList(string[] updatelist, Dictionary<string, Update> availableUpdateList)
+        {
+            return Task.FromResult(Known(updatelist, availableUpdateList)
+                .Where(id => !shouldOnlyShowRebootPackage || IsRebootPackage(availableUpdateList[id])).ToArray());
+        }
+
+        /// <summary>The updates of the list to install in force mode: the known ones, narrowed to restart packages as above.</summary>
+        public Task<string[]> FilterForceList(string[] updatelist, Dictionary<string, Update> availableUpdateList) =>
+            FilterForceRebootList(updatelist, availableUpdateList);
+
+        private static IEnumerable<string> Known(string[] updatelist, Dictionary<string, Update> availableUpdateList) =>
+            (updatelist ?? new string[0]).Where(id => id != null && availableUpdateList != null && availableUpdateList.ContainsKey(id));
+
+        private static bool IsRebootPackage(Update update) =>
+            update?.Package?.Reboot != null && (update.Package.Reboot.Type == RebootType.Forced || update.Package.Reboot.Type == RebootType.Delayed);
     }
 }

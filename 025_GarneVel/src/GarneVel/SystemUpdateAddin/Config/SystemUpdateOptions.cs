@@ -1,4 +1,5 @@
 using System;
+using Evritra.Modern.Contracts.SystemOptimization.SystemUpdate;
 
 namespace GarneVel.SystemUpdateAddin.Config
 {
@@ -11,6 +12,12 @@ namespace GarneVel.SystemUpdateAddin.Config
         public bool CheckScheduleUpdateStatus { get; set; }
 
         public Action CancelScheduledDownloadAndInstallHandler { get; set; }
+
+        /// <summary>How the user is asked before the run installs.</summary>
+        public ConfirmOptions confirmOptions { get; set; } = new ConfirmOptions();
+
+        /// <summary>The automatic update request the run serves, if any.</summary>
+        public AutoUpdateRequest autoUpdateOptions { get; set; }
 
         public static Action<SystemUpdateOptions> WithCheckScheduleUpdateStatus(bool check) => options => options.CheckScheduleUpdateStatus = check;
 

@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Evritra.VantageService.Utilities.RegistryUtil;
 using GarneVel.SystemUpdateAddin.ScheduleUpdate;
 using Tvsu.Environment;
@@ -50,6 +52,17 @@ namespace GarneVel.SystemUpdateAddin.Defer
         }
 
         public int? GetDeferAttempt() => (int?)GetDeferCounter();
+
+        /// <summary>
+        /// When an update can't be deferred any more and installs now: deferral is not enabled by policy, no deferral
+        /// is left, or the package's deadline is near (restriction is_deadline_soon).
+        /// </summary>
+        public IEnumerable<Func<Tvsu.Beans.Update, bool>> ForceInstallQueryActions => new Func<Tvsu.Beans.Update, bool>[]
+        {
+            update => DeferUpdateEnabled != true,
+            update => GetDeferCounter() == 0,
+            update => update?.Package?.Restriction?.Contains("is_deadline_soon") == true,
+        };
 
         public void DecrementDeferCounter()
         {
