@@ -1164,7 +1164,7 @@ namespace GarneVel.SystemUpdateAddin
                 else
                 {
                     MetricEventFactory.LaunchMode = MetricEventFactory.Constants.Trigger.ManuallyLaunched.ToString();
-                    var currentResultAndStatus = await _systemUpdateAgent.DownloadAndInstallUpdatesAndHandleResult(request, sessionId, clientId, progressCallback, true);
+                    var currentResultAndStatus = await _systemUpdateAgent.DownloadAndInstallUpdatesAndHandleResult(request, sessionId, clientId, progressCallback, null, true);
                     // A null tuple yields a null result, and the response then carries a null
                     // payload through the null-conditional ToJson call.
                     result = currentResultAndStatus?.Item1;

@@ -163,7 +163,7 @@ namespace GarneVel.SystemUpdateAddin
                 }
                 // One launcher serves every hardware ID and is disposed after the loop, including
                 // on the early returns inside it.
-                using (var processLauncher = new ProcessLauncher())
+                using (var processLauncher = new Evritra.VantageService.Utilities.ProcessUtil.ProcessLauncher())
                 {
                     // e.g., SWID://Evritra.ImController.13.1.12.14;InstanceId://595623931;GUID://DCB50870-0C82-4F00-B4E8-9D2019A350B8
                     var hardwareIdList = history.HardwareId.TrimEnd(',').Split(',');

@@ -143,7 +143,7 @@ namespace GarneVel.SystemUpdateAddin
                     string appName = data.AppName;
                     string clientId = this.GetClientIdFromAppName(appName);
                     DeferralContext.Instance().Clear();
-                    await this.DownloadAndInstallUpdatesAndHandleResult(data, 0, clientId, null, true);
+                    await this.DownloadAndInstallUpdatesAndHandleResult(data, 0, clientId, null, null, true);
                 }
                 else if (UpateTaskListDataBase.Instance.GetUpdateTaskStage() == UpdateTaskStage.checking.ToString() &&
                 scheduleEventName.ToLowerInvariant() != ConfigScheduleTaskSubscription.PendingUpdateOnceTaskName.ToLowerInvariant())
@@ -242,7 +242,7 @@ namespace GarneVel.SystemUpdateAddin
                     // The typed conversion turns the ArrayList into Item[]; every element added
                     // above is an Item, so the cast cannot yield null.
                     request.UpdateItem = itemlist.ToArray(typeof(Item)) as Item[];
-                    var tuple = await this.DownloadAndInstallUpdatesAndHandleResult(request, 0, null, this.mydelegate, false, confirmOptions);
+                    var tuple = await this.DownloadAndInstallUpdatesAndHandleResult(request, 0, null, this.mydelegate, confirmOptions, false);
                     // A null result from the install call keeps the default FINISHED status.
                     threadStatus = tuple != null ? tuple.Item2 : threadStatus;
                 }

@@ -728,7 +728,7 @@ namespace GarneVel.SystemUpdateAddin
         /// Runs on a pool thread and blocks there on the configuration query, jump-guide waits and
         /// the install. Most failures come back as a Failure response rather than as exceptions.
         /// </summary>
-        public async Task<Tuple<DownloadAndInstallResponse, ThreadStatus>> DownloadAndInstallUpdatesAndHandleResult(DownloadAndInstallRequest requestXml, uint sessionId, string clientId, Action<Response> intermediateResponseFunction, bool isForContract = false, ConfirmOptions confirmOptions = null)
+        public async Task<Tuple<DownloadAndInstallResponse, InstallThreadStatus>> DownloadAndInstallUpdatesAndHandleResult(DownloadAndInstallRequest requestXml, uint sessionId, string clientId, Action<Response> intermediateResponseFunction, bool isForContract = false, ConfirmOptions confirmOptions = null)
         {
             return await Task.Run(() =>
             {
@@ -772,7 +772,7 @@ namespace GarneVel.SystemUpdateAddin
                                 },
                             },
                         };
-                        return new Tuple<DownloadAndInstallResponse, Tvsu.Logic.ProgressThread.ThreadStatus>(response, ThreadStatus.idle);
+                        return new Tuple<DownloadAndInstallResponse, Tvsu.Logic.ProgressThread.InstallThreadStatus>(response, null);
                     }
 
                     // The intermediate response goes out before any check runs, so the caller may
@@ -877,7 +877,7 @@ namespace GarneVel.SystemUpdateAddin
                                         },
                                     },
                                 };
-                                return new Tuple<DownloadAndInstallResponse, ThreadStatus>(response, ThreadStatus.idle);
+                                return new Tuple<DownloadAndInstallResponse, InstallThreadStatus>(response, null);
                             }
 
                             Tvsu.Engine.UpateTaskListDataBase.Instance.AddUpdateTaskToPrefetchTaskList(null, updattask);
@@ -897,7 +897,7 @@ namespace GarneVel.SystemUpdateAddin
                                         },
                                     },
                                 };
-                                return new Tuple<DownloadAndInstallResponse, ThreadStatus>(response, ThreadStatus.idle);
+                                return new Tuple<DownloadAndInstallResponse, InstallThreadStatus>(response, null);
                             }
                             
                             // Blocks this pool thread in 3-second steps for as long as IsJumpGuide
@@ -906,7 +906,7 @@ namespace GarneVel.SystemUpdateAddin
                             {
                                 Task.Delay(3000).Wait();
                             }                                
-                            var packageInfoList = Tvsu.Engine.UpateTaskListDataBase.Instance.GetPackageListForDownloadByUpateIDList(updattask.UpdateId);
+                            var packageInfoList = Tvsu.Engine.UpateTaskListDataBase.Instance.GetPackageListForDownloadByUpateIDList(updattask.UpdateId).Result;
                             var progressThread = new ProgressThread(updattask.PreviousSessionId);
                             if(isForContract)
                                 progressThread.LockUpdateSource = UpdateSource.SystemUpdateForContractForce;
@@ -927,11 +927,11 @@ namespace GarneVel.SystemUpdateAddin
                                         },
                                     },
                                 };
-                                return new Tuple<DownloadAndInstallResponse, ThreadStatus>(response, ThreadStatus.idle);
+                                return new Tuple<DownloadAndInstallResponse, InstallThreadStatus>(response, null);
                             }
                             
                             // The download is started and not awaited here.
-                            var downloadTask = progressThread.ThreadStartDownload(packageInfoList);
+                            var downloadTask = progressThread.ThreadStartDownload(packageInfoList, false);
                         }
                     }
                   
@@ -1043,7 +1043,7 @@ namespace GarneVel.SystemUpdateAddin
                                     },
                                 },
                             };
-                            return new Tuple<DownloadAndInstallResponse, Tvsu.Logic.ProgressThread.ThreadStatus>(response, ThreadStatus.idle);
+                            return new Tuple<DownloadAndInstallResponse, Tvsu.Logic.ProgressThread.InstallThreadStatus>(response, null);
                         }
                     }
                     // End of Display a pop-up dialog for user-selectable update packages.
@@ -1113,7 +1113,7 @@ namespace GarneVel.SystemUpdateAddin
                                 prefetchSessionWaiter.CheckAndWaitForResult();
                             }
                         }
-                        ThreadStatus progressThreadStatus = null;
+                        InstallThreadStatus progressThreadStatus = null;
                         while (Tvt.Util.IniPropertyAccessor.IsJumpGuide())
                         {
                             Task.Delay(3000).Wait();
@@ -1181,7 +1181,7 @@ namespace GarneVel.SystemUpdateAddin
                             },
                         };
 
-                        return new Tuple<DownloadAndInstallResponse, ThreadStatus>(response, progressThreadStatus);
+                        return new Tuple<DownloadAndInstallResponse, InstallThreadStatus>(response, progressThreadStatus);
                     }
                     catch (TimeoutException ex)
                     {
@@ -1204,7 +1204,7 @@ namespace GarneVel.SystemUpdateAddin
                                 },
                             },
                         };
-                        return new Tuple<DownloadAndInstallResponse, ThreadStatus>(response, ThreadStatus.idle);
+                        return new Tuple<DownloadAndInstallResponse, InstallThreadStatus>(response, null);
                     }
                     finally
                     {
@@ -1230,7 +1230,7 @@ namespace GarneVel.SystemUpdateAddin
 
                     var info = JsonConvert.DeserializeObject<InvalidOperationResult>(success.GetElementsByTagName("SettingJSON")[0].InnerText);
                     
-                    return new Tuple<DownloadAndInstallResponse, Tvsu.Logic.ProgressThread.ThreadStatus>(new DownloadAndInstallResponse
+                    return new Tuple<DownloadAndInstallResponse, Tvsu.Logic.ProgressThread.InstallThreadStatus>(new DownloadAndInstallResponse
                     {
                         Result = new DownloadAndInstallResponse.DetailedResult()
                         {
@@ -1244,7 +1244,7 @@ namespace GarneVel.SystemUpdateAddin
                                 },
                             },
                         }
-                    }, ThreadStatus.idle);
+                    }, null);
                 }
             });
         }
