@@ -57,6 +57,9 @@ namespace Tvsu.Beans
         /// <summary>Install (or decline) time, in ticks.</summary>
         public long InstallDate { get; set; }
 
+        /// <summary>Whether the package's descriptor carries a highlight text (Viewer/Text) to show with it.</summary>
+        public bool Is_registry_highlight => !string.IsNullOrEmpty(Package?.Viewer?.Hl_Text);
+
         /// <summary>The package's severity, as text.</summary>
         public string Severity => Package?.Severity?.Type.ToString();
 

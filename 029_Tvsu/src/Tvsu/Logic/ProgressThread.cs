@@ -14,6 +14,7 @@ namespace Tvsu.Logic
     public class ProgressThread
     {
         private readonly uint _sessionId;
+        private string[] _packageIds = new string[0];
 
         public ProgressThread() : this(0)
         {
@@ -44,20 +45,59 @@ namespace Tvsu.Logic
 
         public Task ThreadBeginDownload(List<Update> updates) => ThreadStartDownload(updates, false);
 
-        /// <summary>Installs the saved updates with these ids.</summary>
-        public async Task<InstallThreadStatus> ThreadStartMultipleInstall(string[] packageIds)
+        /// <summary>
+        /// Prepares the install of the saved updates with these ids and decides it from the user's answer to the
+        /// install dialog (UpateTaskListDataBase.MessageBoxResult): agree, later, delay (when deferring is offered)
+        /// or cancel; with no answer a forced install goes ahead (forceMode) or is canceled. The install itself is
+        /// ThreadBeginInstall (or ThreadBeginInstallWithoutReboot). er is busy while another task runs or a forced
+        /// restart is pending.
+        /// </summary>
+        public Task<InstallThreadStatus> ThreadStartMultipleInstall(string[] packageIds, bool forceMode = false, System.Enum triggerType = null, bool decreaseDeferCount = false)
         {
-            var updates = await UpateTaskListDataBase.Instance.GetPackageListForDownloadByUpateIDList(packageIds);
-            if (_sessionId != 0)
+            _packageIds = packageIds ?? new string[0];
+            if (triggerType != null)
             {
-                UpateTaskListDataBase.Instance.SetUpdateTaskSessionId(_sessionId);
+                UpateTaskListDataBase.triggerType = triggerType;
             }
-            var status = await ThreadStartDownload(updates, true);
-            return new InstallThreadStatus
+            var db = UpateTaskListDataBase.Instance;
+            string stage = db.GetUpdateTaskStage();
+            ErrorCode er = stage == UpdateTaskStage.downloading.ToString() || stage == UpdateTaskStage.installing.ToString() ? ErrorCode.ER_InstallerBusy_InProgress
+                : DataBase.Instance.IsRebootTaskpendingForForcePackage() ? ErrorCode.ER_InstallerBusy_PendingReboot : ErrorCode.ER_OK;
+            InstallThreadCode.IL il;
+            switch (UpateTaskListDataBase.MessageBoxResult)
             {
-                er = (int)(status == ThreadStatus.FINISHED ? ErrorCode.ER_OK : ErrorCode.ER_InstallerBusy_InProgress),
-                il = (int)(status == ThreadStatus.Cancel ? InstallThreadCode.IL.IL_ForceMode_CancelInstall : InstallThreadCode.IL.IL_ForceMode_UserAgreeInstall),
-            };
+                case SUMessageBox.Win32DialogResult.OK_YES:
+                case SUMessageBox.Win32DialogResult.YES_OK_Cancel:
+                case SUMessageBox.Win32DialogResult.YES_OK_Later:
+                    il = InstallThreadCode.IL.IL_ForceMode_UserAgreeInstall;
+                    break;
+                case SUMessageBox.Win32DialogResult.Later:
+                case SUMessageBox.Win32DialogResult.Timeout_Later:
+                    il = InstallThreadCode.IL.IL_ForceMode_Later;
+                    break;
+                case SUMessageBox.Win32DialogResult.UnExpected:
+                    il = forceMode ? InstallThreadCode.IL.IL_ForceMode_ForceInstall : InstallThreadCode.IL.IL_ForceMode_CancelInstall;
+                    break;
+                default:
+                    il = UpateTaskListDataBase.isSupportDefer ? InstallThreadCode.IL.IL_ForceMode_DelayInstall : InstallThreadCode.IL.IL_ForceMode_CancelInstall;
+                    break;
+            }
+            return Task.FromResult(new InstallThreadStatus { er = (int)er, il = (int)il });
+        }
+
+        /// <summary>Installs the prepared updates; a restart is then needed when one of them asks for it.</summary>
+        public async Task ThreadBeginInstall()
+        {
+            var updates = await Install(_packageIds);
+            ExitWindows.BNeedReboot = updates.Any(u => u.Status == UpdateStatus.INSTALL_SUCCESSFUL &&
+                (u.Package?.Reboot?.Type ?? Tvt.XmlPackageProcessor.RebootType.NONE) != Tvt.XmlPackageProcessor.RebootType.NONE);
+        }
+
+        /// <summary>Installs the prepared updates without restarting afterwards.</summary>
+        public async Task ThreadBeginInstallWithoutReboot()
+        {
+            await Install(_packageIds);
+            ExitWindows.BNeedReboot = false;
         }
 
         /// <summary>Installs the updates of the prefetch tasks still needed (the task list's pending ones when there are none), in this process.</summary>
@@ -68,9 +108,31 @@ namespace Tvsu.Logic
             UpateTaskListDataBase.isSupportLater = isSupportLater;
             var tasks = db.updateTaskList.Where(t => t.Status != UpdateTaskStatus.NoLongerNeeded).ToList();
             string[] ids = tasks.Count > 0 ? tasks.SelectMany(t => t.UpdateId).Distinct().ToArray() : db.GetTaskPendingUpdateList();
-            var result = ThreadStartMultipleInstall(ids).Result;
+            var updates = Install(ids).Result;
             db.updateTaskList.Clear();
-            return result;
+            bool failed = updates.Any(u => u.Status != UpdateStatus.INSTALL_SUCCESSFUL);
+            return new InstallThreadStatus
+            {
+                er = (int)ErrorCode.ER_OK,
+                il = (int)(failed ? InstallThreadCode.IL.IL_ForceMode_CancelInstall : InstallThreadCode.IL.IL_ForceMode_UserAgreeInstall),
+            };
+        }
+
+        private async Task<List<Update>> Install(string[] packageIds)
+        {
+            var updates = await UpateTaskListDataBase.Instance.GetPackageListForDownloadByUpateIDList(packageIds ?? new string[0]);
+            if (_sessionId != 0)
+            {
+                UpateTaskListDataBase.Instance.SetUpdateTaskSessionId(_sessionId);
+            }
+            await ThreadStartDownload(updates, true);
+            foreach (var update in updates)
+            {
+                DataBase.Instance.ChangeStatus(update, update.Status);
+                UpateTaskListDataBase.Instance.ChangeUpdateTaskStatus(update.Id, update.Status == UpdateStatus.INSTALL_SUCCESSFUL ? UpdateTaskStatus.installed
+                    : update.Status == UpdateStatus.DOWNLOAD_FAILED ? UpdateTaskStatus.downloadfailed : UpdateTaskStatus.installfailed);
+            }
+            return updates;
         }
 
         public enum ResultStatus
