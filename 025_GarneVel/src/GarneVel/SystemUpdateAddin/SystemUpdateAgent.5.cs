@@ -631,7 +631,7 @@ namespace GarneVel.SystemUpdateAddin
             return ret;
         }       
       
-        public async Task<ThreadStatus> DownloadAndInstallUpdatesByListV1(string[] updatelist, ConfirmOptions confirmOptions = null)
+        public async Task<InstallThreadStatus> DownloadAndInstallUpdatesByListV1(string[] updatelist, ConfirmOptions confirmOptions = null)
         {
             var availableupdateList = await GetAvailableUpdateList(updatelist);
 

@@ -18,6 +18,19 @@ namespace GarneVel.SystemUpdateAddin
     {
         private string _stackTraceString;
 
+        /// <summary>The automatic-update request of the last options handed to a run.</summary>
+        private Evritra.Modern.Contracts.SystemOptimization.SystemUpdate.AutoUpdateRequest autoUpdateOptions;
+
+        /// <summary>The close step that ends a waited install: the addin unloads when nothing else holds it.</summary>
+        private object wrappedClose => (Func<bool>)(() => UnloadAddin(true));
+
+        /// <summary>After the install of a waited prefetch session the run lets go of the instance, then the close step (the sender) runs.</summary>
+        private void instance_InstallEvent(object sender, EventArgs e)
+        {
+            Set_IsInstancesRunning(false);
+            (sender as Func<bool>)?.Invoke();
+        }
+
         /// <summary>A new run takes over from a restart countdown that is still running, so the run can claim the instance.</summary>
         private void CancelDelayedRestart()
         {
