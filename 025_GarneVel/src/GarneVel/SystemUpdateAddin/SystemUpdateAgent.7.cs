@@ -564,7 +564,7 @@ namespace GarneVel.SystemUpdateAddin
 
             try
             {
-                string currentBuildString = RegistryUtilities.ReadSZ(RegistryUtilities.REGUTIL_KEYS.HKEY_LOCAL_MACHINE, @"SOFTWARE\Microsoft\Windows NT\CurrentVersion", "CurrentBuildNumber");
+                string currentBuildString = RegistryUtilities.ReadSZ(RegistryUtilities.REGUTIL_KEYS.LocalMachine, @"SOFTWARE\Microsoft\Windows NT\CurrentVersion", "CurrentBuildNumber");
                 int currentBuildNumber = Int32.MaxValue;
                 // TryParse writes 0 into currentBuildNumber whenever the string does not parse, so
                 // an unreadable or missing build string ends up below the threshold and the method

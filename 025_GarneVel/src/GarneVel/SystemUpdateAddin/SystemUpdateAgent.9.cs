@@ -620,9 +620,9 @@ namespace GarneVel.SystemUpdateAddin
             {
                 // Logging is turned on only when it was off. It then writes at debug level to the
                 // add-in's own log folder.
-                if (Logger.CurrentLevel == Logger.Level.Off)
+                if (Logger.CurrentLevel == LogLevel.Off)
                 {
-                    Logger.Setup(new FileWriter("ZenviDex"), Logger.Level.Debug);
+                    Logger.Setup(new FileWriter("ZenviDex"), LogLevel.Debug);
                     return true;
                 }
             }
@@ -640,7 +640,7 @@ namespace GarneVel.SystemUpdateAddin
             {
 				// The logger is switched off first, so no file in the folder is still being
 				// written when the folder is deleted.
-				Logger.SetLevel(Logger.Level.Off);
+				Logger.SetLevel(LogLevel.Off);
 
                 string addinLogFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Evritra\\Vantage\\Logs\\ZenviDex");
                 if (Directory.Exists(addinLogFolder))
