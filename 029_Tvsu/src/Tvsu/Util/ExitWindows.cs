@@ -10,20 +10,22 @@ namespace Tvsu.Util
         /// <summary>Whether an install asked for a restart.</summary>
         public static bool BNeedReboot { get; set; }
 
-        public static void RestartSystem()
+        /// <summary>Starts the restart; true when the shutdown command started.</summary>
+        public static bool RestartSystem()
         {
-            Run("/r /t 0");
+            return Run("/r /t 0");
         }
 
-        public static void ShutdownSystem()
+        public static bool ShutdownSystem()
         {
-            Run("/s /t 0");
+            return Run("/s /t 0");
         }
 
-        private static void Run(string arguments)
+        private static bool Run(string arguments)
         {
-            using (Process.Start(new ProcessStartInfo("shutdown.exe", arguments) { UseShellExecute = false, CreateNoWindow = true }))
+            using (var process = Process.Start(new ProcessStartInfo("shutdown.exe", arguments) { UseShellExecute = false, CreateNoWindow = true }))
             {
+                return process != null;
             }
         }
     }
