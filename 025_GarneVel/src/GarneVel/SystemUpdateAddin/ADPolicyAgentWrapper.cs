@@ -26,6 +26,16 @@ namespace GarneVel.SystemUpdateAddin
             _RegistryQuery = registryQuery;
         }
 
+        /// <summary>The notice the policy records as shown (JSON in its NotificationStatus value), or null.</summary>
+        public Evritra.VantageService.Utilities.EventHub.Contract.Notification NotificationStatus
+        {
+            get
+            {
+                var status = _RegistryQuery.QueryValue(COMMERCIAL_AD_POLICY_REG_PATH, "NotificationStatus");
+                return string.IsNullOrEmpty(status) ? null : Newtonsoft.Json.JsonConvert.DeserializeObject<Evritra.VantageService.Utilities.EventHub.Contract.Notification>(status);
+            }
+        }
+
         public bool? DeferUpdateEnabled
         {
             get

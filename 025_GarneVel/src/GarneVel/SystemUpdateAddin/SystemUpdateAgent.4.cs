@@ -309,15 +309,15 @@ namespace GarneVel.SystemUpdateAddin
                 {
                     var event_data = new Evritra.VantageService.Utilities.EventHub.Contract.Notification
                     {
-                        EventData = new Evritra.VantageService.Utilities.EventHub.Subscription.SubArgs.ScheduleEventArgs()
+                        EventData = new Evritra.VantageService.Utilities.EventHub.Contract.NotificationEventData()
                         {
                             Trigger = $"TaskScheduler to {scheduleEventName}",
                         },
-                        Type = Evritra.VantageService.Utilities.EventHub.Subscription.SubArgs.ASU_Policy()
+                        Type = Evritra.VantageService.Utilities.EventHub.Contract.Notification.ASU_Policy()
                     };
                     // In quiet launch, a notification matching the stored policy notification
                     // status means it was already shown once, so the run is skipped.
-                    if (Evritra.VantageService.Utilities.EventHub.Subscription.SubArgs.Compare(event_data, policyAgent.NotificationStatus))
+                    if (Evritra.VantageService.Utilities.EventHub.Contract.Notification.Compare(event_data, policyAgent.NotificationStatus))
                     {
                         Evritra.VantageService.Utilities.LogUtil.Logger.Info("the notification has been displayed once, so OnScheduleEvent event is not triggered.");
                         OnScheduleEventFinished();
