@@ -76,6 +76,11 @@ namespace Microsoft.Win32.TaskScheduler
             TaskStore.Save(_path, _document);
         }
 
+        /// <summary>The store keeps no ACL (nothing reads one back): the task file has the store folder's rights.</summary>
+        public void SetSecurityDescriptorSddlForm(string sddlForm, TaskSetSecurityOptions options = TaskSetSecurityOptions.None)
+        {
+        }
+
         public void Dispose()
         {
         }

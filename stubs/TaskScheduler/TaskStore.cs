@@ -58,6 +58,23 @@ namespace TaskScheduler.Store
             return true;
         }
 
+        /// <summary>The element at <paramref name="path"/> under <paramref name="parent"/> (made when missing).</summary>
+        public static XElement Child(XElement parent, params string[] path)
+        {
+            foreach (var name in path)
+            {
+                var child = parent.Element(Ns + name);
+                if (child == null)
+                {
+                    parent.Add(child = new XElement(Ns + name));
+                }
+
+                parent = child;
+            }
+
+            return parent;
+        }
+
         /// <summary>The element under Task/Settings (made when missing on a set).</summary>
         public static XElement Setting(XDocument task, string name, bool create)
         {
