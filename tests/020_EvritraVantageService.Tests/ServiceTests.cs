@@ -139,6 +139,30 @@ namespace ServiceParts.Tests
     
 
         [Fact]
+        public void AScheduleSubscriptionIsATaskInTheStoreUntilUnsubscribed()
+        {
+            var store = Path.Combine(ServiceTestEnvironment.ProgramData, "tasks");
+            var tuesday = DateTime.Today.AddDays(7 + ((int)DayOfWeek.Tuesday - (int)DateTime.Today.DayOfWeek + 7) % 7).AddHours(10.5);
+            Environment.SetEnvironmentVariable("TASK_STORE", store);
+            var schedule = new ScheduleSubArgs { Schedules = new[] { new ScheduleSubscription { TaskName = "TestWeekly", Triggers = new[]
+            {
+                ScheduleTrigger.CreateWeeklyTrigger(tuesday.ToString("s"), "01:00:00", DaysOfWeek.Monday | DaysOfWeek.Friday)
+            } } } };
+            var subscription = new EventSubscription { Name = "ScheduleEvent", SubscriptionArgsJson = Newtonsoft.Json.JsonConvert.SerializeObject(schedule) }.ToJson();
+            Assert.Equal(0, ServiceTestEnvironment.Dispatch("GarneVel.EventHub", "RegisterEvent", subscription).ErrorCode);
+
+            // The task runs the service's helper with the task name, first on the Friday after the start.
+            var file = Path.Combine(store, "Evritra", "Vantage", "Schedule", "TestWeekly.xml");
+            var exec = System.Xml.Linq.XDocument.Load(file).Descendants().Single(e => e.Name.LocalName == "Exec");
+            Assert.EndsWith("ScheduleEventAction.exe", exec.Elements().First().Value);
+            Assert.Equal("TestWeekly", exec.Elements().Last().Value);
+            Assert.Equal(tuesday.AddDays(3), SchedulerEventSource.Instance.GetNextRuntime("TestWeekly"));
+
+            Assert.Equal(0, ServiceTestEnvironment.Dispatch("GarneVel.EventHub", "UnRegisterEvent", subscription).ErrorCode);
+            Assert.False(File.Exists(file));
+        }
+
+        [Fact]
         public void AListenerGetsTheEventsItSubscribedToAsProgress()
         {
             using (ServiceTestEnvironment.ServeEndpointBehindTrust())
