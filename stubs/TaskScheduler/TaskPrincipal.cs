@@ -16,7 +16,13 @@ namespace Microsoft.Win32.TaskScheduler
         public string UserId
         {
             get => (string)_document.Root.Element(TaskStore.Ns + "Principals")?.Element(TaskStore.Ns + "Principal")?.Element(TaskStore.Ns + "UserId");
-            set => TaskStore.Child(_document.Root, "Principals", "Principal", "UserId").Value = value;
+            set
+            {
+                // The principal the actions run as (Actions Context="Author").
+                var principal = TaskStore.Child(_document.Root, "Principals", "Principal");
+                principal.SetAttributeValue("id", "Author");
+                TaskStore.Child(principal, "UserId").Value = value;
+            }
         }
     }
 }

@@ -13,16 +13,31 @@ namespace Microsoft.Win32.TaskScheduler
             _document = document;
         }
 
+        /// <summary>Task/RegistrationInfo, made as the task's first child (the task schema's order) when missing.</summary>
+        private XElement Info
+        {
+            get
+            {
+                var info = _document.Root.Element(TaskStore.Ns + "RegistrationInfo");
+                if (info == null)
+                {
+                    _document.Root.AddFirst(info = new XElement(TaskStore.Ns + "RegistrationInfo"));
+                }
+
+                return info;
+            }
+        }
+
         public string Description
         {
             get => (string)_document.Root.Element(TaskStore.Ns + "RegistrationInfo")?.Element(TaskStore.Ns + "Description");
-            set => TaskStore.Child(_document.Root, "RegistrationInfo", "Description").Value = value;
+            set => TaskStore.Child(Info, "Description").Value = value;
         }
 
         public string Author
         {
             get => (string)_document.Root.Element(TaskStore.Ns + "RegistrationInfo")?.Element(TaskStore.Ns + "Author");
-            set => TaskStore.Child(_document.Root, "RegistrationInfo", "Author").Value = value;
+            set => TaskStore.Child(Info, "Author").Value = value;
         }
     }
 }

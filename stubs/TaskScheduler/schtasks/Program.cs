@@ -1,5 +1,6 @@
 // Stand-in for schtasks.exe over the task store: /Create /TN <path> /XML <file> [/F], /Delete /TN <path> [/F],
-// /Change /Enable|/Disable /TN <path>. Exit code 0 on success, 1 otherwise, with schtasks' kind of message.
+// /Change /Enable|/Disable /TN <path>, /Run /TN <path> (starts the task's Exec actions now, as the task service does when a
+// trigger fires; nothing here fires triggers on time). Exit code 0 on success, 1 otherwise, with schtasks' kind of message.
 using System;
 using System.IO;
 using System.Linq;
@@ -49,8 +50,19 @@ namespace Schtasks
                     Console.WriteLine($"SUCCESS: The parameters of scheduled task \"{task}\" have been changed.");
                     return 0;
                 }
+
+                if (Has("/Run") && task != null && TaskStore.Load(task) is XDocument toRun)
+                {
+                    foreach (var exec in toRun.Descendants(TaskStore.Ns + "Exec"))
+                    {
+                        System.Diagnostics.Process.Start((string)exec.Element(TaskStore.Ns + "Command"), (string)exec.Element(TaskStore.Ns + "Arguments") ?? "");
+                    }
+
+                    Console.WriteLine($"SUCCESS: Attempted to run the scheduled task \"{task}\".");
+                    return 0;
+                }
             }
-            catch (Exception e) when (e is IOException || e is System.Xml.XmlException || e is UnauthorizedAccessException)
+            catch (Exception e) when (e is IOException || e is System.Xml.XmlException || e is UnauthorizedAccessException || e is System.ComponentModel.Win32Exception)
             {
                 Console.Error.WriteLine("ERROR: " + e.Message);
                 return 1;
