@@ -190,22 +190,7 @@ namespace Microsoft.Win32.TaskScheduler
         }
 
         /// <summary>The element at <paramref name="path"/> under the trigger (made when missing).</summary>
-        internal XElement Child(params string[] path)
-        {
-            var element = Element;
-            foreach (var name in path)
-            {
-                var child = element.Element(TaskStore.Ns + name);
-                if (child == null)
-                {
-                    element.Add(child = new XElement(TaskStore.Ns + name));
-                }
-
-                element = child;
-            }
-
-            return element;
-        }
+        internal XElement Child(params string[] path) => TaskStore.Child(Element, path);
 
         /// <summary>Writes <paramref name="flags"/> as the child elements of <paramref name="path"/>, as <see cref="Flags"/> reads them.</summary>
         internal void SetFlags<T>(T flags, params string[] path) where T : struct
