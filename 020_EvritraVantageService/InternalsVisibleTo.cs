@@ -5,3 +5,4 @@ using System.Runtime.CompilerServices;
 [assembly: InternalsVisibleTo("012_VantageMCPServer.Tests")]
 [assembly: InternalsVisibleTo("024_UsageReminder.Tests")]
 [assembly: InternalsVisibleTo("026_DeviceSettingsHeartbeatAddin.Tests")]
+[assembly: InternalsVisibleTo("025_GarneVel.Tests")]

@@ -34,7 +34,7 @@ namespace Tvsu.Environment
 
         // ---- folders ----
         /// <summary>Where the addin's program files are (its dll's folder), ending in a separator.</summary>
-        public static string InstallDirectory => AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+        public static string InstallDirectory => Path.GetDirectoryName(typeof(EnvironmentManager).Assembly.Location) + Path.DirectorySeparatorChar;
 
         /// <summary>The addin's data folder, ending in a separator; made when missing.</summary>
         public static string GetAppDataFolder()

@@ -1,0 +1,179 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Evritra.VantageService.Utilities.Contract;
+using Evritra.VantageService;
+using GarneVel;
+using GarneVel.RpcCommon;
+using Microsoft.Win32;
+using Newtonsoft.Json.Linq;
+using ServiceTests.Shared;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace SystemUpdateAddin.Tests
+{
+    /// <summary>
+    /// The system-update addin in an addin host as the service starts it, with the service endpoint served (under an X display of the run: the addin
+    /// keeps a WinForms message pump), and the update server (the config server stand-in) serving the catalogue of
+    /// data/updates: one package whose rules hold on this machine, one whose don't.
+    /// </summary>
+    public sealed class SystemUpdateHost : IDisposable
+    {
+        public readonly string Endpoint = "EvritraSystemUpdateAddin." + Guid.NewGuid().ToString("N");
+        private readonly XvfbDisplay _display = new XvfbDisplay();
+        private readonly ConfigServer.ConfigServer _updateServer;
+        private readonly Process _host;
+        private readonly RpcServer _service;
+
+        public SystemUpdateHost()
+        {
+            var port = new TcpListener(IPAddress.Loopback, 0);
+            port.Start();
+            var prefix = $"http://127.0.0.1:{((IPEndPoint)port.LocalEndpoint).Port}/";
+            port.Stop();
+            _updateServer = new ConfigServer.ConfigServer(prefix, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data"));
+            _updateServer.Start();
+            using (var preferences = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Evritra\SystemUpdateAddin\Preferences"))
+            {
+                preferences.SetValue("SelectionServer", prefix + "updates/");
+                preferences.Flush();
+            }
+
+            // The service endpoint, served as the service serves it (one per machine: wait while another test project
+            // serves it); the addin's schedule subscriptions become tasks of the run's task store.
+            for (var i = 0; i < 240 && _service == null; i++)
+            {
+                _service = new RpcServer("8EEFA2E8-D033-4A08-A484-139C0B09371D");
+                if (!_service.Start((string request, out string response, uint pid) =>
+                {
+                    new MessageDispatcher(new ManualResetEventSlim(false), pid).HandleRequest(request, null, out response);
+                    return true;
+                }))
+                {
+                    _service = null;
+                    Thread.Sleep(500);
+                }
+            }
+
+            var dll = typeof(GarneVel.SystemUpdateAddin.Entry.AddinEntry).Assembly.Location;
+            _host = Process.Start(new ProcessStartInfo("mono", $"GarneVel.AddinHost.exe EvritraSystemUpdateAddin {dll} {Endpoint}") { UseShellExecute = false });
+            for (var i = 0; i < 120 && Send("Probe", "{}").ErrorCode == 1722; i++)
+            {
+                Thread.Sleep(500);
+            }
+        }
+
+        public Response Send(string command, string payload, List<Response> progress = null)
+        {
+            var request = new Request { Contract = "SystemOptimization.SystemUpdate", Command = command, Payload = payload }.ToJson();
+            return Response.FromJson(new RpcClient(Endpoint).MakeRequest(request, p =>
+            {
+                progress?.Add(Response.FromJson(p));
+                return RpcCallbackResult.Success;
+            }));
+        }
+
+        public void Dispose()
+        {
+            _host.Kill();
+            _host.WaitForExit();
+            _updateServer.Stop();
+            _service?.Stop();
+            _display.Dispose();
+        }
+    }
+
+    public class SystemUpdateAddinTests : IClassFixture<SystemUpdateHost>
+    {
+        private readonly SystemUpdateHost _host;
+
+        public SystemUpdateAddinTests(SystemUpdateHost host)
+        {
+            _host = host;
+        }
+
+        private Response Send(string command, string payload, List<Response> progress = null) => _host.Send(command, payload, progress);
+
+        private JObject Payload(Response response)
+        {
+            Assert.Equal(0, response.ErrorCode);
+            return JObject.Parse(response.Payload);
+        }
+
+        [Fact]
+        public void SearchListsTheCatalogueUpdatesWhoseRulesHoldHere()
+        {
+            var progress = new List<Response>();
+            var updates = Payload(Send("Get-AvailableUpdates", "{}", progress));
+
+            Assert.Equal("0", (string)updates["status"]);
+            Assert.Equal(new[] { "SUTEST-APP" }, updates["updateList"].Select(u => (string)u["packageID"]));
+            Assert.Contains(progress, p => p.Payload.Contains("DownloadDescriptors"));
+        }
+
+        /// <summary>
+        /// The addin's install run stops here before the engine (Mono's WinForms has no power status, which it reads to
+        /// hold back delayed-reboot packages on battery), so the run starts behind it, at the engine: the package is
+        /// downloaded with its hash checked, its unsigned installer is refused, and the addin's history shows that.
+        /// </summary>
+        [Fact]
+        public void EngineDownloadsTheUpdateRefusesItsUnsignedInstallerAndTheHistoryShowsIt()
+        {
+            var engine = Tvsu.Logic.PluginController.Instance;
+            Assert.Equal(Tvsu.Logic.ProgressThread.ResultStatus.Successful, engine.SearchUpdates(null, Tvt.Util.Enum.ExecuteType.SCAN, false, null).Result);
+            var downloads = new List<long>();
+            var update = engine.UpdateDetails().Single(u => u.Id == "SUTEST-APP");
+            engine.DownLoadAndInstallUpdates(new[] { update }, null, info => downloads.Add(info.DownloadProgress.DownloadSize)).Wait();
+
+            Assert.Contains(update.DownloadSize, downloads);
+            Assert.Equal(Tvsu.Beans.UpdateStatus.INSTALL_FAILED, update.Status);
+            Assert.False(File.Exists(Path.Combine(Environment.GetEnvironmentVariable("SU_TEST_INSTALL_FOLDER"), "SUTEST-APP.installed")));
+            var history = Payload(Send("Get-UpdateHistory", "{}"))["updateHistoryList"];
+            Assert.Contains(history, h => h.ToString().Contains("SUTEST-APP"));
+        }
+
+        [Fact]
+        public void IgnoredUpdatesAreKept()
+        {
+            Payload(Send("Set-IgnoredUpdates", "{\"ignoredUpdates\":[{\"packageName\":\"SUTEST-APP\",\"isIgnored\":\"true\"}]}"));
+            Assert.Equal("SUTEST-APP", (string)Payload(Send("Get-IgnoredUpdates", "{}"))["ignoredUpdates"].Single()["packageName"]);
+
+            Payload(Send("Set-IgnoredUpdates", "{\"ignoredUpdates\":[{\"packageName\":\"SUTEST-APP\",\"isIgnored\":\"false\"}]}"));
+            Assert.Empty(Payload(Send("Get-IgnoredUpdates", "{}"))["ignoredUpdates"]);
+        }
+
+        [Fact]
+        public void ScheduleIsSavedAndItsWeeklyTaskMade()
+        {
+            var set = "{\"scheduleList\":[{\"name\":\"SchedulerAbility\",\"value\":\"ON\"},{\"name\":\"Frequency\",\"value\":\"Weekly\"}," +
+                "{\"name\":\"DayOfWeek\",\"value\":\"Friday\"},{\"name\":\"UTCTimeToCheck\",\"value\":\"10:30:00\"}]}";
+            Assert.Equal("Success", (string)Payload(Send("Set-UpdateSchedule", set))["status"]);
+
+            var schedule = Payload(Send("Get-UpdateSchedule", "{}"))["scheduleList"].ToDictionary(i => (string)i["name"], i => (string)i["value"]);
+            Assert.Equal("Friday", schedule["DayOfWeek"]);
+            Assert.Equal("10:30:00", schedule["UTCTimeToCheck"]);
+            Assert.Contains(Directory.GetFiles(Environment.GetEnvironmentVariable("TASK_STORE"), "*", SearchOption.AllDirectories),
+                f => f.Contains("EvritraSystemUpdateAddin_WeeklyTask"));
+        }
+
+        [Fact]
+        public void FreeDiskSpaceIsThisMachines()
+        {
+            var free = long.Parse((string)Payload(Send("Get-FreeDiskSpace", "{}"))["avaliableSizeInBytes"]);
+            Assert.InRange(free, 1, new DriveInfo("/").TotalSize);
+        }
+
+        [Fact]
+        public void UnknownCommandsAreRefused()
+        {
+            Assert.Equal(404, Send("Get-Nothing", "{}").ErrorCode);
+        }
+    }
+}
