@@ -171,6 +171,31 @@ namespace SystemUpdateAddin.Tests
         }
 
         [Fact]
+        public void GroupPolicyControlIsReportedOnceAPolicySetsAutoUpdate()
+        {
+            const string request = "{\"infoType\":\"IsAutoUpdateControlByGP\"}";
+            const string policy = @"Software\Policies\Evritra\Commercial Vantage";
+            Registry.LocalMachine.DeleteSubKeyTree(policy, false);
+            Assert.Equal("Failure", (string)Payload(Send("Get-GroupPolicyInfo", request))["status"]);
+            try
+            {
+                using (var key = Registry.LocalMachine.CreateSubKey(policy))
+                {
+                    key.SetValue("AutoUpdateEnabled", "1");
+                    key.Flush();
+                }
+
+                var info = Payload(Send("Get-GroupPolicyInfo", request));
+                Assert.Equal("Success", (string)info["status"]);
+                Assert.Equal("true", (string)info["isAutoUpdateControlByGP"]);
+            }
+            finally
+            {
+                Registry.LocalMachine.DeleteSubKeyTree(policy, false);
+            }
+        }
+
+        [Fact]
         public void UnknownCommandsAreRefused()
         {
             Assert.Equal(404, Send("Get-Nothing", "{}").ErrorCode);
