@@ -22,12 +22,17 @@ namespace GarneVelInstaller.Tests
 
         public MigrationTests()
         {
+            Dispose();
             Directory.CreateDirectory(PluginSession);
         }
 
         public void Dispose()
         {
-            Directory.Delete(Path.GetDirectoryName(PluginSession), true);
+            if (Directory.Exists(Path.GetDirectoryName(PluginSession)))
+            {
+                Directory.Delete(Path.GetDirectoryName(PluginSession), true);
+            }
+
             if (Directory.Exists(Path.GetDirectoryName(AddinSession)))
             {
                 Directory.Delete(Path.GetDirectoryName(AddinSession), true);

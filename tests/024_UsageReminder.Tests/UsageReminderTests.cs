@@ -81,20 +81,7 @@ namespace UsageReminder.Tests
             }
 
             // One service endpoint per machine: wait while another test project serves it.
-            RpcServer server = null;
-            for (var i = 0; i < 240 && server == null; i++)
-            {
-                server = new RpcServer("8EEFA2E8-D033-4A08-A484-139C0B09371D");
-                if (!server.Start((string request, out string response, uint pid) =>
-                {
-                    new MessageDispatcher(new ManualResetEventSlim(false), pid).HandleRequest(request, null, out response);
-                    return true;
-                }))
-                {
-                    server = null;
-                    Thread.Sleep(500);
-                }
-            }
+            var server = ServiceAddinHosts.ServeServiceEndpoint();
 
             Assert.NotNull(server);
             Evritra.VantageService.Addin.AddinHost host = null;

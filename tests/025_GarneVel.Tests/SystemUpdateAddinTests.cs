@@ -7,7 +7,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using Evritra.VantageService.Utilities.Contract;
-using Evritra.VantageService;
 using GarneVel;
 using GarneVel.RpcCommon;
 using Microsoft.Win32;
@@ -46,22 +45,8 @@ namespace SystemUpdateAddin.Tests
                 preferences.Flush();
             }
 
-            // The service endpoint, served as the service serves it (one per machine: wait while another test project
-            // serves it); the addin's schedule subscriptions become tasks of the run's task store.
-            for (var i = 0; i < 240 && _service == null; i++)
-            {
-                _service = new RpcServer("8EEFA2E8-D033-4A08-A484-139C0B09371D");
-                if (!_service.Start((string request, out string response, uint pid) =>
-                {
-                    new MessageDispatcher(new ManualResetEventSlim(false), pid).HandleRequest(request, null, out response);
-                    return true;
-                }))
-                {
-                    _service = null;
-                    Thread.Sleep(500);
-                }
-            }
-
+            // The service endpoint; the addin's schedule subscriptions become tasks of the run's task store.
+            _service = ServiceAddinHosts.ServeServiceEndpoint();
             var dll = typeof(GarneVel.SystemUpdateAddin.Entry.AddinEntry).Assembly.Location;
             _host = Process.Start(new ProcessStartInfo("mono", $"GarneVel.AddinHost.exe EvritraSystemUpdateAddin {dll} {Endpoint}") { UseShellExecute = false });
             for (var i = 0; i < 120 && Send("Probe", "{}").ErrorCode == 1722; i++)

@@ -105,20 +105,7 @@ namespace DeviceSettingsHeartbeatAddin.Tests
             Registry.CurrentUser.DeleteSubKeyTree(@"SOFTWARE\Evritra\VantageService\AddinData\DeviceSettingsHeartbeatAddin", false);
             Send("DeviceSettingsHeartbeat.FileAssistantTag", "Delete-FileAssistantTag");
 
-            RpcServer server = null;
-            for (var i = 0; i < 240 && server == null; i++)
-            {
-                server = new RpcServer(Endpoint);
-                if (!server.Start((string request, out string response, uint pid) =>
-                {
-                    new MessageDispatcher(new ManualResetEventSlim(false), pid).HandleRequest(request, null, out response);
-                    return true;
-                }))
-                {
-                    server = null;
-                    Thread.Sleep(500);
-                }
-            }
+            var server = ServiceAddinHosts.ServeServiceEndpoint();
 
             Assert.NotNull(server);
             // One telemetry server port per machine too.

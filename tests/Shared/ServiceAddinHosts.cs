@@ -9,6 +9,7 @@ using Evritra.VantageService.Utilities.Addin;
 using Evritra.VantageService.Utilities.Contract;
 using Evritra.VantageService.Utilities.ProcessUtil;
 using GarneVel;
+using GarneVel.RpcCommon;
 
 namespace ServiceTests.Shared
 {
@@ -45,6 +46,30 @@ namespace ServiceTests.Shared
                 .GetField("AddinHostMap", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
             hosts[AddinHostManager.GetUserName(manifest) + "-" + manifest.Name] = host;
             return host;
+        }
+
+        /// <summary>
+        /// Serves the service endpoint as the service does, through its dispatcher (one per machine: waits while another
+        /// test project serves it); null when it stays taken.
+        /// </summary>
+        public static RpcServer ServeServiceEndpoint()
+        {
+            for (var i = 0; i < 240; i++)
+            {
+                var server = new RpcServer("8EEFA2E8-D033-4A08-A484-139C0B09371D");
+                if (server.Start((string request, out string response, uint pid) =>
+                {
+                    new MessageDispatcher(new ManualResetEventSlim(false), pid).HandleRequest(request, null, out response);
+                    return true;
+                }))
+                {
+                    return server;
+                }
+
+                Thread.Sleep(500);
+            }
+
+            return null;
         }
 
         private static void Set(object target, string field, object value)
