@@ -55,6 +55,9 @@ namespace GarneVel.SystemUpdateAddin
         private const int MAX_ALIVE_MINUTES = 180;
         private readonly SystemUpdateAgent _systemUpdateAgent;
 
+        /// <summary>The agent the handlers run on (the dock handler's wrapper reaches it).</summary>
+        internal SystemUpdateAgent Agent => _systemUpdateAgent;
+
         /// <summary>
         /// This single shared response is returned for every invalid payload.
         /// </summary>
