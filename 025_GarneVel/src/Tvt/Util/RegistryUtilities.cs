@@ -1,5 +1,4 @@
-using System;
-using Microsoft.Win32;
+using Evritra.VantageService.Utilities.RegistryUtil;
 
 namespace Tvt.Util
 {
@@ -16,37 +15,18 @@ namespace Tvt.Util
         /// <summary>The string value, or null when the key or value is missing or unreadable.</summary>
         public static string ReadSZ(REGUTIL_KEYS root, string keyPath, string valueName)
         {
-            try
-            {
-                using (var key = Open(root, false).OpenSubKey(keyPath))
-                {
-                    return key?.GetValue(valueName)?.ToString();
-                }
-            }
-            catch (Exception)
-            {
-                return null;
-            }
+            return Registry.QueryValue(Path(root, keyPath), valueName);
         }
 
         /// <summary>Deletes a value; true when it is gone afterwards. <paramref name="use32BitView"/> picks the 32-bit view.</summary>
         public static bool DeleteRegName(REGUTIL_KEYS root, string keyPath, string valueName, bool use32BitView)
         {
-            try
-            {
-                using (var key = Open(root, use32BitView).OpenSubKey(keyPath, true))
-                {
-                    key?.DeleteValue(valueName, false);
-                    return true;
-                }
-            }
-            catch (Exception)
-            {
-                return false;
-            }
+            Registry.DeleteValue(Path(root, keyPath), valueName, use32BitView);
+            return Registry.QueryValue(Path(root, keyPath), valueName, use32BitView) == null;
         }
 
-        private static RegistryKey Open(REGUTIL_KEYS root, bool use32BitView) =>
-            RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, use32BitView ? RegistryView.Registry32 : RegistryView.Default);
+        private static readonly RegistryHelper Registry = new RegistryHelper();
+
+        private static string Path(REGUTIL_KEYS root, string keyPath) => @"HKLM\" + keyPath;
     }
 }
