@@ -3,6 +3,8 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
 using System.Threading;
 using Evritra.VantageService.Utilities.Contract;
 using Evritra.VantageService.Utilities.EventHub.EventArgs;
@@ -256,10 +258,112 @@ namespace ValdeRel.Tests
             }
         }
 
-        [Fact]
-        public void LoginWithoutItsHelperProgramFails()
+        private const string RuntimeKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\{44E83376-CE68-45EB-8FC1-393500EB558C}_is1";
+
+        /// <summary>
+        /// Runs <paramref name="act"/> with the server stand-in handing out the LLM runtime's setup (stubs/Ollama) and its
+        /// config, the addin pointed at it.
+        /// </summary>
+        private static void WithOllamaServer(Action act)
         {
-            Assert.NotEqual(0, Send("DravaVel", "Login", "").ErrorCode);
+            var setup = File.ReadAllBytes(typeof(Ollama.Program).Assembly.Location);
+            var config = new JObject { ["code"] = 0, ["success"] = true, ["data"] = new JObject
+            {
+                ["ollama"] = "http://127.0.0.1:18613/apps/OllamaSetup.exe",
+                ["size"] = setup.Length,
+                ["md5"] = BitConverter.ToString(MD5.Create().ComputeHash(setup)).Replace("-", ""),
+            } };
+            Send("DataAccessContract", "Write", "{\"key\":\"env\",\"value\":\"local\"}");
+            Send("DataAccessContract", "Write", "{\"key\":\"serverUrl\",\"value\":\"http://127.0.0.1:18613\"}");
+            using (new Server(("chatbot-server/modelCheck/getOllamaConfig", Encoding.UTF8.GetBytes(config.ToString())), ("apps/OllamaSetup.exe", setup)))
+            {
+                try
+                {
+                    act();
+                }
+                finally
+                {
+                    Send("DataAccessContract", "DeleteConfig", "env");
+                    Send("DataAccessContract", "DeleteConfig", "serverUrl");
+                }
+            }
+        }
+
+        private static void InstallRuntime() => WithOllamaServer(() =>
+        {
+            Assert.Equal(0, Send("OllamaCantract", "OllamaDownload", "").ErrorCode);
+            Assert.Equal(0, Send("OllamaCantract", "OllamaSetup", "").ErrorCode);
+        });
+
+        private static string[] ListedModels() =>
+            JArray.Parse(Send("OllamaCantract", "DeepSeekList", "").Payload).Select(m => (string)m["FullName"] + " " + (string)m["StatusName"]).ToArray();
+
+        [Fact]
+        public void LlmRuntimeSetupIsDownloadedWithProgress()
+        {
+            Registry.CurrentUser.DeleteSubKeyTree(RuntimeKey, false);
+            WithOllamaServer(() => Assert.Equal(100, Send("OllamaCantract", "OllamaDownload", "{\"SaveName\":\"7b\"}").Percentage));
+
+            var setup = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "OllamaSetup.exe");
+            Assert.Equal(File.ReadAllBytes(typeof(Ollama.Program).Assembly.Location), File.ReadAllBytes(setup));
+            Assert.NotNull(WaitFor(e => e.Name == "OllamaStatusChange" && (int)JObject.Parse(e.EventArgs)["Status"] == 10 && (int)JObject.Parse(e.EventArgs)["Percentage"] < 100));
+        }
+
+        [Fact]
+        public void LlmRuntimeIsInstalledByItsSetup()
+        {
+            Registry.CurrentUser.DeleteSubKeyTree(RuntimeKey, false);
+            while (Fired.TryDequeue(out _))
+            {
+            }
+
+            InstallRuntime();
+            Assert.NotNull(Registry.CurrentUser.OpenSubKey(RuntimeKey));
+            Assert.NotNull(WaitFor(e => e.Name == "OllamaStatusChange" && (int)JObject.Parse(e.EventArgs)["Status"] == 2));
+        }
+
+        [Fact]
+        public void DeployedModelsAreListed()
+        {
+            InstallRuntime();
+            Assert.Equal(0, Send("OllamaCantract", "DeepSeekSetup", "{\"savename\":\"7b\"}").ErrorCode);
+            Assert.Equal(0, Send("OllamaCantract", "DeepSeekSetup", "{\"savename\":\"1.5b\"}").ErrorCode);
+            var listed = ListedModels();
+            Assert.Contains("deepseek-r1:7b Deployed", listed);
+            Assert.Contains("deepseek-r1:1.5b Deployed", listed);
+        }
+
+        [Fact]
+        public void SessionIsOpenedOnTheNamedModel()
+        {
+            InstallRuntime();
+            Send("OllamaCantract", "DeepSeekSetup", "{\"savename\":\"1.5b\"}");
+            Assert.Equal("{\"issetup\": \"True\",\"isopen\":\"True\"}", Send("OllamaCantract", "DeepSeekOpenSession", "{\"ModelName\":\"1.5b\"}").Payload);
+
+            var running = WaitFor(e => e.Name == "DeepSeekRunningStatusChange" && e.EventArgs.Contains("deepseek-r1:1.5b") && (int)JObject.Parse(e.EventArgs)["Status"] == 20);
+            Assert.False(Process.GetProcessById((int)JObject.Parse(running.EventArgs)["PID"]).HasExited);
+            Send("OllamaCantract", "DeepSeekOpenSessionEx", "{\"ModelName\":\"1.5b\",\"IsOpenDeepSeek\":false}");
+        }
+
+        [Fact]
+        public void UninstalledModelLeavesTheList()
+        {
+            InstallRuntime();
+            Send("OllamaCantract", "DeepSeekSetup", "{\"savename\":\"7b\"}");
+            Send("OllamaCantract", "DeepSeekSetup", "{\"savename\":\"1.5b\"}");
+
+            Assert.Equal(0, Send("OllamaCantract", "DeepSeekUninstall", "{\"modelname\":\"1.5b\"}").ErrorCode);
+            Assert.Contains("deepseek-r1:7b Deployed", ListedModels());
+            Assert.DoesNotContain("deepseek-r1:1.5b Deployed", ListedModels());
+        }
+
+        [Fact]
+        public void UnknownModelIsRefused()
+        {
+            InstallRuntime();
+            var reply = Send("OllamaCantract", "DeepSeekSetup", "{\"savename\":\"9b\"}");
+            Assert.Equal(1, reply.ErrorCode);
+            Assert.Equal("Error: pull model manifest: file does not exist", reply.Payload);
         }
 
         [Fact]

@@ -25,5 +25,6 @@ namespace Evritra.VantageService.Utilities.Contract
         Sync = 16,
         DownloadCompleted = 17,
         Cancelable = 18,
+        Progress = 19,
     }
 }

@@ -64,6 +64,19 @@ namespace ValdeRel.Entry.Dispatcher
                     ["CopilotInterruptAction"] = CopilotContractHandler.CopilotInterruptAction,
                     ["CopilotSetup"] = CopilotContractHandler.CopilotSetup,
                 },
+                ["OllamaCantract"] = new Dictionary<string, CommandHandler>
+                {
+                    ["OllamaDownload"] = OllamaCantractHandler.OllamaDownload,
+                    ["OllamaSetup"] = OllamaCantractHandler.OllamaSetup,
+                    ["DeepSeekDeviceInfo"] = OllamaCantractHandler.DeepSeekDeviceInfo,
+                    ["SetDeepSeekDeviceInfo"] = OllamaCantractHandler.SetDeepSeekDeviceInfo,
+                    ["DeepSeekOpenSession"] = OllamaCantractHandler.DeepSeekOpenSession,
+                    ["DeepSeekOpenSessionEx"] = OllamaCantractHandler.DeepSeekOpenSessionEx,
+                    ["DeepSeekList"] = OllamaCantractHandler.DeepSeekList,
+                    ["DeepSeekCheckEnv"] = OllamaCantractHandler.DeepSeekCheckEnv,
+                    ["DeepSeekSetup"] = OllamaCantractHandler.DeepSeekSetup,
+                    ["DeepSeekUninstall"] = OllamaCantractHandler.DeepSeekUninstall,
+                },
                 ["EnvironmentInstallerContract"] = new Dictionary<string, CommandHandler>
                 {
                     ["HandleCustomFileCheck"] = EnvironmentInstallerContractHandler.HandleCustomFileCheck,
