@@ -1,7 +1,5 @@
 // Stand-in for the WebView2 runtime: what the browser's events carry.
 using System;
-using System.Collections.Generic;
-using System.IO;
 using System.Threading;
 
 namespace Microsoft.Web.WebView2.Core
@@ -10,21 +8,6 @@ namespace Microsoft.Web.WebView2.Core
     {
         All,
         Document,
-        Stylesheet,
-        Image,
-        Media,
-        Font,
-        Script,
-        XmlHttpRequest,
-        Fetch,
-        TextTrack,
-        EventSource,
-        Websocket,
-        Manifest,
-        SignedExchange,
-        Ping,
-        CspViolationReport,
-        Other,
     }
 
     public class CoreWebView2InitializationCompletedEventArgs : EventArgs
@@ -41,40 +24,20 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2WebResourceRequest
     {
-        internal CoreWebView2WebResourceRequest(string uri, string method)
+        internal CoreWebView2WebResourceRequest(string uri)
         {
             Uri = uri;
-            Method = method;
         }
 
         public string Uri { get; set; }
-
-        public string Method { get; set; }
-
-        public Stream Content { get; set; }
     }
 
+    /// <summary>A response handed to the browser; there is no page here to read it.</summary>
     public class CoreWebView2WebResourceResponse
     {
-        internal CoreWebView2WebResourceResponse(Stream content, int statusCode, string reasonPhrase, string headers)
-        {
-            Content = content;
-            StatusCode = statusCode;
-            ReasonPhrase = reasonPhrase;
-            Headers = headers;
-        }
-
-        public Stream Content { get; set; }
-
-        public int StatusCode { get; set; }
-
-        public string ReasonPhrase { get; set; }
-
-        /// <summary>The headers as given, "Name: value" lines.</summary>
-        public string Headers { get; }
     }
 
-    public class CoreWebView2Deferral : IDisposable
+    public class CoreWebView2Deferral
     {
         private readonly CountdownEvent _pending;
         private int _completed;
@@ -90,23 +53,18 @@ namespace Microsoft.Web.WebView2.Core
             if (Interlocked.Exchange(ref _completed, 1) == 0)
                 _pending.Signal();
         }
-
-        public void Dispose() => Complete();
     }
 
     public class CoreWebView2WebResourceRequestedEventArgs : EventArgs
     {
         private readonly CountdownEvent _pending = new CountdownEvent(1);
 
-        internal CoreWebView2WebResourceRequestedEventArgs(CoreWebView2WebResourceRequest request, CoreWebView2WebResourceContext context)
+        internal CoreWebView2WebResourceRequestedEventArgs(CoreWebView2WebResourceRequest request)
         {
             Request = request;
-            ResourceContext = context;
         }
 
         public CoreWebView2WebResourceRequest Request { get; }
-
-        public CoreWebView2WebResourceContext ResourceContext { get; }
 
         public CoreWebView2WebResourceResponse Response { get; set; }
 
@@ -118,43 +76,5 @@ namespace Microsoft.Web.WebView2.Core
             _pending.Signal();
             _pending.Wait(TimeSpan.FromMinutes(1));
         }
-    }
-
-    public class CoreWebView2NavigationStartingEventArgs : EventArgs
-    {
-        internal CoreWebView2NavigationStartingEventArgs(string uri, ulong navigationId)
-        {
-            Uri = uri;
-            NavigationId = navigationId;
-        }
-
-        public string Uri { get; }
-
-        public ulong NavigationId { get; }
-
-        public bool Cancel { get; set; }
-    }
-
-    public class CoreWebView2NavigationCompletedEventArgs : EventArgs
-    {
-        internal CoreWebView2NavigationCompletedEventArgs(bool isSuccess, ulong navigationId, int httpStatusCode)
-        {
-            IsSuccess = isSuccess;
-            NavigationId = navigationId;
-            HttpStatusCode = httpStatusCode;
-        }
-
-        public bool IsSuccess { get; }
-
-        public ulong NavigationId { get; }
-
-        public int HttpStatusCode { get; }
-    }
-
-    public class CoreWebView2WebMessageReceivedEventArgs : EventArgs
-    {
-        public string WebMessageAsJson { get; internal set; }
-
-        public string TryGetWebMessageAsString() => WebMessageAsJson;
     }
 }

@@ -1,6 +1,6 @@
 // Stand-in for the WebView2 runtime: the WinForms control. EnsureCoreWebView2Async makes its browser (in the given
-// environment, or a default one) and raises CoreWebView2InitializationCompleted on the control's thread; setting
-// Source navigates once the browser is there. Nothing is drawn.
+// environment, or a default one) and raises CoreWebView2InitializationCompleted on the control's thread. Nothing is
+// drawn.
 using System;
 using System.Threading;
 using System.Threading.Tasks;
@@ -11,29 +11,11 @@ namespace Microsoft.Web.WebView2.WinForms
 {
     public class WebView2 : Control
     {
-        private Uri _source;
         private Task _initialization;
 
         public CoreWebView2 CoreWebView2 { get; private set; }
 
         public event EventHandler<CoreWebView2InitializationCompletedEventArgs> CoreWebView2InitializationCompleted;
-
-        public event EventHandler<CoreWebView2NavigationCompletedEventArgs> NavigationCompleted;
-
-        public Uri Source
-        {
-            get => _source;
-            set
-            {
-                _source = value;
-                if (CoreWebView2 != null)
-                    CoreWebView2.Navigate(value.ToString());
-                else
-                    EnsureCoreWebView2Async();
-            }
-        }
-
-        public double ZoomFactor { get; set; } = 1.0;
 
         public Task EnsureCoreWebView2Async(CoreWebView2Environment environment = null)
         {
@@ -48,10 +30,7 @@ namespace Microsoft.Web.WebView2.WinForms
                 {
                     Exception error = t.Exception?.InnerException;
                     if (error == null)
-                    {
                         CoreWebView2 = new CoreWebView2(t.Result);
-                        CoreWebView2.NavigationCompleted += (s, e) => NavigationCompleted?.Invoke(this, e);
-                    }
                     CoreWebView2InitializationCompleted?.Invoke(this, new CoreWebView2InitializationCompletedEventArgs(error));
                     if (error != null)
                     {
@@ -59,8 +38,6 @@ namespace Microsoft.Web.WebView2.WinForms
                         return;
                     }
                     done.SetResult(true);
-                    if (_source != null)
-                        CoreWebView2.Navigate(_source.ToString());
                 }
 
                 // On the control's own thread: Mono's WinForms context can hand a post to another UI thread's loop.
@@ -73,8 +50,5 @@ namespace Microsoft.Web.WebView2.WinForms
             }, TaskScheduler.Default);
             return _initialization;
         }
-
-        public Task<string> ExecuteScriptAsync(string script) => CoreWebView2?.ExecuteScriptAsync(script)
-            ?? throw new InvalidOperationException("The browser is not initialised");
     }
 }

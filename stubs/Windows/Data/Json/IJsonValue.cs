@@ -3,18 +3,6 @@ namespace Windows.Data.Json
 {
     public interface IJsonValue
     {
-        JsonValueType ValueType { get; }
-
-        string Stringify();
-
         string GetString();
-
-        double GetNumber();
-
-        bool GetBoolean();
-
-        JsonArray GetArray();
-
-        JsonObject GetObject();
     }
 }
