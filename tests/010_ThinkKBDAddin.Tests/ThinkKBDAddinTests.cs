@@ -41,6 +41,24 @@ namespace ThinkKBDAddin.Tests
         }
 
         [Fact]
+        public void SettingsListTheUserDefinedKeysActionsAndNoFnStateWithoutATrustedDriver()
+        {
+            using (var key = Registry.CurrentUser.CreateSubKey(UdkNode + @"\3"))
+                key.SetValue("Action", 1);
+            try
+            {
+                var settings = Send("KBDManagerHandler", "GetKBDManagerSettings");
+                Assert.Empty(settings["List"]["Items"]);
+                var keys = settings["UDKTypeList"]["Items"].Select(t => t["UDKSettingsList"][0]["Items"].ToDictionary(i => (string)i["key"], i => (string)i["value"]));
+                Assert.Equal("1", keys.Single(k => k["UserDefinedKeyType"] == "3")["UserDefinedKeyActionType"]);
+            }
+            finally
+            {
+                Registry.CurrentUser.DeleteSubKeyTree(UdkNode + @"\3", false);
+            }
+        }
+
+        [Fact]
         public void F4MuteStatusReadsTheMuteMethodButTheKeyboardIsNotSupported()
         {
             const string node = "SOFTWARE\\\\Evritra\\\\MicMute";
@@ -73,10 +91,29 @@ namespace ThinkKBDAddin.Tests
         }
 
         [Fact]
-        public void SpecialKeyMonitorStartsAndItsHelperIsEndedByProcessId()
+        public void SpecialKeyMonitorStartsMovesToANewFolderAndItsHelperIsEndedByProcessId()
         {
             var started = Send("KBDManagerHandler", "StartSpecialKeyMonitor", new JObject { ["Path"] = Path.GetTempPath() }.ToString());
             Assert.Equal("0", (string)started["ErrorCode"]);
+
+            // A second start with another folder moves the running watch there.
+            var moved = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "special-keys-" + Guid.NewGuid().ToString("N"))).FullName;
+            var log = new StringWriter();
+            var stderr = Console.Error;
+            Console.SetError(log);
+            try
+            {
+                Send("KBDManagerHandler", "StartSpecialKeyMonitor", new JObject { ["Path"] = moved }.ToString());
+                File.WriteAllText(Path.Combine(moved, "key"), "");
+                for (var i = 0; i < 50 && !log.ToString().Contains(Path.Combine(moved, "key")); i++)
+                    System.Threading.Thread.Sleep(100);
+                Assert.Contains("Special key file: " + Path.Combine(moved, "key"), log.ToString());
+            }
+            finally
+            {
+                Console.SetError(stderr);
+                Directory.Delete(moved, true);
+            }
 
             using (var helper = Process.Start(new ProcessStartInfo("sleep", "60") { UseShellExecute = false }))
             {

@@ -3,6 +3,8 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using Evritra.VantageService;
+using Evritra.VantageService.Subscription;
+using Evritra.VantageService.Utilities.Addin;
 using Evritra.VantageService.Utilities.Contract;
 using Evritra.VantageService.Utilities.DeviceInformation;
 using Evritra.VantageService.Utilities.EventHub.EventArgs;
@@ -19,8 +21,8 @@ namespace DeviceSettingsHeartbeatAddin.Tests
 {
     /// <summary>
     /// The heartbeat addin as its host loads it. Its scheduled run asks the service endpoint, served here behind the
-    /// service's caller check, which forwards to the BIOS assistant (021) and the telemetry addin (018) in addin hosts
-    /// started as the service starts them; the telemetry addin uploads to the telemetry server stand-in. Service data
+    /// service's caller check, which forwards to the BIOS assistant (021), the keyboard manager (010) and the telemetry
+    /// addin (018) in addin hosts started as the service starts them; the telemetry addin uploads to the telemetry server stand-in. Service data
     /// (the hypothesis groups drawn for this machine) and the BIOS (WMI stand-in) are files of the test run.
     /// </summary>
     public class HeartbeatAddinTests
@@ -122,12 +124,23 @@ namespace DeviceSettingsHeartbeatAddin.Tests
                 }
             }
 
+            // The telemetry addin's cloud settings let the heartbeat's Vantage report in too (those shipped allow Baiying's).
+            var shipped = typeof(GenericPRCTelemetryAddin.AddinEntry).Assembly.Location;
+            var telemetry = Path.Combine(Directory.CreateDirectory(Path.Combine(Root, "telemetry")).FullName, Path.GetFileName(shipped));
+            File.Copy(shipped, telemetry);
+            var cloud = JObject.Parse(File.ReadAllText(Path.ChangeExtension(shipped, "CloudSettings.json")));
+            cloud["appWhiteList"] += "|com.evritra.companion-devicesettingsheartbeat.vantage";
+            File.WriteAllText(Path.ChangeExtension(telemetry, "CloudSettings.json"), cloud.ToString());
+
             var hostExe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "GarneVel.AddinHost.exe");
             var hosts = new[]
             {
                 ServiceAddinHosts.Start(hostExe, "SelveZo", typeof(SelveZo.Entry.AddinEntry).Assembly.Location, "Bios.Assistant", 0),
-                ServiceAddinHosts.Start(hostExe, "GenericPRCTelemetryAddin", typeof(GenericPRCTelemetryAddin.AddinEntry).Assembly.Location, "Vantage.Telemetry", 0),
+                ServiceAddinHosts.Start(hostExe, "GenericPRCTelemetryAddin", telemetry, "Vantage.Telemetry", 0),
+                ServiceAddinHosts.Start(hostExe, "ThinkKBDAddin", typeof(ThinkKBDAddin.Entry.AddinEntry).Assembly.Location, "KBDManagerHandler", 0),
             };
+            // The BIOS assistant serves the Fn/Ctrl swap too.
+            SubscriptionManager.UpdateAddinMap(new AddinManifest { Name = "SelveZo", Version = "1.0.0.0", Contracts = new[] { new AddinContract { Name = "Bios.Assistant" }, new AddinContract { Name = "SystemManagement.FnCtrlSwap" } } });
             try
             {
                 // Events another run left stored in the telemetry addin's database go out first.
@@ -143,14 +156,15 @@ namespace DeviceSettingsHeartbeatAddin.Tests
                 {
                     Upload();
                     Thread.Sleep(1000);
-                    package = Directory.Exists(Received) ? Directory.GetFiles(Received).Select(File.ReadAllText).FirstOrDefault(p => p.Contains("DeviceSettings")) : null;
+                    package = Directory.Exists(Received) ? Directory.GetFiles(Received).Select(File.ReadAllText).FirstOrDefault(p => p.Contains("DeviceSettingsHeartbeat.Vantage")) : null;
                 }
 
                 Assert.True(Device.Tag.DeviceTags.ContainsKey("FileAssistant"));
                 Assert.NotNull(package);
-                // The BIOS assistant's I/O switches, as the WMI stand-in's BIOS holds them.
+                // The BIOS assistant's I/O switches and Fn/Ctrl swap, as the WMI stand-in's BIOS holds them.
                 var settings = JObject.Parse(package)["events"].First(e => (string)e["e_name"] == "DeviceSettings")["e_data"]["settings_list"];
                 Assert.Equal("Enable", (string)settings.Single(s => (string)s["name"] == "Features.HardwareSettings.Advancedsettings.IOControl.USBPortAccess")["value"]);
+                Assert.Equal("Off", (string)settings.Single(s => (string)s["name"] == "Features.HardwareSettings.Input.IdeaFnCtrlSwap.Status")["value"]);
             }
             finally
             {

@@ -23,6 +23,7 @@ namespace ThinkKBDAddin.Entry
                 [KBDManagerContractConstants.Get.ContractName] = new Dictionary<string, CommandHandler>
                 {
                     [KBDManagerContractConstants.Get.CommandNameGetCapabilities] = GetKBDCapability.Handle,
+                    [KBDManagerContractConstants.Get.CommandNameGetKBDManagerSettings] = GetKBDManagerSettings.Handle,
                     [nameof(GetF4MuteKeyCapability)] = GetF4MuteKeyCapability.Handle,
                     [nameof(GetF4MuteKeyStatus)] = GetF4MuteKeyStatus.Handle,
                     [nameof(GetHotkeyVOIPSettings)] = GetHotkeyVOIPSettings.Handle,

@@ -4,8 +4,8 @@ using Evritra.VantageService.Utilities.SerializeUtil;
 namespace ThinkKBDAddin.PayloadTypes
 {
     /// <summary>
-    /// Contract, command and capability key names of the KBD manager. No caller in the repository spells them, so
-    /// each is the responder's or the handler's own name (README, addin table).
+    /// Contract, command and capability key names of the KBD manager: the heartbeat (026) names the contract, its two
+    /// commands and the keys it reads; the others are the handlers' own names (README, addin table).
     /// </summary>
     public class KBDManagerContractConstants
     {
@@ -31,6 +31,7 @@ namespace ThinkKBDAddin.PayloadTypes
         public string KbdHiddenKeyUSBC { get; private set; }
         public string CommandNameGetKBDManagerSettings { get; private set; }
         public string Select { get; private set; }
+        public string Unselect { get; private set; }
         public string UserDefinedKeyActionType { get; private set; }
 
         public static KBDManagerContractConstants Get { get; } = new KBDManagerContractConstants
@@ -57,6 +58,7 @@ namespace ThinkKBDAddin.PayloadTypes
             KbdHiddenKeyUSBC = "KbdHiddenKeyUSBC",
             CommandNameGetKBDManagerSettings = "GetKBDManagerSettings",
             Select = "Select",
+            Unselect = "Unselect",
             UserDefinedKeyActionType = "UserDefinedKeyActionType",
         };
     }
@@ -129,6 +131,15 @@ namespace ThinkKBDAddin.PayloadTypes
     public class UDKTypeList
     {
         public List<UDKType> Items { get; set; } = new List<UDKType>();
+    }
+
+    /// <summary>
+    /// Reply of GetKBDManagerSettings.
+    /// </summary>
+    public class SettingsResponse
+    {
+        public SettingList List { get; set; }
+        public UDKTypeList UDKTypeList { get; set; }
     }
 
     public class KBDManagerSettingsRequest

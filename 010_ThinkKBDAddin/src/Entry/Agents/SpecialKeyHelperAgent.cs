@@ -29,7 +29,23 @@ namespace ThinkKBDAddin.Entry.Agents
 
         private System.IO.FileSystemWatcher _watcher;
 
-        public string SpecialKeyFileDirectory { get; set; }
+        private string _specialKeyFileDirectory;
+
+        /// <summary>
+        /// Setting the folder moves a running watch to it.
+        /// </summary>
+        public string SpecialKeyFileDirectory
+        {
+            get { return _specialKeyFileDirectory; }
+            set
+            {
+                _specialKeyFileDirectory = value;
+                if (IsMonitorRunning())
+                {
+                    StartMonitor();
+                }
+            }
+        }
 
         public bool IsMonitorRunning()
         {

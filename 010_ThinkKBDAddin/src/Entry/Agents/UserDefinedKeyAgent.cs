@@ -79,6 +79,39 @@ namespace ThinkKBDAddin.Entry.Agents
             }
         }
 
+        /// <summary>
+        /// Each user-defined key (a subkey named by its type) with its action (the Action value, NONE when unset) and
+        /// its launch files.
+        /// </summary>
+        public UDKTypeList GetUDKTypeList()
+        {
+            var list = new UDKTypeList();
+            try
+            {
+                using (var node = Registry.CurrentUser.OpenSubKey(NodeUserDefinedKey))
+                {
+                    foreach (string type in node?.GetSubKeyNames() ?? new string[0])
+                    {
+                        using (var key = node.OpenSubKey(type))
+                        {
+                            var settings = new SettingList();
+                            settings.Items.Add(new Setting { key = KBDManagerContractConstants.Get.UserDefinedKeyType, value = type });
+                            settings.Items.Add(new Setting { key = KBDManagerContractConstants.Get.UserDefinedKeyActionType, value = Convert.ToString(key?.GetValue("Action") ?? (int)UserDefinedKeyOptionEnum.NONE) });
+                            var udk = new UDKType();
+                            udk.UDKSettingsList.Add(settings);
+                            if (GetLaunchAppFileSettings(type, out FileList files, true))
+                                udk.UDKFileList.Add(files);
+                            list.Items.Add(udk);
+                        }
+                    }
+                }
+            }
+            catch (Exception)
+            {
+            }
+            return list;
+        }
+
         public void DeletUserDefinedKey(string type)
         {
             try

@@ -231,16 +231,6 @@ namespace DeviceSettingsHeartbeatAddin.Model
     }
 }
 
-namespace DeviceSettingsHeartbeatAddin.Model
-{
-    /// <summary>Reply of the keyboard manager's Get-KBDManagerSettings: its settings and user-defined keys.</summary>
-    public class SettingsResponse
-    {
-        public ThinkKBDAddin.PayloadTypes.SettingList List { get; set; }
-        public ThinkKBDAddin.PayloadTypes.UDKTypeList UDKTypeList { get; set; }
-    }
-}
-
 namespace Evritra.Modern.Plugins.Core.PointingDeviceContracts
 {
     public class Capability

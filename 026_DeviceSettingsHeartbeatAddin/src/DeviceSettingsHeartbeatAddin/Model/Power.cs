@@ -104,7 +104,7 @@ namespace DeviceSettingsHeartbeatAddin.Model.IdeaFnCtrlSwap
 {
     /// <summary>
     /// The reply of SystemManagement.FnCtrlSwap Get-FnCtrlSwap (SelveZo's BiosSettings): supported when the BIOS
-    /// answered the function, on when Fn and Ctrl are swapped.
+    /// answered the function, swapped (a boolean) when Fn and Ctrl are swapped; Status counts it as 1 or 0.
     /// </summary>
     public class FnCtrlResponse
     {
@@ -112,6 +112,9 @@ namespace DeviceSettingsHeartbeatAddin.Model.IdeaFnCtrlSwap
         public bool Support { get; set; }
 
         [JsonProperty("FnCtrlSwaped")]
-        public int Status { get; set; }
+        public bool Swaped { get; set; }
+
+        [JsonIgnore]
+        public int Status => Swaped ? 1 : 0;
     }
 }
