@@ -47,6 +47,8 @@ namespace GarneVel.AddinHost
 
             host.Stop();
             Logger.Info($"{name} exits");
+            // The process ends here even when the addin left a foreground thread running.
+            Environment.Exit(0);
             return 0;
         }
 

@@ -222,6 +222,32 @@ namespace MultimediaAddin.Tests
         }
 
         [Fact]
+        public void HostProcessEndsOnTerminatingThoughTheDolbyResetMonitorRuns()
+        {
+            var endpoint = "multimedia." + Guid.NewGuid().ToString("N");
+            var hostExe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "GarneVel.AddinHost.exe");
+            Func<string, string, Response> send = (contract, command) =>
+                Response.FromJson(new GarneVel.RpcClient(endpoint).MakeRequest(new Request { Contract = contract, Command = command, Payload = "" }.ToJson()));
+            using (var host = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono",
+                $"\"{hostExe}\" MultimediaAddin \"{typeof(Entry.AddinEntry).Assembly.Location}\" {endpoint}") { UseShellExecute = false }))
+            {
+                try
+                {
+                    // The capability query starts the Dolby HSA control, whose reset monitor is a foreground thread.
+                    for (var i = 0; i < 60 && send("SystemManagement.AudioProfile", "Get-Capability").ErrorCode == 1722; i++)
+                        Task.Delay(500).Wait();
+                    send("AddinHost.Terminating", null);
+                    Assert.True(host.WaitForExit(5000));
+                }
+                finally
+                {
+                    if (!host.HasExited)
+                        host.Kill();
+                }
+            }
+        }
+
+        [Fact]
         public void UnknownCommandIsNotSupported()
         {
             Assert.Equal(404, Send("SystemManagement.Camera", "Get-Foo").ErrorCode);
