@@ -13,13 +13,22 @@ namespace ThinkSmartSenseAddin
     {
         private const string SMART_SENSE_REGISTRY_PATH = @"SYSTEM\CurrentControlSet\Services\SmartSense\Parameters";
 
+        private static readonly object RegistryLock = new object();
+
+        /// <summary>
+        /// The getters run in parallel, and Mono's registry answers defaults when one key is opened and closed from
+        /// several threads at once: the key is read by one getter at a time.
+        /// </summary>
         private static Setting Read(string key, string valueName, Func<int, string> format)
         {
             Setting setting = new Setting();
             setting.Key = key;
-            using (var registryKey = Registry.LocalMachine.OpenSubKey(SMART_SENSE_REGISTRY_PATH, false))
+            lock (RegistryLock)
             {
-                setting.Value = format(registryKey == null ? 0 : Convert.ToInt32(registryKey.GetValue(valueName, 0)));
+                using (var registryKey = Registry.LocalMachine.OpenSubKey(SMART_SENSE_REGISTRY_PATH, false))
+                {
+                    setting.Value = format(registryKey == null ? 0 : Convert.ToInt32(registryKey.GetValue(valueName, 0)));
+                }
             }
             return setting;
         }

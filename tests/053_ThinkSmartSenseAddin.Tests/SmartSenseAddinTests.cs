@@ -77,8 +77,9 @@ namespace ThinkSmartSenseAddin.Tests
             return JObject.Parse(response.Payload)["CapabilityList"].ToDictionary(c => (string)c["key"], c => (string)c["value"]);
         }
 
-        // The getters run in parallel, and Mono's registry loses values when one key is opened and closed from
-        // several threads at once: the reads are checked by their keys, the values through what the services keep.
+        // The cooling and presence getters run in parallel, and Mono's registry loses values when one key is opened and
+        // closed from several threads at once: those reads are checked by their keys, the values through what the
+        // services keep.
         private static string[] Keys(Response response)
         {
             Assert.Equal(0, response.ErrorCode);
@@ -152,6 +153,12 @@ namespace ThinkSmartSenseAddin.Tests
             var expected = new[] { "Version", "NeverMode", "IsSmartSenseEnabled", "WalkingMode", "BrowsingMode", "BrowsingModeTime", "FacedownMode", "HPDSetting" };
             Assert.Equal(expected, Keys(Send("Get-SmartSenseSetting")));
             Assert.Equal(expected, Keys(Send("Get-NeverMode")));
+            for (var i = 0; i < 10; i++)
+            {
+                var read = JObject.Parse(Send("Get-SmartSenseSetting").Payload)["SettingList"].ToDictionary(s => (string)s["key"], s => (string)s["value"]);
+                Assert.Equal("True", read["WalkingMode"]);
+                Assert.Equal("5", read["BrowsingModeTime"]);
+            }
         }
 
         [Fact]
