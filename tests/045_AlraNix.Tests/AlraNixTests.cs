@@ -72,12 +72,13 @@ namespace AlraNix.Tests
         }
 
         [Fact]
-        public void EnableRefusesAHostThatIsNotSigned()
+        public void EnableAndRelaunchRefuseAHostThatIsNotSigned()
         {
             Directory.CreateDirectory(PathUtil.GetWidgetHostDir());
             File.WriteAllText(PathUtil.GetWidgetHostExePath(), "not a signed program");
 
             Assert.Equal(1, Send("Enable").ErrorCode);
+            Assert.Equal(1, Send("Relaunch").ErrorCode);
             new LocalSettingsManager().SetStatus(LocalEnum.WidgetStatus.Closed);
             Assert.Equal("false", (string)JObject.Parse(Send("Get-BaiyingWidgetStatus").Payload)["IsRunning"]);
         }
