@@ -21,5 +21,9 @@ namespace GarneVel.RpcCommon
 
         [DataMember(Name = "payload")]
         public TPayload Payload { get; set; }
+
+        /// <summary>The client a request names in its payload (the shell's TriggerUpdate "Baiying"), read as clientId.</summary>
+        [DataMember(Name = "clientId")]
+        public TPayload ClientId => Payload;
     }
 }

@@ -1,6 +1,8 @@
 // Stand-in for the registry calls of Vanara.PInvoke.AdvApi32 (not served here), over Microsoft.Win32's registry (under
 // Mono: its registry files). Keys opened get a handle of this table; RegNotifyChangeKeyValue compares the key (and
 // its subtree) with what it was, twice a second, and sets the event once when it changed, as Windows signals one change.
+// Snapshots are taken one at a time (Mono's registry closes a key for every thread when one closes it); a read that
+// fails tells nothing; arming a handle again ends the poller it had.
 using System;
 using System.Collections.Concurrent;
 using System.Linq;
@@ -38,6 +40,8 @@ namespace Vanara.PInvoke
 
         private static readonly ConcurrentDictionary<IntPtr, string> OpenKeys = new ConcurrentDictionary<IntPtr, string>();
         private static int _lastHandle = 0x1000;
+        private static readonly ConcurrentDictionary<IntPtr, object> Pollers = new ConcurrentDictionary<IntPtr, object>();
+        private static readonly object SnapshotLock = new object();
 
         public static Win32Error RegOpenKeyEx(HKEY hKey, string subKey, RegOpenOptions options, REGSAM samDesired, out SafeRegistryHandle result)
         {
@@ -79,14 +83,23 @@ namespace Vanara.PInvoke
             var path = PathOf(hKey);
             var before = Snapshot(path, bWatchSubtree);
             var signal = new EventWaitHandle(false, EventResetMode.AutoReset) { SafeWaitHandle = new SafeWaitHandle(hEvent.DangerousGetHandle(), false) };
+            var poller = new object();
+            Pollers[hKey.DangerousGetHandle()] = poller;
             new Thread(() =>
             {
-                while (Snapshot(path, bWatchSubtree) == before)
+                while (Pollers.TryGetValue(hKey.DangerousGetHandle(), out var current) && current == poller)
                 {
                     Thread.Sleep(500);
-                }
+                    var now = Snapshot(path, bWatchSubtree);
+                    if (before == null || now == null || now == before)
+                    {
+                        before = before ?? now;
+                        continue;
+                    }
 
-                signal.Set();
+                    signal.Set();
+                    return;
+                }
             }) { IsBackground = true }.Start();
             return new Win32Error(Win32Error.ERROR_SUCCESS);
         }
@@ -122,15 +135,18 @@ namespace Vanara.PInvoke
             var text = new StringBuilder();
             try
             {
-                using (var key = Open(path))
+                lock (SnapshotLock)
                 {
-                    Append(key, subtree, text);
+                    using (var key = Open(path))
+                    {
+                        Append(key, subtree, text);
+                    }
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                // A key this registry can't read (Mono has no HKEY_USERS subkeys) reads as empty.
-                text.Append(e.GetType().Name);
+                // A key this registry can't read (Mono has no HKEY_USERS subkeys): null, no snapshot.
+                return null;
             }
 
             return text.ToString();

@@ -6,6 +6,8 @@
 //   "audioModules":   { endpoint id: [{ "classId", "displayName", "instanceId" }] }  (the Qualcomm EC, NS, SF modules)
 //   "moduleValues":   { classId: value the module holds }  (EC 1, NS 0, SF 3)
 //   "bluetooth":      Bluetooth devices [{ "id", "name", "isConnected" }]  (none)
+//   "bleAdvertisements": devices advertising over Bluetooth LE [{ "address", "manufacturerData": [{ "companyId",
+//                     "data": "hex bytes, dash-separated" }] }]  (none)
 //   "dolbyVision":    { "mode": picture mode, "modes": [names] }  (DV_Dark; DV_Dark, DV_Bright, DV_Vivid)
 using System;
 using System.IO;

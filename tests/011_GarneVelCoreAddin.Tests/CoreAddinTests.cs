@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading;
 using Evritra.VantageService.Utilities.Contract;
 using Evritra.VantageService.Utilities.EventHub.EventArgs;
+using Evritra.VantageService.Utilities.SerializeUtil;
 using GarneVel.Addin;
 using GarneVel.RpcCommon;
 using Microsoft.Win32;
@@ -26,6 +27,8 @@ namespace GarneVel.CoreAddin.Tests
         private const string ConfigPrefix = "http://127.0.0.1:8762/";
         private const string UninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall";
         private static readonly string Root = Path.Combine(Path.GetTempPath(), "core-tests-" + Guid.NewGuid().ToString("N"));
+        private static readonly string WinRTState = Path.Combine(Root, "winrt-device-state.json");
+        private static readonly string EnergyDrvState = Path.Combine(Root, "energydrv-state");
         private static readonly BlockingCollection<Event> Fired = new BlockingCollection<Event>();
         private static readonly IAddin Addin = Load();
 
@@ -34,6 +37,8 @@ namespace GarneVel.CoreAddin.Tests
             Directory.CreateDirectory(Path.GetTempPath());
             Environment.SetEnvironmentVariable("ProgramData", Path.Combine(Root, "ProgramData"));
             Environment.SetEnvironmentVariable("WMI_DEVICE_STATE", Path.Combine(Root, "wmi-device-state.json"));
+            Environment.SetEnvironmentVariable("WINRT_DEVICE_STATE", WinRTState);
+            Environment.SetEnvironmentVariable("ENERGYDRV_STATE", EnergyDrvState);
             Directory.CreateDirectory(Root);
             File.WriteAllText(Path.Combine(Root, "wmi-device-state.json"), "{\"Evritra_BiosSetting\":{\"instances\":[" +
                 "{\"InstanceName\":\"0_0\",\"CurrentSetting\":\"SecureWipe,Enable\"},{\"InstanceName\":\"0_1\",\"CurrentSetting\":\"LogoDIY,Enable\"}]}}");
@@ -41,8 +46,10 @@ namespace GarneVel.CoreAddin.Tests
             Registry.LocalMachine.CreateSubKey(UninstallKey).Dispose();
             var dll = typeof(Entry.AddinEntry).Assembly.Location;
             var clients = new[] { new { Id = "Baiying", Name = "Baiying", FetchServer = ConfigPrefix.TrimEnd('/') } };
-            File.WriteAllText(Path.ChangeExtension(dll, "CloudSettings.json"),
-                JsonConvert.SerializeObject(new { SupportedClients = JsonConvert.SerializeObject(clients) }));
+            // The settings shipped beside the dll, with the clients served.
+            var settings = JObject.Parse(File.ReadAllText(Path.ChangeExtension(dll, "CloudSettings.json")));
+            settings["SupportedClients"] = JsonConvert.SerializeObject(clients);
+            File.WriteAllText(Path.ChangeExtension(dll, "CloudSettings.json"), settings.ToString());
             var hub = new RpcServer(ServiceEndpoint);
             Assert.True(hub.Start((string request, out string response, uint pid) =>
             {
@@ -58,11 +65,11 @@ namespace GarneVel.CoreAddin.Tests
             return GarneVel.AddinHost.AddinHost.LoadAddin("VantageCoreAddin", dll);
         }
 
-        private static Response Send(string contract, string command, string payload = null, string clientId = null)
+        private static Response Send(string contract, string command, string payload = null)
         {
             return Addin.HandleRequest(new Request
             {
-                Contract = contract, Command = command, Payload = payload, ClientId = clientId, CancelEventHandle = new ManualResetEvent(false)
+                Contract = contract, Command = command, Payload = payload, CancelEventHandle = new ManualResetEvent(false)
             }, null);
         }
 
@@ -159,6 +166,50 @@ namespace GarneVel.CoreAddin.Tests
         }
 
         [Fact]
+        public void ScanFiresTheAdvertisementOfEachDeviceHeard()
+        {
+            // The earphone's manufacturer data: product A089, sequence 07, battery 50 4B 3C, pairing 01.
+            var earphone = "A0-89-00-00-00-07-50-4B-3C-A0-B1-C2-D3-E4-F5-01";
+            File.WriteAllText(WinRTState, "{'bleAdvertisements':[{'address':'C0-FF-EE-00-11-22','manufacturerData':[{'companyId':6127,'data':'" + earphone +
+                "'}]},{'address':'C0-FF-EE-00-11-33','manufacturerData':[{'companyId':76,'data':'02-15-01'}]}]}");
+
+            Assert.Equal("\"Scanning\"", Send("Vantage.BleDeviceMonitor", "StartBleScan").Payload);
+
+            var heard = new[] { WaitFor("BleAdvertisementEvent", TimeSpan.FromSeconds(10)), WaitFor("BleAdvertisementEvent", TimeSpan.FromSeconds(10)) }
+                .Select(e => JObject.Parse(e.EventArgs)).OrderBy(a => (string)a["BluetoothAddress"]).ToArray();
+            Send("Vantage.BleDeviceMonitor", "StopBleScan");
+            Assert.Equal(new[] { "17EF", "A089", "C0-FF-EE-00-11-22", earphone }, new[] { "VendorId", "ProductId", "BluetoothAddress", "BLEAdvertisementData" }.Select(k => (string)heard[0][k]));
+            Assert.Equal(0xC0FFEE001122UL, (ulong)heard[0]["BluetoothLEAddress"]);
+            Assert.Equal("504b3c", ((string)heard[0]["BLEAdvertisementData"]).Replace("-", "").ToLower().Substring(12, 6));
+            Assert.Equal("004C", (string)heard[1]["VendorId"]);
+        }
+
+        [Fact]
+        public void ScanStartedAfterSuspendAndResumeScans()
+        {
+            Addin.OnPowerEvent(new PowerEventArgs { Trigger = PowerTrigger.SystemSuspend });
+            Addin.OnPowerEvent(new PowerEventArgs { Trigger = PowerTrigger.SystemResume });
+
+            Assert.Equal("\"Scanning\"", Send("Vantage.BleDeviceMonitor", "StartBleScan").Payload);
+            Send("Vantage.BleDeviceMonitor", "StopBleScan");
+        }
+
+        [Fact]
+        public void AdapterChangedInTheEnergyDriverIsFiredOnResume()
+        {
+            File.WriteAllText(EnergyDrvState, "adapter_vid 17EF\nadapter_pid 0A01\n");
+            Addin.OnPowerEvent(new PowerEventArgs { Trigger = PowerTrigger.SystemResume });
+            while (Fired.TryTake(out _))
+            {
+            }
+
+            File.WriteAllText(EnergyDrvState, "adapter_vid 17EF\nadapter_pid 0A02\n");
+            Addin.OnPowerEvent(new PowerEventArgs { Trigger = PowerTrigger.SystemResume });
+
+            Assert.NotNull(WaitFor("AcAdapterChangedEvent", TimeSpan.FromSeconds(10)));
+        }
+
+        [Fact]
         public void FirstStartIsInTheQuietPeriod()
         {
             Assert.True((bool)JObject.Parse(Send("VantageService.OOBE", "Calc-QuietPeriod").Payload)["isQuietPeriod"]);
@@ -185,7 +236,10 @@ namespace GarneVel.CoreAddin.Tests
             }) { IsBackground = true }.Start();
 
             Assert.Equal(498, Send("Vantage.UpdateUI", "TriggerUpdate").ErrorCode);
-            Assert.Equal("Can not get the WebApp's latest subscription.", Send("Vantage.UpdateUI", "TriggerUpdate", clientId: "Baiying").ErrorDesc);
+            // The request as the shell sends it.
+            var shell = Request.FromJson(new Invocation<string, string, string>("Vantage.UpdateUI", "TriggerUpdate", "Baiying").ToJson());
+            shell.CancelEventHandle = new ManualResetEvent(false);
+            Assert.Equal("Can not get the WebApp's latest subscription.", Addin.HandleRequest(shell, null).ErrorDesc);
             Assert.True(requested.TryTake(out var path, 1000));
             Assert.Equal("/enm/vantage30/service/appconfig/baiying.xml", path);
             server.Stop();
@@ -229,6 +283,19 @@ namespace GarneVel.CoreAddin.Tests
 
             Assert.NotNull(WaitFor("System.Win32AppDeploymentEvent", TimeSpan.FromSeconds(10)));
             Registry.LocalMachine.DeleteSubKeyTree(app);
+        }
+
+        [Fact]
+        public void IdleUninstallKeysFireNothingAndKeepTheThreads()
+        {
+            Thread.Sleep(3000);
+            while (Fired.TryTake(out _))
+            {
+            }
+
+            var threads = System.Diagnostics.Process.GetCurrentProcess().Threads.Count;
+            Assert.Null(WaitFor("System.Win32AppDeploymentEvent", TimeSpan.FromSeconds(10)));
+            Assert.InRange(System.Diagnostics.Process.GetCurrentProcess().Threads.Count, 0, threads + 3);
         }
 
         [Fact]

@@ -163,6 +163,7 @@ namespace GarneVel.CoreAddin.Entry
                     });
                     // Check ac adapter
                     AdapterStateManager.CheckAdapterChange();
+                    BleAdsFsm.Instance.Fire(SleepStateTriggers.Resume);
                     break;
                 // Suspend and shutdown both put the BLE state machine into its sleep state.
                 case PowerTrigger.SystemSuspend:

@@ -39,6 +39,8 @@ namespace GarneVel.CoreAddin.CustomEvents.BleAdsChangeEvent.FSM
                 .PermitIf(ScanTriggers.Start, State.Scanning, () => !_asleep && !_lowPower)
                 .PermitIf(ScanTriggers.Start, State.Paused, () => _asleep || _lowPower);
             _machine.Configure(State.Scanning)
+                .OnEntry(BleAdvertisementScan.Start)
+                .OnExit(BleAdvertisementScan.Stop)
                 .Permit(ScanTriggers.Stop, State.Off)
                 .PermitReentry(ScanTriggers.Reset)
                 .Permit(SleepStateTriggers.Sleep, State.Paused)
