@@ -66,7 +66,6 @@ namespace Tvsu.Logic.Common.Define { }
 namespace Tvsu.Logic.Delegate { }
 namespace Tvsu.My.Resources { }
 namespace Tvsu.Nls { }
-namespace Tvsu.RegistryHelper { }
 namespace Tvsu.Sdk { }
 namespace Tvsu.Search { }
 namespace Tvsu.Search.Beans { }

@@ -5,3 +5,4 @@ namespace IBM.EasyInstall { }
 namespace IBM.TVT.AppModule.BreakLogo { }
 namespace IBM.TVT.RuntimeInfo { }
 namespace IBM.TVT.Site { }
+namespace Tvt.Helpcenter.BootswatchInterface { }

@@ -41,8 +41,16 @@ namespace SystemUpdateAddin.Tests
             _updateServer.Start();
             using (var preferences = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Evritra\SystemUpdateAddin\Preferences"))
             {
-                preferences.SetValue("SelectionServer", prefix + "updates/");
+                preferences.SetValue("SelectionServer", prefix + "updates");
+                preferences.DeleteValue("PackageSignature", false);
                 preferences.Flush();
+            }
+            // The machine the catalogue is for (its firmware's maker and type, as the registry tells them where no firmware table is read).
+            using (var bios = Registry.LocalMachine.CreateSubKey(@"HARDWARE\DESCRIPTION\System\BIOS"))
+            {
+                bios.SetValue("SystemManufacturer", "Evritra");
+                bios.SetValue("SystemProductName", "20XWCTO1WW");
+                bios.Flush();
             }
 
             // The service endpoint; the addin's schedule subscriptions become tasks of the run's task store.
@@ -92,45 +100,66 @@ namespace SystemUpdateAddin.Tests
             return JObject.Parse(response.Payload);
         }
 
-        [Fact]
-        public void SearchListsTheCatalogueUpdatesWhoseRulesHoldHere()
+        /// <summary>The engine's search behind its server check (the stand-in server is not the maker's), signatures checked unless turned off.</summary>
+        private static Tvsu.Beans.Update[] EngineSearch(bool checkSignatures)
         {
-            var progress = new List<Response>();
-            var updates = Payload(Send("Get-AvailableUpdates", "{}", progress));
+            using (var preferences = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Evritra\SystemUpdateAddin\Preferences"))
+            {
+                preferences.SetValue("PackageSignature", checkSignatures ? "YES" : "NO");
+            }
+            var task = new Tvsu.Engine.Task.ApplicableUpdatesTask(Tvt.Util.Enum.ExecuteType.SCAN, false, null);
+            task.StartExecution();
+            Assert.Null(task.Session.Gex);
+            return ((System.Collections.IList)task.Response).Cast<Tvsu.Beans.Update>().ToArray();
+        }
 
-            Assert.Equal("0", (string)updates["status"]);
-            Assert.Equal(new[] { "SUTEST-APP" }, updates["updateList"].Select(u => (string)u["packageID"]));
-            Assert.Contains(progress, p => p.Payload.Contains("DownloadDescriptors"));
+        [Fact]
+        public void SearchFromTheAddinEndsAtTheServerCheck()
+        {
+            var updates = Payload(Send("Get-AvailableUpdates", "{}"));
+
+            Assert.Equal(((int)Tvsu.Logic.ProgressThread.ResultStatus.UNKNOWN).ToString(), (string)updates["status"]);
+            Assert.Empty(updates["updateList"] ?? new JArray());
+        }
+
+        [Fact]
+        public void EngineLoadsOnlySignedDescriptorsAndFindsThoseWhoseRulesHoldHere()
+        {
+            Assert.Empty(EngineSearch(checkSignatures: true));
+            Assert.Equal(new[] { "SUTEST-APP" }, EngineSearch(checkSignatures: false).Select(u => u.Id));
         }
 
         /// <summary>
-        /// The addin's install run stops here before the engine (Mono's WinForms has no power status, which it reads to
-        /// hold back delayed-reboot packages on battery), so the run starts behind it, at the engine: the package is
-        /// downloaded with its hash checked, its unsigned installer is refused, and the addin's history shows that.
+        /// The addin's install run stops before the engine here (Mono's WinForms has no power status, which it reads to
+        /// hold back delayed-reboot packages on battery), so the run starts behind it: the engine downloads the package
+        /// with its hash checked and its package installer refuses the unsigned installer; the task's package state
+        /// (what Do-DownloadAndInstallUpdates answers) and the addin's history show that.
         /// </summary>
         [Fact]
-        public void EngineDownloadsTheUpdateRefusesItsUnsignedInstallerAndTheHistoryShowsIt()
+        public void EngineInstallRecordsTheRefusalOfTheUnsignedInstaller()
         {
-            var engine = Tvsu.Logic.PluginController.Instance;
-            Assert.Equal(Tvsu.Logic.ProgressThread.ResultStatus.Successful, engine.SearchUpdates(null, Tvt.Util.Enum.ExecuteType.SCAN, false, null).Result);
-            var downloads = new List<long>();
-            var update = engine.UpdateDetails().Single(u => u.Id == "SUTEST-APP");
-            engine.DownLoadAndInstallUpdates(new[] { update }, null, info => downloads.Add(info.DownloadProgress.DownloadSize)).Wait();
+            var update = EngineSearch(checkSignatures: false).Single();
+            Tvsu.Engine.UpateTaskListDataBase.Instance.CreateUpdateTaskListBeforeDownloadAndInstall(new[] { update });
+            var downloads = new List<int>();
+            Tvsu.Sdk.SuSdk.Instance.InstallUpdates(new[] { update }, null, percent => downloads.Add(percent));
 
-            Assert.Contains(update.DownloadSize, downloads);
+            Assert.Contains(100, downloads);
             Assert.Equal(Tvsu.Beans.UpdateStatus.INSTALL_FAILED, update.Status);
             Assert.False(File.Exists(Path.Combine(Environment.GetEnvironmentVariable("SU_TEST_INSTALL_FOLDER"), "SUTEST-APP.installed")));
+            Assert.Equal("InstallFailed", Tvsu.Engine.UpateTaskListDataBase.GetStatusStringForResponse(
+                Tvsu.Engine.UpateTaskListDataBase.Instance.GetUpdateStatusList().Single(s => s.PackageID == "SUTEST-APP").Status));
             var history = Payload(Send("Get-UpdateHistory", "{}"))["updateHistoryList"];
-            Assert.Contains(history, h => h.ToString().Contains("SUTEST-APP"));
+            Assert.Contains(history, h => h.ToString().Contains("SUTEST-APP") && h.ToString().Contains(Tvsu.UpdateHistory.UpdateHistoryRecorder.ParseStatus(Tvsu.Beans.UpdateStatus.INSTALL_FAILED)));
         }
 
         [Fact]
-        public void IgnoredUpdatesAreKept()
+        public void IgnoredUpdatesAreKeptAndTheSearchMarksThem()
         {
-            Payload(Send("Set-IgnoredUpdates", "{\"ignoredUpdates\":[{\"packageName\":\"SUTEST-APP\",\"isIgnored\":\"true\"}]}"));
-            Assert.Equal("SUTEST-APP", (string)Payload(Send("Get-IgnoredUpdates", "{}"))["ignoredUpdates"].Single()["packageName"]);
+            Payload(Send("Set-IgnoredUpdates", "{\"ignoredUpdates\":[{\"packageName\":\"Test application\",\"isIgnored\":\"true\"}]}"));
+            Assert.Equal("Test application", (string)Payload(Send("Get-IgnoredUpdates", "{}"))["ignoredUpdates"].Single()["packageName"]);
+            Assert.True(EngineSearch(checkSignatures: false).Single().IngoreUpdate);
 
-            Payload(Send("Set-IgnoredUpdates", "{\"ignoredUpdates\":[{\"packageName\":\"SUTEST-APP\",\"isIgnored\":\"false\"}]}"));
+            Payload(Send("Set-IgnoredUpdates", "{\"ignoredUpdates\":[{\"packageName\":\"Test application\",\"isIgnored\":\"false\"}]}"));
             Assert.Empty(Payload(Send("Get-IgnoredUpdates", "{}"))["ignoredUpdates"]);
         }
 

@@ -351,6 +351,8 @@ namespace GarneVel.SystemUpdateAddin
                             {
                                 response.Status = Convert.ToUInt32(result).ToString();
                                 response.UpdateInfo = updateInformationList.ToArray();
+                                response.IgnoredUpdates = updateList.Where(u => u.IngoreUpdate && updateInformationList.Any(i => i.PackageID == u.Id))
+                                    .Select(u => new IgnoredUpdate { PackageName = u.Package.Name, IsIgnored = "true" }).ToList();
                             }
 
                             // Send metrics for problematic packages

@@ -41,7 +41,6 @@ using Tvsu.Config;
 using Tvsu.Engine;
 using Tvsu.Environment;
 using Tvsu.Gen_Doc;
-using Tvsu.RegistryHelper;
 using Tvsu.Search;
 using Tvsu.Search.Beans;
 using Tvsu.Util;

@@ -5,6 +5,9 @@ namespace Tvsu.Beans
     {
         public string InstallCommand { get; set; }
 
+        /// <summary>The driver's .inf file, for a package that installs by one.</summary>
+        public string InfFile { get; set; }
+
         public string RCcancel { get; set; }
     }
 }

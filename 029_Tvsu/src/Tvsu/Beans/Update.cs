@@ -13,6 +13,24 @@ namespace Tvsu.Beans
     /// </summary>
     public class Update
     {
+        public Update()
+        {
+        }
+
+        /// <summary>The update a package descriptor file describes (read from the stream, its path given).</summary>
+        public Update(string xmlPath, Stream descriptor)
+        {
+            if (descriptor.CanSeek)
+            {
+                descriptor.Position = 0;
+            }
+            Package = Tvt.Util.Serializer.Deserialize<Package>(new StreamReader(descriptor).ReadToEnd());
+            Id = Package.Id;
+            Title = Package.Title ?? Package.Name;
+            Summary = Package.Summary;
+            FileName = Path.GetFileName(xmlPath);
+        }
+
         /// <summary>The language the update texts are in.</summary>
         public static string Language { get; set; } = "en";
 
@@ -67,6 +85,9 @@ namespace Tvsu.Beans
 
         public bool IngoreUpdate { get; set; }
 
+        /// <summary>Whether the package's licence is shown before its install.</summary>
+        public bool DisplayLicense { get; set; }
+
         public bool IsForPrefetch { get; set; }
 
         public string HardwareId { get; set; }
@@ -106,6 +127,7 @@ namespace Tvsu.Beans
         {
             InstallCommand = Package?.Install?.Cmdline?.FirstOrDefault()?.Commad?.Trim(),
             RCcancel = Package?.Install?.RCcancel ?? string.Empty,
+            InfFile = Package?.Install?.InfFile,
         };
 
         /// <summary>The version detection found installed.</summary>
@@ -122,10 +144,10 @@ namespace Tvsu.Beans
 
         public ArrayList GetExternalFiles() => Beans(Package?.Files?.Externals);
 
-        private ArrayList Beans(PackageFile[] files)
+        private ArrayList Beans(FileList files)
         {
             var list = new ArrayList();
-            foreach (var file in files ?? new PackageFile[0])
+            foreach (var file in files ?? new FileList())
             {
                 list.Add(new FileToDownloadBean
                 {

@@ -31,7 +31,7 @@ namespace Tvsu.Engine
         {
             if (bClear)
             {
-                Use(true, (updates, folders) => { updates.Clear(); folders.Clear(); return 0; });
+                CleanDatabase();
             }
         }
 
@@ -48,6 +48,20 @@ namespace Tvsu.Engine
         public ArrayList GetUpdateWithStatus(UpdateStatus status)
         {
             return Use(false, (updates, folders) => new ArrayList(updates.Values.Where(u => u.Status == status).ToList()));
+        }
+
+        /// <summary>Drops every saved update (a search starts anew).</summary>
+        public void CleanDatabase() => Use(true, (updates, folders) => { updates.Clear(); folders.Clear(); return 0; });
+
+        /// <summary>Saves the update (replacing a saved one of the same id).</summary>
+        public void Add(Update update)
+        {
+            Use(true, (updates, folders) =>
+            {
+                updates[update.Id] = update;
+                folders[update] = update.LocalPath;
+                return 0;
+            });
         }
 
         public void ChangeStatus(Update update, UpdateStatus status) => Change(update, u => u.Status = status);

@@ -60,13 +60,14 @@ namespace Tvsu.Environment
 
         // ---- settings ----
         /// <summary>The update server the catalogue is read from.</summary>
-        public string SelectionServer => Read("SelectionServer", "http://127.0.0.1:8081/updates/");
+        public string SelectionServer => Read("SelectionServer", "http://127.0.0.1:8081/updates");
 
         /// <summary>Local (or UNC) repositories searched besides the server, separated by ';'.</summary>
         public string[] AryStrLocalRepositories => Read("LocalRepositories", string.Empty).Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
 
         public string SimulatedUapVersion => Read("SimulatedUapVersion", string.Empty);
-        public string InstallerTimeout => Read("InstallerTimeout", "3600");
+        /// <summary>Minutes an installer may run before its result is given up.</summary>
+        public string InstallerTimeout => Read("InstallerTimeout", "60");
         public string KeepInstallerFile => Read("KeepInstallerFile", "NO");
         public bool IsShowRealResultSupported => ReadBool("ShowRealResult", true);
         public bool IsReadmeHtmlSupported => ReadBool("ReadmeHtmlSupported", true);
@@ -85,7 +86,30 @@ namespace Tvsu.Environment
 
         public string QOSLang => System.Globalization.CultureInfo.InstalledUICulture.Name;
 
-        public string MTM => Read("MTM", string.Empty);
+        public string MTM => Evritra.VantageService.Utilities.DeviceInformation.Device.Smbios.Mtm;
+
+        /// <summary>The machine type of the dock whose firmware a dock search looks for.</summary>
+        public string DockMachineType { get; set; } = string.Empty;
+
+        /// <summary>The vendor the engine serves ("UNDEFINED": the update server is not asked).</summary>
+        public string Vendor => Read("Vendor", "Evritra");
+
+        /// <summary>The server the package files are on (relative package locations of the catalogue are under it).</summary>
+        public string HTTPSPackageServerName => Read("HTTPSPackageServerName", SelectionServer);
+
+        /// <summary>The user agent of the engine's requests.</summary>
+        public string HTTPCustomHeader => Read("HTTPCustomHeader", "EvritraSystemUpdateAddin");
+
+        public string ClientLevel => Read("ClientLevel", string.Empty);
+
+        /// <summary>The certificate domains the catalogue's packages may be signed for.</summary>
+        public string[] Domains => Read("Domains", string.Empty).Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
+
+        /// <summary>Whether package descriptors must carry a valid signature to be loaded.</summary>
+        public bool PackageSignature => ReadBool("PackageSignature", true);
+
+        /// <summary>The proxy (host or host:port) the engine's requests go through; empty: none.</summary>
+        public string Proxy => Read("Proxy", string.Empty);
 
         /// <summary>Ends the engine's use of its settings (they are read anew on each access, so nothing is held).</summary>
         public void closeEM()

@@ -33,6 +33,13 @@ namespace Tvsu.Gur
             return installed;
         }
 
+        /// <summary>Whether the update is for this machine: its dependency rules hold (none: it is).</summary>
+        public bool EvaluateDependencies()
+        {
+            var rules = _update?.Package?.Dependencies?.Item as IValidationMethod;
+            return rules == null || rules.Validate();
+        }
+
         /// <summary>After an install: the rules decide when the package has them, otherwise the installer's own result.</summary>
         public bool DetectInstall(ref string hardwareId, bool installResult)
         {

@@ -1,32 +1,20 @@
 using System;
-using System.Collections.Generic;
-using System.Diagnostics;
-using System.IO;
 using System.Linq;
-using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Xml.Linq;
-using Evritra.CertificateValidation;
 using Evritra.Modern.Contracts.SystemOptimization.SystemUpdate;
 using Evritra.VantageService.Utilities;
 using Tvsu.Beans;
-using Tvsu.Environment;
-using Tvt.DataTypes;
-using Tvt.FileDownloader;
-using Tvt.Util;
-using Tvt.XmlPackageProcessor;
+using Tvsu.Sdk;
+using Tvsu.Sdk.Event;
 using static Tvsu.Logic.ProgressThread;
 
 namespace Tvsu.Logic
 {
     /// <summary>
-    /// The update engine's runs. A search reads the catalogue (catalog.xml: one Package element per package, with
-    /// its descriptor file and the descriptor's SHA-256) from the update server (EnvironmentManager.SelectionServer,
-    /// a URL or a folder), fetches each descriptor, checks its hash, and keeps the packages whose dependency rules
-    /// hold on this machine and whose detect-install rules don't (not installed yet). A download-and-install run
-    /// fetches each package's installer files, checks their hashes and signatures, and runs the package's install
-    /// command in its download folder; each result goes to the update history.
+    /// The addin's door to the update engine (SuSdk): a search (the engine's checks, its catalogue quest, descriptor
+    /// loading and rules) and a download-and-install run, each on a worker, with the engine task's progress told to
+    /// the caller. The updates the last run found or worked on are kept (UpdateDetails).
     /// </summary>
     public sealed class PluginController
     {
@@ -35,8 +23,6 @@ namespace Tvsu.Logic
         private readonly object _sync = new object();
         private Update[] _updates = new Update[0];
         private string _exceptionMessage = string.Empty;
-        private volatile bool _cancel;
-        private readonly ManualResetEventSlim _notPaused = new ManualResetEventSlim(true);
 
         public static PluginController Instance => _instance.Value;
 
@@ -49,127 +35,59 @@ namespace Tvsu.Logic
             }
         }
 
+        /// <summary>The error that ended the last search ("" when none did).</summary>
         public string ExceptionMessage()
         {
             return _exceptionMessage;
         }
 
-        /// <summary>Asks the running search or download to stop.</summary>
+        /// <summary>Asks the engine's running task to stop.</summary>
         public bool Cancel(string what)
         {
-            _cancel = true;
-            _notPaused.Set();
+            LogUtil.Logger.Info("PluginController: cancel " + what);
+            SuSdk.Instance.CancelCurrentTask();
             return true;
         }
 
-        public bool PauseDownload()
-        {
-            _notPaused.Reset();
-            return true;
-        }
+        public bool PauseDownload() => SuSdk.Instance.PauseCurrentTask(true);
 
-        public bool ResumeDownload()
-        {
-            _notPaused.Set();
-            return true;
-        }
+        public bool ResumeDownload() => SuSdk.Instance.PauseCurrentTask(false);
 
+        /// <summary>Searches; the engine's refusals (server, catalogue) end the returned task with their error.</summary>
         public Task<ResultStatus> SearchUpdates(pluginsearchprogressDelegate progress, Tvt.Util.Enum.ExecuteType executeType, bool isCmdNeedFilter, AutoUpdateRequest autoUpdateRequest)
         {
-            return Task.Run(() => Search(progress));
-        }
-
-        private ResultStatus Search(pluginsearchprogressDelegate progress)
-        {
-            _cancel = false;
-            _exceptionMessage = string.Empty;
-            string server = EnvironmentManager.Instance.SelectionServer;
-            string downloadRoot = Path.Combine(EnvironmentManager.GetAppDataFolder(), "download");
-            try
+            return Task.Run(() =>
             {
-                Report(progress, SEARCH_STEP.DownloadCatalog, 0);
-                var catalog = XDocument.Parse(ReadText(Combine(server, "catalog.xml")));
-                var entries = catalog.Root.Elements("Package").ToList();
-                var found = new List<Update>();
-                for (int i = 0; i < entries.Count; i++)
+                _exceptionMessage = string.Empty;
+                Update[] found;
+                try
                 {
-                    if (_cancel)
+                    using (Follow(e => progress?.Invoke(new SEARCH_PROGRESS_INFO { CurrentStep = StepOf(e), Percentage = e.Progress })))
                     {
-                        return ResultStatus.CANCELLED;
+                        found = SuSdk.Instance.GetApplicableUpdates(folder => LogUtil.Logger.Info("Searching " + folder), message => _exceptionMessage = message,
+                            executeType, isCmdNeedFilter, autoUpdateRequest);
                     }
-                    Report(progress, SEARCH_STEP.DownloadDescriptors, 10 + 80 * i / Math.Max(1, entries.Count));
-                    var update = LoadUpdate(server, downloadRoot, entries[i]);
-                    if (update != null && IsApplicable(update))
-                    {
-                        update.Status = UpdateStatus.CANDIDATE;
-                        found.Add(update);
-                    }
+                }
+                catch (Tvt.Util.UserCancelException ex)
+                {
+                    _exceptionMessage = ex.Message;
+                    return ResultStatus.CANCELLED;
+                }
+                catch (Exception ex)
+                {
+                    _exceptionMessage = ex.Message;
+                    throw;
                 }
                 lock (_sync)
                 {
-                    _updates = found.ToArray();
+                    _updates = found;
                 }
-                Report(progress, SEARCH_STEP.Finished, 100);
-                return found.Count > 0 ? ResultStatus.Successful : ResultStatus.NO_UPDATES;
-            }
-            catch (Exception ex) when (ex is WebException || ex is IOException)
-            {
-                _exceptionMessage = ex.Message;
-                LogUtil.Logger.Info("PluginController.Search: no catalogue: " + ex.Message);
-                return ResultStatus.NO_CONNECTION;
-            }
-            catch (Exception ex)
-            {
-                _exceptionMessage = ex.Message;
-                LogUtil.Logger.Info("PluginController.Search: " + ex);
-                return ResultStatus.UNKNOWN;
-            }
+                progress?.Invoke(new SEARCH_PROGRESS_INFO { CurrentStep = SEARCH_STEP.Finished, Percentage = 100 });
+                return found.Length > 0 ? ResultStatus.Successful : ResultStatus.NO_UPDATES;
+            });
         }
 
-        /// <summary>The catalogue entry's descriptor, fetched and hash-checked; null when it fails the check.</summary>
-        private static Update LoadUpdate(string server, string downloadRoot, XElement entry)
-        {
-            string file = (string)entry.Attribute("file");
-            string expected = (string)entry.Attribute("sha256") ?? string.Empty;
-            string id = (string)entry.Attribute("id") ?? Path.GetFileNameWithoutExtension(file);
-            string localFolder = Path.Combine(downloadRoot, id) + Path.DirectorySeparatorChar;
-            Directory.CreateDirectory(localFolder);
-            string localFile = Path.Combine(localFolder, file);
-            Fetch(Combine(server, file), localFile);
-            string actual = CrcGenerator.GetSHA256Hash(localFile);
-            if (!string.Equals(actual, expected, StringComparison.OrdinalIgnoreCase))
-            {
-                LogUtil.Logger.Info($"PluginController: descriptor {file} does not match its hash, left out.");
-                return null;
-            }
-            var package = Serializer.Deserialize<Package>(File.ReadAllText(localFile));
-            string packageFolder = string.IsNullOrEmpty(package.Path) ? server : Combine(server, package.Path);
-            return new Update
-            {
-                Id = package.Id ?? id,
-                Title = (string)entry.Attribute("title") ?? package.Name,
-                Summary = (string)entry.Attribute("summary"),
-                Category = (string)entry.Attribute("category"),
-                Package = package,
-                ServerURL = packageFolder,
-                RepositoryLocation = server,
-                RepositoryType = RepositoryTypes.SUPPORTCENTER,
-                LocalPath = localFolder,
-                FileName = file,
-                XMLSHA256 = actual,
-                XMLFileSize = new FileInfo(localFile).Length,
-                Source = "SystemUpdate",
-            };
-        }
-
-        /// <summary>For this machine (its dependency rules hold) and not installed yet (its detect-install rules don't).</summary>
-        private static bool IsApplicable(Update update)
-        {
-            var dependencies = update.Package.Dependencies?.Item as IValidationMethod;
-            var installed = update.Package.DetectInstall?.Item as IValidationMethod;
-            return (dependencies == null || dependencies.Validate()) && (installed == null || !installed.Validate());
-        }
-
+        /// <summary>Downloads the download-only updates, then downloads and installs the others (the engine's package installer records each result).</summary>
         public Task<ThreadStatus> DownLoadAndInstallUpdates(Update[] installList, Update[] downloadOnlyList, plugindownloadandinstallprogressDelegate progress)
         {
             return Task.Run(() => Run(installList ?? new Update[0], downloadOnlyList ?? new Update[0], progress));
@@ -184,13 +102,12 @@ namespace Tvsu.Logic
                 return Tuple.Create(ThreadStatus.Cancel, false);
             }
             var status = await DownLoadAndInstallUpdates(installList, downloadOnlyList, progress);
-            bool hasDock = (installList ?? new Update[0]).Any(u => u.Package?.PackageType?.Type == PackageType.dFirmware);
+            bool hasDock = (installList ?? new Update[0]).Any(u => u.Package?.PackageType?.Type == Tvt.XmlPackageProcessor.PackageType.dFirmware);
             return Tuple.Create(status, hasDock);
         }
 
         private ThreadStatus Run(Update[] installList, Update[] downloadOnlyList, plugindownloadandinstallprogressDelegate progress)
         {
-            _cancel = false;
             var all = installList.Concat(downloadOnlyList).ToArray();
             lock (_sync)
             {
@@ -199,153 +116,67 @@ namespace Tvsu.Logic
             var info = new DOWNLOAD_AND_INSTALL_PROGRESS_INFO();
             info.DownloadProgress.TotalNumber = all.Length;
             info.DownloadProgress.TotalSize = all.Sum(u => u.DownloadSize);
-            long done = 0;
-            foreach (var update in all)
-            {
-                if (_cancel)
-                {
-                    return ThreadStatus.Cancel;
-                }
-                if (!Download(update, info, progress, ref done))
-                {
-                    update.Status = UpdateStatus.DOWNLOAD_FAILED;
-                    Tvsu.UpdateHistory.UpdateHistoryRecorder.Instance.RecordUpdateInstallationResult(update, update.Status);
-                }
-            }
-            info.CurrentActionType = CURRENT_ACTION_TYPE.INSTALL;
             info.InstallProgress.TotalNumber = installList.Length;
-            for (int i = 0; i < installList.Length; i++)
+            Tvt.FileDownloader.downloadingDelegate downloading = percent =>
             {
-                var update = installList[i];
-                if (_cancel)
+                info.CurrentActionType = CURRENT_ACTION_TYPE.DOWNLOAD;
+                info.DownloadProgress.Percentage = percent;
+                info.DownloadProgress.DownloadSize = info.DownloadProgress.TotalSize * percent / 100;
+                progress?.Invoke(info);
+            };
+            using (Follow(e =>
+            {
+                if (e is InstallProcessEvent install)
+                {
+                    info.CurrentActionType = CURRENT_ACTION_TYPE.INSTALL;
+                    info.InstallProgress.PackageID = install.CurrentDescriptionInstalling;
+                    info.InstallProgress.DownloadNumber = install.CurrentUpdateInstalled;
+                    info.InstallProgress.Percentage = install.Progress;
+                    progress?.Invoke(info);
+                }
+            }))
+            {
+                if (downloadOnlyList.Length > 0 && SuSdk.Instance.DownloadUpdates(downloadOnlyList, null, downloading) == null)
                 {
                     return ThreadStatus.Cancel;
                 }
-                info.InstallProgress.PackageID = update.Id;
-                info.InstallProgress.DownloadNumber = i;
-                info.InstallProgress.Percentage = 100 * i / installList.Length;
-                progress?.Invoke(info);
-                if (update.Status != UpdateStatus.DOWNLOAD_FAILED)
+                if (installList.Length > 0)
                 {
-                    update.Status = Install(update, out _) ? UpdateStatus.INSTALL_SUCCESSFUL : UpdateStatus.INSTALL_FAILED;
-                    update.InstallDate = DateTime.Now.Ticks;
-                    Tvsu.UpdateHistory.UpdateHistoryRecorder.Instance.RecordUpdateInstallationResult(update, update.Status);
+                    SuSdk.Instance.InstallUpdates(installList, null, downloading);
                 }
             }
-            info.InstallProgress.DownloadNumber = installList.Length;
-            info.InstallProgress.Percentage = 100;
-            progress?.Invoke(info);
-            return ThreadStatus.FINISHED;
+            return installList.Any(u => u.Status == UpdateStatus.CANCELED) ? ThreadStatus.Cancel : ThreadStatus.FINISHED;
         }
 
-        /// <summary>Fetches the update's installer files into its folder and checks their hashes.</summary>
-        private bool Download(Update update, DOWNLOAD_AND_INSTALL_PROGRESS_INFO info, plugindownloadandinstallprogressDelegate progress, ref long done)
+        /// <summary>Tells the running engine task's process progress every 300 ms until disposed.</summary>
+        private static IDisposable Follow(Action<IEvent> report)
         {
-            info.CurrentActionType = CURRENT_ACTION_TYPE.DOWNLOAD;
-            foreach (FileToDownloadBean file in update.GetInstallerFiles())
+            IEvent last = null;
+            return new Timer(_ =>
             {
-                _notPaused.Wait();
                 try
                 {
-                    Fetch(file.ServerPath, file.LocalPath);
+                    var current = SuSdk.Instance.getCurrentTaskProgress().CurrentProcess;
+                    if (current != null && (last == null || current.ProcessName != last.ProcessName || current.Progress != last.Progress))
+                    {
+                        last = current;
+                        report(current);
+                    }
                 }
-                catch (Exception ex) when (ex is WebException || ex is IOException)
+                catch (NullReferenceException)
                 {
-                    LogUtil.Logger.Info($"PluginController: download of {file.ServerPath} failed: {ex.Message}");
-                    return false;
+                    // No engine task has started yet.
                 }
-                if (!EnvironmentUtilities.CheckCrc(file.LocalPath, file.CRC))
-                {
-                    LogUtil.Logger.Info($"PluginController: {file.LocalPath} does not match its hash.");
-                    return false;
-                }
-                done += file.Size;
-                info.DownloadProgress.DownloadSize = done;
-                info.DownloadProgress.Percentage = info.DownloadProgress.TotalSize == 0 ? 100 : (int)(100 * done / info.DownloadProgress.TotalSize);
-                progress?.Invoke(info);
-            }
-            return true;
+            }, null, 0, 300);
         }
 
-        /// <summary>Runs the package's install command in its folder, once each installer file is signed by a trusted signer.</summary>
-        internal static bool Install(Update update, out int exitCode)
+        private static SEARCH_STEP StepOf(IEvent e)
         {
-            exitCode = -1;
-            foreach (FileToDownloadBean file in update.GetInstallerFiles())
+            switch (e.ProcessName)
             {
-                var trust = FileValidator.GetTrustStatus(file.LocalPath);
-                if (trust != TrustStatus.Trusted)
-                {
-                    LogUtil.Logger.Info($"PluginController: {file.LocalPath} is not trusted ({trust}), not installed.");
-                    return false;
-                }
-            }
-            string command = update.Package?.Install?.Cmdline?.FirstOrDefault()?.Commad;
-            if (string.IsNullOrWhiteSpace(command))
-            {
-                return false;
-            }
-            string folder = update.LocalPath;
-            command = command.Trim();
-            string exe = command, arguments = string.Empty;
-            int space = command.IndexOf(' ');
-            if (space > 0)
-            {
-                exe = command.Substring(0, space);
-                arguments = command.Substring(space + 1);
-            }
-            var start = new ProcessStartInfo(Path.Combine(folder, exe), arguments) { WorkingDirectory = folder, UseShellExecute = false, CreateNoWindow = true };
-            using (var process = Process.Start(start))
-            {
-                int timeout;
-                int.TryParse(EnvironmentManager.Instance.InstallerTimeout, out timeout);
-                if (!process.WaitForExit(Math.Max(1, timeout) * 1000))
-                {
-                    process.Kill();
-                    return false;
-                }
-                exitCode = process.ExitCode;
-                return process.ExitCode == 0;
-            }
-        }
-
-        private static void Report(pluginsearchprogressDelegate progress, SEARCH_STEP step, int percentage)
-        {
-            progress?.Invoke(new SEARCH_PROGRESS_INFO { CurrentStep = step, Percentage = percentage });
-        }
-
-        internal static string Combine(string root, string name)
-        {
-            if (Uri.IsWellFormedUriString(root, UriKind.Absolute) && !root.StartsWith("file:", StringComparison.OrdinalIgnoreCase))
-            {
-                return root.TrimEnd('/') + "/" + name;
-            }
-            return Path.Combine(root.StartsWith("file:", StringComparison.OrdinalIgnoreCase) ? new Uri(root).LocalPath : root, name);
-        }
-
-        internal static string ReadText(string location)
-        {
-            if (File.Exists(location))
-            {
-                return File.ReadAllText(location);
-            }
-            using (var client = new WebClient())
-            {
-                return client.DownloadString(location);
-            }
-        }
-
-        internal static void Fetch(string location, string localFile)
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(localFile));
-            if (File.Exists(location))
-            {
-                File.Copy(location, localFile, true);
-                return;
-            }
-            using (var client = new WebClient())
-            {
-                client.DownloadFile(location, localFile);
+                case "HelpCenterQuestProcess": return SEARCH_STEP.DownloadCatalog;
+                case "ApplicabilityProcess": return SEARCH_STEP.Detect;
+                default: return SEARCH_STEP.DownloadDescriptors;
             }
         }
     }

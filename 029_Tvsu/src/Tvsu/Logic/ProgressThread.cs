@@ -126,12 +126,6 @@ namespace Tvsu.Logic
                 UpateTaskListDataBase.Instance.SetUpdateTaskSessionId(_sessionId);
             }
             await ThreadStartDownload(updates, true);
-            foreach (var update in updates)
-            {
-                DataBase.Instance.ChangeStatus(update, update.Status);
-                UpateTaskListDataBase.Instance.ChangeUpdateTaskStatus(update.Id, update.Status == UpdateStatus.INSTALL_SUCCESSFUL ? UpdateTaskStatus.installed
-                    : update.Status == UpdateStatus.DOWNLOAD_FAILED ? UpdateTaskStatus.downloadfailed : UpdateTaskStatus.installfailed);
-            }
             return updates;
         }
 

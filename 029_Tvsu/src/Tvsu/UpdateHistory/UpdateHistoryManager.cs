@@ -8,7 +8,8 @@ namespace Tvsu.UpdateHistory
 {
     /// <summary>
     /// The engine's log of what happened to each update (applicable, installed, failed, canceled...), one line per
-    /// event in the session folder's UpdateHistory.log, and the export of the installed-update history
+    /// event in the session folder's UpdateHistory.log (an install's outcome also goes to the user's update history,
+    /// UpdateHistoryRecorder), and the export of the installed-update history
     /// (UpdateHistoryRecorder) to the WMI class Evritra_SystemUpdateHistory for management tools.
     /// </summary>
     public class UpdateHistoryManager
@@ -16,6 +17,15 @@ namespace Tvsu.UpdateHistory
         public const string WmiClass = "Evritra_SystemUpdateHistory";
 
         private static readonly object _sync = new object();
+
+        /// <summary>The statuses that are an install's outcome, and the result each is recorded as.</summary>
+        private static readonly System.Collections.Generic.Dictionary<string, UpdateStatus> Outcomes = new System.Collections.Generic.Dictionary<string, UpdateStatus>
+        {
+            { "InstallSuccess", UpdateStatus.INSTALL_SUCCESSFUL },
+            { "InstallFailed", UpdateStatus.INSTALL_FAILED },
+            { "Canceled", UpdateStatus.CANCELED },
+            { "DownloadFailed", UpdateStatus.DOWNLOAD_FAILED },
+        };
 
         public static string LogPath => Path.Combine(Tvsu.Environment.EnvironmentManager.GetAppDataFolder(), "session", "UpdateHistory.log");
 
@@ -30,6 +40,11 @@ namespace Tvsu.UpdateHistory
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(LogPath));
                 File.AppendAllText(LogPath, line.Replace("\n", " ") + System.Environment.NewLine);
+            }
+            UpdateStatus outcome;
+            if (Outcomes.TryGetValue(status, out outcome))
+            {
+                UpdateHistoryRecorder.Instance.RecordUpdateInstallationResult(update, outcome);
             }
         }
 

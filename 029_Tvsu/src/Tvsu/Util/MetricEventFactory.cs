@@ -137,7 +137,7 @@ namespace Tvsu.Util
             NewMetricCollection.Send("ClickSystemUpdateButton", null);
         }
 
-        public static void NotValidatedCRC(string status, string reason, string expected, string computed, string title, string text, object taskName)
+        public static void NotValidatedCRC(string status, string reason, string expected, string computed, string title, string text, object taskName = null)
         {
             NewMetricCollection.Send("NotValidatedCRC", new { status, reason, expected, computed, title, text, task = taskName?.ToString() });
         }

@@ -6,5 +6,8 @@ namespace Tvsu.Util
         public string machine_type { get; set; }
 
         public string name { get; set; }
+
+        /// <summary>What the dock's USB device id contains (alternatives separated by '/').</summary>
+        public string dock_identifier { get; set; }
     }
 }

@@ -36,9 +36,16 @@ namespace Tvsu.Util
         {
             try
             {
-                string json = Tvsu.Logic.PluginController.ReadText(Tvsu.Logic.PluginController.Combine(Tvsu.Environment.EnvironmentManager.Instance.SelectionServer, "SupportedDocks.json"));
-                Newtonsoft.Json.JsonConvert.DeserializeObject<SupportedDock[]>(json);
-                System.IO.File.WriteAllText(SupportedDocksFile, json);
+                var file = new Tvt.FileDownloader.FileToDownloadBean
+                {
+                    ServerPath = Tvsu.Environment.EnvironmentManager.Instance.SelectionServer.TrimEnd('/') + "/SupportedDocks.json",
+                    LocalPath = SupportedDocksFile + ".temp",
+                };
+                if (new Tvsu.FileDownloader.GeneralDownloader().Download(file))
+                {
+                    Newtonsoft.Json.JsonConvert.DeserializeObject<SupportedDock[]>(System.IO.File.ReadAllText(file.LocalPath));
+                    System.IO.File.Copy(file.LocalPath, SupportedDocksFile, true);
+                }
             }
             catch (Exception ex)
             {
@@ -47,19 +54,33 @@ namespace Tvsu.Util
         }
 
         /// <summary>The supported docks last fetched (none when never fetched).</summary>
-        public static SupportedDock[] GetLocalListSupportedDocks()
+        public static System.Collections.Generic.List<dynamic> GetLocalListSupportedDocks()
         {
             try
             {
-                return System.IO.File.Exists(SupportedDocksFile)
+                return new System.Collections.Generic.List<dynamic>(System.IO.File.Exists(SupportedDocksFile)
                     ? Newtonsoft.Json.JsonConvert.DeserializeObject<SupportedDock[]>(System.IO.File.ReadAllText(SupportedDocksFile)) ?? new SupportedDock[0]
-                    : new SupportedDock[0];
+                    : new SupportedDock[0]);
             }
             catch (Exception ex)
             {
                 LogUtil.Logger.Info("GetLocalListSupportedDocks: " + ex.Message);
-                return new SupportedDock[0];
+                return new System.Collections.Generic.List<dynamic>();
             }
+        }
+
+        /// <summary>The USB hubs attached (WMI Win32_USBHub): each one's device id and PnP device id.</summary>
+        public static System.Collections.Generic.List<USBDeviceInfo> GetUSBHubDevices()
+        {
+            var hubs = new System.Collections.Generic.List<USBDeviceInfo>();
+            using (var searcher = new ManagementObjectSearcher("SELECT * FROM Win32_USBHub"))
+            {
+                foreach (ManagementBaseObject hub in searcher.Get())
+                {
+                    hubs.Add(new USBDeviceInfo(hub["DeviceID"]?.ToString() ?? string.Empty, hub["PNPDeviceID"]?.ToString() ?? string.Empty));
+                }
+            }
+            return hubs;
         }
 
         /// <summary>A USB device id (or its PnP device id) of a dock this engine updates.</summary>

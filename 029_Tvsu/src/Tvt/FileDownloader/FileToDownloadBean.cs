@@ -12,5 +12,7 @@ namespace Tvt.FileDownloader
         public string CRC { get; set; }
 
         public long Size { get; set; }
+
+        public DownloadStatus Status { get; set; }
     }
 }

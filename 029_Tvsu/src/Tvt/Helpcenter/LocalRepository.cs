@@ -1,9 +1,5 @@
-namespace Tvt.Helpcenter
+namespace Tvt.Helpcenter.LocalRepository
 {
-    /// <summary>Update repositories in local or network folders.</summary>
-    public static class LocalRepository
-    {
-        /// <summary>Told each folder a search looks in.</summary>
-        public delegate void searchingFolderDelegate(string folder);
-    }
+    /// <summary>Told each folder (or server) a search looks in.</summary>
+    public delegate void searchingFolderDelegate(string folder);
 }

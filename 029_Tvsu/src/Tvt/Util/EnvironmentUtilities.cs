@@ -79,6 +79,12 @@ namespace Tvt.Util
             }
         }
 
+        /// <summary>The package a file whose hash failed belongs to (the file's name without its extension).</summary>
+        public static string GetFailedCrcPackageName(string filePath)
+        {
+            return Path.GetFileNameWithoutExtension(filePath ?? string.Empty);
+        }
+
         public static string GetFailedComputedCrc(string filePath)
         {
             lock (_failedCrc)
@@ -146,15 +152,23 @@ namespace Tvt.Util
         {
             try
             {
-                using (var sha = SHA256.Create())
                 using (var stream = File.OpenRead(filePath))
                 {
-                    return BitConverter.ToString(sha.ComputeHash(stream)).Replace("-", string.Empty);
+                    return GetSHA256Hash(stream);
                 }
             }
             catch (Exception)
             {
                 return string.Empty;
+            }
+        }
+
+        /// <summary>The SHA-256 of the stream's content (read to its end) in upper-case hex.</summary>
+        public static string GetSHA256Hash(Stream stream)
+        {
+            using (var sha = SHA256.Create())
+            {
+                return BitConverter.ToString(sha.ComputeHash(stream)).Replace("-", string.Empty);
             }
         }
     }

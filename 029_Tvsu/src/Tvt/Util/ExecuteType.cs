@@ -26,5 +26,6 @@ namespace Tvt.Util.Enum
         PreInstall = 1 << 16,
         Local = 1 << 17,
         BackGround = 1 << 18,
+        bvtcommandline = 1 << 19,
     }
 }

@@ -14,6 +14,8 @@ namespace Tvt.XmlPackageProcessor
         [XmlAttribute("name")] public string Name { get; set; }
         [XmlAttribute("version")] public string Version { get; set; }
         [XmlAttribute("hide")] public bool Hide { get; set; }
+        [XmlElement("Title")] public string Title { get; set; }
+        [XmlElement("Summary")] public string Summary { get; set; }
 
         /// <summary>The version installed on this machine (set by detection; empty when none is).</summary>
         [XmlIgnore] public string InstalledVersion { get; set; } = string.Empty;
@@ -25,6 +27,8 @@ namespace Tvt.XmlPackageProcessor
         [XmlElement("Vendor")] public VendorElement Vendor { get; set; } = new VendorElement();
         [XmlElement("PackageType")] public PackageTypeElement PackageType { get; set; }
         [XmlElement("Severity")] public SeverityElement Severity { get; set; }
+        /// <summary>A severity that replaces the package's own for this machine (the policy filters then don't apply).</summary>
+        [XmlElement("SeverityOverride")] public SeverityElement SeverityOverride { get; set; }
         [XmlElement("Reboot")] public RebootElement Reboot { get; set; }
         [XmlElement("Brand")] public BrandElement Brand { get; set; }
         [XmlArray("Restrictions"), XmlArrayItem("Restriction")] public string[] Restriction { get; set; } = new string[0];
@@ -71,20 +75,44 @@ namespace Tvt.XmlPackageProcessor
     }
 
     /// <summary>One file of a package: its name, size and SHA-256 hash.</summary>
-    public class PackageFile
+    public class FileElement
     {
         [XmlElement("Name")] public string Name { get; set; }
         [XmlElement("Size")] public long Size { get; set; }
         [XmlElement("CRC")] public string CRC { get; set; }
     }
 
+    public enum FileListType
+    {
+        Installer,
+        Readme,
+        License,
+        External,
+        AppIcon,
+    }
+
+    /// <summary>The files of one kind of a package.</summary>
+    public class FileList : System.Collections.Generic.List<FileElement>
+    {
+        public FileList()
+        {
+        }
+
+        public FileList(FileListType type)
+        {
+            Type = type;
+        }
+
+        [XmlIgnore] public FileListType Type { get; set; }
+    }
+
     public class FilesElement
     {
-        [XmlArray("Installer"), XmlArrayItem("File")] public PackageFile[] Installers { get; set; } = new PackageFile[0];
-        [XmlArray("Readme"), XmlArrayItem("File")] public PackageFile[] Readmes { get; set; } = new PackageFile[0];
-        [XmlArray("License"), XmlArrayItem("File")] public PackageFile[] Licenses { get; set; } = new PackageFile[0];
-        [XmlArray("External"), XmlArrayItem("File")] public PackageFile[] Externals { get; set; } = new PackageFile[0];
-        [XmlArray("AppIcon"), XmlArrayItem("File")] public PackageFile[] AppIcons { get; set; } = new PackageFile[0];
+        [XmlArray("Installer"), XmlArrayItem("File")] public FileList Installers { get; set; } = new FileList(FileListType.Installer);
+        [XmlArray("Readme"), XmlArrayItem("File")] public FileList Readmes { get; set; } = new FileList(FileListType.Readme);
+        [XmlArray("License"), XmlArrayItem("File")] public FileList Licenses { get; set; } = new FileList(FileListType.License);
+        [XmlArray("External"), XmlArrayItem("File")] public FileList Externals { get; set; } = new FileList(FileListType.External);
+        [XmlArray("AppIcon"), XmlArrayItem("File")] public FileList AppIcons { get; set; } = new FileList(FileListType.AppIcon);
     }
 
     /// <summary>How the package installs: an installer command run in the package's download folder.</summary>
@@ -100,6 +128,7 @@ namespace Tvt.XmlPackageProcessor
         /// <summary>Return codes (comma-separated, ranges as a-b) by which the installer says the user canceled.</summary>
         [XmlAttribute("rccancel")] public string RCcancel { get; set; }
         [XmlElement("Cmdline")] public CmdlineElement[] Cmdline { get; set; } = new CmdlineElement[0];
+        [XmlElement("InfFile")] public string InfFile { get; set; }
     }
 
     public class CmdlineElement

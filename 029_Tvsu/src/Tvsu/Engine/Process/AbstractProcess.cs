@@ -5,7 +5,7 @@ namespace Tvsu.Engine.Process
     /// <summary>One step of an engine task, run by the task as PreProcess, Start, PostProcess on the task's session.</summary>
     public abstract class AbstractProcess
     {
-        protected internal Tvsu.Engine.Task.Session session;
+        protected internal Tvsu.Engine.Session session;
 
         public abstract IEvent progress { get; }
 

@@ -4,7 +4,10 @@ using Tvsu.Engine.Process;
 
 namespace Tvsu.Engine.Task
 {
-    /// <summary>Finds the updates for this machine (the response).</summary>
+    /// <summary>
+    /// Finds the updates for this machine (the response): the catalogue of the update server (quest), the
+    /// descriptors it lists (fetched, then loaded: signature, hash and policy checks), then their rules.
+    /// </summary>
     public class ApplicableUpdatesTask : Task
     {
         private readonly Tvt.Util.Enum.ExecuteType _executeType;
@@ -20,7 +23,10 @@ namespace Tvsu.Engine.Task
 
         protected override IEnumerable<AbstractProcess> Processes()
         {
-            yield return EngineSteps.Search(_executeType, _isCmdNeedFilter, _request);
+            yield return new HelpCenterQuestProcess(1, 1, folder => spDelegate?.Invoke(folder));
+            yield return new DescriptorDownloaderProcess();
+            yield return new DescriptorLoaderProcess(spDelegate, _executeType, _isCmdNeedFilter, _request);
+            yield return new ApplicabilityProcess();
         }
     }
 }

@@ -8,7 +8,7 @@ namespace Tvsu.Engine.Task
     {
         protected override IEnumerable<AbstractProcess> Processes()
         {
-            yield return EngineSteps.Install(null);
+            yield return new PackageInstallerProcess();
         }
     }
 }

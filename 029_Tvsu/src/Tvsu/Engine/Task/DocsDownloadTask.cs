@@ -3,7 +3,7 @@ using Tvsu.Engine.Process;
 
 namespace Tvsu.Engine.Task
 {
-    /// <summary>Fetches the readme and licence files of the requested updates.</summary>
+    /// <summary>Fetches the readme (or licence) files of the requested updates.</summary>
     public class DocsDownloadTask : Task
     {
         private readonly bool _ignoreCrcAndSize;
@@ -18,7 +18,7 @@ namespace Tvsu.Engine.Task
 
         protected override IEnumerable<AbstractProcess> Processes()
         {
-            yield return EngineSteps.DownloadDocs(_ignoreCrcAndSize, Readme);
+            yield return new DownloaderProcess(null, update => Readme ? update.GetReadmeFiles() : update.GetLicenseFiles(), !_ignoreCrcAndSize);
         }
     }
 }

@@ -4,7 +4,7 @@ using Tvt.FileDownloader;
 
 namespace Tvsu.Engine.Task
 {
-    /// <summary>Downloads the requested updates without installing them (the response: those downloaded).</summary>
+    /// <summary>Downloads the requested and deferred updates without installing them (the response: those downloaded).</summary>
     public class DownloadUpdatesTask : Task
     {
         private readonly downloadingDelegate _downloading;
@@ -16,7 +16,7 @@ namespace Tvsu.Engine.Task
 
         protected override IEnumerable<AbstractProcess> Processes()
         {
-            yield return EngineSteps.Download(_downloading);
+            yield return new DownloaderProcess(_downloading, onlyDownloaded: true);
         }
     }
 }

@@ -1,11 +1,13 @@
 using System.Collections.Generic;
-using System.Linq;
 using Tvsu.Engine.Process;
 using Tvt.FileDownloader;
 
 namespace Tvsu.Engine.Task
 {
-    /// <summary>Downloads the requested updates, then installs them (the response: the updates with their results).</summary>
+    /// <summary>
+    /// Downloads the requested and deferred updates, then installs the requested ones (the package installer; the
+    /// deferred ones are kept for later). The response is the updates with their results.
+    /// </summary>
     public class InstallUpdatesTask : Task
     {
         private readonly downloadingDelegate _downloading;
@@ -15,17 +17,13 @@ namespace Tvsu.Engine.Task
             _downloading = report ? downloading : null;
         }
 
-        /// <summary>Whether the deferred updates are installed too (otherwise they are only downloaded).</summary>
+        /// <summary>Set when the updates installed are deferred ones (their install was put off earlier).</summary>
         public bool InstallDeferred { get; set; }
 
         protected override IEnumerable<AbstractProcess> Processes()
         {
-            if (InstallDeferred && Session.DeferredUpdates != null)
-            {
-                Session.UpdateRequest = new System.Collections.ArrayList(Session.DeferredUpdates.ToArray().Concat((Session.UpdateRequest ?? new System.Collections.ArrayList()).ToArray()).ToArray());
-                Session.DeferredUpdates = null;
-            }
-            yield return EngineSteps.Install(_downloading);
+            yield return new DownloaderProcess(_downloading);
+            yield return new PackageInstallerProcess();
         }
     }
 }

@@ -1,16 +1,30 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 
-namespace Tvsu.Engine.Task
+namespace Tvsu.Engine
 {
-    /// <summary>What a task's processes share: the updates asked for, those deferred, the result and the error met.</summary>
+    /// <summary>
+    /// What a task's processes share: the updates asked for (each process's response is the next one's request),
+    /// those deferred, the result, the sources searched, how far the updates came and the error met.
+    /// </summary>
     public class Session
     {
-        public ArrayList UpdateRequest { get; set; }
+        public enum State
+        {
+            NONE,
+            CANDIDATE,
+        }
 
-        public ArrayList DeferredUpdates { get; set; }
+        public State SessionState { get; set; }
 
-        public ArrayList UpdateResponse { get; set; }
+        public List<string> Sources { get; } = new List<string>();
+
+        public IList UpdateRequest { get; set; }
+
+        public IList DeferredUpdates { get; set; }
+
+        public IList UpdateResponse { get; set; }
 
         public Exception Gex { get; set; }
     }

@@ -2,15 +2,15 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using Evritra.VantageService.Utilities;
-using Tvsu.Beans;
 using Tvsu.Engine.Process;
 using Tvsu.Sdk.Event;
 
 namespace Tvsu.Engine.Task
 {
     /// <summary>
-    /// An engine task: runs its processes one after the other on one session (the request in, the response out).
-    /// Progress, cancel and pause act on the running process.
+    /// An engine task: runs its processes one after the other on one session (each as PreProcess, Start,
+    /// PostProcess; a process's response is the next one's request). An error ends the task and is kept on the
+    /// session (and told to seDelegate); progress, cancel and pause act on the running process.
     /// </summary>
     public abstract class Task
     {
@@ -47,6 +47,10 @@ namespace Tvsu.Engine.Task
                     {
                         break;
                     }
+                    if (_current != null && Session.UpdateResponse != null)
+                    {
+                        Session.UpdateRequest = Session.UpdateResponse;
+                    }
                     _current = process;
                     process.session = Session;
                     process.PreProcess();
@@ -69,13 +73,20 @@ namespace Tvsu.Engine.Task
         public void Cancel()
         {
             isCancel = true;
-            _current?.Cancel();
-            Tvsu.Logic.PluginController.Instance.Cancel(GetType().Name);
+            try
+            {
+                _current?.Cancel();
+            }
+            catch (Tvt.Util.UserCancelException)
+            {
+                // The search process tells its cancel by this exception; the task ends as canceled.
+            }
         }
 
+        /// <summary>Pauses (or resumes) the running download; false when no download runs.</summary>
         public bool Pause(bool pause)
         {
-            return pause ? Tvsu.Logic.PluginController.Instance.PauseDownload() : Tvsu.Logic.PluginController.Instance.ResumeDownload();
+            return _current is DownloaderProcess downloader && downloader.Pause(pause);
         }
     }
 }
