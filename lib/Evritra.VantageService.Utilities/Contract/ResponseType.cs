@@ -25,5 +25,8 @@ namespace Evritra.VantageService.Utilities.Contract
         Sync = 16,
         DownloadCompleted = 17,
         Cancelable = 18,
+        // The system-update addin's names of a final reply and a progress report.
+        ValueSet = Final,
+        Progress = Stage,
     }
 }

@@ -209,9 +209,9 @@ namespace GarneVel.SystemUpdateAddin
                 // Remove command to update all moths if there is also other selection
                 if (months != null &&
                    months.Count() > 1 &&
-                   months.Contains(MonthsOfYear.Default))
+                   months.Contains(MonthsOfYear.All))
                 {
-                    months = months.Where(month => month != MonthsOfYear.Default);
+                    months = months.Where(month => month != MonthsOfYear.All);
                 }
 
                 MonthsOfYear? value = null;
@@ -292,9 +292,9 @@ namespace GarneVel.SystemUpdateAddin
                 // Remove command to update all weeks if there is also other selection
                 if (weeks != null &&
                    weeks.Count() > 1 &&
-                   weeks.Contains(WeeksOfMonth.Default))
+                   weeks.Contains(WeeksOfMonth.All))
                 {
-                    weeks = weeks.Where(week => week != WeeksOfMonth.Default);
+                    weeks = weeks.Where(week => week != WeeksOfMonth.All);
                 }
 
                 WeeksOfMonth? value = null;
@@ -328,12 +328,12 @@ namespace GarneVel.SystemUpdateAddin
 
                 var daysOfWeek = GetMonthlyValues<DaysOfWeek?>("AutoUpdateDailySchedule.dayOfWeek.", (key) => (DaysOfWeek?)Enum.Parse(typeof(DaysOfWeek), key));
 
-                // Default (every day) is removed only when specific days are also selected.
+                // AnyDay is removed only when specific days are also selected.
                 if (daysOfWeek != null &&
                    daysOfWeek.Count() > 1 &&
-                   daysOfWeek.Contains(Evritra.VantageService.Utilities.EventHub.Subscription.SubArgs.DaysOfWeek.Default))
+                   daysOfWeek.Contains(Evritra.VantageService.Utilities.EventHub.Subscription.SubArgs.DaysOfWeek.AnyDay))
                 {
-                    daysOfWeek = daysOfWeek.Where(day => day != Evritra.VantageService.Utilities.EventHub.Subscription.SubArgs.DaysOfWeek.Default);
+                    daysOfWeek = daysOfWeek.Where(day => day != Evritra.VantageService.Utilities.EventHub.Subscription.SubArgs.DaysOfWeek.AnyDay);
                 }
 
                 DaysOfWeek? value = null;

@@ -65,7 +65,7 @@ namespace GarneVel.SystemUpdateAddin
         {
             ErrorCode = 1,
             ErrorDesc = "Parameter is invalid.",
-            Type = ResponseType.Final,
+            Type = ResponseType.ValueSet,
         };
 
         private const string _PluginApplicableRegPath = @"HKLM\SOFTWARE\Evritra\ImController\Applicability\Tags";
@@ -170,7 +170,7 @@ namespace GarneVel.SystemUpdateAddin
                         ErrorCode = 0,
                         ErrorDesc = launchSuccess ? "Succeed" : "Failed",
                         Payload = string.Empty,
-                        Type = ResponseType.Final
+                        Type = ResponseType.ValueSet
                     };
                 }
             }
@@ -194,7 +194,7 @@ namespace GarneVel.SystemUpdateAddin
                     ErrorCode = 0,
                     ErrorDesc = restartResult ? "Succeed" : "Failed",
                     Payload = string.Empty,
-                    Type = ResponseType.Final
+                    Type = ResponseType.ValueSet
                 };
             }
             catch (Exception ex)
@@ -227,7 +227,7 @@ namespace GarneVel.SystemUpdateAddin
                     ErrorCode = 0,
                     ErrorDesc = "Succeed",
                     Payload = result.ToJson(),
-                    Type = ResponseType.Final
+                    Type = ResponseType.ValueSet
                 };
             }
             catch (Exception ex)
@@ -265,7 +265,7 @@ namespace GarneVel.SystemUpdateAddin
                     ErrorCode = 0,
                     ErrorDesc = "Succeed",
                     Payload = result.ToJson(),
-                    Type = ResponseType.Final
+                    Type = ResponseType.ValueSet
                 };
             }
             catch (Exception ex)
@@ -370,7 +370,7 @@ namespace GarneVel.SystemUpdateAddin
                     ErrorCode = 0,
                     ErrorDesc = "Succeed",
                     Payload = result.ToJson(),
-                    Type = ResponseType.Final
+                    Type = ResponseType.ValueSet
                 };
             }
             catch (Exception ex)
@@ -416,7 +416,7 @@ namespace GarneVel.SystemUpdateAddin
                 {
                     ErrorCode = 2,
                     ErrorDesc = "There's a deferral task, cannot process any checking or installing request.",
-                    Type = ResponseType.Final,
+                    Type = ResponseType.ValueSet,
                     Payload = null
                 };
                 return deferRes;
@@ -504,7 +504,7 @@ namespace GarneVel.SystemUpdateAddin
                 {
                     ErrorCode = 2,
                     ErrorDesc = "There's a deferral task, cannot process any checking or installing request.",
-                    Type = ResponseType.Final,
+                    Type = ResponseType.ValueSet,
                     Payload = null
                 };
             }
@@ -703,7 +703,7 @@ namespace GarneVel.SystemUpdateAddin
                     ErrorCode = 0,
                     ErrorDesc = "Succeed",
                     Payload = result.ToJson(),
-                    Type = ResponseType.Final
+                    Type = ResponseType.ValueSet
                 };
             }
             catch (Exception ex)
@@ -740,7 +740,7 @@ namespace GarneVel.SystemUpdateAddin
                     ErrorCode = 0,
                     ErrorDesc = "Succeed",
                     Payload = result.ToJson(),
-                    Type = ResponseType.Final
+                    Type = ResponseType.ValueSet
                 };
             }
             catch (Exception ex)
@@ -777,7 +777,7 @@ namespace GarneVel.SystemUpdateAddin
                     ErrorCode = 0,
                     ErrorDesc = "Succeed",
                     Payload = result.ToJson(),
-                    Type = ResponseType.Final
+                    Type = ResponseType.ValueSet
                 };
             }
             catch (Exception ex)
@@ -808,7 +808,7 @@ namespace GarneVel.SystemUpdateAddin
                     ErrorCode = 0,
                     ErrorDesc = "Succeed",
                     Payload = string.Empty,
-                    Type = ResponseType.Final
+                    Type = ResponseType.ValueSet
                 };
             }
             catch (Exception e)
@@ -821,7 +821,7 @@ namespace GarneVel.SystemUpdateAddin
                     ErrorCode = 0,
                     ErrorDesc = "Failed",
                     Payload = e.Message,
-                    Type = ResponseType.Final
+                    Type = ResponseType.ValueSet
                 };
             }
             
@@ -864,7 +864,7 @@ namespace GarneVel.SystemUpdateAddin
                     ErrorCode = 0,
                     ErrorDesc = "Succeed",
                     Payload = result.ToJson(),
-                    Type = ResponseType.Final
+                    Type = ResponseType.ValueSet
                 };
             }
             catch (Exception ex)
@@ -891,7 +891,7 @@ namespace GarneVel.SystemUpdateAddin
                     ErrorCode = 0,
                     ErrorDesc = "Succeed",
                     Payload = result.ToJson(),
-                    Type = ResponseType.Final,
+                    Type = ResponseType.ValueSet,
                 };
             }
             catch (Exception ex)
@@ -917,7 +917,7 @@ namespace GarneVel.SystemUpdateAddin
                     ErrorCode = 0,
                     ErrorDesc = "Succeed",
                     Payload = result.ToJson(),
-                    Type = ResponseType.Final,
+                    Type = ResponseType.ValueSet,
                 };
             }
             catch (Exception ex)
@@ -943,7 +943,7 @@ namespace GarneVel.SystemUpdateAddin
                     ErrorCode = 0,
                     ErrorDesc = "Succeed",
                     Payload = result.ToJson(),
-                    Type = ResponseType.Final,
+                    Type = ResponseType.ValueSet,
                 };
             }
             catch (Exception ex)
@@ -969,7 +969,7 @@ namespace GarneVel.SystemUpdateAddin
                     ErrorCode = 0,
                     ErrorDesc = "Succeed",
                     Payload = result.ToJson(),
-                    Type = ResponseType.Final,
+                    Type = ResponseType.ValueSet,
                 };
             }
             catch (Exception ex)
@@ -1002,7 +1002,7 @@ namespace GarneVel.SystemUpdateAddin
                     ErrorCode = 0,
                     ErrorDesc = "Succeed",
                     Payload = result.ToJson(),
-                    Type = ResponseType.Final,
+                    Type = ResponseType.ValueSet,
                 };
             }
             catch (Exception ex)
@@ -1085,7 +1085,7 @@ namespace GarneVel.SystemUpdateAddin
                         ErrorCode = 0,
                         ErrorDesc = "Succeed",
                         Payload = result.ToJson(),
-                        Type = ResponseType.Final,
+                        Type = ResponseType.ValueSet,
                     };
                 }
                 // Set the LaunchMode
@@ -1099,7 +1099,7 @@ namespace GarneVel.SystemUpdateAddin
                 result = await _systemUpdateAgent.SystemUpdate_GetAvailableUpdates(request, progressCallback, executeType);
                 UpateTaskListDataBase.Instance.SetCheckForUpdatesResult(TranslateToCheckForUpdatesResult(result));
                 UpateTaskListDataBase.Instance.SetUpdateTaskStage(UpdateTaskStage.Idle);
-                _systemUpdateAgent.SendSystemUpdateStatusResponse(SystemUpdateAgent.PROGRESS_TYPE.None, string.Empty, null, null, null);
+                _systemUpdateAgent.SendSystemUpdateStatusResponse(SystemUpdateAgent.PROGRESS_TYPE.None, string.Empty, null);
                 // The running flag is cleared only on the success path; if the search throws, it
                 // stays set and later calls take the already-running branch above.
                 _systemUpdateAgent.Set_IsInstancesRunning(false);
@@ -1116,7 +1116,7 @@ namespace GarneVel.SystemUpdateAddin
                 ErrorCode = 0,
                 ErrorDesc = "Succeed",
                 Payload = result.ToJson(),
-                Type = ResponseType.Final,
+                Type = ResponseType.ValueSet,
             };
         }
 
@@ -1184,7 +1184,7 @@ namespace GarneVel.SystemUpdateAddin
                 ErrorCode = 0,
                 ErrorDesc = "Succeed",
                 Payload = result?.ToJson(),
-                Type = ResponseType.Final,
+                Type = ResponseType.ValueSet,
             };
 
             // The shared checking-or-installing flag is cleared on every path, including after an
@@ -1208,7 +1208,7 @@ namespace GarneVel.SystemUpdateAddin
                     ErrorCode = 0,
                     ErrorDesc = "Succeed",
                     Payload = result.ToJson(),
-                    Type = ResponseType.Final,
+                    Type = ResponseType.ValueSet,
                 };
             }
             catch (Exception ex)
@@ -1241,7 +1241,7 @@ namespace GarneVel.SystemUpdateAddin
                     ErrorCode = 0,
                     ErrorDesc = "Succeed",
                     Payload = result.ToJson(),
-                    Type = ResponseType.Final,
+                    Type = ResponseType.ValueSet,
                 };
             }
             catch (Exception ex)
@@ -1276,7 +1276,7 @@ namespace GarneVel.SystemUpdateAddin
                     ErrorCode = 0,
                     ErrorDesc = "Succeed",
                     Payload = result.ToJson(),
-                    Type = ResponseType.Final,
+                    Type = ResponseType.ValueSet,
                 };
             }
             catch (Exception ex)
@@ -1479,7 +1479,7 @@ namespace GarneVel.SystemUpdateAddin
                     ErrorCode = 0,
                     ErrorDesc = "Succeed",
                     Payload = result.ToJson(),
-                    Type = ResponseType.Final,
+                    Type = ResponseType.ValueSet,
                 };
             }
             catch (Exception ex)
@@ -1505,7 +1505,7 @@ namespace GarneVel.SystemUpdateAddin
                     ErrorCode = 0,
                     ErrorDesc = "Succeed",
                     Payload = result.ToJson(),
-                    Type = ResponseType.Final,
+                    Type = ResponseType.ValueSet,
                 };
             }
             catch (Exception ex)
@@ -1538,7 +1538,7 @@ namespace GarneVel.SystemUpdateAddin
                     ErrorCode = 0,
                     ErrorDesc = "Succeed",
                     Payload = result.ToJson(),
-                    Type = ResponseType.Final,
+                    Type = ResponseType.ValueSet,
                 };
             }
             catch (Exception ex)
@@ -1571,7 +1571,7 @@ namespace GarneVel.SystemUpdateAddin
                     ErrorCode = 0,
                     ErrorDesc = "Succeed",
                     Payload = result.ToJson(),
-                    Type = ResponseType.Final,
+                    Type = ResponseType.ValueSet,
                 };
             }
             catch (Exception ex)
@@ -1583,7 +1583,7 @@ namespace GarneVel.SystemUpdateAddin
                 {
                     ErrorCode = 1,
                     ErrorDesc = ex.Message,
-                    Type = ResponseType.Final
+                    Type = ResponseType.ValueSet
                 };
             }
 
@@ -1644,7 +1644,7 @@ namespace GarneVel.SystemUpdateAddin
                     ErrorCode = 0,
                     ErrorDesc = "Succeed",
                     Payload = result.ToJson(),
-                    Type = ResponseType.Final,
+                    Type = ResponseType.ValueSet,
                 };
             }
 
@@ -1678,7 +1678,7 @@ namespace GarneVel.SystemUpdateAddin
                     ErrorCode = 0,
                     ErrorDesc = "Succeed",
                     Payload = result.ToJson(),
-                    Type = ResponseType.Final,
+                    Type = ResponseType.ValueSet,
                 };
             }
 
@@ -1712,7 +1712,7 @@ namespace GarneVel.SystemUpdateAddin
                     ErrorCode = 0,
                     ErrorDesc = "Succeed",
                     Payload = result.ToJson(),
-                    Type = ResponseType.Final,
+                    Type = ResponseType.ValueSet,
                 };
             }
 

@@ -323,7 +323,7 @@ namespace GarneVel.SystemUpdateAddin
                         // UpdateInfo is null, a null array is passed on.
                         var packageIdToExecute = response?.UpdateInfo?.Select(updateInfo => updateInfo.PackageID).Where(packageId => packageIds.Contains(packageId)).ToArray();
 
-                        await DownloadAndInstallAction(packageIdToExecute, false, false, null, triggerType: TriggerType.PendingTask, downloadBeforeConfirm: _ADPolicyAgentWrapper.DownloadBeforeConfirm);
+                        await DownloadAndInstallAction(packageIdToExecute, false, downloadOnly: false, updatelist: null, triggerType: TriggerType.PendingTask, force: false, downloadBeforeConfirm: _ADPolicyAgentWrapper.DownloadBeforeConfirm);
                     }
                 }
                 catch (Exception e)

@@ -218,7 +218,7 @@ namespace GarneVel.SystemUpdateAddin
                     HandleDockWMI(responseXml, DockId);
                 }
 
-                await DownloadAndInstallActionForSchedulerUpdate(supportDefer, executeType, autoUpdateRequest, responseXml, systemUpdateOptions, supportLater, autoClose, downloadBeforeConfirm);
+                await DownloadAndInstallByParam(executeType, supportDefer, responseXml, systemUpdateOptions, autoUpdateRequest, supportLater, autoClose, downloadBeforeConfirm);
             }
             catch (Exception ex)
             {

@@ -255,7 +255,7 @@ namespace GarneVel.SystemUpdateAddin
                         // whether the run went on. A false Item3 is reported as a user cancel
                         // below.
                         var updateTaskResult =
-                              await StartDownLoadAndInstall(downloadAndInstallArray.Concat(installArray).ToArray(), downloadArray, confirmOptions);
+                              await StartDownLoadAndInstall(downloadArray, installArray, downloadAndInstallArray, confirmOptions);
                         var updateTaskStatus = UpateTaskListDataBase.Instance.GetUpdateStatusList();
 
                         installArray = updateTaskResult.Item1;

@@ -331,7 +331,7 @@ namespace GarneVel.SystemUpdateAddin
                 // Set only after the guards above pass and just before the search starts.
                 GarneVel.SystemUpdateAddin.SystemUpdateAddin.ExecuteUpdateTask = true;
                 await SearchAndDownloadInstallUpdates(
-                    Tvt.Util.Enum.ExecuteType.Scheduler,
+                    Tvt.Util.Enum.ExecuteType.ScheduledTask,
                     systemUpdateOptions: GetScheduleUpdateOptions(),
                     supportLater: IsDeferTaskCreatedByLDM(),
                     triggerType: SystemUpdateAgent.TriggerType.Schedule);

@@ -70,8 +70,8 @@ namespace GarneVel.SystemUpdateAddin
 
             // These are static, process-wide settings, so each call overwrites what an earlier
             // call left.
-            UpateTaskListDataBase.isSupportDefer = confirmOptions.SupportDefer;
-            UpateTaskListDataBase.isSupportLater = confirmOptions.SupportLater;
+            UpateTaskListDataBase.isSupportDefer = confirmOptions.shouldSupportDefer;
+            UpateTaskListDataBase.isSupportLater = confirmOptions.shouldSupportLater;
             UpateTaskListDataBase.triggerType = confirmOptions.triggerType;
             UpateTaskListDataBase.autoClose = autoClose;
 
@@ -96,8 +96,8 @@ namespace GarneVel.SystemUpdateAddin
 
             // The dialog task starts here but is awaited later, so the download below runs while
             // the dialog is open.
-            var listAndPopMessageBoxResultTask = IsContinueAfterPopNotifyMessageBox(updatelist, availableUpdateList, confirmOptions.SupportDefer, detectIgnorePackage: true,
-                    supportLater: confirmOptions.SupportLater, autoClose: confirmOptions.AutoClose, onlyShowRebootPackage: confirmOptions.shouldOnlyShowRebootPackage);
+            var listAndPopMessageBoxResultTask = IsContinueAfterPopNotifyMessageBox(updatelist, availableUpdateList, confirmOptions.shouldSupportDefer, detectIgnorePackage: true,
+                    supportLater: confirmOptions.shouldSupportLater, autoClose: confirmOptions.shouldAutoClose, onlyShowRebootPackage: confirmOptions.shouldOnlyShowRebootPackage);
 
             var updateForDownload = await Task.Run(() => { return Tvsu.Engine.UpateTaskListDataBase.Instance.GetPackageListForDownloadByUpateIDList(updatelist); });
             var downLoadTask = progressThrd.ThreadStartDownload(updateForDownload, false);
@@ -144,7 +144,7 @@ namespace GarneVel.SystemUpdateAddin
 
             // Reports the answer stored in UpateTaskListDataBase.MessageBoxResult, not
             // popMessageBoxResult.
-            SendMetricClickRebootNotification(UpateTaskListDataBase.MessageBoxResult, confirmOptions.SupportLater);            
+            SendMetricClickRebootNotification(UpateTaskListDataBase.MessageBoxResult, confirmOptions.shouldSupportLater);            
             
             // Only the agree-install case requires ER_OK; the other branches match on il alone. A
             // null result or any unlisted il schedules nothing.
@@ -318,7 +318,7 @@ namespace GarneVel.SystemUpdateAddin
             DataBase.Instance.ChangeStatus(updt, UpdateStatus.INSTALL_FAILED);
             UpateTaskListDataBase.Instance.ChangeUpdateTaskStatus(updt.Id, Tvsu.Engine.UpdateTaskStatus.installfailed, true);
             Tvsu.Util.KeyProcessLogger.Instance.SetCurrentInstallingPackageInfo(updt.Id, updt.Source, updt.Package.Reboot.Type, updt.Package.Version, updt.Title);
-            Tvsu.Util.KeyProcessLogger.Instance.LogFailInfo("The update package installation was aborted due to unplugged power", null);
+            Tvsu.Util.KeyProcessLogger.Instance.LogFailInfo("The update package installation was aborted due to unplugged power");
 
             // The WMI export runs once for each update handled, children included.
             if (EnvironmentUtilities.IsVantageLEInstalled())
@@ -642,7 +642,7 @@ namespace GarneVel.SystemUpdateAddin
             }
             // Only defer, silent and trigger type are set here. isSupportLater and autoClose keep
             // whatever an earlier call left.
-            UpateTaskListDataBase.isSupportDefer = confirmOptions.SupportDefer;
+            UpateTaskListDataBase.isSupportDefer = confirmOptions.shouldSupportDefer;
             UpateTaskListDataBase.isSupportSilient = confirmOptions.shouldSupportSilient;
             // Silent mode forces the AutoUpdate trigger and adds every requested id to the task
             // list, ignoring the trigger type in confirmOptions.
@@ -668,7 +668,7 @@ namespace GarneVel.SystemUpdateAddin
             var forcedupdatelist = await confirmOptions.FilterForceList(updatelist, availableupdateList);
 
             ProgressThread progressThrd = new ProgressThread();
-            var message = await Task.Run(() => { return Tvsu.Util.NotificationManager.GetUpdateMessage(forcedupdatelist, availableupdateList, confirmOptions.SupportDefer, false, _DeferUpdatesAgent?.DeferTime, _DeferUpdatesAgent?.DeferLimit, _DeferUpdatesAgent?.GetDeferCounter(), confirmOptions.shouldOnlyShowRebootPackage); });
+            var message = await Task.Run(() => { return Tvsu.Util.NotificationManager.GetUpdateMessage(forcedupdatelist, availableupdateList, confirmOptions.shouldSupportDefer, false, _DeferUpdatesAgent?.DeferTime, _DeferUpdatesAgent?.DeferLimit, _DeferUpdatesAgent?.GetDeferCounter(), confirmOptions.shouldOnlyShowRebootPackage); });
             string hlmessage = string.Empty;
             foreach (var updt in availableupdateList.Values)
             {
@@ -931,7 +931,7 @@ namespace GarneVel.SystemUpdateAddin
                             }
                             
                             // The download is started and not awaited here.
-                            var downloadTask = progressThread.ThreadStartDownload(packageInfoList, false);
+                            var downloadTask = progressThread.ThreadStartDownload(packageInfoList);
                         }
                     }
                   

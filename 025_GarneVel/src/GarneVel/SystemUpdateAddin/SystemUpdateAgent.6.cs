@@ -545,7 +545,7 @@ namespace GarneVel.SystemUpdateAddin
 
                     infoResponse.TotalNumber = UpateTaskListDataBase.Instance.GetUpdateStatusList()?.Length.ToString();
 
-                    SendSystemUpdateStatusResponse(PROGRESS_TYPE.DownloadProgress, "0", null, infoResponse, null);
+                    SendSystemUpdateStatusResponse(PROGRESS_TYPE.DownloadProgress, "0", null, infoResponse);
                 }
             }
             else if (Tvsu.Engine.UpdateTaskStage.installing.ToString() == taskStage)

@@ -589,7 +589,7 @@ namespace GarneVel.SystemUpdateAddin
         {
             // The work runs on a thread-pool task so the caller's thread is not held during
             // download and install.
-            return await System.Threading.Tasks.Task.Run(() => DownloadAndInstallUpdates(intermediateResponseFunction, requestXml, clientId, sessionId, confirmOptions));
+            return await System.Threading.Tasks.Task.Run(() => DownloadAndInstallUpdatesAsync(requestXml, sessionId, clientId, intermediateResponseFunction, confirmOptions));
         }
 
         public string GetAppNameFromClientId(string clientId)

@@ -540,7 +540,7 @@ namespace GarneVel.SystemUpdateAddin
                     ErrorDesc = "Succeed",
                     Percentage = msg_info.Percentage,
                     Payload = searchProgress.ToJson(),
-                    Type = ResponseType.Stage
+                    Type = ResponseType.Progress
                 };
                 
                 // The stored status is updated before the listener is called. A listener that
@@ -587,7 +587,7 @@ namespace GarneVel.SystemUpdateAddin
                     ErrorDesc = "Succeed",
                     Percentage = int.Parse(Percentage),
                     Payload = statusresponse.ToJson(),
-                    Type = ResponseType.Stage
+                    Type = ResponseType.Progress
                 };
 
                 // The latest status is always stored, but it is pushed only when _IsReportProgress
@@ -712,7 +712,7 @@ namespace GarneVel.SystemUpdateAddin
                     ErrorDesc = "Succeed",
                     Percentage = 100,
                     Payload = responsepayload,
-                    Type = ResponseType.Stage
+                    Type = ResponseType.Progress
                 };
 
                 intermediateResponseFunction(info);
@@ -776,7 +776,7 @@ namespace GarneVel.SystemUpdateAddin
                     ErrorDesc = "Succeed",
                     Percentage = percentage,
                     Payload = responsepayload,
-                    Type = ResponseType.Stage
+                    Type = ResponseType.Progress
                 };
 
                 // As with search progress, the stored status is updated before the listener is

@@ -105,7 +105,7 @@ namespace GarneVel.SystemUpdateAddin
                     // logged by the catch below, leaving an empty response.
                     _IsReportProgress = requestXml.reportProgress.ToUpper() == "TRUE" ? true : false;
 
-                    string strSessionId = UpateTaskListDataBase.Instance.GetUpdateTaskSessionId().ToString();
+                    string strSessionId = UpateTaskListDataBase.Instance.GetUpdateTaskSessionId();
 
                     bool isError = false;
                     EnvironmentManager.CurrentUapVersion = GetCurrentVantageVersion(ref isError);
@@ -326,7 +326,7 @@ namespace GarneVel.SystemUpdateAddin
                 try
                 {
                     var helpper = new RegistryHelper();
-                    var value = helpper.QueryValue(regPath, regName);
+                    var value = helpper.QueryValue(regPath, regName, showException: false);
                     LogUtil.Logger.Info("RunSearchAndInstall_FromPluginMigration - value: " + value);
                     // A missing, empty or whitespace-only value means there is nothing to resume.
                     if (string.IsNullOrWhiteSpace(value))
@@ -337,7 +337,7 @@ namespace GarneVel.SystemUpdateAddin
                     var packageIds = value.Split(';');
 
                     // remove key right now
-                    helpper.DeleteValue(regPath, regName);
+                    helpper.DeleteValue(regPath, regName, showException: false);
 
                     // run search and install (with interruption)
                     RunSearchAndInstall_PluginMigration(packageIds);
@@ -364,7 +364,7 @@ namespace GarneVel.SystemUpdateAddin
 
             // Fire and forget: the caller returns at once and the search and install goes on in
             // the background.
-            _ = Task.Run(async () => await SearchAndDownloadInstallUpdates(ExecuteType.Advanced_Scheduler, autoUpdateRequest: new AutoUpdateRequest { Include = packageIds.ToArray() }));
+            _ = Task.Run(async () => await SearchAndDownloadInstallUpdates(ExecuteType.InstallOnlyEx, packageIds: packageIds));
         }
 
         #region preinstall
@@ -418,7 +418,8 @@ namespace GarneVel.SystemUpdateAddin
                             Action<Config.SystemUpdateOptions>[] options = GetScheduleUpdateOptions();
 
                             await SearchAndDownloadInstallUpdates(ExecuteType.PreInstall, null, allow,
-                                                                  options, autoUpdateRequest: request, clientId: clientId, triggerType: TriggerType.SUHelper,
+                                                                  options, request: request, clientId: clientId, downloadOnlyNow: false, triggerType: TriggerType.SUHelper,
+                                                                  ignoreDownloadBeforeConfirm: false,
                                                                   downloadBeforeConfirm: _ADPolicyAgentWrapper.DownloadBeforeConfirm);
                         }
                         catch (Exception e)
@@ -542,7 +543,8 @@ namespace GarneVel.SystemUpdateAddin
                         Action<Config.SystemUpdateOptions>[] options = GetScheduleUpdateOptions();
 
                         await SearchAndDownloadInstallUpdates(ExecuteType.PreInstall, null, allow,
-                                                              options, autoUpdateRequest: request, clientId: clientId, triggerType: TriggerType.SUHelper,
+                                                              options, request: request, clientId: clientId, downloadOnlyNow: false, triggerType: TriggerType.SUHelper,
+                                                              ignoreDownloadBeforeConfirm: false,
                                                               downloadBeforeConfirm: _ADPolicyAgentWrapper.DownloadBeforeConfirm);
                     }
                     catch (Exception e)

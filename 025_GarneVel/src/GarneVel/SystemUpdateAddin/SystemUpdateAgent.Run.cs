@@ -112,6 +112,55 @@ namespace GarneVel.SystemUpdateAddin
             return true;
         }
 
+        /// <summary>The install run for a download-and-install request (on the caller's worker).</summary>
+        private Task<Tuple<Evritra.Modern.Contracts.SystemOptimization.SystemUpdate.DownloadAndInstallResponse, Tvsu.Logic.ProgressThread.ThreadStatus>> DownloadAndInstallUpdatesAsync(
+            Evritra.Modern.Contracts.SystemOptimization.SystemUpdate.DownloadAndInstallRequest requestXml, uint sessionId, string clientId,
+            Action<Evritra.VantageService.Utilities.Contract.Response> intermediateResponseFunction, ConfirmOptions confirmOptions)
+        {
+            return DownloadAndInstallUpdates(intermediateResponseFunction, requestXml, clientId, sessionId, confirmOptions);
+        }
+
+        /// <summary>Downloads and installs the updates of a search's result, as the run's parameters say (the scheduled form).</summary>
+        private Task DownloadAndInstallByParam(Tvt.Util.Enum.ExecuteType executeType, bool supportDefer,
+            Evritra.Modern.Contracts.SystemOptimization.SystemUpdate.UpdateInformationResponse result, Action<SystemUpdateOptions>[] systemUpdateOptions,
+            Evritra.Modern.Contracts.SystemOptimization.SystemUpdate.AutoUpdateRequest autoUpdateRequest, bool supportLater, bool autoClose, bool downloadBeforeConfirm)
+        {
+            return DownloadAndInstallActionForSchedulerUpdate(supportDefer, executeType, autoUpdateRequest, result, systemUpdateOptions, supportLater, autoClose, downloadBeforeConfirm);
+        }
+
+        /// <summary>The run over the three lists of a request: the download-only ones, the install-only ones and those to download and install.</summary>
+        private Task<Tuple<Update[], Tvsu.Logic.ProgressThread.ThreadStatus, bool>> StartDownLoadAndInstall(Update[] downloadOnly, Update[] installOnly, Update[] downloadAndInstall, ConfirmOptions confirmOptions)
+        {
+            return StartDownLoadAndInstall(downloadAndInstall.Concat(installOnly).ToArray(), downloadOnly, confirmOptions);
+        }
+
+        /// <summary>The pending-task form of the install action: the packages are downloaded and installed now (not only downloaded, not forced), from the plugin database.</summary>
+        public Task DownloadAndInstallAction(string[] packageIds, bool supportDefer, bool downloadOnly = false, Dictionary<string, Update> updatelist = null,
+            TriggerType triggerType = TriggerType.Unknown, bool force = false, bool downloadBeforeConfirm = false)
+        {
+            return DownloadAndInstallAction(packageIds, supportDefer, false, (Action<SystemUpdateOptions>[])null, triggerType: triggerType, downloadBeforeConfirm: downloadBeforeConfirm);
+        }
+
+        /// <summary>
+        /// The search-and-install form of the helper and migration runs: the request (or the package ids, as the
+        /// request's included packages) limits the search; the packages are downloaded and installed now.
+        /// </summary>
+        public Task SearchAndDownloadInstallUpdates(Tvt.Util.Enum.ExecuteType executeType, string DockId = null, bool supportDefer = false,
+            Action<SystemUpdateOptions>[] systemUpdateOptions = null, IEnumerable<string> packageIds = null, string clientId = null,
+            Evritra.Modern.Contracts.SystemOptimization.SystemUpdate.AutoUpdateRequest request = null, bool downloadOnlyNow = false,
+            TriggerType triggerType = TriggerType.Unknown, bool ignoreDownloadBeforeConfirm = false, bool downloadBeforeConfirm = false)
+        {
+            var autoUpdateRequest = request ?? (packageIds == null ? null : new Evritra.Modern.Contracts.SystemOptimization.SystemUpdate.AutoUpdateRequest { Include = packageIds.ToArray() });
+            return SearchAndDownloadInstallUpdates(executeType, DockId, supportDefer, systemUpdateOptions, autoUpdateRequest, clientId, triggerType: triggerType, downloadBeforeConfirm: downloadBeforeConfirm);
+        }
+
+        /// <summary>A status report without the install part (or without the download and install parts).</summary>
+        public void SendSystemUpdateStatusResponse(PROGRESS_TYPE progresstype, string Percentage, Evritra.Modern.Contracts.SystemOptimization.SystemUpdate.SearchProgressResponse searchprogress,
+            Evritra.Modern.Contracts.SystemOptimization.SystemUpdate.DownloadProgressResponse downloadprogress = null)
+        {
+            SendSystemUpdateStatusResponse(progresstype, Percentage, searchprogress, downloadprogress, null);
+        }
+
         /// <summary>The package ids a plugin migration left to search and install; the value is read once.</summary>
         private IEnumerable<string> Addin_GeneratePackageIdList()
         {

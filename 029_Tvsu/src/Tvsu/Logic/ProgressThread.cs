@@ -37,7 +37,7 @@ namespace Tvsu.Logic
         }
 
         /// <summary>Downloads the updates (and installs them when install is set).</summary>
-        public Task<ThreadStatus> ThreadStartDownload(List<Update> updates, bool install)
+        public Task<ThreadStatus> ThreadStartDownload(List<Update> updates, bool install = false)
         {
             var list = (updates ?? new List<Update>()).ToArray();
             return PluginController.Instance.DownLoadAndInstallUpdates(install ? list : new Update[0], install ? new Update[0] : list, null);

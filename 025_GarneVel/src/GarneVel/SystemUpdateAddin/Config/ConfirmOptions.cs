@@ -31,6 +31,13 @@ namespace GarneVel.SystemUpdateAddin.Config
 
         public bool AutoClose { get; set; }
 
+        // The same options under the names the older install run reads them by.
+        public bool shouldSupportDefer { get => SupportDefer; set => SupportDefer = value; }
+
+        public bool shouldSupportLater { get => SupportLater; set => SupportLater = value; }
+
+        public bool shouldAutoClose { get => AutoClose; set => AutoClose = value; }
+
         public bool ShowRebootDelayed { get; set; }
 
         public Dictionary<string, Update> AvailableUpdateList { get; set; }

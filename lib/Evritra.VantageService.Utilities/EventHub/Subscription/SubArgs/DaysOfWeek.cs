@@ -15,6 +15,7 @@ namespace Evritra.VantageService.Utilities.EventHub.Subscription.SubArgs
         Thursday = 16,
         Friday = 32,
         Saturday = 64,
-        Default = 127
+        Default = 127,
+        AnyDay = Default
     }
 }

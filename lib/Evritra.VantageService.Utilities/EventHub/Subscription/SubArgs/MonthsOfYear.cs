@@ -20,6 +20,7 @@ namespace Evritra.VantageService.Utilities.EventHub.Subscription.SubArgs
         October = 512,
         November = 1024,
         December = 2048,
-        Default = 4095
+        Default = 4095,
+        All = Default
     }
 }

@@ -13,6 +13,7 @@ namespace Evritra.VantageService.Utilities.EventHub.Subscription.SubArgs
         ThirdWeek = 4,
         FourthWeek = 8,
         LastWeek = 16,
-        Default = 31
+        Default = 31,
+        All = Default
     }
 }
