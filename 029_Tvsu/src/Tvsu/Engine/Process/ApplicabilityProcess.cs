@@ -6,7 +6,6 @@ using Evritra.Modern.SystemOptimizationTypes.Contracts.SystemUpdate;
 using Evritra.VantageService.Utilities;
 using Tvsu.Beans;
 using Tvsu.Gur;
-using Tvsu.Sdk.Event;
 
 namespace Tvsu.Engine.Process
 {
@@ -15,19 +14,10 @@ namespace Tvsu.Engine.Process
     /// its detect-install rules don't (not installed yet). The response is the updates wanted here, as candidates,
     /// those whose package the user ignored (the ignore list the addin keeps in its session folder) marked so.
     /// </summary>
-    public class ApplicabilityProcess : AbstractProcess
+    public class ApplicabilityProcess : EngineStepProcess
     {
-        private readonly CommonProcessEvent _event = new CommonProcessEvent { ProcessName = "ApplicabilityProcess", GroupProcessName = "DetectionGroup" };
-
-        public override IEvent progress => _event;
-
-        public override string GroupProcessName => _event.GroupProcessName;
-
-        public override string processName => _event.ProcessName;
-
-        public override void PreProcess()
+        public ApplicabilityProcess() : base("ApplicabilityProcess", "DetectionGroup")
         {
-            _event.Progress = 0;
         }
 
         public override void Start()
@@ -47,15 +37,6 @@ namespace Tvsu.Engine.Process
                 }
             }
             session.UpdateResponse = applicable;
-        }
-
-        public override void PostProcess()
-        {
-            _event.Progress = 100;
-        }
-
-        public override void Cancel()
-        {
         }
 
         private static string[] IgnoredPackageNames()

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading;
 using Tvsu.Beans;
 using Tvsu.FileDownloader;
-using Tvsu.Sdk.Event;
 using Tvt.FileDownloader;
 
 namespace Tvsu.Engine.Process
@@ -14,31 +13,24 @@ namespace Tvsu.Engine.Process
     /// the files the task names), telling the share of bytes fetched. The response is the requested updates; with
     /// onlyDownloaded, only those whose files all came and match their hashes.
     /// </summary>
-    public class DownloaderProcess : AbstractProcess
+    public class DownloaderProcess : EngineStepProcess
     {
-        private readonly CommonProcessEvent _event = new CommonProcessEvent { ProcessName = "DownloaderProcess", GroupProcessName = "DownloaderGroup" };
         private readonly downloadingDelegate _downloading;
         private readonly Func<Update, ArrayList> _files;
         private readonly bool _onlyDownloaded;
         private readonly ManualResetEventSlim _notPaused = new ManualResetEventSlim(true);
-        private volatile bool _cancel;
 
         public DownloaderProcess(downloadingDelegate downloading, Func<Update, ArrayList> files = null, bool onlyDownloaded = false)
+            : base("DownloaderProcess", "DownloaderGroup")
         {
             _downloading = downloading;
             _files = files ?? (update => update.GetInstallerFiles());
             _onlyDownloaded = onlyDownloaded;
         }
 
-        public override IEvent progress => _event;
-
-        public override string GroupProcessName => _event.GroupProcessName;
-
-        public override string processName => _event.ProcessName;
-
         public override void PreProcess()
         {
-            _event.Progress = 0;
+            base.PreProcess();
             UpateTaskListDataBase.Instance.SetUpdateTaskStage(UpdateTaskStage.downloading);
         }
 
@@ -55,14 +47,14 @@ namespace Tvsu.Engine.Process
                 foreach (FileToDownloadBean file in _files(update))
                 {
                     _notPaused.Wait();
-                    if (_cancel)
+                    if (Canceled)
                     {
                         throw new Tvt.Util.UserCancelException("The download was canceled.");
                     }
                     complete &= new GeneralDownloader().Download(file) && Tvt.Util.EnvironmentUtilities.CheckCrc(file.LocalPath, file.CRC);
                     done += file.Size;
-                    _event.Progress = (int)(100 * done / total);
-                    _downloading?.Invoke(_event.Progress);
+                    Event.Progress = (int)(100 * done / total);
+                    _downloading?.Invoke(Event.Progress);
                 }
                 if ((complete || !_onlyDownloaded) && requested.Contains(update))
                 {
@@ -72,14 +64,9 @@ namespace Tvsu.Engine.Process
             session.UpdateResponse = downloaded;
         }
 
-        public override void PostProcess()
-        {
-            _event.Progress = 100;
-        }
-
         public override void Cancel()
         {
-            _cancel = true;
+            base.Cancel();
             _notPaused.Set();
         }
 
