@@ -26,6 +26,7 @@ namespace SystemUpdateAddin.Tests
     public sealed class SystemUpdateHost : IDisposable
     {
         public readonly string Endpoint = "EvritraSystemUpdateAddin." + Guid.NewGuid().ToString("N");
+        public readonly string UpdateServer;
         private readonly XvfbDisplay _display = new XvfbDisplay();
         private readonly ConfigServer.ConfigServer _updateServer;
         private readonly Process _host;
@@ -37,12 +38,12 @@ namespace SystemUpdateAddin.Tests
             port.Start();
             var prefix = $"http://127.0.0.1:{((IPEndPoint)port.LocalEndpoint).Port}/";
             port.Stop();
+            UpdateServer = prefix + "updates/";
             _updateServer = new ConfigServer.ConfigServer(prefix, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data"));
             _updateServer.Start();
             using (var preferences = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Evritra\SystemUpdateAddin\Preferences"))
             {
                 preferences.SetValue("SelectionServer", prefix + "updates");
-                preferences.DeleteValue("PackageSignature", false);
                 preferences.Flush();
             }
             // The machine the catalogue is for (its firmware's maker and type, as the registry tells them where no firmware table is read).
@@ -100,14 +101,30 @@ namespace SystemUpdateAddin.Tests
             return JObject.Parse(response.Payload);
         }
 
-        /// <summary>The engine's search behind its server check (the stand-in server is not the maker's), signatures checked unless turned off.</summary>
-        private static Tvsu.Beans.Update[] EngineSearch(bool checkSignatures)
+        /// <summary>The search's process behind the descriptor loader and its signature check: the rules of the loaded updates.</summary>
+        private sealed class RulesTask : Tvsu.Engine.Task.Task
         {
-            using (var preferences = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Evritra\SystemUpdateAddin\Preferences"))
+            protected override IEnumerable<Tvsu.Engine.Process.AbstractProcess> Processes()
             {
-                preferences.SetValue("PackageSignature", checkSignatures ? "YES" : "NO");
+                yield return new Tvsu.Engine.Process.ApplicabilityProcess();
             }
-            var task = new Tvsu.Engine.Task.ApplicableUpdatesTask(Tvt.Util.Enum.ExecuteType.SCAN, false, null);
+        }
+
+        /// <summary>
+        /// The engine's search behind the descriptor loader: the catalogue's descriptors read into updates as the loader
+        /// reads them past its signature check (their files on the update server, fetched into a folder of the run), then their rules.
+        /// </summary>
+        private Tvsu.Beans.Update[] SearchBehindTheSignatureCheck()
+        {
+            var task = new RulesTask { Request = new[] { "SUTEST-APP", "SUTEST-DOCK" }.Select(id =>
+            {
+                var descriptor = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "updates", id, id + "_2_.xml");
+                using (var stream = File.OpenRead(descriptor))
+                {
+                    return new Tvsu.Beans.Update(descriptor, stream) { ServerURL = _host.UpdateServer + id + "/",
+                        LocalPath = Path.Combine(Path.GetTempPath(), "updates", id) + "/", RepositoryType = Tvsu.Beans.RepositoryTypes.SUPPORTCENTER };
+                }
+            }).ToArray() };
             task.StartExecution();
             Assert.Null(task.Session.Gex);
             return ((System.Collections.IList)task.Response).Cast<Tvsu.Beans.Update>().ToArray();
@@ -122,11 +139,20 @@ namespace SystemUpdateAddin.Tests
             Assert.Empty(updates["updateList"] ?? new JArray());
         }
 
+        /// <summary>The engine's search behind its server check (the stand-in server is not the maker's) ends at the descriptors' signatures.</summary>
         [Fact]
-        public void EngineLoadsOnlySignedDescriptorsAndFindsThoseWhoseRulesHoldHere()
+        public void EngineSearchRefusesTheUnsignedDescriptors()
         {
-            Assert.Empty(EngineSearch(checkSignatures: true));
-            Assert.Equal(new[] { "SUTEST-APP" }, EngineSearch(checkSignatures: false).Select(u => u.Id));
+            var task = new Tvsu.Engine.Task.ApplicableUpdatesTask(Tvt.Util.Enum.ExecuteType.SCAN, false, null);
+            task.StartExecution();
+            Assert.Null(task.Session.Gex);
+            Assert.Empty((System.Collections.IList)task.Response);
+        }
+
+        [Fact]
+        public void RulesFindThePackagesForThisMachine()
+        {
+            Assert.Equal(new[] { "SUTEST-APP" }, SearchBehindTheSignatureCheck().Select(u => u.Id));
         }
 
         /// <summary>
@@ -138,7 +164,7 @@ namespace SystemUpdateAddin.Tests
         [Fact]
         public void EngineInstallRecordsTheRefusalOfTheUnsignedInstaller()
         {
-            var update = EngineSearch(checkSignatures: false).Single();
+            var update = SearchBehindTheSignatureCheck().Single();
             Tvsu.Engine.UpateTaskListDataBase.Instance.CreateUpdateTaskListBeforeDownloadAndInstall(new[] { update });
             var downloads = new List<int>();
             Tvsu.Sdk.SuSdk.Instance.InstallUpdates(new[] { update }, null, percent => downloads.Add(percent));
@@ -157,7 +183,7 @@ namespace SystemUpdateAddin.Tests
         {
             Payload(Send("Set-IgnoredUpdates", "{\"ignoredUpdates\":[{\"packageName\":\"Test application\",\"isIgnored\":\"true\"}]}"));
             Assert.Equal("Test application", (string)Payload(Send("Get-IgnoredUpdates", "{}"))["ignoredUpdates"].Single()["packageName"]);
-            Assert.True(EngineSearch(checkSignatures: false).Single().IngoreUpdate);
+            Assert.True(SearchBehindTheSignatureCheck().Single().IngoreUpdate);
 
             Payload(Send("Set-IgnoredUpdates", "{\"ignoredUpdates\":[{\"packageName\":\"Test application\",\"isIgnored\":\"false\"}]}"));
             Assert.Empty(Payload(Send("Get-IgnoredUpdates", "{}"))["ignoredUpdates"]);

@@ -219,7 +219,7 @@ namespace GarneVel.SystemUpdateAddin
         /// <summary>
         /// Called when clicked 'Install' from Vantage UI. Will install by the package ids user selected.
         /// </summary>
-        public async Task<ThreadStatus> DownloadAndInstallUpdatesByList(string[] updatelist, Config.ConfirmOptions confirmOptions = null)
+        public async Task<ThreadStatus> DownloadAndInstallUpdatesByList(string[] updatelist, Config.ConfirmOptions confirmOptions = Config.ConfirmOptions.COF_DEFERRABLE)
         {
             // FINISHED is returned for an empty or null list and after an exception, which is only
             // logged.

@@ -105,8 +105,8 @@ namespace Tvsu.Environment
         /// <summary>The certificate domains the catalogue's packages may be signed for.</summary>
         public string[] Domains => Read("Domains", string.Empty).Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
 
-        /// <summary>Whether package descriptors must carry a valid signature to be loaded.</summary>
-        public bool PackageSignature => ReadBool("PackageSignature", true);
+        /// <summary>Package descriptors must carry a valid signature to be loaded: always, no setting turns this off.</summary>
+        public bool PackageSignature => true;
 
         /// <summary>The proxy (host or host:port) the engine's requests go through; empty: none.</summary>
         public string Proxy => Read("Proxy", string.Empty);

@@ -13,6 +13,9 @@ namespace GarneVel.SystemUpdateAddin.Config
     /// cancelled scheduled install.</summary>
     public class ConfirmOptions
     {
+        // The by-list install's default: no options (its one caller, .11, passes its own).
+        public const ConfirmOptions COF_DEFERRABLE = null;
+
         public ConfirmOptions()
         {
         }
