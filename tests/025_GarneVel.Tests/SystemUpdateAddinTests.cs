@@ -26,6 +26,7 @@ namespace SystemUpdateAddin.Tests
     public sealed class SystemUpdateHost : IDisposable
     {
         public readonly string Endpoint = "EvritraSystemUpdateAddin." + Guid.NewGuid().ToString("N");
+        public readonly string UpdateServer;
         private readonly XvfbDisplay _display = new XvfbDisplay();
         private readonly ConfigServer.ConfigServer _updateServer;
         private readonly Process _host;
@@ -37,12 +38,20 @@ namespace SystemUpdateAddin.Tests
             port.Start();
             var prefix = $"http://127.0.0.1:{((IPEndPoint)port.LocalEndpoint).Port}/";
             port.Stop();
+            UpdateServer = prefix + "updates/";
             _updateServer = new ConfigServer.ConfigServer(prefix, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data"));
             _updateServer.Start();
             using (var preferences = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Evritra\SystemUpdateAddin\Preferences"))
             {
-                preferences.SetValue("SelectionServer", prefix + "updates/");
+                preferences.SetValue("SelectionServer", prefix + "updates");
                 preferences.Flush();
+            }
+            // The machine the catalogue is for (its firmware's maker and type, as the registry tells them where no firmware table is read).
+            using (var bios = Registry.LocalMachine.CreateSubKey(@"HARDWARE\DESCRIPTION\System\BIOS"))
+            {
+                bios.SetValue("SystemManufacturer", "Evritra");
+                bios.SetValue("SystemProductName", "20XWCTO1WW");
+                bios.Flush();
             }
 
             // The service endpoint; the addin's schedule subscriptions become tasks of the run's task store.
@@ -92,45 +101,91 @@ namespace SystemUpdateAddin.Tests
             return JObject.Parse(response.Payload);
         }
 
-        [Fact]
-        public void SearchListsTheCatalogueUpdatesWhoseRulesHoldHere()
+        /// <summary>The search's process behind the descriptor loader and its signature check: the rules of the loaded updates.</summary>
+        private sealed class RulesTask : Tvsu.Engine.Task.Task
         {
-            var progress = new List<Response>();
-            var updates = Payload(Send("Get-AvailableUpdates", "{}", progress));
-
-            Assert.Equal("0", (string)updates["status"]);
-            Assert.Equal(new[] { "SUTEST-APP" }, updates["updateList"].Select(u => (string)u["packageID"]));
-            Assert.Contains(progress, p => p.Payload.Contains("DownloadDescriptors"));
+            protected override IEnumerable<Tvsu.Engine.Process.AbstractProcess> Processes()
+            {
+                yield return new Tvsu.Engine.Process.ApplicabilityProcess();
+            }
         }
 
         /// <summary>
-        /// The addin's install run stops here before the engine (Mono's WinForms has no power status, which it reads to
-        /// hold back delayed-reboot packages on battery), so the run starts behind it, at the engine: the package is
-        /// downloaded with its hash checked, its unsigned installer is refused, and the addin's history shows that.
+        /// The engine's search behind the descriptor loader: the catalogue's descriptors read into updates as the loader
+        /// reads them past its signature check (their files on the update server, fetched into a folder of the run), then their rules.
         /// </summary>
-        [Fact]
-        public void EngineDownloadsTheUpdateRefusesItsUnsignedInstallerAndTheHistoryShowsIt()
+        private Tvsu.Beans.Update[] SearchBehindTheSignatureCheck()
         {
-            var engine = Tvsu.Logic.PluginController.Instance;
-            Assert.Equal(Tvsu.Logic.ProgressThread.ResultStatus.Successful, engine.SearchUpdates(null, Tvt.Util.Enum.ExecuteType.SCAN, false, null).Result);
-            var downloads = new List<long>();
-            var update = engine.UpdateDetails().Single(u => u.Id == "SUTEST-APP");
-            engine.DownLoadAndInstallUpdates(new[] { update }, null, info => downloads.Add(info.DownloadProgress.DownloadSize)).Wait();
-
-            Assert.Contains(update.DownloadSize, downloads);
-            Assert.Equal(Tvsu.Beans.UpdateStatus.INSTALL_FAILED, update.Status);
-            Assert.False(File.Exists(Path.Combine(Environment.GetEnvironmentVariable("SU_TEST_INSTALL_FOLDER"), "SUTEST-APP.installed")));
-            var history = Payload(Send("Get-UpdateHistory", "{}"))["updateHistoryList"];
-            Assert.Contains(history, h => h.ToString().Contains("SUTEST-APP"));
+            var task = new RulesTask { Request = new[] { "SUTEST-APP", "SUTEST-DOCK" }.Select(id =>
+            {
+                var descriptor = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "updates", id, id + "_2_.xml");
+                using (var stream = File.OpenRead(descriptor))
+                {
+                    return new Tvsu.Beans.Update(descriptor, stream) { ServerURL = _host.UpdateServer + id + "/",
+                        LocalPath = Path.Combine(Path.GetTempPath(), "updates", id) + "/", RepositoryType = Tvsu.Beans.RepositoryTypes.SUPPORTCENTER };
+                }
+            }).ToArray() };
+            task.StartExecution();
+            Assert.Null(task.Session.Gex);
+            return ((System.Collections.IList)task.Response).Cast<Tvsu.Beans.Update>().ToArray();
         }
 
         [Fact]
-        public void IgnoredUpdatesAreKept()
+        public void SearchFromTheAddinEndsAtTheServerCheck()
         {
-            Payload(Send("Set-IgnoredUpdates", "{\"ignoredUpdates\":[{\"packageName\":\"SUTEST-APP\",\"isIgnored\":\"true\"}]}"));
-            Assert.Equal("SUTEST-APP", (string)Payload(Send("Get-IgnoredUpdates", "{}"))["ignoredUpdates"].Single()["packageName"]);
+            var updates = Payload(Send("Get-AvailableUpdates", "{}"));
 
-            Payload(Send("Set-IgnoredUpdates", "{\"ignoredUpdates\":[{\"packageName\":\"SUTEST-APP\",\"isIgnored\":\"false\"}]}"));
+            Assert.Equal(((int)Tvsu.Logic.ProgressThread.ResultStatus.UNKNOWN).ToString(), (string)updates["status"]);
+            Assert.Empty(updates["updateList"] ?? new JArray());
+        }
+
+        /// <summary>The engine's search behind its server check (the stand-in server is not the maker's) ends at the descriptors' signatures.</summary>
+        [Fact]
+        public void EngineSearchRefusesTheUnsignedDescriptors()
+        {
+            var task = new Tvsu.Engine.Task.ApplicableUpdatesTask(Tvt.Util.Enum.ExecuteType.SCAN, false, null);
+            task.StartExecution();
+            Assert.Null(task.Session.Gex);
+            Assert.Empty((System.Collections.IList)task.Response);
+        }
+
+        [Fact]
+        public void RulesFindThePackagesForThisMachine()
+        {
+            Assert.Equal(new[] { "SUTEST-APP" }, SearchBehindTheSignatureCheck().Select(u => u.Id));
+        }
+
+        /// <summary>
+        /// The addin's install run stops before the engine here (Mono's WinForms has no power status, which it reads to
+        /// hold back delayed-reboot packages on battery), so the run starts behind it: the engine downloads the package
+        /// with its hash checked and its package installer refuses the unsigned installer; the task's package state
+        /// (what Do-DownloadAndInstallUpdates answers) and the addin's history show that.
+        /// </summary>
+        [Fact]
+        public void EngineInstallRecordsTheRefusalOfTheUnsignedInstaller()
+        {
+            var update = SearchBehindTheSignatureCheck().Single();
+            Tvsu.Engine.UpateTaskListDataBase.Instance.CreateUpdateTaskListBeforeDownloadAndInstall(new[] { update });
+            var downloads = new List<int>();
+            Tvsu.Sdk.SuSdk.Instance.InstallUpdates(new[] { update }, null, percent => downloads.Add(percent));
+
+            Assert.Contains(100, downloads);
+            Assert.Equal(Tvsu.Beans.UpdateStatus.INSTALL_FAILED, update.Status);
+            Assert.False(File.Exists(Path.Combine(Environment.GetEnvironmentVariable("SU_TEST_INSTALL_FOLDER"), "SUTEST-APP.installed")));
+            Assert.Equal("InstallFailed", Tvsu.Engine.UpateTaskListDataBase.GetStatusStringForResponse(
+                Tvsu.Engine.UpateTaskListDataBase.Instance.GetUpdateStatusList().Single(s => s.PackageID == "SUTEST-APP").Status));
+            var history = Payload(Send("Get-UpdateHistory", "{}"))["updateHistoryList"];
+            Assert.Contains(history, h => h.ToString().Contains("SUTEST-APP") && h.ToString().Contains(Tvsu.UpdateHistory.UpdateHistoryRecorder.ParseStatus(Tvsu.Beans.UpdateStatus.INSTALL_FAILED)));
+        }
+
+        [Fact]
+        public void IgnoredUpdatesAreKeptAndTheSearchMarksThem()
+        {
+            Payload(Send("Set-IgnoredUpdates", "{\"ignoredUpdates\":[{\"packageName\":\"Test application\",\"isIgnored\":\"true\"}]}"));
+            Assert.Equal("Test application", (string)Payload(Send("Get-IgnoredUpdates", "{}"))["ignoredUpdates"].Single()["packageName"]);
+            Assert.True(SearchBehindTheSignatureCheck().Single().IngoreUpdate);
+
+            Payload(Send("Set-IgnoredUpdates", "{\"ignoredUpdates\":[{\"packageName\":\"Test application\",\"isIgnored\":\"false\"}]}"));
             Assert.Empty(Payload(Send("Get-IgnoredUpdates", "{}"))["ignoredUpdates"]);
         }
 

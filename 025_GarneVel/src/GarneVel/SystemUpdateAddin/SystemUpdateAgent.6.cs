@@ -41,7 +41,6 @@ using Tvsu.Config;
 using Tvsu.Engine;
 using Tvsu.Environment;
 using Tvsu.Gen_Doc;
-using Tvsu.RegistryHelper;
 using Tvsu.Search;
 using Tvsu.Search.Beans;
 using Tvsu.Util;
@@ -546,7 +545,7 @@ namespace GarneVel.SystemUpdateAddin
 
                     infoResponse.TotalNumber = UpateTaskListDataBase.Instance.GetUpdateStatusList()?.Length.ToString();
 
-                    SendSystemUpdateStatusResponse(PROGRESS_TYPE.DownloadProgress, "0", null, infoResponse, null);
+                    SendSystemUpdateStatusResponse(PROGRESS_TYPE.DownloadProgress, "0", null, infoResponse);
                 }
             }
             else if (Tvsu.Engine.UpdateTaskStage.installing.ToString() == taskStage)

@@ -37,7 +37,7 @@ namespace Tvsu.Logic
         }
 
         /// <summary>Downloads the updates (and installs them when install is set).</summary>
-        public Task<ThreadStatus> ThreadStartDownload(List<Update> updates, bool install)
+        public Task<ThreadStatus> ThreadStartDownload(List<Update> updates, bool install = false)
         {
             var list = (updates ?? new List<Update>()).ToArray();
             return PluginController.Instance.DownLoadAndInstallUpdates(install ? list : new Update[0], install ? new Update[0] : list, null);
@@ -126,12 +126,6 @@ namespace Tvsu.Logic
                 UpateTaskListDataBase.Instance.SetUpdateTaskSessionId(_sessionId);
             }
             await ThreadStartDownload(updates, true);
-            foreach (var update in updates)
-            {
-                DataBase.Instance.ChangeStatus(update, update.Status);
-                UpateTaskListDataBase.Instance.ChangeUpdateTaskStatus(update.Id, update.Status == UpdateStatus.INSTALL_SUCCESSFUL ? UpdateTaskStatus.installed
-                    : update.Status == UpdateStatus.DOWNLOAD_FAILED ? UpdateTaskStatus.downloadfailed : UpdateTaskStatus.installfailed);
-            }
             return updates;
         }
 

@@ -13,6 +13,9 @@ namespace GarneVel.SystemUpdateAddin.Config
     /// cancelled scheduled install.</summary>
     public class ConfirmOptions
     {
+        // The by-list install's default: no options (its one caller, .11, passes its own).
+        public const ConfirmOptions COF_DEFERRABLE = null;
+
         public ConfirmOptions()
         {
         }
@@ -30,6 +33,13 @@ namespace GarneVel.SystemUpdateAddin.Config
         public bool SupportLater { get; set; }
 
         public bool AutoClose { get; set; }
+
+        // The same options under the names the older install run reads them by.
+        public bool shouldSupportDefer { get => SupportDefer; set => SupportDefer = value; }
+
+        public bool shouldSupportLater { get => SupportLater; set => SupportLater = value; }
+
+        public bool shouldAutoClose { get => AutoClose; set => AutoClose = value; }
 
         public bool ShowRebootDelayed { get; set; }
 
