@@ -78,6 +78,15 @@ namespace SelveZo.Tests
         }
 
         [Fact]
+        public void ASetFailingAtOneItemSavesNoneOfIt()
+        {
+            var items = new[] { new { ItemName = "IntegratedCameraAccess", ItemValue = "Disable", ItemControl = 0 }, new { ItemName = "FloppyDrive", ItemValue = "Disable", ItemControl = 0 } };
+
+            Assert.False((bool)Send("Bios.Assistant", "SetIOControl", new { IOControlItems = items })["Result"]);
+            Assert.Equal("Enable", IOValue("IntegratedCameraAccess"));
+        }
+
+        [Fact]
         public void GpuModeComesFromTheBiosAndTheGameZoneAndIsSetThroughThem()
         {
             var capability = Send("Bios.Assistant", "Get-BiosCapability");
