@@ -4,7 +4,9 @@
  * 1 manual, stype, recognition on/off, resetenable) is kept in the device-state file $SE_SCENE_STATE (default
  * <TMPDIR or /tmp>/Evritra/se-scene-state). Each scene change calls the addin back with F0006/scene_state and
  * EVENT/dispatcher, whose profile lists the scene's settings as plugins/SEScenePlugin/scenes.txt beside this library
- * names them (lines "<stype> <moduleid>=<value> ..."). Built by standins.targets, mapped by SmartScenarioAddin.dll.config. */
+ * names them (lines "<stype> <moduleid>=<value> ..."). As the engine, it records the mode under HKCU ...\F0900 at its start
+ * and on each change (scene_mode 2 smart, else the scene set; scene_predict the scene recognised in smart mode).
+ * Built by standins.targets, mapped by SmartScenarioAddin.dll.config. */
 #define _GNU_SOURCE
 #include <dlfcn.h>
 #include <stdio.h>
@@ -91,11 +93,42 @@ static void dispatch(int reset)
         callback("EVENT", "dispatcher", out, NULL, 0);
 }
 
+/* Under Mono the registry is files that each process reads once per key and keeps in memory, so a value is written
+ * through the registry of the process that loaded this library (Microsoft.Win32.Registry.SetValue, in the application
+ * domain of the calling thread); elsewhere nothing. */
+typedef void *(*mono_fn)();
+
+static mono_fn mono(const char *name)
+{
+    return (mono_fn)dlsym(RTLD_DEFAULT, name);
+}
+
+static void set_value(const char *name, int value)
+{
+    void *exc = NULL, *domain, *registry, *set;
+    if (!mono("mono_domain_get") || !(domain = mono("mono_domain_get")()))
+        return; /* not under Mono, or not on one of its threads */
+    registry = mono("mono_class_from_name")(mono("mono_get_corlib")(), "Microsoft.Win32", "Registry");
+    set = registry ? mono("mono_class_get_method_from_name")(registry, "SetValue", 3) : NULL;
+    void *args[3] = { mono("mono_string_new")(domain, "HKEY_CURRENT_USER\\SOFTWARE\\Evritra\\SmartEngine\\modules\\F0900"),
+                      mono("mono_string_new")(domain, name), mono("mono_value_box")(domain, mono("mono_get_int32_class")(), &value) };
+    if (set)
+        mono("mono_runtime_invoke")(set, NULL, args, &exc);
+}
+
+static void record_mode(void)
+{
+    set_value("scene_mode", chgtype == 2 ? 2 : stype);
+    if (chgtype == 2)
+        set_value("scene_predict", stype);
+}
+
 static void scene_changed(void)
 {
     char data[128];
     resetenable = 0;
     save();
+    record_mode();
     snprintf(data, sizeof data, "{\"chgtype\":%d,\"stype\":%d}", chgtype, stype);
     if (callback)
         callback("F0006", "scene_state", data, NULL, 0);
@@ -106,6 +139,7 @@ int se_plugin_init(const char *module, se_callback cb)
 {
     callback = cb;
     load();
+    record_mode();
     return 0;
 }
 
@@ -155,6 +189,7 @@ int se_plugin_action(const char *action, const char *data, char **response)
     } else if (strcmp(action, "uninstall_resetsetting") == 0) {
         chgtype = 2, stype = 3, recog = 1, resetenable = 0;
         remove(state_file());
+        record_mode();
     }
     if (strcmp(action, "ability") == 0)
         snprintf(out, sizeof out, "{\"items\":{\"chgtype\":%d,\"stype\":%d}}", chgtype, stype);

@@ -85,6 +85,20 @@ namespace SmartScenarioAddin.Tests
         }
 
         [Fact]
+        public void ASwitchBetweenManualAndAutoIsToldAndOneBetweenScenesIsNot()
+        {
+            Send("SetSceneMode", "3");
+            var told = _service.Fired.Count(e => e.Name == "Evritra.SmartScenarioAutoManualModeChangeEvent");
+
+            Send("SetSceneMode", "4");
+            Send("SetSceneMode", "2");
+
+            var switches = _service.Fired.Where(e => e.Name == "Evritra.SmartScenarioAutoManualModeChangeEvent").ToList();
+            Assert.Equal(told + 1, switches.Count);
+            Assert.Equal(2, (int)JObject.Parse(switches.Last().EventArgs)["stype"]);
+        }
+
+        [Fact]
         public void UnloadingTheClientResetsTheEngine()
         {
             Send("SetSceneMode", "6");
