@@ -4,7 +4,9 @@
  * device-state file $EARPHONE_TWS_STATE (default <TMPDIR or /tmp>/Evritra/earphone-tws-state, lines "<key> <value>").
  * bt_status_change for the earphone's address connects or disconnects it and calls the addin back (F0006/
  * get_tws_connect); simulate_low_battery(_ex) calls back F0800/msg_popup with the battery toast; the tap-to-pair
- * screens' actions answer and call back F0006/SendTapToPairRequestToUI as pairing goes.
+ * screens' actions answer and call back F0006/SendTapToPairRequestToUI as pairing goes, in the screens' fields; a tap
+ * (TapToPairEvent) calls back the earphone as the device found, to the OOBE screen while it is open, else to the
+ * single-device one.
  * Built by standins.targets, mapped by SmartNoiseCancelledAddin.dll.config. */
 #include <ctype.h>
 #include <stdio.h>
@@ -16,11 +18,12 @@ typedef int (*se_callback)(const char *module, const char *action, const char *d
 
 static se_callback callback;
 
-enum { ABILITY, TTP_ABILITY, CONNECT, SWITCH, ANSWER_HANGUP, LOW_BATTERY_POPUP, LEFT, RIGHT, CASE, TTP_SWITCH, BT_ADAPTER, NINT };
+enum { ABILITY, TTP_ABILITY, CONNECT, SWITCH, ANSWER_HANGUP, LOW_BATTERY_POPUP, LEFT, RIGHT, CASE, TTP_SWITCH, BT_ADAPTER,
+       OOBE_SCREEN, NINT };
 static const char *int_keys[NINT] = { "ability", "tap_to_pair_ability", "connect_status", "switch", "answer_hangup",
                                       "low_battery_popup", "battery_left", "battery_right", "battery_case",
-                                      "taptopair_switch", "pcbtadapter_switch" };
-static const int int_defaults[NINT] = { 1, 2, 0, 1, 1, 1, 80, 80, 60, 1, 1 };
+                                      "taptopair_switch", "pcbtadapter_switch", "oobe_screen" };
+static const int int_defaults[NINT] = { 1, 2, 0, 1, 1, 1, 80, 80, 60, 1, 1, 0 };
 static int v[NINT];
 enum { BT_ADDR, MODEL, FW, PAIRED, NSTR };
 static const char *str_keys[NSTR] = { "bt_addr", "model", "fw_version", "paired_addr" };
@@ -120,39 +123,61 @@ static void low_battery_toast(void)
         call_back("F0800", "msg_popup", data);
 }
 
-/* A tap-to-pair screen's action: pairing the device it names, undoing it, the adapter switched on. */
+/* A tap-to-pair screen's action: its opening and closing, pairing the device it names, undoing it, the adapter
+ * switched on. */
 static void ui_action(const char *data, char *out, int len)
 {
     char cmd[64], action[64], addr[64], event[512];
+    const char *request = NULL, *result = "";
     json_value(data, "cmd", cmd, sizeof cmd);
     json_value(data, "action", action, sizeof action);
     json_value(data, "btAddr", addr, sizeof addr);
     event[0] = 0;
+    if (strcmp(cmd, "oobe_multiDevice") == 0 && strcmp(action, "initFinished") == 0)
+        v[OOBE_SCREEN] = 1;
+    else if (strcmp(cmd, "oobe_multiDevice") == 0 && (!strcmp(action, "close") || !strcmp(action, "finish") || !strcmp(action, "done")))
+        v[OOBE_SCREEN] = 0;
     if (strcmp(action, "pairDevice") == 0 || strcmp(action, "pairTryAgain") == 0) {
-        if (!v[BT_ADAPTER] || !*addr) {
-            snprintf(out, len, "{\"result\":2}");
-            snprintf(event, sizeof event, "{\"cmd\":\"%s\",\"request\":\"pairFail\",\"btAddr\":\"%s\"}", cmd, addr);
-        } else {
+        request = "pairedSuccess";
+        if (v[BT_ADAPTER] && *addr)
             snprintf(s[PAIRED], sizeof s[PAIRED], "%s", addr);
-            snprintf(event, sizeof event, "{\"cmd\":\"%s\",\"request\":\"pairedSuccess\",\"btAddr\":\"%s\"}", cmd, addr);
-        }
+        else
+            snprintf(out, len, "{\"result\":2}"), request = "pairFail";
     } else if (strcmp(action, "unpairDevice") == 0) {
-        int paired = *addr && strcmp(addr, s[PAIRED]) == 0;
-        if (paired)
+        request = "unPairResult", result = "\"unPairResult\":\"success\",";
+        if (*addr && strcmp(addr, s[PAIRED]) == 0)
             s[PAIRED][0] = 0;
         else
-            snprintf(out, len, "{\"result\":2}");
-        snprintf(event, sizeof event, "{\"cmd\":\"%s\",\"request\":\"unPairResult\",\"result\":\"%s\",\"btAddr\":\"%s\"}",
-                 cmd, paired ? "success" : "fail", addr);
+            snprintf(out, len, "{\"result\":2}"), result = "\"unPairResult\":\"fail\",";
     } else if (strcmp(action, "pairCancel") == 0) {
-        snprintf(event, sizeof event, "{\"cmd\":\"%s\",\"request\":\"pairCanceled\",\"btAddr\":\"%s\"}", cmd, addr);
-    } else if (strcmp(action, "enableBt") == 0 || strcmp(action, "tryBtAdapterOn") == 0 || strcmp(action, "EnableBtAdpter") == 0) {
+        request = "pairCanceled";
+    } else if (strcmp(action, "tryBtAdapterOn") == 0) {
         v[BT_ADAPTER] = 1;
-        snprintf(event, sizeof event, "{\"cmd\":\"%s\",\"enableBtResult\":\"success\",\"request\":\"tryBtAdpaterOnResult\"}", cmd);
+        snprintf(event, sizeof event, "{\"cmd\":\"%s\",\"request\":\"tryBtAdpaterOnResult\",\"tryBtAdpaterOnResult\":\"success\"}", cmd);
+    } else if (strcmp(action, "enableBt") == 0 || strcmp(action, "EnableBtAdpter") == 0) {
+        v[BT_ADAPTER] = 1;
+        snprintf(event, sizeof event, "{\"cmd\":\"%s\",\"enableBtResult\":\"success\"}", cmd);
     }
+    if (request)
+        snprintf(event, sizeof event, "{\"cmd\":\"%s\",\"request\":\"%s\",%s\"pairedDeviceInfo\":{\"btAddr\":\"%s\"}}",
+                 cmd, request, result, addr);
     save();
     if (*event)
         call_back("F0006", "SendTapToPairRequestToUI", event);
+}
+
+/* A tap: the earphone identified, or the adapter found off. */
+static void tap(void)
+{
+    const char *cmd = v[OOBE_SCREEN] ? "oobe_multiDevice" : "adhoc_singleDevice";
+    char event[512];
+    snprintf(event, sizeof event, "{\"cmd\":\"%s\",\"request\":\"%s\"}", cmd, v[BT_ADAPTER] ? "identifying" : "btAdapterError");
+    call_back("F0006", "SendTapToPairRequestToUI", event);
+    if (!v[BT_ADAPTER])
+        return;
+    snprintf(event, sizeof event, "{\"cmd\":\"%s\",\"request\":\"identifyDevices\",\"numDevices\":1,\"foundDevices\":[{\"btName\":\"%s\","
+             "\"btAddr\":\"%s\",\"btDeviceType\":\"1\",\"sortKey\":0}]}", cmd, s[MODEL], s[BT_ADDR]);
+    call_back("F0006", "SendTapToPairRequestToUI", event);
 }
 
 int se_plugin_init(const char *module, se_callback cb)
@@ -235,10 +260,13 @@ int se_plugin_action(const char *action, const char *data, char **response)
             snprintf(out, sizeof out, "{\"result\":0}");
         }
     } else if (strcmp(action, "get_taptopair_switch") == 0 || strcmp(action, "get_pcbtadapter_switch") == 0) {
-        snprintf(out, sizeof out, "{\"value\":%d}", v[action[4] == 't' ? TTP_SWITCH : BT_ADAPTER]);
+        snprintf(out, sizeof out, action[4] == 't' ? "{\"value\":%d}" : "{\"btadapter_status\":%d}", /* the adapter: 2 on, 1 off */
+                 action[4] == 't' ? v[TTP_SWITCH] : v[BT_ADAPTER] ? 2 : 1);
     } else if (strcmp(action, "TapToPairUISendActionVantage") == 0) {
         snprintf(out, sizeof out, "{\"result\":1}");
         ui_action(data, out, sizeof out);
+    } else if (strcmp(action, "TapToPairEvent") == 0) {
+        tap();
     } else if (strcmp(action, "uninstall_resetsetting") == 0) {
         remove(state_file());
     }

@@ -196,7 +196,7 @@ namespace SmartNoiseCancelledAddin.Tests
             Fire("BtDeviceConnectedEvent", "\"A0-B1-C2-D3-E4-F5\"");
             Send(Tws, "SimulateLowBatteryEx", "{\"left\":8,\"right\":255}");
 
-            var toast = JObject.Parse(Next("Queue-Message", "EarphoneTWSLowBattery").Payload);
+            var toast = JObject.Parse(Next("Queue-Message", "c55db6fd-e80e-4ee4-9657-5012aed63e7b").Payload);
             var texts = toast["resources"].ToDictionary(r => (string)r["key"], r => (string)r["value"]);
             Assert.Equal("8%", texts["%_battery_level_left_%"]);
             Assert.Equal("-%", texts["%_battery_level_right_%"]);
@@ -210,16 +210,38 @@ namespace SmartNoiseCancelledAddin.Tests
             Assert.Equal(2, (int)JObject.Parse(Send(Tws, "get_taptopair_switch").Payload)["value"]);
         }
 
+        /// <summary>The arguments of the next event to the pairing screens whose text holds the request.</summary>
+        private JObject ToScreens(string request) =>
+            JObject.Parse(Event.FromJson(Next("FireEvent", request).Payload).EventArgs);
+
         [Fact]
-        public void APairingScreensActionsAnswerAndItsResultReachesTheScreens()
+        public void APairingScreensActionsAnswerAndTheirResultsReachTheScreensInTheirFields()
         {
             var pair = "{\"cmd\":\"adhoc_singleDevice\",\"action\":\"pairDevice\",\"btDeviceInfo\":{\"btAddr\":\"112233445566\"}}";
             Assert.Equal(1, (int)JObject.Parse(Send(Tws, "TapToPairUISendAction", pair).Payload)["result"]);
+            Assert.Equal("112233445566", (string)ToScreens("pairedSuccess")["pairedDeviceInfo"]["btAddr"]);
 
-            var told = Event.FromJson(Next("FireEvent", "SmartEngine.TapToPairNoiseAddinSendRequestEvent").Payload);
-            Assert.Equal("pairedSuccess", (string)JObject.Parse(told.EventArgs)["request"]);
+            Send(Tws, "TapToPairUISendAction", pair.Replace("pairDevice", "unpairDevice"));
+            Assert.Equal("success", (string)ToScreens("unPairResult")["unPairResult"]);
             var unpairOther = pair.Replace("pairDevice", "unpairDevice").Replace("112233445566", "665544332211");
             Assert.Equal(2, (int)JObject.Parse(Send(Tws, "TapToPairUISendAction", unpairOther).Payload)["result"]);
+
+            Send(Tws, "set_pcbtadapter_switch", "{\"value\":0}");
+            Assert.Equal(1, (int)JObject.Parse(Send(Tws, "get_pcbtadapter_switch").Payload)["btadapter_status"]);
+            Send(Tws, "TapToPairUISendAction", "{\"cmd\":\"adhoc_singleDevice\",\"action\":\"tryBtAdapterOn\"}");
+            Assert.Equal("success", (string)ToScreens("tryBtAdpaterOnResult")["tryBtAdpaterOnResult"]);
+            Assert.Equal(2, (int)JObject.Parse(Send(Tws, "get_pcbtadapter_switch").Payload)["btadapter_status"]);
+        }
+
+        [Fact]
+        public void ATapIdentifiesTheEarphoneToTheScreens()
+        {
+            // The addin waits 20 s after handing the tap on.
+            System.Threading.Tasks.Task.Run(() => Fire("TapToPair", "{}"));
+
+            var found = ToScreens("identifyDevices");
+            Assert.Equal(1, (int)found["numDevices"]);
+            Assert.Equal("a0b1c2d3e4f5", (string)found["foundDevices"][0]["btAddr"]);
         }
 
         [Fact]
