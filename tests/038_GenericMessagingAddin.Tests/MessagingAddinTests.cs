@@ -147,6 +147,16 @@ namespace GenericMessagingAddin.Tests
         }
 
         [Fact]
+        public void EarbudsLowBatteryQueuedAsTheNoiseCancellingAddinQueuesItIsShown()
+        {
+            var response = Send("SystemManagement.Messaging", "Queue-Message", "{\"id\":\"c55db6fd-e80e-4ee4-9657-5012aed63e7b\",\"associatedApp\":\"" + Companion +
+                "\",\"resources\":[{\"key\":\"%_model_%\",\"value\":\"X9 Buds\"},{\"key\":\"%_battery_level_left_%\",\"value\":\"8%\"}]}");
+
+            Assert.Equal(0, (int)Json(response)["Result"]);
+            Assert.NotNull(WaitForToast("X9 Buds: battery low", true));
+        }
+
+        [Fact]
         public void CmsNotificationIsAddedUnderItsConvertedCategory()
         {
             var response = Send("NotificationCenter", "Add-CMSNotification",
