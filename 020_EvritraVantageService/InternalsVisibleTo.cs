@@ -6,3 +6,4 @@ using System.Runtime.CompilerServices;
 [assembly: InternalsVisibleTo("024_UsageReminder.Tests")]
 [assembly: InternalsVisibleTo("026_DeviceSettingsHeartbeatAddin.Tests")]
 [assembly: InternalsVisibleTo("025_GarneVel.Tests")]
+[assembly: InternalsVisibleTo("050_ObnoRo.Tests")]

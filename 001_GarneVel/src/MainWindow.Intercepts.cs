@@ -162,7 +162,7 @@ namespace GarneVel
         {
             try
             {
-                new Evritra.VantageService.Utilities.RegistryUtil.RegistryHelper().WriteValue(FirstActivationTag.Item1, FirstActivationTag.Item2, "1", true, Evritra.VantageService.Utilities.RegistryUtil.RegistryValueType.REG_SZ);
+                new Evritra.VantageService.Utilities.RegistryUtil.RegistryHelper().WriteValue(FirstActivationTag.Item1, FirstActivationTag.Item2, "1", true, Evritra.VantageService.Utilities.RegistryUtil.RegistryValueType.String);
             }
             catch (Exception ex)
             {
@@ -178,7 +178,7 @@ namespace GarneVel
                 // Writes only when the value is not already "1".
                 if (!HasUserDisbaledNotifyMinimization())
                 {
-                    registryHelper.WriteValue(NoRemindTag.Item1, NoRemindTag.Item2, "1", true, Evritra.VantageService.Utilities.RegistryUtil.RegistryValueType.REG_SZ);
+                    registryHelper.WriteValue(NoRemindTag.Item1, NoRemindTag.Item2, "1", true, Evritra.VantageService.Utilities.RegistryUtil.RegistryValueType.String);
                 }
             }
             catch (Exception ex)

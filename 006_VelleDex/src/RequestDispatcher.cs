@@ -40,7 +40,7 @@ namespace VelleDex
 
         private static Response HandleUpdateIssueFixResult(String payload, Action<Response> progressCallback = null)
         {
-            Response response = new Response { Type = ResponseType.Final };
+            Response response = new Response { Type = ResponseType.UNICAST };
             int enableSetting = 0;
             try
             {
@@ -55,7 +55,7 @@ namespace VelleDex
             if (enableSetting == 0)
             {
                 LogUtil.Logger.Info("Machine Fix Feature is disabled, skip processing fix result.");
-                return new Response { ErrorCode = 0, ErrorDesc = "Machine Fix Feature is disabled, skip processing fix result.", Type = ResponseType.Final };
+                return new Response { ErrorCode = 0, ErrorDesc = "Machine Fix Feature is disabled, skip processing fix result.", Type = ResponseType.UNICAST };
             }
 
             try
@@ -70,13 +70,13 @@ namespace VelleDex
                 catch (Exception deserEx)
                 {
                     LogUtil.Logger.Error($"Error deserializing fix request: {deserEx.Message}");
-                    return new Response { ErrorCode = 400, ErrorDesc = $"Invalid fix request format: {deserEx.Message}", Type = ResponseType.Final };
+                    return new Response { ErrorCode = 400, ErrorDesc = $"Invalid fix request format: {deserEx.Message}", Type = ResponseType.UNICAST };
                 }
 
                 if (fixResult == null)
                 {
                     LogUtil.Logger.Error("Fix request deserialization returned null");
-                    return new Response { ErrorCode = 400, ErrorDesc = "Invalid fix request format", Type = ResponseType.Final };
+                    return new Response { ErrorCode = 400, ErrorDesc = "Invalid fix request format", Type = ResponseType.UNICAST };
                 }
 
 
@@ -101,7 +101,7 @@ namespace VelleDex
             catch (Exception ex)
             {
                 LogUtil.Logger.Error($"Error handling issue fix request: {ex.Message}");
-                return new Response { ErrorCode = ex.HResult, ErrorDesc = ex.Message, Type = ResponseType.Final };
+                return new Response { ErrorCode = ex.HResult, ErrorDesc = ex.Message, Type = ResponseType.UNICAST };
             }
         }
 
@@ -109,7 +109,7 @@ namespace VelleDex
         {
             lock (_featureSetLock)
             {
-                Response response = new Response { Type = ResponseType.Final };
+                Response response = new Response { Type = ResponseType.UNICAST };
                 LogUtil.Logger.Info($"HandleFeatureSet fix request: {payload}");
                 response.ErrorCode = 0;
                 response.ErrorDesc = "Succeed";
@@ -117,7 +117,7 @@ namespace VelleDex
                 if (!CapabilityHelper.IsSupportMachineFix())
                 {
                     LogUtil.Logger.Info("Not support Machine Fix Feature");
-                    return new Response { ErrorCode = 0, ErrorDesc = "Not support Machine Fix Feature", Type = ResponseType.Final };
+                    return new Response { ErrorCode = 0, ErrorDesc = "Not support Machine Fix Feature", Type = ResponseType.UNICAST };
                 }
 
                 FeatureSetInfo featureSetInfo;
@@ -128,13 +128,13 @@ namespace VelleDex
                 catch (Exception deserEx)
                 {
                     LogUtil.Logger.Error($"Error deserializing HandleFeatureSet request: {deserEx.Message}");
-                    return new Response { ErrorCode = 400, ErrorDesc = $"Invalid HandleFeatureSet format: {deserEx.Message}", Type = ResponseType.Final };
+                    return new Response { ErrorCode = 400, ErrorDesc = $"Invalid HandleFeatureSet format: {deserEx.Message}", Type = ResponseType.UNICAST };
                 }
 
                 if (featureSetInfo == null)
                 {
                     LogUtil.Logger.Error("Fix request deserialization returned null");
-                    return new Response { ErrorCode = 400, ErrorDesc = "Invalid HandleFeatureSet format", Type = ResponseType.Final };
+                    return new Response { ErrorCode = 400, ErrorDesc = "Invalid HandleFeatureSet format", Type = ResponseType.UNICAST };
                 }
                 VantageEventHelper.SetEvent(featureSetInfo.Enable);
                 if (featureSetInfo.Enable == 1)
@@ -157,7 +157,7 @@ namespace VelleDex
 
         private static Response HandleIssueFixRequest(String payload, Action<Response> progressCallback = null)
         {
-            Response response = new Response { Type = ResponseType.Final };
+            Response response = new Response { Type = ResponseType.UNICAST };
 
             try
             {
@@ -178,7 +178,7 @@ namespace VelleDex
                 if (enableSetting == 0)
                 {
                     LogUtil.Logger.Info("Machine Fix Feature is disabled, skip processing fix result.");
-                    return new Response { ErrorCode = 0, ErrorDesc = "Machine Fix Feature is disabled, skip processing fix result.", Type = ResponseType.Final };
+                    return new Response { ErrorCode = 0, ErrorDesc = "Machine Fix Feature is disabled, skip processing fix result.", Type = ResponseType.UNICAST };
                 }
 
                 FixRequest fixRequest;
@@ -189,13 +189,13 @@ namespace VelleDex
                 catch (Exception deserEx)
                 {
                     LogUtil.Logger.Error($"Error deserializing fix request: {deserEx.Message}");
-                    return new Response { ErrorCode = 400, ErrorDesc = $"Invalid fix request format: {deserEx.Message}", Type = ResponseType.Final };
+                    return new Response { ErrorCode = 400, ErrorDesc = $"Invalid fix request format: {deserEx.Message}", Type = ResponseType.UNICAST };
                 }
 
                 if (fixRequest == null)
                 {
                     LogUtil.Logger.Error("Fix request deserialization returned null");
-                    return new Response { ErrorCode = 400, ErrorDesc = "Invalid fix request format", Type = ResponseType.Final };
+                    return new Response { ErrorCode = 400, ErrorDesc = "Invalid fix request format", Type = ResponseType.UNICAST };
                 }
 
                 LogUtil.Logger.Info($"Processing fix request for issue: {fixRequest.IssueId}, user choice: {fixRequest.UserChoice}");
@@ -213,7 +213,7 @@ namespace VelleDex
             catch (Exception ex)
             {
                 LogUtil.Logger.Error($"Error handling issue fix request: {ex.Message}");
-                return new Response { ErrorCode = ex.HResult, ErrorDesc = ex.Message, Type = ResponseType.Final };
+                return new Response { ErrorCode = ex.HResult, ErrorDesc = ex.Message, Type = ResponseType.UNICAST };
             }
         }
 
@@ -247,18 +247,18 @@ namespace VelleDex
                 catch (Exception regEx)
                 {
                     LogUtil.Logger.Error($"Error accessing registry for addin path: {regEx.Message}");
-                    return new Response { ErrorDesc = $"Error accessing registry for addin path: {regEx.Message}", ErrorCode = 500, Type = ResponseType.Final };
+                    return new Response { ErrorDesc = $"Error accessing registry for addin path: {regEx.Message}", ErrorCode = 500, Type = ResponseType.UNICAST };
                 }
                 if (string.IsNullOrEmpty(expectedPath) || !string.Equals(actualPath, expectedPath, StringComparison.OrdinalIgnoreCase))
                 {
                     LogUtil.Logger.Warn($"Unauthorized caller: {callerProcess.ProcessName} at {actualPath}. Expected: {expectedPath}. Rejecting request.");
-                    return new Response { ErrorDesc = $"Unauthorized caller: {callerProcess.ProcessName} at {actualPath}. Expected: {expectedPath}. Rejecting request.", ErrorCode = 403, Type = ResponseType.Final };
+                    return new Response { ErrorDesc = $"Unauthorized caller: {callerProcess.ProcessName} at {actualPath}. Expected: {expectedPath}. Rejecting request.", ErrorCode = 403, Type = ResponseType.UNICAST };
                 }
 
                 if (!CapabilityHelper.IsSupportMachineFix())
                 {
                     LogUtil.Logger.Info("Machine Fix is not supported on this device, skip HandleFeatureSet processing.");
-                    return new Response { ErrorDesc = "Machine Fix is not supported on this device, skip HandleFeatureSet processing", ErrorCode = 0, Type = ResponseType.Final };
+                    return new Response { ErrorDesc = "Machine Fix is not supported on this device, skip HandleFeatureSet processing", ErrorCode = 0, Type = ResponseType.UNICAST };
                 }
 
                 if (ContractHandlerMap.ContainsKey(req.Contract) && ContractHandlerMap[req.Contract].ContainsKey(req.Command))
@@ -267,13 +267,13 @@ namespace VelleDex
 				}
 				else
 				{
-					return new Response { ErrorDesc = $"{req.Contract}-{req.Command} is not supported", ErrorCode = 404, Type = ResponseType.Final };
+					return new Response { ErrorDesc = $"{req.Contract}-{req.Command} is not supported", ErrorCode = 404, Type = ResponseType.UNICAST };
 				}
 			}
 			catch (Exception e)
 			{
                 LogUtil.Logger.Error($"Error in HandleRequest: {e.Message}");
-				return new Response { ErrorCode = e.HResult, ErrorDesc = e.Message, Type = ResponseType.Final };
+				return new Response { ErrorCode = e.HResult, ErrorDesc = e.Message, Type = ResponseType.UNICAST };
 			}
         }
 

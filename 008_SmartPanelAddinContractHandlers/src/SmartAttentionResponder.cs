@@ -1,4 +1,5 @@
 using Evritra.VantageService.Utilities.Contract;
+using LogUtil = Evritra.VantageService.Utilities.LogUtil;
 using System;
 using System.Diagnostics.CodeAnalysis;
 

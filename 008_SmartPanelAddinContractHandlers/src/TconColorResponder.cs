@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics.CodeAnalysis;
 using Evritra.VantageService.Utilities.Contract;
+using LogUtil = Evritra.VantageService.Utilities.LogUtil;
 using Microsoft.Win32;
 using SmartPanelAddin.PayloadTypes;
 

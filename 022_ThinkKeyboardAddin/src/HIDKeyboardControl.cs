@@ -216,7 +216,7 @@ namespace ThinkKeyboardAddin
                 // The file is deserialized only when its signature check reports Valid. Any other
                 // status leaves the list null without reading the file.
                 var trustStatus = new XMLFileValidator().GetTrustStatus(strFilePath);
-                if (trustStatus == TrustStatus.Trusted)
+                if (trustStatus == TrustStatus.Valid)
                 {
                     using (StreamReader rea = new StreamReader(strFilePath))
                     {

@@ -364,7 +364,7 @@ namespace UsageReminder
                 TrustStatus trustResult = FileValidator.GetTrustStatus(filePath);
                 Logger.Log(Logger.Level.Info, string.Format("CheckIfTrusted.GetTrustStatus finished, GetTrustStatus result: {0}, time cost: {1}.", trustResult, DateTime.Now - startTime));
 
-                if (trustResult == TrustStatus.Trusted)
+                if (trustResult == TrustStatus.NoError)
                 {
                     result = true;
                 }

@@ -5,6 +5,7 @@ using SmartNoiseCancelledAddin.ContractHandlers;
 using SmartNoiseCancelledAddin.Helper;
 using System.Resources;
 using System.Runtime.InteropServices.ComTypes;
+using LogUtil = Evritra.VantageService.Utilities.LogUtil;
 
 namespace SmartNoiseCancelledAddin
 {

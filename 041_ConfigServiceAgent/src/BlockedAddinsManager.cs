@@ -184,7 +184,7 @@ namespace ConfigServiceAgent
         {
             try
             {
-                Device.Registry.WriteValue(VantageServiceKey, BlockedAddinsValueName, blockedAddins.ToJson(), false, RegistryValueType.REG_SZ);
+                Device.Registry.WriteValue(VantageServiceKey, BlockedAddinsValueName, blockedAddins.ToJson(), false, RegistryValueType.String);
             }
             catch (Exception ex)
             {

@@ -8,6 +8,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using Evritra.VantageService.Utilities.SerializeUtil;
+using LogUtil = Evritra.VantageService.Utilities.LogUtil;
 
 namespace PelleRex
 {

@@ -3,6 +3,7 @@ using PelleRex.Utils;
 using System;
 using System.Diagnostics;
 using System.IO;
+using LogUtil = Evritra.VantageService.Utilities.LogUtil;
 
 namespace PelleRex
 {

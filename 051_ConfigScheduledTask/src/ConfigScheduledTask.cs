@@ -158,7 +158,7 @@ namespace ConfigScheduledTask
                     temponceXmlDoc.XmlResolver = null;
                     temponceXmlDoc.LoadXml(tempOnceXMLString);
 
-                    bool isValid = (validator.GetTrustStatus(temponceXmlDoc) == TrustStatus.Trusted);
+                    bool isValid = (validator.GetTrustStatus(temponceXmlDoc) == TrustStatus.Valid);
 
                     if (isValid)
                     { 
@@ -223,7 +223,7 @@ namespace ConfigScheduledTask
                     tempweekXmlDoc.XmlResolver = null;
                     tempweekXmlDoc.LoadXml(tempWeeklyXMLString);
 
-                    bool isValid = (validator.GetTrustStatus(tempweekXmlDoc) == TrustStatus.Trusted);
+                    bool isValid = (validator.GetTrustStatus(tempweekXmlDoc) == TrustStatus.Valid);
 
                     if (isValid)
                     {
@@ -423,7 +423,7 @@ namespace ConfigScheduledTask
                 tempXmlDoc.XmlResolver = null;
                 tempXmlDoc.LoadXml(tempXMLString);
 
-                bool isValid = (validator.GetTrustStatus(tempXmlDoc) == TrustStatus.Trusted);
+                bool isValid = (validator.GetTrustStatus(tempXmlDoc) == TrustStatus.Valid);
 
                 if (isValid)
                 {

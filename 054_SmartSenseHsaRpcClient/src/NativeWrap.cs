@@ -524,6 +524,10 @@ internal static class NativeWrap
             [DllImport("x86\\SmartSenseRpcClient.dll")]
             public static extern void HPDFree(IntPtr ptr);
 
+            /// <summary>
+            /// With no EntryPoint, this binds to the export named HandleRpcRequest. The Net6 and
+            /// Arm64 bindings name HandleRequest instead.
+            /// </summary>
             [DllImport("x86\\SmartSenseRpcClient.dll", CharSet = CharSet.Unicode,
                 CallingConvention = CallingConvention.Cdecl)]
             public static extern int HandleRpcRequest(IntPtr ptr, byte[] request, int length, NativeResultCallback result);
@@ -1197,7 +1201,11 @@ internal static class NativeWrap
             [DllImport(NativeDllName)]
             public static extern void HPDFree(IntPtr ptr);
 
-            [DllImport(NativeDllName, CharSet = CharSet.Unicode,
+            /// <summary>
+            /// EntryPoint maps the managed name onto the native export HandleRequest; renaming
+            /// either side breaks the binding.
+            /// </summary>
+            [DllImport(NativeDllName, EntryPoint = "HandleRequest", CharSet = CharSet.Unicode,
                 CallingConvention = CallingConvention.Cdecl)]
             internal static extern int HandleRpcRequest(IntPtr clientHandle, byte[] request, int length, NativeResultCallback result);
         }
@@ -1531,7 +1539,10 @@ internal static class NativeWrap
             [DllImport("arm64\\SmartSenseRpcClient.dll")]
             public static extern void HPDFree(IntPtr ptr);
 
-            [DllImport("arm64\\SmartSenseRpcClient.dll", CharSet = CharSet.Unicode,
+            /// <summary>
+            /// The export name is HandleRequest, matching the Net6 binding rather than x86 and x64.
+            /// </summary>
+            [DllImport("arm64\\SmartSenseRpcClient.dll", EntryPoint = "HandleRequest", CharSet = CharSet.Unicode,
                 CallingConvention = CallingConvention.Cdecl)]
             internal static extern int HandleRpcRequest(IntPtr clientHandle, byte[] request, int length, NativeResultCallback result);
         }

@@ -8,5 +8,11 @@ namespace GarneVel.RpcCommon
         Success = 0,
         CancellationPending = 1,
         RpcListenCanceled = 2,
+        // Other names callers answer by: go on, or stop.
+        OK = Success,
+        Succeeded = Success,
+        ContinueReceiving = Success,
+        Canceled = CancellationPending,
+        QuitCommunication = RpcListenCanceled,
     }
 }

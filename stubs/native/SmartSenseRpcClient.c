@@ -331,3 +331,9 @@ int HandleRpcRequest(void *h, const unsigned char *request, int length, result_c
     result((const unsigned char *)reply, (int)strlen(reply));
     return 0;
 }
+
+/* The Net6 and Arm64 bindings name the same export HandleRequest. */
+int HandleRequest(void *h, const unsigned char *request, int length, result_callback result)
+{
+    return HandleRpcRequest(h, request, length, result);
+}

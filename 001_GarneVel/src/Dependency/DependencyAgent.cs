@@ -642,7 +642,7 @@ namespace GarneVel.Dependency
                 // ContinueReceiving, so only the final response ends the request.
                 if (response.Equals("HeartBeat"))
                 {
-                    return RpcCallbackResult.Success;
+                    return RpcCallbackResult.ContinueReceiving;
                 }
                 else
                 {
@@ -671,7 +671,7 @@ namespace GarneVel.Dependency
                 LogUtil.Logger.Error("Exception while OnVantageServiceInstallationProcess. ErrMsg: " + ex.Message);
             }
 
-            return RpcCallbackResult.Success;
+            return RpcCallbackResult.ContinueReceiving;
         }
 
         /// <summary>

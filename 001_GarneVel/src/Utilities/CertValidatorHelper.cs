@@ -44,7 +44,7 @@ namespace GarneVel.Utilities
             {
                 return false;
             }
-            return Evritra.CertificateValidation.FileValidator.GetTrustStatus(filePath) == Evritra.CertificateValidation.TrustStatus.Trusted;
+            return Evritra.CertificateValidation.FileValidator.GetTrustStatus(filePath) == Evritra.CertificateValidation.TrustStatus.Success;
         }
 
         public bool ValidateNativeLibFiles()

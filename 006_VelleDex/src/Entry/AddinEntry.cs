@@ -362,9 +362,12 @@ namespace VelleDex.Entry
 
             PowerTrigger trigger = eventArgs.Trigger;
 
-            // Only the resume trigger dispatches the "S3Resume" event. All other power triggers
+            // Only these resume triggers dispatch the "S3Resume" event. All other power triggers
             // are ignored after the capability and policy checks.
-            if (trigger == PowerTrigger.SystemResume                     /* the service's resume (APMRESUME*) */)
+            if (trigger == PowerTrigger.PBT_APMRESUMEAUTOMATIC               /* APMRESUMEAUTOMATIC */||
+                trigger == PowerTrigger.PBT_APMRESUMESUSPEND              /* APMRESUMESUSPEND */  ||
+                trigger == (PowerTrigger)23                                                       ||
+                trigger == PowerTrigger.PBT_APMRESUMECRITICAL             /* APMRESUMECRITICAL */)
             {
                 LogUtil.Logger.Info("OnPowerEvent ResumeSuspend  detected");
                 var sessionEvent = new SystemEvent

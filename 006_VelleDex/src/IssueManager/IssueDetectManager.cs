@@ -96,7 +96,7 @@ namespace VelleDex.IssueManager
                             {
                                 EventId = Guid.NewGuid().ToString(),
                                 EventName = eventSource,
-                                EventType = EventBase.EventTypes.STARTUP_EVENT_TYPE,
+                                EventType = EventType.Startup,
                                 Priority = 2,
                                 Timestamp = DateTime.Now
                             };
@@ -126,7 +126,7 @@ namespace VelleDex.IssueManager
                     {
                         EventId = Guid.NewGuid().ToString(),
                         EventName = "Manual",
-                        EventType = EventBase.EventTypes.STARTUP_EVENT_TYPE,
+                        EventType = EventType.Startup,
                         Priority = 2,
                         Timestamp = DateTime.Now
                     };

@@ -18,7 +18,7 @@ namespace VelleDex.Utility
         {
 			bool machineFixSupport = false;
 			ClientType clientType = ClientDetector.GetClientType();
-			if (clientType == ClientType.Vantage)
+			if (clientType == ClientType.VANTAGE)
 			{
 				if (!HYPHelper.IsBaiyingSupport())
 				{

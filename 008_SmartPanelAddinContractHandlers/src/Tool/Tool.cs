@@ -1,5 +1,6 @@
 using System;
 using System.Management;
+using LogUtil = Evritra.VantageService.Utilities.LogUtil;
 
 namespace SmartPanelAddin.Tool
 {

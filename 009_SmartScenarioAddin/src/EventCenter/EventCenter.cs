@@ -2,6 +2,7 @@ using System;
 using System.Security.Principal;
 using Evritra.VantageService.Utilities.EventHub;
 using Evritra.VantageService.Utilities.EventHub.EventArgs;
+using LogUtil = Evritra.VantageService.Utilities.LogUtil;
 using Evritra.VantageService.Utilities.TelemetryClient;
 using Microsoft.Win32;
 using Newtonsoft.Json.Linq;

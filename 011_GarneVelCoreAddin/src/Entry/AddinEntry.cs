@@ -113,7 +113,7 @@ namespace GarneVel.CoreAddin.Entry
             Logger.Info("OnAppxDeploymentEvent: User: " + eventArgs?.User + ", Pfn: " + eventArgs?.AppxPfn);
             switch (eventArgs?.Trigger)
             {
-                case AppxDeploymentTrigger.Install:
+                case AppxDeploymentTrigger.AppxInstalled:
                     WebView2UdfPreheat.CreateWebView2Udf();
                     break;
             }
@@ -193,7 +193,7 @@ namespace GarneVel.CoreAddin.Entry
             Logger.Info(string.Format("OnWlanEvent: Trigger: {0}", eventArgs?.Trigger));
             switch (eventArgs?.Trigger)
             {
-                case WlanEventTrigger.Connected:
+                case WlanEventTrigger.WlanConnect:
                     // Connect and disconnect events are confirmed against the live interface
                     // state, so a stale event for one adapter does not stop monitoring while
                     // another Wi-Fi adapter is still up.
@@ -204,7 +204,7 @@ namespace GarneVel.CoreAddin.Entry
                     }
                     
                     break;
-                case WlanEventTrigger.Disconnected:
+                case WlanEventTrigger.WlanDisconnect:
                     if (!IsWifiConnected())
                     {
                         WlanInfoMonitor.Stop();

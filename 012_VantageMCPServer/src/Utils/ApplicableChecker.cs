@@ -138,7 +138,7 @@ namespace VantageMCPServer.Utils
                 }
                 else
                 {
-                    isTrustedExe = FileValidator.GetTrustStatus(commandPath) == TrustStatus.Trusted;
+                    isTrustedExe = FileValidator.GetTrustStatus(commandPath) == TrustStatus.TRUSTED;
                     
                 }
 

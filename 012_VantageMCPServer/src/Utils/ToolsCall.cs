@@ -154,7 +154,7 @@ namespace VantageMCPServer.Utils
                 // send progress notification to the client if needed
                 result = SerializeUtil.ToJson(new { progress = progressResult.Payload, toolName });
                 MCPNotification.SendProgressNotification(toolName, progressToken, 0f, 0f, result);
-                return GarneVel.RpcCommon.RpcCallbackResult.Success;
+                return GarneVel.RpcCommon.RpcCallbackResult.Succeeded;
             };
             var rpcWrapper = new VantageRpcClientWrapper();
             rpcWrapper.MakeRequestAsync(

@@ -39,20 +39,20 @@ namespace VantageMCPServer.Utils
                             // next invokes one of these callbacks.
                             if (_cancel)
                             {
-                                return GarneVel.RpcCommon.RpcCallbackResult.CancellationPending;
+                                return GarneVel.RpcCommon.RpcCallbackResult.Canceled;
                             }
 
                             progressCallback(callbackData);
-                            return GarneVel.RpcCommon.RpcCallbackResult.Success;
+                            return GarneVel.RpcCommon.RpcCallbackResult.Succeeded;
                         },
                         () =>
                         {
                             if (_cancel)
                             {
-                                return GarneVel.RpcCommon.RpcCallbackResult.CancellationPending;
+                                return GarneVel.RpcCommon.RpcCallbackResult.Canceled;
                             }
 
-                            return GarneVel.RpcCommon.RpcCallbackResult.Success;
+                            return GarneVel.RpcCommon.RpcCallbackResult.Succeeded;
                         });
                     // An exception thrown by the success callback is caught below and reported
                     // through the error callback as well.

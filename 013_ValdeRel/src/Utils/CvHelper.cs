@@ -130,7 +130,7 @@ namespace ValdeRel.Utils
                 stopWatch.Stop();
                 LogUtil.Logger.Trace($"FileValidation on {filePath} cost: {stopWatch.ElapsedMilliseconds} ms");
                 debugInfo = $"fileTrust status to {filePath}:{trustStatus}";
-                return trustStatus == TrustStatus.Trusted;
+                return trustStatus == TrustStatus.Valid;
             }
             return fileHash.Equals(GetFileHash(filePath), StringComparison.InvariantCultureIgnoreCase);
             #endregion
@@ -188,7 +188,7 @@ namespace ValdeRel.Utils
             stopWatch.Stop();
             LogUtil.Logger.Trace(
                 $"FileValidation on {xmlContent.Substring(0, 50)} cost: {stopWatch.ElapsedMilliseconds} ms");
-            return trustStatus == TrustStatus.Trusted;
+            return trustStatus == TrustStatus.Valid;
         }
 
         private static string GetOnlineLicense()

@@ -124,7 +124,7 @@ namespace MultimediaAddin.Entry
             LogUtil.Logger.Info("OnSessionChange trigger: " + eventArgs?.ToIntentedJson());
             // On logon, stale plugin and feature registry data is cleared before the singletons
             // are created.
-            if (eventArgs != null && eventArgs.Trigger == SessionChangeTrigger.SessionLogon)
+            if (eventArgs != null && eventArgs.Trigger == SessionChangeTrigger.Logon)
             {
                 CommonRequest.DeletedPluginsRegKey();
                 CommonRequest.RemoveFeatureRegKey();

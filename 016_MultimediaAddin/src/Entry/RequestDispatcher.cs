@@ -32,7 +32,7 @@ namespace MultimediaAddin.Entry
                     {
                         ErrorDesc = req.Contract + "-" + req.Command + " is not supported",
                         ErrorCode = 404,
-                        Type = ResponseType.Final
+                        Type = ResponseType.COMPLETED
                     };
                 }
             }

@@ -51,7 +51,7 @@ namespace GarneVel.Installer.PluginMigration
 
                 // Only files that report UNSIGNED are migrated. Any other trust status is skipped
                 // without a log entry.
-                if (validator.GetTrustStatus(xmlDocument) == TrustStatus.NotSigned)
+                if (validator.GetTrustStatus(xmlDocument) == TrustStatus.UNSIGNED)
                 {
                     XmlElement root = xmlDocument.DocumentElement;
                     XmlNamespaceManager ns = new XmlNamespaceManager(xmlDocument.NameTable);
@@ -67,7 +67,7 @@ namespace GarneVel.Installer.PluginMigration
                     // stored, so its original format is kept.
                     if (DateTime.TryParse(deferTime, out DateTime deferDateTime) && deferDateTime > DateTime.Now)
                     {
-                        new RegistryHelper().WriteValue(HKLM_DEFER_PATH, HKLM_NEED_CREATE_DEFER_TASK_SCHEDULER, deferTime, false, RegistryValueType.REG_SZ);
+                        new RegistryHelper().WriteValue(HKLM_DEFER_PATH, HKLM_NEED_CREATE_DEFER_TASK_SCHEDULER, deferTime, false, RegistryValueType.String);
                     }
                 }
             }

@@ -81,7 +81,7 @@ namespace GarneVel.Installer.PluginMigration
                 SearchAndInstallRegKey,
                 packageIdsConcatinated,
                 false,
-                RegistryValueType.REG_SZ);
+                RegistryValueType.String);
 
             LogUtil.Logger.Info(
                 $"SUAddin - SavePackageIdsToInstall -\n" +

@@ -95,7 +95,7 @@ namespace Evritra.VantageService.ConfigServiceAgent
                     {
                         SubscriptionManager.LoadAddin(AddinManifest.FromXml(xmlString));
                         LogUtil.Logger.Debug()?.Invoke($"Load Addin {pipeMessage.Addin}.");
-                        Device.Registry.WriteValue(VantageServiceKey, "FirstUpdate", "False", false, Utilities.RegistryUtil.RegistryValueType.REG_SZ);
+                        Device.Registry.WriteValue(VantageServiceKey, "FirstUpdate", "False", false, RegistryUtil.RegistryValueType.String);
                     }
                 }
 

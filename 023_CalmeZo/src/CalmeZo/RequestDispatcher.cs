@@ -89,12 +89,12 @@ namespace CalmeZo
         private static Response HandleSetMFFeature(string payload, Action<Response> progressCallback)
         {
             var response = new Response();
-            response.Type = ResponseType.Final;
+            response.Type = ResponseType.KOfflineFinalPayload;
 
             if (!CapabilityHelper.IsSupportMachineFix())
             {
                 LogUtil.Logger.Info($"Not support Machine Fix Feature");
-                return new Response { ErrorCode = 0, ErrorDesc = "Not support Machine Fix Feature", Type = ResponseType.Final };
+                return new Response { ErrorCode = 0, ErrorDesc = "Not support Machine Fix Feature", Type = ResponseType.KOfflineFinalPayload };
             }
             var body = new FeatureSetInfo();
 
@@ -106,12 +106,12 @@ namespace CalmeZo
             catch (Exception ex)
             {
                 LogUtil.Logger.Error($"Error deserializing HandleSetMFFeature: {ex.Message}");
-                return new Response { ErrorCode = 400, ErrorDesc = $"Invalid HandleSetMFFeature format: {ex.Message}", Type = ResponseType.Final };
+                return new Response { ErrorCode = 400, ErrorDesc = $"Invalid HandleSetMFFeature format: {ex.Message}", Type = ResponseType.KOfflineFinalPayload };
             }
             if (body == null)
             {
                 LogUtil.Logger.Error("HandleSetMFFeature is null after deserialization.");
-                return new Response { ErrorCode = 400, ErrorDesc = "Invalid HandleSetMFFeature format: Deserialized object is null", Type = ResponseType.Final };
+                return new Response { ErrorCode = 400, ErrorDesc = "Invalid HandleSetMFFeature format: Deserialized object is null", Type = ResponseType.KOfflineFinalPayload };
             }
 
             /// save registry for user switch.
@@ -216,7 +216,7 @@ namespace CalmeZo
         private static Response HandleSetAppNoticePolicy(string payload, Action<Response> progressCallback)
         {
             var response = new Response();
-            response.Type = ResponseType.Final;
+            response.Type = ResponseType.KOfflineFinalPayload;
             List<NoticePolicy> noticePolicies;
             try
             {
@@ -226,12 +226,12 @@ namespace CalmeZo
             catch (Exception ex)
             {
                 LogUtil.Logger.Error($"Error deserializing HandleSetAppNoticePolicy: {ex.Message}");
-                return new Response { ErrorCode = 400, ErrorDesc = $"Invalid HandleSetAppNoticePolicy format: {ex.Message}", Type = ResponseType.Final };
+                return new Response { ErrorCode = 400, ErrorDesc = $"Invalid HandleSetAppNoticePolicy format: {ex.Message}", Type = ResponseType.KOfflineFinalPayload };
             }
             if (noticePolicies == null)
             {
                 LogUtil.Logger.Error("GetIssueDBRequest is null after deserialization.");
-                return new Response { ErrorCode = 400, ErrorDesc = "Invalid GetHistory format: Deserialized object is null", Type = ResponseType.Final };
+                return new Response { ErrorCode = 400, ErrorDesc = "Invalid GetHistory format: Deserialized object is null", Type = ResponseType.KOfflineFinalPayload };
             }
 
             var noticePolicyRepository = NoticePolicyRepository.GetInstance();
@@ -256,7 +256,7 @@ namespace CalmeZo
         private static Response HandleGetAppNoticePolicy(string payload, Action<Response> progressCallback)
         {
             var response = new Response();
-            response.Type = ResponseType.Final;
+            response.Type = ResponseType.KOfflineFinalPayload;
             var noticePolicyRepository = NoticePolicyRepository.GetInstance();
             var noticePolicies = noticePolicyRepository.GetAll();
             response.ErrorCode = 0;
@@ -268,7 +268,7 @@ namespace CalmeZo
         private static Response HandleGetHistoryIssues(string payload, Action<Response> progressCallback = null)
         {
             var response = new Response();
-            response.Type = ResponseType.Final;
+            response.Type = ResponseType.KOfflineFinalPayload;
             GetIssueDBRequest getIssueDBRequest;
             try
             {
@@ -278,12 +278,12 @@ namespace CalmeZo
             catch (Exception ex)
             {
                 LogUtil.Logger.Error($"Error deserializing GetHistory: {ex.Message}");
-                return new Response { ErrorCode = 400, ErrorDesc = $"Invalid GetHistory format: {ex.Message}", Type = ResponseType.Final };
+                return new Response { ErrorCode = 400, ErrorDesc = $"Invalid GetHistory format: {ex.Message}", Type = ResponseType.KOfflineFinalPayload };
             }
             if (getIssueDBRequest == null)
             {
                 LogUtil.Logger.Error("GetIssueDBRequest is null after deserialization.");
-                return new Response { ErrorCode = 400, ErrorDesc = "Invalid GetHistory format: Deserialized object is null", Type = ResponseType.Final };
+                return new Response { ErrorCode = 400, ErrorDesc = "Invalid GetHistory format: Deserialized object is null", Type = ResponseType.KOfflineFinalPayload };
             }
 
             DateTime currentTime = DateTime.Now;
@@ -827,7 +827,7 @@ namespace CalmeZo
         private static Response HandleIssueNotification(string payload, Action<Response> progressCallback= null)
         {
             Response response = new Response();
-            response.Type = ResponseType.Final;
+            response.Type = ResponseType.KOfflineFinalPayload;
 
             try
             {
@@ -951,14 +951,14 @@ namespace CalmeZo
             catch (Exception ex)
             {
                 LogUtil.Logger.Error($"Error handling issue fix request: {ex.Message}");
-                return new Response() { ErrorCode = ex.HResult, ErrorDesc = ex.Message, Type = ResponseType.Final };
+                return new Response() { ErrorCode = ex.HResult, ErrorDesc = ex.Message, Type = ResponseType.KOfflineFinalPayload };
             }
         }
 
         private static Response HandleGetRepairAverageTime(string payload, Action<Response> progressCallback = null)
         {
             var response = new Response();
-            response.Type = ResponseType.Final;
+            response.Type = ResponseType.KOfflineFinalPayload;
             GetIssueDBRequest getIssueDBRequest;
             try
             {
@@ -968,12 +968,12 @@ namespace CalmeZo
             catch (Exception ex)
             {
                 LogUtil.Logger.Error($"Error deserializing HandleGetRepairAverageTime: {ex.Message}");
-                return new Response { ErrorCode = 400, ErrorDesc = $"Invalid HandleGetRepairAverageTime format: {ex.Message}", Type = ResponseType.Final };
+                return new Response { ErrorCode = 400, ErrorDesc = $"Invalid HandleGetRepairAverageTime format: {ex.Message}", Type = ResponseType.KOfflineFinalPayload };
             }
             if (getIssueDBRequest == null)
             {
                 LogUtil.Logger.Error("GetIssueDBRequest is null after deserialization.");
-                return new Response { ErrorCode = 400, ErrorDesc = "Invalid HandleGetRepairAverageTime format: Deserialized object is null", Type = ResponseType.Final };
+                return new Response { ErrorCode = 400, ErrorDesc = "Invalid HandleGetRepairAverageTime format: Deserialized object is null", Type = ResponseType.KOfflineFinalPayload };
             }
 
             DateTime currentTime = DateTime.Now;
@@ -1037,7 +1037,7 @@ namespace CalmeZo
                     return ContractHandlerMap[req.Contract][req.Command](req.Payload, progressCallback);
                 }
 
-                return new Response() { ErrorDesc = req.Contract + "-" + req.Command + " is not supported", ErrorCode = 404, Type = ResponseType.Final };
+                return new Response() { ErrorDesc = req.Contract + "-" + req.Command + " is not supported", ErrorCode = 404, Type = ResponseType.KOfflineFinalPayload };
             }
             catch (Exception e)
             {

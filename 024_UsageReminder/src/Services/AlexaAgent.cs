@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Management;
 using UsageReminder.Model;
+using LogUtil = Evritra.VantageService.Utilities.LogUtil;
 using System.IO;
 using Evritra.Modern.Utilities.Services.Wrappers.Settings;
 using System.Text.RegularExpressions;

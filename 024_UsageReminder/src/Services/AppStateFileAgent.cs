@@ -4,6 +4,7 @@ using System;
 using System.Globalization;
 using System.IO;
 using Evritra.VantageService.Utilities.LogUtil;
+using LogUtil = Evritra.VantageService.Utilities.LogUtil;
 
 namespace UsageReminder.Services
 {

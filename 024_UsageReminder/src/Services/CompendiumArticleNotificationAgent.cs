@@ -9,6 +9,7 @@ using System.Linq;
 using System.Xml.Linq;
 using UsageReminder.Model;
 using UsageReminder.Utilities;
+using LogUtil = Evritra.VantageService.Utilities.LogUtil;
 
 namespace UsageReminder.Services
 {

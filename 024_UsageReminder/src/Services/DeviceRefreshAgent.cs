@@ -7,6 +7,7 @@ using System;
 using System.IO;
 using System.Linq;
 using UsageReminder.Model;
+using LogUtil = Evritra.VantageService.Utilities.LogUtil;
 
 namespace UsageReminder.Services
 {

@@ -10,6 +10,7 @@ using Evritra.Modern.CoreTypes.Contracts.SystemInformation;
 using Evritra.Modern.CoreTypes.Models.AppTagList;
 using Evritra.Modern.CoreTypes.Utilities;
 using System.Linq;
+using LogUtil = Evritra.VantageService.Utilities.LogUtil;
 
 namespace UsageReminder.Services
 {

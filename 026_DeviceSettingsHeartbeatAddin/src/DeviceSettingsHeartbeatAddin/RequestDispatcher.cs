@@ -48,7 +48,7 @@ namespace DeviceSettingsHeartbeatAddin
                     {
                         ErrorDesc = $"{req.Contract}-{req.Command} is not supported",
                         ErrorCode = 404,
-                        Type = ResponseType.Final
+                        Type = ResponseType.Result
                     };
                 }
             }

@@ -20,6 +20,8 @@ using Evritra.VantageService.Utilities.TelemetryClient;
 using Evritra.VantageService.Utilities.DeviceInformation;
 using System.Diagnostics;
 using Evritra.VantageService.Utilities.Messaging;
+using LogUtil = Evritra.VantageService.Utilities.LogUtil;
+using SerializeUtil = Evritra.VantageService.Utilities.SerializeUtil;
 
 namespace SmartNoiseCancelledAddin.ContractHandlers
 {
@@ -1969,8 +1971,8 @@ namespace SmartNoiseCancelledAddin.ContractHandlers
             AddinEnvironment.Setup("SmartNoiseCancelledAddin");
             if (on)
             {
-                AddinEnvironment.RequestKeepAlive();
-                LogUtil.Logger.Info("Exec RequestKeepAlive()");
+                bool nRet = AddinEnvironment.RequestKeepAlive();
+                LogUtil.Logger.Info("Exec RequestKeepAlive(),ret is: " + nRet.ToString());
             }
             else
             {

@@ -18,7 +18,7 @@ namespace SmartNoiseCancelledAddin.ContractHandlers
             Logger.Info("ConnectCommand, Payload: " + payload);
             var data = EarphoneTwsAgent.Instance.Connect(payload);
             // The agent's result is passed through unchanged; this code never inspects it.
-            var response = new Response { ErrorCode = 0, ErrorDesc = "Succeed", Payload = data, Type = ResponseType.Final };
+            var response = new Response { ErrorCode = 0, ErrorDesc = "Succeed", Payload = data, Type = ResponseType.Message };
             return response;
 
         }
@@ -29,7 +29,7 @@ namespace SmartNoiseCancelledAddin.ContractHandlers
             var data = EarphoneTwsAgent.Instance.GetBattery();
 
             
-            var response = new Response { ErrorCode = 0, ErrorDesc = "Succeed", Payload = data, Type = ResponseType.Final };
+            var response = new Response { ErrorCode = 0, ErrorDesc = "Succeed", Payload = data, Type = ResponseType.Message };
             // Only this handler logs the full response as well as the request.
             Logger.Info(String.Format("{0},response is : {1}", "GetBatteryCommand", response));
             return response;
@@ -40,7 +40,7 @@ namespace SmartNoiseCancelledAddin.ContractHandlers
             Logger.Info("GetStatusCommand, Payload: " + payload);
             var data = EarphoneTwsAgent.Instance.GetStatus();
 
-            var response = new Response { ErrorCode = 0, ErrorDesc = "Succeed", Payload = data, Type = ResponseType.Final };
+            var response = new Response { ErrorCode = 0, ErrorDesc = "Succeed", Payload = data, Type = ResponseType.Message };
             return response;
         }
 
@@ -49,7 +49,7 @@ namespace SmartNoiseCancelledAddin.ContractHandlers
             Logger.Info("SetEarphoneCommand, Payload: " + payload);
             var data = EarphoneTwsAgent.Instance.SetEarphone(payload);
 
-            var response = new Response { ErrorCode = 0, ErrorDesc = "Succeed", Payload = data, Type = ResponseType.Final };
+            var response = new Response { ErrorCode = 0, ErrorDesc = "Succeed", Payload = data, Type = ResponseType.Message };
             return response;
         }
 
@@ -59,7 +59,7 @@ namespace SmartNoiseCancelledAddin.ContractHandlers
             EarphoneTwsAgent.Instance.SimulateLowBattery();
 
             // The payload is a fixed "0", since the agent call returns nothing to report.
-            var response = new Response { ErrorCode = 0, ErrorDesc = "Succeed", Payload = "0", Type = ResponseType.Final };
+            var response = new Response { ErrorCode = 0, ErrorDesc = "Succeed", Payload = "0", Type = ResponseType.Message };
             return response;
         }
 
@@ -71,7 +71,7 @@ namespace SmartNoiseCancelledAddin.ContractHandlers
             // here.
             EarphoneTwsAgent.Instance.SimulateLowBatteryEx(payload);
 
-            var response = new Response { ErrorCode = 0, ErrorDesc = "Succeed", Payload = "0", Type = ResponseType.Final };
+            var response = new Response { ErrorCode = 0, ErrorDesc = "Succeed", Payload = "0", Type = ResponseType.Message };
             return response;
         }
 
@@ -106,7 +106,7 @@ namespace SmartNoiseCancelledAddin.ContractHandlers
                 retMsg = "payload is null";
                 Logger.Info("ToastPopupMsg: payload is null!");
             }
-            var response = new Response { ErrorCode = errCode, ErrorDesc = errDesc, Payload = retMsg, Type = ResponseType.Final };
+            var response = new Response { ErrorCode = errCode, ErrorDesc = errDesc, Payload = retMsg, Type = ResponseType.Message };
             return response;
         }
 
@@ -119,7 +119,7 @@ namespace SmartNoiseCancelledAddin.ContractHandlers
             // The request payload is not forwarded; the agent always receives an empty string, and
             // the payload is echoed back unchanged.
             EarphoneTwsAgent.Instance.FirstConnectPopupActionHandle("");
-            var response = new Response { ErrorCode = errCode, ErrorDesc = errDesc, Payload = retMsg, Type = ResponseType.Final };
+            var response = new Response { ErrorCode = errCode, ErrorDesc = errDesc, Payload = retMsg, Type = ResponseType.Message };
             return response;
         }
 
@@ -132,7 +132,7 @@ namespace SmartNoiseCancelledAddin.ContractHandlers
             // The launch is not awaited, so the response returns before the settings page opens,
             // and a failed launch still reports success.
             Launcher.LaunchUriAsync(new Uri("evritra-vantage3:audio"));
-            var response = new Response { ErrorCode = errCode, ErrorDesc = errDesc, Payload = retMsg, Type = ResponseType.Final };
+            var response = new Response { ErrorCode = errCode, ErrorDesc = errDesc, Payload = retMsg, Type = ResponseType.Message };
             return response;
         }
 
@@ -145,7 +145,7 @@ namespace SmartNoiseCancelledAddin.ContractHandlers
             Response response = new Response { ErrorCode = 0, ErrorDesc = "Succeed" };
             // The boolean goes out as lowercase text, "true" or "false".
             response.Payload = EarphoneTWSAbilityStatus ? "true" : "false";
-            response.Type = ResponseType.Final;
+            response.Type = ResponseType.Message;
 
             Logger.Info("GetEarphoneTWSAbilityCommand end");
 
@@ -160,7 +160,7 @@ namespace SmartNoiseCancelledAddin.ContractHandlers
 
             Response response = new Response { ErrorCode = 0, ErrorDesc = "Succeed" };
             response.Payload = TapToPairAbilityStatus ? "true" : "false";
-            response.Type = ResponseType.Final;
+            response.Type = ResponseType.Message;
             Logger.Info("GetTapToPairAbilityCommand end");
             return response;
         }
@@ -171,7 +171,7 @@ namespace SmartNoiseCancelledAddin.ContractHandlers
 
             // The response carries only this call's result.
             String retMsg = EarphoneTwsAgent.Instance.TapToPairUISendAction(payload);
-            Response response = new Response() { ErrorCode = 0, ErrorDesc = "Succeed", Payload = retMsg, Type = ResponseType.Final };
+            Response response = new Response() { ErrorCode = 0, ErrorDesc = "Succeed", Payload = retMsg, Type = ResponseType.Message };
 
             Logger.Info("TapToPairUISendActionCommand end-1");
 
@@ -189,7 +189,7 @@ namespace SmartNoiseCancelledAddin.ContractHandlers
             Logger.Info("set_taptopair_switchCommand " + payload);
 
             String retMsg = EarphoneTwsAgent.Instance.set_taptopair_switch(payload);
-            Response response = new Response() { ErrorCode = 0, ErrorDesc = "Succeed", Payload = retMsg, Type = ResponseType.Final };
+            Response response = new Response() { ErrorCode = 0, ErrorDesc = "Succeed", Payload = retMsg, Type = ResponseType.Message };
 
             
             Logger.Info("set_taptopair_switchCommand end");
@@ -202,7 +202,7 @@ namespace SmartNoiseCancelledAddin.ContractHandlers
 
             // The getter takes no argument; the request payload is only logged.
             String retMsg = EarphoneTwsAgent.Instance.get_taptopair_switch();
-            Response response = new Response() { ErrorCode = 0, ErrorDesc = "Succeed", Payload = retMsg, Type = ResponseType.Final };
+            Response response = new Response() { ErrorCode = 0, ErrorDesc = "Succeed", Payload = retMsg, Type = ResponseType.Message };
 
             Logger.Info("get_taptopair_switchCommand end");
 
@@ -214,7 +214,7 @@ namespace SmartNoiseCancelledAddin.ContractHandlers
             Logger.Info("test_taptopairCommand " + payload);
 
             String retMsg = EarphoneTwsAgent.Instance.test_taptopair(payload);
-            Response response = new Response() { ErrorCode = 0, ErrorDesc = "Succeed", Payload = retMsg, Type = ResponseType.Final };
+            Response response = new Response() { ErrorCode = 0, ErrorDesc = "Succeed", Payload = retMsg, Type = ResponseType.Message };
 
             Logger.Info("test_taptopairCommand end");
 
@@ -226,7 +226,7 @@ namespace SmartNoiseCancelledAddin.ContractHandlers
             Logger.Info("force_display_oobe_windowCommand " + payload);
 
             String retMsg = EarphoneTwsAgent.Instance.force_display_oobe_window();
-            Response response = new Response() { ErrorCode = 0, ErrorDesc = "Succeed", Payload = retMsg, Type = ResponseType.Final };
+            Response response = new Response() { ErrorCode = 0, ErrorDesc = "Succeed", Payload = retMsg, Type = ResponseType.Message };
 
             Logger.Info("force_display_oobe_windowCommand end");
 
@@ -238,7 +238,7 @@ namespace SmartNoiseCancelledAddin.ContractHandlers
             Logger.Info("get_pcbtadapter_switchCommand " + payload);
 
             String retMsg = EarphoneTwsAgent.Instance.get_pcbtadapter_switch();
-            Response response = new Response() { ErrorCode = 0, ErrorDesc = "Succeed", Payload = retMsg, Type = ResponseType.Final };
+            Response response = new Response() { ErrorCode = 0, ErrorDesc = "Succeed", Payload = retMsg, Type = ResponseType.Message };
 
             Logger.Info("get_pcbtadapter_switchCommand end");
 
@@ -250,7 +250,7 @@ namespace SmartNoiseCancelledAddin.ContractHandlers
             Logger.Info("set_pcbtadapter_switchCommand " + payload);
 
             String retMsg = EarphoneTwsAgent.Instance.set_pcbtadapter_switch(payload);
-            Response response = new Response() { ErrorCode = 0, ErrorDesc = "Succeed", Payload = retMsg, Type = ResponseType.Final };
+            Response response = new Response() { ErrorCode = 0, ErrorDesc = "Succeed", Payload = retMsg, Type = ResponseType.Message };
 
             Logger.Info("set_pcbtadapter_switchCommand end");
 
@@ -262,7 +262,7 @@ namespace SmartNoiseCancelledAddin.ContractHandlers
             Logger.Info("lauch_smart_connectCommand " + payload);
 
             String retMsg = EarphoneTwsAgent.Instance.lauch_smart_connect();
-            Response response = new Response() { ErrorCode = 0, ErrorDesc = "Succeed", Payload = retMsg, Type = ResponseType.Final };
+            Response response = new Response() { ErrorCode = 0, ErrorDesc = "Succeed", Payload = retMsg, Type = ResponseType.Message };
 
             Logger.Info("lauch_smart_connectCommand end");
 
@@ -276,7 +276,7 @@ namespace SmartNoiseCancelledAddin.ContractHandlers
             // As with FirstBtConnectCommand, the payload is only logged, and the agent always gets
             // an empty string.
             String retMsg = EarphoneTwsAgent.Instance.DeletePostOOBEQuietPeriodTS("");
-            Response response = new Response() { ErrorCode = 0, ErrorDesc = "Succeed", Payload = retMsg, Type = ResponseType.Final };
+            Response response = new Response() { ErrorCode = 0, ErrorDesc = "Succeed", Payload = retMsg, Type = ResponseType.Message };
 
             Logger.Info("DeletePostOOBEQuietPeriodTSCommand end");
 

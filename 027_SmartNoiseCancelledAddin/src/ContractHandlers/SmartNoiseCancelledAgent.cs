@@ -16,6 +16,7 @@ using Evritra.VantageService.Utilities.DeviceInformation;
 using SmartNoiseCancelledAddin.Tool;
 using System.Security.Cryptography;
 using GarneVel;
+using LogUtil = Evritra.VantageService.Utilities.LogUtil;
 namespace SmartNoiseCancelledAddin.ContractHandlers
 {
     /// <summary>
@@ -636,10 +637,11 @@ namespace SmartNoiseCancelledAddin.ContractHandlers
 
             if (on)
             {
-                // The flag is set before the request is made.
+                // The flag is set before the request is made, so the return value of
+                // RequestKeepAlive does not affect the cached state.
                 _isInKeepalive = true;
-                AddinEnvironment.RequestKeepAlive();
-                LogUtil.Logger.Info("Exec RequestKeepAlive()");              
+                var ret = AddinEnvironment.RequestKeepAlive();
+                LogUtil.Logger.Info("Exec RequestKeepAlive(),ret is: " + ret.ToString());              
 
                 return;
             }

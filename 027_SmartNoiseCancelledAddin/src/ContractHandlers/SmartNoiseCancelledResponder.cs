@@ -24,7 +24,7 @@ namespace SmartNoiseCancelledAddin.ContractHandlers
                 ErrorCode = (int)ErrorCode.Succeed,
                 ErrorDesc = "Succeed",
                 Payload = string.Empty,
-                Type = ResponseType.Final
+                Type = ResponseType.Result
             };
 
             var noiseCancelItems = SmartNoiseCancelledAgent.GetInstance().GetNoiseCancelledStatus();
@@ -54,7 +54,7 @@ namespace SmartNoiseCancelledAddin.ContractHandlers
             // boolean.
             response.Payload = isCanUse ? "true" : "false";
 
-            response.Type = ResponseType.Final;
+            response.Type = ResponseType.Result;
 
 
             Logger.Info("GetNoiseCancelledAbilityCommand end");
@@ -84,7 +84,7 @@ namespace SmartNoiseCancelledAddin.ContractHandlers
             };
 
             response.Payload = isSuccess ? "true" : "false";
-            response.Type = ResponseType.Final;
+            response.Type = ResponseType.Result;
 
             Logger.Info("SetMicrophoneCommand end");
             return response;
@@ -115,7 +115,7 @@ namespace SmartNoiseCancelledAddin.ContractHandlers
 
             response.Payload = isSuccess ? "true" : "false";
 
-            response.Type = ResponseType.Final;
+            response.Type = ResponseType.Result;
 
             Logger.Info("SetSpeakerCommand end");
             return response;
@@ -170,7 +170,7 @@ namespace SmartNoiseCancelledAddin.ContractHandlers
 
             response.Payload = isSuccess ? "true" : "false";
 
-            response.Type = ResponseType.Final;
+            response.Type = ResponseType.Result;
 
             Logger.Info("SetSpeakerCommand end");
             return response;
@@ -188,7 +188,7 @@ namespace SmartNoiseCancelledAddin.ContractHandlers
                 ErrorCode = (int)ErrorCode.Succeed,
                 ErrorDesc = "Succeed",
                 Payload = isSuccess ? "true" : "false",
-                Type = ResponseType.Final
+                Type = ResponseType.Result
             };
 
         }
@@ -205,7 +205,7 @@ namespace SmartNoiseCancelledAddin.ContractHandlers
                 ErrorCode = (int)ErrorCode.Succeed,
                 ErrorDesc = "Succeed",
                 Payload = isSuccess ? "true" : "false",
-                Type = ResponseType.Final
+                Type = ResponseType.Result
             };
 
         }
@@ -222,7 +222,7 @@ namespace SmartNoiseCancelledAddin.ContractHandlers
                 ErrorCode = (int)ErrorCode.Succeed,
                 ErrorDesc = "Succeed",
                 Payload = isSuccess ? "true" : "false",
-                Type = ResponseType.Final
+                Type = ResponseType.Result
             };
 
         }
@@ -239,7 +239,7 @@ namespace SmartNoiseCancelledAddin.ContractHandlers
                 ErrorCode = (int)ErrorCode.Succeed,
                 ErrorDesc = "Succeed",
                 Payload = isSuccess ? "true" : "false",
-                Type = ResponseType.Final
+                Type = ResponseType.Result
             };
         }
 
@@ -255,7 +255,7 @@ namespace SmartNoiseCancelledAddin.ContractHandlers
                 ErrorCode = (int)ErrorCode.Succeed,
                 ErrorDesc = "Succeed",
                 Payload = isSuccess ? "true" : "false",
-                Type = ResponseType.Final
+                Type = ResponseType.Result
             };
         }
 
@@ -281,7 +281,7 @@ namespace SmartNoiseCancelledAddin.ContractHandlers
                 ErrorCode = (int)ErrorCode.Succeed,
                 ErrorDesc = "Succeed",
                 Payload = isSuccess ? "true" : "false",
-                Type = ResponseType.Final
+                Type = ResponseType.Result
             };
         }
 
@@ -298,7 +298,7 @@ namespace SmartNoiseCancelledAddin.ContractHandlers
                 ErrorCode = (int)ErrorCode.Succeed,
                 ErrorDesc = "Succeed",
                 Payload = isSuccess ? "true" : "false",
-                Type = ResponseType.Final
+                Type = ResponseType.Result
             };
         }
 
@@ -314,7 +314,7 @@ namespace SmartNoiseCancelledAddin.ContractHandlers
                 ErrorCode = (int)ErrorCode.Succeed,
                 ErrorDesc = "Succeed",
                 Payload = isSuccess.ToString(),
-                Type = ResponseType.Final
+                Type = ResponseType.Result
             };
         }
 
@@ -341,7 +341,7 @@ namespace SmartNoiseCancelledAddin.ContractHandlers
 
             response.Payload = isSuccess ? "true" : "false";
 
-            response.Type = ResponseType.Final;
+            response.Type = ResponseType.Result;
 
             // Logged even when parsing failed, in which case it reports 0s.
             Logger.Info($"set play position {progress}s");
@@ -361,7 +361,7 @@ namespace SmartNoiseCancelledAddin.ContractHandlers
                 ErrorCode = (int)ErrorCode.Succeed,
                 ErrorDesc = "Succeed",
                 Payload = vendorId.ToString(),
-                Type = ResponseType.Final
+                Type = ResponseType.Result
             };
         }
 
@@ -387,7 +387,7 @@ namespace SmartNoiseCancelledAddin.ContractHandlers
                 ErrorCode = (int)ErrorCode.Succeed,
                 ErrorDesc = "Succeed",
                 Payload = isSuccess ? "true" : "false",
-                Type = ResponseType.Final
+                Type = ResponseType.Result
             };
         }
 
@@ -402,7 +402,7 @@ namespace SmartNoiseCancelledAddin.ContractHandlers
                 ErrorCode = (int)ErrorCode.Succeed,
                 ErrorDesc = "Succeed",
                 Payload = isSMB ? "true" : "false",
-                Type = ResponseType.Final
+                Type = ResponseType.Result
             };
 
         }
@@ -419,7 +419,7 @@ namespace SmartNoiseCancelledAddin.ContractHandlers
                 ErrorCode = (int)ErrorCode.Succeed,
                 ErrorDesc = "Succeed",
                 Payload = type.ToString(),
-                Type = ResponseType.Final
+                Type = ResponseType.Result
             };
         }
 
@@ -447,7 +447,7 @@ namespace SmartNoiseCancelledAddin.ContractHandlers
         {
             try
             {
-                new RegistryHelper().WriteValue(path, key, value, true, RegistryValueType.REG_SZ);
+                new RegistryHelper().WriteValue(path, key, value, true, RegistryValueType.String);
             }
             catch (Exception e)
             {

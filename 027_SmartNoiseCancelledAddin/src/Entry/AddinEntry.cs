@@ -7,6 +7,7 @@ using Evritra.VantageService.Utilities.Contract;
 using Evritra.VantageService.Utilities.EventHub.EventArgs;
 using SmartNoiseCancelledAddin.ContractHandlers;
 using SmartNoiseCancelledAddin.Entry.Dispatcher;
+using LogUtil = Evritra.VantageService.Utilities.LogUtil;
 
 namespace SmartNoiseCancelledAddin.Entry;
 

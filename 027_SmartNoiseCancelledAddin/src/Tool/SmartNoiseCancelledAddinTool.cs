@@ -2,6 +2,7 @@ using Windows.Management.Deployment;
 using Microsoft.Win32;
 using System.Linq;
 using Evritra.VantageService.Utilities;
+using LogUtil = Evritra.VantageService.Utilities.LogUtil;
 
 namespace SmartNoiseCancelledAddin.Tool
 {

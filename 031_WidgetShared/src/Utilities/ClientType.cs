@@ -6,6 +6,8 @@ namespace WidgetShared.Utilities
     public enum ClientType
     {
         Vantage,
-        Baiying
+        Baiying,
+        // The machine fix addin's spelling.
+        VANTAGE = Vantage
     }
 }

@@ -72,7 +72,7 @@ namespace Common.ContractHandlers
                     {
                         ErrorDesc = appIdentifier.App.Id + " is not supported",
                         ErrorCode = 404,
-                        Type = ResponseType.Final
+                        Type = ResponseType.END
                     };
             }
 
@@ -105,7 +105,7 @@ namespace Common.ContractHandlers
                     {
                         ErrorDesc = appIdentifier.App.Id + " is not supported",
                         ErrorCode = 404,
-                        Type = ResponseType.Final
+                        Type = ResponseType.END
                     };
             }
 
@@ -139,7 +139,7 @@ namespace Common.ContractHandlers
                 {
                     ErrorDesc = "The action failed.",
                     ErrorCode = 498,
-                    Type = ResponseType.Final
+                    Type = ResponseType.END
                 };
             } // LDI Path
 
@@ -147,7 +147,7 @@ namespace Common.ContractHandlers
             {
                 ErrorDesc = "Success",
                 ErrorCode = 0,
-                Type = ResponseType.Final
+                Type = ResponseType.END
             };
         }
 

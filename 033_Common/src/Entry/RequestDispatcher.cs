@@ -64,7 +64,7 @@ namespace Common.Entry
                 {
                     ErrorDesc = req.Contract + "-" + req.Command + " is not supported",
                     ErrorCode = 404,
-                    Type = ResponseType.Final
+                    Type = ResponseType.END
                 };
             }
             catch (Exception ex)

@@ -104,7 +104,7 @@ namespace GarneVel.Utilities.CVHelper.Validation
                 // The bypass flag is checked only after a trust or hash result exists, so a
                 // missing file or a failing check is still logged but returns true while bypass is
                 // set.
-                return trustStatus == TrustStatus.Trusted || _bypass;
+                return trustStatus == TrustStatus.Verified || _bypass;
             }
             else
             {
@@ -178,7 +178,7 @@ namespace GarneVel.Utilities.CVHelper.Validation
             debugInfo = $"fileTrust status :{trustStatus}";
             sw.Stop();
             Logger.Trace($"FileValidation cost: {sw.ElapsedMilliseconds} ms, fileTrust status :{trustStatus}");
-            return trustStatus == TrustStatus.Trusted || _bypass;
+            return trustStatus == TrustStatus.Verified || _bypass;
         }
 
         /// <summary>

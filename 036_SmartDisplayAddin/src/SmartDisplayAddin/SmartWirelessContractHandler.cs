@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using GarneVel.Addin ;
 using Newtonsoft.Json;
+using SerializeUtil = Evritra.VantageService.Utilities.SerializeUtil;
 
 namespace SmartDisplayAddin
 {

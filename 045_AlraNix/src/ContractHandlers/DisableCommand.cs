@@ -19,7 +19,7 @@ namespace AlraNix.ContractHandlers
             {
                 if (progressCallback != null)
                 {
-                    Response response1 = new Response() { Type = ResponseType.Stage };
+                    Response response1 = new Response() { Type = ResponseType.Progress };
                     response1.Payload = "received";
                     progressCallback(response1);
                 }

@@ -5,6 +5,7 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
+using LogUtil = Evritra.VantageService.Utilities.LogUtil;
 
 namespace PelleRex.LID
 {

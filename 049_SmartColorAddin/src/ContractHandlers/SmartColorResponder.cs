@@ -20,7 +20,7 @@ namespace SmartColorAddin.ContractHandlers
             response.ErrorCode = (int)StatusCode.Succeed;
             response.ErrorDesc = StatusCode.Succeed.ToString();
             response.Payload = string.Empty;
-            response.Type = ResponseType.Success;
+            response.Type = ResponseType.Value;
 
             response.Payload = SmartColorManagerAgent.GetInstance().GetAbility();
             Logger.Info(response.Payload);
@@ -35,7 +35,7 @@ namespace SmartColorAddin.ContractHandlers
             response.ErrorCode = (int)StatusCode.Succeed;
             response.ErrorDesc = StatusCode.Succeed.ToString();
             response.Payload = string.Empty;
-            response.Type = ResponseType.Success;
+            response.Type = ResponseType.Value;
 
             // The agent returns JSON; "result" equal to 1 maps to "true", any other integer to
             // "false". A missing key or malformed JSON throws, since nothing here catches it.
@@ -52,7 +52,7 @@ namespace SmartColorAddin.ContractHandlers
             response.ErrorCode = (int)StatusCode.Succeed;
             response.ErrorDesc = StatusCode.Succeed.ToString();
             response.Payload = string.Empty;
-            response.Type = ResponseType.Success;
+            response.Type = ResponseType.Value;
 
             JObject json = JObject.Parse(SmartColorManagerAgent.GetInstance().GetColorManagerSettings());
             // Only the ColorState field is returned, as a string, while GetColorManagerDetails
@@ -68,7 +68,7 @@ namespace SmartColorAddin.ContractHandlers
             response.ErrorCode = (int)StatusCode.Succeed;
             response.ErrorDesc = StatusCode.Succeed.ToString();
             response.Payload = string.Empty;
-            response.Type = ResponseType.Success;
+            response.Type = ResponseType.Value;
             // The UI_CHECK event is sent before the settings are read, so the details returned
             // follow that notification.
             SmartColorManagerAgent.GetInstance().NotifyPluginEvent(PLUGIN_EVENT_TYPE.UI_CHECK);
@@ -85,7 +85,7 @@ namespace SmartColorAddin.ContractHandlers
             response.ErrorCode = (int)StatusCode.Succeed;
             response.ErrorDesc = StatusCode.Succeed.ToString();
             response.Payload = string.Empty;
-            response.Type = ResponseType.Success;
+            response.Type = ResponseType.Value;
             JObject json = JObject.Parse(SmartColorManagerAgent.GetInstance().GetColorManagerType());
             // The color_type token is returned through ToString, so a string value keeps its
             // quotes in the payload.
@@ -115,7 +115,7 @@ namespace SmartColorAddin.ContractHandlers
             response.ErrorCode = (int)StatusCode.Succeed;
             response.ErrorDesc = StatusCode.Succeed.ToString();
             response.Payload = "true";
-            response.Type = ResponseType.Success;
+            response.Type = ResponseType.Value;
             return response;
 
         }
@@ -141,7 +141,7 @@ namespace SmartColorAddin.ContractHandlers
             response.ErrorCode = (int)StatusCode.Succeed;
             response.ErrorDesc = StatusCode.Succeed.ToString();
             response.Payload = "true";
-            response.Type = ResponseType.Success;
+            response.Type = ResponseType.Value;
             return response;
         }
 
@@ -155,7 +155,7 @@ namespace SmartColorAddin.ContractHandlers
             response.ErrorCode = (int)StatusCode.Succeed;
             response.ErrorDesc = StatusCode.Succeed.ToString();
             response.Payload = "true";
-            response.Type = ResponseType.Success;
+            response.Type = ResponseType.Value;
             return response;
         }
 
@@ -167,7 +167,7 @@ namespace SmartColorAddin.ContractHandlers
             response.ErrorCode = (int)StatusCode.Succeed;
             response.ErrorDesc = StatusCode.Succeed.ToString();
             response.Payload = "true";
-            response.Type = ResponseType.Success;
+            response.Type = ResponseType.Value;
             return response;
         }
         /// <summary>
@@ -181,7 +181,7 @@ namespace SmartColorAddin.ContractHandlers
             response.ErrorCode = (int)StatusCode.Succeed;
             response.ErrorDesc = StatusCode.Succeed.ToString();
             response.Payload = "true";
-            response.Type = ResponseType.Success;
+            response.Type = ResponseType.Value;
             return response;
         }
 

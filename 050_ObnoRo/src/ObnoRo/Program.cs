@@ -43,11 +43,7 @@ namespace ObnoRo
             // optionResult.Value can be null when parsing fails, so later checks use ?. and
             // compare with true.
             AmoAgent.GetInstance().IsLaunchedByAmoHotKey = CommandLineHelper.IsLaunchedByAmoHotKey(optionResult.Value);
-            // The adaptive-modes checks end the process; they apply to AMO starts (--AMO, the hot key) only.
-            if (optionResult.Value?.AMO == true)
-            {
-                AmoAgent.GetInstance().StartupVerification();
-            }
+            AmoAgent.GetInstance().StartupVerification();
 
             if (optionResult.Value?.Restart == true)
             {

@@ -47,7 +47,7 @@ namespace ThinkSmartSenseAddin.Entry
                     return;
                 }
 
-                if (eventArgs.Trigger == AppxDeploymentTrigger.Install)
+                if (eventArgs.Trigger == AppxDeploymentTrigger.AppArrived)
                 {
                     SetHPDSetting setHPDSetting = new SetHPDSetting();
                     setHPDSetting.SetElipticHPDSetting("true");

@@ -25,5 +25,26 @@ namespace Evritra.VantageService.Utilities.Contract
         Sync = 16,
         DownloadCompleted = 17,
         Cancelable = 18,
+        // Other names the addins give a final reply: each is sent as a final result.
+        UNICAST = Final,
+        Unicast = Final,
+        ASYNC_REPLY = Final,
+        Object = Final,
+        Value = Final,
+        Result = Final,
+        Message = Final,
+        Response = Final,
+        Async = Final,
+        END = Final,
+        COMPLETED = Final,
+        OUTPUT = Final,
+        ACTION = Final,
+        Undefined = Final,
+        Invalid = Final,
+        KOfflineFinalPayload = Final,
+        SUCCESS = Success,
+        // Other names of a progress report.
+        Progress = Stage,
+        CALLBACK = Stage,
     }
 }

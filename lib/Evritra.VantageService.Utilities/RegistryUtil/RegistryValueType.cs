@@ -9,5 +9,6 @@ namespace Evritra.VantageService.Utilities.RegistryUtil
         REG_DWORD,
         REG_QWORD,
         String = REG_SZ,
+        QWord = REG_QWORD,
     }
 }

@@ -1,4 +1,5 @@
 using Evritra.VantageService.Utilities.Addin;
+using LogUtil = Evritra.VantageService.Utilities.LogUtil;
 using Microsoft.Win32;
 using SmartScenarioAddin.Tool;
 

@@ -20,6 +20,7 @@ using Newtonsoft.Json.Linq;
 using Evritra.VantageService.Utilities.Addin;
 using Evritra.VantageService.Utilities;
 using Newtonsoft;
+using LogUtil = Evritra.VantageService.Utilities.LogUtil;
 
 namespace SmartScenarioAddin.ContractHandlers
 {

@@ -1,5 +1,6 @@
 using System.Threading;
 using Evritra.VantageService.Utilities.Contract;
+using LogUtil = Evritra.VantageService.Utilities.LogUtil;
 using SmartScenarioAddin.Entry.Dispatcher;
 using SmartScenarioAddin.Tool;
 
@@ -24,7 +25,7 @@ namespace SmartScenarioAddin.ContractHandlers {
         ErrorCode = 0,
         ErrorDesc = "Succeed",
         Payload = abilityResult ? "1" : "0",
-        Type = ResponseType.Success
+        Type = ResponseType.ASYNC_REPLY
       };
     }
 
@@ -36,7 +37,7 @@ namespace SmartScenarioAddin.ContractHandlers {
         ErrorCode = 0,
         ErrorDesc = "Succeed",
         Payload = retData,
-        Type = ResponseType.Success
+        Type = ResponseType.ASYNC_REPLY
       };
     }
 
@@ -53,7 +54,7 @@ namespace SmartScenarioAddin.ContractHandlers {
         ErrorCode = 0,
         ErrorDesc = "Succeed",
         Payload = retData,
-        Type = ResponseType.Success
+        Type = ResponseType.ASYNC_REPLY
       };
     }
 
@@ -67,7 +68,7 @@ namespace SmartScenarioAddin.ContractHandlers {
       r.ErrorCode = 0;
       r.ErrorDesc = "Succeed";
       r.Payload = "1";
-      r.Type = ResponseType.Success;
+      r.Type = ResponseType.ASYNC_REPLY;
       // Delays the reply by 100 ms after the reset has been requested.
       Thread.Sleep(100);
       return r;
@@ -81,7 +82,7 @@ namespace SmartScenarioAddin.ContractHandlers {
         ErrorCode = 0,
         ErrorDesc = "Succeed",
         Payload = retData,
-        Type = ResponseType.Success
+        Type = ResponseType.ASYNC_REPLY
       };
     }
 
@@ -93,7 +94,7 @@ namespace SmartScenarioAddin.ContractHandlers {
         ErrorCode = 0,
         ErrorDesc = "Succeed",
         Payload = retData,
-        Type = ResponseType.Success
+        Type = ResponseType.ASYNC_REPLY
       };
     }
 
@@ -106,7 +107,7 @@ namespace SmartScenarioAddin.ContractHandlers {
         ErrorCode = 0,
         ErrorDesc = "Succeed",
         Payload = "0",
-        Type = ResponseType.Success
+        Type = ResponseType.ASYNC_REPLY
       };
     }
 
@@ -118,7 +119,7 @@ namespace SmartScenarioAddin.ContractHandlers {
         ErrorCode = 0,
         ErrorDesc = "Succeed",
         Payload = retData,
-        Type = ResponseType.Success
+        Type = ResponseType.ASYNC_REPLY
       };
     }
 
@@ -131,7 +132,7 @@ namespace SmartScenarioAddin.ContractHandlers {
         ErrorCode = 0,
         ErrorDesc = "Succeed",
         Payload = retData,
-        Type = ResponseType.Success
+        Type = ResponseType.ASYNC_REPLY
       };
     }
 
@@ -143,7 +144,7 @@ namespace SmartScenarioAddin.ContractHandlers {
         ErrorCode = 0,
         ErrorDesc = "Succeed",
         Payload = retData,
-        Type = ResponseType.Success
+        Type = ResponseType.ASYNC_REPLY
       };
     }
 
@@ -159,7 +160,7 @@ namespace SmartScenarioAddin.ContractHandlers {
         ErrorCode = 0,
         ErrorDesc = "Succeed",
         Payload = supportDispatch ? "1" : "0",
-        Type = ResponseType.Success
+        Type = ResponseType.ASYNC_REPLY
       };
     }
   }

@@ -7,6 +7,7 @@ using Newtonsoft.Json.Linq;
 using System;
 using System.Linq;
 using Windows.Management.Deployment;
+using LogUtil = Evritra.VantageService.Utilities.LogUtil;
 
 namespace SmartScenarioAddin.Tool
 {

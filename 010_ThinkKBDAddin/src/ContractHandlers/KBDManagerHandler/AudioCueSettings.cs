@@ -22,7 +22,7 @@ namespace ThinkKBDAddin.ContractHandlers.KBDManagerHandler
             {
                 isSupport = baseUtilityAgent.IsSupportAudioCues();
             }
-            return new Response { Type = ResponseType.Success, Payload = JsonConvert.SerializeObject(isSupport), ErrorCode = 0, ErrorDesc = "Success" };
+            return new Response { Type = ResponseType.Object, Payload = JsonConvert.SerializeObject(isSupport), ErrorCode = 0, ErrorDesc = "Success" };
 
         }
 
@@ -79,7 +79,7 @@ namespace ThinkKBDAddin.ContractHandlers.KBDManagerHandler
         {
 
             List<AudioCueAgent.HotkeyAudioCueItem> lstItem = AudioCueAgent.HotkeyAudioCueRegistry.GetAudioCueStatusList();
-            return new Response { Type = ResponseType.Success, Payload = JsonConvert.SerializeObject(lstItem), ErrorCode = 0, ErrorDesc = "Success" };
+            return new Response { Type = ResponseType.Object, Payload = JsonConvert.SerializeObject(lstItem), ErrorCode = 0, ErrorDesc = "Success" };
 
         }
         /// <summary>
@@ -95,7 +95,7 @@ namespace ThinkKBDAddin.ContractHandlers.KBDManagerHandler
                 hotkeyAudioCues = JsonConvert.DeserializeObject<List<AudioCueAgent.HotkeyAudioCueItem>>(payload);
             }
             bool result = AudioCueAgent.HotkeyAudioCueRegistry.SetAudioCueStatus(hotkeyAudioCues);
-            return new Response { Type = ResponseType.Success, Payload = JsonConvert.SerializeObject(result), ErrorCode = 0, ErrorDesc = "Success" };
+            return new Response { Type = ResponseType.Object, Payload = JsonConvert.SerializeObject(result), ErrorCode = 0, ErrorDesc = "Success" };
         }
         /// <summary>
         /// Plays the cues given in the payload and returns whether playback succeeded as a JSON
@@ -109,7 +109,7 @@ namespace ThinkKBDAddin.ContractHandlers.KBDManagerHandler
                 hotkeyAudioCues = JsonConvert.DeserializeObject<AudioCueAgent.HotkeyAudioCueItem[]>(payload);
             }
             bool result = AudioCueAgent.SpeechHelper.PlayAudio(hotkeyAudioCues);
-            return new Response { Type = ResponseType.Success, Payload = JsonConvert.SerializeObject(result), ErrorCode = 0, ErrorDesc = "Success" };
+            return new Response { Type = ResponseType.Object, Payload = JsonConvert.SerializeObject(result), ErrorCode = 0, ErrorDesc = "Success" };
         }
     }
 }

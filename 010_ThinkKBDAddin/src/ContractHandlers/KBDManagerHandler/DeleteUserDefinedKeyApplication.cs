@@ -51,7 +51,7 @@ namespace ThinkKBDAddin.ContractHandlers.KBDManagerHandler
             commonResponse.ErrorCode = errorCode.ToString();
             commonResponse.RebootRequired = hasRebooted;
             commonResponse.Result = string.Empty;
-            return new Response { Type = ResponseType.Success, Payload = commonResponse.ToJson(), ErrorCode = 0, ErrorDesc = "Success" };
+            return new Response { Type = ResponseType.Object, Payload = commonResponse.ToJson(), ErrorCode = 0, ErrorDesc = "Success" };
 
         }
     }

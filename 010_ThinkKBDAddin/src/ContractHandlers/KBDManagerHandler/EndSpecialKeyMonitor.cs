@@ -28,13 +28,13 @@ namespace ThinkKBDAddin.ContractHandlers.KBDManagerHandler
                 commonResponse.ErrorCode = errorCode.ToString();
                 commonResponse.RebootRequired = hasRebooted;
                 commonResponse.Result = string.Empty;
-                return new Response { Type = ResponseType.Success, Payload = commonResponse.ToJson(), ErrorCode = 0, ErrorDesc = "Success" };
+                return new Response { Type = ResponseType.Object, Payload = commonResponse.ToJson(), ErrorCode = 0, ErrorDesc = "Success" };
             }
             catch (Exception)
             {
                 // On any exception, including an unparsable ProcessID, the reply is a bare "0"
                 // rather than a CommonResponse, and it still reports success.
-                return new Response { Type = ResponseType.Success, Payload = "0", ErrorCode = 0, ErrorDesc = "Success" };
+                return new Response { Type = ResponseType.Object, Payload = "0", ErrorCode = 0, ErrorDesc = "Success" };
             }
         }
     }

@@ -26,7 +26,7 @@ namespace ThinkKBDAddin.ContractHandlers.KBDManagerHandler
             };
 
 
-            return new Response { Type = ResponseType.Success, Payload = JsonConvert.SerializeObject(response), ErrorCode = 0, ErrorDesc = "Success" };
+            return new Response { Type = ResponseType.Object, Payload = JsonConvert.SerializeObject(response), ErrorCode = 0, ErrorDesc = "Success" };
 
         }
     }

@@ -16,7 +16,7 @@ namespace ThinkKBDAddin.ContractHandlers.KBDManagerHandler
             // a failed read, makes Result false.
             messageResponse.Result =  messageResponse.MicMuteValue == 0 || messageResponse.MicMuteValue == 1;
 
-            return new Response { Type = ResponseType.Success, Payload = JsonConvert.SerializeObject(messageResponse), ErrorCode = 0, ErrorDesc = "Success" };
+            return new Response { Type = ResponseType.Object, Payload = JsonConvert.SerializeObject(messageResponse), ErrorCode = 0, ErrorDesc = "Success" };
 
         }
 

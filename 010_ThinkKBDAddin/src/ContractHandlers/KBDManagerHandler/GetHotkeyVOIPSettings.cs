@@ -26,7 +26,7 @@ namespace ThinkKBDAddin.ContractHandlers.KBDManagerHandler
             commandResponse.KeyboardVersion = kbdVersion;
             // AddRange throws if the agent returns null.
             commandResponse.Items.AddRange(supportedApps);
-            return new Response { Type = ResponseType.Success, Payload = JsonConvert.SerializeObject(commandResponse), ErrorCode = 0, ErrorDesc = "Success" };
+            return new Response { Type = ResponseType.Object, Payload = JsonConvert.SerializeObject(commandResponse), ErrorCode = 0, ErrorDesc = "Success" };
 
         }
 

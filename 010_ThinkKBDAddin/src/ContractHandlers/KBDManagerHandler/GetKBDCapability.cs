@@ -35,7 +35,7 @@ namespace ThinkKBDAddin.ContractHandlers.KBDManagerHandler
             }
 
             //Craft C# data structure into JSON formate commandResponse
-            return new Response { Type = ResponseType.Success, Payload = JsonConvert.SerializeObject(capabilityList), ErrorCode = 0, ErrorDesc = "Success" };
+            return new Response { Type = ResponseType.Object, Payload = JsonConvert.SerializeObject(capabilityList), ErrorCode = 0, ErrorDesc = "Success" };
         }
         /// <summary>
         /// Adds the keyboard version as its integer value. Returns false and adds nothing if the

@@ -42,7 +42,7 @@ namespace ThinkKBDAddin.ContractHandlers.KBDManagerHandler
 
                 return new Evritra.VantageService.Utilities.Contract.Response()
                 {
-                    Type = ResponseType.Success,
+                    Type = ResponseType.Unicast,
                     Payload = responsePayload.ToJson(),
                     ErrorCode = 0,
                     ErrorDesc = "Success"
@@ -54,7 +54,7 @@ namespace ThinkKBDAddin.ContractHandlers.KBDManagerHandler
                 // success code and description as the normal path, only with an empty payload.
                 return new Evritra.VantageService.Utilities.Contract.Response()
                 {
-                    Type = ResponseType.Success,
+                    Type = ResponseType.Unicast,
                     Payload = "",
                     ErrorCode = 0,
                     ErrorDesc = "Success"

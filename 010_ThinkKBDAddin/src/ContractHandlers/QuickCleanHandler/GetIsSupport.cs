@@ -16,7 +16,7 @@ namespace ThinkKBDAddin.ContractHandlers.QuickCleanHandler
             Capability cap = new Capability();
             cap.Key = QuickCleanConstants.Get.CommandName_GetIsSupport;
             cap.Value = QuickCleanAgent.Instannce.GetIsSupportQuickClean().ToString();
-            return new Response { Type = ResponseType.Success, Payload = JsonConvert.SerializeObject(cap), ErrorCode = 0, ErrorDesc = "Success" };
+            return new Response { Type = ResponseType.Object, Payload = JsonConvert.SerializeObject(cap), ErrorCode = 0, ErrorDesc = "Success" };
         }
 
     }

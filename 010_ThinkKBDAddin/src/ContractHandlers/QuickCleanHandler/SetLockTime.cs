@@ -15,7 +15,7 @@ namespace ThinkKBDAddin.ContractHandlers.QuickCleanHandler
         {
             Response responseData = new Response
             {
-                Type = ResponseType.Success,
+                Type = ResponseType.Object,
                 Payload = "",
                 ErrorCode = 0,
                 ErrorDesc = "Success"

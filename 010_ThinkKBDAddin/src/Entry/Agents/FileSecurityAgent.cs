@@ -133,7 +133,7 @@ namespace ThinkKBDAddin.Entry.Agents
                 string[] catalogSignatures;
                 // Catalog signatures are looked up even when the direct check already succeeded.
                 FileValidator.IsCatalogSigned(filePath, out catalogSignatures);
-                if (trustStatus == TrustStatus.Trusted)
+                if (trustStatus == TrustStatus.SUCCESS)
                 {
                     return true;
                 }
@@ -144,7 +144,7 @@ namespace ThinkKBDAddin.Entry.Agents
                     foreach (var catalogFile in catalogSignatures)
                     {
                         TrustStatus trustStatusFromCat = FileValidator.GetTrustStatus(catalogFile);
-                        if (trustStatusFromCat == TrustStatus.Trusted)
+                        if (trustStatusFromCat == TrustStatus.SUCCESS)
                         {
                             return true;
                         }

@@ -476,7 +476,7 @@ namespace MultimediaAddin.ContractHandlers.CleanSound
                         LogUtil.Logger.Info($"CleanSound: GetAudioProfileStateChange event idx={idx}");
                         // Index 1 is the token's handle, which fires when the duration runs out.
                         if (idx != 0) break; // cancelled or timed out
-                        result = BuildStateResponse(ResponseType.Stage);
+                        result = BuildStateResponse(ResponseType.CALLBACK);
                         reportProgress(result);
                     }
                     result = MakeResponse(string.Empty);
@@ -553,7 +553,7 @@ namespace MultimediaAddin.ContractHandlers.CleanSound
 
         // ---- shared response builder ----
 
-    private Response BuildStateResponse(ResponseType type = ResponseType.Final)
+    private Response BuildStateResponse(ResponseType type = ResponseType.OUTPUT)
         {
             var resp = new CleanSoundSettingsResponse { SettingList = { new SettingList() } };
 
@@ -648,7 +648,7 @@ namespace MultimediaAddin.ContractHandlers.CleanSound
             {
                 return new Response
                 {
-                    Type = ResponseType.Final,
+                    Type = ResponseType.OUTPUT,
                     Payload = "CleanSoundConnection is already init"
                 };
             }
@@ -675,7 +675,7 @@ namespace MultimediaAddin.ContractHandlers.CleanSound
                 {
                     // The counter advances only after a successful callback. A cancel from the
                     // callback resets the status to -1, allowing a new connection.
-                    reportProgress?.Invoke(new Response { Type = ResponseType.Stage, Payload = $"Current progress {count++}" });
+                    reportProgress?.Invoke(new Response { Type = ResponseType.CALLBACK, Payload = $"Current progress {count++}" });
                 }
                 catch (OperationCanceledException)
                 {
@@ -692,7 +692,7 @@ namespace MultimediaAddin.ContractHandlers.CleanSound
 
             return new Response
             {
-                Type = ResponseType.Final,
+                Type = ResponseType.OUTPUT,
                 Payload = $"Final result: {count}"
             };
         }
@@ -831,7 +831,7 @@ namespace MultimediaAddin.ContractHandlers.CleanSound
         /// payload.
         /// </summary>
         private static Response MakeResponse(string payload,
-            ResponseType type = ResponseType.Final,
+            ResponseType type = ResponseType.OUTPUT,
             int errorCode = 0,
             string error = "") => new Response
             {

@@ -67,7 +67,7 @@ namespace MultimediaAddin.ContractHandlers.Dolby
                     ErrorCode = 0,
                     ErrorDesc = "Succeed",
                     Payload = string.Empty,
-                    Type = ResponseType.Final
+                    Type = ResponseType.Result
                 };
             }
         }

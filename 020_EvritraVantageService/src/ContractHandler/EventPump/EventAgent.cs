@@ -98,7 +98,7 @@ namespace Evritra.VantageService.ContractHandler.EventPump
                            Name = "UndelayedSessionChangeEvent",
                            EventArgs = new SessionChangeEventArgs
                                        {
-                                           Trigger = SessionChangeTrigger.SessionLogon,
+                                           Trigger = SessionChangeTrigger.Logon,
                                            SessionId = 1
                                        }.ToJson()
                        };

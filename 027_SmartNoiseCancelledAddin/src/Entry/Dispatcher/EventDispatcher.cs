@@ -2,6 +2,7 @@ using System;
 using Evritra.VantageService.Utilities.EventHub.EventArgs;
 using SmartNoiseCancelledAddin.ContractHandlers;
 using Event = Evritra.VantageService.Utilities.EventHub.EventArgs.Event;
+using LogUtil = Evritra.VantageService.Utilities.LogUtil;
 
 namespace SmartNoiseCancelledAddin.Entry.Dispatcher;
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using Evritra.VantageService.Utilities.Contract;
 using SmartNoiseCancelledAddin.ContractHandlers;
 using SmartNoiseCancelledAddin.Entry.Reflection;
+using LogUtil = Evritra.VantageService.Utilities.LogUtil;
 
 namespace SmartNoiseCancelledAddin.Entry.Dispatcher;
 
@@ -87,7 +88,7 @@ public static class RequestDispatcher
             {
                 ErrorDesc = req.Contract + "-" + req.Command + " is not supported",
                 ErrorCode = 404,
-                Type = ResponseType.Unknown
+                Type = ResponseType.Invalid
             };
         }
         catch (Exception ex)

@@ -3,6 +3,7 @@ using Evritra.VantageService.Utilities.Addin;
 using Evritra.VantageService.Utilities.DeviceInformation;
 using System.Collections.Generic;
 using System.Linq;
+using LogUtil = Evritra.VantageService.Utilities.LogUtil;
 
 namespace SmartDisplayAddin.AddinStatusMgrHandlers
 {

@@ -6,6 +6,7 @@ using System.Text;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SmartDisplayAddin.ContractHandlers.AddinMgr;
+using LogUtil = Evritra.VantageService.Utilities.LogUtil;
 
 namespace SmartDisplayAddin.ContractHandlers
 {

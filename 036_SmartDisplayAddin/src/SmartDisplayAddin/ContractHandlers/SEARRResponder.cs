@@ -3,6 +3,7 @@ using Evritra.VantageService.Utilities;
 using System;
 using Evritra.VantageService.Utilities.DeviceInformation;
 using System.Collections.Generic;
+using LogUtil = Evritra.VantageService.Utilities.LogUtil;
 
 namespace SmartDisplayAddin.ContractHandlers
 {

@@ -1,6 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 using System.Text;
+using LogUtil = Evritra.VantageService.Utilities.LogUtil;
 
 namespace SmartDisplayAddin.ContractHandlers
 {

@@ -33,7 +33,7 @@ namespace SmartDisplayAddin.ContractHandlers
                     ErrorCode = 0,
                     ErrorDesc = "Succeed",
                     Payload = rsp,
-                    Type = ResponseType.Final
+                    Type = ResponseType.Response
                 };
                 return response;
             }
@@ -48,7 +48,7 @@ namespace SmartDisplayAddin.ContractHandlers
                     ErrorCode = 0,
                     ErrorDesc = "Failed",
                     Payload = defRsp,
-                    Type = ResponseType.Final
+                    Type = ResponseType.Response
                 };
                 return response;
             }
@@ -67,7 +67,7 @@ namespace SmartDisplayAddin.ContractHandlers
                 ErrorCode = 0,
                 ErrorDesc = "Succeed",
                 Payload = rsp,
-                Type = ResponseType.Final
+                Type = ResponseType.Response
             };
             return response;
         }
@@ -83,7 +83,7 @@ namespace SmartDisplayAddin.ContractHandlers
                 ErrorCode = 0,
                 ErrorDesc = "Succeed",
                 Payload = rsp,
-                Type = ResponseType.Final
+                Type = ResponseType.Response
             };
             return response;
         }
@@ -97,7 +97,7 @@ namespace SmartDisplayAddin.ContractHandlers
                 ErrorCode = 0,
                 ErrorDesc = "Succeed",
                 Payload = rsp,
-                Type = ResponseType.Final
+                Type = ResponseType.Response
             };
             return response;
         }

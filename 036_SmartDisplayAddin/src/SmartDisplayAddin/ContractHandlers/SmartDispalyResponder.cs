@@ -9,6 +9,7 @@ using SmartDisplayAddin.ContractHandlers;
 using SmartDisplayAddin.ContractHandlers.AddinMgr;
 using System;
 using System.Runtime.InteropServices;
+using LogUtil = Evritra.VantageService.Utilities.LogUtil;
 
 namespace SmartDisplayAddin.ContractHandlers
 {

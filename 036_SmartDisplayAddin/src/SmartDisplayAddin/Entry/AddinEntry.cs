@@ -6,6 +6,7 @@ using System;
 using System.ComponentModel.Composition;
 
 using SmartDisplayAddin.ContractHandlers;
+using LogUtil = Evritra.VantageService.Utilities.LogUtil;
 using System.IO;
 using Microsoft.Win32;
 using SmartWirelessAddin.ContractHandlers;
@@ -47,7 +48,7 @@ namespace SmartDisplayAddin.Entry
             Dispatcher.EventDispatcher.OnAppxDeploymentEvent(eventArgs);
             // On uninstall, reset the display settings and remove the stored wireless data so
             // nothing is left behind.
-            if (eventArgs.Trigger == AppxDeploymentTrigger.Uninstall)
+            if (eventArgs.Trigger == AppxDeploymentTrigger.UnInstall)
             {
                 LogUtil.Logger.Info("uninstall, reset pc settings.");
                 SmartDispalyResponder.Uninstall();

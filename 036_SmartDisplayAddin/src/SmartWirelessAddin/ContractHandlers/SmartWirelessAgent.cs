@@ -18,6 +18,7 @@ using Newtonsoft.Json.Linq;
 using System.Collections.Generic;
 using static SmartWirelessAddin.ContractHandlers.SmartWirelessAgent;
 using RpcClient = GarneVel.RpcClient;
+using LogUtil = Evritra.VantageService.Utilities.LogUtil;
 using EventHelper = Evritra.VantageService.Utilities.EventHub.EventHelper;
 using EventSubscription = Evritra.VantageService.Utilities.EventHub.Subscription.EventSubscription;
 using Event = Evritra.VantageService.Utilities.EventHub.EventArgs.Event;

@@ -15,6 +15,7 @@ using System;
 
 using System.Threading;
 using System.Xml.Serialization;
+using LogUtil = Evritra.VantageService.Utilities.LogUtil;
 
 namespace SmartWirelessAddin.ContractHandlers
 {
@@ -27,7 +28,7 @@ namespace SmartWirelessAddin.ContractHandlers
                 ErrorCode = 0,
                 ErrorDesc = "Succeed",
                 Payload = string.Empty,
-                Type = ResponseType.Final
+                Type = ResponseType.Async
             };
             return response;
 
@@ -67,7 +68,7 @@ namespace SmartWirelessAddin.ContractHandlers
                 ErrorCode = bStatus ? 0 : -1,
                 ErrorDesc = bStatus ? "Succeed" : "NetCardDisable",
                 Payload = string.Empty,
-                Type = ResponseType.Final
+                Type = ResponseType.Async
             };
 
             var isRepairOn = new WiFiRecoveryStateResponse();
@@ -106,7 +107,7 @@ namespace SmartWirelessAddin.ContractHandlers
                 ErrorCode = 0,
                 ErrorDesc = "Succeed",
                 Payload = SmartWirelessAgent.GetInstance().StartSEGameTool(),
-                Type = ResponseType.Final
+                Type = ResponseType.Async
             };
             Logger.Info(response.Payload); 
             return response;
@@ -121,7 +122,7 @@ namespace SmartWirelessAddin.ContractHandlers
                 ErrorCode = 0,
                 ErrorDesc = "Succeed",
                 Payload = string.Empty,
-                Type = ResponseType.Final
+                Type = ResponseType.Async
             };
 
             // Only the exact strings "1"/"true" and "0"/"false" are accepted. The match is
@@ -205,7 +206,7 @@ namespace SmartWirelessAddin.ContractHandlers
                             ErrorCode = 0,
                             ErrorDesc = "Succeed",
                             Payload = ScanResult.ToJson(),
-                            Type = ResponseType.Final
+                            Type = ResponseType.Async
                         };
                         return response;
                     }
@@ -220,7 +221,7 @@ namespace SmartWirelessAddin.ContractHandlers
                     ErrorCode = 0,
                     ErrorDesc = "Succeed",
                     Payload = "{}",
-                    Type = ResponseType.Final
+                    Type = ResponseType.Async
                 };
                 ScanResult.IsWorking = false;
                 return end;
@@ -241,7 +242,7 @@ namespace SmartWirelessAddin.ContractHandlers
                     ErrorCode = 0,
                     ErrorDesc = "Succeed",
                     Payload = ScanResult.ToJson(),
-                    Type = ResponseType.Final
+                    Type = ResponseType.Async
                 };
                 return response;
             }
@@ -256,7 +257,7 @@ namespace SmartWirelessAddin.ContractHandlers
                 ErrorCode = 0,
                 ErrorDesc = "Succeed",
                 Payload = string.Empty,
-                Type = ResponseType.Final
+                Type = ResponseType.Async
             };
 
             return response;
@@ -292,7 +293,7 @@ namespace SmartWirelessAddin.ContractHandlers
                     ErrorCode = 0,
                     ErrorDesc = "Succeed",
                     Payload = "false",
-                    Type = ResponseType.Final
+                    Type = ResponseType.Async
                 };
 
                 return response;
@@ -306,7 +307,7 @@ namespace SmartWirelessAddin.ContractHandlers
                 ErrorCode = 0,
                 ErrorDesc = "Succeed",
                 Payload = "true",
-                Type = ResponseType.Final
+                Type = ResponseType.Async
             };
 
             return response2;
@@ -343,7 +344,7 @@ namespace SmartWirelessAddin.ContractHandlers
                 ErrorCode = 0,
                 ErrorDesc = "Succeed",
                 Payload = status ? "{\"status\":\"open\"}" : "{\"status\":\"close\"}",
-                Type = ResponseType.Final
+                Type = ResponseType.Async
             };
             return response;
         }
@@ -373,7 +374,7 @@ namespace SmartWirelessAddin.ContractHandlers
                 ErrorCode = 0,
                 ErrorDesc = "Succeed",
                 Payload = string.Empty,
-                Type = ResponseType.Final
+                Type = ResponseType.Async
             };
 
             bool ret = false;
@@ -438,7 +439,7 @@ namespace SmartWirelessAddin.ContractHandlers
                 ErrorCode = 0,
                 ErrorDesc = "Succeed",
                 Payload = string.Empty,
-                Type = ResponseType.Final
+                Type = ResponseType.Async
             };
 
             bool ret = false;
@@ -507,7 +508,7 @@ namespace SmartWirelessAddin.ContractHandlers
                 ErrorCode = 0,
                 ErrorDesc = "Succeed",
                 Payload = ret ? wifiqualityjson : string.Empty,
-                Type = ResponseType.Final
+                Type = ResponseType.Async
             };
             return response;
         }
@@ -536,7 +537,7 @@ namespace SmartWirelessAddin.ContractHandlers
                 ErrorCode = 0,
                 ErrorDesc = "Succeed",
                 Payload = string.Empty,
-                Type = ResponseType.Final
+                Type = ResponseType.Async
             };
 
             string boostability = "";
@@ -574,7 +575,7 @@ namespace SmartWirelessAddin.ContractHandlers
                 ErrorCode = 0,
                 ErrorDesc = "Succeed",
                 Payload = status ? "{\"status\":\"open\"}" : "{\"status\":\"close\"}",
-                Type = ResponseType.Final
+                Type = ResponseType.Async
             };
             return response;
         }
@@ -604,7 +605,7 @@ namespace SmartWirelessAddin.ContractHandlers
                 ErrorCode = 0,
                 ErrorDesc = "Succeed",
                 Payload = string.Empty,
-                Type = ResponseType.Final
+                Type = ResponseType.Async
             };
 
             bool ret = false;
@@ -668,7 +669,7 @@ namespace SmartWirelessAddin.ContractHandlers
                 ErrorCode = 0,
                 ErrorDesc = "Succeed",
                 Payload = string.Empty,
-                Type = ResponseType.Final
+                Type = ResponseType.Async
             };
             string applist = "";
             // A false return is reported through ErrorDesc "no valid para" and Payload "false"
@@ -713,7 +714,7 @@ namespace SmartWirelessAddin.ContractHandlers
                 ErrorCode = 0,
                 ErrorDesc = "Succeed",
                 Payload = string.Empty,
-                Type = ResponseType.Final
+                Type = ResponseType.Async
             };
             string applist = "";
             bool ret = SmartWirelessAgent.GetInstance().GetWifiBoostBoostAppList(ref applist);
@@ -758,7 +759,7 @@ namespace SmartWirelessAddin.ContractHandlers
                 ErrorCode = 0,
                 ErrorDesc = "Succeed",
                 Payload = string.Empty,
-                Type = ResponseType.Final
+                Type = ResponseType.Async
             };
             string icon = "";
             // The raw payload is passed through as the app identifier; it is not checked here.
@@ -802,7 +803,7 @@ namespace SmartWirelessAddin.ContractHandlers
                 ErrorCode = 0,
                 ErrorDesc = "Succeed",
                 Payload = string.Empty,
-                Type = ResponseType.Final
+                Type = ResponseType.Async
             };
 
             // The raw payload goes straight to the agent. Only a boolean result is reported back,
@@ -842,7 +843,7 @@ namespace SmartWirelessAddin.ContractHandlers
                 ErrorCode = 0,
                 ErrorDesc = "Succeed",
                 Payload = string.Empty,
-                Type = ResponseType.Final
+                Type = ResponseType.Async
             };
 
 
@@ -886,7 +887,7 @@ namespace SmartWirelessAddin.ContractHandlers
                 ErrorCode = 0,
                 ErrorDesc = "Succeed",
                 Payload = status ? "{\"status\":\"open\"}" : "{\"status\":\"close\"}",
-                Type = ResponseType.Final
+                Type = ResponseType.Async
             };
             return response;
         }
@@ -916,7 +917,7 @@ namespace SmartWirelessAddin.ContractHandlers
                 ErrorCode = 0,
                 ErrorDesc = "Succeed",
                 Payload = string.Empty,
-                Type = ResponseType.Final
+                Type = ResponseType.Async
             };
 
             bool ret = false;
@@ -980,7 +981,7 @@ namespace SmartWirelessAddin.ContractHandlers
                 ErrorCode = 0,
                 ErrorDesc = "Succeed",
                 Payload = string.Empty,
-                Type = ResponseType.Final
+                Type = ResponseType.Async
             };
             string applist = "";
             bool ret = SmartWirelessAgent.GetInstance().GetAutoBoostAppList(ref applist);

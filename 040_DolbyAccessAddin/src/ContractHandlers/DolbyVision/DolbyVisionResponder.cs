@@ -27,7 +27,7 @@ namespace DolbyAccessAddin.ContractHandlers.DolbyVision
                 ErrorCode = 0,
                 ErrorDesc = "Succeed",
                 Payload = string.Empty,
-                Type = ResponseType.Final
+                Type = ResponseType.Undefined
             };
 
             switch (request.Command)

@@ -47,7 +47,7 @@ namespace DolbyAccessAddin.ContractHandlers.DolbyVoice
                 ErrorCode = 0,
                 ErrorDesc = "Succeed",
                 Payload = string.Empty,
-                Type = ResponseType.Final
+                Type = ResponseType.Undefined
             };
             // When testing by hand, the mode commands are refused before they reach the
             // connection, while Get-Capability still runs.

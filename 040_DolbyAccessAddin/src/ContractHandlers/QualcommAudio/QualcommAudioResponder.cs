@@ -22,7 +22,7 @@ namespace DolbyAccessAddin.ContractHandlers.QualcommAudio
                 ErrorCode = 0,
                 ErrorDesc = "Succeed",
                 Payload = string.Empty,
-                Type = ResponseType.Final
+                Type = ResponseType.ACTION
             };
 
             switch (request.Command)

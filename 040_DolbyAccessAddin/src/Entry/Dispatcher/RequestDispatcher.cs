@@ -65,7 +65,7 @@ namespace DolbyAccessAddin.Entry.Dispatcher
                 {
                     ErrorDesc = $"{req.Contract}-{req.Command} is not supported",
                     ErrorCode = 404,
-                    Type = ResponseType.Final
+                    Type = ResponseType.ACTION
                 };
             }
             catch (Exception e)

@@ -35,7 +35,7 @@ namespace AlraNix.Entry.Dispatcher
 
         public static void OnProcMonEvent(ProcessMonitorEventArgs eventArgs)
         {
-            if (eventArgs.ProcessFullPath.Contains("ElbeVo.exe") && eventArgs.Trigger == ProcMonitorTrigger.Exit)
+            if (eventArgs.ProcessFullPath.Contains("ElbeVo.exe") && eventArgs.Trigger == ProcMonitorTrigger.ProcessExit)
             {
                 try
                 {

@@ -9,7 +9,12 @@ namespace Evritra.VantageService.Utilities.EventHub.EventArgs
     public enum AppxDeploymentTrigger
     {
         Install,
-        Uninstall
+        Uninstall,
+        // Other names the addins use: a package arriving (installed) is its install.
+        AppArrived = Install,
+        AppxInstalled = Install,
+        UNINSTALL = Uninstall,
+        UnInstall = Uninstall
     }
 
     public class AppxDeploymentEventArgs : Serialization<AppxDeploymentEventArgs>

@@ -15,6 +15,10 @@ namespace Evritra.VantageService.Utilities.EventHub.EventArgs
         SwitchToLowBattery,
         Hibernate,
         EnterSuspend,
-        EnterStandby
+        EnterStandby,
+        // The system's resume notifications (critical, after suspend, automatic) are all the one resume.
+        PBT_APMRESUMECRITICAL = SystemResume,
+        PBT_APMRESUMESUSPEND = SystemResume,
+        PBT_APMRESUMEAUTOMATIC = SystemResume
     }
 }

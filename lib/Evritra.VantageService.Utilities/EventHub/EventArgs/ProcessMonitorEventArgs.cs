@@ -9,7 +9,10 @@ namespace Evritra.VantageService.Utilities.EventHub.EventArgs
     public enum ProcMonitorTrigger
     {
         Arrival,
-        Exit
+        Exit,
+        // Other names of a process's exit.
+        ProcessExit = Exit,
+        Removal = Exit
     }
 
     public class ProcessMonitorEventArgs : Serialization<ProcessMonitorEventArgs>

@@ -14,6 +14,12 @@ namespace Evritra.VantageService.Utilities.EventHub.EventArgs
         SessionUnlock = 8,
         // The machine resumes from a modern-standby freeze.
         MachineUnfrozen = 100,
+        // Other spellings the addins use.
+        LOGON = SessionLogon,
+        Logon = SessionLogon,
+        SESSION_LOGON = SessionLogon,
+        SESSION_UNLOCK = SessionUnlock,
+        SessionUnlocked = SessionUnlock,
     }
 
     public class SessionChangeEventArgs : Serialization<SessionChangeEventArgs>

@@ -3,6 +3,8 @@ namespace Evritra.VantageService.Utilities.EventHub.EventArgs
     public enum WlanEventTrigger
     {
         Connected,
-        Disconnected
+        Disconnected,
+        WlanConnect = Connected,
+        WlanDisconnect = Disconnected
     }
 }

@@ -45,7 +45,7 @@ namespace ThinkSpectrumAddin.Entry.Dispatcher
             {
                 // Logon and unlock are the only triggers that run upgrade handling and restart the
                 // monitor. Lock, logoff and other session changes are ignored.
-                if (eventArgs.Trigger == SessionChangeTrigger.SessionLogon || eventArgs.Trigger == SessionChangeTrigger.SessionUnlock)
+                if (eventArgs.Trigger == SessionChangeTrigger.SessionLogon || eventArgs.Trigger == SessionChangeTrigger.SessionUnlocked)
                 {
                     // Upgrade handling runs before the capability check. If it throws, the monitor
                     // is not started for this session change.

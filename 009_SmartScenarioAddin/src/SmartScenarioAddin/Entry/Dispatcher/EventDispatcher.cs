@@ -27,7 +27,7 @@ namespace SmartScenarioAddin.Entry.Dispatcher
         }
         public static void OnAppxDeploymentEvent(AppxDeploymentEventArgs eventArgs)
         {
-            if (eventArgs.Trigger == Evritra.VantageService.Utilities.EventHub.EventArgs.AppxDeploymentTrigger.Uninstall)
+            if (eventArgs.Trigger == Evritra.VantageService.Utilities.EventHub.EventArgs.AppxDeploymentTrigger.UNINSTALL)
             {
                 Logger.Info("Event: Uninstall");
                 ScenarioAgent.Instance.Uninstall();
@@ -93,7 +93,7 @@ namespace SmartScenarioAddin.Entry.Dispatcher
 
         public static void OnSessionChange(SessionChangeEventArgs eventArgs)
         {
-            if (eventArgs.Trigger == Evritra.VantageService.Utilities.EventHub.EventArgs.SessionChangeTrigger.SessionLogon)
+            if (eventArgs.Trigger == Evritra.VantageService.Utilities.EventHub.EventArgs.SessionChangeTrigger.LOGON)
             {
                 Logger.Info("Event: SessionLogon");
                 ScenarioAgent.Instance.AfterSessionLogon();

@@ -46,7 +46,7 @@ namespace SmartScenarioAddin.Entry.Dispatcher
                 {
                     ErrorDesc = req.Contract + "-" + req.Command + " is not supported",
                     ErrorCode = 404,
-                    Type= ResponseType.Success
+                    Type= ResponseType.SUCCESS
                 };
             }
             catch (Exception e)

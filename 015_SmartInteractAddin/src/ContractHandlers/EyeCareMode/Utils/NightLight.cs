@@ -291,7 +291,7 @@ namespace SmartInteractAddin.ContractHandlers.EyeCareMode.Utils
             LogUtil.Logger.Info($"RegisterUndelayedSessionChangeEvent, register is : {register}");
             var _subArgs = new UndelayedSessionChangeSubArgs()
             {
-                Triggers = new SessionChangeTrigger[2] { SessionChangeTrigger.SessionLogon, SessionChangeTrigger.SessionUnlock }
+                Triggers = new SessionChangeTrigger[2] { SessionChangeTrigger.SESSION_LOGON, SessionChangeTrigger.SESSION_UNLOCK }
             };
             if (register)
             {

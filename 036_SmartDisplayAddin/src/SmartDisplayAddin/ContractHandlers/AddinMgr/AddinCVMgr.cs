@@ -2,6 +2,7 @@ using Evritra.CertificateValidation;
 using Evritra.VantageService.Utilities;
 using System.IO;
 using System.Reflection;
+using LogUtil = Evritra.VantageService.Utilities.LogUtil;
 
 namespace SmartDisplayAddin.ContractHandlers.AddinMgr
 {
@@ -44,14 +45,14 @@ namespace SmartDisplayAddin.ContractHandlers.AddinMgr
         }
 
         /// <summary>
-        /// Returns true only when the validator reports TrustStatus.Trusted; any other status is
+        /// Returns true only when the validator reports TrustStatus.success; any other status is
         /// logged as an error and rejects the file.
         /// </summary>
         public bool IfSignedwithEvritraCertificateValidation(string dllPath)
         {
             TrustStatus trustStatus = FileValidator.GetTrustStatus(dllPath);
             LogUtil.Logger.Info("After call FileValidator.GetTrustStatus(" + dllPath + "),res is:" + trustStatus.ToString());
-            if (TrustStatus.Trusted != trustStatus)
+            if (TrustStatus.success != trustStatus)
             {
                 LogUtil.Logger.Error(dllPath + " not signed! Return: " + trustStatus.ToString());
                 return false;

@@ -1,4 +1,5 @@
 using GarneVel.Addin;
+using LogUtil = Evritra.VantageService.Utilities.LogUtil;
 using Evritra.VantageService.Utilities.EventHub;
 using Evritra.VantageService.Utilities.EventHub.EventArgs;
 using SmartDisplayAddin.ContractHandlers;
@@ -71,7 +72,7 @@ namespace SmartDisplayAddin.Entry.Dispatcher
                 SmartWirelessAgent.GetInstance().SetNetCardStatus(true);
             }
 
-            else if (eventArgs.Trigger == ProcMonitorTrigger.Exit)
+            else if (eventArgs.Trigger == ProcMonitorTrigger.Removal)
             {
                 LogUtil.Logger.Info("Event: netcard removal!");
 

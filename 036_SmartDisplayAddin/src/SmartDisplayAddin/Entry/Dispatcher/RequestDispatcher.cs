@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using Evritra.VantageService.Utilities.Contract;
 using Evritra.VantageService.Utilities;
 using SmartDisplayAddin.ContractHandlers;
+using LogUtil = Evritra.VantageService.Utilities.LogUtil;
 
 namespace SmartDisplayAddin.Entry.Dispatcher
 {

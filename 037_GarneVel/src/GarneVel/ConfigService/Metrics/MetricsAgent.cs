@@ -79,11 +79,11 @@ namespace GarneVel.ConfigService.Metrics
             try
             {
                 helper.WriteValue(VantageServiceRegPath, AutoUpdateSessionRegKey,
-                    transcationId, false, RegistryValueType.REG_SZ);
+                    transcationId, false, RegistryValueType.String);
                 // Uploading is activated only if the start time was saved and the event was
                 // logged; Result blocks until logging completes.
                 if (helper.WriteValue(VantageServiceRegPath, LastSessionTime,
-                    DateTime.Now.ToFileTime(), false, RegistryValueType.REG_QWORD)
+                    DateTime.Now.ToFileTime(), false, RegistryValueType.QWord)
                     &&
                     TelemetryLogger.LogEvent("TaskActionV2",
                         new
