@@ -113,7 +113,7 @@ namespace GarneVel
 
         public MainWindow()
         {
-            LogUtil.Logger.Info($"[Startup] MainWindow ctor started: {DateTime.Now:O}");
+            Vantage.Utilities.LogUtil.Logger.Info($"[Startup] MainWindow ctor started: {DateTime.Now:O}");
 
             // The memory monitor starts before InitializeComponent. It is a background thread that
             // frees memory every 300 s and never stops the process from exiting.
@@ -149,7 +149,7 @@ namespace GarneVel
             _snaplayoutHelper = new SnapLayoutHelper(this, btnMaximize);
             BaiyingPlugin.Instance.MainwindowPlugin?.OnMainWindowInitialize(this);
 
-            LogUtil.Logger.Info($"[Startup] MainWindow ctor ended: {DateTime.Now:O}");
+            Vantage.Utilities.LogUtil.Logger.Info($"[Startup] MainWindow ctor ended: {DateTime.Now:O}");
         }
 
 
@@ -184,7 +184,7 @@ namespace GarneVel
         }
         private void ShowSplashScreen()
         {
-            LogUtil.Logger.Info($"[Startup] ShowSplashScreen called: {DateTime.Now:O}");
+            Vantage.Utilities.LogUtil.Logger.Info($"[Startup] ShowSplashScreen called: {DateTime.Now:O}");
             string[] commands = Environment.GetCommandLineArgs();
             // Autostart and tray launches show no splash and mark the launch as already done. The
             // 15 s fallback timer is never created.
@@ -243,7 +243,7 @@ namespace GarneVel
                     }
 
                     _splashScreen?.Close(TimeSpan.Zero);
-                    LogUtil.Logger.Info($"[Startup] ShowSplashScreen closed: {DateTime.Now:O}");
+                    Vantage.Utilities.LogUtil.Logger.Info($"[Startup] ShowSplashScreen closed: {DateTime.Now:O}");
                 });
                 _splashTimer?.Dispose();
             }, null, MaxSplashTime, Timeout.Infinite);
@@ -282,11 +282,11 @@ namespace GarneVel
                       await Task.Delay(10000); // 10s after start, release the memory
                       MemoryUsageHelper.FreeVantageMemory();
 
-                      LogUtil.Logger.Info("Delay to FreeBaiyingMemory after one min");
+                      Vantage.Utilities.LogUtil.Logger.Info("Delay to FreeBaiyingMemory after one min");
                   }
                   catch (Exception ex)
                   {
-                      LogUtil.Logger.Error("Delay to FreeBaiyingMemory Error" + ex.Message);
+                      Vantage.Utilities.LogUtil.Logger.Error("Delay to FreeBaiyingMemory Error" + ex.Message);
                   }
               });
         }
@@ -308,7 +308,7 @@ namespace GarneVel
                 // sleep between frees.
                 while (!resetEvent.Wait(TimeSpan.FromSeconds(300)))
                 {
-                    LogUtil.Logger.Info("ShellPerformanceLog: FreeMemory in schedule");
+                    Vantage.Utilities.LogUtil.Logger.Info("ShellPerformanceLog: FreeMemory in schedule");
 
                     // Free memory
                     MemoryUsageHelper.FreeVantageMemory();
@@ -360,7 +360,7 @@ namespace GarneVel
         {
             if (string.IsNullOrWhiteSpace(colorStr))
             {
-                LogUtil.Logger.Warn("Border color is null or empty");
+                Vantage.Utilities.LogUtil.Logger.Warn("Border color is null or empty");
                 return;
             }
 
@@ -370,7 +370,7 @@ namespace GarneVel
             }
             catch (Exception exp)
             {
-                LogUtil.Logger.Warn($"Tried to convert color failed, invalid color {colorStr}, error: {exp.Message}");
+                Vantage.Utilities.LogUtil.Logger.Warn($"Tried to convert color failed, invalid color {colorStr}, error: {exp.Message}");
             }
         }
 
@@ -477,7 +477,7 @@ namespace GarneVel
             }
             catch (Exception ex)
             {
-                LogUtil.Logger.Error("fixWebviewScaleRatio error:" + ex.Message);
+                Vantage.Utilities.LogUtil.Logger.Error("fixWebviewScaleRatio error:" + ex.Message);
             }
         }
 
@@ -513,7 +513,7 @@ namespace GarneVel
                     _isLaunchStart = true;
                     CloseSplashScreen();
                 }
-                LogUtil.Logger.Info("MianWindow start args:" + args?.Arguments);
+                Vantage.Utilities.LogUtil.Logger.Info("MianWindow start args:" + args?.Arguments);
                 // Tray-only activation leaves the window hidden. The service is told to detach so
                 // that the next launch can pick up a newer shell.
                 if (args?.Arguments == "Start_to_tray")
@@ -546,16 +546,16 @@ namespace GarneVel
                         {
                             _killWebViewAction.Run();
                         }
-                        LogUtil.Logger.Info("RestoreMainWindow SilenceUpgradeAddinRequest 1");
+                        Vantage.Utilities.LogUtil.Logger.Info("RestoreMainWindow SilenceUpgradeAddinRequest 1");
                         UpgradeBusiness.SilenceUpgradeAddinRequest();
-                        LogUtil.Logger.Info("RestoreMainWindow SilenceUpgradeAddinRequest 2");
+                        Vantage.Utilities.LogUtil.Logger.Info("RestoreMainWindow SilenceUpgradeAddinRequest 2");
                     }
 
                     return;
                 }
 
                 // Open main window exactly normal
-                LogUtil.Logger.Info("MianWindow start execute by");
+                Vantage.Utilities.LogUtil.Logger.Info("MianWindow start execute by");
                 // The first real open after launch puts the window in the taskbar and centers it
                 // on the primary screen. It was parked off-screen until now.
                 if (_isLaunchStart)
@@ -658,7 +658,7 @@ namespace GarneVel
                 // https://github.com/dotnet/wpf/issues/4710
                 // GetDpiForMonitor sometimes has an error like "Error	HRESULT E_FAIL has been returned from a call to a COM component".
                 // For safety, get windows' dpi and use it if error.
-                LogUtil.Logger.Warn("Failed to get DPI scaling factor, falling back to get current window's dpi");
+                Vantage.Utilities.LogUtil.Logger.Warn("Failed to get DPI scaling factor, falling back to get current window's dpi");
                 dpi = VisualTreeHelper.GetDpi(this);
             }
 
@@ -743,19 +743,19 @@ namespace GarneVel
                                 //Memory usage optimization
                                 home.ActiveNewWindowHandler -= w.MainWindow_Active;
 
-                                LogUtil.Logger.Trace("Start Dispose webview" + webview2.GetHashCode());
+                                Vantage.Utilities.LogUtil.Logger.Trace("Start Dispose webview" + webview2.GetHashCode());
                                 // Blocks until the home page reports its WebView initialized, so
                                 // that a WebView still being created is not disposed halfway.
                                 home.WebViewInitializedEvent.WaitOne();
                                 webview2?.Dispose();
                                 newwebview2?.Dispose();
-                                LogUtil.Logger.Trace("End Dispose webview" + webview2.GetHashCode());
+                                Vantage.Utilities.LogUtil.Logger.Trace("End Dispose webview" + webview2.GetHashCode());
                             }
                         }
                     }
                     catch (Exception e)
                     {
-                        LogUtil.Logger.Error(e.Message);
+                        Vantage.Utilities.LogUtil.Logger.Error(e.Message);
                     }
                 }
             }, DispatcherPriority.Normal);
@@ -780,14 +780,14 @@ namespace GarneVel
             }
             catch(Exception ex)
             {
-                LogUtil.Logger.Error("Try to hide window error:" + ex.Message);
+                Vantage.Utilities.LogUtil.Logger.Error("Try to hide window error:" + ex.Message);
 
             }
         }
 
         private void SystemEvents_DisplaySettingsChanged(object sender, EventArgs e)
         {
-            LogUtil.Logger.Info("Display settings changed, repositioning window");
+            Vantage.Utilities.LogUtil.Logger.Info("Display settings changed, repositioning window");
 
             // A window still parked off-screen is not recentered. A minimized window is recentered
             // when it is next restored to Normal.
@@ -811,14 +811,14 @@ namespace GarneVel
                 return;
             }
 
-            LogUtil.Logger.Info($"Dispose tray window. reason={reason}");
+            Vantage.Utilities.LogUtil.Logger.Info($"Dispose tray window. reason={reason}");
             try
             {
                 _trayWindow.DisposeSafely();
             }
             catch (Exception ex)
             {
-                LogUtil.Logger.Warn($"Dispose tray window failed. {ex.Message}");
+                Vantage.Utilities.LogUtil.Logger.Warn($"Dispose tray window failed. {ex.Message}");
                 // If disposal throws, Closed may never fire, so the references are cleared here
                 // instead.
                 ClearTrayWindowReferences();
@@ -845,7 +845,7 @@ namespace GarneVel
         {
             if (this.WindowState == WindowState.Normal)
             {
-                LogUtil.Logger.Info("Window restored, repositioning after minimize");
+                Vantage.Utilities.LogUtil.Logger.Info("Window restored, repositioning after minimize");
                 RepositionWindow();
                 // Runs once. It unsubscribes after the first restore to Normal.
                 StateChanged -= OnRestoreRecenter;
@@ -869,22 +869,22 @@ namespace GarneVel
                         fixWebviewScaleRatio();
                     }
 
-                    LogUtil.Logger.Info("Window repositioned successfully");
+                    Vantage.Utilities.LogUtil.Logger.Info("Window repositioned successfully");
                 }
                 catch (Exception ex)
                 {
-                    LogUtil.Logger.Error($"Failed to reposition window: {ex}");
+                    Vantage.Utilities.LogUtil.Logger.Error($"Failed to reposition window: {ex}");
                 }
             }, DispatcherPriority.ContextIdle);
         }
 
         private void MainWindow_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
-            LogUtil.Logger.Info($"MainWindow_IsVisibleChanged, IsVisible: {IsVisible}");
+            Vantage.Utilities.LogUtil.Logger.Info($"MainWindow_IsVisibleChanged, IsVisible: {IsVisible}");
             if (_isLaunchStart && !this.IsVisible)
             {
                 this.IsVisibleChanged -= MainWindow_IsVisibleChanged;
-                LogUtil.Logger.Info("Start to kill web view action");
+                Vantage.Utilities.LogUtil.Logger.Info("Start to kill web view action");
                 _killWebViewAction.Run();
             }
         }
@@ -905,7 +905,7 @@ namespace GarneVel
             }
             catch (Exception ex)
             {
-                LogUtil.Logger.Error("error when click to show window " + ex.Message);
+                Vantage.Utilities.LogUtil.Logger.Error("error when click to show window " + ex.Message);
             }
         }
 
@@ -931,7 +931,7 @@ namespace GarneVel
             }
             catch (Exception ex)
             {
-                LogUtil.Logger.Error("OpenWndFromNotifyIcon error: " + ex.Message);
+                Vantage.Utilities.LogUtil.Logger.Error("OpenWndFromNotifyIcon error: " + ex.Message);
             }
         }
         public static bool IsInTaskBar(System.Drawing.Point p)
@@ -1059,7 +1059,7 @@ namespace GarneVel
                     }
                     catch (Exception ex)
                     {
-                        LogUtil.Logger.Warn($"Show tray window failed, fallback to context menu. {ex.Message}");
+                        Vantage.Utilities.LogUtil.Logger.Warn($"Show tray window failed, fallback to context menu. {ex.Message}");
                         ShowNotifyIconContextMenu();
                     }
                 }
@@ -1072,7 +1072,7 @@ namespace GarneVel
 
         private void EnsureNotifyIconPopupWindow()
         {
-            LogUtil.Logger.Info("EnsureNotifyIconPopupWindow");
+            Vantage.Utilities.LogUtil.Logger.Info("EnsureNotifyIconPopupWindow");
             if (_trayWindow != null)
             {
                 return;
@@ -1082,7 +1082,7 @@ namespace GarneVel
             AttachTrayWindowHandlers(_trayWindow);
             _trayWindow.UpdateStatusText(null, null);
             App.TrayWindow = _trayWindow;
-            LogUtil.Logger.Info("TrayWindow created and event handlers attached");
+            Vantage.Utilities.LogUtil.Logger.Info("TrayWindow created and event handlers attached");
         }
 
         private void AttachTrayWindowHandlers(TrayWindow trayWindow)
@@ -1110,7 +1110,7 @@ namespace GarneVel
             }
 
             ClearTrayWindowReferences();
-            LogUtil.Logger.Info("TrayWindow closed and references cleared");
+            Vantage.Utilities.LogUtil.Logger.Info("TrayWindow closed and references cleared");
         }
         private void TrayWindow_OpenRequested(object sender, EventArgs e)
         {
@@ -1129,14 +1129,14 @@ namespace GarneVel
 
         private void ShowTrayWindow()
         {
-            LogUtil.Logger.Info("ShowTrayWindow called");
+            Vantage.Utilities.LogUtil.Logger.Info("ShowTrayWindow called");
             // Read before EnsureNotifyIconPopupWindow, which may create the window. A newly
             // created window always counts as not yet shown, so it gets positioned.
             var alreadyShown = _trayWindow != null && _trayWindow.IsVisible;
             EnsureNotifyIconPopupWindow();
             if (!alreadyShown)
             {
-                LogUtil.Logger.Info("The traywindow already shown, updating position");
+                Vantage.Utilities.LogUtil.Logger.Info("The traywindow already shown, updating position");
                 _trayWindow?.UpdatePosition();
             }
             _trayWindow?.ShowWithSlideAnimation();
@@ -1175,7 +1175,7 @@ namespace GarneVel
                 // The _contextMenu will missing the openWidgetMenuItem randomly, I guess it is complete object not ready at the very beginning
                 // Check the hypothesis and see if we should display the open widget entry so that we can have the _contextMenu.Items ready.
                 CheckIfShouldDisplayShowWidgetMenuItem();
-                LogUtil.Logger.Info("NotifyIcon_Click CheckIfShouldDisplayShowWidgetMenuItem finished");
+                Vantage.Utilities.LogUtil.Logger.Info("NotifyIcon_Click CheckIfShouldDisplayShowWidgetMenuItem finished");
 
                 // force update the style, don't know why it can't "dynamically" work, but this is currently the only way
                 _contextMenu.Style = null;
@@ -1191,7 +1191,7 @@ namespace GarneVel
                 _contextMenu.HorizontalOffset = 0;
                 _contextMenu.VerticalOffset = isGlobalMenu ? 0 : -4;
                 _contextMenu.IsOpen = true;
-                LogUtil.Logger.Info("NotifyIcon_Click _contextMenu open");
+                Vantage.Utilities.LogUtil.Logger.Info("NotifyIcon_Click _contextMenu open");
                 var presentationSource = System.Windows.PresentationSource.FromVisual(_contextMenu) as System.Windows.Interop.HwndSource;
                 if (presentationSource != null)
                 {
@@ -1203,7 +1203,7 @@ namespace GarneVel
             }
             catch (Exception ex)
             {
-                LogUtil.Logger.Warn($"Show notify icon context menu failed. {ex.Message}");
+                Vantage.Utilities.LogUtil.Logger.Warn($"Show notify icon context menu failed. {ex.Message}");
             }
         }       
         
@@ -1246,7 +1246,7 @@ namespace GarneVel
             }
             catch (Exception ex)
             {
-                LogUtil.Logger.Warn(ex.Message);
+                Vantage.Utilities.LogUtil.Logger.Warn(ex.Message);
             }
         }
 
@@ -1275,7 +1275,7 @@ namespace GarneVel
             // The plugins and the view model are shut down before the notify icon is disposed, and
             // the service is detached before the add-in process is killed.
             BaiyingPlugin.Instance.AppPlugin?.ExitApp();
-            LogUtil.Logger.Info("Enter Exit()");
+            Vantage.Utilities.LogUtil.Logger.Info("Enter Exit()");
             this.Hide();
             MainViewModel.Instance.Dispose();
             BaiyingPlugin.Instance.Unload();
@@ -1285,21 +1285,21 @@ namespace GarneVel
             
             try
             {
-                LogUtil.Logger.Info("Enter MainWindow_ClosedApp() - StopMonitor");
+                Vantage.Utilities.LogUtil.Logger.Info("Enter MainWindow_ClosedApp() - StopMonitor");
                 VantageAPI.Instance.AudioClient.StopMonitor();
             }
             catch (Exception ex)
             {
-                LogUtil.Logger.Warn(ex.Message);
+                Vantage.Utilities.LogUtil.Logger.Warn(ex.Message);
             }
 
-            LogUtil.Logger.Info("Enter MainWindow_ClosedApp() - Detach");
+            Vantage.Utilities.LogUtil.Logger.Info("Enter MainWindow_ClosedApp() - Detach");
             NotifyServcie("Detach");
 
-            LogUtil.Logger.Info("Enter MainWindow_ClosedApp() - killProcess");
+            Vantage.Utilities.LogUtil.Logger.Info("Enter MainWindow_ClosedApp() - killProcess");
             KillProcess();
 
-            LogUtil.Logger.Info("Enter MainWindow_ClosedApp() - Exit");
+            Vantage.Utilities.LogUtil.Logger.Info("Enter MainWindow_ClosedApp() - Exit");
         }
 
         public void Exit()
@@ -1339,7 +1339,7 @@ namespace GarneVel
             }
             catch (Exception e)
             {
-                LogUtil.Logger.Error("Get Process error" + e.Message);
+                Vantage.Utilities.LogUtil.Logger.Error("Get Process error" + e.Message);
             }
         }
 
@@ -1351,14 +1351,14 @@ namespace GarneVel
         {
             try
             {
-                LogUtil.Logger.Info("NotifyService " + command);
+                Vantage.Utilities.LogUtil.Logger.Info("NotifyService " + command);
                 var request = new Request() { Contract = "Dependency", Command = command };
                 var vantageService = new GarneVel.RpcClient("8EEFA2E8-D033-4A08-A484-139C0B09371D");
                 vantageService.MakeRequest(request.ToJson());
             }
             catch (System.Exception ex)
             {
-                LogUtil.Logger.Warn($"Notify VantageService error, ErrMsg: {ex.Message}");
+                Vantage.Utilities.LogUtil.Logger.Warn($"Notify VantageService error, ErrMsg: {ex.Message}");
             }
         }
 
@@ -1417,7 +1417,7 @@ namespace GarneVel
                 // check repeats on the next tick.
                 if (ConsentDialogHelper.IsConsentDialogVisible())
                 {
-                    LogUtil.Logger.Info("Skip entering low energy mode because a consent dialog is visible.");
+                    Vantage.Utilities.LogUtil.Logger.Info("Skip entering low energy mode because a consent dialog is visible.");
                     return;
                 }
                 if (RegisterHelper.GetAlwaysShowAppSetting())
@@ -1425,17 +1425,17 @@ namespace GarneVel
                     if (BaiyingPlugin.Instance.MainwindowPlugin?.SizeToTrayInterceptState ?? false) // 此功能关闭或者非大件不走这个分支
                     {
                         StopFreezeBaiYingTimer();
-                        LogUtil.Logger.Info("BaiYing is in SizeToTrayInterceptState, no need to enter low energy mode.");
+                        Vantage.Utilities.LogUtil.Logger.Info("BaiYing is in SizeToTrayInterceptState, no need to enter low energy mode.");
                         return;
                     }
                 }
-                LogUtil.Logger.Info("BaiYing is going to enter low energy mode since it lost focus for a long time. ");
+                Vantage.Utilities.LogUtil.Logger.Info("BaiYing is going to enter low energy mode since it lost focus for a long time. ");
 
                 // Stopped before hiding, so it fires only once per period of inactivity.
                 StopFreezeBaiYingTimer();
                 if (!this.IsVisible)
                 {
-                    LogUtil.Logger.Info("BaiYing window is not visible, already in low energy mode, skip kill webview, hide window, popup toast message.");
+                    Vantage.Utilities.LogUtil.Logger.Info("BaiYing window is not visible, already in low energy mode, skip kill webview, hide window, popup toast message.");
                 }
                 else
                 {
@@ -1465,7 +1465,7 @@ namespace GarneVel
             }
             catch (Exception e)
             {
-                LogUtil.Logger.Error(e.Message);
+                Vantage.Utilities.LogUtil.Logger.Error(e.Message);
             }
         }
 
@@ -1500,7 +1500,7 @@ namespace GarneVel
             {
                 if (App.HasUserDisbaledNotifyMinimization())
                 {
-                    LogUtil.Logger.Info("No need to notify user since user has disabled the minimization notification.");
+                    Vantage.Utilities.LogUtil.Logger.Info("No need to notify user since user has disabled the minimization notification.");
                     return;
                 }
 
@@ -1515,11 +1515,11 @@ namespace GarneVel
                     Payload = messageStr
                 };
                 var toastResponse = rpcClient.MakeRequest(toastRequest.ToJson());
-                LogUtil.Logger.Info($"PopupFreezeBaiYingToastMessage: Response: {toastResponse}");
+                Vantage.Utilities.LogUtil.Logger.Info($"PopupFreezeBaiYingToastMessage: Response: {toastResponse}");
             }
             catch (Exception e)
             {
-                LogUtil.Logger.Error("Exception while PopupFreezeBaiYingToastMessage. ErrMsg:" + e.Message);
+                Vantage.Utilities.LogUtil.Logger.Error("Exception while PopupFreezeBaiYingToastMessage. ErrMsg:" + e.Message);
             }
         }
 
@@ -1588,7 +1588,7 @@ namespace GarneVel
                     }
                     catch (Exception e)
                     {
-                        LogUtil.Logger.Warn($"metric warning: {e.Message}");
+                        Vantage.Utilities.LogUtil.Logger.Warn($"metric warning: {e.Message}");
                     }
                 }, cancelTokenSource.Token);
             }, null, DispatcherPriority.Normal);
@@ -1616,11 +1616,11 @@ namespace GarneVel
                 {
                     var response = rpcClient.MakeRequest(request.ToJson());
                     DeliveryHelper.SendWithLudpAndUserInsight(VantageShellMetricsCreator.CreateFeatureClickMetric("OpenWidgetMenuItem", "ContextMenu"));
-                    LogUtil.Logger.Info($"OpenWidget response: {response}");
+                    Vantage.Utilities.LogUtil.Logger.Info($"OpenWidget response: {response}");
                 }
                 catch (Exception exp)
                 {
-                    LogUtil.Logger.Error($"OpenWidget error: {exp.Message}");
+                    Vantage.Utilities.LogUtil.Logger.Error($"OpenWidget error: {exp.Message}");
                 }
             });
         }
@@ -1641,11 +1641,11 @@ namespace GarneVel
                 try
                 {
                     var response = rpcClient.MakeRequest(request.ToJson());
-                    LogUtil.Logger.Info($"OpenWidget response: {response}");
+                    Vantage.Utilities.LogUtil.Logger.Info($"OpenWidget response: {response}");
                 }
                 catch (Exception exp)
                 {
-                    LogUtil.Logger.Error($"OpenWidget error: {exp.Message}");
+                    Vantage.Utilities.LogUtil.Logger.Error($"OpenWidget error: {exp.Message}");
                 }
             });
         }

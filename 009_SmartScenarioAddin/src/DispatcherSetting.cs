@@ -33,13 +33,13 @@ public static class DispatcherSetting
     {
         var reg = new RegistryHelper();
         // Stored as a DWORD, 1 for true and 0 for false, under the same key as the scene mode.
-        reg.WriteValue(Config.RegistryPath, RegistryIsSupportDispatch, status ? 1 : 0, true, RegistryValueType.REG_DWORD);
+        reg.WriteValue(Config.RegistryPath, RegistryIsSupportDispatch, status ? 1 : 0,resolveKey:true, RegistryValueType.REG_DWORD);
     }
 
     private static bool GetIsSupportDispatch()
     {
         var reg = new RegistryHelper();
-        var result = reg.QueryValue(Config.RegistryPath, RegistryIsSupportDispatch, true);
+        var result = reg.QueryValue(Config.RegistryPath, RegistryIsSupportDispatch, resolveKey:true);
         // A missing or non-numeric value counts as supported; only a stored 1 is read as true, so
         // a stored 0 or 2 both read as false.
         if (result == null || !int.TryParse(result, out int value))

@@ -48,7 +48,7 @@ public static class FUJI
         var smbiosInfo = Device.Smbios;
         string localMTCode = smbiosInfo.Mtm.ToUpper();
         RegistryHelper reg = new RegistryHelper();
-        string localDefaultMode = reg.QueryValue(Config.RegistryPath, Config.RegistryDefaultMode, true);
+        string localDefaultMode = reg.QueryValue(Config.RegistryPath, Config.RegistryDefaultMode, resolveKey: true);
         // This is a substring match, so a short code can match several models. If mtCodes is null,
         // this line throws.
         string matchedMTCode = mtCodes.FirstOrDefault((p) => localMTCode.Contains(p));
@@ -56,7 +56,7 @@ public static class FUJI
         if ((string.IsNullOrEmpty(localDefaultMode) && !string.IsNullOrEmpty(matchedMTCode)) && on)
         {
             Logger.Info($"WriteScenarioDefault: Set default mode for MTCode {matchedMTCode}");
-            reg.WriteValue(Config.RegistryPath, Config.RegistryDefaultMode, 2, true, Evritra.VantageService.Utilities.RegistryUtil.RegistryValueType.REG_DWORD);
+            reg.WriteValue(Config.RegistryPath, Config.RegistryDefaultMode, 2, resolveKey: true, Evritra.VantageService.Utilities.RegistryUtil.RegistryValueType.REG_DWORD);
             
         }
     }

@@ -20,7 +20,7 @@ namespace QUAVAREN.WMD.Models
         public int Ability { get; }
 
         public FeatureSetting() { }
-        public FeatureSetting(int ablility) {
+        internal FeatureSetting(int ablility) {
             this.Ability = ablility;
         }
     }

@@ -120,7 +120,7 @@ namespace ThinkKeyboardAddin
                     SetHidUsage = _hidKbdMachine.SetBacklightSetting.Usage,
                 };
 
-                bOperationResult = _kbdControl.GetKeyboardBackLightStatus(out nStatus, ref nHidKbdData);
+                bOperationResult = _kbdControl.GetKeyboardBackLightStatus(ref nStatus, ref nHidKbdData);
             }
             catch (Exception)
             {

@@ -7,7 +7,6 @@ using Timer = System.Threading.Timer;
 using Path = System.IO.Path;
 using File = System.IO.File;
 using NAudio.CoreAudioApi;
-using LogUtil = Evritra.VantageService.Utilities.LogUtil;
 
 namespace SmartNoiseCancelledAddin
 {

@@ -26,8 +26,8 @@ namespace GarneVel
             _endpoint = endpoint;
         }
 
-        public string MakeRequest(string request, Func<string, RpcCallbackResult> progressCallback = null,
-            HeartBeatCallBack heartBeatCallBack = null)
+        public string MakeRequest(string request, Func<string, RpcCallbackResult> onProgress = null,
+            HeartBeatCallBack onHeartBeat = null)
         {
             try
             {
@@ -42,10 +42,10 @@ namespace GarneVel
                             case PipeFrame.Reply:
                                 return text;
                             case PipeFrame.Progress:
-                                Answer(pipe, progressCallback?.Invoke(text) ?? RpcCallbackResult.Success);
+                                Answer(pipe, onProgress?.Invoke(text) ?? RpcCallbackResult.Success);
                                 break;
                             case PipeFrame.HeartBeat:
-                                Answer(pipe, heartBeatCallBack?.Invoke() ?? RpcCallbackResult.Success);
+                                Answer(pipe, onHeartBeat?.Invoke() ?? RpcCallbackResult.Success);
                                 break;
                         }
                     }

@@ -1,6 +1,6 @@
 // Stand-in for the Dolby DAX2/DAX3 COM servers (coclasses DAX2API, DAX3API): the switch and the active profile
-// live in the Dolby device-state file; setting either calls back every registered IDolbyDAXEvent (the control
-// object and the event object are separate instances, as with the COM server). Members no caller uses throw.
+// live in the Dolby device-state file; setting either calls back every registered IDolbyDAXEvent or IDAXEvent (the
+// control object and the event object are separate instances, as with the COM server). Members no caller uses throw.
 using System;
 using System.Collections.Generic;
 
@@ -103,11 +103,54 @@ namespace DolbyDAX
         {
         }
     }
+}
 
-    public class DAX3API : DAXAPIStandIn
+// DAX3's interop names the same server's interfaces IDAXManager, IDAXAdvanced and IDAXEvent (namespace DAX).
+namespace DAX
+{
+    public interface IDAXEvent
+    {
+        void OnDolbyEnableChanged(bool newValue);
+        void OnActiveProfileChanged(int newValue);
+    }
+
+    public interface IDAXManager
+    {
+        bool Initialize(string userName);
+        bool DolbyEnable { get; set; }
+        int ActiveProfile { get; set; }
+        void GetSystemCapabilities(out short MediaIntelligenceEnabled, out short VolumeLevelerEnabled, out short DialogEnchancerEnabled, out short VirtualBassEnabled, out short BassEnchancerEnabled, out short SpeakerVirtualizerEnabled, out short HeadphoneVirtualizerEnabled, out short GEQEnabled, out short IEQEnabled, out short AudioOptimizerEnabled, out short AudioRegulatorEnabled, out short SurroundDecoderEnabled, out short VolumeMaximizerEnabled);
+    }
+
+    public interface IDAXAdvanced
+    {
+        void RegisterCallback(IDAXEvent callback);
+    }
+
+    public class DAX3API : DolbyDAX.DAXAPIStandIn, IDAXManager, IDAXAdvanced
     {
         public DAX3API() : base("DAX3")
         {
+        }
+
+        public void RegisterCallback(IDAXEvent callback) => RegisterCallback(new Forward(callback));
+
+        private sealed class Forward : DolbyDAX.IDolbyDAXEvent
+        {
+            private readonly IDAXEvent _callback;
+
+            public Forward(IDAXEvent callback) => _callback = callback;
+
+            public void OnDolbyEnableChanged(bool newValue) => _callback.OnDolbyEnableChanged(newValue);
+            public void OnActiveProfileChanged(int newValue) => _callback.OnActiveProfileChanged(newValue);
+            public void OnSurroundVirtualizerEnableChanged(int newValue) { }
+            public void OnDialogEnhancerEnableChanged(int newValue) { }
+            public void OnVolumeLevelerEnableChanged(int newValue) { }
+            public void OnBassEnhancerEnableChanged(int newValue) { }
+            public void OnGEQLevelsChanged(int[] newValue) { }
+            public void OnActiveEndpointChanged(int endpointIndex, bool add) { }
+            public void OnDefaultEndpointChanged(int endpointIndex) { }
+            public void OnDeviceModeChanged(int newValue) { }
         }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for the display core wrapper (Evritra.SpectrumCore.Csharp.Spectrum_CoreAccessor over spectrum_core.dll),
+// Stand-in for the display core wrapper (Spectrum_CoreWrapper.Spectrum_CoreAccessor over spectrum_core.dll),
 // which drives an OLED panel this machine does not have. This one answers as a panel that can control its power
 // (burn-in protection) and needs no PSR feature. It keeps the four settings the contract names (Brightness,
 // BackGroundOverlayWindow, TaskbarOverlayWindow, MoveTaskbar) in <temp>/Evritra/spectrum-display-settings, refuses
@@ -12,7 +12,12 @@ using System.Threading;
 using Evritra.Modern.Contracts.OLED;
 using NordeVo.PayloadTypes;
 
+// The wrapper's other namespace, which the addin's agents import.
 namespace Evritra.SpectrumCore.Csharp
+{
+}
+
+namespace Spectrum_CoreWrapper
 {
     public class Spectrum_CoreAccessor
     {

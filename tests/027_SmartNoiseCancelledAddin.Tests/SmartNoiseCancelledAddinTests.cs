@@ -236,7 +236,7 @@ namespace SmartNoiseCancelledAddin.Tests
             var reply = Send(Tws, "GetVantageType");
 
             Assert.Equal(404, reply.ErrorCode);
-            Assert.Equal(ResponseType.Unknown, reply.Type);
+            Assert.Equal(ResponseType.Invalid, reply.Type);
         }
     }
 }

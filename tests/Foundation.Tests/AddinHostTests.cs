@@ -90,7 +90,7 @@ namespace Foundation.Tests
             host.Handle(new Request { Contract = "GarneVel.EventHub", Command = "EventRecieved", Payload = new Event { Name = "SomethingHappened" }.ToJson() });
             host.Handle(new Request { Contract = "AddinHost.Terminating" });
 
-            Assert.Equal(new[] { "session SessionUnlock", "custom SomethingHappened", "exiting" }, RecordingAddin.Calls);
+            Assert.Equal(new[] { "session " + SessionChangeTrigger.SessionUnlock, "custom SomethingHappened", "exiting" }, RecordingAddin.Calls);
             Assert.True(host.ExitRequested.WaitOne(0));
         }
     }

@@ -33,7 +33,7 @@ namespace Foundation.Tests
 
                 Assert.Equal("done " + Process.GetCurrentProcess().Id, reply);
                 Assert.Equal(new[] { "half of work" }, progress);
-                Assert.Equal("Success,CancellationPending", string.Join(",", answers));
+                Assert.Equal(RpcCallbackResult.Success + "," + RpcCallbackResult.CancellationPending, string.Join(",", answers));
             }
             finally
             {

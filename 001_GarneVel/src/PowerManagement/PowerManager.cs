@@ -14,6 +14,7 @@ using Microsoft.Web.WebView2.Wpf;
 using System.Windows.Controls;
 using GarneVel.Utilities;
 using System.Threading;
+using SerializeUtil = Evritra.VantageService.Utilities.SerializeUtil.SerializeUtil;
 
 namespace GarneVel.PowerManagement
 {

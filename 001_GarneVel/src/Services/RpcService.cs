@@ -25,7 +25,7 @@ public class RpcService : IRpcService
             var rpcClient = new RpcClient("8EEFA2E8-D033-4A08-A484-139C0B09371D");
             // A null callback or one that returns false makes the progress handler return
             // QuitCommunication, which ends the subscription.
-            var responseText = rpcClient.MakeRequest(eventSubscriptionRequest.ToJson(), progressCallback: eventResponse => onEvent?.Invoke(eventResponse) == true ? RpcCallbackResult.Success : RpcCallbackResult.RpcListenCanceled);
+            var responseText = rpcClient.MakeRequest(eventSubscriptionRequest.ToJson(), onProgress: eventResponse => onEvent?.Invoke(eventResponse) == true ? RpcCallbackResult.OK : RpcCallbackResult.QuitCommunication);
             var response = Response.FromJson(responseText);
             return response.ErrorCode;
         }
@@ -68,8 +68,8 @@ public class RpcService : IRpcService
                 // A null callback turns into a null handler rather than a wrapper, so the client
                 // sees no handler for that channel.
                 var responseText = rpcClient.MakeRequest(requestText,
-                    progressCallback: progressCallback != null ? s => progressCallback?.Invoke(s) != false ? RpcCallbackResult.Success : RpcCallbackResult.RpcListenCanceled : null,
-                    heartBeatCallBack: heartbeatCallback != null ? () => heartbeatCallback?.Invoke() != false ? RpcCallbackResult.Success : RpcCallbackResult.RpcListenCanceled : null);
+                    onProgress: progressCallback != null ? s => progressCallback?.Invoke(s) != false ? RpcCallbackResult.OK : RpcCallbackResult.QuitCommunication : null,
+                    onHeartBeat: heartbeatCallback != null ? () => heartbeatCallback?.Invoke() != false ? RpcCallbackResult.OK : RpcCallbackResult.QuitCommunication : null);
                 var response = Response.FromJson(responseText);
                 return new AddinResponseDto
                 {

@@ -10,6 +10,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using static Evritra.CertificateValidation.FileValidator;
 using GarneVel.Utilities.CVHelper.Validation;
+using MetricEventCreator = GarneVel.Features.Metrics.MetricEventCreator;
 
 namespace GarneVel.Utilities
 {
@@ -114,7 +115,7 @@ namespace GarneVel.Utilities
             var certOk = await new CertValidator().ValidateCertificate(url, timeout);
 
             sw.Stop();
-            ThreadPool.QueueUserWorkItem(_ => DeliveryHelper.SendWithShell(GarneVel.Features.Metrics.MetricEventCreator.AppLaunchMetricsCreator.CreateCertPinDoneEvent(url,sw.ElapsedMilliseconds, certOk)));
+            ThreadPool.QueueUserWorkItem(_ => DeliveryHelper.SendWithShell(MetricEventCreator.AppLaunchMetricsCreator.CreateCertPinDoneEvent(url,sw.ElapsedMilliseconds, certOk)));
 
             return certOk;
         }

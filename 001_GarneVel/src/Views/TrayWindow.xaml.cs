@@ -21,6 +21,7 @@ using Vanara.PInvoke;
 using Application = System.Windows.Application;
 using GarneVel.Services;
 using System.Linq;
+using SerializeUtil = Evritra.VantageService.Utilities.SerializeUtil.SerializeUtil;
 
 namespace GarneVel.Views
 {

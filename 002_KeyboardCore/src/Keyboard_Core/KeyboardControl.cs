@@ -73,10 +73,17 @@ namespace Keyboard_Core
             return result;
         }
 
+        bool IKeyboardControl.GetKeyboardBackLightStatus(out int nStatus, ref HidKbdData hidKbdData)
+        {
+            nStatus = 0;
+            return GetKeyboardBackLightStatus(ref nStatus, ref hidKbdData);
+        }
+
         /// <summary>
-        /// A HID keyboard when the data names one (a vendor id), the built-in keyboard otherwise.
+        /// A HID keyboard when the data names one (a vendor id), the built-in keyboard otherwise. The keyboard addin
+        /// passes the status by reference; the interface by out.
         /// </summary>
-        public bool GetKeyboardBackLightStatus(out int nStatus, ref HidKbdData hidKbdData)
+        public bool GetKeyboardBackLightStatus(ref int nStatus, ref HidKbdData hidKbdData)
         {
             nStatus = 0;
             if (string.IsNullOrEmpty(hidKbdData.VendorID))

@@ -1,6 +1,7 @@
 using GarneVel;
 using Evritra.VantageService.Utilities.Contract;
 using Evritra.VantageService.Utilities.DeviceInformation;
+using Evritra.VantageService.Utilities.DeviceInformation.OS;
 using Evritra.VantageService.Utilities.LogUtil;
 using Evritra.VantageService.Utilities.SerializeUtil;
 using Evritra.VantageService.Utilities.StringUtil;
@@ -219,7 +220,7 @@ namespace SmartInteractAddin.Toast
             }
 
             // WIN11 as 1st rule
-            if (string.Concat(osInfo.OsSku ?? "").IndexOf("win11", StringComparison.InvariantCultureIgnoreCase) >= 0)
+            if (string.Concat(osInfo.OsSku ?? "").Contains("win11", StringComparison.InvariantCultureIgnoreCase))
             {
                 return true;
             }

@@ -1,4 +1,5 @@
 using System;
+using System.Device.Location;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -8,6 +9,7 @@ using System.Xml.Serialization;
 using GarneVel;
 using Evritra.VantageService.Utilities.Contract;
 using Microsoft.Win32;
+using Windows.Storage;
 using Windows.System.UserProfile;
 using System.Security.Cryptography;
 using Evritra.VantageService.Utilities.LogUtil;

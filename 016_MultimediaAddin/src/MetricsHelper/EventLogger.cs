@@ -105,7 +105,7 @@ namespace MultimediaAddin.MetricsHelper
                 }
 
                 // v2 Telemetry.
-                if (!_companionTelemetryLogger.LogEvent(userEvent.EventName, userEvent.EData).Result)
+                if (!_companionTelemetryLogger.LogEvent(userEvent.EventName, userEvent.EData, null).Result)
                 {
                     LogUtil.Logger.Info($"EventLogger: {userEvent.EventName} was NOT logged");
                     return;

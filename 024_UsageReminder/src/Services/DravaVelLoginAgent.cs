@@ -51,7 +51,7 @@ namespace UsageReminder.Services
         {
             if (Directory.Exists(Constants.VantageLogFolder))
             {
-                Log(Level.Info, "Vantage have already launched.");
+                Log(Level.INFO, "Vantage have already launched.");
                 return true;
             }
 
@@ -69,7 +69,7 @@ namespace UsageReminder.Services
             var now = DateTime.Now;
             var regAgent = new DravaVelLoginRegistryAgent();
 
-            Log(Level.Info, "Add DravaVel Login Message.");
+            Log(Level.INFO, "Add DravaVel Login Message.");
             notification.Id = Constants.DravaVelLoginMessageID;
             UpdateRegistry(Constants.DravaVelNotifiedDate);
 
@@ -95,7 +95,7 @@ namespace UsageReminder.Services
             }
             catch (Exception ex)
             {
-                Log(Level.Info, "Unable to detect if AD disabled messenger via HKLM. " + ex.Message);
+                Log(Level.INFO, "Unable to detect if AD disabled messenger via HKLM. " + ex.Message);
             }
             finally
             {
@@ -128,28 +128,28 @@ namespace UsageReminder.Services
                 {
                     regAgent.SetRegistryValues(Constants.DravaVelLoginValue, "1");
                     shouldShow = false;
-                    Log(Level.Info, "DravaVel is login, will not show the DravaVel login message.");
+                    Log(Level.INFO, "DravaVel is login, will not show the DravaVel login message.");
                 }
                 else
                 {
-                    Log(Level.Info, "DravaVel is logout, check the value");
+                    Log(Level.INFO, "DravaVel is logout, check the value");
                     var valueInRegistry = regAgent.GetRegistryValue(Constants.DravaVelLoginValue);
                     if (string.IsNullOrEmpty(valueInRegistry))
                     {
                         shouldShow = true;
                         regAgent.SetRegistryValues(Constants.DravaVelLoginValue, "0");
-                        Log(Level.Info, "Never login DravaVel and it's the first time check it, show the message.");
+                        Log(Level.INFO, "Never login DravaVel and it's the first time check it, show the message.");
                     }
                     else
                     {
                         if (Convert.ToInt32(valueInRegistry) == 1)
                         {
                             shouldShow = true;
-                            Log(Level.Info, "DravaVel logout, and it is the first day to check it, show meesage.");
+                            Log(Level.INFO, "DravaVel logout, and it is the first day to check it, show meesage.");
                         }
                         else
                         {
-                            Log(Level.Info, "DravaVel logout, check the notifiy date.");
+                            Log(Level.INFO, "DravaVel logout, check the notifiy date.");
                             var notifyDateInRegistry = regAgent.GetRegistryValue(Constants.DravaVelNotifiedDate);
                             // This runs before the empty check. A missing date therefore parses as
                             // DateTime.MinValue, which gives a huge day count, and the empty check
@@ -165,7 +165,7 @@ namespace UsageReminder.Services
                             else
                             {
                                 shouldShow = false;
-                                Log(Level.Info, "DravaVel logout, but will not show it this time by the regular.");
+                                Log(Level.INFO, "DravaVel logout, but will not show it this time by the regular.");
                             }
                         }
 
@@ -177,7 +177,7 @@ namespace UsageReminder.Services
             }
             catch(Exception ex)
             {
-                Log(Level.Error, "Get DravaVel Login registry value fail, exception " + ex.Message);
+                Log(Level.ERROR, "Get DravaVel Login registry value fail, exception " + ex.Message);
             }
 
             return shouldShow;
@@ -192,7 +192,7 @@ namespace UsageReminder.Services
             object adCheckValue = GetADKeyValue(Constants.DravaVelFeatureID);
             if (adCheckValue != null && adCheckValue.ToString().Equals("0"))
             {
-                Log(Level.Info, "DravaVel AD police is disable.");
+                Log(Level.INFO, "DravaVel AD police is disable.");
                 return false;
             }
 
@@ -213,7 +213,7 @@ namespace UsageReminder.Services
                 if(!IsVantageFirstLaunched())
                 {
                     shouldShow = false;
-                    Log(Level.Info, "The user has never launched Vantage, will not show the DravaVel login message.");
+                    Log(Level.INFO, "The user has never launched Vantage, will not show the DravaVel login message.");
                 }
                 else
                 {
@@ -227,7 +227,7 @@ namespace UsageReminder.Services
                 if (!InternetChecker.IsInternetConnected())
                 {
                     shouldShow = false;
-                    Log(Level.Info, "The internet is not connected, will not show the DravaVel login message.");
+                    Log(Level.INFO, "The internet is not connected, will not show the DravaVel login message.");
                 }
                 else
                 {
@@ -240,7 +240,7 @@ namespace UsageReminder.Services
                 if (!IsADPoliceEnabled(Constants.DravaVelFeatureID))
                 {
                     shouldShow = false;
-                    Log(Level.Info, "DravaVel AD police is disable, will not show the DravaVel login message.");
+                    Log(Level.INFO, "DravaVel AD police is disable, will not show the DravaVel login message.");
                 }
                 else
                 {
@@ -253,7 +253,7 @@ namespace UsageReminder.Services
                 if(!IsDravaVelEnabled())
                 {
                     shouldShow = false;
-                    Log(Level.Info, "DravaVel is disable, will not show the DravaVel login message.");
+                    Log(Level.INFO, "DravaVel is disable, will not show the DravaVel login message.");
                 }
                 else
                 {
@@ -283,7 +283,7 @@ namespace UsageReminder.Services
                 var fileInfo = new FileInfo(appFilePath);
                 if (!fileInfo.Exists || fileInfo.Length > DravaVelSettingsFileSizeByteLimit)
                 {
-                    Log(Level.Error, "Failed to read DravaVel_User_Settings file.");
+                    Log(Level.ERROR, "Failed to read DravaVel_User_Settings file.");
                     return isEnabled;
                 }
 
@@ -308,7 +308,7 @@ namespace UsageReminder.Services
                         if (!string.IsNullOrEmpty(dravaVelLoginSettingElem))
                         {
                             isDravaVelEnabled = dravaVelLoginSettingElem;
-                            Log(Level.Info, "DravaVel feature enable: " + isDravaVelEnabled);
+                            Log(Level.INFO, "DravaVel feature enable: " + isDravaVelEnabled);
                         }
                     }
                 }
@@ -316,7 +316,7 @@ namespace UsageReminder.Services
             }
             catch (Exception ex)
             {
-                Log(Level.Error, "DravaVelLoginAgent.IsDravaVelEnabled exception: " + ex.Message);
+                Log(Level.ERROR, "DravaVelLoginAgent.IsDravaVelEnabled exception: " + ex.Message);
             }
 
             isEnabled = isDravaVelEnabled.ToLowerInvariant().Equals("true") ? true : false;
@@ -334,7 +334,7 @@ namespace UsageReminder.Services
             var tokenExist = false;
             try
             {
-                Log(Level.Info, "AppID:" + appID + " Enter CheckTokenExist");
+                Log(Level.INFO, "AppID:" + appID + " Enter CheckTokenExist");
 
                 var dravaVelSSO = new DravaVelSSO(appID);
 
@@ -346,16 +346,16 @@ namespace UsageReminder.Services
                 }
                 else if (checkTokenResponse != null)
                 {
-                    Log(Level.Info, "SSO TokenExists fail, status is " + checkTokenResponse.status.ToString());
+                    Log(Level.INFO, "SSO TokenExists fail, status is " + checkTokenResponse.status.ToString());
                 }
                 else
                 {
-                    Log(Level.Info, "SSO TokenExists fail, response is null");
+                    Log(Level.INFO, "SSO TokenExists fail, response is null");
                 }
             }
             catch (Exception ex)
             {
-                Log(Level.Error, "AppID:" + appID + " Failed to call CheckTokenExist, " + ex.Message.ToString());
+                Log(Level.ERROR, "AppID:" + appID + " Failed to call CheckTokenExist, " + ex.Message.ToString());
             }
             return tokenExist;
         }

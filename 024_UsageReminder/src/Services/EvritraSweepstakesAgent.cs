@@ -85,7 +85,7 @@ namespace UsageReminder.Services
                     if ((DateTime.Now > sweepstakesEnrollDate))
                     {
                         sweepstakesMessageSet = false;
-                        Log(Level.Info, "The user has not signed entered the sweepstakes for the previous 3 months considering Date Of LastSweepstakes Enroll");
+                        Log(Level.INFO, "The user has not signed entered the sweepstakes for the previous 3 months considering Date Of LastSweepstakes Enroll");
                         _infoStack.Append("The user has not signed entered the sweepstakes for the previous 3 months considering Date Of LastSweepstakes Enroll");
                     }
                 }
@@ -101,7 +101,7 @@ namespace UsageReminder.Services
                         if ((DateTime.Now > sweepstakesEnrollDate))
                         {
                             sweepstakesMessageSet = false;
-                            Log(Level.Info, "The user has not signed entered the sweepstakes for the previous 3 months considering plugin first run date");
+                            Log(Level.INFO, "The user has not signed entered the sweepstakes for the previous 3 months considering plugin first run date");
                             _infoStack.Append("The user has not signed entered the sweepstakes for the previous 3 months considering plugin first run date");
                         }
                     }
@@ -116,7 +116,7 @@ namespace UsageReminder.Services
                 if (!string.IsNullOrEmpty(dravaVelCredentialsNotifiedDate) && ((DateTime.Now - Convert.ToDateTime(dravaVelCredentialsNotifiedDate)).TotalHours <= 24))
                 {
                     sweepstakesMessageSet = false;
-                    Log(Level.Info, "DravaVel Credentials Notification has already popped within 24 hours");
+                    Log(Level.INFO, "DravaVel Credentials Notification has already popped within 24 hours");
                     _infoStack.Append("DravaVel Credentials Notification has already popped within 24 hours");
                 }
                 else
@@ -132,7 +132,7 @@ namespace UsageReminder.Services
                 if (!string.IsNullOrEmpty(lastSSOSignIncompleteDate) && Convert.ToDateTime(lastSSOSignIncompleteDate).Month.Equals(DateTime.Now.Month) && Convert.ToDateTime(lastSSOSignIncompleteDate).Year.Equals(DateTime.Now.Year) && ((DateTime.Now - Convert.ToDateTime(lastSSOSignIncompleteDate)).TotalDays < 30))
                 {
                     evritraStartOfMonthSweepstesMessageSet = false;
-                    Log(Level.Info, "Evritra Sweeps takes start  of the month Notification: Notification has already popped within the last 30 days on " + lastSSOSignIncompleteDate);
+                    Log(Level.INFO, "Evritra Sweeps takes start  of the month Notification: Notification has already popped within the last 30 days on " + lastSSOSignIncompleteDate);
                     _infoStack.Append("Evritra Sweeps takes start  of the month Notification: Notification has already popped within the last 30 days on " + lastSSOSignIncompleteDate);
                 }
                 if (evritraStartOfMonthSweepstesMessageSet)
@@ -155,7 +155,7 @@ namespace UsageReminder.Services
                 {
                     dravaVelCIEndOfMonthSweepstesMessageSet = false;
 
-                    Log(Level.Info, "Evritra Sweeps takes end of the month Notification: Notification has already popped within the last 30 days on " + lastdravaVelCredentialsNotification);
+                    Log(Level.INFO, "Evritra Sweeps takes end of the month Notification: Notification has already popped within the last 30 days on " + lastdravaVelCredentialsNotification);
                     _infoStack.Append("Evritra Sweeps takes end of the month Notification: Notification has already popped within the last 30 days on" + lastdravaVelCredentialsNotification);
                 }
                 if (dravaVelCIEndOfMonthSweepstesMessageSet)
@@ -172,7 +172,7 @@ namespace UsageReminder.Services
                         }
                         else
                         {
-                            Log(Level.Info, "Evritra Sweeps takes is not enabled in the subscription file");
+                            Log(Level.INFO, "Evritra Sweeps takes is not enabled in the subscription file");
                             _infoStack.Append("Evritra Sweeps takes is not enabled in the subscription file");
                         }
                     }
@@ -225,7 +225,7 @@ namespace UsageReminder.Services
                             if (singleItem.GetName() == Constants.EvritraSweepstakesFeatureId)
                             {
                                 found = true;
-                                Log(Level.Info, "Evritra Sweeps takes Notification: Evritra Sweeps takes Policy has been set for this machine");
+                                Log(Level.INFO, "Evritra Sweeps takes Notification: Evritra Sweeps takes Policy has been set for this machine");
                                 _infoStack.Append("Evritra Sweeps takes Notification: Evritra Sweeps takes Policy has been set for this machine");
                             }
 
@@ -254,7 +254,7 @@ namespace UsageReminder.Services
                         else
                         {
                             shouldRun = false;
-                            Log(Level.Info, "Evritra Sweeps takes Notification: country in not 'US'");
+                            Log(Level.INFO, "Evritra Sweeps takes Notification: country in not 'US'");
                             _infoStack.Append("Evritra Sweeps takes Notification: country in not 'US'");
                         }
                     }
@@ -272,14 +272,14 @@ namespace UsageReminder.Services
                         else
                         {
                             shouldRun = false;
-                            Log(Level.Info, "OOBE plugin version is not greater than version 1.2.82.0");
+                            Log(Level.INFO, "OOBE plugin version is not greater than version 1.2.82.0");
                             _infoStack.Append("OOBE plugin version is not greater than version 1.2.82.0");
                         }
                     }
                     else
                     {
                         shouldRun = false;
-                        Log(Level.Info, "Evritra Authentication Plugin dll does not exist");
+                        Log(Level.INFO, "Evritra Authentication Plugin dll does not exist");
                         _infoStack.Append("Evritra Authentication Plugin dll does not exist");
                     }
                 }
@@ -305,14 +305,14 @@ namespace UsageReminder.Services
                                     else
                                     {
                                         shouldRun = false;
-                                        Log(Level.Info, " The user has not signed into an LID account");
+                                        Log(Level.INFO, " The user has not signed into an LID account");
                                         _infoStack.Append(" The user has not signed into an LID account");
                                     }
                                 }
                                 else
                                 {
                                     shouldRun = false;
-                                    Log(Level.Info, " The user has not signed into an LID account");
+                                    Log(Level.INFO, " The user has not signed into an LID account");
                                     _infoStack.Append(" The user has not signed into an LID account");
                                 }
                             }
@@ -320,14 +320,14 @@ namespace UsageReminder.Services
                         else
                         {
                             shouldRun = false;
-                            Log(Level.Info, "DravaVel App is not installed");
+                            Log(Level.INFO, "DravaVel App is not installed");
                             _infoStack.Append("DravaVel App is not installed");
                         }
                     }
                     else
                     {
                         shouldRun = false;
-                        Log(Level.Info, "DravaVel App is not installed");
+                        Log(Level.INFO, "DravaVel App is not installed");
                         _infoStack.Append("DravaVel App is not installed");
                     }
                 }
@@ -353,7 +353,7 @@ namespace UsageReminder.Services
                         else
                         {
                             shouldRun = false;
-                            Log(Level.Info, "The Companion app  version is not greater than or equal to 3.66.1.0");
+                            Log(Level.INFO, "The Companion app  version is not greater than or equal to 3.66.1.0");
                             _infoStack.Append("The Companion app  version is not greater than or equal to 3.66.1.0");
                         }
                     }
@@ -371,7 +371,7 @@ namespace UsageReminder.Services
                             else
                             {
                                 shouldRun = false;
-                                Log(Level.Info, "The DravaVel Account Portal app is not version is greater than or equal to 2.0.20.0");
+                                Log(Level.INFO, "The DravaVel Account Portal app is not version is greater than or equal to 2.0.20.0");
                                 _infoStack.Append("The DravaVel Account Portal app is not version is greater than or equal to 2.0.20.0");
                             }
                         }
@@ -390,7 +390,7 @@ namespace UsageReminder.Services
                                 if ((DateTime.Now.Month == sweepstakeDateTime.Month) && (DateTime.Now.Year == sweepstakeDateTime.Year))
                                 {
                                     shouldRun = false;
-                                    Log(Level.Info, "The user has entered the Evritra sweepstakes for that month from Companion");
+                                    Log(Level.INFO, "The user has entered the Evritra sweepstakes for that month from Companion");
                                     _infoStack.Append("The user has entered the Evritra sweepstakes for that month from Companion");
                                 }
                             }
@@ -400,7 +400,7 @@ namespace UsageReminder.Services
             }
             else
             {
-                Log(Level.Info, "Evritra Sweeps takes Notification : LocalState folder is not found, i.e., Companion is not installed");
+                Log(Level.INFO, "Evritra Sweeps takes Notification : LocalState folder is not found, i.e., Companion is not installed");
                 _infoStack.Append("LocalState folder is not found, i.e., Companion is not installed");
             }
             return shouldRun;

@@ -40,7 +40,7 @@ namespace UsageReminder.Strings
             }
             catch (Exception ex)
             {
-                Logger.Log(Logger.Level.Warn, "Recommneded Notifications StringLoader: Unable to load locale. Error message: " + ex.Message);
+                Logger.Log(Logger.Level.Warning, "Recommneded Notifications StringLoader: Unable to load locale. Error message: " + ex.Message);
             }
         }
 
@@ -60,7 +60,7 @@ namespace UsageReminder.Strings
             }
             catch (Exception ex)
             {
-                Logger.Log(Logger.Level.Warn, "Recommneded Notifications StringLoader: Unable to load resource manager. Error message: " + ex.Message);
+                Logger.Log(Logger.Level.Warning, "Recommneded Notifications StringLoader: Unable to load resource manager. Error message: " + ex.Message);
                 return string.Empty;
             }
         }
@@ -125,7 +125,7 @@ namespace UsageReminder.Strings
             }
             catch (Exception ex)
             {
-                Logger.Log(Logger.Level.Warn, "Recommended Notifications : Exception while getting country and language. Error message: " + ex.Message);
+                Logger.Log(Logger.Level.Warning, "Recommended Notifications : Exception while getting country and language. Error message: " + ex.Message);
             }
 
             return retVal;

@@ -30,6 +30,12 @@ namespace Evritra.VantageService.Utilities.Contract
         [JsonProperty("performance", NullValueHandling = NullValueHandling.Ignore)]
         public Dictionary<string, string> PerformanceData { get; set; }
 
+        /// <summary>
+        /// The same times, as the shell's metrics name them.
+        /// </summary>
+        [JsonIgnore]
+        public Dictionary<string, string> Performance { get => PerformanceData; set => PerformanceData = value; }
+
         public void SetPerformanceData(string stage, string value)
         {
             if (PerformanceData == null)

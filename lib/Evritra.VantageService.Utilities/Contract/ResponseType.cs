@@ -40,9 +40,10 @@ namespace Evritra.VantageService.Utilities.Contract
         OUTPUT = Final,
         ACTION = Final,
         Undefined = Final,
-        Invalid = Final,
         KOfflineFinalPayload = Final,
         SUCCESS = Success,
+        // The reply to a request no handler takes.
+        Invalid = Unknown,
         // Other names of a progress report.
         Progress = Stage,
         CALLBACK = Stage,

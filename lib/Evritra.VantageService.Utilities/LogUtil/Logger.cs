@@ -29,9 +29,11 @@ namespace Evritra.VantageService.Utilities.LogUtil
         /// <summary>
         /// The level callers of <c>Logger.Log(Logger.Level.Info, text)</c> name.
         /// </summary>
-        public enum Level { Trace, Debug, Info, Warn, Error, Fatal, Always, Verbose }
+        public enum Level { Trace, Debug, Info, Warn, Error, Fatal, Always, Verbose, INFO = Info, ERROR = Error, Warning = Warn }
 
-        public static void Log(Level level, string message) => Write(level.ToString().ToUpperInvariant(), message);
+        private static readonly string[] LevelNames = { "TRACE", "DEBUG", "INFO", "WARN", "ERROR", "FATAL", "ALWAYS", "VERBOSE" };
+
+        public static void Log(Level level, string message) => Write(LevelNames[(int)level], message);
 
         public static Action<string> Trace() => Trace;
 

@@ -11,11 +11,11 @@ namespace Evritra.VantageService.Utilities.RegistryUtil
     /// </summary>
     public class RegistryHelper : IRegistryQuery
     {
-        public string QueryValue(string keyPath, string valueName, bool use32BitView = false)
+        public string QueryValue(string keyPath, string valueName, bool resolveKey = false)
         {
             try
             {
-                using (var key = OpenKey(keyPath, use32BitView, false))
+                using (var key = OpenKey(keyPath, resolveKey, false))
                 {
                     return key?.GetValue(valueName)?.ToString();
                 }
@@ -27,11 +27,11 @@ namespace Evritra.VantageService.Utilities.RegistryUtil
             }
         }
 
-        public Dictionary<string, string> QueryAll(string keyPath, bool use32BitView = false)
+        public Dictionary<string, string> QueryAll(string keyPath, bool resolveKey = false)
         {
             try
             {
-                using (var key = OpenKey(keyPath, use32BitView, false))
+                using (var key = OpenKey(keyPath, resolveKey, false))
                 {
                     if (key == null)
                     {
@@ -54,12 +54,12 @@ namespace Evritra.VantageService.Utilities.RegistryUtil
             }
         }
 
-        public bool WriteValue(string keyPath, string valueName, object value, bool use32BitView = false,
+        public bool WriteValue(string keyPath, string valueName, object value, bool resolveKey = false,
             RegistryValueType valueType = RegistryValueType.REG_SZ)
         {
             try
             {
-                using (var key = OpenKey(keyPath, use32BitView, true))
+                using (var key = OpenKey(keyPath, resolveKey, true))
                 {
                     key.SetValue(valueName, valueType == RegistryValueType.REG_SZ ? Convert.ToString(value) : value, ToKind(valueType));
                     return true;
@@ -72,11 +72,11 @@ namespace Evritra.VantageService.Utilities.RegistryUtil
             }
         }
 
-        public bool DeleteValue(string keyPath, string valueName, bool use32BitView = false)
+        public bool DeleteValue(string keyPath, string valueName, bool resolveKey = false)
         {
             try
             {
-                using (var key = OpenKey(keyPath, use32BitView, false, true))
+                using (var key = OpenKey(keyPath, resolveKey, false, true))
                 {
                     key?.DeleteValue(valueName, false);
                     return key != null;
@@ -89,11 +89,11 @@ namespace Evritra.VantageService.Utilities.RegistryUtil
             }
         }
 
-        public string[] QuerySubKeys(string keyPath, bool use32BitView = false)
+        public string[] QuerySubKeys(string keyPath, bool resolveKey = false)
         {
             try
             {
-                using (var key = OpenKey(keyPath, use32BitView, false))
+                using (var key = OpenKey(keyPath, resolveKey, false))
                 {
                     return key?.GetSubKeyNames();
                 }
@@ -105,12 +105,12 @@ namespace Evritra.VantageService.Utilities.RegistryUtil
             }
         }
 
-        private static RegistryKey OpenKey(string keyPath, bool use32BitView, bool create, bool writable = false)
+        private static RegistryKey OpenKey(string keyPath, bool resolveKey, bool create, bool writable = false)
         {
             var separator = keyPath.IndexOf('\\');
             var hiveName = separator < 0 ? keyPath : keyPath.Substring(0, separator);
             var subKey = separator < 0 ? string.Empty : keyPath.Substring(separator + 1);
-            var view = use32BitView ? RegistryView.Registry32 : RegistryView.Default;
+            var view = resolveKey ? RegistryView.Registry32 : RegistryView.Default;
             using (var hive = RegistryKey.OpenBaseKey(ToHive(hiveName), view))
             {
                 return create ? hive.CreateSubKey(subKey, true) : hive.OpenSubKey(subKey, writable);

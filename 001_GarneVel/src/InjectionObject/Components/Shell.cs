@@ -16,6 +16,7 @@ using GarneVel.PowerManagement;
 using GarneVel.Utilities;
 using GarneVel.Utilities.COM;
 using GarneVel.Utilities.CustomizedParameterHandlers;
+using SerializeUtil = Evritra.VantageService.Utilities.SerializeUtil.SerializeUtil;
 
 namespace GarneVel.InjectionObject.Components
 {

@@ -1,6 +1,7 @@
 using System.Runtime.InteropServices;
 using Evritra.VantageService.Utilities.SerializeUtil;
 using Newtonsoft.Json;
+using SerializeUtil = Evritra.VantageService.Utilities.SerializeUtil.SerializeUtil;
 
 namespace GarneVel.InjectionObject.Components
 {

@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 
 
 using Evritra.Modern.Contracts.OLED;
-using Evritra.SpectrumCore.Csharp;
+using Spectrum_CoreWrapper;
 using Evritra.VantageService.Utilities.Addin;
 using ThinkSpectrumAddin.PayloadTypes;
 using ThinkSpectrumAddin.ContractHandlers.Agents;

@@ -16,6 +16,7 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices.WindowsRuntime;
 using Windows.Data.Json;
+using SerializeUtil = Evritra.VantageService.Utilities.SerializeUtil.SerializeUtil;
 
 namespace GarneVel.Features.Metrics.Helper
 {

@@ -25,16 +25,16 @@ namespace GarneVel.Features.Metrics.MetricEventCreator
                     ? new Response { ErrorCode = -999 }
                     : Response.FromJson(responseStr);
 
-                resp.PerformanceData ??= new Dictionary<string, string>();
+                resp.Performance ??= new Dictionary<string, string>();
 
                 // Calls are skipped when Performance reports ErrorCode 0 and a service value below
                 // 2000. Only slow or failed calls are kept.
-                if (IsExpectedResult(resp.PerformanceData))
+                if (IsExpectedResult(resp.Performance))
                     return null;
 
                 // The shell's own timing is added only after that check, so it does not affect
                 // whether the event is skipped.
-                resp.PerformanceData["shell"] = $"{timeSpan}";
+                resp.Performance["shell"] = $"{timeSpan}";
 
                 string host = string.Empty;
                 string uriPath = string.Empty;
@@ -51,7 +51,7 @@ namespace GarneVel.Features.Metrics.MetricEventCreator
                 {
                     { "Contract", req.Contract },
                     { "Command", req.Command },
-                    { "Performance", resp.PerformanceData },
+                    { "Performance", resp.Performance },
                     { "ErrorCode", resp.ErrorCode },
                     { "ErrorMessage", resp.ErrorDesc ?? string.Empty },
                     { "Host", host },

@@ -7,6 +7,7 @@ using Evritra.VantageService.Utilities;
 using GarneVel.Dependency;
 using GarneVel.Features.Metrics.Services;
 using GarneVel.Features.Storage;
+using SerializeUtil = Evritra.VantageService.Utilities.SerializeUtil.SerializeUtil;
 
 namespace GarneVel.Features.Metrics.MetricEventCreator
 {

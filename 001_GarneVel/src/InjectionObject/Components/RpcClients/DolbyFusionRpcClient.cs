@@ -6,6 +6,7 @@ using Evritra.VantageService.Utilities;
 using Evritra.VantageService.Utilities.SerializeUtil;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
+using SerializeUtil = Evritra.VantageService.Utilities.SerializeUtil.SerializeUtil;
 
 namespace GarneVel.InjectionObject.Components.RpcClients
 {

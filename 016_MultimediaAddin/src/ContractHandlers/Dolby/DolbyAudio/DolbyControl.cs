@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Threading;
 using Microsoft.Win32;
+using System.Management;
 using Evritra.VantageService.Utilities.Contract;
 using Evritra.VantageService.Utilities.LogUtil;
 using System.Security.Cryptography;

@@ -1,6 +1,6 @@
 using System;
 using System.Threading;
-using DolbyDAX;
+using DAX;
 using Evritra.VantageService.Utilities;
 using Microsoft.Win32;
 namespace MultimediaAddin.ContractHandlers.Dolby.CoreDolby.DolbyDAX3
@@ -9,7 +9,7 @@ namespace MultimediaAddin.ContractHandlers.Dolby.CoreDolby.DolbyDAX3
     /// Receives driver change events for the DAX3 interface; only the enable and profile events are
     /// acted on.
     /// </summary>
-    class CallBackEvent : IDolbyDAXEvent
+    class CallBackEvent : IDAXEvent
     {
         public void OnDolbyEnableChanged(bool newValue)
         {
@@ -104,9 +104,9 @@ namespace MultimediaAddin.ContractHandlers.Dolby.CoreDolby.DolbyDAX3
         /// </summary>
         private int MediaIntelligenceEnabled = -1;
 
-        private IDolbyDAXManager Dolby_API;
-        private IDolbyDAXAdvanced Dolby_EventContainer;
-        private IDolbyDAXEvent Dolby_Event;
+        private IDAXManager Dolby_API;
+        private IDAXAdvanced Dolby_EventContainer;
+        private IDAXEvent Dolby_Event;
         public EventWaitHandle m_hNotify = null;       
 
         public static DAX3Access Instance
@@ -152,9 +152,9 @@ namespace MultimediaAddin.ContractHandlers.Dolby.CoreDolby.DolbyDAX3
             try
             {
                 DAX3API objAPI = new DAX3API();
-                Dolby_API = (IDolbyDAXManager)objAPI;
+                Dolby_API = (IDAXManager)objAPI;
                 DAX3API objConAPI = new DAX3API();
-                Dolby_EventContainer = (IDolbyDAXAdvanced)objConAPI;
+                Dolby_EventContainer = (IDAXAdvanced)objConAPI;
 
                 Dolby_Event = new CallBackEvent();
                 Dolby_EventContainer.RegisterCallback(Dolby_Event);
@@ -173,9 +173,9 @@ namespace MultimediaAddin.ContractHandlers.Dolby.CoreDolby.DolbyDAX3
             try
             {
                 DAX3API objAPI = new DAX3API();
-                Dolby_API = (IDolbyDAXManager)objAPI;
+                Dolby_API = (IDAXManager)objAPI;
                 DAX3API objConAPI = new DAX3API();
-                Dolby_EventContainer = (IDolbyDAXAdvanced)objConAPI;
+                Dolby_EventContainer = (IDAXAdvanced)objConAPI;
                 Dolby_Event = new CallBackEvent();
                 Dolby_EventContainer.RegisterCallback(Dolby_Event);
                 Dolby_API.Initialize("{3E9E420C-B11C-4092-9BE2-CAF6BAD7DBD5}");
