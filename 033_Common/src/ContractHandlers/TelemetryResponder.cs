@@ -460,7 +460,7 @@ namespace Common.ContractHandlers
             return ErrorCode.Success;
         }
 
-        internal static MetricDataRecord ConvertToDataRecord(LogEventRequestEx request)
+        private MetricDataRecord ConvertToDataRecord(LogEventRequestEx request)
         {
             return new MetricDataRecord
             {

@@ -5,7 +5,6 @@ using System.Data.SQLite;
 using System.Globalization;
 using System.Linq;
 using System.Threading;
-using Common.ContractHandlers;
 using Common.Model;
 using Common.Model.Sql;
 using Evritra.VantageService.Utilities.LogUtil;
@@ -43,13 +42,14 @@ namespace Common.MetricsUploader
                 {
                     foreach (var logEvent in events)
                     {
-                        var record = TelemetryResponder.ConvertToDataRecord(logEvent);
+                        // A record as the telemetry responder makes one: not failed yet, created now (UTC).
                         Run(connection, transaction, $"INSERT INTO {_table} ({Columns}, Delivered) VALUES (@UserId, @UserLId, @AppKey, @AppName, " +
                             "@AppVersion, @EventName, @EventDate, @EventData, @FailCount, @CreateTime, @Extension, @Delivered)",
-                            ("@UserId", record.UserId), ("@UserLId", record.UserLId), ("@AppKey", record.AppKey), ("@AppName", record.AppName),
-                            ("@AppVersion", record.AppVersion), ("@EventName", record.EventName), ("@EventDate", record.EventDate),
-                            ("@EventData", record.EventData), ("@FailCount", record.FailCount), ("@CreateTime", record.CreateTime),
-                            ("@Extension", record.Extension), ("@Delivered", logEvent.PrePost && logEvent.PrePostSuccess ? 1 : 0));
+                            ("@UserId", logEvent.SID), ("@UserLId", logEvent.UserLid), ("@AppKey", logEvent.AppKey), ("@AppName", logEvent.AppName),
+                            ("@AppVersion", logEvent.AppVersion), ("@EventName", logEvent.EventName), ("@EventDate", logEvent.EventDate),
+                            ("@EventData", logEvent.EData), ("@FailCount", 0),
+                            ("@CreateTime", DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture)),
+                            ("@Extension", Common.Utils.Helper.PickExtension(logEvent)), ("@Delivered", logEvent.PrePost && logEvent.PrePostSuccess ? 1 : 0));
                     }
 
                     transaction.Commit();

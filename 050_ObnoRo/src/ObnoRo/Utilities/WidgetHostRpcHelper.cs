@@ -32,6 +32,12 @@ namespace ObnoRo.Utilities
                 LogUtil.Logger.Info($"Widget host request {request.Contract}-{request.Command} from {callerPid}: {request.Payload}");
                 if (request.Contract == AddinConstant.ContractForHostControl && request.Command == "Quit")
                 {
+                    // A Quit that comes while the window is still being made waits for its handle, so it is not lost.
+                    for (var i = 0; i < 100 && WidgetApp.MainWnd?.IsHandleCreated != true; i++)
+                    {
+                        System.Threading.Thread.Sleep(100);
+                    }
+
                     WidgetApp.MainWnd?.BeginInvoke(new Action(Application.Exit));
                 }
                 else if (request.Contract == AddinConstant.ContractForCustomerEvent)
