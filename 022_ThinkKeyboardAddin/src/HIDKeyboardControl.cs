@@ -120,7 +120,7 @@ namespace ThinkKeyboardAddin
                     SetHidUsage = _hidKbdMachine.SetBacklightSetting.Usage,
                 };
 
-                bOperationResult = _kbdControl.GetKeyboardBackLightStatus(out nStatus, ref nHidKbdData);
+                bOperationResult = _kbdControl.GetKeyboardBackLightStatus(ref nStatus, ref nHidKbdData);
             }
             catch (Exception)
             {
@@ -216,7 +216,7 @@ namespace ThinkKeyboardAddin
                 // The file is deserialized only when its signature check reports Valid. Any other
                 // status leaves the list null without reading the file.
                 var trustStatus = new XMLFileValidator().GetTrustStatus(strFilePath);
-                if (trustStatus == TrustStatus.Trusted)
+                if (trustStatus == TrustStatus.Valid)
                 {
                     using (StreamReader rea = new StreamReader(strFilePath))
                     {

@@ -6,5 +6,14 @@ namespace Evritra.CertificateValidation
         Success = Trusted,
         NotSigned = 1,
         NotTrusted = 2,
+        // Other names the callers give a trusted signature and a missing one.
+        Valid = Trusted,
+        Verified = Trusted,
+        Success = Trusted,
+        success = Trusted,
+        SUCCESS = Trusted,
+        TRUSTED = Trusted,
+        NoError = Trusted,
+        UNSIGNED = NotSigned,
     }
 }

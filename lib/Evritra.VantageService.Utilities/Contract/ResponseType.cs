@@ -25,8 +25,28 @@ namespace Evritra.VantageService.Utilities.Contract
         Sync = 16,
         DownloadCompleted = 17,
         Cancelable = 18,
-        // The system-update addin's names of a final reply and a progress report.
+        // Other names the addins give a final reply: each is sent as a final result.
+        UNICAST = Final,
+        Unicast = Final,
+        ASYNC_REPLY = Final,
+        Object = Final,
+        Value = Final,
+        Result = Final,
+        Message = Final,
+        Response = Final,
+        Async = Final,
+        END = Final,
+        COMPLETED = Final,
+        OUTPUT = Final,
+        ACTION = Final,
+        Undefined = Final,
         ValueSet = Final,
+        KOfflineFinalPayload = Final,
+        SUCCESS = Success,
+        // The reply to a request no handler takes.
+        Invalid = Unknown,
+        // Other names of a progress report.
         Progress = Stage,
+        CALLBACK = Stage,
     }
 }
