@@ -3,7 +3,6 @@ namespace Evritra.CertificateValidation
     public enum TrustStatus
     {
         Trusted = 0,
-        Success = Trusted,
         NotSigned = 1,
         NotTrusted = 2,
         // Other names the callers give a trusted signature and a missing one.
