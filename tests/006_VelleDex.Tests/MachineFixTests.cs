@@ -7,7 +7,6 @@ using Evritra.VantageService.Utilities.Contract;
 using Evritra.VantageService.Utilities.EventHub.EventArgs;
 using GarneVel.Addin;
 using GarneVel.RpcCommon;
-using MachineFixNotificationWindow;
 using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -119,9 +118,9 @@ namespace VelleDex.Tests
             var notification = Next("Issue-Notification", "camera_driver_disable");
             Assert.NotNull(notification);
             var notificationId = (string)JObject.Parse(notification.Payload)["NotificationId"];
-            var shown = JObject.Parse(File.ReadAllText(WindowAPI.StatePath));
-            Assert.Contains(shown["Issues"], i => (string)i["NotificationId"] == notificationId);
             Assert.Contains(History(), i => (string)i["IssueId"] == "camera_driver_disable" && (string)i["DeviceType"] == "camera" && (string)i["IssueType"] == "driver");
+            // CalmeZo hands the notification to 047's window, which can't open under Mono (no WPF): the reply is its failure.
+            Assert.Contains("System.Windows", SendUser("Issue-Notification", notification.Payload).ErrorDesc);
 
             var repairs = RepairCount();
             var fix = SendSystem("Issue-Fix-Request", new JObject { ["NotificationId"] = notificationId, ["IssueId"] = "camera_driver_disable", ["UserChoice"] = "fix_request" }.ToString());

@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Windows.Threading;
 using TorneRen;
@@ -25,18 +26,40 @@ namespace MachineFixNotificationWindow
                 }
 
                 var ready = new ManualResetEvent(false);
+                Exception failure = null;
                 var thread = new Thread(() =>
                 {
-                    _dispatcher = Dispatcher.CurrentDispatcher;
-                    NotificationWindow.GetInstance().EnsureInitialized();
+                    try
+                    {
+                        OpenWindow();
+                    }
+                    catch (Exception ex)
+                    {
+                        failure = ex;
+                    }
+
                     ready.Set();
-                    Dispatcher.Run();
+                    if (failure == null)
+                    {
+                        Dispatcher.Run();
+                    }
                 });
                 thread.SetApartmentState(ApartmentState.STA);
                 thread.IsBackground = true;
                 thread.Start();
                 ready.WaitOne();
+                if (failure != null)
+                {
+                    // The caller learns why the window did not open (its UI thread has ended).
+                    ExceptionDispatchInfo.Capture(failure).Throw();
+                }
             }
+        }
+
+        private static void OpenWindow()
+        {
+            NotificationWindow.GetInstance().EnsureInitialized();
+            _dispatcher = Dispatcher.CurrentDispatcher;
         }
 
         public static void NotifyUIThemeChange(bool isDark) => OnWindow(window => window.UpdateThemeBackground(isDark));
