@@ -6,11 +6,14 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using Evritra.VantageService.Addin;
+using Evritra.VantageService.EventPump.KnownEventSource;
 using Evritra.VantageService.Utilities.Addin;
 using Evritra.VantageService.Utilities.Contract;
 using Evritra.VantageService.Utilities.EventHub.EventArgs;
 using Evritra.VantageService.Utilities.EventHub.Subscription;
+using Evritra.VantageService.Utilities.EventHub.Subscription.SubArgs;
 using GarneVel.Addin;
+using Microsoft.Win32.TaskScheduler;
 using ServiceTests.Shared;
 using Xunit;
 
@@ -36,6 +39,14 @@ namespace ServiceParts.Tests
             lock (Events)
             {
                 Events.Add(e.Name);
+            }
+        }
+
+        public override void OnSchedulerEvent(ScheduleEventArgs eventArgs)
+        {
+            lock (Events)
+            {
+                Events.Add("ScheduleEvent " + eventArgs.TaskName);
             }
         }
     }
@@ -104,6 +115,52 @@ namespace ServiceParts.Tests
                 }
 
                 Assert.Equal("TestHappened", events);
+            }
+            finally
+            {
+                HostProcess(host).Kill();
+            }
+        }
+
+        [Fact]
+        public void AScheduleTaskRunTellsTheServiceAndTheSubscribedAddinGetsItsScheduleEvent()
+        {
+            var host = StartHost("Test.Schedule", 0);
+            try
+            {
+                Environment.SetEnvironmentVariable("TASK_STORE", Path.Combine(ServiceTestEnvironment.ProgramData, "tasks"));
+                var schedule = new ScheduleSubArgs { Schedules = new[] { new ScheduleSubscription
+                {
+                    TaskName = "TestDaily", Triggers = new[] { ScheduleTrigger.CreateDailyTrigger(DateTime.Today.AddDays(1).ToString("s")) }
+                } } };
+                var subscription = new EventSubscription { Name = "ScheduleEvent", SubscriptionArgsJson = Newtonsoft.Json.JsonConvert.SerializeObject(schedule) }.ToJson();
+                Assert.Equal(0, ServiceTestEnvironment.Dispatch("GarneVel.EventHub", "RegisterEvent", subscription, (uint)host.ProcessId.Value).ErrorCode);
+                // The service names the action <ApplicationBase>ScheduleEventAction.exe: its own ApplicationBase ends in a
+                // separator, this test domain's does not under Mono, so the service's task helper sets it again here.
+                using (var action = new ExecAction(Path.Combine(ServiceTestEnvironment.BinFolder, "ScheduleEventAction.exe"), "TestDaily"))
+                {
+                    new SchedulerTaskHelper(@"\Evritra\Vantage\Schedule").UpdateActionForTask("TestDaily", action);
+                }
+
+                ServiceTestEnvironment.StartEventPump();
+                // The silent period after the service's start is over: events of delayed subscriptions go out.
+                GarneVel.ConfigService.Silencer.Instance.KickOff();
+
+                // The task's action, ScheduleEventAction.exe beside the service, fires the event through the service.
+                string events = null;
+                using (ServiceTestEnvironment.ServeEndpointBehindTrust())
+                {
+                    var run = Process.Start(new ProcessStartInfo(Path.Combine(ServiceTestEnvironment.BinFolder, "schtasks.exe"), @"/Run /TN ""\Evritra\Vantage\Schedule\TestDaily""") { UseShellExecute = false });
+                    Assert.True(run.WaitForExit(15000));
+                    Assert.Equal(0, run.ExitCode);
+                    for (var i = 0; i < 60 && events != "ScheduleEvent TestDaily"; i++)
+                    {
+                        Thread.Sleep(250);
+                        events = ServiceTestEnvironment.Dispatch("Test.Schedule", "Get-Events").Payload;
+                    }
+                }
+
+                Assert.Equal("ScheduleEvent TestDaily", events);
             }
             finally
             {
