@@ -23,6 +23,8 @@ namespace NetworkOptimizerExample
         private static int Main(string[] args)
         {
             string dir = AppDomain.CurrentDomain.BaseDirectory;
+            // The host runs from its folder: 039 loads its classifiers by the relative names of classifiers.json.
+            Directory.SetCurrentDirectory(dir);
             if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("WLAN_DEVICE_STATE")))
             {
                 Environment.SetEnvironmentVariable("WLAN_DEVICE_STATE", Path.Combine(dir, "wlan-device-state.json"));
@@ -82,7 +84,19 @@ namespace NetworkOptimizerExample
 
         private static void Classify()
         {
-            var processes = Process.GetProcesses().Select(p => p.ProcessName).Distinct().Select(n => new ProcessModel { Name = n }).ToList();
+            var names = new List<string>();
+            foreach (Process process in Process.GetProcesses())
+            {
+                try
+                {
+                    names.Add(process.ProcessName);
+                }
+                catch
+                {
+                    // Ended while listing: skipped, as 039's ProcessListHelper skips it.
+                }
+            }
+            var processes = names.Distinct().Select(n => new ProcessModel { Name = n }).ToList();
             new ProcessClassifyManager().ClassifyProcesses(processes);
             Thread.Sleep(3000);
             Console.WriteLine("Classified " + processes.Count + " processes:");
@@ -106,7 +120,12 @@ namespace NetworkOptimizerExample
             if (done == null)
             {
                 Console.WriteLine("PriorityManager: refused, the signature of this installation does not verify; nothing was run.");
-                RunHelperAsPriManager("0:" + process + "," + PriLevels.ConvertLevelToPri(level) + "," + PriLevels.PritoP2(level) + "||");
+                // The level as PriManager clamps it; a process not boosted gets no command at value 0.
+                int total = Math.Max(PriLevels.MinLevel, Math.Min(PriLevels.MaxLevel, level));
+                if (PriLevels.ConvertLevelToPri(total) != 0)
+                {
+                    RunHelperAsPriManager("0:" + process + "," + PriLevels.ConvertLevelToPri(total) + "," + PriLevels.PritoP2(total) + "||");
+                }
                 return;
             }
             foreach (var command in done)
