@@ -10,7 +10,6 @@ namespace Evritra.Account.SSO.Response
     public enum TokenStatus
     {
         Ok,
-        Error,
     }
 
     public class TokenExistsResponse

@@ -1,7 +1,6 @@
 // Stand-in for the core audio device enumerator (CoreAudioApi wrapper of IMMDeviceEnumerator): the default
 // render and capture endpoints come from the audio device-state file; a registered notification client hears
 // OnDefaultDeviceChanged when the file's default render endpoint (render.name, render.type) changes.
-using System;
 using System.Collections.Generic;
 using System.IO;
 using CoreAudioApi.Interfaces;
@@ -97,29 +96,19 @@ namespace CoreAudioApi
     {
         eRender,
         eCapture,
-        eAll,
     }
 
     public enum ERole
     {
         eConsole,
-        eMultimedia,
         eCommunications,
     }
 
-    [Flags]
     public enum EDeviceState
     {
-        DEVICE_STATE_ACTIVE = 1,
-        DEVICE_STATE_DISABLED = 2,
-        DEVICE_STATE_NOTPRESENT = 4,
-        DEVICE_STATE_UNPLUGGED = 8,
     }
 
     public struct PropertyKey
     {
-        public Guid fmtid;
-
-        public int pid;
     }
 }

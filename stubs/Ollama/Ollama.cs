@@ -3,7 +3,7 @@
 // %LOCALAPPDATA%\Programs\Ollama and writes the setup's uninstall key under HKCU (InstallLocation, DisplayVersion).
 // As ollama.exe it is the runtime's command line over its models folder ($OLLAMA_MODELS, else ~/.ollama/models, laid
 // out as the runtime's: manifests/registry.ollama.ai/library/<model>/<tag>, blobs/sha256-<digest>): pull (the tags of
-// the library below; a blob holds no weights, only bytes made from the model's name), list, rm, run (a session that
+// the library below; a blob holds no weights, only bytes made from the model's name), rm, run (a session that
 // holds the model until `stop`, "/bye" or the end of its input; it gives no chat replies), stop, --version.
 // There is no server: each command works on the folder itself.
 using System;
@@ -45,12 +45,9 @@ namespace Ollama
             var name = args.Length > 1 ? (args[1].Contains(":") ? args[1] : args[1] + ":latest") : null;
             switch (args.FirstOrDefault())
             {
-                case "-v":
                 case "--version":
                     Console.WriteLine("ollama version is " + Version);
                     return 0;
-                case "list":
-                    return List();
                 case "pull" when name != null:
                     return Pull(name);
                 case "rm" when name != null:
@@ -60,7 +57,7 @@ namespace Ollama
                 case "stop" when name != null:
                     return Stop(name);
                 default:
-                    Console.Error.WriteLine("Usage: ollama pull|run|stop|rm <model> | list | --version");
+                    Console.Error.WriteLine("Usage: ollama pull|run|stop|rm <model> | --version");
                     return 1;
             }
         }
@@ -121,20 +118,6 @@ namespace Ollama
             Directory.CreateDirectory(Path.GetDirectoryName(manifest));
             File.WriteAllText(manifest, $"{{\"schemaVersion\":2,\"layers\":[{{\"mediaType\":\"application/vnd.ollama.image.model\",\"digest\":\"sha256:{digest}\",\"size\":{content.Length}}}]}}");
             Console.WriteLine("success");
-            return 0;
-        }
-
-        private static int List()
-        {
-            Console.WriteLine("NAME\tID\tSIZE\tMODIFIED");
-            var library = Path.Combine(Models, "manifests", "registry.ollama.ai", "library");
-            foreach (var manifest in Directory.Exists(library) ? Directory.GetFiles(library, "*", SearchOption.AllDirectories) : new string[0])
-            {
-                var blob = new FileInfo(Blob(manifest));
-                Console.WriteLine($"{Path.GetFileName(Path.GetDirectoryName(manifest))}:{Path.GetFileName(manifest)}\t{blob.Name.Substring(7, 12)}\t" +
-                    $"{(blob.Exists ? blob.Length / 1024 : 0)} KB\t{File.GetLastWriteTime(manifest):yyyy-MM-dd HH:mm}");
-            }
-
             return 0;
         }
 

@@ -1,6 +1,5 @@
 // Stand-in for System.Management.Automation.PowerShell: a pipeline of one command and its parameters, run on an open
-// runspace, which records it; no cmdlet runs here, so no object comes back.
-using System.Collections.Generic;
+// runspace; no cmdlet runs here, so no object comes back.
 using System.Collections.ObjectModel;
 using System.Management.Automation.Runspaces;
 
@@ -9,7 +8,6 @@ namespace System.Management.Automation
     public sealed class PowerShell : IDisposable
     {
         private string _command;
-        private readonly List<KeyValuePair<string, object>> _parameters = new List<KeyValuePair<string, object>>();
 
         private PowerShell()
         {
@@ -34,7 +32,6 @@ namespace System.Management.Automation
             {
                 throw new InvalidOperationException("A parameter needs a command.");
             }
-            _parameters.Add(new KeyValuePair<string, object>(parameterName, value));
             return this;
         }
 
@@ -48,7 +45,6 @@ namespace System.Management.Automation
             {
                 throw new InvalidOperationException("No command to run.");
             }
-            Runspace.History.Add(new KeyValuePair<string, List<KeyValuePair<string, object>>>(_command, new List<KeyValuePair<string, object>>(_parameters)));
             return new Collection<PSObject>();
         }
 

@@ -45,11 +45,6 @@ namespace TelemetryServer
             new Thread(Serve) { IsBackground = true }.Start();
         }
 
-        public void Stop()
-        {
-            _listener.Close();
-        }
-
         private void Serve()
         {
             while (_listener.IsListening)

@@ -13,17 +13,14 @@ namespace Vanara.PInvoke
 
         public struct WTS_SESSION_INFO_1
         {
-            public uint SessionId;
-            public string pSessionName;
             public string pUserName;
-            public string pDomainName;
         }
 
         public static bool WTSEnumerateSessionsEx(HWTSSERVER server, out WTS_SESSION_INFO_1[] sessions)
         {
             sessions = new[]
             {
-                new WTS_SESSION_INFO_1 { SessionId = 1, pSessionName = "Console", pUserName = Environment.UserName, pDomainName = Environment.UserDomainName }
+                new WTS_SESSION_INFO_1 { pUserName = Environment.UserName }
             };
             return true;
         }

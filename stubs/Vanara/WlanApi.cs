@@ -71,7 +71,6 @@ namespace Vanara.PInvoke
 
         public enum WLAN_INTERFACE_STATE
         {
-            wlan_interface_state_not_ready = 0,
             wlan_interface_state_connected = 1,
             wlan_interface_state_disconnected = 4
         }
@@ -258,7 +257,6 @@ namespace Vanara.PInvoke
         {
             public Guid InterfaceGuid;
             public string strInterfaceDescription;
-            public WLAN_INTERFACE_STATE isState;
         }
 
         public struct WLAN_BSS_ENTRY

@@ -82,8 +82,7 @@ namespace Vanara.PInvoke
             return Load()["interfaces"].Select(i => new WLAN_INTERFACE_INFO
             {
                 InterfaceGuid = Guid.Parse((string)i["id"]),
-                strInterfaceDescription = (string)i["description"],
-                isState = i["connected"] is JObject ? WLAN_INTERFACE_STATE.wlan_interface_state_connected : WLAN_INTERFACE_STATE.wlan_interface_state_disconnected
+                strInterfaceDescription = (string)i["description"]
             }).ToArray();
         }
 
