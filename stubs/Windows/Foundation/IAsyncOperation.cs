@@ -6,7 +6,6 @@ namespace Windows.Foundation
 {
     public interface IAsyncOperation<TResult>
     {
-        TResult GetResults();
     }
 
     internal sealed class AsyncOperation<TResult> : IAsyncOperation<TResult>
@@ -17,7 +16,5 @@ namespace Windows.Foundation
         }
 
         public Task<TResult> Task { get; }
-
-        public TResult GetResults() => Task.GetAwaiter().GetResult();
     }
 }

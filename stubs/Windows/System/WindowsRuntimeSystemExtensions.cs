@@ -1,5 +1,5 @@
 // Stand-in for System.WindowsRuntimeSystemExtensions (System.Runtime.WindowsRuntime): tasks as WinRT async
-// operations and back, and awaiting an operation.
+// operations, and awaiting an operation.
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using Windows.Foundation;
@@ -10,9 +10,6 @@ namespace System
     {
         public static IAsyncOperation<TResult> AsAsyncOperation<TResult>(this Task<TResult> source) => new AsyncOperation<TResult>(source);
 
-        public static Task<TResult> AsTask<TResult>(this IAsyncOperation<TResult> source) =>
-            source is AsyncOperation<TResult> operation ? operation.Task : Task.FromResult(source.GetResults());
-
-        public static TaskAwaiter<TResult> GetAwaiter<TResult>(this IAsyncOperation<TResult> source) => source.AsTask().GetAwaiter();
+        public static TaskAwaiter<TResult> GetAwaiter<TResult>(this IAsyncOperation<TResult> source) => ((AsyncOperation<TResult>)source).Task.GetAwaiter();
     }
 }

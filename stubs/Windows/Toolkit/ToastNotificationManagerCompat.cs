@@ -1,7 +1,6 @@
 // Stand-in for the desktop half of Microsoft.Toolkit.Uwp.Notifications (its ToastNotificationManagerCompat family
 // needs the Windows SDK; the content builder comes from the served package): shows toasts through the toast folder
 // and raises OnActivated for each activation answered there (see Windows.UI.Notifications.ToastFolder).
-using Windows.Foundation.Collections;
 using Windows.UI.Notifications;
 
 namespace Microsoft.Toolkit.Uwp.Notifications
@@ -40,8 +39,6 @@ namespace Microsoft.Toolkit.Uwp.Notifications
         }
 
         public string Argument { get; }
-
-        public ValueSet UserInput { get; } = new ValueSet();
     }
 
     public sealed class ToastNotifierCompat
@@ -53,8 +50,6 @@ namespace Microsoft.Toolkit.Uwp.Notifications
         }
 
         public void Show(ToastNotification toast) => _notifier.Show(toast);
-
-        public void Hide(ToastNotification toast) => _notifier.Hide(toast);
     }
 
     public sealed class ToastNotificationHistoryCompat
@@ -63,11 +58,7 @@ namespace Microsoft.Toolkit.Uwp.Notifications
         {
         }
 
-        public void Clear() => ToastNotificationManager.History.Clear();
-
-        public void Remove(string tag) => ToastNotificationManager.History.Remove(tag);
-
-        public void Remove(string tag, string group) => ToastNotificationManager.History.Remove(tag, group);
+        public void Clear() => ToastFolder.Clear();
     }
 
     public static class ToastContentExtensions

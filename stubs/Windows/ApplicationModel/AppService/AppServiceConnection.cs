@@ -1,6 +1,6 @@
 // Stand-in for WinRT Windows.ApplicationModel.AppService: a connection to an app service of an installed package.
 // The connection opens when the package is installed (device-state "packages") and a service of that name is
-// emulated here (the Dolby Vision app's com.dolby.dvappservice); else AppUnavailable or AppServiceUnavailable.
+// emulated here (the Dolby Vision app's com.dolby.dvappservice); else AppNotInstalled or AppServiceUnavailable.
 using System;
 using System.Linq;
 using System.Threading.Tasks;
@@ -13,17 +13,13 @@ namespace Windows.ApplicationModel.AppService
     {
         Success,
         AppNotInstalled,
-        AppUnavailable,
         AppServiceUnavailable,
-        Unknown,
     }
 
     public enum AppServiceResponseStatus
     {
         Success,
         Failure,
-        ResourceLimitsExceeded,
-        Unknown,
     }
 
     public sealed class AppServiceResponse

@@ -38,7 +38,7 @@ namespace Windows.Devices.Enumeration
         }
     }
 
-    public sealed class DeviceInformationCollection : IReadOnlyList<DeviceInformation>
+    public sealed class DeviceInformationCollection : IReadOnlyCollection<DeviceInformation>
     {
         private readonly List<DeviceInformation> _devices;
 
@@ -48,8 +48,6 @@ namespace Windows.Devices.Enumeration
         }
 
         public int Count => _devices.Count;
-
-        public DeviceInformation this[int index] => _devices[index];
 
         public IEnumerator<DeviceInformation> GetEnumerator() => _devices.GetEnumerator();
 

@@ -3,8 +3,6 @@ namespace Windows.Devices.Enumeration
 {
     public enum DeviceInformationKind
     {
-        Unknown = 0,
-        DeviceInterface = 1,
         AssociationEndpoint = 5
     }
 }

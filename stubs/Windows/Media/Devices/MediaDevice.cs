@@ -5,7 +5,6 @@ namespace Windows.Media.Devices
     public enum AudioDeviceRole
     {
         Default,
-        Communications,
     }
 
     public static class MediaDevice

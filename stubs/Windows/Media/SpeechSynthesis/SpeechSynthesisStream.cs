@@ -1,9 +1,7 @@
 // Stand-in for WinRT Windows.Media.SpeechSynthesis.SpeechSynthesisStream: the synthesized speech, a WAV file's bytes.
-using System;
-
 namespace Windows.Media.SpeechSynthesis
 {
-    public sealed class SpeechSynthesisStream : IDisposable
+    public sealed class SpeechSynthesisStream
     {
         internal SpeechSynthesisStream(byte[] wave)
         {
@@ -11,9 +9,5 @@ namespace Windows.Media.SpeechSynthesis
         }
 
         internal byte[] Wave { get; }
-
-        public void Dispose()
-        {
-        }
     }
 }

@@ -5,8 +5,5 @@ namespace Windows.UI.Notifications
     {
         Enabled = 0,
         DisabledForApplication = 1,
-        DisabledForUser = 2,
-        DisabledByGroupPolicy = 3,
-        DisabledByManifest = 4,
     }
 }

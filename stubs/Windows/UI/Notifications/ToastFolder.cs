@@ -54,19 +54,12 @@ namespace Windows.UI.Notifications
             toast.RaiseDismissed(ToastDismissalReason.ApplicationHidden);
         }
 
-        /// <summary>Removes the toasts shown (all, or those with the tag and group given).</summary>
-        public static void Remove(string tag, string group)
+        /// <summary>Removes every toast shown.</summary>
+        public static void Clear()
         {
-            List<ToastNotification> removed;
             lock (Sync)
-            {
-                removed = Shown.Values.Where(t => (tag == null || t.Tag == tag) && (group == null || t.Group == group)).ToList();
-                foreach (var t in removed)
-                    Shown.Remove(t.Id);
-            }
-            foreach (var t in removed)
-                File.Delete(global::System.IO.Path.Combine(Path, t.Id + ".xml"));
-            if (tag == null && group == null && Directory.Exists(Path))
+                Shown.Clear();
+            if (Directory.Exists(Path))
                 foreach (var file in Directory.GetFiles(Path, "*.xml"))
                     File.Delete(file);
         }
