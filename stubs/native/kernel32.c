@@ -47,7 +47,7 @@ int OOBEComplete(int *isOobeComplete)
     return 1;
 }
 
-/* A 64-bit system: the directory is reported as present. */
+/* A 64-bit system: the directory is reported as present (the Vanara wrapper asks it as it loads). */
 unsigned int GetSystemWow64Directory(char *buffer, unsigned int size)
 {
     static const char dir[] = "/usr/lib";
@@ -210,10 +210,8 @@ void *LoadLibraryEx(const void *name, void *file, unsigned int flags)
     return h;
 }
 
-void *LoadLibraryExA(const void *name, void *file, unsigned int flags) { return LoadLibraryEx(name, file, flags); }
 void *LoadLibraryExW(const void *name, void *file, unsigned int flags) { return LoadLibraryEx(name, file, flags); }
 void *LoadLibrary(const void *name) { return LoadLibraryEx(name, NULL, 0); }
-void *LoadLibraryA(const void *name) { return LoadLibraryEx(name, NULL, 0); }
 void *LoadLibraryW(const void *name) { return LoadLibraryEx(name, NULL, 0); }
 
 void *GetProcAddress(void *module, const void *name)
@@ -409,52 +407,35 @@ unsigned int GetLongPathNameW(const unsigned short *path, unsigned short *buffer
     return (unsigned int)n;
 }
 
-/* Events (CreateEvent/SetEvent/ResetEvent/CloseHandle): a flag in this process (names are not shared across
- * processes here); the handle is its slot plus EVENT_BASE, apart from file descriptors. */
+/* Events (CreateEvent/SetEvent/CloseHandle): nothing here waits on one, so an event is a handle of this process only
+ * (names are not shared across processes here): its slot plus EVENT_BASE, apart from file descriptors. */
 #define MAX_EVENTS 1024
 #define EVENT_BASE 0x45560000L
-static struct { int used, manual, signaled; } events[MAX_EVENTS];
+static int events[MAX_EVENTS];
 
 long CreateEvent(void *security, int manual_reset, int initial_state, const void *name)
 {
     for (long i = 0; i < MAX_EVENTS; i++)
-        if (!__sync_lock_test_and_set(&events[i].used, 1)) {
-            events[i].manual = manual_reset;
-            events[i].signaled = initial_state;
+        if (!__sync_lock_test_and_set(&events[i], 1))
             return EVENT_BASE + i;
-        }
     set_error(8); /* ERROR_NOT_ENOUGH_MEMORY */
     return 0;
 }
 
 long CreateEventW(void *security, int manual_reset, int initial_state, const void *name) { return CreateEvent(security, manual_reset, initial_state, name); }
-long CreateEventA(void *security, int manual_reset, int initial_state, const void *name) { return CreateEvent(security, manual_reset, initial_state, name); }
 
 static int event_slot(long handle)
 {
     long i = handle - EVENT_BASE;
-    return i >= 0 && i < MAX_EVENTS && events[i].used ? (int)i : -1;
+    return i >= 0 && i < MAX_EVENTS && events[i] ? (int)i : -1;
 }
 
 int SetEvent(long handle)
 {
-    int i = event_slot(handle);
-    if (i < 0) {
+    if (event_slot(handle) < 0) {
         set_error(6);
         return 0;
     }
-    events[i].signaled = 1;
-    return 1;
-}
-
-int ResetEvent(long handle)
-{
-    int i = event_slot(handle);
-    if (i < 0) {
-        set_error(6);
-        return 0;
-    }
-    events[i].signaled = 0;
     return 1;
 }
 
@@ -463,7 +444,6 @@ static int close_event(long handle)
     int i = event_slot(handle);
     if (i < 0)
         return 0;
-    events[i].signaled = 0;
-    __sync_lock_release(&events[i].used);
+    __sync_lock_release(&events[i]);
     return 1;
 }
