@@ -2,24 +2,11 @@
  * panel; no such panel here). It answers as a white-listed panel that supports auto colour management and has HDR
  * off, and keeps "whitelist ability acm hdr" in the device-state file $ACM_STATE (default
  * <TMPDIR or /tmp>/Evritra/acm-state), where a try may change them. bool is the 4-byte BOOL. Used by 008. */
-#include <stdio.h>
-#include <stdlib.h>
-#include <string.h>
-#include <sys/stat.h>
+#define STATE_ENV "ACM_STATE"
+#define STATE_NAME "acm-state"
+#include "state_file.h"
 
 static int whitelist = 1, ability = 1, acm, hdr;
-
-static const char *state_file(void)
-{
-    static char path[1024];
-    const char *env = getenv("ACM_STATE"), *tmp = getenv("TMPDIR");
-    if (env && *env)
-        return env;
-    snprintf(path, sizeof path, "%s/Evritra", tmp && *tmp ? tmp : "/tmp");
-    mkdir(path, 0777);
-    strcat(path, "/acm-state");
-    return path;
-}
 
 static void load(void)
 {
@@ -39,16 +26,13 @@ int GetHDRStatus(void) { load(); return hdr; }
 
 int SetACMStatus(int enable)
 {
-    char tmp[1100];
     load();
     if (enable && !ability)
         return 0;
     acm = enable != 0;
-    snprintf(tmp, sizeof tmp, "%s.new", state_file());
-    FILE *f = fopen(tmp, "w");
+    FILE *f = state_create();
     if (!f)
         return 0;
     fprintf(f, "%d %d %d %d\n", whitelist, ability, acm, hdr);
-    fclose(f);
-    return rename(tmp, state_file()) == 0;
+    return state_commit(f);
 }

@@ -5,9 +5,9 @@
  * IOCTL GBMD (0x831020F8) answers the capability word, bit 24 the certified charger; GAPD (0x8310215C) answers the
  * adapter's PID then VID, little-endian. Built by standins.targets. */
 #include <errno.h>
-#include <stdio.h>
-#include <stdlib.h>
-#include <string.h>
+#define STATE_ENV "ENERGYDRV_STATE"
+#define STATE_NAME "energydrv-state"
+#include "state_file.h"
 
 #define ENERGY_DRV_HANDLE 0xE4E4
 #define IOCTL_GBMD 0x831020F8u
@@ -17,15 +17,10 @@ static unsigned int certified, vid, pid;
 
 static void load(void)
 {
-    char path[1024], line[128], key[64];
+    char line[128], key[64];
     unsigned int value;
     certified = 1, vid = 0x17EF, pid = 0x0A01;
-    const char *env = getenv("ENERGYDRV_STATE"), *tmp = getenv("TMPDIR");
-    if (env && *env)
-        snprintf(path, sizeof path, "%s", env);
-    else
-        snprintf(path, sizeof path, "%s/Evritra/energydrv-state", tmp && *tmp ? tmp : "/tmp");
-    FILE *f = fopen(path, "r");
+    FILE *f = fopen(state_file(), "r");
     while (f && fgets(line, sizeof line, f)) {
         if (sscanf(line, "%63s %x", key, &value) != 2)
             continue;

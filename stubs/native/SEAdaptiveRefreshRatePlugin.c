@@ -2,26 +2,10 @@
  * switches the panel's refresh rate policy. No panel is driven here: the policy value set (set_arr {"F2004":{"F2004":N}})
  * is kept in the device-state file $SE_ARR_STATE (default <TMPDIR or /tmp>/Evritra/se-arr-state) and read back by get_arr;
  * uninstall_resetsetting puts back 0. Built by standins.targets, mapped by SmartDisplayAddin.dll.config. */
-#include <stdio.h>
-#include <stdlib.h>
-#include <string.h>
-#include <sys/stat.h>
-
-typedef int (*se_callback)(const char *module, const char *action, const char *data, char **response, int len);
-
-static se_callback callback;
-
-static const char *state_file(void)
-{
-    static char path[1024];
-    const char *env = getenv("SE_ARR_STATE"), *tmp = getenv("TMPDIR");
-    if (env && *env)
-        return env;
-    snprintf(path, sizeof path, "%s/Evritra", tmp && *tmp ? tmp : "/tmp");
-    mkdir(path, 0777);
-    strcat(path, "/se-arr-state");
-    return path;
-}
+#define STATE_ENV "SE_ARR_STATE"
+#define STATE_NAME "se-arr-state"
+#include "state_file.h"
+#include "se_plugin.h"
 
 static int load(void)
 {
@@ -51,12 +35,6 @@ static char *reply(const char *format, int value)
     return r;
 }
 
-int se_plugin_init(const char *module, se_callback cb)
-{
-    callback = cb;
-    return 0;
-}
-
 /* Replies are allocated here and released by se_plugin_delete. */
 int se_plugin_action(const char *action, const char *data, char **response)
 {
@@ -84,15 +62,4 @@ int se_plugin_action(const char *action, const char *data, char **response)
         return 2;
     }
     return 0;
-}
-
-int se_plugin_delete(void *buffer)
-{
-    free(buffer);
-    return 0;
-}
-
-void *se_plugin_new(int length)
-{
-    return calloc(1, length);
 }

@@ -4,27 +4,12 @@
  * (default <TMPDIR or /tmp>/Evritra/se-attention-state) and answers get_attention, set_attention_status
  * ({"Steps":{"Status":N}}) and set_attention_delay ({"Steps":{"Delay":N}}) with {"cmd","status","delay","available"}.
  * Built by standins.targets, mapped by SmartPanelAddin.dll.config. */
-#include <stdio.h>
-#include <stdlib.h>
-#include <string.h>
-#include <sys/stat.h>
+#define STATE_ENV "SE_ATTENTION_STATE"
+#define STATE_NAME "se-attention-state"
+#include "state_file.h"
+#include "se_plugin.h"
 
-typedef int (*se_callback)(const char *module, const char *action, const char *data, void *response, int len);
-
-static se_callback callback;
 static int status = 1, delay = 10, available = 1;
-
-static const char *state_file(void)
-{
-    static char path[1024];
-    const char *env = getenv("SE_ATTENTION_STATE"), *tmp = getenv("TMPDIR");
-    if (env && *env)
-        return env;
-    snprintf(path, sizeof path, "%s/Evritra", tmp && *tmp ? tmp : "/tmp");
-    mkdir(path, 0777);
-    strcat(path, "/se-attention-state");
-    return path;
-}
 
 static void load(void)
 {
@@ -39,13 +24,10 @@ static void load(void)
 
 static void save(void)
 {
-    char tmp[1100];
-    snprintf(tmp, sizeof tmp, "%s.new", state_file());
-    FILE *f = fopen(tmp, "w");
+    FILE *f = state_create();
     if (f) {
         fprintf(f, "%d %d %d\n", status, delay, available);
-        fclose(f);
-        rename(tmp, state_file());
+        state_commit(f);
     }
 }
 
@@ -55,20 +37,6 @@ static int field(const char *data, const char *name)
     const char *at = data ? strstr(data, name) : NULL;
     const char *colon = at ? strchr(at, ':') : NULL;
     return colon ? atoi(colon + 1) : -1;
-}
-
-int se_plugin_init(const char *module, se_callback cb)
-{
-    callback = cb;
-    return 0;
-}
-
-void *se_plugin_new(int length) { return calloc(1, length); }
-
-int se_plugin_delete(void *buffer)
-{
-    free(buffer);
-    return 0;
 }
 
 int se_plugin_action(const char *action, const char *data, char **response)

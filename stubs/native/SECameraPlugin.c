@@ -2,26 +2,10 @@
  * No camera is driven here: the two states set (set_glare_state / set_avatar_state {"F2006":{"F2006x":N}}) are kept in the
  * device-state file $SE_CAMERA_STATE (default <TMPDIR or /tmp>/Evritra/se-camera-state) and read back by get_camera_state;
  * uninstall_resetsetting puts both back to 0. Built by standins.targets, mapped by SmartDisplayAddin.dll.config. */
-#include <stdio.h>
-#include <stdlib.h>
-#include <string.h>
-#include <sys/stat.h>
-
-typedef int (*se_callback)(const char *module, const char *action, const char *data, char **response, int len);
-
-static se_callback callback;
-
-static const char *state_file(void)
-{
-    static char path[1024];
-    const char *env = getenv("SE_CAMERA_STATE"), *tmp = getenv("TMPDIR");
-    if (env && *env)
-        return env;
-    snprintf(path, sizeof path, "%s/Evritra", tmp && *tmp ? tmp : "/tmp");
-    mkdir(path, 0777);
-    strcat(path, "/se-camera-state");
-    return path;
-}
+#define STATE_ENV "SE_CAMERA_STATE"
+#define STATE_NAME "se-camera-state"
+#include "state_file.h"
+#include "se_plugin.h"
 
 static void load(int state[2])
 {
@@ -51,12 +35,6 @@ static int value_of(const char *data, const char *key)
     return p ? atoi(p + 1) : -1;
 }
 
-int se_plugin_init(const char *module, se_callback cb)
-{
-    callback = cb;
-    return 0;
-}
-
 /* Replies are allocated here and released by se_plugin_delete. */
 int se_plugin_action(const char *action, const char *data, char **response)
 {
@@ -81,15 +59,4 @@ int se_plugin_action(const char *action, const char *data, char **response)
         snprintf(r, 256, "{\"error_code\":%d}", ret);
     *response = r;
     return ret;
-}
-
-int se_plugin_delete(void *buffer)
-{
-    free(buffer);
-    return 0;
-}
-
-void *se_plugin_new(int length)
-{
-    return calloc(1, length);
 }

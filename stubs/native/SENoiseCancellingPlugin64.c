@@ -5,14 +5,10 @@
  * recording plugin (module F4016); a registration's result is told back as F0006 {"cmd":"stop_record_voiceid",...},
  * and each change of the voice print as F0006 notify_ui_refresh.
  * Built by standins.targets, mapped by SmartNoiseCancelledAddin.dll.config. */
-#include <stdio.h>
-#include <stdlib.h>
-#include <string.h>
-#include <sys/stat.h>
-
-typedef int (*se_callback)(const char *module, const char *action, const char *data, void *response, int len);
-
-static se_callback callback;
+#define STATE_ENV "SE_NC_STATE"
+#define STATE_NAME "se-nc-state"
+#include "state_file.h"
+#include "se_plugin.h"
 
 enum { ABILITY, MIC, SPEAKER, ENHANCE, HEADSET, SHARED, SPACIAL, VOICEID_ENABLED, VENDOR, AUTO_RECORD, AUTO_STATUS, NINT };
 static const char *keys[NINT] = { "ability", "microphone_mode", "speaker_mode", "mhraw_mode", "hearset_mode",
@@ -22,18 +18,6 @@ static const int defaults[NINT] = { 1, 0, 0, 0, 0, 1, 1, 1, 4, 0, 0 };
 /* The range each setting takes (microphone modes up to 10, the rest on/off). */
 static const int maxima[NINT] = { 1, 10, 1, 1, 1, 1, 1, 1, 99, 1, 1 };
 static int v[NINT];
-
-static const char *state_file(void)
-{
-    static char path[1024];
-    const char *env = getenv("SE_NC_STATE"), *tmp = getenv("TMPDIR");
-    if (env && *env)
-        return env;
-    snprintf(path, sizeof path, "%s/Evritra", tmp && *tmp ? tmp : "/tmp");
-    mkdir(path, 0777);
-    strcat(path, "/se-nc-state");
-    return path;
-}
 
 static void load(void)
 {
@@ -51,15 +35,12 @@ static void load(void)
 
 static void save(void)
 {
-    char tmp[1100];
-    snprintf(tmp, sizeof tmp, "%s.new", state_file());
-    FILE *f = fopen(tmp, "w");
+    FILE *f = state_create();
     if (!f)
         return;
     for (int i = 0; i < NINT; i++)
         fprintf(f, "%s %d\n", keys[i], v[i]);
-    fclose(f);
-    rename(tmp, state_file());
+    state_commit(f);
 }
 
 /* Sets setting i from the number after "key" in data (true/false as 1/0); 0 when done, 1 when absent or out of range. */
@@ -93,23 +74,6 @@ static int field(const char *json, const char *key)
     const char *p;
     snprintf(pat, sizeof pat, "\"%s\"", key);
     return json && (p = strstr(json, pat)) && (p = strchr(p + strlen(pat), ':')) ? atoi(p + 1) : -1;
-}
-
-int se_plugin_init(const char *module, se_callback cb)
-{
-    callback = cb;
-    return 0;
-}
-
-void *se_plugin_new(int length)
-{
-    return calloc(1, length);
-}
-
-int se_plugin_delete(void *buffer)
-{
-    free(buffer);
-    return 0;
 }
 
 int se_plugin_action(const char *action, const char *data, char **response)
@@ -170,7 +134,6 @@ int se_plugin_action(const char *action, const char *data, char **response)
         save();
         snprintf(out, sizeof out, "{\"cmd\":\"%s\",\"error_code\":%d}", action, error);
     }
-    *response = se_plugin_new(strlen(out) + 1);
-    strcpy(*response, out);
+    *response = strcpy(malloc(strlen(out) + 1), out);
     return 0;
 }

@@ -5,27 +5,12 @@
  * device-state file $SE_RECORDING_STATE (default <TMPDIR or /tmp>/Evritra/se-recording-state). The noise cancelling
  * plugin's stand-in hands these actions on here through the addin (module F4016).
  * Built by standins.targets, mapped by SmartNoiseCancelledAddin.dll.config. */
-#include <stdio.h>
-#include <stdlib.h>
-#include <string.h>
-#include <sys/stat.h>
+#define STATE_ENV "SE_RECORDING_STATE"
+#define STATE_NAME "se-recording-state"
+#include "state_file.h"
+#include "se_plugin.h"
 
-typedef int (*se_callback)(const char *module, const char *action, const char *data, void *response, int len);
-
-static se_callback callback;
 static int step, voiceprint, seconds, progress; /* step: 0 idle, 1 recording, 2 captured */
-
-static const char *state_file(void)
-{
-    static char path[1024];
-    const char *env = getenv("SE_RECORDING_STATE"), *tmp = getenv("TMPDIR");
-    if (env && *env)
-        return env;
-    snprintf(path, sizeof path, "%s/Evritra", tmp && *tmp ? tmp : "/tmp");
-    mkdir(path, 0777);
-    strcat(path, "/se-recording-state");
-    return path;
-}
 
 static void load(void)
 {
@@ -40,31 +25,11 @@ static void load(void)
 
 static void save(void)
 {
-    char tmp[1100];
-    snprintf(tmp, sizeof tmp, "%s.new", state_file());
-    FILE *f = fopen(tmp, "w");
+    FILE *f = state_create();
     if (f) {
         fprintf(f, "%d %d %d %d\n", step, voiceprint, seconds, progress);
-        fclose(f);
-        rename(tmp, state_file());
+        state_commit(f);
     }
-}
-
-int se_plugin_init(const char *module, se_callback cb)
-{
-    callback = cb;
-    return 0;
-}
-
-void *se_plugin_new(int length)
-{
-    return calloc(1, length);
-}
-
-int se_plugin_delete(void *buffer)
-{
-    free(buffer);
-    return 0;
 }
 
 int se_plugin_action(const char *action, const char *data, char **response)
@@ -100,7 +65,6 @@ int se_plugin_action(const char *action, const char *data, char **response)
     }
     save();
     snprintf(out, sizeof out, "{\"cmd\":\"%s\",\"error_code\":%d,\"voiceid\":%d,\"seconds\":%d}", action, error, voiceprint, seconds);
-    *response = se_plugin_new(strlen(out) + 1);
-    strcpy(*response, out);
+    *response = strcpy(malloc(strlen(out) + 1), out);
     return 0;
 }

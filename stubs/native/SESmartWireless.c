@@ -7,10 +7,9 @@
  * getters return 0 on success, setters 1, as the addin reads them. Built by standins.targets, mapped by
  * SmartDisplayAddin.dll.config. */
 #include <stdint.h>
-#include <stdio.h>
-#include <stdlib.h>
-#include <string.h>
-#include <sys/stat.h>
+#define STATE_ENV "SE_WIRELESS_STATE"
+#define STATE_NAME "se-wireless-state"
+#include "state_file.h"
 
 typedef void (*sw_callback)(int type, int value);
 typedef void (*sw_log_callback)(const char *log);
@@ -22,24 +21,17 @@ static se_callback plugin_callback;
 /* auto recovery, recovery status, repair count, AP switch, boost, auto boost */
 static int state[6] = { 1, 0, 0, 1, 1, 1 };
 
-static const char *state_file(const char *suffix)
+/* The state file's path with the suffix given. */
+static const char *state_path(const char *suffix)
 {
-    static char path[1024];
-    const char *env = getenv("SE_WIRELESS_STATE"), *tmp = getenv("TMPDIR");
-    if (env && *env) {
-        snprintf(path, sizeof path, "%s%s", env, suffix);
-        return path;
-    }
-    snprintf(path, sizeof path, "%s/Evritra", tmp && *tmp ? tmp : "/tmp");
-    mkdir(path, 0777);
-    strcat(path, "/se-wireless-state");
-    strcat(path, suffix);
+    static char path[1100];
+    snprintf(path, sizeof path, "%s%s", state_file(), suffix);
     return path;
 }
 
 static void load(void)
 {
-    FILE *f = fopen(state_file(""), "r");
+    FILE *f = fopen(state_file(), "r");
     if (f) {
         int s[6];
         if (fscanf(f, "%d %d %d %d %d %d", &s[0], &s[1], &s[2], &s[3], &s[4], &s[5]) == 6)
@@ -50,7 +42,7 @@ static void load(void)
 
 static void save(void)
 {
-    FILE *f = fopen(state_file(""), "w");
+    FILE *f = fopen(state_file(), "w");
     if (f) {
         fprintf(f, "%d %d %d %d %d %d\n", state[0], state[1], state[2], state[3], state[4], state[5]);
         fclose(f);
@@ -59,7 +51,7 @@ static void save(void)
 
 static char *read_all(const char *suffix)
 {
-    FILE *f = fopen(state_file(suffix), "r");
+    FILE *f = fopen(state_path(suffix), "r");
     char *text = calloc(1, 1);
     size_t n = 0;
     if (f) {
@@ -78,7 +70,7 @@ static char *read_all(const char *suffix)
 
 static void write_all(const char *suffix, const char *text)
 {
-    FILE *f = fopen(state_file(suffix), "w");
+    FILE *f = fopen(state_path(suffix), "w");
     if (f) {
         fputs(text, f);
         fclose(f);

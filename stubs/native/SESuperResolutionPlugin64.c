@@ -2,28 +2,15 @@
  * the mode set (1 off, 2 on, 100 kept by the addin for "restore") is kept in the device-state file $SE_SR_STATE (default
  * <TMPDIR or /tmp>/Evritra/se-sr-state) and read back; the plugin reports the ability (1) and calls the addin back with
  * each change (the mode as text). Built by standins.targets, mapped by SmartDisplayAddin.dll.config. */
-#include <stdio.h>
-#include <stdlib.h>
-#include <string.h>
-#include <sys/stat.h>
+#define STATE_ENV "SE_SR_STATE"
+#define STATE_NAME "se-sr-state"
+#include "state_file.h"
 
 typedef void (*sr_callback)(const char *data, int len);
 typedef void (*sr_log_callback)(const char *log);
 
 static sr_callback changed;
 static sr_log_callback logger;
-
-static const char *state_file(void)
-{
-    static char path[1024];
-    const char *env = getenv("SE_SR_STATE"), *tmp = getenv("TMPDIR");
-    if (env && *env)
-        return env;
-    snprintf(path, sizeof path, "%s/Evritra", tmp && *tmp ? tmp : "/tmp");
-    mkdir(path, 0777);
-    strcat(path, "/se-sr-state");
-    return path;
-}
 
 void InitPlugin(void) {}
 
