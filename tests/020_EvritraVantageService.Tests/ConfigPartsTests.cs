@@ -50,12 +50,6 @@ namespace ServiceParts.Tests
         public void AgentInitSendsTheCloudConfigAndFinOverThePipe()
         {
             var messages = RunAgent("/init");
-            if (messages.Count == 0)
-            {
-                // Under Mono the agent now and then stops before its first message (about one run in fifteen, cause not
-                // found): one more run is allowed.
-                messages = RunAgent("/init");
-            }
 
             Assert.NotNull(messages.First().CloudConfig);
             Assert.Equal("FIN", messages.Last().Fin);

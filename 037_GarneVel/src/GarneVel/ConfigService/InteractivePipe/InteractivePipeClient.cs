@@ -39,7 +39,7 @@ namespace GarneVel.ConfigService.InteractivePipe
         /// <summary>
         /// Mono closes the descriptors above 2 in a child it starts, so a handle the parent passed is reached
         /// through the parent's /proc entry; a descriptor this process has (given by a shell) is used as it is.
-        /// Writes to a Unix pipe wait by themselves while the reader is behind.
+        /// A Unix pipe has no drain wait: the server reads what is left in it after this process exits.
         /// </summary>
         private static AnonymousPipeClientStream OpenUnixPipe(string pipeHandle)
         {

@@ -105,6 +105,10 @@ namespace GarneVel.ConfigService.InteractivePipe
                         _stream.DisposeLocalCopyOfClientHandle();
                         OnMessageArrived(x);
                     }
+
+                    // Off Windows the end of the stream comes once the child has closed its end (this process's copy
+                    // is dropped on the first message or at the exit): nothing more can come.
+                    _monitoring &= Environment.OSVersion.Platform == PlatformID.Win32NT;
                 }
             }
             catch (Exception ex)
@@ -123,6 +127,13 @@ namespace GarneVel.ConfigService.InteractivePipe
                 LogUtil.Logger.Warn("Client process exited.");
                 // Closing here ends the reader thread's blocked read when the child exits.
                 _stream?.DisposeLocalCopyOfClientHandle();
+                // Off Windows the child writes without waiting for each message to be read, and exits: the reader
+                // first reads what it left in the pipe, up to the end of the stream.
+                if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+                {
+                    _thread.Join();
+                }
+
                 _streamReader?.Close();
                 _stream?.Close();
             }
