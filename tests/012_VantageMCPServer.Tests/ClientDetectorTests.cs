@@ -23,6 +23,8 @@ namespace VantageMCPServer.Tests
         {
             try
             {
+                // No consumer client (other tests' runs register the companion package).
+                Registry.LocalMachine.DeleteSubKey(Packages + "E046963F.EvritraCompanion_10.2202.1.0_x64__k1h2ywk1493x8", false);
                 Assert.Equal(ClientType.Consumer, ClientDetector.GetClientType());
 
                 Registry.LocalMachine.CreateSubKey(Uninstall + "ElbeVo").Dispose();

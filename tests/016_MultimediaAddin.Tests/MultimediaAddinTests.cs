@@ -206,6 +206,8 @@ namespace MultimediaAddin.Tests
         [Fact]
         public void UninstallRestoresTheDefaults()
         {
+            // The companion is gone (other tests' runs register it in the machine's app repository).
+            Microsoft.Win32.Registry.LocalMachine.DeleteSubKey(@"Software\Classes\Local Settings\Software\Microsoft\Windows\CurrentVersion\AppModel\Repository\Packages\E046963F.EvritraCompanion_10.2202.1.0_x64__k1h2ywk1493x8", false);
             Send("SystemManagement.AudioProfile", "Set-AudioProfileState", SettingsPayload("IsAudioProfileEnabled", "False", "CurrentAudioProfile", "Voip"));
             Send("SystemManagement.CleanSound", "Set-AudioProfileState", SettingsPayload("CurrentAudioProfile", "Games"));
             Send("SystemManagement.Camera", "Set-Camera-Privacy", Dictionary("Front", "On"));

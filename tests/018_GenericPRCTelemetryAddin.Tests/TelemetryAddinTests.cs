@@ -31,6 +31,8 @@ namespace GenericPRCTelemetryAddin.Tests
         private static IAddin Load()
         {
             new RegistryHelper().WriteValue($@"HKEY_USERS\{OptedIn}\Software\Evritra\Metrics", "baiying", "1");
+            // No machine policy (another test project's run may leave one).
+            new RegistryHelper().WriteValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Policies\Evritra\Metrics", "AllowMetrics", string.Empty);
             Helper.SetLastTransmissionDate(new RegistryHelper(), DateTime.Now);
             new TelemetryServer.TelemetryServer("http://localhost:18950/ludp/", Received).Start();
             return GarneVel.AddinHost.AddinHost.LoadAddin("GenericPRCTelemetryAddin", typeof(AddinEntry).Assembly.Location);
