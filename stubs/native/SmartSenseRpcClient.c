@@ -1,23 +1,19 @@
 /*
  * Stand-in for SmartSenseRpcClient.dll, the client of the human-presence (HPD) sensor service, which is
- * absent here. It answers the exports 054's NativeWrap binds, over one device-state file of "key=value"
- * lines ($HPD_STATE_FILE, else /tmp/SmartSenseRpcClient.state; made with the defaults below when missing).
+ * absent here. It answers the exports 054's NativeWrap calls, over one device-state file of "key=value"
+ * lines ($HPD_STATE_FILE, else <TMPDIR or /tmp>/Evritra/hpd-state; made with the defaults below when missing;
+ * state_keys.h).
  * Setters change the file; a callback thread started by HPDRpcClientStartCallback calls back whenever the
  * file changes (from this process or another). HandleRpcRequest answers the service's JSON commands
  * {"Command","Payload"} with {"ErrorCode","ErrorDesc","Payload"}; maps live under key prefixes:
  * cap. (Get-ExtendCapabilities), status. (Get-/Set-HPDStatus), approach. / leave. (Get-HPDDistanceDefinition),
  * waittime. (Get-PresenceLeaveWaitTimeVal).
  */
-#include <pthread.h>
-#include <stdio.h>
-#include <stdlib.h>
-#include <string.h>
-#include <sys/stat.h>
 #include <time.h>
-#include <unistd.h>
 
 #define MAX_KEYS 96
-#define ERROR_INVALID_HANDLE 6
+#define STATE_ENV "HPD_STATE_FILE"
+#define STATE_NAME "hpd-state"
 #define ERROR_INVALID_PARAMETER 87
 
 typedef void (*update_callback)(void *setting);
@@ -37,95 +33,9 @@ static const char *defaults[] = {
     "waittime.0=0", "waittime.1=10", "waittime.2=30", "waittime.3=120",
 };
 
-static char keys[MAX_KEYS][64], values[MAX_KEYS][128];
-static int count;
-static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
+#include "state_keys.h"
+
 static volatile int callback_running;
-
-static const char *state_path(void)
-{
-    const char *path = getenv("HPD_STATE_FILE");
-    return path && *path ? path : "/tmp/SmartSenseRpcClient.state";
-}
-
-static void put(const char *key, const char *value)
-{
-    int i;
-    for (i = 0; i < count && strcmp(keys[i], key); i++)
-        ;
-    if (i == MAX_KEYS)
-        return;
-    if (i == count)
-        snprintf(keys[count++], sizeof keys[0], "%s", key);
-    snprintf(values[i], sizeof values[0], "%s", value);
-}
-
-static const char *get(const char *key)
-{
-    for (int i = 0; i < count; i++)
-        if (!strcmp(keys[i], key))
-            return values[i];
-    return NULL;
-}
-
-static void save(void)
-{
-    FILE *f = fopen(state_path(), "w");
-    if (!f)
-        return;
-    for (int i = 0; i < count; i++)
-        fprintf(f, "%s=%s\n", keys[i], values[i]);
-    fclose(f);
-}
-
-static void parse_line(const char *line)
-{
-    char key[64], value[128];
-    if (sscanf(line, "%63[^=]=%127[^\n]", key, value) == 2)
-        put(key, value);
-}
-
-static void load(void)
-{
-    char line[256];
-    FILE *f = fopen(state_path(), "r");
-    count = 0;
-    if (!f) {
-        for (size_t i = 0; i < sizeof defaults / sizeof *defaults; i++)
-            parse_line(defaults[i]);
-        save();
-        return;
-    }
-    while (fgets(line, sizeof line, f))
-        parse_line(line);
-    fclose(f);
-}
-
-static long read_value(void *handle, const char *key, unsigned int *out)
-{
-    if (!handle)
-        return ERROR_INVALID_HANDLE;
-    pthread_mutex_lock(&lock);
-    load();
-    const char *value = get(key);
-    *out = value ? (unsigned int)strtoul(value, NULL, 10) : 0;
-    pthread_mutex_unlock(&lock);
-    return 0;
-}
-
-static long write_value(void *handle, const char *key, unsigned int value)
-{
-    char text[16];
-    if (!handle)
-        return ERROR_INVALID_HANDLE;
-    snprintf(text, sizeof text, "%u", value);
-    pthread_mutex_lock(&lock);
-    load();
-    put(key, text);
-    save();
-    pthread_mutex_unlock(&lock);
-    return 0;
-}
 
 long HPDRpcClientInitialize(void **handle, void *callee)
 {
@@ -140,7 +50,7 @@ long HPDRpcClientInitialize(void **handle, void *callee)
 static long modified(void)
 {
     struct stat st;
-    return stat(state_path(), &st) ? 0 : (long)st.st_mtim.tv_sec * 1000000000L + st.st_mtim.tv_nsec;
+    return stat(state_file(), &st) ? 0 : (long)st.st_mtim.tv_sec * 1000000000L + st.st_mtim.tv_nsec;
 }
 
 /* Runs on the caller's thread until HPDRpcClientStopCallback, calling back on each change of the state. */
@@ -164,7 +74,6 @@ long HPDRpcClientStartCallback(void *handle, update_callback callback)
 
 long HPDRpcClientStopCallback(void *handle) { callback_running = 0; return 0; }
 long HPDRpcClientClose(void *handle) { callback_running = 0; return 0; }
-void HPDFree(void *ptr) { free(ptr); }
 
 long GetHPDVersion(void *h, unsigned int *v) { return read_value(h, "version", v); }
 
@@ -189,18 +98,9 @@ long GetHPDAllSettingV2(void *h, unsigned int *capacity, unsigned int *sensor, u
     unsigned int *outs[] = {capacity, sensor, approach, approach_distance, approach_auto, leave, wait_time,
                             camera_assist, leave_distance, leave_auto, video, face_id, yoga};
     for (int i = 0; i < 13; i++)
-        if (outs[i] && read_value(h, names[i], outs[i]))
+        if (read_value(h, names[i], outs[i]))
             return ERROR_INVALID_HANDLE;
     return 0;
-}
-
-long GetHPDAllSetting(void *h, unsigned int *capacity, unsigned int *sensor, unsigned int *approach,
-                      unsigned int *approach_distance, unsigned int *approach_auto, unsigned int *leave,
-                      unsigned int *wait_time, unsigned int *camera_assist, unsigned int *leave_distance,
-                      unsigned int *leave_auto, unsigned int *video, unsigned int *face_id)
-{
-    return GetHPDAllSettingV2(h, capacity, sensor, approach, approach_distance, approach_auto, leave, wait_time,
-                              camera_assist, leave_distance, leave_auto, video, face_id, NULL);
 }
 
 /* Distances are 1 (near) to 3 (far); other values are refused as the service refuses them. */
@@ -222,14 +122,13 @@ long SetHPDEnabledYogaModeV2(void *h, unsigned int v) { return write_value(h, "y
 
 long ResetHPDAllSetting(void *h)
 {
-    char line[256];
     if (!h)
         return ERROR_INVALID_HANDLE;
     pthread_mutex_lock(&lock);
     load();
     for (size_t i = 0; i < sizeof defaults / sizeof *defaults; i++)
         if (strncmp(defaults[i], "capa", 4) && strncmp(defaults[i], "sensor", 6) && strncmp(defaults[i], "cap.", 4))
-            parse_line(strcpy(line, defaults[i]));
+            parse_line(defaults[i]);
     save();
     pthread_mutex_unlock(&lock);
     return 0;
