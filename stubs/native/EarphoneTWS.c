@@ -9,14 +9,10 @@
  * single-device one.
  * Built by standins.targets, mapped by SmartNoiseCancelledAddin.dll.config. */
 #include <ctype.h>
-#include <stdio.h>
-#include <stdlib.h>
-#include <string.h>
-#include <sys/stat.h>
-
-typedef int (*se_callback)(const char *module, const char *action, const char *data, void *response, int len);
-
-static se_callback callback;
+#define STATE_ENV "EARPHONE_TWS_STATE"
+#define STATE_NAME "earphone-tws-state"
+#include "state_file.h"
+#include "se_plugin.h"
 
 enum { ABILITY, TTP_ABILITY, CONNECT, SWITCH, ANSWER_HANGUP, LOW_BATTERY_POPUP, LEFT, RIGHT, CASE, TTP_SWITCH, BT_ADAPTER,
        OOBE_SCREEN, NINT };
@@ -29,18 +25,6 @@ enum { BT_ADDR, MODEL, FW, PAIRED, NSTR };
 static const char *str_keys[NSTR] = { "bt_addr", "model", "fw_version", "paired_addr" };
 static const char *str_defaults[NSTR] = { "a0b1c2d3e4f5", "Evritra TWS Earbuds (X9 Edition)", "1.0.3.12", "" };
 static char s[NSTR][128];
-
-static const char *state_file(void)
-{
-    static char path[1024];
-    const char *env = getenv("EARPHONE_TWS_STATE"), *tmp = getenv("TMPDIR");
-    if (env && *env)
-        return env;
-    snprintf(path, sizeof path, "%s/Evritra", tmp && *tmp ? tmp : "/tmp");
-    mkdir(path, 0777);
-    strcat(path, "/earphone-tws-state");
-    return path;
-}
 
 static void load(void)
 {
@@ -68,17 +52,14 @@ static void load(void)
 
 static void save(void)
 {
-    char tmp[1100];
-    snprintf(tmp, sizeof tmp, "%s.new", state_file());
-    FILE *f = fopen(tmp, "w");
+    FILE *f = state_create();
     if (!f)
         return;
     for (int i = 0; i < NINT; i++)
         fprintf(f, "%s %d\n", int_keys[i], v[i]);
     for (int i = 0; i < NSTR; i++)
         fprintf(f, "%s %s\n", str_keys[i], s[i]);
-    fclose(f);
-    rename(tmp, state_file());
+    state_commit(f);
 }
 
 /* The value of "key" in a JSON text, as text (quotes dropped): "" when absent. */
@@ -180,23 +161,6 @@ static void tap(void)
     call_back("F0006", "SendTapToPairRequestToUI", event);
 }
 
-int se_plugin_init(const char *module, se_callback cb)
-{
-    callback = cb;
-    return 0;
-}
-
-void *se_plugin_new(int length)
-{
-    return calloc(1, length);
-}
-
-int se_plugin_delete(void *buffer)
-{
-    free(buffer);
-    return 0;
-}
-
 int se_plugin_action(const char *action, const char *data, char **response)
 {
     char out[1024], val[128], mac[64];
@@ -270,7 +234,6 @@ int se_plugin_action(const char *action, const char *data, char **response)
     } else if (strcmp(action, "uninstall_resetsetting") == 0) {
         remove(state_file());
     }
-    *response = se_plugin_new(strlen(out) + 1);
-    strcpy(*response, out);
+    *response = strcpy(malloc(strlen(out) + 1), out);
     return 0;
 }

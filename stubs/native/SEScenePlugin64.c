@@ -9,27 +9,14 @@
  * Built by standins.targets, mapped by SmartScenarioAddin.dll.config. */
 #define _GNU_SOURCE
 #include <dlfcn.h>
-#include <stdio.h>
-#include <stdlib.h>
-#include <string.h>
-#include <sys/stat.h>
+#define STATE_ENV "SE_SCENE_STATE"
+#define STATE_NAME "se-scene-state"
+#include "state_file.h"
+static void start(void);
+#define SE_PLUGIN_START start()
+#include "se_plugin.h"
 
-typedef int (*se_callback)(const char *module, const char *action, const char *data, void *response, int len);
-
-static se_callback callback;
 static int chgtype = 2, stype = 3, recog = 1, resetenable = 0;
-
-static const char *state_file(void)
-{
-    static char path[1024];
-    const char *env = getenv("SE_SCENE_STATE"), *tmp = getenv("TMPDIR");
-    if (env && *env)
-        return env;
-    snprintf(path, sizeof path, "%s/Evritra", tmp && *tmp ? tmp : "/tmp");
-    mkdir(path, 0777);
-    strcat(path, "/se-scene-state");
-    return path;
-}
 
 static void load(void)
 {
@@ -44,21 +31,11 @@ static void load(void)
 
 static void save(void)
 {
-    char tmp[1100];
-    snprintf(tmp, sizeof tmp, "%s.new", state_file());
-    FILE *f = fopen(tmp, "w");
+    FILE *f = state_create();
     if (f) {
         fprintf(f, "%d %d %d %d\n", chgtype, stype, recog, resetenable);
-        fclose(f);
-        rename(tmp, state_file());
+        state_commit(f);
     }
-}
-
-static char *dup_str(const char *s)
-{
-    char *r = malloc(strlen(s) + 1);
-    strcpy(r, s);
-    return r;
 }
 
 /* {"reset":"R","profile":[{"moduleid":"M","value":"V"},...]} for the current scene, from scenes.txt. */
@@ -135,23 +112,11 @@ static void scene_changed(void)
     dispatch(0);
 }
 
-int se_plugin_init(const char *module, se_callback cb)
+/* At the engine's start (se_plugin_init): the mode recorded. */
+static void start(void)
 {
-    callback = cb;
     load();
     record_mode();
-    return 0;
-}
-
-void *se_plugin_new(int length)
-{
-    return calloc(1, length);
-}
-
-int se_plugin_delete(void *buffer)
-{
-    free(buffer);
-    return 0;
 }
 
 int se_plugin_action(const char *action, const char *data, char **response)
@@ -195,6 +160,6 @@ int se_plugin_action(const char *action, const char *data, char **response)
         snprintf(out, sizeof out, "{\"items\":{\"chgtype\":%d,\"stype\":%d}}", chgtype, stype);
     else if (strcmp(action, "get_scene_status") == 0 || strncmp(action, "set_mode_", 9) == 0 || strcmp(action, "automation_test") == 0)
         snprintf(out, sizeof out, "{\"chgtype\":%d,\"stype\":%d,\"recog\":%d,\"resetenable\":\"%d\"}", chgtype, stype, recog, resetenable);
-    *response = dup_str(out);
+    *response = strcpy(malloc(strlen(out) + 1), out);
     return 0;
 }
