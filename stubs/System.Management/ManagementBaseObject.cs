@@ -18,7 +18,7 @@ namespace System.Management
         public object this[string propertyName]
         {
             get => GetPropertyValue(propertyName);
-            set => SetPropertyValue(propertyName, value);
+            set => Values[propertyName] = value;
         }
 
         public PropertyDataCollection Properties => new PropertyDataCollection(this);
@@ -29,13 +29,6 @@ namespace System.Management
                 throw new ManagementException(ManagementStatus.NotFound, "Not found: " + ClassName + "." + propertyName);
             return value;
         }
-
-        public void SetPropertyValue(string propertyName, object propertyValue)
-        {
-            Values[propertyName] = propertyValue;
-        }
-
-        public override string ToString() => ClassName;
 
         public void Dispose()
         {

@@ -28,34 +28,18 @@ namespace System.Management
         private Wql _wql;
         private Dictionary<string, ManagementObject> _seen;
         private int _seenCount;
+        private readonly EventQuery _query;
 
-        public ManagementEventWatcher() : this(new ManagementScope(), new EventQuery())
+        public ManagementEventWatcher(EventQuery query)
         {
+            _query = query;
         }
 
-        public ManagementEventWatcher(string query) : this(new ManagementScope(), new EventQuery(query))
+        public ManagementEventWatcher(ManagementScope scope, EventQuery query) : this(query)
         {
-        }
-
-        public ManagementEventWatcher(EventQuery query) : this(new ManagementScope(), query)
-        {
-        }
-
-        public ManagementEventWatcher(string scope, string query) : this(new ManagementScope(scope), new EventQuery(query))
-        {
-        }
-
-        public ManagementEventWatcher(ManagementScope scope, EventQuery query)
-        {
-            Scope = scope;
-            Query = query;
         }
 
         public event EventArrivedEventHandler EventArrived;
-
-        public ManagementScope Scope { get; set; }
-
-        public EventQuery Query { get; set; }
 
         private bool IsInstanceEvent => _wql.ClassName.StartsWith("__Instance", StringComparison.OrdinalIgnoreCase);
 
@@ -65,7 +49,7 @@ namespace System.Management
             {
                 if (_timer != null)
                     return;
-                _wql = Wql.Parse(Query?.QueryString);
+                _wql = Wql.Parse(_query?.QueryString);
                 if (IsInstanceEvent && _wql.TargetClass == null)
                     throw new ManagementException(ManagementStatus.InvalidQuery, "An instance event query needs TargetInstance ISA 'Class'");
                 var instances = WmiRepository.GetInstances(_wql.TargetClass ?? _wql.ClassName);

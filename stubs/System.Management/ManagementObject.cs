@@ -13,31 +13,15 @@ namespace System.Management
             _bound = bound;
         }
 
-        public ManagementObject() : base(null)
+        public ManagementObject(string scopeString, string pathString, ObjectGetOptions options) : base(new ManagementPath(pathString).ClassName)
         {
+            Path = new ManagementPath(pathString);
         }
 
-        public ManagementObject(string path) : this(null, new ManagementPath(path), null)
-        {
-        }
-
-        public ManagementObject(string scopeString, string pathString, ObjectGetOptions options)
-            : this(new ManagementScope(scopeString), new ManagementPath(pathString), options)
-        {
-        }
-
-        public ManagementObject(ManagementScope scope, ManagementPath path, ObjectGetOptions options) : base(path?.ClassName)
-        {
-            Scope = scope;
-            Path = path;
-        }
-
-        public ManagementScope Scope { get; set; }
-
-        public ManagementPath Path { get; set; }
+        internal ManagementPath Path { get; set; }
 
         /// <summary>Reads the instance the path names (nothing to read for a class path).</summary>
-        public void Get()
+        private void Get()
         {
             if (_bound)
                 return;
@@ -68,7 +52,7 @@ namespace System.Management
         }
 
         /// <summary>Stores this instance in the state file's class, replacing the one with the same InstanceName.</summary>
-        public ManagementPath Put()
+        public void Put()
         {
             var row = new Newtonsoft.Json.Linq.JObject();
             foreach (var p in Values.Where(p => !p.Key.StartsWith("__")))
@@ -79,7 +63,6 @@ namespace System.Management
                     old.Remove();
                 rows.Add(row);
             });
-            return Path;
         }
 
         public ManagementBaseObject GetMethodParameters(string methodName)
@@ -93,20 +76,5 @@ namespace System.Management
             Get();
             return WmiRepository.InvokeMethod(ClassName, Path?.Keys.Count > 0 ? this : null, methodName, inParameters);
         }
-
-        /// <summary>The method called with its arguments in order; out arguments are filled in that order from the reply.</summary>
-        public object InvokeMethod(string methodName, object[] args)
-        {
-            var inParams = new ManagementBaseObject("__PARAMETERS");
-            for (var i = 0; args != null && i < args.Length; i++)
-                inParams.Values["Arg" + i] = args[i];
-            var outParams = InvokeMethod(methodName, inParams, null);
-            var outValues = outParams.Values.Where(p => !p.Key.StartsWith("__") && p.Key != "ReturnValue").Select(p => p.Value).ToList();
-            for (var i = 0; args != null && i < args.Length && i < outValues.Count; i++)
-                args[i] = outValues[i];
-            return outParams.Values.TryGetValue("ReturnValue", out var ret) ? ret : null;
-        }
-
-        public override string ToString() => Path?.Path ?? ClassName;
     }
 }

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace System.Management
 {
-    public class ManagementObjectCollection : ICollection, IDisposable
+    public class ManagementObjectCollection : IEnumerable, IDisposable
     {
         private readonly List<ManagementObject> _objects;
 
@@ -15,12 +15,6 @@ namespace System.Management
 
         public int Count => _objects.Count;
 
-        public bool IsSynchronized => false;
-
-        public object SyncRoot => this;
-
-        public void CopyTo(Array array, int index) => ((ICollection)_objects).CopyTo(array, index);
-
         public ManagementObjectEnumerator GetEnumerator() => new ManagementObjectEnumerator(_objects);
 
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -29,7 +23,7 @@ namespace System.Management
         {
         }
 
-        public class ManagementObjectEnumerator : IEnumerator, IDisposable
+        public class ManagementObjectEnumerator : IEnumerator
         {
             private readonly List<ManagementObject> _objects;
             private int _index = -1;
@@ -46,10 +40,6 @@ namespace System.Management
             public bool MoveNext() => ++_index < _objects.Count;
 
             public void Reset() => _index = -1;
-
-            public void Dispose()
-            {
-            }
         }
     }
 }

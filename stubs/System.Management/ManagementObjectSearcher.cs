@@ -5,35 +5,28 @@ namespace System.Management
 {
     public class ManagementObjectSearcher : IDisposable
     {
-        public ManagementObjectSearcher() : this(new ManagementScope(), new ObjectQuery())
+        private readonly ObjectQuery _query;
+
+        public ManagementObjectSearcher(string queryString) : this(new ObjectQuery(queryString))
         {
         }
 
-        public ManagementObjectSearcher(string queryString) : this(new ManagementScope(), new ObjectQuery(queryString))
+        public ManagementObjectSearcher(ObjectQuery query)
+        {
+            _query = query;
+        }
+
+        public ManagementObjectSearcher(string scope, string queryString) : this(new ObjectQuery(queryString))
         {
         }
 
-        public ManagementObjectSearcher(ObjectQuery query) : this(new ManagementScope(), query)
+        public ManagementObjectSearcher(ManagementScope scope, ObjectQuery query) : this(query)
         {
         }
-
-        public ManagementObjectSearcher(string scope, string queryString) : this(new ManagementScope(scope), new ObjectQuery(queryString))
-        {
-        }
-
-        public ManagementObjectSearcher(ManagementScope scope, ObjectQuery query)
-        {
-            Scope = scope;
-            Query = query;
-        }
-
-        public ManagementScope Scope { get; set; }
-
-        public ObjectQuery Query { get; set; }
 
         public ManagementObjectCollection Get()
         {
-            var wql = Wql.Parse(Query?.QueryString);
+            var wql = Wql.Parse(_query?.QueryString);
             return new ManagementObjectCollection(WmiRepository.GetInstances(wql.ClassName)
                 .Where(o => wql.Where(o)).Select(o => wql.Project(o)).ToList());
         }

@@ -4,20 +4,14 @@ using System.Text.RegularExpressions;
 
 namespace System.Management
 {
-    public class ManagementPath
+    internal class ManagementPath
     {
-        public ManagementPath()
-        {
-        }
-
         public ManagementPath(string path)
         {
             Path = path;
         }
 
-        public string Path { get; set; }
-
-        public override string ToString() => Path;
+        public string Path { get; }
 
         /// <summary>The class named after the namespace (or empty for a namespace path).</summary>
         public string ClassName

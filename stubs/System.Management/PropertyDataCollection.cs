@@ -13,10 +13,6 @@ namespace System.Management
             _owner = owner;
         }
 
-        public int Count => _owner.Values.Keys.Count(k => !k.StartsWith("__"));
-
-        public PropertyData this[string propertyName] => new PropertyData(propertyName, _owner.GetPropertyValue(propertyName));
-
         public IEnumerator GetEnumerator() => _owner.Values.Where(p => !p.Key.StartsWith("__"))
             .Select(p => new PropertyData(p.Key, p.Value)).ToList().GetEnumerator();
     }

@@ -1,4 +1,5 @@
-// Stand-in for WMI (System.Management): Win32_OperatingSystem from /etc/os-release, /proc/sys/kernel and /proc/meminfo.
+// Stand-in for WMI (System.Management): Win32_OperatingSystem (its caption and memory, the properties the callers
+// select) from /etc/os-release and /proc/meminfo.
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
@@ -14,18 +15,12 @@ namespace System.Management
         {
             var release = File.Exists("/etc/os-release") ? File.ReadAllLines("/etc/os-release") : new string[0];
             var caption = release.FirstOrDefault(l => l.StartsWith("PRETTY_NAME="))?.Substring(12).Trim('"') ?? "Linux";
-            var kernel = File.ReadAllText("/proc/sys/kernel/osrelease").Trim();
             var memory = File.ReadAllLines("/proc/meminfo").Select(l => l.Split(new[] { ':', ' ' }, StringSplitOptions.RemoveEmptyEntries))
                 .ToDictionary(f => f[0], f => ulong.Parse(f[1], CultureInfo.InvariantCulture));
             var o = NewInstance("Name", caption);
             o.Values["Caption"] = caption;
-            o.Values["Version"] = kernel;
-            o.Values["BuildNumber"] = kernel.Split('.', '-').Skip(2).FirstOrDefault() ?? "0";
-            o.Values["OSArchitecture"] = Environment.Is64BitOperatingSystem ? "64-bit" : "32-bit";
-            o.Values["CSName"] = Environment.MachineName;
             o.Values["TotalVisibleMemorySize"] = memory["MemTotal"];
             o.Values["FreePhysicalMemory"] = memory["MemAvailable"];
-            o.Values["Locale"] = CultureInfo.CurrentCulture.LCID.ToString("x4");
             return new[] { o };
         }
     }
