@@ -77,7 +77,7 @@ namespace Microsoft.Win32.TaskScheduler
         }
 
         /// <summary>The store keeps no ACL (nothing reads one back): the task file has the store folder's rights.</summary>
-        public void SetSecurityDescriptorSddlForm(string sddlForm, TaskSetSecurityOptions options = TaskSetSecurityOptions.None)
+        public void SetSecurityDescriptorSddlForm(string sddlForm, TaskSetSecurityOptions options)
         {
         }
 
