@@ -3,26 +3,13 @@
 // the environment variable DIROLLBACK_FOLDER (default <temp>/Evritra/DiRollbackDriver64). The exit code is 0 (rolled
 // back) unless the file "exitcode" in that folder holds another (1 bad parameter, 2 no such device, 3 no backup
 // driver, 4 not administrator, 5 wrong bitness).
-using System;
-using System.IO;
-
 namespace DiRollbackDriver64
 {
     public static class Program
     {
         public static int Main(string[] args)
         {
-            var folder = Environment.GetEnvironmentVariable("DIROLLBACK_FOLDER");
-            if (string.IsNullOrEmpty(folder))
-            {
-                folder = Path.Combine(Path.GetTempPath(), "Evritra", "DiRollbackDriver64");
-            }
-
-            Directory.CreateDirectory(folder);
-            File.AppendAllText(Path.Combine(folder, "rollbacks"), string.Join(" ", args) + Environment.NewLine);
-
-            var exitCodeFile = Path.Combine(folder, "exitcode");
-            return File.Exists(exitCodeFile) && int.TryParse(File.ReadAllText(exitCodeFile).Trim(), out var code) ? code : 0;
+            return int.TryParse(RecordedRun.Answer(args, "DIROLLBACK_FOLDER", "DiRollbackDriver64", "rollbacks", "exitcode"), out var code) ? code : 0;
         }
     }
 }

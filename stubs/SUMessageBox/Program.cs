@@ -4,7 +4,6 @@
 // the exit code: the file "answer" in that folder holds a Win32DialogResult name (OK_YES, Later, ...) or a number
 // (the reboot dialog takes -4 as "restart now"); without it the answer is Later, which installs and restarts nothing.
 using System;
-using System.IO;
 
 namespace SUMessageBox
 {
@@ -12,17 +11,7 @@ namespace SUMessageBox
     {
         public static int Main(string[] args)
         {
-            var folder = Environment.GetEnvironmentVariable("SUMESSAGEBOX_FOLDER");
-            if (string.IsNullOrEmpty(folder))
-            {
-                folder = Path.Combine(Path.GetTempPath(), "Evritra", "SUMessageBox");
-            }
-
-            Directory.CreateDirectory(folder);
-            File.AppendAllText(Path.Combine(folder, "requests"), string.Join(" ", args) + Environment.NewLine);
-
-            var answerFile = Path.Combine(folder, "answer");
-            var answer = File.Exists(answerFile) ? File.ReadAllText(answerFile).Trim() : string.Empty;
+            var answer = RecordedRun.Answer(args, "SUMESSAGEBOX_FOLDER", "SUMessageBox", "requests", "answer");
             if (int.TryParse(answer, out var code))
             {
                 return code;
