@@ -107,19 +107,25 @@ namespace ServiceParts.Tests
                 ServiceTestEnvironment.Dispatch("GarneVel.EventHub", "FireEvent", new Event { Name = "TestHappened" }.ToJson());
                 ServiceTestEnvironment.Dispatch("GarneVel.EventHub", "FireEvent", new Event { Name = "NobodyListens" }.ToJson());
 
-                string events = null;
-                for (var i = 0; i < 40 && events != "TestHappened"; i++)
-                {
-                    Thread.Sleep(250);
-                    events = ServiceTestEnvironment.Dispatch("Test.Events", "Get-Events").Payload;
-                }
-
-                Assert.Equal("TestHappened", events);
+                Assert.Equal("TestHappened", EventsOf("Test.Events", "TestHappened", 40));
             }
             finally
             {
                 HostProcess(host).Kill();
             }
+        }
+
+        /// <summary>The events the echo addin of a contract received, asked every 250 ms until they are the expected ones.</summary>
+        private static string EventsOf(string contract, string expected, int tries)
+        {
+            string events = null;
+            for (var i = 0; i < tries && events != expected; i++)
+            {
+                Thread.Sleep(250);
+                events = ServiceTestEnvironment.Dispatch(contract, "Get-Events").Payload;
+            }
+
+            return events;
         }
 
         [Fact]
@@ -147,17 +153,13 @@ namespace ServiceParts.Tests
                 GarneVel.ConfigService.Silencer.Instance.KickOff();
 
                 // The task's action, ScheduleEventAction.exe beside the service, fires the event through the service.
-                string events = null;
+                string events;
                 using (ServiceTestEnvironment.ServeEndpointBehindTrust())
                 {
                     var run = Process.Start(new ProcessStartInfo(Path.Combine(ServiceTestEnvironment.BinFolder, "schtasks.exe"), @"/Run /TN ""\Evritra\Vantage\Schedule\TestDaily""") { UseShellExecute = false });
                     Assert.True(run.WaitForExit(15000));
                     Assert.Equal(0, run.ExitCode);
-                    for (var i = 0; i < 60 && events != "ScheduleEvent TestDaily"; i++)
-                    {
-                        Thread.Sleep(250);
-                        events = ServiceTestEnvironment.Dispatch("Test.Schedule", "Get-Events").Payload;
-                    }
+                    events = EventsOf("Test.Schedule", "ScheduleEvent TestDaily", 60);
                 }
 
                 Assert.Equal("ScheduleEvent TestDaily", events);
