@@ -13,6 +13,9 @@ namespace GarneVel.ConfigService.InteractivePipe
     {
         private readonly AnonymousPipeClientStream _stream;
         private readonly StreamWriter _streamWriter;
+        // Off Windows, the parent's pipe opened through /proc: the pipe stream does not own its descriptor, so this
+        // reference keeps a collection from closing it while the client writes.
+        private FileStream _parentPipe;
 
         public InteractivePipeClient(string pipeHandle)
         {
@@ -41,7 +44,7 @@ namespace GarneVel.ConfigService.InteractivePipe
         /// through the parent's /proc entry; a descriptor this process has (given by a shell) is used as it is.
         /// A Unix pipe has no drain wait: the server reads what is left in it after this process exits.
         /// </summary>
-        private static AnonymousPipeClientStream OpenUnixPipe(string pipeHandle)
+        private AnonymousPipeClientStream OpenUnixPipe(string pipeHandle)
         {
             // Mono hands a child only its standard handles (0-2); the same number above them is a file of the child's
             // own, so any other handle is the parent's, opened through /proc.
@@ -52,15 +55,16 @@ namespace GarneVel.ConfigService.InteractivePipe
 
             var stat = File.ReadAllText("/proc/self/stat");
             var parent = stat.Substring(stat.LastIndexOf(')') + 2).Split(' ')[1];
-            var file = new FileStream($"/proc/{parent}/fd/{pipeHandle}", FileMode.Open, FileAccess.Write);
+            _parentPipe = new FileStream($"/proc/{parent}/fd/{pipeHandle}", FileMode.Open, FileAccess.Write);
             return new AnonymousPipeClientStream(PipeDirection.Out,
-                new Microsoft.Win32.SafeHandles.SafePipeHandle(file.SafeFileHandle.DangerousGetHandle(), false));
+                new Microsoft.Win32.SafeHandles.SafePipeHandle(_parentPipe.SafeFileHandle.DangerousGetHandle(), false));
         }
 
         public void Dispose()
         {
             _streamWriter.Dispose();
             _stream.Dispose();
+            _parentPipe?.Dispose();
         }
     }
 }
