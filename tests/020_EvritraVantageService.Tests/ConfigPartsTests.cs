@@ -7,11 +7,13 @@ using System.Linq;
 using System.Net;
 using System.Text;
 using System.Threading;
+using ConfigServiceAgent.OTA.Updater;
 using GarneVel.ConfigService.ConfigService;
 using GarneVel.ConfigService.InteractivePipe;
 using GarneVel.Net.Pqc;
 using GarneVel.Utilities.CVHelper;
 using GarneVel.Utilities.CVHelper.Validation;
+using ICSharpCode.SharpZipLib.BZip2;
 using Xunit;
 
 namespace ServiceParts.Tests
@@ -128,6 +130,53 @@ namespace ServiceParts.Tests
             File.WriteAllText(Path.Combine(package, "b.dll"), "b");
             PackageValidator.ValidatePackageFolder(package, true);
             PackageValidator.ReleasePackage(package);
+        }
+
+        [Fact]
+        public void AnUnpackedPatchCabRebuildsTheNewFilesAndTheUnsignedPackageIsStillRefused()
+        {
+            // Behind the cab's signature check (ExtractCab): a delta cab unpacked, bsdiff patches of the agent's own files.
+            var current = Path.Combine(ServiceTestEnvironment.ProgramData, "agent", "1.0.0.0");
+            var patched = Path.Combine(ServiceTestEnvironment.ProgramData, "agent", "1.1.0.0");
+            Directory.CreateDirectory(current);
+            Directory.CreateDirectory(patched);
+            var newFiles = new Dictionary<string, byte[]>();
+            foreach (var name in new[] { "ConfigServiceAgent.exe", "ConfigServiceAgent.exe.config" })
+            {
+                var old = File.ReadAllBytes(Path.Combine(ServiceTestEnvironment.BinFolder, name));
+                File.WriteAllBytes(Path.Combine(current, name), old);
+                newFiles[name] = old.Concat(Encoding.UTF8.GetBytes("<!-- 1.1.0.0 -->")).ToArray();
+                File.WriteAllBytes(Path.Combine(patched, name), BsDiff(old, newFiles[name]));
+            }
+
+            File.WriteAllText(Path.Combine(patched, "PackageMetaData.xml"),
+                "<PackageMetadata><Assemblies><Assembly Name=\"ConfigServiceAgent.exe\" /></Assemblies></PackageMetadata>");
+
+            Assert.True(BinaryPatchHelper.Apply(current, patched));
+            Assert.All(newFiles, file => Assert.Equal(file.Value, File.ReadAllBytes(Path.Combine(patched, file.Key))));
+            Assert.False(PackageValidator.ValidatePackage(patched));
+        }
+
+        /// <summary>A BSDIFF40 patch in one step: the new file's bytes less the old's, then the bytes past the old's end.</summary>
+        private static byte[] BsDiff(byte[] old, byte[] @new)
+        {
+            var blocks = new[]
+            {
+                BitConverter.GetBytes((long)old.Length).Concat(BitConverter.GetBytes((long)(@new.Length - old.Length))).Concat(new byte[8]),
+                @new.Take(old.Length).Select((b, i) => (byte)(b - old[i])), @new.Skip(old.Length),
+            }.Select(block =>
+            {
+                var bzip2 = new MemoryStream();
+                using (var stream = new BZip2OutputStream(bzip2))
+                {
+                    stream.Write(block.ToArray(), 0, block.Count());
+                }
+
+                return bzip2.ToArray();
+            }).ToArray();
+            return Encoding.ASCII.GetBytes("BSDIFF40").Concat(BitConverter.GetBytes((long)blocks[0].Length))
+                .Concat(BitConverter.GetBytes((long)blocks[1].Length)).Concat(BitConverter.GetBytes((long)@new.Length))
+                .Concat(blocks.SelectMany(b => b)).ToArray();
         }
 
         [Fact]

@@ -69,7 +69,7 @@ namespace ConfigServiceAgent.OTA.Updater
             var di = new DirectoryInfo(dirPath);
             var fi = new FileInfo(path);
             // With base C:\a and file C:\a\x\y.dll this gives x\y.dll.
-            return fi.FullName.Replace(di.FullName, string.Empty).TrimStart('\\');
+            return fi.FullName.Replace(di.FullName, string.Empty).TrimStart('\\', '/');
         }
 
         private static void CreateIfNotExist(string dir)
