@@ -1,21 +1,27 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.ComponentModel.Composition;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using Evritra.VantageService.Addin;
 using Evritra.VantageService.EventPump.KnownEventSource;
+using Evritra.VantageService.Subscription;
 using Evritra.VantageService.Utilities.Addin;
 using Evritra.VantageService.Utilities.Contract;
 using Evritra.VantageService.Utilities.EventHub.EventArgs;
 using Evritra.VantageService.Utilities.EventHub.Subscription;
 using Evritra.VantageService.Utilities.EventHub.Subscription.SubArgs;
 using GarneVel.Addin;
+using GarneVel.Utilities.CVHelper;
+using GarneVel.Utilities.CVHelper.VantageLicense;
 using Microsoft.Win32.TaskScheduler;
 using ServiceTests.Shared;
 using Xunit;
+using ReplaceSetting = GarneVel.ConfigService.ConfigService.Entity.VantageServiceCloudConfig.ReplaceSetting;
 
 namespace ServiceParts.Tests
 {
@@ -90,6 +96,69 @@ namespace ServiceParts.Tests
             finally
             {
                 HostProcess(host).Kill();
+            }
+        }
+
+        [Fact]
+        public void ACallerReachesOnlyTheAddinsItsLicenceLists()
+        {
+            var host = StartHost("Test.Licence", 0);
+            try
+            {
+                // What a trusted caller's licence gives the dispatcher (ClientLicenseValidator.IsLicenseTrusted): its addins.
+                HashSet<string> Licence(string addin) => ClientLicense.FromJson($"{{\"license\":{{\"addins\":[\"{addin}\"]}}}}").License.Addins;
+
+                Assert.Equal(403, ServiceTestEnvironment.Dispatch("Test.Licence", "Ping", "hello", allowedAddins: Licence("OtherAddin")).ErrorCode);
+                Assert.Equal("echo Ping hello", ServiceTestEnvironment.Dispatch("Test.Licence", "Ping", "hello", allowedAddins: Licence("EchoAddin")).Payload);
+            }
+            finally
+            {
+                HostProcess(host).Kill();
+            }
+        }
+
+        [Fact]
+        public void TheServiceRunsAnAddinInAPerAddinCopyOfTheHostItsArchitectureOrTheCloudRemapChooses()
+        {
+            // The service's check of its hosts refuses the unsigned host; behind it, what the check records for one that
+            // passes (AddinHostValidator.LockAndValidate): the host locked. Only GarneVel.AddinHost.exe, the host map's ARM64
+            // entry, is built here.
+            var hostExe = AppDomain.CurrentDomain.BaseDirectory + "\\GarneVel.AddinHost.exe";
+            var validated = (ConcurrentDictionary<string, FileLocker[]>)typeof(AddinHostValidator)
+                .GetField("LockedHosts", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            AddinHostValidator.ValidateAndLockAddinHosts();
+            Assert.False(validated.ContainsKey(hostExe));
+            validated[hostExe] = new[] { new FileLocker(hostExe) };
+            var addin = new AddinManifest { Name = "EchoAddin", Version = "1.0.0.0" };
+            var dll = typeof(EchoAddin).Assembly.Location;
+            var remap = SubscriptionManager.CloudConfig.HostRemap;
+            string copy = null;
+            try
+            {
+                // An MSIL addin runs in the x64 host, which has passed no check.
+                var refused = Assert.Throws<PlatformNotSupportedException>(() => AddinHostValidator.GetAddinHostPath(dll, addin));
+                Assert.Contains("GarneVel.AddinHost.Amd64.exe", refused.Message);
+
+                remap["MSIL"] = new Dictionary<string, ReplaceSetting>
+                {
+                    ["EchoAddin"] = new ReplaceSetting { MinimumVersion = new Version(1, 0), MaxVersion = new Version(2, 0), Replace = "ARM64" },
+                };
+                copy = AddinHostValidator.GetAddinHostPath(dll, addin);
+
+                Assert.Equal("GarneVel-(EchoAddin).exe", Path.GetFileName(copy));
+                Assert.Equal(File.ReadAllBytes(hostExe), File.ReadAllBytes(copy));
+                Assert.Equal(File.ReadAllBytes(hostExe + ".config"), File.ReadAllBytes(copy + ".config"));
+            }
+            finally
+            {
+                remap.Remove("MSIL");
+                AddinHostValidator.ReleaseAllAddinHosts();
+                validated.Clear();
+                if (copy != null)
+                {
+                    File.Delete(copy);
+                    File.Delete(copy + ".config");
+                }
             }
         }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 using Evritra.VantageService;
@@ -62,11 +63,15 @@ namespace ServiceParts.Tests
             return new Evritra.VantageService.Utilities.DisposeAction(server.Stop);
         }
 
-        public static Response Dispatch(string contract, string command, string payload = null, uint pid = 0)
+        /// <summary>
+        /// A request through the dispatcher, as a trusted caller's: allowedAddins is its licence's addin list, if it has one.
+        /// </summary>
+        public static Response Dispatch(string contract, string command, string payload = null, uint pid = 0,
+            HashSet<string> allowedAddins = null)
         {
             var request = new Request { Contract = contract, Command = command, Payload = payload }.ToJson();
             new MessageDispatcher(new ManualResetEventSlim(false), pid == 0 ? (uint)System.Diagnostics.Process.GetCurrentProcess().Id : pid)
-                .HandleRequest(request, null, out var response);
+                .HandleRequest(request, allowedAddins, out var response);
             return Response.FromJson(response);
         }
     }
