@@ -1,11 +1,17 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
 using System.Threading;
 using Evritra.VantageService.Utilities.Contract;
 using Evritra.VantageService.Utilities.EventHub.EventArgs;
 using Evritra.VantageService.Utilities.SerializeUtil;
+using GarneVel.CoreAddin.ContractHandlers.UpdateOffline;
+using GarneVel.CoreAddin.ContractHandlers.UpdateOffline.Config;
+using GarneVel.CoreAddin.ContractHandlers.UpdateOffline.Config.Entity;
 using GarneVel.Addin;
 using GarneVel.RpcCommon;
 using Microsoft.Win32;
@@ -215,34 +221,78 @@ namespace GarneVel.CoreAddin.Tests
             Assert.True((bool)JObject.Parse(Send("VantageService.OOBE", "Calc-QuietPeriod").Payload)["isQuietPeriod"]);
         }
 
-        [Fact]
-        public void TriggerUpdateFetchesTheClientConfigAndRefusesItUnsigned()
+        /// <summary>The config server: each path asked for is recorded and answered with its file, or 404.</summary>
+        private static System.Net.HttpListener Serve(Dictionary<string, byte[]> files, BlockingCollection<string> requested)
         {
-            var requested = new BlockingCollection<string>();
             var server = new System.Net.HttpListener();
             server.Prefixes.Add(ConfigPrefix);
             server.Start();
             new Thread(() =>
             {
-                // Both downloaders (the primary and the legacy fallback) ask for the config.
                 while (server.IsListening)
                 {
                     var context = server.GetContext();
                     requested.Add(context.Request.Url.AbsolutePath);
-                    var xml = System.Text.Encoding.UTF8.GetBytes("<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<WebAppConfig>\n  <Groups />\n</WebAppConfig>\n");
-                    context.Response.OutputStream.Write(xml, 0, xml.Length);
+                    context.Response.StatusCode = files.TryGetValue(context.Request.Url.AbsolutePath, out var file) ? 200 : 404;
+                    context.Response.OutputStream.Write(file ?? new byte[0], 0, file?.Length ?? 0);
                     context.Response.Close();
                 }
             }) { IsBackground = true }.Start();
+            return server;
+        }
 
-            Assert.Equal(498, Send("Vantage.UpdateUI", "TriggerUpdate").ErrorCode);
-            // The request as the shell sends it.
-            var shell = Request.FromJson(new Invocation<string, string, string>("Vantage.UpdateUI", "TriggerUpdate", "Baiying").ToJson());
-            shell.CancelEventHandle = new ManualResetEvent(false);
-            Assert.Equal("Can not get the WebApp's latest subscription.", Addin.HandleRequest(shell, null).ErrorDesc);
-            Assert.True(requested.TryTake(out var path, 1000));
-            Assert.Equal("/enm/vantage30/service/appconfig/baiying.xml", path);
-            server.Stop();
+        private static string Sha256(byte[] data) => BitConverter.ToString(SHA256.Create().ComputeHash(data)).Replace("-", "").ToLowerInvariant();
+
+        [Fact]
+        public void TriggerUpdateFetchesTheClientConfigAndRefusesItUnsigned()
+        {
+            var requested = new BlockingCollection<string>();
+            var xml = Encoding.UTF8.GetBytes("<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<WebAppConfig>\n  <Groups />\n</WebAppConfig>\n");
+            // Both downloaders (the primary and the legacy fallback) ask for the config.
+            using (Serve(new Dictionary<string, byte[]> { ["/enm/vantage30/service/appconfig/baiying.xml"] = xml }, requested))
+            {
+                Assert.Equal(498, Send("Vantage.UpdateUI", "TriggerUpdate").ErrorCode);
+                // The request as the shell sends it.
+                var shell = Request.FromJson(new Invocation<string, string, string>("Vantage.UpdateUI", "TriggerUpdate", "Baiying").ToJson());
+                shell.CancelEventHandle = new ManualResetEvent(false);
+                Assert.Equal("Can not get the WebApp's latest subscription.", Addin.HandleRequest(shell, null).ErrorDesc);
+                Assert.True(requested.TryTake(out var path, 1000));
+                Assert.Equal("/enm/vantage30/service/appconfig/baiying.xml", path);
+            }
+        }
+
+        [Fact]
+        public void SubscriptionPastItsCheckIsChosenAndDownloadedHashCheckedAndTheAppIsDroppedAtItsCheck()
+        {
+            // 011 only hashes and links the package (the shell reads it); its manifest is unsigned.
+            var package = Encoding.UTF8.GetBytes("home 1.1.0");
+            var manifest = Encoding.UTF8.GetBytes($"<App name=\"home\" version=\"1.1.0\" fileName=\"wui-home.zip\" hash=\"{Sha256(package)}\" />");
+            var apps = "/enm/vantage30/packages/apps/baiying/home-app-1.1.0";
+            var files = new Dictionary<string, byte[]> { [apps + ".zip"] = package, [apps + ".xml"] = manifest };
+            // What GetAppComponents hands on once the subscription passes its signature check: the parsed document. The
+            // rollout of 1.2.0 has not reached this device (0 percent), so 1.1.0 is chosen.
+            var subscription = WebAppConfig.FromXml("<WebAppConfig><DeployZone name=\"all\"><Apps level=\"0\">" +
+                $"<App name=\"home\" version=\"1.1.0\" fileName=\"wui-home.zip\" hash=\"{Sha256(package)}\" manifestHash=\"{Sha256(manifest)}\" />" +
+                "<App name=\"home\" version=\"1.2.0\" percent=\"0\" fileName=\"wui-home.zip\" hash=\"00\" manifestHash=\"00\" /></Apps></DeployZone></WebAppConfig>");
+            var app = subscription.GetValidSubscription("baiying", null).Single();
+            Assert.Equal("1.1.0", app.Version);
+
+            var requested = new BlockingCollection<string>();
+            using (Serve(files, requested))
+            {
+                Assert.True(AppDownloader.DownloadApp("baiying", app));
+            }
+
+            // Both files passed their hash checks. The app's check, inline in DownloadApp, then drops it and its version
+            // folder: it looks the app up by its path lower-cased, which Linux's file names miss, before it would check
+            // the unsigned manifest's signature.
+            Assert.Equal(files.Keys, requested);
+            var client = Path.Combine(UpdateManager.AppsLocation, "baiying");
+            Assert.False(Directory.Exists(Path.Combine(client, "Packages", "home", "1.1.0")));
+            UpdateManager.UpdateVersionFile("baiying");
+            Assert.Equal("{}", File.ReadAllText(Path.Combine(client, "ui-Versions.json")));
+            var latest = Addin.HandleRequest(new Request { Contract = "Vantage.UpdateUI", Command = "GetLatestFolder", ClientId = "Baiying" }, null);
+            Assert.Equal(client, latest.Payload);
         }
 
         [Fact]
