@@ -322,7 +322,7 @@ namespace DeviceSettingsHeartbeatAddin
 
 				// A null result_HYP makes FromJson fail, and the catch then returns false. Any
 				// failure here counts as "experiment off".
-				var responseHYP = SerializeUtil.Serialization<SmartInteractAddin.PayloadTypes.Hypothesis.DevFilterResponse>.FromJson(Serialization<Response>.FromJson(result_HYP).Payload);
+				var responseHYP = SerializeUtil.Serialization<Model.DevFilterResponse>.FromJson(Serialization<Response>.FromJson(result_HYP).Payload);
 
 				if (responseHYP.Result != null)
 				{

@@ -3,17 +3,13 @@ using System;
 using System.Linq;
 using Evritra.Modern.Contracts.PicoProjectorPluginContracts;
 using Evritra.Modern.Plugins.Core.PicoProjectorPlugin;
-using MultimediaAddin.PayloadTypes;
-using MultimediaAddin.PayloadTypes.Dolby;
-using AudioProfileStateRequest = MultimediaAddin.PayloadTypes.Dolby.DolbySettingsRequest;
-using AudioProfileStateResponse = MultimediaAddin.PayloadTypes.Dolby.DolbySettingsResponse;
-using MicrophoneSettingsResponse = MultimediaAddin.PayloadTypes.SettingsPayload;
-using CapabilityResponse = MultimediaAddin.PayloadTypes.CapabilityResponse;
-using Capability = MultimediaAddin.PayloadTypes.Capability;
+using Evritra.Multimedia.PayloadTypes;
+using Evritra.Multimedia.PayloadTypes.Dolby;
+using Evritra.Multimedia.PayloadTypes.Microphone;
 using Newtonsoft.Json;
-using ThinkKeyboardAddin.PayloadTypes;
-using Setting = MultimediaAddin.PayloadTypes.Setting;
-using SettingList = MultimediaAddin.PayloadTypes.SettingList;
+using Evritra.Modern.Contracts.Keyboard;
+using Setting = Evritra.Multimedia.PayloadTypes.Setting;
+using SettingList = Evritra.Multimedia.PayloadTypes.SettingList;
 
 namespace DeviceSettingsHeartbeatAddin
 {
@@ -167,7 +163,7 @@ namespace DeviceSettingsHeartbeatAddin
             try
             {
                 // Check if the current platform supports Dolby
-                MultimediaAddin.PayloadTypes.Setting setting1 = new MultimediaAddin.PayloadTypes.Setting()
+                Evritra.Multimedia.PayloadTypes.Setting setting1 = new Evritra.Multimedia.PayloadTypes.Setting()
                 {
                     Key = "APIFirst",
                     Value = "True"
@@ -175,7 +171,7 @@ namespace DeviceSettingsHeartbeatAddin
 
                 // The same request object is sent as the payload of both calls below, so a change
                 // to it affects both.
-                MultimediaAddin.PayloadTypes.SettingList settingList = new MultimediaAddin.PayloadTypes.SettingList();
+                Evritra.Multimedia.PayloadTypes.SettingList settingList = new Evritra.Multimedia.PayloadTypes.SettingList();
                 settingList.Setting.Add(setting1);
 
                 AudioProfileStateRequest audioProfileStateRequest = new AudioProfileStateRequest();
@@ -268,7 +264,7 @@ namespace DeviceSettingsHeartbeatAddin
                                 {
                                     // Each key may show up only once. A repeat makes Add throw,
                                     // and the settings that follow are not recorded.
-                                    foreach (MultimediaAddin.PayloadTypes.Setting item in audioProfileStateResponse.SettingList[0].Setting)
+                                    foreach (Evritra.Multimedia.PayloadTypes.Setting item in audioProfileStateResponse.SettingList[0].Setting)
                                     {
                                         if (EqualOrdinalIgnoreCase(item.Key, "IsAudioProfileEnabled"))
                                         {
@@ -379,7 +375,7 @@ namespace DeviceSettingsHeartbeatAddin
                             {
                                 // This lookup is case-sensitive and looks only in the first
                                 // setting list.
-                                MultimediaAddin.PayloadTypes.Setting item = audioProfileStateResponse.SettingList[0].Setting.Find(i => i.Key == "IsCleanSoundSupported");
+                                Evritra.Multimedia.PayloadTypes.Setting item = audioProfileStateResponse.SettingList[0].Setting.Find(i => i.Key == "IsCleanSoundSupported");
                                 if (item != null)
                                 {
                                     if (EqualCultureIgnoreCase(item.Value, "true"))
@@ -431,7 +427,7 @@ namespace DeviceSettingsHeartbeatAddin
                                     // CurrentAudioProfile in the list. The headphone profile is
                                     // decided only after the loop.
                                     string cleanSoundProfile = null;
-                                    foreach (MultimediaAddin.PayloadTypes.Setting item in audioProfileStateResponse.SettingList[0].Setting)
+                                    foreach (Evritra.Multimedia.PayloadTypes.Setting item in audioProfileStateResponse.SettingList[0].Setting)
                                     {
                                         if (EqualOrdinalIgnoreCase(item.Key, "IsAudioProfileEnabled"))
                                         {
@@ -532,7 +528,7 @@ namespace DeviceSettingsHeartbeatAddin
                             {
                                 if (microphoneSettingsResponse.SettingList[0].Setting != null)
                                 {
-                                    foreach (MultimediaAddin.PayloadTypes.Setting item in microphoneSettingsResponse.SettingList[0].Setting)
+                                    foreach (Evritra.Multimedia.PayloadTypes.Setting item in microphoneSettingsResponse.SettingList[0].Setting)
                                     {
                                         // The mode is recorded as given unless it is
                                         // "NotSupported" (any case). Null passes this check and is
@@ -630,28 +626,29 @@ namespace DeviceSettingsHeartbeatAddin
                     if (strPayloadIn != null)
                     {
                         var settingsMessage = JsonConvert.DeserializeObject<KeyboardSettingsResponse>(strPayloadIn);
-                        // The key match is case-sensitive. The first matching item wins, so duplicates do not throw here.
-                        var setting = settingsMessage?.List?.Items?.FirstOrDefault(i => i.Key == KeyboardContractConstants.Get.ValueKeyboardBacklightLevel);
+                        // The key match is case-sensitive and uses the lowercase key/value
+                        // members. The first matching item wins, so duplicates do not throw here.
+                        var setting = settingsMessage?.List?.Items?.FirstOrDefault(i => i.key == KeyboardContractConstants.Get.ValueKeyboardBacklightLevel);
                         if (setting != null)
                         {
                             BacklightMaxLevelType levelType = BacklightMaxLevelType.NoCapability;
                             // Enum.TryParse also accepts numeric text, so a number that is not one
                             // of the enum's values still passes. It is then reported through
                             // ToString as that number.
-                            if (Enum.TryParse<BacklightMaxLevelType>(setting.Value, out levelType) && levelType != BacklightMaxLevelType.NoCapability)
+                            if (Enum.TryParse<BacklightMaxLevelType>(setting.value, out levelType) && levelType != BacklightMaxLevelType.NoCapability)
                             {
                                 // These values go through AddItemForVanNBaiying, not straight into
                                 // _settingsDictionary like the other features.
                                 AddItemForVanNBaiying("Features.HardwareSettings.Input.KeyboardBacklight.LevelType", levelType.ToString());
 
-                                var kbLightStatusSetting = settingsMessage.List.Items.FirstOrDefault(i => i.Key == KeyboardContractConstants.Get.ValueKeyboardBacklightStatus);
+                                var kbLightStatusSetting = settingsMessage.List.Items.FirstOrDefault(i => i.key == KeyboardContractConstants.Get.ValueKeyboardBacklightStatus);
                                 if (kbLightStatusSetting != null)
                                 {
                                     BacklightLevelType levelNum = BacklightLevelType.Off;
-                                    string levelStr = kbLightStatusSetting.Value;
+                                    string levelStr = kbLightStatusSetting.value;
                                     // A status that does not parse adds no Mode. levelStr keeps
                                     // the raw text, but it is not used in that case.
-                                    if (Enum.TryParse<BacklightLevelType>(kbLightStatusSetting.Value, out levelNum))
+                                    if (Enum.TryParse<BacklightLevelType>(kbLightStatusSetting.value, out levelNum))
                                     {
                                         levelStr = levelNum.ToString();
                                         AddItemForVanNBaiying("Features.HardwareSettings.Input.KeyboardBacklight.Mode", levelStr);
@@ -660,18 +657,18 @@ namespace DeviceSettingsHeartbeatAddin
 
 
 
-                                kbLightStatusSetting = settingsMessage.List.Items.FirstOrDefault(i => i.Key == "KeyboardBacklightReserve");
+                                kbLightStatusSetting = settingsMessage.List.Items.FirstOrDefault(i => i.key == "KeyboardBacklightReserve");
                                 // A null value here throws inside Equals. That is caught below and
                                 // ends the feature after the values already added.
-                                if ((kbLightStatusSetting != null) && (!kbLightStatusSetting.Value.Equals("NoCapability", StringComparison.InvariantCultureIgnoreCase)))
+                                if ((kbLightStatusSetting != null) && (!kbLightStatusSetting.value.Equals("NoCapability", StringComparison.InvariantCultureIgnoreCase)))
                                 {
-                                    AddItemForVanNBaiying("Features.HardwareSettings.Input.KeyboardBacklight.Reserve", kbLightStatusSetting.Value);
+                                    AddItemForVanNBaiying("Features.HardwareSettings.Input.KeyboardBacklight.Reserve", kbLightStatusSetting.value);
                                 }
 
-                                kbLightStatusSetting = settingsMessage.List.Items.FirstOrDefault(i => i.Key == "KeyboardBacklightAutoDimStatus");
-                                if ((kbLightStatusSetting != null) && (!kbLightStatusSetting.Value.Equals("NoCapability", StringComparison.InvariantCultureIgnoreCase)))
+                                kbLightStatusSetting = settingsMessage.List.Items.FirstOrDefault(i => i.key == "KeyboardBacklightAutoDimStatus");
+                                if ((kbLightStatusSetting != null) && (!kbLightStatusSetting.value.Equals("NoCapability", StringComparison.InvariantCultureIgnoreCase)))
                                 {
-                                    AddItemForVanNBaiying("Features.HardwareSettings.Input.KeyboardBacklight.AutoDimStatus", kbLightStatusSetting.Value);
+                                    AddItemForVanNBaiying("Features.HardwareSettings.Input.KeyboardBacklight.AutoDimStatus", kbLightStatusSetting.value);
                                 }
                             }
 
@@ -720,12 +717,12 @@ namespace DeviceSettingsHeartbeatAddin
                         var settingsMessage = JsonConvert.DeserializeObject<KeyboardSettingsResponse>(strPayloadIn);
                         if ((settingsMessage != null) && (settingsMessage.List != null) && (settingsMessage.List.Items != null))
                         {
-                            var setting = settingsMessage.List.Items.FirstOrDefault(i => i.Key == KeyboardContractConstants.Get.ValueFnLockStatus);
+                            var setting = settingsMessage.List.Items.FirstOrDefault(i => i.key == KeyboardContractConstants.Get.ValueFnLockStatus);
                             if (setting != null)
                             {
                                 // The raw value is passed as both of the first two arguments. An
                                 // empty or null result adds nothing.
-                                var value = GetStateValue(setting.Value, setting.Value, "On", "Off");
+                                var value = GetStateValue(setting.value, setting.value, "On", "Off");
                                 if (string.IsNullOrEmpty(value) == false)
                                 {
                                     _settingsDictionary.Add("Features.HardwareSettings.Input.FnLock.Mode", value);

@@ -1,7 +1,7 @@
-using ThinkKBDAddin.PayloadTypes;
+using HeartbeatMetrics.Model.ThinkKBDManager;
 using Evritra.Modern.Contracts.APS;
-using ThinkKeyboardAddin.PayloadTypes;
-using ThinkSmartSenseAddin.PayloadTypes;
+using Evritra.Modern.Contracts.Keyboard;
+using Evritra.Modern.Contracts.SmartSense;
 using GarneVel;
 using Evritra.VantageService.Utilities;
 using Microsoft.Win32;
@@ -55,12 +55,12 @@ namespace DeviceSettingsHeartbeatAddin
                         KeyboardSettingsResponse settings = JsonConvert.DeserializeObject<KeyboardSettingsResponse>(payload);
                         if ((null != settings) && (null != settings.List) && (null != settings.List.Items))
                         {
-                            ThinkKeyboardAddin.PayloadTypes.Setting isPrimeKeyExist = settings.List.Items.FirstOrDefault(i => i.Key == KeyboardContractConstants.Get.ValuePrimeKey);
+                            Evritra.Modern.Contracts.Keyboard.Setting isPrimeKeyExist = settings.List.Items.FirstOrDefault(i => i.key == KeyboardContractConstants.Get.ValuePrimeKey);
                             // A per-item error code other than 0 leaves the key out of the report,
                             // even though the call itself succeeded.
-                            if (isPrimeKeyExist is not null && isPrimeKeyExist.ErrorCode == 0)
+                            if (isPrimeKeyExist is not null && isPrimeKeyExist.errorCode == 0)
                             {
-                                _settingsDictionary.Add("Features.HardwareSettings.Input.KeyboardTopRow.Mode", isPrimeKeyExist.Value);
+                                _settingsDictionary.Add("Features.HardwareSettings.Input.KeyboardTopRow.Mode", isPrimeKeyExist.value);
                             }
                             LogUtil.Logger.Info("PrimeKey: Deserialize success");
                         }
@@ -119,7 +119,7 @@ namespace DeviceSettingsHeartbeatAddin
                         string payload = Serialization<Response>.FromJson(returnJson).Payload;
                         if (null != payload)
                         {
-                            ThinkKBDAddin.PayloadTypes.CapabilityResponse capabilities = JsonConvert.DeserializeObject<ThinkKBDAddin.PayloadTypes.CapabilityResponse>(payload);
+                            HeartbeatMetrics.Model.ThinkKBDManager.CapabilityResponse capabilities = JsonConvert.DeserializeObject<HeartbeatMetrics.Model.ThinkKBDManager.CapabilityResponse>(payload);
                             if ((null != capabilities) && (null != capabilities.List) && (null != capabilities.List.Items))
                             {
                                 isExistPrimaryFunction = ThinkKBDManager_ExistItem(capabilities.List.Items, KBDManagerContractConstants.Get.PrimaryFunction);
@@ -165,7 +165,7 @@ namespace DeviceSettingsHeartbeatAddin
                                 // A setting is recorded only if its key also appeared in the
                                 // capability list. Keys returned here without a matching
                                 // capability are dropped.
-                                foreach (ThinkKBDAddin.PayloadTypes.Setting item in settings.List.Items)
+                                foreach (HeartbeatMetrics.Model.ThinkKBDManager.Setting item in settings.List.Items)
                                 {
                                     if (item.key == KBDManagerContractConstants.Get.PrimaryFunction)
                                     {
@@ -222,7 +222,7 @@ namespace DeviceSettingsHeartbeatAddin
                                     // the item UDKSettingsList[0] contains the settings
                                     if ((type.UDKSettingsList.Count != 0) && (type.UDKSettingsList[0].Items != null))
                                     {
-                                        foreach (ThinkKBDAddin.PayloadTypes.Setting item in type.UDKSettingsList[0].Items)
+                                        foreach (HeartbeatMetrics.Model.ThinkKBDManager.Setting item in type.UDKSettingsList[0].Items)
                                         {
                                             if (item.key == KBDManagerContractConstants.Get.UserDefinedKeyType)
                                             {
@@ -378,7 +378,7 @@ namespace DeviceSettingsHeartbeatAddin
                     Request request = new()
                     {
                         Contract = SmartSenseContractConstants.Get.ContractName,
-                        Command = SmartSenseContractConstants.Get.CommandGetCapabilities,
+                        Command = SmartSenseContractConstants.Get.CommnadGetCapabilityes,
                         Payload = ""
                     };
                     string returnJson = _rpcClient.MakeRequest(request.ToJson());
@@ -397,7 +397,7 @@ namespace DeviceSettingsHeartbeatAddin
                         string payload = Serialization<Response>.FromJson(returnJson).Payload;
                         if (null != payload)
                         {
-                            ThinkSmartSenseAddin.PayloadTypes.CapabilityResponse capabilities = JsonConvert.DeserializeObject<ThinkSmartSenseAddin.PayloadTypes.CapabilityResponse>(payload);
+                            Evritra.Modern.Contracts.SmartSense.CapabilityResponse capabilities = JsonConvert.DeserializeObject<Evritra.Modern.Contracts.SmartSense.CapabilityResponse>(payload);
                             if ((null != capabilities) && (null != capabilities.CapabilityList))
                             {
                                 foreach (var item in  capabilities.CapabilityList)

@@ -1,12 +1,12 @@
 using System;
-using ThinkSmartSenseAddin.PayloadTypes;
+using Evritra.Modern.Contracts.SmartSense;
 using CapabilityResponse = HeartbeatMetrics.Model.Power.CapabilityResponse;
 using Evritra.VantageService.Utilities;
 using Newtonsoft.Json;
 using SmartSenseHsaRpcClient;
 using System.Collections.Generic;
-using SmartInteractAddin.PayloadTypes.PrivacyProtection;
-using SmartInteractAddin.PayloadTypes.ZeroTouch;
+using DeviceSettingsHeartbeatAddin.Model.PrivacyProtection;
+using DeviceSettingsHeartbeatAddin.Model.ZeroTouch;
 using HeartbeatMetrics.Model.Power;
 
 namespace DeviceSettingsHeartbeatAddin

@@ -1,12 +1,13 @@
+using DeviceSettingsHeartbeatAddin.Model.BatteryMgmt;
+using DeviceSettingsHeartbeatAddin.Model.Power;
 using DeviceSettingsHeartbeatAddin.Services;
 using HeartbeatMetrics.Model;
-using ThinkKBDAddin.PayloadTypes;
+using HeartbeatMetrics.Model.SmartGesture;
+using HeartbeatMetrics.Model.ThinkKBDManager;
 using Evritra.VantageService.Utilities;
 using Evritra.VantageService.Utilities.DeviceInformation;
 using SmartSenseHsaRpcClient;
 using System;
-using Evritra.Modern.Contracts.Power;
-using SmartInteractAddin.MetricsCapability;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -331,7 +332,7 @@ namespace DeviceSettingsHeartbeatAddin
                     var sResponse = Serialization<Response>.FromJson(Response).Payload;
                     if (sResponse != null)
                     {
-                        var responseModel = Newtonsoft.Json.JsonConvert.DeserializeObject<Evritra.ImController.Contracts.SystemManagement.SmartGesture.SGSettingsResponse>(sResponse);
+                        var responseModel = Newtonsoft.Json.JsonConvert.DeserializeObject<HeartbeatMetrics.Model.SmartGesture.SGSettingsResponse>(sResponse);
 
                         if (responseModel != null && responseModel.SettingList != null)
                         {
@@ -426,7 +427,7 @@ namespace DeviceSettingsHeartbeatAddin
                     if (string.IsNullOrEmpty(sResponse))
                         return;
 
-                    var responseModel = Newtonsoft.Json.JsonConvert.DeserializeObject<Evritra.ImController.Contracts.SystemManagement.PrecisionTouchpad.ResponsePayload>(sResponse);
+                    var responseModel = Newtonsoft.Json.JsonConvert.DeserializeObject<Model.PrecisionTouchPad.TouchPadResponse>(sResponse);
 
                     if (responseModel == null || !responseModel.Support)
                         return;
@@ -536,7 +537,7 @@ namespace DeviceSettingsHeartbeatAddin
             return capabilityList.Any(o => o.key == itemName && EqualCultureIgnoreCase(o.value, true.ToString()));
         }
 
-        private static bool ThinkKBDManager_ExistItem(List<ThinkKBDAddin.PayloadTypes.Capability> capabilityList, string itemName)
+        private static bool ThinkKBDManager_ExistItem(List<HeartbeatMetrics.Model.ThinkKBDManager.Capability> capabilityList, string itemName)
         {
             return capabilityList.Any(o => o.key == itemName && EqualCultureIgnoreCase(o.value, true.ToString()));
         }
@@ -888,7 +889,7 @@ namespace DeviceSettingsHeartbeatAddin
         /// GetCapabilityMetrics, whose catch then drops every capability entry. Null is returned
         /// when the service is unavailable, when the response is null, or when the payload is null.
         /// </summary>
-        private static List<SmartInteractAddin.MetricsCapability.Capability> GetDolbyCapabilityMetrics()
+        private static List<HeartbeatMetrics.Model.Power.Capability> GetDolbyCapabilityMetrics()
         {
             var Request = new Request
             {
@@ -925,7 +926,7 @@ namespace DeviceSettingsHeartbeatAddin
         /// Same pattern as GetDolbyCapabilityMetrics, on the BatteryMgmt contract: exceptions
         /// propagate to the caller, and every failure path returns null.
         /// </summary>
-        private static List<SmartInteractAddin.MetricsCapability.Capability> GetIdeaNotebookCapabilityMetrics()
+        private static List<HeartbeatMetrics.Model.Power.Capability> GetIdeaNotebookCapabilityMetrics()
         {
             var Request = new Request
             {

@@ -6,7 +6,6 @@ using Evritra.VantageService.Utilities.DeviceInformation.Smbios;
 using Evritra.VantageService.Utilities.DeviceInformation.Smbios.Model;
 using Newtonsoft.Json;
 using System;
-using SmartInteractAddin.MetricsCapability;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
@@ -14,6 +13,7 @@ using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using System.Threading;
+using DeviceSettingsHeartbeatAddin.Model.BatteryMgmt;
 using SmartInteractAddin.ContractHandlers.EyeCareMode.Utils;
 using Microsoft.Win32;
 
@@ -161,7 +161,7 @@ namespace DeviceSettingsHeartbeatAddin
         /// <summary>
         /// Reports BIOS version, MTM, family and an OS label read from SMBIOS and the OS.
         /// </summary>
-        private static List<SmartInteractAddin.MetricsCapability.Capability> GetMachineInfoMetrics()
+        private static List<HeartbeatMetrics.Model.Power.Capability> GetMachineInfoMetrics()
         {
             ISmbInfo SmbInfo = Device.Smbios;
             IWindowsInfo IwindowsInfo = Device.Os;
@@ -183,21 +183,21 @@ namespace DeviceSettingsHeartbeatAddin
 
             // CurrentOSVersion stays null when the device is not in S Mode and the SKU is neither
             // win10 nor win11.
-            List<SmartInteractAddin.MetricsCapability.Capability> intentList = new List<SmartInteractAddin.MetricsCapability.Capability>
+            List<HeartbeatMetrics.Model.Power.Capability> intentList = new List<HeartbeatMetrics.Model.Power.Capability>
             {
-                new SmartInteractAddin.MetricsCapability.Capability()
+                new HeartbeatMetrics.Model.Power.Capability()
                 {
                     Key = "BiosVersion", Value = SmbInfo.BiosVersion
                 },
-                new SmartInteractAddin.MetricsCapability.Capability()
+                new HeartbeatMetrics.Model.Power.Capability()
                 {
                     Key = "MTM", Value = SmbInfo.Mtm
                 },
-                new SmartInteractAddin.MetricsCapability.Capability()
+                new HeartbeatMetrics.Model.Power.Capability()
                 {
                     Key = "FamilyName", Value = SmbInfo.Family
                 },
-                new SmartInteractAddin.MetricsCapability.Capability()
+                new HeartbeatMetrics.Model.Power.Capability()
                 {
                     Key = "CurrentOSVersion", Value = OSVersion
                 }
@@ -206,7 +206,7 @@ namespace DeviceSettingsHeartbeatAddin
             return intentList;
         }
 
-        private static List<SmartInteractAddin.MetricsCapability.Capability> GetToolbarInfoMetrics()
+        private static List<HeartbeatMetrics.Model.Power.Capability> GetToolbarInfoMetrics()
         {
             bool isQuickSettingExeInstalled = false;
             bool needRebootToCompleteInstallation = false;
@@ -215,30 +215,30 @@ namespace DeviceSettingsHeartbeatAddin
             // The false starting values here are what report an incomplete install.
             GetToolbarInstallStatus(ref isQuickSettingExeInstalled, ref isToolbarCompletelyInstalled, ref needRebootToCompleteInstallation);
 
-            List<SmartInteractAddin.MetricsCapability.Capability> capaList1 = new List<SmartInteractAddin.MetricsCapability.Capability>
+            List<HeartbeatMetrics.Model.Power.Capability> capaList1 = new List<HeartbeatMetrics.Model.Power.Capability>
             {
-                new SmartInteractAddin.MetricsCapability.Capability()
+                new HeartbeatMetrics.Model.Power.Capability()
                 {
                     Key = "IsIdeaNotebookAddinInstalled", Value = IsIdeaNotebookAddinInstalled().ToString()
                 },
-                new SmartInteractAddin.MetricsCapability.Capability()
+                new HeartbeatMetrics.Model.Power.Capability()
                 {
                     Key = "IsQuickSettingExeInstalled", Value = isQuickSettingExeInstalled.ToString()
                 },
-                new SmartInteractAddin.MetricsCapability.Capability()
+                new HeartbeatMetrics.Model.Power.Capability()
                 {
                     Key = "IsToolbarCompletelyInstalled", Value = isToolbarCompletelyInstalled.ToString()
                 },
-                new SmartInteractAddin.MetricsCapability.Capability()
+                new HeartbeatMetrics.Model.Power.Capability()
                 {
                     Key = "NeedRebootToCompleteInstallation", Value = needRebootToCompleteInstallation.ToString()
                 }
             };
 
             // The PowerMgr process check is reported only for Vantage-branded devices.
-            if (Device.Smbios.Brand == BrandType.Vantage.ToString())
+            if (Device.Smbios.Brand == BrandType.Vantage)
             {
-                capaList1.Add(new SmartInteractAddin.MetricsCapability.Capability()
+                capaList1.Add(new HeartbeatMetrics.Model.Power.Capability()
                 {
                     Key = "IsPowerNBatteryDriverRunning",
                     Value = IsPowerNBatteryDriverRunning().ToString()
@@ -249,13 +249,13 @@ namespace DeviceSettingsHeartbeatAddin
             // is absent from HKCR.
             if (!IsToolbarAddinRegistered())
             {
-                capaList1.Add(new SmartInteractAddin.MetricsCapability.Capability()
+                capaList1.Add(new HeartbeatMetrics.Model.Power.Capability()
                 {
                     Key = "IsPCManagerInstalled",
                     Value = IsConflictWithPCManager().ToString()
                 });
 
-                capaList1.Add(new SmartInteractAddin.MetricsCapability.Capability()
+                capaList1.Add(new HeartbeatMetrics.Model.Power.Capability()
                 {
                     Key = "IsCommercialVantageInstalled",
                     Value = IsCommercialVantageInstalled().ToString()
@@ -265,11 +265,11 @@ namespace DeviceSettingsHeartbeatAddin
             return capaList1;
         }
 
-        private static List<SmartInteractAddin.MetricsCapability.Capability> GetBatteryWidgetInfoMetrics()
+        private static List<HeartbeatMetrics.Model.Power.Capability> GetBatteryWidgetInfoMetrics()
         {
-            List<SmartInteractAddin.MetricsCapability.Capability> capaList = new List<SmartInteractAddin.MetricsCapability.Capability>
+            List<HeartbeatMetrics.Model.Power.Capability> capaList = new List<HeartbeatMetrics.Model.Power.Capability>
             {
-                new SmartInteractAddin.MetricsCapability.Capability()
+                new HeartbeatMetrics.Model.Power.Capability()
                 {
                     Key = "IsBatteryWidgetAddinInstalled", Value = IsBatteryWidgetAddinInstalled().ToString()
                 },
@@ -278,7 +278,7 @@ namespace DeviceSettingsHeartbeatAddin
             // The settings widget entry is reported only when the battery widget manifest exists.
             if (IsBatteryWidgetAddinInstalled())
             {
-                capaList.Add(new SmartInteractAddin.MetricsCapability.Capability()
+                capaList.Add(new HeartbeatMetrics.Model.Power.Capability()
                 {
                     Key = "IsSettingsWidgetAddinInstalled", Value = IsSettingsWidgetAddinInstalled().ToString()
                 });
@@ -292,7 +292,7 @@ namespace DeviceSettingsHeartbeatAddin
         /// null response, a null payload, or an error code that IsServiceRPCNotAavailable flags.
         /// Callers cannot tell these cases apart.
         /// </summary>
-        private static List<SmartInteractAddin.MetricsCapability.Capability> GetECMMetrics()
+        private static List<HeartbeatMetrics.Model.Power.Capability> GetECMMetrics()
         {
             Request req = new Request()
             {
@@ -331,7 +331,7 @@ namespace DeviceSettingsHeartbeatAddin
         /// <summary>
         /// Same flow as GetECMMetrics for the PrivacyProtection contract.
         /// </summary>
-        private static List<SmartInteractAddin.MetricsCapability.Capability> GetPrivacyProtectionMetrics()
+        private static List<HeartbeatMetrics.Model.Power.Capability> GetPrivacyProtectionMetrics()
         {
             Request req = new Request()
             {
@@ -365,7 +365,7 @@ namespace DeviceSettingsHeartbeatAddin
         /// <summary>
         /// Same flow as GetECMMetrics for the ZeroTouch contract.
         /// </summary>
-        private static List<SmartInteractAddin.MetricsCapability.Capability> GetCVDSPZeroTouchMetrics()
+        private static List<HeartbeatMetrics.Model.Power.Capability> GetCVDSPZeroTouchMetrics()
         {
             Request req = new Request()
             {
@@ -439,8 +439,8 @@ namespace DeviceSettingsHeartbeatAddin
                 var geoCountry = GetRegionCodeOfHomeGeographic();
                 isGeographyChina = EqualOrdinalIgnoreCase(geoCountry, "cn");
 
-                string brand = Device.Smbios.Brand;
-                isConsumerDevice = brand == BrandType.YOGA.ToString() || brand == BrandType.Evritra.ToString(); // Only Consumer machine
+                BrandType brand = Device.Smbios.Brand;
+                isConsumerDevice = brand == BrandType.YOGA || brand == BrandType.Evritra; // Only Consumer machine
             }
             catch (Exception)
             {
@@ -706,7 +706,7 @@ namespace DeviceSettingsHeartbeatAddin
         /// Adds "&lt;addinName&gt;Version" from the InstalledAddin_&lt;addinName&gt; device tag,
         /// for example "BatteryWidgetAddinVersion". An add-in without a tag adds nothing.
         /// </summary>
-        private static void GetAddinVersion(string addinName, ref List<SmartInteractAddin.MetricsCapability.Capability> capaList)
+        private static void GetAddinVersion(string addinName, ref List<HeartbeatMetrics.Model.Power.Capability> capaList)
         {
             // Get addin version from devicetags
             var deviceTags = Device.Tag.DeviceTags;
@@ -716,7 +716,7 @@ namespace DeviceSettingsHeartbeatAddin
                 if (deviceTags.ContainsKey(tagName))
                 {
                     var addinVersion = deviceTags[tagName];
-                    capaList.Add(new SmartInteractAddin.MetricsCapability.Capability()
+                    capaList.Add(new HeartbeatMetrics.Model.Power.Capability()
                     {
                         Key = addinName + "Version", Value = addinVersion
                     });
@@ -727,9 +727,9 @@ namespace DeviceSettingsHeartbeatAddin
         /// <summary>
         /// Entries appear in this call order, and only for add-ins that have a tag.
         /// </summary>
-        private static List<SmartInteractAddin.MetricsCapability.Capability> GetAllAddinsVersions()
+        private static List<HeartbeatMetrics.Model.Power.Capability> GetAllAddinsVersions()
         {
-            List<SmartInteractAddin.MetricsCapability.Capability> capaList = new List<SmartInteractAddin.MetricsCapability.Capability>();
+            List<HeartbeatMetrics.Model.Power.Capability> capaList = new List<HeartbeatMetrics.Model.Power.Capability>();
 
 
             // Get addin version from devicetags

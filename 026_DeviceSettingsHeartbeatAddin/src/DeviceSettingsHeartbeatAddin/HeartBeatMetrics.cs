@@ -9,7 +9,6 @@ using Microsoft.Win32;
 using System.ComponentModel;
 using Newtonsoft.Json;
 using DeviceSettingsHeartbeatAddin.Model;
-using SmartInteractAddin.PayloadTypes.Hypothesis;
 using System.Threading.Tasks;
 using DeviceSettingsHeartbeatAddin.Model.SEMetrics;
 using CalmeZo.ContractHandlers;

@@ -393,7 +393,7 @@ namespace DeviceSettingsHeartbeatAddin
                     var ideaUserDefinedKeyPayload = Serialization<HeartBeatMetrics.Response>.FromJson(responseIdeaUserDefinedKey).Payload;
                     if (ideaUserDefinedKeyPayload != null)
                     {
-                        var userDefinedKeyResponse = Newtonsoft.Json.JsonConvert.DeserializeObject<IdeaKBDManagerAddin.PayloadTypes.UserDefinedKey.UserDefinedKeyResponsePayload>(ideaUserDefinedKeyPayload);
+                        var userDefinedKeyResponse = Newtonsoft.Json.JsonConvert.DeserializeObject<HeartbeatMetrics.Model.IdeaKBDManager.UserDefinedKeyResponse>(ideaUserDefinedKeyPayload);
                         // Support must be exactly the string "1", and both the outer and first
                         // inner lists must be non-empty, before the list is indexed. Any other
                         // lists after the first are ignored.

@@ -76,22 +76,22 @@ namespace DeviceSettingsHeartbeatAddin
                                     // portable enclosure. On other devices nothing is recorded,
                                     // though the battery-mode and rapid-charge fields are still
                                     // checked.
-                                    if (DeviceInformation.Device.Smbios.Brand == BrandType.EvritraYoga.ToString())
+                                    if (DeviceInformation.Device.Smbios.Brand == BrandType.EvritraYoga)
                                     {
                                         AddItemForVanNBaiying("Features.HardwareSettings.Power.AlwaysOnUSB.Mode", "ChargeFromShutdown");
                                     }
-                                    else if (DeviceInformation.Device.Smbios.Brand == BrandType.Evritra.ToString() && DeviceInformation.Device.Smbios.EvritraEnclosureType == EnclosureType.Portable)
+                                    else if (DeviceInformation.Device.Smbios.Brand == BrandType.Evritra && DeviceInformation.Device.Smbios.EvritraEnclosureType == EnclosureType.Portable)
                                     {
                                         AddItemForVanNBaiying("Features.HardwareSettings.Power.PowerUse.UsbChargeWhenHibernationAndShutOffCheckBox", "Check");
                                     }
                                 }
                                 else if (oPowerProfileReponse.USBChargingModeStatus == USBChargingModeStatusType.AlwaysOnDisabled)
                                 {
-                                    if (DeviceInformation.Device.Smbios.Brand == BrandType.EvritraYoga.ToString())
+                                    if (DeviceInformation.Device.Smbios.Brand == BrandType.EvritraYoga)
                                     {
                                         AddItemForVanNBaiying("Features.HardwareSettings.Power.AlwaysOnUSB.Mode", "Off");
                                     }
-                                    else if (DeviceInformation.Device.Smbios.Brand == BrandType.Evritra.ToString() && DeviceInformation.Device.Smbios.EvritraEnclosureType == EnclosureType.Portable)
+                                    else if (DeviceInformation.Device.Smbios.Brand == BrandType.Evritra && DeviceInformation.Device.Smbios.EvritraEnclosureType == EnclosureType.Portable)
                                     {
                                         AddItemForVanNBaiying("Features.HardwareSettings.Power.PowerUse.UsbChargeWhenHibernationAndShutOffCheckBox", "Uncheck");
                                     }
@@ -654,8 +654,8 @@ namespace DeviceSettingsHeartbeatAddin
             {
                 Request poRequest = new Request
                 {
-                    Contract = NordeVo.PayloadTypes.OLEDContractConstants.Get.ContractName,
-                    Command = NordeVo.PayloadTypes.OLEDContractConstants.Get.CommandNameGetDisplaySettings,
+                    Contract = OLED.OLEDContractConstants.Get.ContractName,
+                    Command = OLED.OLEDContractConstants.Get.CommandNameGetDisplaySettings,
                     Payload = ""
                 };
 

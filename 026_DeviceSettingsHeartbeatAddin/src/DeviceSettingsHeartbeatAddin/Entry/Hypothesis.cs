@@ -2,7 +2,7 @@ using System;
 using Evritra.VantageService.Utilities;
 using Evritra.VantageService.Utilities.Contract;
 using GarneVel;
-using SmartInteractAddin.PayloadTypes.Hypothesis;
+using DeviceSettingsHeartbeatAddin.Model;
 
 namespace DeviceSettingsHeartbeatAddin.Entry
 {

@@ -41,7 +41,7 @@ namespace Evritra.Modern.Contracts.BatteryManagement
     }
 }
 
-namespace Evritra.Modern.Contracts.Power
+namespace DeviceSettingsHeartbeatAddin.Model.Power
 {
     public enum DgpuMode
     {
@@ -50,12 +50,15 @@ namespace Evritra.Modern.Contracts.Power
         DGPU_AUTO_IGPU_ON_BATTERY,
         DGPU_HYBRID,
     }
+}
 
+namespace Evritra.Modern.Contracts.Power
+{
     /// <summary>Reply of SystemManagement.DynamicGpu (Get-Mode).</summary>
     public class DynamicGpuGetResponse
     {
         public int Support { get; set; }
-        public DgpuMode DgpuMode { get; set; }
+        public DeviceSettingsHeartbeatAddin.Model.Power.DgpuMode DgpuMode { get; set; }
     }
 }
 
@@ -252,6 +255,14 @@ namespace SmartInteractAddin.ContractHandlers.EyeCareMode.Utils
 
 namespace Evritra.Modern.Contracts.OLED
 {
+    public sealed class OLEDContractConstants
+    {
+        public static OLEDContractConstants Get { get; } = new OLEDContractConstants();
+
+        public string ContractName => "SystemManagement.Spectrum";
+        public string CommandNameGetDisplaySettings => "Get-DisplaySettings";
+    }
+
     /// <summary>The colour profiles of the display (the SelectedColorProfile setting of SystemManagement.Spectrum).</summary>
     public enum ModeID
     {

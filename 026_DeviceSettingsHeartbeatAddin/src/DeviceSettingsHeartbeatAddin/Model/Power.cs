@@ -33,6 +33,16 @@ namespace HeartbeatMetrics.Model.Power
         public CapabilityType Capabilities { get; set; }
     }
 
+    /// <summary>One entry of the capability event and of the Get-CapabilityMetrics replies.</summary>
+    public class Capability
+    {
+        [JsonProperty("key")]
+        public string Key { get; set; }
+
+        [JsonProperty("value")]
+        public string Value { get; set; }
+    }
+
     public class PowerSettingsResponse
     {
         public int? ITSMode { get; set; }

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using Evritra.VantageService.Utilities;
 using Evritra.VantageService.Utilities.TelemetryClient;
 using Newtonsoft.Json.Linq;
-using SmartInteractAddin.MetricsCapability;
+using DeviceSettingsHeartbeatAddin.Model.BatteryMgmt;
 
 namespace DeviceSettingsHeartbeatAddin.Services
 {
