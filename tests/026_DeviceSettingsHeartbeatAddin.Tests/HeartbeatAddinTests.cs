@@ -93,10 +93,11 @@ namespace DeviceSettingsHeartbeatAddin.Tests
         [Fact]
         public void ScheduledRunAsksTheAddinsAndHandsTheMetricsToTelemetry()
         {
-            // Metrics are on for the Baiying app, which is installed; no heartbeat ran today.
+            // Metrics are on for the companion app and the Baiying app, which is installed; no heartbeat ran today.
             using (var toggles = Registry.CurrentUser.CreateSubKey(@"Software\Evritra\Metrics"))
             {
                 toggles.SetValue("baiying", "1");
+                toggles.SetValue("com.evritra.companion", "1");
             }
             using (var machine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32))
             using (machine.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{8465B8DC-186B-4A1E-BFE2-AECE1E9BB5A9}_is1"))
@@ -124,19 +125,11 @@ namespace DeviceSettingsHeartbeatAddin.Tests
                 }
             }
 
-            // The telemetry addin's cloud settings let the heartbeat's Vantage report in too (those shipped allow Baiying's).
-            var shipped = typeof(GenericPRCTelemetryAddin.AddinEntry).Assembly.Location;
-            var telemetry = Path.Combine(Directory.CreateDirectory(Path.Combine(Root, "telemetry")).FullName, Path.GetFileName(shipped));
-            File.Copy(shipped, telemetry);
-            var cloud = JObject.Parse(File.ReadAllText(Path.ChangeExtension(shipped, "CloudSettings.json")));
-            cloud["appWhiteList"] += "|com.evritra.companion-devicesettingsheartbeat.vantage";
-            File.WriteAllText(Path.ChangeExtension(telemetry, "CloudSettings.json"), cloud.ToString());
-
             var hostExe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "GarneVel.AddinHost.exe");
             var hosts = new[]
             {
                 ServiceAddinHosts.Start(hostExe, "SelveZo", typeof(SelveZo.Entry.AddinEntry).Assembly.Location, "Bios.Assistant", 0),
-                ServiceAddinHosts.Start(hostExe, "GenericPRCTelemetryAddin", telemetry, "Vantage.Telemetry", 0),
+                ServiceAddinHosts.Start(hostExe, "GenericPRCTelemetryAddin", typeof(GenericPRCTelemetryAddin.AddinEntry).Assembly.Location, "Vantage.Telemetry", 0),
                 ServiceAddinHosts.Start(hostExe, "ThinkKBDAddin", typeof(ThinkKBDAddin.Entry.AddinEntry).Assembly.Location, "KBDManagerHandler", 0),
             };
             // The BIOS assistant serves the Fn/Ctrl swap too.
@@ -182,6 +175,7 @@ namespace DeviceSettingsHeartbeatAddin.Tests
                 using (var toggles = Registry.CurrentUser.CreateSubKey(@"Software\Evritra\Metrics"))
                 {
                     toggles.DeleteValue("baiying", false);
+                    toggles.DeleteValue("com.evritra.companion", false);
                 }
             }
         }
