@@ -1,3 +1,4 @@
+using GarneVel.AddinInterface;
 using Evritra.VantageService.Utilities;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

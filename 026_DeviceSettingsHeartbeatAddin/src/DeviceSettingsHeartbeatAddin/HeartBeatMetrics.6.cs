@@ -3,6 +3,8 @@ using Evritra.Modern.Contracts.APS;
 using Evritra.Modern.Contracts.Keyboard;
 using Evritra.Modern.Contracts.SmartSense;
 using GarneVel;
+using GarneVel.PowerRpcClient;
+using GarneVel.SmartSenseRpcClient;
 using Evritra.VantageService.Utilities;
 using Microsoft.Win32;
 using Newtonsoft.Json;
@@ -13,6 +15,7 @@ using System.Management;
 using System.Windows;
 using static GarneVel.RpcClient;
 using DeviceSettingsHeartbeatAddin.Model;
+using HeartbeatMetrics.Model.DYTC;
 
 namespace DeviceSettingsHeartbeatAddin
 {

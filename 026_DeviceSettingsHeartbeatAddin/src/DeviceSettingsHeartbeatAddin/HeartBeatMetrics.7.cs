@@ -2,12 +2,15 @@ using System;
 using Evritra.Modern.Contracts.SmartSense;
 using CapabilityResponse = HeartbeatMetrics.Model.Power.CapabilityResponse;
 using Evritra.VantageService.Utilities;
+using Evritra.VantageService.Utilities.Registry;
 using Newtonsoft.Json;
 using SmartSenseHsaRpcClient;
 using System.Collections.Generic;
 using DeviceSettingsHeartbeatAddin.Model.PrivacyProtection;
+using DeviceSettingsHeartbeatAddin.Model.ALS;
 using DeviceSettingsHeartbeatAddin.Model.ZeroTouch;
 using HeartbeatMetrics.Model.Power;
+using DeviceSettingsHeartbeatAddin.Utils;
 
 namespace DeviceSettingsHeartbeatAddin
 {

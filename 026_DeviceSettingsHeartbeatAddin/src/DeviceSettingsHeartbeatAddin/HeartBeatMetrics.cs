@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using Evritra.PackageManagement.Contracts;
 using GarneVel;
+using DeviceSettingsHeartbeatAddin.Serialization;
 using static DeviceSettingsHeartbeatAddin.Services.EventLogger;
 using System.Management;
 using Evritra.VantageService.Utilities; //Logger
@@ -11,6 +13,8 @@ using Newtonsoft.Json;
 using DeviceSettingsHeartbeatAddin.Model;
 using System.Threading.Tasks;
 using DeviceSettingsHeartbeatAddin.Model.SEMetrics;
+using Evritra.DeviceFilter.Settings;
+using Evritra.PowerRpcClient;
 using CalmeZo.ContractHandlers;
 
 namespace DeviceSettingsHeartbeatAddin

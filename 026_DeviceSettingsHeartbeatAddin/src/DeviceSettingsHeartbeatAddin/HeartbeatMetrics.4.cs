@@ -11,11 +11,20 @@ using Evritra.VantageService.Utilities.DeviceInformation;
 using Evritra.Modern.Contracts.PowerProfile;
 using Evritra.Modern.Contracts.Display;
 using OLED = Evritra.Modern.Contracts.OLED;
+using Evritra.Modern.Contracts.SystemHealth;
+using Evritra.Modern.Contracts.SystemUpdate;
+using Evritra.Modern.DefaultContracts.Power;
+using Evritra.Modern.Addins.Power;
+using Evritra.Modern.Interfaces.Power;
+using GarneVel.PowerRpcClient;
+using GarneVel.SmartSenseRpcClient;
 using Newtonsoft.Json;
 using Microsoft.Win32;
 using EnclosureType = Evritra.VantageService.Utilities.DeviceInformation.Smbios.Model.EnclosureType;
 using BrandType = Evritra.VantageService.Utilities.DeviceInformation.Smbios.Model.BrandType;
+using Microsoft.SyncDashboard.DeviceContracts;
 using System.Linq.Expressions;
+using VantageService.Utilities;
 using VisionProtectionContract;
 
 namespace DeviceSettingsHeartbeatAddin
