@@ -1,3 +1,4 @@
+using GarneVel.AddinInterface;
 using Evritra.VantageService.Utilities;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -322,7 +323,7 @@ namespace DeviceSettingsHeartbeatAddin
 
 				// A null result_HYP makes FromJson fail, and the catch then returns false. Any
 				// failure here counts as "experiment off".
-				var responseHYP = SerializeUtil.Serialization<SmartInteractAddin.PayloadTypes.Hypothesis.DevFilterResponse>.FromJson(Serialization<Response>.FromJson(result_HYP).Payload);
+				var responseHYP = SerializeUtil.Serialization<Model.DevFilterResponse>.FromJson(Serialization<Response>.FromJson(result_HYP).Payload);
 
 				if (responseHYP.Result != null)
 				{

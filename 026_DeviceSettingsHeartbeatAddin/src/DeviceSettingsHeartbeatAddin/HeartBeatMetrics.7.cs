@@ -1,13 +1,16 @@
 using System;
-using ThinkSmartSenseAddin.PayloadTypes;
+using Evritra.Modern.Contracts.SmartSense;
 using CapabilityResponse = HeartbeatMetrics.Model.Power.CapabilityResponse;
 using Evritra.VantageService.Utilities;
+using Evritra.VantageService.Utilities.Registry;
 using Newtonsoft.Json;
 using SmartSenseHsaRpcClient;
 using System.Collections.Generic;
-using SmartInteractAddin.PayloadTypes.PrivacyProtection;
-using SmartInteractAddin.PayloadTypes.ZeroTouch;
+using DeviceSettingsHeartbeatAddin.Model.PrivacyProtection;
+using DeviceSettingsHeartbeatAddin.Model.ALS;
+using DeviceSettingsHeartbeatAddin.Model.ZeroTouch;
 using HeartbeatMetrics.Model.Power;
+using DeviceSettingsHeartbeatAddin.Utils;
 
 namespace DeviceSettingsHeartbeatAddin
 {
