@@ -6,6 +6,7 @@ using Evritra.VantageService.Utilities.Contract;
 using GarneVel.Addin;
 using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
+using ServiceTests.Shared;
 using Xunit;
 
 namespace ThinkKBDAddin.Tests
@@ -55,6 +56,49 @@ namespace ThinkKBDAddin.Tests
             finally
             {
                 Registry.CurrentUser.DeleteSubKeyTree(UdkNode + @"\3", false);
+            }
+        }
+
+        [Fact]
+        public void SettingsGiveTheDriversFnStatesAndSwapOnlyPastItsSignatureCheck()
+        {
+            using (var driver = new TphkloadDriver("10.16.2.0", "fn_lock=1", "fn_sticky=1", "fn_ctrl_swap_cap=1", "fn_ctrl_swapped=1"))
+            {
+                Assert.Empty(Send("KBDManagerHandler", "GetKBDManagerSettings")["List"]["Items"]);
+
+                JToken items = null;
+                driver.Behind(() => items = Send("KBDManagerHandler", "GetKBDManagerSettings")["List"]["Items"]);
+                Assert.Equal("PrimaryFunction=Unselect FnStickKey=True FnLock=True FnCtrlSwap=True", string.Join(" ", items.Select(i => i["key"] + "=" + i["value"])));
+            }
+        }
+
+        [Fact]
+        public void DriverCommandsPastTheCheckAnswerFromTheKeyboardAndItsSetsAreReadBack()
+        {
+            using (var driver = new TphkloadDriver("10.16.2.0", "fn_lock_cap=1", "fn_sticky_cap=1", "primary_function_cap=1", "fn_ctrl_swap_cap=1",
+                "fn_as_ctrl_cap=1", "layout_options=3", "f12_capability=1", "quickclean=1", "audio_cue_capability=1"))
+            {
+                var agent = new Entry.Agents.BaseUtilityAgent();
+                Assert.False(agent.LockFnLock(true));
+                driver.Behind(() =>
+                {
+                    bool reboot = true, swapped = false, quickClean = false;
+                    uint state = 0, fnAsCtrl = 0, shadow = 0, layout = 0;
+                    Assert.True(agent.LockFnLock(true) && agent.EnableFnSticky(true) && agent.SelectPrimaryFunction(true, ref reboot));
+                    Assert.True(agent.GetFunctionState(ref state));
+                    Assert.Equal(0x01110111u, state);
+                    Assert.True(agent.SetFnKeyLocation(true, ref reboot) && agent.GetFnKeyLocation(ref swapped) && swapped);
+                    Assert.False(reboot);
+                    Assert.True(agent.SetFnAsCtrlSetting(2) && agent.GetFnAsCtrlSetting(ref fnAsCtrl));
+                    Assert.Equal(2u, fnAsCtrl);
+                    Assert.True(agent.SetShadowLevel(3) && agent.EnablePasswordPrivacy(true, false) && agent.GetShadowConfig(ref shadow));
+                    Assert.Equal(0x103u, shadow);
+                    Assert.True(agent.GetKBDLayoutOptions(ref layout) && agent.GetF12Capability());
+                    Assert.Equal(3u, layout);
+                    Assert.Equal(Entry.BaseUtilErrorCode.SUCCESS, Entry.BaseUtilityAPI.GetIsSupportQuickClean(ref quickClean));
+                    Assert.True(quickClean);
+                    Assert.Equal(new[] { 3, 4, 5, 6, 7, 8, 9, 0, 1, 2 }, Send("AudioCueSettings", "GetCapability").Select(c => (int)c));
+                });
             }
         }
 
