@@ -3,9 +3,9 @@
  * F30015, auto boost F30016; 1 off, 2 on) and the recovery state are kept in the device-state file $SE_WIRELESS_STATE
  * (default <TMPDIR or /tmp>/Evritra/se-wireless-state); the boosted apps (set_boostapp objects, one a line) in that path
  * plus ".apps", the auto-boost list in ".wab", and the Windows apps and Wi-Fi networks it reports are read from ".winapps"
- * and ".wifilist" (JSON arrays; [] when absent). se_plugin_action strings are UTF-16 (the addin's CharSet.Unicode);
- * getters return 0 on success, setters 1, as the addin reads them. Built by standins.targets, mapped by
- * SmartDisplayAddin.dll.config. */
+ * and ".wifilist" (JSON arrays; [] when absent); the game tool started is named in ".started". se_plugin_action
+ * strings are UTF-16 (the addin's CharSet.Unicode); getters return 0 on success, setters 1, as the addin reads them.
+ * Built by standins.targets, mapped by SmartDisplayAddin.dll.config. */
 #include <stdint.h>
 #define STATE_ENV "SE_WIRELESS_STATE"
 #define STATE_NAME "se-wireless-state"
@@ -231,8 +231,12 @@ int SWUnDoRepair(int step, int value)
     return 0;
 }
 
-/* No game tool runs here. */
-int StartExe(const char *path) { return -1; }
+/* No game tool runs here: the path asked is written to the state file's path plus ".started". */
+int StartExe(const char *path)
+{
+    write_all(".started", path);
+    return 0;
+}
 
 int se_plugin_init(const char *module, se_callback cb)
 {
