@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Xml.Serialization;
 using Evritra.VantageService.Utilities.Contract;
 using GarneVel.Addin;
 using Newtonsoft.Json.Linq;
@@ -11,7 +14,7 @@ namespace ThinkKeyboardAddin.Tests
 {
     /// <summary>
     /// Drives SystemManagement.Keyboard through HandleRequest on the addin the host finds in ThinkKeyboardAddin.dll;
-    /// the built-in keyboard is the PM driver stand-in.
+    /// the built-in keyboard is the PM driver stand-in, HID keyboards the HID stack stand-in's devices.
     /// </summary>
     [Collection("keyboard")]
     public class KeyboardAddinTests
@@ -108,6 +111,43 @@ namespace ThinkKeyboardAddin.Tests
 
             Assert.True(watch.Wait(5000));
             Assert.Equal(string.Empty, watch.Result.Payload);
+        }
+
+        /// <summary>
+        /// The signed list of HID keyboards beside the addin (HIDKbdInfo.xml, unsigned here) is refused, so its keyboard,
+        /// though connected (stubs/native/hid.c), is not served: the built-in keyboard answers. Behind the check, the list
+        /// read as the control's Load reads it is handed to the control in place of Load's result: the listed keyboard is
+        /// served while connected, and the built-in one keeps its own state and answers again once it is gone.
+        /// </summary>
+        [Fact]
+        public void ListedHidKeyboardIsServedBehindTheListSignature()
+        {
+            var device = Path.Combine(Path.GetTempPath(), "Evritra", "hid-devices", "keyboard");
+            var list = typeof(HIDKeyboardControl).GetField("_hidKbdMachineList", BindingFlags.NonPublic | BindingFlags.Instance);
+            Directory.CreateDirectory(Path.GetDirectoryName(device));
+            File.WriteAllText(device, "F00D 0A01 FF00 0001 3\nC4 02 00\n");
+            Send("Set-Backlight", SetPayload("KeyboardBacklightStatus", "Level_1"));
+            try
+            {
+                Assert.Equal("TwoLevelsAuto", Settings(Send("Get-All-Settings"))["KeyboardBacklightLevel"]);
+
+                using (var reader = new StreamReader(Path.Combine(Path.GetDirectoryName(typeof(Entry.AddinEntry).Assembly.Location), "HIDKbdInfo.xml")))
+                    list.SetValue(HIDKeyboardControl.Instance, new XmlSerializer(typeof(HIDKbdMachineList)).Deserialize(reader));
+                var all = Settings(Send("Get-All-Settings"));
+                Assert.Equal("TwoLevels", all["KeyboardBacklightLevel"]);
+                Assert.Equal("Level_2", all["KeyboardBacklightStatus"]);
+                Assert.Equal("False", (string)JObject.Parse(Send("Get-Capability").Payload)["capabilityList"]["Items"][1]["value"]);
+                Send("Set-Backlight", SetPayload("KeyboardBacklightStatus", "Off"));
+                Assert.Equal("C4 00 00", File.ReadAllLines(device)[1]);
+
+                File.Delete(device);
+                Assert.Equal("Level_1", Settings(Send("Get-Backlight"))["KeyboardBacklightStatus"]);
+            }
+            finally
+            {
+                list.SetValue(HIDKeyboardControl.Instance, null);
+                File.Delete(device);
+            }
         }
 
         [Fact]
