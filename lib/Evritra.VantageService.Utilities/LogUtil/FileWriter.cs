@@ -5,7 +5,7 @@ namespace Evritra.VantageService.Utilities.LogUtil
 {
     /// <summary>
     /// A log file of its own: &lt;common app data&gt;/Evritra/Vantage/Logs/&lt;name&gt;/&lt;name&gt;.log, handed to
-    /// <see cref="Logger.Setup(FileWriter, LogLevel)"/>.
+    /// <see cref="Logger.Setup(FileWriter, Logger.Level)"/>.
     /// </summary>
     public class FileWriter
     {

@@ -27,11 +27,12 @@ namespace Evritra.VantageService.Utilities.LogUtil
         public static void Fatal(string message) => Write("FATAL", message);
 
         /// <summary>
-        /// The level callers of <c>Logger.Log(Logger.Level.Info, text)</c> name.
+        /// The level callers of <c>Logger.Log(Logger.Level.Info, text)</c> name, and the logger's level (033 names it LogLevel):
+        /// from Off, writing nothing, to Trace, writing every line; Always and Verbose lines are written unless the level is Off.
         /// </summary>
-        public enum Level { Trace, Debug, Info, Warn, Error, Fatal, Always, Verbose, INFO = Info, ERROR = Error, Warning = Warn }
+        public enum Level { Off, Fatal, Error, Warn, Info, Debug, Trace, Always, Verbose, INFO = Info, ERROR = Error, Warning = Warn }
 
-        private static readonly string[] LevelNames = { "TRACE", "DEBUG", "INFO", "WARN", "ERROR", "FATAL", "ALWAYS", "VERBOSE" };
+        private static readonly string[] LevelNames = { "OFF", "FATAL", "ERROR", "WARN", "INFO", "DEBUG", "TRACE", "ALWAYS", "VERBOSE" };
 
         public static void Log(Level level, string message) => Write(LevelNames[(int)level], message);
 
@@ -57,7 +58,7 @@ namespace Evritra.VantageService.Utilities.LogUtil
 
         private static void Write(string level, string message)
         {
-            if (_level == LogLevel.Off || (System.Enum.TryParse(level, true, out LogLevel named) && named > _level))
+            if (_level == Level.Off || (System.Enum.TryParse(level, true, out Level named) && named <= Level.Trace && named > _level))
             {
                 return;
             }
@@ -80,19 +81,19 @@ namespace Evritra.VantageService.Utilities.LogUtil
             }
         }
 
-        private static LogLevel _level = LogLevel.Trace;
+        private static Level _level = Level.Trace;
 
         /// <summary>
         /// The most detailed level written (every level unless a caller set another); Off writes nothing.
         /// </summary>
-        public static LogLevel CurrentLevel => _level;
+        public static Level CurrentLevel => _level;
 
-        public static void SetLevel(LogLevel level) => _level = level;
+        public static void SetLevel(Level level) => _level = level;
 
         /// <summary>
         /// Later lines go to the writer's file, at most as detailed as <paramref name="level"/>.
         /// </summary>
-        public static void Setup(FileWriter writer, LogLevel level)
+        public static void Setup(FileWriter writer, Level level)
         {
             lock (Sync)
             {

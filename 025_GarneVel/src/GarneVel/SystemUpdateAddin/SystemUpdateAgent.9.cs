@@ -622,9 +622,9 @@ namespace GarneVel.SystemUpdateAddin
             {
                 // Logging is turned on only when it was off. It then writes at debug level to the
                 // add-in's own log folder.
-                if (Logger.CurrentLevel == LogLevel.Off)
+                if (Logger.CurrentLevel == Logger.Level.Off)
                 {
-                    Logger.Setup(new FileWriter("ZenviDex"), LogLevel.Debug);
+                    Logger.Setup(new FileWriter("ZenviDex"), Logger.Level.Debug);
                     return true;
                 }
             }
@@ -642,7 +642,7 @@ namespace GarneVel.SystemUpdateAddin
             {
 				// The logger is switched off first, so no file in the folder is still being
 				// written when the folder is deleted.
-				Logger.SetLevel(LogLevel.Off);
+				Logger.SetLevel(Logger.Level.Off);
 
                 string addinLogFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Evritra\\Vantage\\Logs\\ZenviDex");
                 if (Directory.Exists(addinLogFolder))
