@@ -1,11 +1,14 @@
 namespace SUMessageBox
 {
     /// <summary>
-    /// How the user answered the update dialog: SUMessageBox.exe's exit code.
+    /// How the user answered the update dialog: SUMessageBox.exe's exit code. Callers name 1 also YES_OK and OK; the
+    /// aliases stand before OK_YES so that Mono's ToString (a binary search of the values in declaration order) gives OK_YES.
     /// </summary>
     public enum Win32DialogResult
     {
         UnExpected = 0,
+        YES_OK = OK_YES,
+        OK = OK_YES,
         OK_YES = 1,
         NO_Cancel = 2,
         Close = 3,

@@ -82,7 +82,7 @@ namespace GarneVel.SystemUpdateAddin
                     // go through the confirm options. Every ID in updatelist must be a key in
                     // AvailableupdateList, or the indexer throws and the whole action ends in the
                     // catch.
-                    var updatesRebootDelayed = updatelist.Where(s => AvailableupdateList[s].Package.Reboot.Type != RebootType.Forced && AvailableupdateList[s].Package.Reboot.Type != RebootType.Forcedshutdown).ToArray();
+                    var updatesRebootDelayed = updatelist.Where(s => AvailableupdateList[s].Package.Reboot.Type != RebootType.Force && AvailableupdateList[s].Package.Reboot.Type != RebootType.Forcedshutdown).ToArray();
                     var confirmOptions = new ConfirmOptions
                     {
                         SupportDefer = supportDefer,
@@ -415,7 +415,7 @@ namespace GarneVel.SystemUpdateAddin
                     // When nothing matched the filter, the result is rewritten as
                     // NoUpdateAvailable, so the idle-state record saved below does not list
                     // updates the schedule skipped.
-                    result.Status = Convert.ToUInt32(ResultStatus.NO_UPDATES).ToString();
+                    result.Status = Convert.ToUInt32(ResultStatus.NoUpdateAvailable).ToString();
                     result.UpdateInfo = null;
                 }
             }
@@ -485,7 +485,7 @@ namespace GarneVel.SystemUpdateAddin
                             continue;
                         }
 
-                        if (updateInfo.Package.Reboot.Type == RebootType.Forced ||
+                        if (updateInfo.Package.Reboot.Type == RebootType.Force ||
                             updateInfo.Package.Reboot.Type == RebootType.Delayed)
                         {
                             if (update.actionResult == success_state)

@@ -406,7 +406,7 @@ namespace GarneVel.SystemUpdateAddin
                                 }
                                 else
                                 {
-                                    downloadAndInstallResponse.Status = Convert.ToUInt32(ResultStatus.Successful).ToString();
+                                    downloadAndInstallResponse.Status = Convert.ToUInt32(ResultStatus.Success).ToString();
                                 }
                                 downloadAndInstallResponse.UpdateResultItem = ri;
                             }

@@ -96,7 +96,7 @@ namespace GarneVel.SystemUpdateAddin
                 _IgnoredDriverStore.Set(currentIgnoredDrivers);
                 LogUtil.Logger.Info(string.Format("Ignored drivers settings saved successfully. PackageID: {0}, PnP IDs count: {1}, Version: {2}",
                     request.PackageID, request.PnpIds.Count, request.Version));
-                response.Status = (int)ResultStatus.Successful;
+                response.Status = (int)ResultStatus.SUCCESS;
                 response.ErrorInfo = string.Empty;
             }
             catch (Exception ex)
@@ -233,7 +233,7 @@ namespace GarneVel.SystemUpdateAddin
                     ResultStatus result = await PluginController.Instance.SearchUpdates(new pluginsearchprogressDelegate(SystemUpdate_GetAvailableUpdateCallBack), executeType, isCmdNeedFilter,autoUpdateRequest);
                     taskDurationTimer.Stop();
 
-                    if (ResultStatus.Successful == result)
+                    if (ResultStatus.SUCCESS == result)
                     {
                         var updateList = PluginController.Instance.UpdateDetails()?.ToList();
                         if (updateList != null && updateList.Count() > 0)

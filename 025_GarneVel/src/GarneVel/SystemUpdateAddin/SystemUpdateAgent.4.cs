@@ -654,7 +654,7 @@ namespace GarneVel.SystemUpdateAddin
                                 list.Add(AvailableupdateList[packageid]);
                             }
                             // Bypass the policy of type filter if the update is critical
-                            else if (AvailableupdateList[packageid].Package.Severity.Type == Tvt.XmlPackageProcessor.SeverityType.CRITICAL)
+                            else if (AvailableupdateList[packageid].Package.Severity.Type == Tvt.XmlPackageProcessor.SeverityType.Critical)
                             {
                                 list.Add(AvailableupdateList[packageid]);
                             }

@@ -199,7 +199,7 @@ namespace GarneVel.SystemUpdateAddin
                     LaterContext.Instance().ResetClickedLaterCount();
                     break;
                 case SUMessageBox.Win32DialogResult.NO_Cancel:
-                    NewMetricCollection.ClickRebootNotification(Tvsu.Util.MetricEventFactory.Constants.RebootNotificationAction.PostponeAndRemind, LaterContext.Instance().ClickedLaterCount);
+                    NewMetricCollection.ClickRebootNotification(Tvsu.Util.MetricEventFactory.Constants.RebootNotificationAction.PostpohneAndRemind, LaterContext.Instance().ClickedLaterCount);
                     LaterContext.Instance().ResetClickedLaterCount();
                     break;
                 case SUMessageBox.Win32DialogResult.Close:

@@ -190,11 +190,11 @@ namespace GarneVel.SystemUpdateAddin
 
 					// Any exit code outside the known dialog results ends the whole host process
 					// with code 1, so the return below is never reached.
-					if (!(exitCode.Equals((Int32)SUMessageBox.Win32DialogResult.OK_YES) ||
+					if (!(exitCode.Equals((Int32)SUMessageBox.Win32DialogResult.YES_OK) ||
 						  exitCode.Equals((Int32)SUMessageBox.Win32DialogResult.YES_OK_Cancel) ||
 						  exitCode.Equals((Int32)SUMessageBox.Win32DialogResult.YES_OK_Later) ||
 						  exitCode.Equals((Int32)SUMessageBox.Win32DialogResult.NO_Cancel) ||
-						  exitCode.Equals((Int32)SUMessageBox.Win32DialogResult.OK_YES) ||
+						  exitCode.Equals((Int32)SUMessageBox.Win32DialogResult.OK) ||
 						  exitCode.Equals((Int32)SUMessageBox.Win32DialogResult.Later) ||
 						  exitCode.Equals((Int32)SUMessageBox.Win32DialogResult.Launch) ||
 						  exitCode.Equals((Int32)SUMessageBox.Win32DialogResult.LaunchDone) ||
@@ -208,7 +208,7 @@ namespace GarneVel.SystemUpdateAddin
 					// On acceptance the same helper is launched a second time with a clear-badge
 					// request. Dock-attach and run-once triggers skip this, and its exit code is
 					// only logged.
-					if (exitCode == (Int32)SUMessageBox.Win32DialogResult.OK_YES)
+					if (exitCode == (Int32)SUMessageBox.Win32DialogResult.YES_OK)
 					{
 						if (_triggerType != TriggerType.DockAttachEvent && _triggerType != TriggerType.RunonceTask)
 						{
@@ -233,7 +233,7 @@ namespace GarneVel.SystemUpdateAddin
 								case (int)SUMessageBox.Win32DialogResult.Later:
 								case (int)SUMessageBox.Win32DialogResult.YES_OK_Later:
 								case (int)SUMessageBox.Win32DialogResult.NO_Cancel:
-								case (int)SUMessageBox.Win32DialogResult.OK_YES:
+								case (int)SUMessageBox.Win32DialogResult.OK:
 									if (SendAddNotificationRequest())
 									{
 										LogUtil.Logger.Info(string.Format("AddNotificationRequest sent by {0}, exit code: {1}", _triggerType, exitCode));
@@ -661,10 +661,10 @@ namespace GarneVel.SystemUpdateAddin
                     {
                         Update upd = atomsToInstall[pendingId];
                         // Force-reboot updates never enter the normal list.
-                        if (upd.Package.Reboot != null && upd.Package.Reboot.Type == RebootType.Forced )
+                        if (upd.Package.Reboot != null && upd.Package.Reboot.Type == RebootType.pkgRebootTypeForce )
                         {
                             hasForceReboot = true;
-                            if (upd.Package.Reboot.Type == RebootType.Forced && _hasForceReboot == false)
+                            if (upd.Package.Reboot.Type == RebootType.pkgRebootTypeForce && _hasForceReboot == false)
                             {
                                 hasRestartUpdate = true;
                             }
@@ -674,7 +674,7 @@ namespace GarneVel.SystemUpdateAddin
                         }
                         
                         // Delayed-reboot updates enter the normal list only when NoReboot is set.
-                        if (upd.Package.Reboot != null && upd.Package.Reboot.Type == RebootType.Delayed)
+                        if (upd.Package.Reboot != null && upd.Package.Reboot.Type == RebootType.pkgRebootTypeDelayed)
                         {
                             hasRebootDelayed = true;
                             if (NoReboot)
@@ -715,7 +715,7 @@ namespace GarneVel.SystemUpdateAddin
             {
                 foreach (var coreq_upd in upd.Detector.CoreqUpdates)
                 {
-                    if (coreq_upd.Package.Reboot != null && (coreq_upd.Package.Reboot.Type == RebootType.Delayed || coreq_upd.Package.Reboot.Type == RebootType.Forced || coreq_upd.Package.Reboot.Type == RebootType.Reboot))
+                    if (coreq_upd.Package.Reboot != null && (coreq_upd.Package.Reboot.Type == RebootType.pkgRebootTypeDelayed || coreq_upd.Package.Reboot.Type == RebootType.pkgRebootTypeForce || coreq_upd.Package.Reboot.Type == RebootType.pkgRebootTypeRequired))
                     {
                         hasReboot = true;
                         continue;

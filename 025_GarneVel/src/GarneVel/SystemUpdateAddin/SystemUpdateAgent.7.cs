@@ -49,7 +49,7 @@ namespace GarneVel.SystemUpdateAddin
             SystemUpdateStatusResponse sysupdatestatusresponse = new SystemUpdateStatusResponse();
             // The status code starts as Success. It is overwritten in order by canceled-install,
             // canceled-check and Failure, so the last matching condition wins.
-            sysupdatestatusresponse.StatusCode = Convert.ToUInt32(ProgressThread.ResultStatus.Successful).ToString();
+            sysupdatestatusresponse.StatusCode = Convert.ToUInt32(ProgressThread.ResultStatus.Success).ToString();
             // The canceled-install code is reported only when the caller passes options that ask
             // for the scheduled-update status to be checked; with null options it is skipped.
             if (systemUpdateOptions != null && SystemUpdateOptions.ConfigOptionsOrDefault(systemUpdateOptions).CheckScheduleUpdateStatus)
@@ -564,7 +564,7 @@ namespace GarneVel.SystemUpdateAddin
 
             try
             {
-                string currentBuildString = RegistryUtilities.ReadSZ(RegistryUtilities.REGUTIL_KEYS.LocalMachine, @"SOFTWARE\Microsoft\Windows NT\CurrentVersion", "CurrentBuildNumber");
+                string currentBuildString = RegistryUtilities.ReadSZ(RegistryUtilities.REGUTIL_KEYS.HKEY_LOCAL_MACHINE, @"SOFTWARE\Microsoft\Windows NT\CurrentVersion", "CurrentBuildNumber");
                 int currentBuildNumber = Int32.MaxValue;
                 // TryParse writes 0 into currentBuildNumber whenever the string does not parse, so
                 // an unreadable or missing build string ends up below the threshold and the method

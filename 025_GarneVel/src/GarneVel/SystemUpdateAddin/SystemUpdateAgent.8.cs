@@ -61,7 +61,7 @@ namespace GarneVel.SystemUpdateAddin
                             UpateTaskListDataBase.Instance.SetUpdateTaskSessionId(0);
                             UpateTaskListDataBase.Instance.SetCheckForUpdatesResult(new CheckForUpdatesResult()
                             {
-                                Status = Convert.ToUInt32(ProgressThread.ResultStatus.Successful).ToString(),
+                                Status = Convert.ToUInt32(ProgressThread.ResultStatus.Success).ToString(),
                                 UpdateInfo = null
                             });
                             break;

@@ -10,6 +10,8 @@ namespace Tvt.Util
         public enum REGUTIL_KEYS
         {
             LocalMachine,
+            HKEY_LOCAL_MACHINE = LocalMachine,
+            REGUTIL_KEY_HKEY_LOCAL_MACHINE = LocalMachine,
         }
 
         /// <summary>The string value, or null when the key or value is missing or unreadable.</summary>

@@ -129,9 +129,16 @@ namespace Tvsu.Logic
             return updates;
         }
 
+        /// <summary>
+        /// A run's result. Callers name Successful also Success and SUCCESS, NO_UPDATES also NoUpdateAvailable; the aliases
+        /// stand where Mono's ToString (a binary search of the values in declaration order) still gives the first name.
+        /// </summary>
         public enum ResultStatus
         {
+            Success = Successful,
             Successful = 0,
+            SUCCESS = Successful,
+            NoUpdateAvailable = NO_UPDATES,
             NO_UPDATES = 1,
             NO_CONNECTION = 2,
             CANCELLED = 3,

@@ -45,6 +45,7 @@ namespace Tvsu.Util
             {
                 RebootNow,
                 PostponeAndRemind,
+                PostpohneAndRemind = PostponeAndRemind,
                 CloseWithoutOption,
             }
         }

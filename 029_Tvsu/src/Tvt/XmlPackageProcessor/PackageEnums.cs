@@ -1,12 +1,17 @@
 namespace Tvt.XmlPackageProcessor
 {
-    /// <summary>What a package updates.</summary>
+    /// <summary>
+    /// What a package updates (the engine names BIOS also BIOSUPDATE, FIRMWARE also FLASHBIOSUPDATE). Here and below each
+    /// alias stands where Mono's ToString (a binary search of the values in declaration order) gives the other name.
+    /// </summary>
     public enum PackageType
     {
         APPLICATION,
         DRIVER,
-        BIOS,
-        FIRMWARE,
+        BIOSUPDATE = BIOS,
+        BIOS = 2,
+        FLASHBIOSUPDATE = FIRMWARE,
+        FIRMWARE = 3,
         /// <summary>Firmware of a dock.</summary>
         dFirmware,
         OTHERS,
@@ -16,20 +21,25 @@ namespace Tvt.XmlPackageProcessor
     public enum SeverityType
     {
         CRITICAL,
+        Critical = CRITICAL,
         RECOMMENDED,
         OPTIONAL,
         EC,
         Local,
     }
 
-    /// <summary>What a package's install asks of the machine afterwards.</summary>
+    /// <summary>What a package's install asks of the machine afterwards (025 also names the types pkgRebootType* and Force).</summary>
     public enum RebootType
     {
         NONE = 0,
+        pkgRebootTypeForce = Forced,
+        Force = Forced,
         Forced = 1,
+        pkgRebootTypeRequired = Reboot,
         Reboot = 3,
         Forcedshutdown = 4,
         Delayed = 5,
+        pkgRebootTypeDelayed = Delayed,
         Forceshutdownall = 6,
         NEXTSESSION = 7,
         NEXTSESSIONFORCED = 8,

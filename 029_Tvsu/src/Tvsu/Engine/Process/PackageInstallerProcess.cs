@@ -476,7 +476,7 @@ namespace Tvsu.Engine.Process
 
             // The ContinueAfterReboot Run value is removed whenever a package fails or is
             // cancelled. This keeps a failed chain from resuming after reboot.
-            RegistryUtilities.DeleteRegName(RegistryUtilities.REGUTIL_KEYS.LocalMachine, @"SOFTWARE\Microsoft\Windows\CurrentVersion\Run\", CONTINUE_AFTER_REBOOT, false);
+            RegistryUtilities.DeleteRegName(RegistryUtilities.REGUTIL_KEYS.REGUTIL_KEY_HKEY_LOCAL_MACHINE, @"SOFTWARE\Microsoft\Windows\CurrentVersion\Run\", CONTINUE_AFTER_REBOOT, false);
 
             if (File.Exists(fileOriginSCF))
             {
@@ -1213,7 +1213,7 @@ namespace Tvsu.Engine.Process
 
             if (equalsConditionCodesForBeginStr.Contains(iRet.ToString()))
             {
-                if (upd.Package.Name.ToLower().StartsWith("bios_") || upd.Package.PackageType.Type == Tvt.XmlPackageProcessor.PackageType.BIOS)
+                if (upd.Package.Name.ToLower().StartsWith("bios_") || upd.Package.PackageType.Type == Tvt.XmlPackageProcessor.PackageType.BIOSUPDATE)
                 {
                     IsCancel = true;
                 }
@@ -1221,7 +1221,7 @@ namespace Tvsu.Engine.Process
 
             if (fsFailureCodes.Contains(iRet.ToString()))
             {
-                if (upd.Package.Name.ToLower().StartsWith("fw_") || upd.Package.PackageType?.Type == Tvt.XmlPackageProcessor.PackageType.FIRMWARE)
+                if (upd.Package.Name.ToLower().StartsWith("fw_") || upd.Package.PackageType?.Type == Tvt.XmlPackageProcessor.PackageType.FLASHBIOSUPDATE)
                     IsCancel = true;
             }
 
@@ -1232,7 +1232,7 @@ namespace Tvsu.Engine.Process
                     case Tvt.XmlPackageProcessor.Brand.THINKCENTRE:
                         if (equalsConditionCodesForBeginStrBios.Contains(iRet.ToString()))
                         {
-                            if (upd.Package.Name.ToLower().StartsWith("bios_") || upd.Package.PackageType.Type == Tvt.XmlPackageProcessor.PackageType.BIOS)
+                            if (upd.Package.Name.ToLower().StartsWith("bios_") || upd.Package.PackageType.Type == Tvt.XmlPackageProcessor.PackageType.BIOSUPDATE)
                             {
                                 IsCancel = true;
                             }
