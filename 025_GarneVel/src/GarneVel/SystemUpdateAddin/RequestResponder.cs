@@ -8,6 +8,7 @@ using Evritra.VantageService.Utilities;
 using Evritra.VantageService.Utilities.Contract;
 using Evritra.VantageService.Utilities.RegistryUtil;
 using Evritra.VantageService.Utilities.EventHub.Subscription.SubArgs;
+using SerializeUtil = Evritra.VantageService.Utilities.SerializeUtil;
 using EventHub = Evritra.VantageService.Utilities.EventHub;
 using System;
 using System.Collections.Concurrent;
