@@ -178,9 +178,44 @@ namespace SystemUpdateAddin.Tests
             Assert.Contains(history, h => h.ToString().Contains("SUTEST-APP") && h.ToString().Contains(Tvsu.UpdateHistory.UpdateHistoryRecorder.ParseStatus(Tvsu.Beans.UpdateStatus.INSTALL_FAILED)));
         }
 
+        /// <summary>
+        /// A rollback from the front stops at the rollback tool's signature check (the tool stand-in is unsigned). The check
+        /// sits inline in SystemUpdate_DoRollbackUpdate, so the run behind it makes the calls past it: the tool for each of
+        /// the hardware ids its install recorded, then the update recorded as rolled back and logged; the history shows the rollback.
+        /// </summary>
+        [Fact]
+        public void RollbackIsWhatTheHistoryShowsAfterIt()
+        {
+            var update = SearchBehindTheSignatureCheck().Single();
+            update.HardwareId = @"PCI\VEN_17AA&DEV_0001,USB\VID_17AA&PID_0002";
+            update.InstallDate = DateTime.Now.Ticks;
+            Tvsu.UpdateHistory.UpdateHistoryRecorder.Instance.RecordUpdateInstallationResult(update, Tvsu.Beans.UpdateStatus.INSTALL_SUCCESSFUL);
+            var refused = Payload(Send("DoRollbackUpdate", "{\"packageId\":\"SUTEST-APP\"}"));
+            Assert.Equal("Failure", (string)refused["status"]);
+            Assert.Equal("Failed to validate the certificate rollback program.", (string)refused["errorInfo"]);
+
+            using (var launcher = new Evritra.VantageService.Utilities.ProcessUtil.ProcessLauncher())
+            {
+                foreach (var hardwareId in update.HardwareId.Split(','))
+                {
+                    var tool = launcher.LaunchUserProcess(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "resources", "DiRollbackDriver64", "DiRollbackDriver64.exe"), hardwareId);
+                    tool.WaitForExit();
+                    Assert.Equal(0, tool.ExitCode);
+                }
+            }
+            update.HardwareId = string.Empty;
+            Tvsu.UpdateHistory.UpdateHistoryRecorder.Instance.RecordUpdateInstallationResult(update, Tvsu.Beans.UpdateStatus.RollbackSuccess);
+            new Tvsu.UpdateHistory.UpdateHistoryManager().SaveUpdateHistory(update, "InstallSuccess", "");
+
+            var entry = Payload(Send("Get-UpdateHistory", "{}"))["updateHistoryList"].Single(h => h.ToString().Contains("SUTEST-APP")).ToString();
+            Assert.Contains(Tvsu.UpdateHistory.UpdateHistoryRecorder.ParseStatus(Tvsu.Beans.UpdateStatus.RollbackSuccess), entry);
+        }
+
         [Fact]
         public void IgnoredUpdatesAreKeptAndTheSearchMarksThem()
         {
+            // No ignore list of another run of the addin (its data folder is the machine's).
+            File.Delete(Path.Combine(Tvsu.Environment.EnvironmentManager.GetAppDataFolder(), "session", "IgnoredUpdates.xml"));
             Payload(Send("Set-IgnoredUpdates", "{\"ignoredUpdates\":[{\"packageName\":\"Test application\",\"isIgnored\":\"true\"}]}"));
             Assert.Equal("Test application", (string)Payload(Send("Get-IgnoredUpdates", "{}"))["ignoredUpdates"].Single()["packageName"]);
             Assert.True(SearchBehindTheSignatureCheck().Single().IngoreUpdate);

@@ -42,7 +42,9 @@ namespace Tvsu.UpdateHistory
                 File.AppendAllText(LogPath, line.Replace("\n", " ") + System.Environment.NewLine);
             }
             UpdateStatus outcome;
-            if (Outcomes.TryGetValue(status, out outcome))
+            // A rollback records its result, then logs "InstallSuccess" for the same install: that line leaves the rollback's entry.
+            if (Outcomes.TryGetValue(status, out outcome) && !(UpdateHistoryRecorder.Instance.SelectById(update.Id) is DetailedUpdateHistory recorded
+                && recorded.Status == UpdateHistoryRecorder.ParseStatus(UpdateStatus.RollbackSuccess) && recorded.InstallDate == update.InstallDate))
             {
                 UpdateHistoryRecorder.Instance.RecordUpdateInstallationResult(update, outcome);
             }
