@@ -162,12 +162,12 @@ namespace Tvsu.Beans
     }
 
     /// <summary>
-    /// What detection found about an update's relations: updates that must be installed with it, and updates it
-    /// contains.
+    /// What detection found about an update's relations: updates that must be installed with it (null when none: the
+    /// installer takes any list, an empty one too, as coreqs to fail with the update), and updates it contains.
     /// </summary>
     public class UpdateDetector
     {
-        public Update[] CoreqUpdates { get; set; } = new Update[0];
+        public Update[] CoreqUpdates { get; set; }
 
         public Update[] ChildUpdates { get; set; } = new Update[0];
     }
