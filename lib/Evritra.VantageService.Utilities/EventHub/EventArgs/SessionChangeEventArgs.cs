@@ -17,6 +17,7 @@ namespace Evritra.VantageService.Utilities.EventHub.EventArgs
         // Other spellings the addins use.
         LOGON = SessionLogon,
         Logon = SessionLogon,
+        Logoff = SessionLogoff,
         SESSION_LOGON = SessionLogon,
         SESSION_UNLOCK = SessionUnlock,
         SessionUnlocked = SessionUnlock,
