@@ -28,7 +28,7 @@ namespace AlraNix.Util
         public static void RegisteUndelayedSessionChangeEvent()
         {
             UndelayedSessionChangeSubArgs undelayedSubArgs = new UndelayedSessionChangeSubArgs();
-            undelayedSubArgs.Triggers = new[] { SessionChangeTrigger.SessionLogon, SessionChangeTrigger.SessionUnlock };
+            undelayedSubArgs.Triggers = new[] { SessionChangeTrigger.SessionUnlock, SessionChangeTrigger.Logoff };
             var errorCodeUndelayedSessionChange = EventHelper.RegisterEvent(undelayedSubArgs);
 
             LogUtil.Logger.Info(string.Format("Register UndelayedSessionChange event,  errorCode: {0}", errorCodeUndelayedSessionChange));
@@ -37,7 +37,7 @@ namespace AlraNix.Util
         public static void UnregisterUndelayedSessionChangeEvent()
         {
             UndelayedSessionChangeSubArgs undelayedSubArgs = new UndelayedSessionChangeSubArgs();
-            undelayedSubArgs.Triggers = new[] { SessionChangeTrigger.SessionLogon, SessionChangeTrigger.SessionUnlock };
+            undelayedSubArgs.Triggers = new[] { SessionChangeTrigger.SessionUnlock, SessionChangeTrigger.Logoff };
             var errorCodeUndelayedSessionChange = EventHelper.UnRegisterEvent(undelayedSubArgs);
 
             LogUtil.Logger.Info(string.Format("UnRegister UndelayedSessionChange event,  errorCode: {0}", errorCodeUndelayedSessionChange));
