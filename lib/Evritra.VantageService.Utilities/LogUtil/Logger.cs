@@ -8,8 +8,12 @@ namespace Evritra.VantageService.Utilities.LogUtil
     /// Process log: each line goes to stderr and to &lt;temp&gt;/Evritra/Logs/&lt;process&gt;.log.
     /// Callers write either <c>Logger.Info(text)</c> or <c>Logger.Info()?.Invoke(text)</c>.
     /// </summary>
-    public static class Logger
+    public class Logger
     {
+        protected Logger()
+        {
+        }
+
         private static readonly object Sync = new object();
 
         private static string LogFile = CreateLogFile();
