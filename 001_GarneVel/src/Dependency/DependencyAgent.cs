@@ -16,6 +16,7 @@ using GarneVel.Config;
 using GarneVel.InjectionObject;
 using Windows.Data.Json;
 using SettingsAgent = GarneVel.Features.Storage.SettingsAgent;
+using LogUtil = Evritra.VantageService.Utilities.LogUtil;
 using System.Diagnostics.Metrics;
 using GarneVel.Features.Metrics.Services;
 using System.Windows.Threading;

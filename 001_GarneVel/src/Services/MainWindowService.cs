@@ -2,6 +2,7 @@ using System;
 using System.Windows;
 using ElbeVo.Interfaces.Interfaces.ShellInterfaces;
 using GarneVel.Dependency;
+using LogUtil = Evritra.VantageService.Utilities.LogUtil;
 
 namespace GarneVel.Services
 {

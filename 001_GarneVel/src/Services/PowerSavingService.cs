@@ -1,6 +1,7 @@
 using System;
 using ElbeVo.Interfaces.Interfaces.ShellInterfaces;
 using GarneVel.PowerManagement;
+using LogUtil = Evritra.VantageService.Utilities.LogUtil;
 
 
 namespace GarneVel.Services

@@ -2,6 +2,7 @@ using ElbeVo.Interfaces.Interfaces.ShellInterfaces;
 using GarneVel.Protocol.Protocol;
 using System;
 using System.Threading.Tasks;
+using LogUtil = Evritra.VantageService.Utilities.LogUtil;
 
 namespace GarneVel.Services
 {

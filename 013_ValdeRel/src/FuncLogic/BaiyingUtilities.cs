@@ -1,3 +1,4 @@
+using LogUtil = Evritra.VantageService.Utilities.LogUtil;
 using ValdeRel.ContractHandlers;
 using ValdeRel.GlobalData;
 using Newtonsoft.Json.Linq;

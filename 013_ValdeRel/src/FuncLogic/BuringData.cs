@@ -1,3 +1,4 @@
+using LogUtil = Evritra.VantageService.Utilities.LogUtil;
 using Evritra.VantageService.Utilities.SerializeUtil;
 using ValdeRel.ContractHandlers;
 using ValdeRel.GlobalData;

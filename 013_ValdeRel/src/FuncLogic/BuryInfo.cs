@@ -1,3 +1,4 @@
+using LogUtil = Evritra.VantageService.Utilities.LogUtil;
 using ValdeRel.Env;
 using ValdeRel.GlobalData;
 using ValdeRel.Utils;

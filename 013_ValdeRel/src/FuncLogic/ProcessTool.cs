@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Collections.Generic;
 using System.Linq;
+using LogUtil = Evritra.VantageService.Utilities.LogUtil;
 
 namespace ValdeRel.FuncLogic
 {

@@ -8,6 +8,7 @@ using Aliyun.OSS;
 using Aliyun.OSS.Common;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using LogUtil = Evritra.VantageService.Utilities.LogUtil;
 using Evritra.VantageService.Utilities.EventHub;
 using Evritra.VantageService.Utilities.SerializeUtil;
 using Evritra.VantageService.Utilities.EventHub.EventArgs;

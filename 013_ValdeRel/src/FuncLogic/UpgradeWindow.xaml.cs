@@ -11,6 +11,7 @@ using System.Reflection;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
+using LogUtil = Evritra.VantageService.Utilities.LogUtil;
 using Newtonsoft.Json;
 using ValdeRel.Utils;
 

@@ -7,6 +7,8 @@ using Evritra.VantageService.Utilities.LogUtil;
 using System;
 using System.IO;
 using System.Linq;
+using FileSystemUtil = Evritra.VantageService.Utilities.FileSystemUtil;
+using LogUtil = Evritra.VantageService.Utilities.LogUtil;
 
 namespace GarneVel.CoreAddin.ContractHandlers.UpdateOffline
 {

@@ -15,6 +15,8 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
+using FileSystemUtil = Evritra.VantageService.Utilities.FileSystemUtil;
+using LogUtil = Evritra.VantageService.Utilities.LogUtil;
 using StringUtil = Evritra.VantageService.Utilities.StringUtil;
 
 namespace GarneVel.CoreAddin.ContractHandlers.UpdateOffline

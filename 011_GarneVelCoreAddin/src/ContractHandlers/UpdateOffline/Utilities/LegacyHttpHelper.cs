@@ -15,7 +15,7 @@ namespace GarneVel.CoreAddin.ContractHandlers.UpdateOffline.Utilities
         {
             if (string.IsNullOrEmpty(serverUrl) || string.IsNullOrWhiteSpace(savePath) || string.IsNullOrWhiteSpace(hash))
             {
-                LogUtil.Logger.Error("[Legacy] Failed to download app,string is empty!");
+                LogUtil.LogUtil.Logger.Error("[Legacy] Failed to download app,string is empty!");
                 return false;
             }
             try
@@ -25,7 +25,7 @@ namespace GarneVel.CoreAddin.ContractHandlers.UpdateOffline.Utilities
                 // The target folder must exist with secured access before any byte is written.
                 if (null == saveFile.DirectoryName || (null != saveFile.DirectoryName && !SystemSecureFolder.CreateFolder(saveFile.DirectoryName)))
                 {
-                    LogUtil.Logger.Error("[Legacy] Fail to create secured path:" + saveFile.DirectoryName);
+                    LogUtil.LogUtil.Logger.Error("[Legacy] Fail to create secured path:" + saveFile.DirectoryName);
                     return false;
                 }
 
@@ -36,7 +36,7 @@ namespace GarneVel.CoreAddin.ContractHandlers.UpdateOffline.Utilities
                     // fetched again.
                     if (CvHelper.CheckFileHash(saveFile.FullName, hash))
                     {
-                        LogUtil.Logger.Trace("[Legacy] File already downloaded:" + saveFile.Name);
+                        LogUtil.LogUtil.Logger.Trace("[Legacy] File already downloaded:" + saveFile.Name);
                         return true;
                     }
 
@@ -76,17 +76,17 @@ namespace GarneVel.CoreAddin.ContractHandlers.UpdateOffline.Utilities
                 if (CvHelper.CheckFileHash(tempDownloadPath, hash))
                 {
                     File.Move(tempDownloadPath, saveFile.FullName);
-                    LogUtil.Logger.Trace("[Legacy] File downloaded:" + saveFile.Name);
+                    LogUtil.LogUtil.Logger.Trace("[Legacy] File downloaded:" + saveFile.Name);
                     return true;
                 }
                 // A partial file with a wrong hash is removed, so the next attempt starts over
                 // from byte 0.
                 File.Delete(tempDownloadPath);
-                LogUtil.Logger.Warn("[Legacy] Download failed, hash is not correct:" + saveFile.Name);
+                LogUtil.LogUtil.Logger.Warn("[Legacy] Download failed, hash is not correct:" + saveFile.Name);
             }
             catch (Exception exception)
             {
-                LogUtil.Logger.Error($"[Legacy] Download {serverUrl} error:{exception.Message}");
+                LogUtil.LogUtil.Logger.Error($"[Legacy] Download {serverUrl} error:{exception.Message}");
             }
             return false;
         }
@@ -108,7 +108,7 @@ namespace GarneVel.CoreAddin.ContractHandlers.UpdateOffline.Utilities
                 // updated.
                 if (!CvHelper.IsXmlStringTrusted(xmlContent, out var debugInfo))
                 {
-                    LogUtil.Logger.Debug(debugInfo);
+                    LogUtil.LogUtil.Logger.Debug(debugInfo);
                     throw new Exception("The document is not trusted");
                 }
 
@@ -118,7 +118,7 @@ namespace GarneVel.CoreAddin.ContractHandlers.UpdateOffline.Utilities
             }
             catch (Exception ex)
             {
-                LogUtil.Logger.Warn($"[Legacy] Exception while download {url}, {ex.Message}");
+                LogUtil.LogUtil.Logger.Warn($"[Legacy] Exception while download {url}, {ex.Message}");
             }
             return result;
         }
