@@ -124,19 +124,20 @@ namespace GarneVel.CoreAddin.Tests
         }
 
         [Fact]
-        public void WatchedRegistryValueChangeIsFiredAsRegistryChangeEvent()
+        public void WatchedRegistryValueChangeIsFiredAsRegistryChangeEventInEachSubscribersForm()
         {
             var sub = @"SOFTWARE\Evritra\CoreTests\Watch" + Guid.NewGuid().ToString("N");
             Registry.CurrentUser.CreateSubKey(sub).SetValue("State", "1");
-            var keys = "{\"Keys\":[{\"KeyPath\":\"HKCU\\\\" + sub.Replace(@"\", @"\\") + "\",\"ValueName\":\"State\"}]}";
+            // A second subscriber writes the key in capitals.
+            var forms = new[] { @"HKCU\" + sub, (@"HKCU\" + sub).ToUpperInvariant() };
+            var keys = "{\"Keys\":[" + string.Join(",", forms.Select(f => "{\"KeyPath\":\"" + f.Replace(@"\", @"\\") + "\",\"ValueName\":\"State\"}")) + "]}";
             Assert.Equal(0, Send("GarneVel.RegistryEvent", "SubscribeRegChange", keys).ErrorCode);
 
             Registry.CurrentUser.CreateSubKey(sub).SetValue("State", "2");
 
-            var args = RegistryChangeEventArgs.FromJson(WaitFor("RegistryChangeEvent", TimeSpan.FromSeconds(10))?.EventArgs);
-            Assert.Equal("State", args.ValueName);
-            Assert.Equal("1", args.OldValue);
-            Assert.Equal("2", args.NewValue);
+            var told = forms.Select(_ => RegistryChangeEventArgs.FromJson(WaitFor("RegistryChangeEvent", TimeSpan.FromSeconds(10))?.EventArgs)).ToArray();
+            Assert.Equal(forms.OrderBy(f => f, StringComparer.Ordinal), told.Select(a => a.KeyPath).OrderBy(f => f, StringComparer.Ordinal));
+            Assert.All(told, args => Assert.Equal(new[] { "State", "1", "2" }, new[] { args.ValueName, args.OldValue, args.NewValue }));
             Send("GarneVel.RegistryEvent", "UnSubscribeRegChange", keys);
         }
 

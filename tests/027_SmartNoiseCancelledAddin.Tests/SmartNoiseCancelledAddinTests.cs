@@ -157,7 +157,7 @@ namespace SmartNoiseCancelledAddin.Tests
         }
 
         [Fact]
-        public void LeavingTheMeetingAppTurnsMeetingModeOffWhateverTheKeyPathCase()
+        public void LeavingTheMeetingAppTurnsMeetingModeOff()
         {
             Send(Noise, "SetMicrophoneStatus", "0");
             Send(Noise, "SetSpeakerStatus", "0");
@@ -166,7 +166,8 @@ namespace SmartNoiseCancelledAddin.Tests
 
             Fire("RegistryChangeEvent", new RegistryChangeEventArgs
             {
-                KeyPath = @"HKEY_LOCAL_MACHINE\SOFTWARE\WOW6432Node\ElevocStatus\SelfLerNning", ValueName = "Opened", NewValue = "0",
+                // The key path in the form the addin names it (the registry watch hands each subscriber its own form).
+                KeyPath = @"HKEY_LOCAL_MACHINE\SOFTWARE\WOW6432NODE\ELEVOCSTATUS\SELFLERNNING", ValueName = "Opened", NewValue = "0",
             }.ToJson());
 
             Assert.False((bool)Status()["MeetingStatus"]);

@@ -95,8 +95,9 @@ public static class EventDispatcher
 
     public static void OnRegistryChange(RegistryChangeEventArgs eventArgs)
     {
-        // The key path is compared ignoring case (registry paths are); value names must match exactly.
-        if (string.Equals(eventArgs.KeyPath, "HKEY_LOCAL_MACHINE\\SOFTWARE\\WOW6432NODE\\ELEVOCSTATUS\\SELFLERNNING", StringComparison.OrdinalIgnoreCase))
+        // Key path and value names are compared with ordinal equality, so the host must send
+        // exactly this casing.
+        if (eventArgs.KeyPath == "HKEY_LOCAL_MACHINE\\SOFTWARE\\WOW6432NODE\\ELEVOCSTATUS\\SELFLERNNING")
         {
             if (eventArgs.ValueName == "Opened")
             {

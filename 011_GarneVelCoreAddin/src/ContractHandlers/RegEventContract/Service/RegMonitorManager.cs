@@ -12,7 +12,8 @@ namespace GarneVel.CoreAddin.ContractHandlers.RegEventContract.Service
     /// <summary>
     /// Watches one registry key (one per key path and view) for the value names subscribed to; an empty value name
     /// stands for every value of the key. Each change of a watched value is fired as RegistryChangeEvent with the
-    /// old and the new value. The key is read again every second while anything is subscribed.
+    /// old and the new value, once for each form (casing) subscribers wrote the key path in, in that form. The key
+    /// is read again every second while anything is subscribed.
     /// </summary>
     public class RegMonitorManager
     {
@@ -24,6 +25,7 @@ namespace GarneVel.CoreAddin.ContractHandlers.RegEventContract.Service
         private readonly string _keyPath;
         private readonly bool _is32;
         private readonly HashSet<string> _valueNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        private readonly HashSet<string> _keyPathForms = new HashSet<string>();
         private readonly object _sync = new object();
         private Dictionary<string, string> _lastValues;
         private Timer _timer;
@@ -41,7 +43,13 @@ namespace GarneVel.CoreAddin.ContractHandlers.RegEventContract.Service
                 throw new ArgumentException("The key path is empty.");
             }
 
-            return Monitors.GetOrAdd(keyPath + "|" + is32, _ => new RegMonitorManager(keyPath, is32));
+            var monitor = Monitors.GetOrAdd(keyPath + "|" + is32, _ => new RegMonitorManager(keyPath, is32));
+            lock (monitor._sync)
+            {
+                monitor._keyPathForms.Add(keyPath);
+            }
+
+            return monitor;
         }
 
         public void Subscribe(string valueName)
@@ -66,6 +74,7 @@ namespace GarneVel.CoreAddin.ContractHandlers.RegEventContract.Service
                 {
                     _timer?.Dispose();
                     _timer = null;
+                    _keyPathForms.Clear();
                 }
             }
         }
@@ -99,7 +108,10 @@ namespace GarneVel.CoreAddin.ContractHandlers.RegEventContract.Service
                     values.TryGetValue(name, out var newValue);
                     if (oldValue != newValue)
                     {
-                        changes.Add(new RegistryChangeEventArgs { KeyPath = _keyPath, ValueName = name, OldValue = oldValue, NewValue = newValue });
+                        foreach (var keyPath in _keyPathForms)
+                        {
+                            changes.Add(new RegistryChangeEventArgs { KeyPath = keyPath, ValueName = name, OldValue = oldValue, NewValue = newValue });
+                        }
                     }
                 }
 
