@@ -4,6 +4,7 @@ using Evritra.VantageService.Utilities.Contract;
 using IdeaKBDManagerAddin.Entry.Agents;
 using IdeaKBDManagerAddin.PayloadTypes.UserDefinedKey;
 using Newtonsoft.Json;
+using UserDefinedKeyAgent = IdeaKBDManagerAddin.Entry.Agents.UserDefinedKeyAgent;
 
 namespace IdeaKBDManagerAddin.Entry
 {
@@ -14,11 +15,6 @@ namespace IdeaKBDManagerAddin.Entry
     public static class RequestDispatcher
     {
         public const string ContractName = "SystemUtilities.IdeaKBDManager.UserDefinedKey";
-
-        /// <summary>
-        /// The id of the request being handled, written with the security info of a launch application.
-        /// </summary>
-        public static string clientID = string.Empty;
 
         private static readonly Dictionary<string, Func<string, object>> Commands = new Dictionary<string, Func<string, object>>
         {
@@ -42,7 +38,9 @@ namespace IdeaKBDManagerAddin.Entry
             {
                 if (req.Contract == ContractName && Commands.TryGetValue(req.Command ?? string.Empty, out var command))
                 {
-                    clientID = req.Id ?? string.Empty;
+                    // The id of the request being handled, which 010's file security agent writes with the security
+                    // info of a launch application, reading it from 010's dispatcher.
+                    ThinkKBDAddin.Entry.RequestDispatcher.clientID = req.Id ?? string.Empty;
                     return new Response { Type = ResponseType.Success, Payload = JsonConvert.SerializeObject(command(req.Payload)), ErrorCode = 0, ErrorDesc = "Success" };
                 }
 
