@@ -10,7 +10,7 @@ namespace Evritra.VantageService.Utilities.ProcessUtil
     /// the logged-on user through the terminal services; elsewhere the service runs in its user's own session, which
     /// is then the session programs start in. Returns null when a program cannot be started.
     /// </summary>
-    public sealed class ProcessLauncher : IDisposable
+    public class ProcessLauncher : IDisposable
     {
         private static readonly bool OnWindows = Environment.OSVersion.Platform == PlatformID.Win32NT;
 
