@@ -1,5 +1,4 @@
 using System;
-using Evritra.VantageService.Utilities.LogUtil;
 using Microsoft.Win32;
 
 namespace GarneVel.SystemUpdateAddin

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Evritra.VantageService.Utilities.LogUtil;
 using Tvsu.Logic;
 using static Tvsu.Logic.ProgressThread;
 

@@ -1,5 +1,4 @@
 using System;
-using Evritra.VantageService.Utilities.LogUtil;
 using Windows.System;
 
 namespace GarneVel.SystemUpdateAddin

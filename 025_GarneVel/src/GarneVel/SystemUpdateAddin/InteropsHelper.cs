@@ -1,5 +1,4 @@
 using System;
-using Evritra.VantageService.Utilities.LogUtil;
 using Evritra.VantageService.Utilities.ProcessUtil;
 
 namespace GarneVel.SystemUpdateAddin

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Evritra.Modern.Contracts.SystemOptimization.SystemUpdate;
 using Evritra.VantageService.Utilities.Contract;
-using Evritra.VantageService.Utilities.LogUtil;
 using static Tvsu.Logic.ProgressThread;
 
 namespace GarneVel.SystemUpdateAddin

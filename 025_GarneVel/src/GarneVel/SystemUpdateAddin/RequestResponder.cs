@@ -8,7 +8,9 @@ using Evritra.VantageService.Utilities;
 using Evritra.VantageService.Utilities.Contract;
 using Evritra.VantageService.Utilities.RegistryUtil;
 using Evritra.VantageService.Utilities.EventHub.Subscription.SubArgs;
+using LogUtil = Evritra.VantageService.Utilities;
 using SerializeUtil = Evritra.VantageService.Utilities.SerializeUtil;
+using ProcessUtil = Evritra.VantageService.Utilities.ProcessUtil;
 using EventHub = Evritra.VantageService.Utilities.EventHub;
 using System;
 using System.Collections.Concurrent;
@@ -95,7 +97,7 @@ namespace GarneVel.SystemUpdateAddin
             catch (Exception ex)
             {
                 var info = string.Format("Exception while creating a RequestReponder:  \r\n exception info:{0}", ex.ToString());
-                LogUtil.Logger.Info(info);
+                LogUtil.LogUtil.Logger.Info(info);
                 SendRequestReponderExceptionMetric("SUAddin - RequestReponder: General Exception - " + info);
             }
         }
@@ -105,7 +107,7 @@ namespace GarneVel.SystemUpdateAddin
         /// </summary>
         private void WriteAddinExistRegistry()
         {
-            LogUtil.Logger.Info("WriteAddinExitRegistry...");
+            LogUtil.LogUtil.Logger.Info("WriteAddinExitRegistry...");
             try
             {
                 RegistryHelper registryHelper = new RegistryHelper();
@@ -117,12 +119,12 @@ namespace GarneVel.SystemUpdateAddin
                         RegistryValueType.REG_SZ);
                 }
 
-                LogUtil.Logger.Info("ZenviDexExist key was created in registry on " +
+                LogUtil.LogUtil.Logger.Info("ZenviDexExist key was created in registry on " +
                                             _PluginApplicableRegPath);
             }
             catch (Exception e)
             {
-                LogUtil.Logger.Info("When WriteAddinExitRegistry got exception:" + e.Message);
+                LogUtil.LogUtil.Logger.Info("When WriteAddinExitRegistry got exception:" + e.Message);
             }
         }
         private void UnRegisterNetworkEvent()
@@ -177,7 +179,7 @@ namespace GarneVel.SystemUpdateAddin
             }
             catch (Exception ex)
             {
-                LogUtil.Logger.Error("Got exception with (" + payload + "). ErrMsg: " + ex.Message);
+                LogUtil.LogUtil.Logger.Error("Got exception with (" + payload + "). ErrMsg: " + ex.Message);
             }
 
             return response;
@@ -200,7 +202,7 @@ namespace GarneVel.SystemUpdateAddin
             }
             catch (Exception ex)
             {
-                LogUtil.Logger.Error("Got exception when calling rebootnow. ErrMsg: " + ex.Message);
+                LogUtil.LogUtil.Logger.Error("Got exception when calling rebootnow. ErrMsg: " + ex.Message);
             }
             return response;
         }
@@ -233,7 +235,7 @@ namespace GarneVel.SystemUpdateAddin
             }
             catch (Exception ex)
             {
-                LogUtil.Logger.Error("Got exception. ErrMsg: " + ex.Message);
+                LogUtil.LogUtil.Logger.Error("Got exception. ErrMsg: " + ex.Message);
             }
 
             return response;
@@ -271,7 +273,7 @@ namespace GarneVel.SystemUpdateAddin
             }
             catch (Exception ex)
             {
-                LogUtil.Logger.Error("Got exception. ErrMsg: " + ex.Message);
+                LogUtil.LogUtil.Logger.Error("Got exception. ErrMsg: " + ex.Message);
             }
             return response;
         }
@@ -376,7 +378,7 @@ namespace GarneVel.SystemUpdateAddin
             }
             catch (Exception ex)
             {
-                LogUtil.Logger.Error("Got exception with (" + payload + "). ErrMsg: " + ex.Message);
+                LogUtil.LogUtil.Logger.Error("Got exception with (" + payload + "). ErrMsg: " + ex.Message);
             }
             return response;
         }
@@ -709,7 +711,7 @@ namespace GarneVel.SystemUpdateAddin
             }
             catch (Exception ex)
             {
-                LogUtil.Logger.Error("Got exception with (" + payload + "). ErrMsg: " + ex.Message);
+                LogUtil.LogUtil.Logger.Error("Got exception with (" + payload + "). ErrMsg: " + ex.Message);
             }
 
             return response;
@@ -746,7 +748,7 @@ namespace GarneVel.SystemUpdateAddin
             }
             catch (Exception ex)
             {
-                LogUtil.Logger.Error("Got exception with (" + payload + "). ErrMsg: " + ex.Message);
+                LogUtil.LogUtil.Logger.Error("Got exception with (" + payload + "). ErrMsg: " + ex.Message);
             }
 
             return response;
@@ -783,7 +785,7 @@ namespace GarneVel.SystemUpdateAddin
             }
             catch (Exception ex)
             {
-                LogUtil.Logger.Error("Got exception with (" + payload + "). ErrMsg: " + ex.Message);
+                LogUtil.LogUtil.Logger.Error("Got exception with (" + payload + "). ErrMsg: " + ex.Message);
             }
 
             return response;
@@ -814,7 +816,7 @@ namespace GarneVel.SystemUpdateAddin
             }
             catch (Exception e)
             {
-                LogUtil.Logger.Error($"Throws exception when handling the Do-UnloadPlugin Request");
+                LogUtil.LogUtil.Logger.Error($"Throws exception when handling the Do-UnloadPlugin Request");
                 // A failed unload still returns ErrorCode 0; the failure shows only in ErrorDesc
                 // and in the exception message carried as the payload.
                 response = new Response
@@ -870,7 +872,7 @@ namespace GarneVel.SystemUpdateAddin
             }
             catch (Exception ex)
             {
-                LogUtil.Logger.Error("Got exception with (" + payload + "). ErrMsg: " + ex.Message);
+                LogUtil.LogUtil.Logger.Error("Got exception with (" + payload + "). ErrMsg: " + ex.Message);
             }
 
             return Task.FromResult(response);
@@ -897,7 +899,7 @@ namespace GarneVel.SystemUpdateAddin
             }
             catch (Exception ex)
             {
-                LogUtil.Logger.Error("Got exception with (" + payload + "). ErrMsg: " + ex.Message);
+                LogUtil.LogUtil.Logger.Error("Got exception with (" + payload + "). ErrMsg: " + ex.Message);
             }
 
             return response;
@@ -923,7 +925,7 @@ namespace GarneVel.SystemUpdateAddin
             }
             catch (Exception ex)
             {
-                LogUtil.Logger.Error("Got exception. ErrMsg: " + ex.Message);
+                LogUtil.LogUtil.Logger.Error("Got exception. ErrMsg: " + ex.Message);
             }
 
             return Task.FromResult(response);
@@ -949,7 +951,7 @@ namespace GarneVel.SystemUpdateAddin
             }
             catch (Exception ex)
             {
-                LogUtil.Logger.Error("Got exception. ErrMsg: " + ex.Message);
+                LogUtil.LogUtil.Logger.Error("Got exception. ErrMsg: " + ex.Message);
             }
 
             return Task.FromResult(response);
@@ -975,7 +977,7 @@ namespace GarneVel.SystemUpdateAddin
             }
             catch (Exception ex)
             {
-                LogUtil.Logger.Error("Got exception. ErrMsg: " + ex.Message);
+                LogUtil.LogUtil.Logger.Error("Got exception. ErrMsg: " + ex.Message);
             }
 
             return Task.FromResult(response);
@@ -1008,7 +1010,7 @@ namespace GarneVel.SystemUpdateAddin
             }
             catch (Exception ex)
             {
-                LogUtil.Logger.Error("Got exception. ErrMsg: " + ex.Message);
+                LogUtil.LogUtil.Logger.Error("Got exception. ErrMsg: " + ex.Message);
             }
 
             return response;
@@ -1063,7 +1065,7 @@ namespace GarneVel.SystemUpdateAddin
                         // Blocks until the helper exits, so the badge is cleared before the search
                         // begins.
                         pclientMessageBox.WaitForExit();
-                        LogUtil.Logger.Info($"Sent ClearBadges request, exit code: {pclientMessageBox.ExitCode}.");
+                        LogUtil.LogUtil.Logger.Info($"Sent ClearBadges request, exit code: {pclientMessageBox.ExitCode}.");
                     }
                 }
 
@@ -1072,7 +1074,7 @@ namespace GarneVel.SystemUpdateAddin
                 // SendProgressMsgIfInstanceIsRunning.
                 if (_systemUpdateAgent.Get_IsInstancesRunning())
                 {
-                    LogUtil.Logger.Info(string.Format($"Get_AvailableUpdates instances is running!"));
+                    LogUtil.LogUtil.Logger.Info(string.Format($"Get_AvailableUpdates instances is running!"));
                     result.Status = Convert.ToUInt32(Tvsu.Logic.ProgressThread.ResultStatus.Successful).ToString();
                     result.UpdateInfo = new UpdateInformation[] { };
                     _systemUpdateAgent.SendProgressMsgIfInstanceIsRunning(progressCallback, SystemUpdateAgent.MSG_TYPE.GetAvailableUpdate);
@@ -1107,7 +1109,7 @@ namespace GarneVel.SystemUpdateAddin
             }
             catch (Exception ex)
             {
-                LogUtil.Logger.Error("Got exception with (" + payload + "). ErrMsg: " + ex.Message);
+                LogUtil.LogUtil.Logger.Error("Got exception with (" + payload + "). ErrMsg: " + ex.Message);
             }
             // Every path that reaches here reports ErrorCode 0 and "Succeed", including after an
             // exception; result is then whatever was assigned before the failure, possibly the
@@ -1135,7 +1137,7 @@ namespace GarneVel.SystemUpdateAddin
             }
             catch (Exception ex)
             {
-                LogUtil.Logger.Info(string.Format("Exception TranslateToUpdateResultList :{0}", ex.ToString()));
+                LogUtil.LogUtil.Logger.Info(string.Format("Exception TranslateToUpdateResultList :{0}", ex.ToString()));
             }
             return checkForUpdatesResult;
         }
@@ -1160,7 +1162,7 @@ namespace GarneVel.SystemUpdateAddin
                 }
                 if (_systemUpdateAgent.Get_IsInstancesRunning())
                 {
-                    LogUtil.Logger.Info(string.Format($"Do_DownloadAndInstallUpdates instances is running!"));
+                    LogUtil.LogUtil.Logger.Info(string.Format($"Do_DownloadAndInstallUpdates instances is running!"));
                     result.Status = Convert.ToUInt32(Tvsu.Logic.ProgressThread.ResultStatus.Successful).ToString();
                     result.UpdateResultItem = new ResultItem[] { };
                     _systemUpdateAgent.SendProgressMsgIfInstanceIsRunning(progressCallback, SystemUpdateAgent.MSG_TYPE.DownloadAndInstall);
@@ -1177,7 +1179,7 @@ namespace GarneVel.SystemUpdateAddin
             }
             catch (Exception ex)
             {
-                LogUtil.Logger.Info(string.Format("An unknown error occurred in DownloadAndInstallUpdates Time!{0}", ex));
+                LogUtil.LogUtil.Logger.Info(string.Format("An unknown error occurred in DownloadAndInstallUpdates Time!{0}", ex));
             }
 
             Response response = new Response
@@ -1214,7 +1216,7 @@ namespace GarneVel.SystemUpdateAddin
             }
             catch (Exception ex)
             {
-                LogUtil.Logger.Error("Got exception. ErrMsg: " + ex.Message);
+                LogUtil.LogUtil.Logger.Error("Got exception. ErrMsg: " + ex.Message);
             }
 
             return Task.FromResult(response);
@@ -1247,7 +1249,7 @@ namespace GarneVel.SystemUpdateAddin
             }
             catch (Exception ex)
             {
-                LogUtil.Logger.Error("Got exception with (" + payload + "). ErrMsg: " + ex.Message);
+                LogUtil.LogUtil.Logger.Error("Got exception with (" + payload + "). ErrMsg: " + ex.Message);
             }
 
             return Task.FromResult(response);
@@ -1282,7 +1284,7 @@ namespace GarneVel.SystemUpdateAddin
             }
             catch (Exception ex)
             {
-                LogUtil.Logger.Error("Got exception with (" + payload + "). ErrMsg: " + ex.Message);
+                LogUtil.LogUtil.Logger.Error("Got exception with (" + payload + "). ErrMsg: " + ex.Message);
             }
 
             return response;
@@ -1320,7 +1322,7 @@ namespace GarneVel.SystemUpdateAddin
             {
                 // Failures are only logged, so a bad policy read neither aborts construction nor
                 // escapes the registry event handler.
-                LogUtil.Logger.Warn("SUAddin - Exception while updating ad policy settings. Message: " + ex.Message);
+                LogUtil.LogUtil.Logger.Warn("SUAddin - Exception while updating ad policy settings. Message: " + ex.Message);
             }
         }
 
@@ -1333,11 +1335,11 @@ namespace GarneVel.SystemUpdateAddin
             // IsUnSupportSystemUpdteByHypothesis returns true.
             if (_systemUpdateAgent.IsUnSupportSystemUpdteByHypothesis())
             {
-                LogUtil.Logger.Info("OnScheduleEvent hypothesis controls is turn off!");
+                LogUtil.LogUtil.Logger.Info("OnScheduleEvent hypothesis controls is turn off!");
                 return;
             }
 
-            LogUtil.Logger.Info($"OnScheduleEvent start, ScheduleEventArgs:{eventArgs.TaskName}");
+            LogUtil.LogUtil.Logger.Info($"OnScheduleEvent start, ScheduleEventArgs:{eventArgs.TaskName}");
             // Fire-and-forget: the handler returns at once, and exceptions from the scheduled work
             // are not observed here.
             Task.Run(() =>
@@ -1351,7 +1353,7 @@ namespace GarneVel.SystemUpdateAddin
             // Registry key path contains Hive name, needs trimming.
             string keyPath = eventArgs.KeyPath.Substring(eventArgs.KeyPath.IndexOf('\\') + 1);
 
-            LogUtil.Logger.Info($"OnRegistryChangeEvent start! RegistryChangeEventArgs:{keyPath}");
+            LogUtil.LogUtil.Logger.Info($"OnRegistryChangeEvent start! RegistryChangeEventArgs:{keyPath}");
 
             // Only the two policy key paths trigger a refresh; the comparison ignores case because
             // registry paths are case-insensitive.
@@ -1367,7 +1369,7 @@ namespace GarneVel.SystemUpdateAddin
                 }
             }
 
-            LogUtil.Logger.Info(string.Format($"OnRegistryChangeEvent end!"));
+            LogUtil.LogUtil.Logger.Info(string.Format($"OnRegistryChangeEvent end!"));
         }
 
         /// <summary>
@@ -1377,12 +1379,12 @@ namespace GarneVel.SystemUpdateAddin
         {
             if (_systemUpdateAgent.IsUnSupportSystemUpdteByHypothesis())
             {
-                LogUtil.Logger.Info("OnUserLoginEvent hypothesis controls is turn off!");
+                LogUtil.LogUtil.Logger.Info("OnUserLoginEvent hypothesis controls is turn off!");
                 return;
             }
 
 
-            LogUtil.Logger.Info("OnUserLoginEvent start!");
+            LogUtil.LogUtil.Logger.Info("OnUserLoginEvent start!");
             // Set metrics preference
             _systemUpdateAgent.SetMetricsPreference();
             // The schedule subscription is recreated at login before the login work is queued.
@@ -1396,7 +1398,7 @@ namespace GarneVel.SystemUpdateAddin
 
         public void OnLaunchSystemUpdateAddinEvent()
         {
-            LogUtil.Logger.Info("OnLaunchSystemUpdateAddinEvent start!");
+            LogUtil.LogUtil.Logger.Info("OnLaunchSystemUpdateAddinEvent start!");
             // Set metrics preference
             _systemUpdateAgent.SetMetricsPreference();
             _systemUpdateAgent.CreateScheduleSubscription();
@@ -1430,7 +1432,7 @@ namespace GarneVel.SystemUpdateAddin
             // Device connected is not a dock
             if (!USBDevInfo.Instance.DeviceIsASupportedDock(deviceId))
             {
-                LogUtil.Logger.Info("DeviceName: " + eventArgs.DeviceName + ", DeviceId: " + deviceId +
+                LogUtil.LogUtil.Logger.Info("DeviceName: " + eventArgs.DeviceName + ", DeviceId: " + deviceId +
                                  " is not a supported dock");
                 return;
             }
@@ -1454,7 +1456,7 @@ namespace GarneVel.SystemUpdateAddin
                 USBDevInfo.Instance.SerialNumber = tempString.Substring(tempString.LastIndexOf("#") + 1);            
             }
 
-            LogUtil.Logger.Info("Start Dock auto update.");
+            LogUtil.LogUtil.Logger.Info("Start Dock auto update.");
 
             DockAutoUpdate dockAutoUpdate = new DockAutoUpdate(aDPolicyAgentWrapper, systemUpdateAgentWrapper);
             Task.Run(() =>
@@ -1485,7 +1487,7 @@ namespace GarneVel.SystemUpdateAddin
             }
             catch (Exception ex)
             {
-                LogUtil.Logger.Error("Got exception. ErrMsg: " + ex.Message);
+                LogUtil.LogUtil.Logger.Error("Got exception. ErrMsg: " + ex.Message);
             }
 
             return Task.FromResult(response);
@@ -1511,7 +1513,7 @@ namespace GarneVel.SystemUpdateAddin
             }
             catch (Exception ex)
             {
-                LogUtil.Logger.Error("Got exception. ErrMsg: " + ex.Message);
+                LogUtil.LogUtil.Logger.Error("Got exception. ErrMsg: " + ex.Message);
             }
 
             return response;
@@ -1544,7 +1546,7 @@ namespace GarneVel.SystemUpdateAddin
             }
             catch (Exception ex)
             {
-                LogUtil.Logger.Error("Got exception with (" + payload + "). ErrMsg: " + ex.Message);
+                LogUtil.LogUtil.Logger.Error("Got exception with (" + payload + "). ErrMsg: " + ex.Message);
             }
 
             return response;
@@ -1577,7 +1579,7 @@ namespace GarneVel.SystemUpdateAddin
             }
             catch (Exception ex)
             {
-                LogUtil.Logger.Error("Got exception with (" + payload + "). ErrMsg: " + ex.Message);
+                LogUtil.LogUtil.Logger.Error("Got exception with (" + payload + "). ErrMsg: " + ex.Message);
                 // Unlike the other handlers, a failure here returns error code 1 with the
                 // exception message instead of null.
                 return new Response
@@ -1651,7 +1653,7 @@ namespace GarneVel.SystemUpdateAddin
 
             catch(Exception ex)
             {
-                LogUtil.Logger.Error("DoAutoUpdate exception : " + ex.ToString());
+                LogUtil.LogUtil.Logger.Error("DoAutoUpdate exception : " + ex.ToString());
             }
 
             return response;
@@ -1685,7 +1687,7 @@ namespace GarneVel.SystemUpdateAddin
 
             catch (Exception ex)
             {
-                LogUtil.Logger.Error("GetGroupPolicyInfo exception : " + ex.ToString());
+                LogUtil.LogUtil.Logger.Error("GetGroupPolicyInfo exception : " + ex.ToString());
             }
 
             return response;
@@ -1719,7 +1721,7 @@ namespace GarneVel.SystemUpdateAddin
 
             catch (Exception ex)
             {
-                LogUtil.Logger.Error("DoRollbackUpdate exception : " + ex.ToString());
+                LogUtil.LogUtil.Logger.Error("DoRollbackUpdate exception : " + ex.ToString());
             }
 
             return response;

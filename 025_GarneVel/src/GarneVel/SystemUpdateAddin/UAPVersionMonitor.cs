@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Threading;
-using Evritra.VantageService.Utilities.LogUtil;
 using Tvsu.Environment;
 
 namespace GarneVel.SystemUpdateAddin

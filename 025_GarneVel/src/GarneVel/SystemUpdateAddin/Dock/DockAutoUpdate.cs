@@ -1,6 +1,5 @@
 using System.Threading.Tasks;
 using Evritra.VantageService.Utilities.EventHub.Subscription.SubArgs;
-using Evritra.VantageService.Utilities.LogUtil;
 using Tvsu.Util;
 
 namespace GarneVel.SystemUpdateAddin.Dock

@@ -7,7 +7,6 @@ using System.Threading;
 using System.Xml.Serialization;
 using Evritra.CertificateValidation;
 using Evritra.VantageService.Utilities.Contract;
-using Evritra.VantageService.Utilities.LogUtil;
 using Newtonsoft.Json;
 using Tvt.DataTypes;
 using Tvt.Util;

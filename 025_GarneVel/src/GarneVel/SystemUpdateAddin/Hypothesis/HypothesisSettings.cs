@@ -1,6 +1,5 @@
 using System;
 using Evritra.VantageService.Utilities.Contract;
-using Evritra.VantageService.Utilities.LogUtil;
 using GarneVel.SystemUpdateAddin.PayloadTypes;
 using GarneVel.SystemUpdateAddin.Utilities.RpcClients;
 using Newtonsoft.Json;

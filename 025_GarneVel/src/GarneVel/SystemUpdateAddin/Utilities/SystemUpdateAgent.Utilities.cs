@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Security.AccessControl;
 using System.Security.Principal;
-using Evritra.VantageService.Utilities.LogUtil;
 
 namespace GarneVel.SystemUpdateAddin
 {
