@@ -3,8 +3,9 @@
 // %LOCALAPPDATA%\Programs\Ollama and writes the setup's uninstall key under HKCU (InstallLocation, DisplayVersion).
 // As ollama.exe it is the runtime's command line over its models folder ($OLLAMA_MODELS, else ~/.ollama/models, laid
 // out as the runtime's: manifests/registry.ollama.ai/library/<model>/<tag>, blobs/sha256-<digest>): pull (the tags of
-// the library below; a blob holds no weights, only bytes made from the model's name), rm, run (a session that
-// holds the model until `stop`, "/bye" or the end of its input; it gives no chat replies), stop, --version.
+// the library below; a blob holds no weights, only bytes made from the model's name; its lines, progress and error
+// alike, go to stderr, as the runtime writes them), rm, run (a session that holds the model until `stop`, "/bye" or
+// the end of its input; it gives no chat replies), stop, --version.
 // There is no server: each command works on the folder itself.
 using System;
 using System.Collections.Generic;
@@ -87,7 +88,7 @@ namespace Ollama
 
         private static int Pull(string name)
         {
-            Console.WriteLine("pulling manifest");
+            Console.Error.WriteLine("pulling manifest");
             if (!Library.TryGetValue(name.Split(':')[0], out var tags) || !tags.Contains(name.Split(':')[1]))
             {
                 Console.Error.WriteLine("Error: pull model manifest: file does not exist");
@@ -108,16 +109,16 @@ namespace Ollama
                 for (var part = 1; part <= 16; part++)
                 {
                     file.Write(content, (part - 1) * 4096, 4096);
-                    Console.WriteLine($"pulling {digest.Substring(0, 12)}... {part * 100 / 16}%");
+                    Console.Error.WriteLine($"pulling {digest.Substring(0, 12)}... {part * 100 / 16}%");
                     Thread.Sleep(50);
                 }
             }
 
-            Console.WriteLine("writing manifest");
+            Console.Error.WriteLine("writing manifest");
             var manifest = Manifest(name);
             Directory.CreateDirectory(Path.GetDirectoryName(manifest));
             File.WriteAllText(manifest, $"{{\"schemaVersion\":2,\"layers\":[{{\"mediaType\":\"application/vnd.ollama.image.model\",\"digest\":\"sha256:{digest}\",\"size\":{content.Length}}}]}}");
-            Console.WriteLine("success");
+            Console.Error.WriteLine("success");
             return 0;
         }
 

@@ -327,6 +327,7 @@ namespace ValdeRel.Tests
         {
             InstallRuntime();
             Assert.Equal(0, Send("OllamaCantract", "DeepSeekSetup", "{\"savename\":\"7b\"}").ErrorCode);
+            Assert.NotNull(WaitFor(e => e.Name == "DeepSeekStatusChange" && e.EventArgs.Contains("deepseek-r1:7b") && (int)JObject.Parse(e.EventArgs)["Status"] == 10 && (int)JObject.Parse(e.EventArgs)["Percentage"] % 100 > 0));
             Assert.Equal(0, Send("OllamaCantract", "DeepSeekSetup", "{\"savename\":\"1.5b\"}").ErrorCode);
             var listed = ListedModels();
             Assert.Contains("deepseek-r1:7b Deployed", listed);
