@@ -204,7 +204,11 @@ namespace GenericMessagingAddin.Tests
         {
             try
             {
-                return JArray.Parse(File.ReadAllText(Path.Combine(Root, "Evritra", "Vantage", "Messaging", "transactions.json")));
+                // Read as sharing write: under Mono a reader that doesn't makes the addin's write fail after truncating the file.
+                using (var reader = new StreamReader(new FileStream(Path.Combine(Root, "Evritra", "Vantage", "Messaging", "transactions.json"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                {
+                    return JArray.Parse(reader.ReadToEnd());
+                }
             }
             catch (Exception ex) when (ex is IOException || ex is Newtonsoft.Json.JsonException)
             {

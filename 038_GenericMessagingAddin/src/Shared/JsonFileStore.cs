@@ -11,7 +11,8 @@ namespace GenericMessagingAddin.Shared
     public class JsonFileStore<T>
     {
         private readonly string _file;
-        private readonly object _sync = new object();
+        // One for each list type, and so for each file, shared by every agent's store of it.
+        private static readonly object Sync = new object();
 
         public JsonFileStore(string fileName)
         {
@@ -20,7 +21,7 @@ namespace GenericMessagingAddin.Shared
 
         public List<T> Read()
         {
-            lock (_sync)
+            lock (Sync)
             {
                 return File.Exists(_file) ? JsonConvert.DeserializeObject<List<T>>(File.ReadAllText(_file)) ?? new List<T>() : new List<T>();
             }
@@ -29,7 +30,7 @@ namespace GenericMessagingAddin.Shared
         /// <summary>Reads the list, lets change alter it and writes it back; returns what change returned.</summary>
         public TResult Update<TResult>(Func<List<T>, TResult> change)
         {
-            lock (_sync)
+            lock (Sync)
             {
                 var items = Read();
                 var result = change(items);
