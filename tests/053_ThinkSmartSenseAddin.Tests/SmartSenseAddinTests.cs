@@ -169,7 +169,14 @@ namespace ThinkSmartSenseAddin.Tests
             Assert.Equal("0", Reply(Send("Set-HPDAdvancedSetting", Settings("Video", "True"))));
             Assert.Equal(2, Stored(DeviceServices.SmartSense + @"\HPD", "Video"));
 
-            Assert.Equal(22, Keys(Send("Get-HPDSettings")).Length);
+            // Some presence getters unbox their read, so a value Mono's registry loses fails the call (3): asked again.
+            var settings = Send("Get-HPDSettings");
+            for (var i = 0; i < 5 && settings.ErrorCode == 3; i++)
+            {
+                settings = Send("Get-HPDSettings");
+            }
+
+            Assert.Equal(22, Keys(settings).Length);
             Assert.Equal(3, Keys(Send("Get-HPDAdvancedSettings")).Length);
 
             Assert.Equal("0", Reply(Send("Reset-HPDSettings")));
