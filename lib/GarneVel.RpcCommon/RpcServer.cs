@@ -26,6 +26,8 @@ namespace GarneVel.RpcCommon
 
         private NamedPipeServerStream _listening;
 
+        private Thread _acceptLoop;
+
         public RpcServer(string endpoint)
         {
             _endpoint = endpoint;
@@ -51,7 +53,8 @@ namespace GarneVel.RpcCommon
                 _listening = CreateInstance();
             }
 
-            new Thread(AcceptLoop) { IsBackground = true, Name = "RpcServer " + _endpoint }.Start();
+            _acceptLoop = new Thread(AcceptLoop) { IsBackground = true, Name = "RpcServer " + _endpoint };
+            _acceptLoop.Start();
             return true;
         }
 
@@ -65,6 +68,26 @@ namespace GarneVel.RpcCommon
             catch (Exception)
             {
                 // Already closed.
+            }
+
+            // The callers still being served keep the endpoint's socket open, and the accept loop still waiting on it
+            // would take the next caller, even one of a server started on the endpoint after this one: wake it with a
+            // connection of its own and wait until it has gone.
+            if (_acceptLoop != null && !_acceptLoop.Join(100))
+            {
+                try
+                {
+                    using (var wake = new NamedPipeClientStream(".", _endpoint, PipeDirection.InOut))
+                    {
+                        wake.Connect(1000);
+                    }
+                }
+                catch (Exception)
+                {
+                    // The socket closed and the loop ended meanwhile.
+                }
+
+                _acceptLoop.Join();
             }
         }
 
@@ -155,6 +178,13 @@ namespace GarneVel.RpcCommon
                 try
                 {
                     pipe.WaitForConnection();
+                    if (_stopped.WaitOne(0))
+                    {
+                        // A caller that came as Stop came, or Stop's own wake.
+                        pipe.Dispose();
+                        break;
+                    }
+
                     _listening = CreateInstance();
                 }
                 catch (Exception)

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -55,11 +56,18 @@ namespace UsageReminder.Tests
         private static string ToastsShown(int seconds)
         {
             var shown = string.Empty;
+            var answered = new HashSet<string>();
             for (var i = 0; i < seconds * 10; i++)
             {
                 foreach (var toast in Directory.Exists(Toasts) ? Directory.GetFiles(Toasts, "*.xml") : new string[0])
                 {
-                    shown += File.ReadAllText(toast);
+                    var xml = ToastReader.ReadToast(toast);
+                    if (xml == null || !answered.Add(toast))
+                    {
+                        continue;
+                    }
+
+                    shown += xml;
                     File.WriteAllText(Path.ChangeExtension(toast, ".dismissed"), "TimedOut");
                 }
 

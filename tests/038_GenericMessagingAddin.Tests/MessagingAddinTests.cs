@@ -6,6 +6,7 @@ using Evritra.VantageService.Utilities.Contract;
 using Evritra.VantageService.Utilities.Addin;
 using GarneVel.Addin;
 using Newtonsoft.Json.Linq;
+using ServiceTests.Shared;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -51,7 +52,7 @@ namespace GenericMessagingAddin.Tests
         {
             for (var i = 0; i < 100; i++)
             {
-                var file = Directory.Exists(Toasts) ? Directory.GetFiles(Toasts, "*.xml").FirstOrDefault(f => File.ReadAllText(f).Contains(text)) : null;
+                var file = Directory.Exists(Toasts) ? Directory.GetFiles(Toasts, "*.xml").FirstOrDefault(f => ToastReader.ReadToast(f)?.Contains(text) == true) : null;
                 if (file != null)
                 {
                     if (answer)
@@ -128,7 +129,7 @@ namespace GenericMessagingAddin.Tests
             var dialogId = (string)Json(response)["ToastDialogId"];
             var toast = WaitForToast("Connected to HomeNet");
             Assert.NotNull(toast);
-            Assert.Contains("scenario=\"urgent\"", File.ReadAllText(toast));
+            Assert.Contains("scenario=\"urgent\"", ToastReader.ReadToast(toast));
 
             Assert.Equal("Succeed", Send("SystemManagement.Messaging", "Dismiss-Message", "{\"ToastDialogId\":\"" + dialogId + "\"}").ErrorDesc);
             Assert.False(File.Exists(toast));

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Threading;
 using GarneVel;
 using GarneVel.RpcCommon;
 using Xunit;
@@ -38,6 +39,51 @@ namespace Foundation.Tests
             finally
             {
                 server.Stop();
+            }
+        }
+
+        [Fact]
+        public void StoppedServerTakesNoCallerOfTheNextServerOnItsEndpoint()
+        {
+            var endpoint = "test." + Guid.NewGuid().ToString("N");
+            var release = new ManualResetEvent(false);
+            var entered = new ManualResetEvent(false);
+            var stopped = new RpcServer(endpoint);
+            Assert.True(stopped.Start((string request, out string response, uint pid) =>
+            {
+                if (request == "hold")
+                {
+                    entered.Set();
+                    release.WaitOne();
+                }
+
+                response = "stopped";
+                return true;
+            }));
+            // A caller still being served keeps the endpoint's socket open.
+            var held = new Thread(() => new RpcClient(endpoint).MakeRequest("hold"));
+            held.Start();
+            Assert.True(entered.WaitOne(5000));
+            stopped.Stop();
+
+            var next = new RpcServer(endpoint);
+            Assert.True(next.Start((string request, out string response, uint pid) =>
+            {
+                response = "next";
+                return true;
+            }));
+            try
+            {
+                for (var i = 0; i < 20; i++)
+                {
+                    Assert.Equal("next", new RpcClient(endpoint).MakeRequest("work"));
+                }
+            }
+            finally
+            {
+                release.Set();
+                held.Join();
+                next.Stop();
             }
         }
 
