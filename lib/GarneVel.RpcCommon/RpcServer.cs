@@ -72,23 +72,27 @@ namespace GarneVel.RpcCommon
 
             // The callers still being served keep the endpoint's socket open, and the accept loop still waiting on it
             // would take the next caller, even one of a server started on the endpoint after this one: wake it with a
-            // connection of its own and wait until it has gone.
-            if (_acceptLoop != null && !_acceptLoop.Join(100))
+            // connection of its own and wait until it has gone. When the wake finds nobody listening, the loop's socket
+            // is closed (Mono may leave the loop waiting on it for good) and it takes no caller any more.
+            if (_acceptLoop == null || _acceptLoop.Join(100))
             {
-                try
-                {
-                    using (var wake = new NamedPipeClientStream(".", _endpoint, PipeDirection.InOut))
-                    {
-                        wake.Connect(1000);
-                    }
-                }
-                catch (Exception)
-                {
-                    // The socket closed and the loop ended meanwhile.
-                }
-
-                _acceptLoop.Join();
+                return;
             }
+
+            try
+            {
+                using (var wake = new NamedPipeClientStream(".", _endpoint, PipeDirection.InOut))
+                {
+                    wake.Connect(1000);
+                }
+            }
+            catch (Exception)
+            {
+                return;
+            }
+
+            // Taken at once when the loop's socket is the one that answered.
+            _acceptLoop.Join(5000);
         }
 
         /// <summary>
@@ -180,8 +184,7 @@ namespace GarneVel.RpcCommon
                     pipe.WaitForConnection();
                     if (_stopped.WaitOne(0))
                     {
-                        // A caller that came as Stop came, or Stop's own wake.
-                        pipe.Dispose();
+                        // A caller that came as Stop came, or Stop's own wake: still _listening, disposed below.
                         break;
                     }
 
