@@ -7,7 +7,8 @@ namespace ServiceTests.Shared
 {
     /// <summary>
     /// An X display for the WinForms programs a test class starts (a class fixture): the one the run has (DISPLAY),
-    /// else an Xvfb server of its own, stopped when the class is done.
+    /// else an Xvfb server of its own, stopped when the class is done. It does not reset when its last client leaves:
+    /// a program the next test starts at once would find it resetting and could not open the display.
     /// </summary>
     public sealed class XvfbDisplay : IDisposable
     {
@@ -27,7 +28,7 @@ namespace ServiceTests.Shared
                     continue;
                 }
 
-                _xvfb = Process.Start(new ProcessStartInfo("Xvfb", ":" + number + " -screen 0 800x600x24") { UseShellExecute = false });
+                _xvfb = Process.Start(new ProcessStartInfo("Xvfb", ":" + number + " -noreset -screen 0 800x600x24") { UseShellExecute = false });
                 for (var i = 0; i < 50 && !File.Exists("/tmp/.X11-unix/X" + number); i++)
                 {
                     Thread.Sleep(100);
