@@ -9,6 +9,7 @@
  * Built by standins.targets, mapped by SmartScenarioAddin.dll.config. */
 #define _GNU_SOURCE
 #include <dlfcn.h>
+#include <pthread.h>
 #define STATE_ENV "SE_SCENE_STATE"
 #define STATE_NAME "se-scene-state"
 #include "state_file.h"
@@ -17,6 +18,11 @@ static void start(void);
 #include "se_plugin.h"
 
 static int chgtype = 2, stype = 3, recog = 1, resetenable = 0;
+
+/* The addin calls the engine from more than one thread (a request's mode switch while the previous switch's dispatch
+ * task reads the scene status): one action at a time, or the file a concurrent load reads overwrites the state an
+ * action is changing. Recursive, since a callback may ask the engine again. */
+static pthread_mutex_t lock = PTHREAD_RECURSIVE_MUTEX_INITIALIZER_NP;
 
 static void load(void)
 {
@@ -124,6 +130,7 @@ int se_plugin_action(const char *action, const char *data, char **response)
     static const char *modes[] = { "set_mode_work", "set_mode_study", "set_mode_game", "set_mode_video", NULL,
                                    "set_mode_meeting", "set_mode_dcc" };
     char out[256];
+    pthread_mutex_lock(&lock);
     load();
     out[0] = 0;
     for (int i = 0; i < 7; i++) {
@@ -160,6 +167,7 @@ int se_plugin_action(const char *action, const char *data, char **response)
         snprintf(out, sizeof out, "{\"items\":{\"chgtype\":%d,\"stype\":%d}}", chgtype, stype);
     else if (strcmp(action, "get_scene_status") == 0 || strncmp(action, "set_mode_", 9) == 0 || strcmp(action, "automation_test") == 0)
         snprintf(out, sizeof out, "{\"chgtype\":%d,\"stype\":%d,\"recog\":%d,\"resetenable\":\"%d\"}", chgtype, stype, recog, resetenable);
+    pthread_mutex_unlock(&lock);
     *response = strcpy(malloc(strlen(out) + 1), out);
     return 0;
 }
