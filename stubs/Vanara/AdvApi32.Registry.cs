@@ -1,8 +1,11 @@
 // Stand-in for the registry calls of Vanara.PInvoke.AdvApi32 (not served here), over Microsoft.Win32's registry (under
 // Mono: its registry files). Keys opened get a handle of this table; RegNotifyChangeKeyValue compares the key (and
 // its subtree) with what it was, twice a second, and sets the event once when it changed, as Windows signals one change.
-// Snapshots are taken one at a time (Mono's registry closes a key for every thread when one closes it); a read that
-// fails tells nothing; arming a handle again ends the poller it had.
+// Snapshots leave the keys they read open: Mono's registry keeps one key per path and access for the whole process, and
+// closing it closes it for every thread, so a poller's close failed a caller's own use of that key (a DeleteSubKeyTree).
+// A key left open keeps the values Mono read, so a value that another process changes in a key already read goes
+// unseen (keys added or removed are seen). A read that fails (a key another thread closed) tells nothing; arming a
+// handle again ends the poller it had.
 using System;
 using System.Collections.Concurrent;
 using System.Linq;
@@ -41,7 +44,6 @@ namespace Vanara.PInvoke
         private static readonly ConcurrentDictionary<IntPtr, string> OpenKeys = new ConcurrentDictionary<IntPtr, string>();
         private static int _lastHandle = 0x1000;
         private static readonly ConcurrentDictionary<IntPtr, object> Pollers = new ConcurrentDictionary<IntPtr, object>();
-        private static readonly object SnapshotLock = new object();
 
         public static Win32Error RegOpenKeyEx(HKEY hKey, string subKey, RegOpenOptions options, REGSAM samDesired, out SafeRegistryHandle result)
         {
@@ -135,13 +137,7 @@ namespace Vanara.PInvoke
             var text = new StringBuilder();
             try
             {
-                lock (SnapshotLock)
-                {
-                    using (var key = Open(path))
-                    {
-                        Append(key, subtree, text);
-                    }
-                }
+                Append(Open(path), subtree, text);
             }
             catch (Exception)
             {
@@ -169,10 +165,7 @@ namespace Vanara.PInvoke
                 text.Append(key.Name).Append('\\').Append(name).Append('\n');
                 if (subtree)
                 {
-                    using (var child = key.OpenSubKey(name))
-                    {
-                        Append(child, true, text);
-                    }
+                    Append(key.OpenSubKey(name), true, text);
                 }
             }
         }
