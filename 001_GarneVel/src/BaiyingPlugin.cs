@@ -205,7 +205,7 @@ namespace GarneVel
                     LogUtil.Logger.Error(PluginPath + " is not trusted");
                     return null;
                 }
-                _assemblyLoadContext = new AssemblyLoadContext(PluginPath);
+                _assemblyLoadContext = new AssemblyLoadContext(PluginPath, isCollectible: true);
                 // Removing the handler before adding it keeps it registered once when LoadPlugin
                 // runs more than once.
                 AppDomain.CurrentDomain.AssemblyResolve -= CurrentDomain_AssemblyResolve;
