@@ -168,13 +168,13 @@ public static class FilterProcessor
     private static bool IsMatch(string regex, string dataSourceAttr)
     {
         // Regex.IsMatch throws when the device value is null, so a match filter on an unset
-        // property fails the whole load.
-        return regex == null || Regex.IsMatch(dataSourceAttr, regex, RegexOptions.IgnoreCase);
+        // property is treated as not matching.
+        return regex == null || (dataSourceAttr != null && Regex.IsMatch(dataSourceAttr, regex, RegexOptions.IgnoreCase));
     }
 
     private static bool IsNotMatch(string regex, string dataSourceAttr)
     {
-        return regex == null || !Regex.IsMatch(dataSourceAttr, regex, RegexOptions.IgnoreCase);
+        return regex == null || dataSourceAttr == null || !Regex.IsMatch(dataSourceAttr, regex, RegexOptions.IgnoreCase);
     }
 
     private static bool In(string filterAttr, string dataSourceAttr)
