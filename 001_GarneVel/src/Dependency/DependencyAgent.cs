@@ -63,7 +63,7 @@ namespace GarneVel.Dependency
 
                 InstalledSvcVer = GetVantageSvcVersionFromJsonObject(payload);
                 var bIsReady = GetJsonObjectBooleanValue(payload, "isReady");
-                if (InstalledSvcVer is not null && InstalledSvcVer >= new Version("3.13.43.0"))
+                if (bIsReady && InstalledSvcVer is not null && InstalledSvcVer >= new Version("3.13.43.0"))
                 {
                     bIsVantageSvcReady = true;
                 }
