@@ -256,9 +256,8 @@ namespace GarneVel.Features.Metrics.Helper
                     var value = valueObj["Value"];
                     if (value != null && value.ValueType != JsonValueType.Null)
                     {
-                        // JsonValue.ToString() yields JSON text, so a string value keeps its
-                        // surrounding quotes.
-                        return value.ToString();
+                        // A string value is read without quotes; other types use their JSON text.
+                        return value.ValueType == JsonValueType.String ? value.GetString() : value.ToString();
                     }
                 }
                 else
