@@ -22,7 +22,7 @@ namespace GarneVel.Features.Metrics.MetricEventCreator
             {
                 var req = Request.FromJson(requestStr);
                 var resp = string.IsNullOrEmpty(responseStr)
-                    ? new Response { ErrorCode = -999 }
+                    ? new Response { ErrorCode = -999, ErrorDesc = errorMsg, Performance = new Dictionary<string, string> { { "ErrorCode", "-999" } } }
                     : Response.FromJson(responseStr);
 
                 resp.Performance ??= new Dictionary<string, string>();
