@@ -375,8 +375,15 @@ namespace GarneVel.Features.Metrics.Services
                     if (_networkMonitorService.LastNetworkAvailable)
                     {
                         // The forced repository is drained before the normal one.
-                        this.SendMetricByRepository(_forcedMetricRepository, _loopWorker, true);
-                        this.SendMetricByRepository(_metricRepository, _loopWorker, false);
+                        try
+                        {
+                            this.SendMetricByRepository(_forcedMetricRepository, _loopWorker, true).GetAwaiter().GetResult();
+                            this.SendMetricByRepository(_metricRepository, _loopWorker, false).GetAwaiter().GetResult();
+                        }
+                        catch (Exception ex)
+                        {
+                            LogUtil.Logger.Error($"Metric delivery drain failed, message:{ex.Message}");
+                        }
                     }
                 }
             }
