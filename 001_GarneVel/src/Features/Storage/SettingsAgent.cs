@@ -85,8 +85,8 @@ namespace GarneVel.Features.Storage
     {
         /// <summary>
         /// The locks are static, so all containers are serialized together. Each instance still
-        /// holds its own copy loaded at construction, so a save from one instance can overwrite
-        /// changes written by another.
+        /// holds its own copy loaded at construction; AddData loads the file again before saving,
+        /// so it keeps changes written by another instance.
         /// </summary>
         private static readonly object LockObj = new object();
         private static readonly object FileLockObj = new object();
@@ -121,6 +121,7 @@ namespace GarneVel.Features.Storage
         {
             lock (LockObj)
             {
+                _defaultDictionary = LoadAllData();
                 if (_defaultDictionary == null)
                 {
                     _defaultDictionary = new Dictionary<string, object> { { key, value } };
