@@ -82,7 +82,7 @@ namespace GarneVel.InjectionObject.Components.RpcClients
         {
             // The payload is "mute,volume", for example "0,42"; volume is a float and may carry a
             // fraction.
-            this.ChangeCallback?.Invoke("ChangeCallback", $"{mute},{volume}");
+            this.ChangeCallback?.Invoke("ChangeCallback", $"{mute},{volume.ToString(System.Globalization.CultureInfo.InvariantCulture)}");
         }
 
     }
