@@ -459,14 +459,25 @@ namespace GarneVel.InjectionObject.Components.RpcClients
         }
 
         /// <summary>
-        /// Removes one subscription from the old client before replacing it; the counter only drops
-        /// by one even if more were added, and nothing subscribes again to the new client.
+        /// Removes every counted subscription from the old client before replacing it; the new
+        /// client is subscribed again once per counted registration.
         /// </summary>
         public void ReConnect()
         {
-            if (EventUsedCount > 0)
+            try
             {
-                UnRegisterCallback();
+                var oldClient = _rpcClient;
+                if (oldClient != null)
+                {
+                    for (var i = 0; i < EventUsedCount; i++)
+                    {
+                        oldClient.SettingUpdated -= RpcClient_SettingUpdated;
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                LogUtil.Logger.Error("HumanPresenceDetectionRpcClient ReConnect error:" + ex.Message);
             }
 
             Init();
@@ -478,7 +489,13 @@ namespace GarneVel.InjectionObject.Components.RpcClients
             {
                 try
                 {
-                    _rpcClient = new HumanPresenceDetection();
+                    var client = new HumanPresenceDetection();
+                    for (var i = 0; i < EventUsedCount; i++)
+                    {
+                        client.SettingUpdated += RpcClient_SettingUpdated;
+                    }
+
+                    _rpcClient = client;
                     // A constructor never returns null, so this branch is never taken.
                     if (_rpcClient == null)
                     {
