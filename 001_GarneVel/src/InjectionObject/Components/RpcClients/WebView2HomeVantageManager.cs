@@ -65,6 +65,8 @@ namespace GarneVel.InjectionObject.Components.RpcClients
             // even before the worker starts.
             _taskRunning = true;
             _cancel = false;
+            // Created before queuing so a Cancel that arrives before the worker starts is not lost.
+            _cancelEvent = new ManualResetEvent(false);
 
             ThreadPool.QueueUserWorkItem(context =>
             {
@@ -75,9 +77,12 @@ namespace GarneVel.InjectionObject.Components.RpcClients
                         // Listen requests have no natural end; the worker blocks here until Cancel
                         // sets this event, then reports a listen-canceled response through
                         // successCallback.
-                        _cancelEvent = new ManualResetEvent(false);
                         // Add Listener then there would be end point for Response callback.
                         ListenEventHubHelper.MakeListenRequest(request, _rpcCallbacks);
+                        if (_cancel)
+                        {
+                            ListenEventHubHelper.RemoveCallback(_rpcCallbacks);
+                        }
 
                         // Ready to wait cancel event is triggered.
                         _cancelEvent.WaitOne();
