@@ -220,10 +220,18 @@ namespace GarneVel.InjectionObject.Components
                 // ExecuteScriptAsync returns the HTML as a JSON string literal, so it has to be
                 // deserialized to get the raw markup; a "null" result gives null.
                 string result = System.Text.Json.JsonSerializer.Deserialize<string>(await this.webViewPopup.CoreWebView2.ExecuteScriptAsync("document.documentElement.outerHTML"));
-                // Failed navigations and empty documents are dropped silently, with no
-                // navigationCompleted event.
+                // Empty documents are dropped silently, with no navigationCompleted event; failed
+                // navigations still report one with isSuccess false.
                 if ((result == null) || !e.IsSuccess)
                 {
+                    if (!e.IsSuccess)
+                    {
+                        var failedValue = new { isSuccess = e.IsSuccess,
+                                                status = e.HttpStatusCode,
+                                                content = result};
+                        DispatchEvent("navigationCompleted", JsonConvert.SerializeObject(failedValue));
+                        HideLoadingIcon();
+                    }
                     return;
                 }
 
