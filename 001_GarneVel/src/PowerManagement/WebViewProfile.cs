@@ -29,6 +29,7 @@ namespace GarneVel.PowerManagement
                     using (var screenshotMemoryStream = new MemoryStream())
                     {
                         await App.WebView2.CoreWebView2.CapturePreviewAsync(Microsoft.Web.WebView2.Core.CoreWebView2CapturePreviewImageFormat.Png, screenshotMemoryStream);
+                        screenshotMemoryStream.Position = 0;
                         var screenshotImage = ConvertToBitmapImage(new Bitmap(screenshotMemoryStream));
                         ShowWebViewScreenshot(screenshotImage);
                         await App.WebView2.CoreWebView2.TrySuspendAsync();
