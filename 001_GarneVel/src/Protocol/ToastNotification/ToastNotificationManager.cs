@@ -31,8 +31,9 @@ public sealed class ToastNotificationManager
         VantageAPI.Instance.StartUpInfo.LaunchParms = args.Argument;
         VantageAPI.Instance.StartUpInfo.ToastMsgName = GetMsgName(args.Argument);
         GenericMessageHandler.GetInstance().HandleForegroundRequest(args);
-        // An empty handler result falls through to the route root through the ?? operator.
-        return await DependencyAgent.HandleLaunchAsync(GetTargetUrl(args.Argument ?? string.Empty) ?? ConfigAgent.RouteRoot);
+        // An empty handler result falls through to the route root.
+        var targetUrl = GetTargetUrl(args.Argument ?? string.Empty);
+        return await DependencyAgent.HandleLaunchAsync(string.IsNullOrEmpty(targetUrl) ? ConfigAgent.RouteRoot : targetUrl);
     }
 
     private string GetTargetUrl(string arguments)
