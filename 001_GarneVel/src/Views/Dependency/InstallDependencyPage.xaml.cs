@@ -143,6 +143,8 @@ namespace GarneVel.Views.Dependency
 
                 ThreadPool.QueueUserWorkItem(_ => DeliveryHelper.SendWithShell(VantageShellMetricsCreator.CreateDependencyFailedPageViewMetrics(context)));
 
+                _timer?.Dispose();
+
                 // Polls immediately and then every 15 s (15000 ms) until both service and runtime
                 // report ready.
                 _timer = new Timer(CheckVantageSvcStatus, null, 0, 1000 * 15);
