@@ -90,10 +90,10 @@ namespace VelleDex.Database
                 try
                 {
                     _databasePath = databasePath;
-                    // When databasePath has no directory part, dir is null or empty and
-                    // Directory.Exists returns false.
+                    // When databasePath has no directory part, dir is null or empty and no
+                    // directory is created.
                     string dir = Path.GetDirectoryName(databasePath);
-                    if (!Directory.Exists(dir))
+                    if (!string.IsNullOrEmpty(dir) && !Directory.Exists(dir))
                     {
                         LogUtil.Logger.Info($"Database directory does not exist: {dir}");
                         if (createdb)
