@@ -22,7 +22,7 @@ namespace VelleDex.IssueManager
             }
 
             // Load type (compatible with referenced assembly types and dynamically loaded assembly types)
-            Type type = Type.GetType(fullClassName) ?? Assembly.GetExecutingAssembly().GetType(fullClassName);          
+            Type type = Type.GetType(fullClassName) ?? Assembly.GetExecutingAssembly().GetType(fullClassName) ?? FindInLoadedAssemblies(fullClassName);
 
             if (type == null)
             {
@@ -40,6 +40,19 @@ namespace VelleDex.IssueManager
                 // itself propagate to the caller.
                 throw new InvalidOperationException($"类 {fullClassName} 没有匹配参数类型的构造函数");
             }
+        }
+
+        private static Type FindInLoadedAssemblies(string fullClassName)
+        {
+            foreach (Assembly assembly in AppDomain.CurrentDomain.GetAssemblies())
+            {
+                Type found = assembly.GetType(fullClassName);
+                if (found != null)
+                {
+                    return found;
+                }
+            }
+            return null;
         }
 
         /// <summary>
