@@ -115,7 +115,7 @@ namespace VelleDex.MetricsHelper
         }
 
         /// <summary>
-        /// Starts a dedicated foreground thread. Because IsBackground is not set, the thread can
+        /// Starts a dedicated background thread. Because IsBackground is set, the thread does not
         /// keep the process alive while it waits in Take.
         /// </summary>
         private void StartThread(CancellationToken cancelToken)
@@ -129,7 +129,8 @@ namespace VelleDex.MetricsHelper
 
                 _workerThread = new Thread(() => { LogOnADifferentThread(cancelToken); })
                 {
-                    Name = "MachineFixEventLoggerThread"
+                    Name = "MachineFixEventLoggerThread",
+                    IsBackground = true
                 };
                 _workerThread.Start();
                 LogUtil.Logger.Info("EventLogger: Worker start complete");
