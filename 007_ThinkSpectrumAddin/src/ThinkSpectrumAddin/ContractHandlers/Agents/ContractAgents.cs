@@ -163,14 +163,14 @@ namespace ThinkSpectrumAddin.ContractHandlers.Agents
 
             try
             {
-                // With no settings left applied, keep-alive is dropped, but IsMonitorRunning is
-                // left as it was.
+                // With no settings left applied and no PSR need, keep-alive is dropped, but
+                // IsMonitorRunning is left as it was.
                 if (m_SettingsAgent.IsAnySettingsApplied())
                 {
                     RequestToKeepAlive();
                     IsMonitorRunning = true;
                 }
-                else
+                else if (!IsPSRFeatureRequiredMachine)
                 {
                     RequestToCancelAlive();
                 }
@@ -305,11 +305,12 @@ namespace ThinkSpectrumAddin.ContractHandlers.Agents
                         {
                             try
                             {
-                                instance = new MonitorMgmtAgent();
+                                MonitorMgmtAgent created = new MonitorMgmtAgent();
                                 // The return value of Initialize is ignored; a failed initialize
                                 // still publishes the instance, and m_SettingsAgent may then be
                                 // null.
-                                instance.Initialize();
+                                created.Initialize();
+                                instance = created;
                             }
                             catch (Exception ex)
                             {
