@@ -98,8 +98,12 @@ namespace SmartScenarioAddin.ContractHandlers {
         string strData = readString(data);
         var retVal = _asyncMsgHandle(strMoudule, strAction, strData);
         retVal = retVal ?? string.Empty;
-        if (response != IntPtr.Zero)
-          Marshal.Copy(Encoding.UTF8.GetBytes(retVal), 0, response, retVal.Length);
+        if (response != IntPtr.Zero && repLen > 0) {
+          byte[] bytes = Encoding.UTF8.GetBytes(retVal);
+          int count = Math.Min(bytes.Length, repLen - 1);
+          Marshal.Copy(bytes, 0, response, count);
+          Marshal.WriteByte(response, count, 0);
+        }
         // Assigns to a by-value parameter, so the caller never sees the length.
         repLen = retVal.Length;
       }
