@@ -800,7 +800,7 @@ namespace SmartScenarioAddin.ContractHandlers
                             var capability = v4001Ability["capability"].Value<int>() & 0x0200;
                             var capacity = v4001Ability["capacity"].Value<bool>();
                             _isSupportFeatureCache["V4009"] = capability == 0x0200 ? capacity : false;
-                            return _isSupportFeatureCache[feature.Name];
+                            return _isSupportFeatureCache["V4009"];
                         }
                     }
 
