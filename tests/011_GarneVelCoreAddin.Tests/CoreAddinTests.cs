@@ -281,7 +281,7 @@ namespace GarneVel.CoreAddin.Tests
             var requested = new BlockingCollection<string>();
             using (Serve(files, requested))
             {
-                Assert.True(AppDownloader.DownloadApp("baiying", app));
+                Assert.False(AppDownloader.DownloadApp("baiying", app));
             }
 
             // Both files passed their hash checks. The app's check, inline in DownloadApp, then drops it and its version

@@ -67,6 +67,8 @@ namespace GarneVel.CoreAddin.ContractHandlers.UpdateOffline
         // Validation runs after linking because it checks the linked file path, and on failure it
         // removes the links and the version folder.
         AppDownloader.ValidateApp(clientId, app.FileName, chinaTargetFolder);
+        if (!Directory.Exists(chinaTargetFolder))
+          return false;
         LogUtil.Logger.Info("WebAppsUpdate: Download apps: " + app.FileName);
         return true;
       }
