@@ -297,6 +297,22 @@ namespace GarneVel.CoreAddin.Tests
         }
 
         [Fact]
+        public void ADevicePickedForARolloutStaysPickedAsTheRolloutGrows()
+        {
+            const string config = "<WebAppConfig><DeployZone name=\"all\"><Apps level=\"0\">" +
+                "<App name=\"home\" version=\"2.0.0\" percent=\"{0}\" fileName=\"wui-home.zip\" hash=\"00\" manifestHash=\"00\" /></Apps></DeployZone></WebAppConfig>";
+            var cache = Path.Combine(Root, "ProgramData", "Evritra", "Vantage", "SystemData", "UICacheConfig", "rollout", "ChoiceCache.json");
+            Directory.CreateDirectory(Path.GetDirectoryName(cache));
+            Assert.Equal("2.0.0", WebAppConfig.FromXml(string.Format(config, 100)).GetValidSubscription("rollout", null).Single().Version);
+            // The device's pick as recorded when the rollout stood at 20 percent; it now grows to 21.
+            var choices = JObject.Parse(File.ReadAllText(cache));
+            choices["home"].Values<JProperty>().Single().Value["Percent"] = 20;
+            File.WriteAllText(cache, choices.ToString());
+
+            Assert.Equal("2.0.0", WebAppConfig.FromXml(string.Format(config, 21)).GetValidSubscription("rollout", null).Single().Version);
+        }
+
+        [Fact]
         public void PowerSourceChangeAndResumeAreFiredToTheEventHub()
         {
             Addin.OnPowerEvent(new PowerEventArgs { Trigger = PowerTrigger.PowerSettingChange });

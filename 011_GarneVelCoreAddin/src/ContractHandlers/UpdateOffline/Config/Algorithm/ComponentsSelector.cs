@@ -141,9 +141,9 @@ namespace GarneVel.CoreAddin.ContractHandlers.UpdateOffline.Config.Algorithm
             var previousPercentage = (evaluatedCandidate == null ? 0 : evaluatedCandidate.Percent) ?? 100;
             var currentPercentage = candidate.Percent ?? 100;
 
-            // A rollout that did not grow, or that shrank, keeps the earlier outcome; with no
-            // earlier record this returns false.
-            if (previousPercentage >= currentPercentage)
+            // A rollout that did not grow, or that shrank, or a device already picked, keeps the
+            // earlier outcome; with no earlier record this returns false.
+            if (previousPercentage >= currentPercentage || evaluatedCandidate?.Picked == true)
             {
                 return evaluatedCandidate?.Picked ?? false;
             }
