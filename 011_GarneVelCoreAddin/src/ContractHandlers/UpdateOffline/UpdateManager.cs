@@ -304,7 +304,10 @@ namespace GarneVel.CoreAddin.ContractHandlers.UpdateOffline
       Version offlineVersion = new Version("0.0.0");
       // Unlike the packaged reader above, this has no catch, so a bad version string throws to the
       // caller.
-      string packagedVersionFile = Path.Combine(GarneVel.CoreAddin.ContractHandlers.UpdateOffline.Utilities.OfflineFolderHelper.GetForClient(clientId), "ui-Versions.json");
+      string offlineFolder = GarneVel.CoreAddin.ContractHandlers.UpdateOffline.Utilities.OfflineFolderHelper.GetForClient(clientId);
+      if (offlineFolder == null)
+        return offlineVersion;
+      string packagedVersionFile = Path.Combine(offlineFolder, "ui-Versions.json");
       if (!File.Exists(packagedVersionFile))
         return offlineVersion;
       string appVersion;
