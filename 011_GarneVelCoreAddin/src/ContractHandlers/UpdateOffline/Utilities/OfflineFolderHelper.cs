@@ -18,7 +18,7 @@ namespace GarneVel.CoreAddin.ContractHandlers.UpdateOffline.Utilities
         /// Built once when the type is first used; clients added later in the cloud settings are
         /// not seen until restart.
         /// </summary>
-        private static readonly Dictionary<string, ClientInfo> SupportedClients = UpdateScheduler.GetClientsCloudSettings().ToDictionary(it => it.Id.ToLowerInvariant());
+        private static readonly Dictionary<string, ClientInfo> SupportedClients = UpdateScheduler.GetClientsCloudSettings()?.ToDictionary(it => it.Id.ToLowerInvariant());
 
         private const string UninstallKeyPath = @"Software\Microsoft\Windows\CurrentVersion\Uninstall";
 
