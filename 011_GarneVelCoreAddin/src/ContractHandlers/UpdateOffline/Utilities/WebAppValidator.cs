@@ -39,7 +39,15 @@ namespace GarneVel.CoreAddin.ContractHandlers.UpdateOffline.Utilities
                     var subscriptionFile = Path.Combine(clientFolder, "subscription.xml");
                     if (File.Exists(subscriptionFile))
                     {
-                        LegacyFilesConfig = GetLegacyFilesConfig(subscriptionFile);
+                        try
+                        {
+                            LegacyFilesConfig = GetLegacyFilesConfig(subscriptionFile);
+                        }
+                        catch (Exception e)
+                        {
+                            LogUtil.Logger.Error(string.Format("Failed to load legacy files config for {0}, ex message: {1}", clientFolder, e));
+                            continue;
+                        }
                     }
                     ValidateClientWebApps(clientFolder);
                     LockAllLinkFiles(clientFolder);
@@ -205,8 +213,7 @@ namespace GarneVel.CoreAddin.ContractHandlers.UpdateOffline.Utilities
         }
 
         /// <summary>
-        /// Throws when the file's signature check fails; the caller's catch stops validation of all
-        /// remaining folders.
+        /// Throws when the file's signature check fails; the caller logs it and skips that folder.
         /// </summary>
         private static Dictionary<string, Version> GetLegacyFilesConfig(string subscriptionFile)
         {
