@@ -30,7 +30,8 @@ namespace VantageMCPServer.Utils
                 debouncTimer?.Dispose();
                 // The period of -1 makes the timer fire once. Exceptions from the action are
                 // logged, so they never reach the thread pool.
-                debouncTimer = new System.Threading.Timer(_ => {
+                System.Threading.Timer timer = null;
+                timer = new System.Threading.Timer(_ => {
 
                     try
                     {
@@ -41,10 +42,17 @@ namespace VantageMCPServer.Utils
                        Logger.Error(ex.Message);
                     }
                     
-                    debouncTimer?.Dispose();
-                    debouncTimer = null;
+                    lock (this)
+                    {
+                        if (debouncTimer == timer)
+                        {
+                            debouncTimer = null;
+                        }
+                        timer.Dispose();
+                    }
 
                 }, null, this.time, -1);
+                debouncTimer = timer;
             }
         }
 
