@@ -20,9 +20,13 @@ namespace VantageMCPServer.Utils {
             // With no token, or before a client has connected, the notification is only logged and
             // dropped.
             if (Program.server != null && Program.server.ClientInfo != null && progressToken.HasValue) {
-                // This is async void, so an exception here is not observed by the caller and
-                // reaches the synchronization context or process instead.
-                await Program.server.NotifyProgressAsync(progressToken.Value, new ProgressNotificationValue() { Progress = progress, Total = toal, Message = message });
+                // This is async void, so an exception here is not observed by the caller; it is
+                // caught and logged here instead.
+                try {
+                    await Program.server.NotifyProgressAsync(progressToken.Value, new ProgressNotificationValue() { Progress = progress, Total = toal, Message = message });
+                } catch (Exception ex) {
+                    LogUtil.Logger.Warn("Failed to send progress notification: " + ex.Message);
+                }
             } else {
                 LogUtil.Logger.Warn("Cannot send progress notification: MCP server or client info is null.");
             }
@@ -33,7 +37,11 @@ namespace VantageMCPServer.Utils {
         /// </summary>
         public static async void SendToolListNotification() {
             if (Program.server != null && Program.server.ClientInfo != null) {
-                await Program.server.SendNotificationAsync(NotificationMethods.ToolListChangedNotification);
+                try {
+                    await Program.server.SendNotificationAsync(NotificationMethods.ToolListChangedNotification);
+                } catch (Exception ex) {
+                    LogUtil.Logger.Warn("Failed to send tool list notification: " + ex.Message);
+                }
             } else {
                 LogUtil.Logger.Warn("Cannot send tool list notification: MCP server or client info is null.");
             }
