@@ -26,15 +26,15 @@ namespace VantageMCPServer.Utils
         }
 
         /// <summary>
-        /// Substitutes each argument into "&amp;key" placeholders in the contract text. A key that
-        /// is a prefix of another key can also hit the longer placeholder, so "&amp;id" would
-        /// rewrite part of "&amp;idList".
+        /// Substitutes each argument into "&amp;key" placeholders in the contract text. Longer keys
+        /// are substituted first; a key that is a prefix of an unsupplied key can still hit that
+        /// placeholder, so "&amp;id" would rewrite part of an unfilled "&amp;idList".
         /// </summary>
         public string ReplaceContractPlaceHolder(string contract, IDictionary<string, JsonElement> arguments)
         {
             if (arguments is null) return contract;
 
-            foreach (var argument in arguments)
+            foreach (var argument in arguments.OrderByDescending(a => a.Key.Length))
             {
                 var key = argument.Key;
                 var val = argument.Value;
@@ -250,7 +250,7 @@ namespace VantageMCPServer.Utils
                     // The expected code is computed from the contract text, which never contains
                     // "auk" itself unless the config references "&auk". A non-string "auk"
                     // argument makes GetString throw.
-                    if (!request.Params.Arguments.ContainsKey("auk") || string.IsNullOrWhiteSpace(request.Params.Arguments["auk"].GetString()) || request.Params.Arguments["auk"].GetString() != auk)
+                    if (request.Params?.Arguments is null || !request.Params.Arguments.ContainsKey("auk") || string.IsNullOrWhiteSpace(request.Params.Arguments["auk"].GetString()) || request.Params.Arguments["auk"].GetString() != auk)
                     {
                         var msg = cm.SafeGetString("information");
                         var okInput = cm.SafeGetString("okInput");
