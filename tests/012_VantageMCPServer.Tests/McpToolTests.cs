@@ -138,6 +138,22 @@ namespace VantageMCPServer.Tests
         }
 
         [Fact]
+        public void WorkflowStepRevisitedThroughALoopChecksTheNewResult()
+        {
+            const string set = @"{ ""contract"": ""SystemManagement.Keyboard"", ""command"": ""Set-Backlight"", ""payload"": { ""settingList"": [ { ""setting"": [ { ""key"": ""KeyboardBacklightStatus"", ""value"": ""{0}"" } ] } ] } }";
+            var config = @"[ { ""toolName"": ""raise_to_brightest"", ""description"": ""test"", ""workflow"": [
+                { ""name"": ""start"", ""contract"": " + set.Replace("{0}", "Off") + @", ""checkResult"": [ { ""next"": ""read"" } ] },
+                { ""name"": ""read"", ""contract"": { ""contract"": ""SystemManagement.Keyboard"", ""command"": ""Get-Backlight"" },
+                  ""checkResult"": [
+                    { ""matchRule"": ""equal"", ""argument"": ""&CONTRACT_RESULT.settingList.setting[1].value"", ""expect"": ""Level_2"", ""summary"": ""brightest"" },
+                    { ""next"": ""raise"" } ] },
+                { ""name"": ""raise"", ""contract"": " + set.Replace("{0}", "Level_2") + @", ""checkResult"": [ { ""next"": ""read"" } ] } ] } ]";
+            Assert.Single(MCPConfigParser.LoadAllToolsByConfig(config, "tests"));
+
+            Assert.Equal("brightest", Json(Call("raise_to_brightest")).GetProperty("summary").GetString());
+        }
+
+        [Fact]
         public void WorkflowChecksResultsInOrderFillsSelectorsAndArithmeticAndStopsOnAFailedStep()
         {
             const string config = @"[

@@ -97,24 +97,28 @@ namespace VantageMCPServer.Utils
                 Logger.Info($"Workflow step '{step.Name}' does not have a valid contract. Skipping execution and moving to check results if any.");
             }
             // 2. Do the post-execution step function to replace the place holder
+            var resolvedArguments = new Dictionary<WorkflowCheckResult, string?>();
+            var resolvedSummaries = new Dictionary<WorkflowCheckResult, string?>();
             if (step.CheckResults != null && step.CheckResults.Any())
             {
                 Logger.Info($"Workflow step '{step.Name}' has {step.CheckResults.Count} check results defined. Processing check results with payload replacement if necessary.");
-                // This mutates the shared step objects, so if a step is revisited through a loop,
-                // its placeholders were already replaced on the first visit.
+                // Replaced values are kept per execution, so the shared step objects keep their
+                // placeholders when a step is revisited through a loop.
                 step.CheckResults.ForEach(cr =>
                 {
                     if (!string.IsNullOrWhiteSpace(cr.Argument))
                     {
                         var originalArgument = cr.Argument;
-                        cr.Argument = ReplaceContractResultPlaceholders(cr.Argument, payload);
-                        Logger.Info($"Replaced argument in CheckResult. Original: {originalArgument}, New: {cr.Argument}");
+                        var replacedArgument = ReplaceContractResultPlaceholders(cr.Argument, payload);
+                        resolvedArguments[cr] = replacedArgument;
+                        Logger.Info($"Replaced argument in CheckResult. Original: {originalArgument}, New: {replacedArgument}");
                     }
                     if (!string.IsNullOrWhiteSpace(cr.Summary))
                     {
                         var originalSummary = cr.Summary;
-                        cr.Summary = ReplaceContractResultPlaceholders(cr.Summary, payload);
-                        Logger.Info($"Replaced summary in CheckResult. Original: {originalSummary}, New: {cr.Summary}");
+                        var replacedSummary = ReplaceContractResultPlaceholders(cr.Summary, payload);
+                        resolvedSummaries[cr] = replacedSummary;
+                        Logger.Info($"Replaced summary in CheckResult. Original: {originalSummary}, New: {replacedSummary}");
                     }
                 });
             }
@@ -132,10 +136,11 @@ namespace VantageMCPServer.Utils
                     {
                         // A check with no rule or no expectation always matches, so it works as a
                         // default and must come last in the list. The first match wins.
-                        if (string.IsNullOrWhiteSpace(cr.MatchRule) || string.IsNullOrWhiteSpace(cr.Expect) || ApplicableChecker.match(cr.MatchRule, cr.Argument ?? payload, cr.Expect))
+                        var argument = resolvedArguments.TryGetValue(cr, out var resolvedArgument) ? resolvedArgument : cr.Argument;
+                        if (string.IsNullOrWhiteSpace(cr.MatchRule) || string.IsNullOrWhiteSpace(cr.Expect) || ApplicableChecker.match(cr.MatchRule, argument ?? payload, cr.Expect))
                         {
                             matchedCheck = cr;
-                            Logger.Info($"Matched CheckResult in workflow step '{step.Name}'. MatchRule: '{cr.MatchRule}', Argument: '{cr.Argument}', Expect: '{cr.Expect}'");
+                            Logger.Info($"Matched CheckResult in workflow step '{step.Name}'. MatchRule: '{cr.MatchRule}', Argument: '{argument}', Expect: '{cr.Expect}'");
                             break;
                         }
                     }
@@ -147,6 +152,7 @@ namespace VantageMCPServer.Utils
             }
             if (matchedCheck != null)
             {
+                var summary = resolvedSummaries.TryGetValue(matchedCheck, out var resolvedSummary) ? resolvedSummary : matchedCheck.Summary;
                 // If specified, go to the next step
                 if (!string.IsNullOrWhiteSpace(matchedCheck.Next))
                 {
@@ -162,22 +168,22 @@ namespace VantageMCPServer.Utils
                 // If specified, wrap with raw result
                 if (matchedCheck.ContractResult == true)
                 {
-                    Logger.Info($"Returning both summary and raw result for workflow step '{step.Name}'. Summary: '{matchedCheck.Summary}', Result: '{payload}'");
+                    Logger.Info($"Returning both summary and raw result for workflow step '{step.Name}'. Summary: '{summary}', Result: '{payload}'");
                     return SerializeUtil.ToJson(new
                     {
                         code = 0,
-                        summary = matchedCheck.Summary,
+                        summary = summary,
                         result = payload
                     });
                 }
                 else
                 {
                     //default return value
-                    Logger.Info($"Returning summary result for workflow step '{step.Name}'. Summary: '{matchedCheck.Summary}'");
+                    Logger.Info($"Returning summary result for workflow step '{step.Name}'. Summary: '{summary}'");
                     return SerializeUtil.ToJson(new
                     {
                         code = 0,
-                        summary = matchedCheck.Summary ?? string.Empty
+                        summary = summary ?? string.Empty
                     });
                 }
             }
