@@ -3,6 +3,7 @@ using ValdeRel.Cache.Utils;
 using ValdeRel.Storage;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 
 namespace ValdeRel.Cache.Dao
 {
@@ -85,6 +86,15 @@ namespace ValdeRel.Cache.Dao
             return list(null);
         }
 
+        private static string FormatNonStringValue(object value)
+        {
+            if (value is DateTime dateTime)
+            {
+                return string.Format("'{0}'", dateTime.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture));
+            }
+            return Convert.ToString(value, CultureInfo.InvariantCulture);
+        }
+
         /// <summary>
         /// Builds the values list for insert in the same order as the field dictionary, so it lines
         /// up with the column names joined from Keys.
@@ -99,15 +109,15 @@ namespace ValdeRel.Cache.Dao
                 {
                     strValue += ",";
                 }
-                // Only string values are quoted and escaped; other types are written with their
-                // default ToString formatting. A null value throws here.
+                // Only string values are quoted and escaped; dates are quoted and other types are
+                // written with invariant culture formatting. A null value throws here.
                 if (typeof(string) == value.GetType())
                 {
                     strValue += string.Format("'{0}'", value.ToString().Replace("'", "''"));
                 }
                 else
                 {
-                    strValue += string.Format("{0}", value);
+                    strValue += FormatNonStringValue(value);
                 }
             }
             return strValue;
@@ -150,7 +160,7 @@ namespace ValdeRel.Cache.Dao
                 }
                 else
                 {
-                    strValue += string.Format("{0} = {1}", field.Key, field.Value);
+                    strValue += string.Format("{0} = {1}", field.Key, FormatNonStringValue(field.Value));
                 }
             }
 
