@@ -199,6 +199,23 @@ namespace ValdeRel.Tests
         }
 
         [Fact]
+        public void FailedAppDownloadStopsItsProgressReports()
+        {
+            using (new Server(("apps/other.exe", new byte[1])))
+            {
+                Assert.Equal(0, Send("DownloaderContract", "DownTheApp", "{\"AppName\":\"softwareShop\"}").ErrorCode);
+                Assert.NotNull(WaitFor(e => e.Name == "AppStatusNotifyEvent" && (int)JObject.Parse(e.EventArgs)["Status"] == 1));
+            }
+
+            Thread.Sleep(2500);
+            while (Fired.TryDequeue(out _))
+            {
+            }
+
+            Assert.Null(WaitFor(e => e.Name == "AppStatusNotifyEvent" && (int)JObject.Parse(e.EventArgs)["Status"] == 0, 5));
+        }
+
+        [Fact]
         public void CopilotInstallerIsDownloadedFromTheServerTheSettingNames()
         {
             // %LOCALAPPDATA%\Temp, which a Windows profile has.

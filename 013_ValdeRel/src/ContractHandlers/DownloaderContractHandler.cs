@@ -504,6 +504,7 @@ namespace ValdeRel.ContractHandlers
 
             if (e.Error != null)
             {
+                timerForDowload?.Stop();
                 if (e.Cancelled)
                 {
                     return;
@@ -673,6 +674,7 @@ namespace ValdeRel.ContractHandlers
                  try
                  {
                      IntPtr result;
+                     string launchCommand = openCommand;
                      //proto工具参数可能为空
                      if (!string.IsNullOrEmpty(openParameter))
                      {
@@ -683,11 +685,11 @@ namespace ValdeRel.ContractHandlers
                          }
                          if (openCommand == fullComand)
                          {
-                             openCommand += openParameter;
+                             launchCommand = openCommand + openParameter;
                          }
                          else
                          {
-                             openCommand = fullComand;
+                             launchCommand = fullComand;
                          }
                      }
 
@@ -696,7 +698,7 @@ namespace ValdeRel.ContractHandlers
                      {
                          using (ProcessLauncher pl = new ProcessLauncher())
                          {
-                             var process = pl.LaunchUserProcess(appPath, openCommand);
+                             var process = pl.LaunchUserProcess(appPath, launchCommand);
 
                              if (!process.HasExited)
                              {
@@ -706,7 +708,7 @@ namespace ValdeRel.ContractHandlers
                          }
                      }
                      else
-                         result = ShellExecute(IntPtr.Zero, "open", appPath, openCommand, Path.GetDirectoryName(appPath), 1);
+                         result = ShellExecute(IntPtr.Zero, "open", appPath, launchCommand, Path.GetDirectoryName(appPath), 1);
                      //启动错误
                      if (result.ToInt32() <= 32)
                      {
@@ -744,12 +746,12 @@ namespace ValdeRel.ContractHandlers
                  catch (Exception ex)
                  {
                      LogUtil.Logger.Error($"Error message is : " + ex.Message);
-                     //启动成功事件
+                     //启动失败事件
                      eventObj.EventArgs = new StatusResponse
                      {
                          DownloadApp = appNameCN,
                          Stage = StageType.Launch,
-                         Status = StatusType.Launched
+                         Status = StatusType.LaunchErr
                      }.ToJson();
                      resFire = EventHelper.FireCustomEvent(eventObj);
                      if (resFire != (int)ErrorCode.Success)
