@@ -29,6 +29,9 @@ namespace ValdeRel.ContractHandlers
         }
 
         private static bool IsFileChecking { get; set; }
+        private static readonly object _fileCheckLock = new object();
+        [ThreadStatic]
+        private static bool _ownsFileCheck;
         public static Evritra.VantageService.Utilities.Contract.Response HandleFileCheck(string payload = null, Action<Response> progressCallback = null)
         {
             EnvConfigDto dto = null;
@@ -95,13 +98,18 @@ namespace ValdeRel.ContractHandlers
         }
         private static Response EnvFileCheckEx(EnvConfigDto envDto)
         {
+            bool acquired = false;
             try
             {
-                if (IsFileChecking)
+                lock (_fileCheckLock)
                 {
-                    return new Response() { ErrorCode = 500, ErrorDesc = "Checking, please do not repeat", Type = ResponseType.Success };
+                    if (IsFileChecking)
+                    {
+                        return new Response() { ErrorCode = 500, ErrorDesc = "Checking, please do not repeat", Type = ResponseType.Success };
+                    }
+                    IsFileChecking = true;
+                    acquired = true;
                 }
-                IsFileChecking = true;
                 if (!Directory.Exists(ExtendFilesPath))
                 {
                     Directory.CreateDirectory(ExtendFilesPath);
@@ -148,7 +156,13 @@ namespace ValdeRel.ContractHandlers
             }
             finally
             {
-                IsFileChecking = false;
+                if (acquired)
+                {
+                    lock (_fileCheckLock)
+                    {
+                        IsFileChecking = false;
+                    }
+                }
             }
         }
 
@@ -190,7 +204,14 @@ namespace ValdeRel.ContractHandlers
             }
             finally
             {
-                IsFileChecking = false;
+                if (_ownsFileCheck)
+                {
+                    _ownsFileCheck = false;
+                    lock (_fileCheckLock)
+                    {
+                        IsFileChecking = false;
+                    }
+                }
             }
         }
 
@@ -202,17 +223,22 @@ namespace ValdeRel.ContractHandlers
         {
             errorResponse = null;
             ossConfig = null;
-            if (IsFileChecking)
+            _ownsFileCheck = false;
+            lock (_fileCheckLock)
             {
-                errorResponse = new Response
+                if (IsFileChecking)
                 {
-                    ErrorCode = 500,
-                    ErrorDesc = "Checking, please do not repeat",
-                    Type = ResponseType.Success
-                };
-                return false;
+                    errorResponse = new Response
+                    {
+                        ErrorCode = 500,
+                        ErrorDesc = "Checking, please do not repeat",
+                        Type = ResponseType.Success
+                    };
+                    return false;
+                }
+                IsFileChecking = true;
+                _ownsFileCheck = true;
             }
-            IsFileChecking = true;
             if (!Directory.Exists(ExtendFilesPath))
             {
                 Directory.CreateDirectory(ExtendFilesPath);
