@@ -44,6 +44,7 @@ namespace ValdeRel.ContractHandlers
                 }
                 Evritra.VantageService.Utilities.LogUtil.Logger.Info($"ForceUpgradeContractHandler ForceSilenceUpgrade start=>{payload}");
                 //payload为是否需要等待升级界面
+                DownloadCompleted = false;
                 CheckUpdateRequest(payload);
 
                 // Poll until DownloadCompleted is set; the finally blocks of CheckUpdateRequest
@@ -196,8 +197,8 @@ namespace ValdeRel.ContractHandlers
                             var mainWindow = new UpgradeWindow(downurl, downloadFilePath, isPre);
 
                             // ifCompleted becomes true once the dialog closes, whatever ShowDialog
-                            // returned. If the window throws, ifCompleted stays false and the wait
-                            // below never ends.
+                            // returned. If the window throws, the catch sets it so the wait
+                            // below ends.
                             bResult = mainWindow.ShowDialog();
                             System.GC.KeepAlive(bResult);
                             AddinEnvironment.RequestKeepAlive();
@@ -207,6 +208,7 @@ namespace ValdeRel.ContractHandlers
                         catch (Exception e)
                         {
                             Evritra.VantageService.Utilities.LogUtil.Logger.Error("Init error,error msg is : " + e.Message);
+                            ifCompleted = true;
                         }
                     })
                     { IsBackground = false }; // 确保线程不依赖于主线程
@@ -219,6 +221,14 @@ namespace ValdeRel.ContractHandlers
                 { 
                     BaiyingUtilities baiyingutil = new BaiyingUtilities();
 
+                    // The wait below ends once this event reports, whatever the result. A failed
+                    // download is rejected later by the file checks in ExecUprageFile.
+                    baiyingutil.DownResultEvent += (downresult) =>
+                    {
+                        Evritra.VantageService.Utilities.LogUtil.Logger.Info($"Download result is {downresult}");
+                        ifCompleted = true;
+                    };
+
                     baiyingutil.DownLoadFile(downurl, downloadFilePath, (bytesReceived, totalBytes) =>
                     {
                         // With totalBytes of 0 this yields Infinity or NaN, which only affects the
@@ -227,12 +237,6 @@ namespace ValdeRel.ContractHandlers
                         Evritra.VantageService.Utilities.LogUtil.Logger.Info($"ForceSilenceUpgrade UpgradeCommand Download progress: {progress}%");
 
                     });
-                    // The wait below ends only when this event reports true. A false result leaves
-                    // ifCompleted unchanged.
-                    baiyingutil.DownResultEvent += (downresult) =>
-                    {
-                        ifCompleted = downresult;
-                    };
                 }
                 Evritra.VantageService.Utilities.LogUtil.Logger.Info($"Waiting for download result.");
                 // Blocks the calling thread until either the window thread or the download event
