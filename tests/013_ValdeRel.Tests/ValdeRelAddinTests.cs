@@ -137,6 +137,13 @@ namespace ValdeRel.Tests
         }
 
         [Fact]
+        public void CallbackOfAToastWithoutButtonsSucceeds()
+        {
+            var callback = new JObject { ["ActiveAction"] = "byo://open?toastId=" + Guid.NewGuid().ToString("N"), ["ToastInfo"] = new JObject { ["content"] = new JObject { ["title"] = "t" } } };
+            Assert.Equal(0, Send("MessageCantract", "ToastCallbackCommand", callback.ToString()).ErrorCode);
+        }
+
+        [Fact]
         public void RemovedAppFiresUnloadBaiyingEventAndInstalledAppDoesNot()
         {
             var appKey = UninstallKey + Names.AppKeysList[0];

@@ -223,17 +223,15 @@ namespace ValdeRel.ContractHandlers
             text.InnerText = dto.title;
             binding.AppendChild(text);
 
-            // The body texts go into a separate body element after the title text inside the
+            // The body texts go into further text elements after the title text inside the
             // binding.
             if(dto.body != null)
             {
-                XmlElement body = doc.CreateElement("body");
-                binding.AppendChild(body);
                 foreach(string item in dto.body)
                 {
                     XmlElement bodyText = doc.CreateElement("text");
                     bodyText.InnerText = item;
-                    body.AppendChild(bodyText);
+                    binding.AppendChild(bodyText);
                 }
             }
 
@@ -584,7 +582,7 @@ namespace ValdeRel.ContractHandlers
                 CommonHelper.WriteUserAppData(toastKey, storageJson);
                 string ret = string.Empty;
                 // If buttons is null, the lifted comparison is false and no click is tracked.
-                if(existed?.ToastInfo?.content?.buttons.Count > 0)
+                if(existed?.ToastInfo?.content?.buttons?.Count > 0)
                 {
                     // Both forms of the callback are checked, with "/?" turned into "?" and as
                     // received, so a button still matches when the launched URL carries an extra
