@@ -124,6 +124,13 @@ namespace ValdeRel.Tests
         }
 
         [Fact]
+        public void FailingStatementIsReportedAsAnError()
+        {
+            var payload = new JObject { ["UserId"] = "t" + Guid.NewGuid().ToString("N"), ["ExeSql"] = "INSERT INTO missing VALUES(1)", ["SqlType"] = "Common" };
+            Assert.NotEqual(0, Send("SqliteContract", "CAUDCommand", payload.ToString()).ErrorCode);
+        }
+
+        [Fact]
         public void UnknownCommandIsRefused()
         {
             Assert.Equal(404, Send("DataAccessContract", "Nothing", "").ErrorCode);

@@ -188,9 +188,9 @@ namespace ValdeRel.ContractHandlers
         private static async Task<int> RunInTransactionAsync(string userId, string sqlStr)
         {
             int result = 0;
-            GetInstance(userId);
+            string userConnectionString = GetConnectionString(userId);
             List<string> sqlList = sqlStr.Split(';').ToList();
-            using (SQLiteConnection connection = new SQLiteConnection(connectionString))
+            using (SQLiteConnection connection = new SQLiteConnection(userConnectionString))
             {
                 await connection.OpenAsync();
                 using (SQLiteTransaction sqlTransaction = connection.BeginTransaction())
@@ -272,9 +272,9 @@ namespace ValdeRel.ContractHandlers
             string result = "{}";
             try
             {
-                GetInstance(userId);
+                string userConnectionString = GetConnectionString(userId);
                 DataTable dataTable = new DataTable();
-                using (SQLiteConnection connection = new SQLiteConnection(connectionString))
+                using (SQLiteConnection connection = new SQLiteConnection(userConnectionString))
                 {
                     await connection.OpenAsync();
                     using (var command = new SQLiteCommand(sqlStr, connection))
@@ -308,8 +308,8 @@ namespace ValdeRel.ContractHandlers
             int result = 0;
             try
             {
-                GetInstance(userId);
-                using (SQLiteConnection connection = new SQLiteConnection(connectionString))
+                string userConnectionString = GetConnectionString(userId);
+                using (SQLiteConnection connection = new SQLiteConnection(userConnectionString))
                 {
                     await connection.OpenAsync();
                     var command = new SQLiteCommand(sqlStr, connection);
@@ -319,11 +319,21 @@ namespace ValdeRel.ContractHandlers
             }
             catch (Exception ex)
             {
+                result = -1;
                 LogUtil.Logger.Error($"Exception occurred,msg is :{ex.Message}");
                 return result;
             }
         }
         #endregion
+
+        private static string GetConnectionString(string userId)
+        {
+            lock (_lock)
+            {
+                GetInstance(userId);
+                return connectionString;
+            }
+        }
 
         #endregion
     }
