@@ -461,5 +461,19 @@ namespace ValdeRel.Tests
                 File.Delete(opened);
             }
         }
+
+        [Fact]
+        public void UpgradeWhoseFileIsMissingEnds()
+        {
+            var payload = "{\"downurl\":\"http://127.0.0.1:18613/apps/missing.exe\",\"ifsilent\":true}";
+            using (new Server(("apps/other.exe", new byte[1])))
+            {
+                foreach (var contract in new[] { "UpgradeContract", "ForceUpgradeContract" })
+                {
+                    var upgrade = System.Threading.Tasks.Task.Run(() => Send(contract, "UpgradeCommand", payload));
+                    Assert.True(upgrade.Wait(TimeSpan.FromSeconds(30)), contract);
+                }
+            }
+        }
     }
 }

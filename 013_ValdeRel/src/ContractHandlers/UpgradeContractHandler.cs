@@ -160,8 +160,8 @@ namespace ValdeRel.ContractHandlers
                 if (ifSilent == false)//使用对话框
                 {
                     // The dialog runs on its own STA thread because WPF windows need one. This
-                    // method then polls ifCompleted, which is set only after ShowDialog returns.
-                    // If the window throws, ifCompleted stays false and the wait never ends.
+                    // method then polls ifCompleted, which is set after ShowDialog returns.
+                    // If the window throws, ifCompleted is set in the catch so the wait ends.
                     Thread t = new Thread(() =>
                     {
                         try
@@ -183,6 +183,7 @@ namespace ValdeRel.ContractHandlers
                         catch (Exception ex)
                         {
                             LogUtil.Logger.Error("Init error,error msg is : " + ex.Message);
+                            ifCompleted = true;
                         }
                     });
                     // This must be set before Start; the apartment state cannot change once the
@@ -193,18 +194,18 @@ namespace ValdeRel.ContractHandlers
                 else
                 {
                     BaiyingUtilities baiyingUtilities = new BaiyingUtilities();
-                    // The download is started before DownResultEvent is subscribed. If
-                    // DownLoadFile completes synchronously, the event may fire with no handler and
-                    // the loop below would never exit.
+                    // DownResultEvent is subscribed before the download starts, and any result,
+                    // success or failure, ends the wait below.
+                    baiyingUtilities.DownResultEvent += (downresult) =>
+                    {
+                        LogUtil.Logger.Info("Download result is " + downresult);
+                        ifCompleted = true;
+                    };
+
                     baiyingUtilities.DownLoadFile(downurl, downloadFilePath, (bytesReceived, totalBytes) =>
                     {
                         double progress = (double)bytesReceived / totalBytes;
                     });
-
-                    baiyingUtilities.DownResultEvent += (downresult) =>
-                    {
-                        ifCompleted = downresult;
-                    };
                 }
 
                 LogUtil.Logger.Info("Waiting for download result.");
