@@ -254,6 +254,23 @@ namespace ValdeRel.Tests
             }
         }
 
+        [Fact]
+        public void FailedCopilotSetupLeavesTheInstallingState()
+        {
+            var setup = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Temp", "BYCopilotSetup.exe");
+            Directory.CreateDirectory(Path.GetDirectoryName(setup));
+            File.WriteAllBytes(setup, new byte[1000]);
+            try
+            {
+                Assert.NotEqual(0, Send("CopilotContract", "CopilotSetup", "").ErrorCode);
+                Assert.DoesNotContain("Installing", Send("CopilotContract", "CopilotStatus", "").Payload);
+            }
+            finally
+            {
+                File.Delete(setup);
+            }
+        }
+
         /// <summary>
         /// The web server stand-in over a folder of the given files, run as its own program, as it is started to try the
         /// addin (an in-process listener can crash Mono when the test domain unloads).

@@ -432,6 +432,10 @@ namespace ValdeRel.FuncLogic
             catch (Exception ex)
             {
                 LogUtil.Logger.Info($"SilentSetupCopilot exception msg is: {ex.Message}.");
+                if (CurrentStatus == EnumCopilotStatus.Installing)
+                {
+                    CurrentStatus = EnumCopilotStatus.InstallInterrupted;
+                }
                 result.Success = false;
                 result.Message = "Copilot安装失败: " + ex.Message;
             }
