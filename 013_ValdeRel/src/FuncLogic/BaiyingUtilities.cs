@@ -85,7 +85,7 @@ namespace ValdeRel.FuncLogic
             catch (Exception ex)
             {
                 LogUtil.Logger.Error($"Exception occurred,msg is :{ex.Message}");
-                DownResultEvent?.Invoke(true);
+                DownResultEvent?.Invoke(false);
             }
         }
 
@@ -137,8 +137,8 @@ namespace ValdeRel.FuncLogic
 
                     #region 读取返回数据并写到指定到文件中
 
-                    // GetResponse throws on non-success status codes; the empty catch below then
-                    // hides it and DownResultEvent is not raised.
+                    // GetResponse throws on non-success status codes; the catch below then logs
+                    // it and raises DownResultEvent with false.
                     using (Stream s = req.GetResponse().GetResponseStream())
                     {
                         // FileMode.Create overwrites any existing file at the path.
@@ -159,16 +159,18 @@ namespace ValdeRel.FuncLogic
 
                     #endregion
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    LogUtil.Logger.Error($"DownLoadFile Exception occurred,msg is :{ex.Message}");
+                    DownResultEvent?.Invoke(false);
                 }
             });
         }
 
         private void Client_DownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
         {
-            // Raised even when e.Error is set or the download was cancelled.
-            DownResultEvent?.Invoke(true);
+            // Reports false when e.Error is set or the download was cancelled.
+            DownResultEvent?.Invoke(e.Error == null && !e.Cancelled);
         }
 
         private System.Collections.Specialized.NameValueCollection ConvertJsonToNameValueCollection(
