@@ -70,15 +70,21 @@ namespace ValdeRel.FuncLogic
 
             // 初始化进程信息结构体
             var pe32 = new PROCESSENTRY32 { dwSize = (uint)Marshal.SizeOf(typeof(PROCESSENTRY32)) };
+            DateTime? parentStart = GetStartTime(parentPid);
 
             if (Process32First(hSnapshot, ref pe32))
             {
                 do
                 {
-                    // Windows reuses process IDs and parent IDs are not updated, so an unrelated
-                    // process whose stale parent ID matches can be included.
+                    // Windows reuses process IDs and parent IDs are not updated, so a process
+                    // that started before the parent is skipped even if its stale parent ID matches.
                     if ((long)pe32.th32ParentProcessID == parentPid)
                     {
+                        DateTime? childStart = GetStartTime((int)pe32.th32ProcessID);
+                        if (parentStart.HasValue && childStart.HasValue && childStart.Value < parentStart.Value)
+                        {
+                            continue;
+                        }
                         ids.Add((int)pe32.th32ProcessID);
                     }
                 } while (Process32Next(hSnapshot, ref pe32));
@@ -96,6 +102,21 @@ namespace ValdeRel.FuncLogic
             foreach (int pid in ids)
             {
                 yield return pid;
+            }
+        }
+
+        private static DateTime? GetStartTime(int pid)
+        {
+            try
+            {
+                using (var p = Process.GetProcessById(pid))
+                {
+                    return p.StartTime;
+                }
+            }
+            catch (Exception)
+            {
+                return null;
             }
         }
 
