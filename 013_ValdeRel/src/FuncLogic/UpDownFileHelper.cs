@@ -133,11 +133,18 @@ namespace ValdeRel.FuncLogic
         /// <param name="reqToken">请求Token</param>
         public async void InitParameters(string envName,string reqToken)
         {
-            Env.GlobalEnv globalEnv = GlobalData.GlobalSetting.GetAssignEnvData(envName);
-            httpUrl = globalEnv.AliYunUrl;
-            bucket = globalEnv.Bucket;
-            string url = globalEnv.ServerUrl + "/attachment-server/getSts";
-            await GetMsg(url, reqToken);
+            try
+            {
+                Env.GlobalEnv globalEnv = GlobalData.GlobalSetting.GetAssignEnvData(envName);
+                httpUrl = globalEnv.AliYunUrl;
+                bucket = globalEnv.Bucket;
+                string url = globalEnv.ServerUrl + "/attachment-server/getSts";
+                await GetMsg(url, reqToken);
+            }
+            catch (Exception ex)
+            {
+                LogUtil.Logger.Error("Exception occurred, msg is :" + ex.Message);
+            }
         }
 
         /// <summary>
@@ -459,7 +466,7 @@ namespace ValdeRel.FuncLogic
                 LogUtil.Logger.Info("e.Error.");
                 if (!ifSaveAs)
                 {
-                    evt.EventArgs = SerializeUtil.ToJson(new { uniqueId = uuidStr, percent = TmpPercentage });
+                    evt.EventArgs = SerializeUtil.ToJson(new { uniqueId = uuidStr, percent = -1 });
                     EventHelper.FireCustomEvent(evt);
                 }
             }
