@@ -40,6 +40,7 @@ namespace ValdeRel.FuncLogic
         WebClient client = null;
         private string rName = string.Empty;
         private bool IsAiVersion = false;
+        private bool isClosed = false;
         // 通知属性值更改
         public event PropertyChangedEventHandler PropertyChanged;
         protected void OnPropertyChanged([CallerMemberName]string propertyName = null)
@@ -145,6 +146,7 @@ namespace ValdeRel.FuncLogic
 
         private void UpgradeWindow_Closed(object sender, EventArgs e)
         {
+            isClosed = true;
             if(client != null)
             {
                 try
@@ -191,8 +193,10 @@ namespace ValdeRel.FuncLogic
                 LogUtil.Logger.Info($"UpgradeWindow downLoadFile downUrl is {downUrl} downLocalPath is {downLocalPath}");
                 client.DownloadFileAsync(new Uri(downUrl), downLocalPath);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                LogUtil.Logger.Error($"DownLoadFile start download Exception: {ex}");
+                DialogResult = false;
             }
         }
 
@@ -216,7 +220,15 @@ namespace ValdeRel.FuncLogic
                 timer.Enabled = false;
                 timer.Stop();
             }
-            DialogResult = true;
+            if (isClosed)
+            {
+                return;
+            }
+            if (e.Error != null)
+            {
+                LogUtil.Logger.Error($"Client_DownloadFileCompleted error: {e.Error}");
+            }
+            DialogResult = e.Error == null && !e.Cancelled;
         }
 
         private bool HasShowResponseLog = false;
