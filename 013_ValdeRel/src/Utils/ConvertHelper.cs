@@ -17,9 +17,16 @@ namespace ValdeRel.Utils
         }
         public static string GetObjectAddress(object data)
         {
-            // The handle is allocated and never freed, so each call pins a new handle for the life
-            // of the process.
-            return GCHandle.ToIntPtr(GCHandle.Alloc(data)).ToString("X");
+            // The handle is allocated only to read its address and is freed before returning.
+            GCHandle handle = GCHandle.Alloc(data);
+            try
+            {
+                return GCHandle.ToIntPtr(handle).ToString("X");
+            }
+            finally
+            {
+                handle.Free();
+            }
         }
  
         /// <summary>
