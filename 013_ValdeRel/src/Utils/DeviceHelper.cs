@@ -530,10 +530,10 @@ namespace ValdeRel.Utils
             // 获取当前设备的CPU使用率
             float cpuUsage = 0;
             PerformanceCounter cpuCounter = new PerformanceCounter("Processor", "% Processor Time", "_Total");
-            float firstValue = cpuCounter.NextValue();
+            cpuCounter.NextValue();
             // 等待一段时间以获取更准确的CPU使用率数据
             System.Threading.Thread.Sleep(1000);
-            cpuUsage = (cpuCounter.NextValue() - firstValue) / Environment.ProcessorCount;
+            cpuUsage = cpuCounter.NextValue();
             return new CPUDto()
             {
                 CpuCount = Environment.ProcessorCount,
