@@ -35,7 +35,7 @@ namespace ValdeRel.Utils
                     
                 }
                 totalSecond += 0.5;
-                Task.Delay(500).Wait();
+                await Task.Delay(500);
             }
             
             return "Read lid result timeout ";
