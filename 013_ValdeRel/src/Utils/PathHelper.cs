@@ -82,7 +82,13 @@ namespace ValdeRel.Utils
                     }
                     catch (Exception ex)
                     {
-                        File.Delete(zipPath);
+                        try
+                        {
+                            File.Delete(zipPath);
+                        }
+                        catch (Exception)
+                        {
+                        }
                         LogUtil.Logger.Error($"ExtractZipFile remove zip {zipPath} file error,{ex}");
 
                     }
