@@ -104,9 +104,9 @@ namespace SmartInteractAddin.ContractHandlers.PrivacyProtection
                 _privacyAlertSnooze = (int)PRIVACY_ALERT_SNOOZE_STATE.CLOSE;
                 _screenBlurStatus = (int)SCREEN_BLUR_STATE.OFF;
                 _privateLoginStatus = (int)PRIVATE_LOGIN_STATE.OFF;
-                // Clearing this label disables ActivateCVShutterCallback until callbacks are
-                // registered again. Only Initialize calls RegistPrivacyProtectionCallback.
-                _privacyProtectionCallbackLabel = false;
+                // The native callbacks stay registered, so the shutter notify is switched to match
+                // the default state. Only Initialize calls RegistPrivacyProtectionCallback.
+                ActivateCVShutterCallback();
                 // Cleared before UpdateRegSettings so the defaults are really written and are not
                 // skipped.
                 _skipRegUpdate = false;
