@@ -11,8 +11,8 @@ namespace SmartInteractAddin.ContractHandlers.ZeroTouch
     public sealed class HumanPresenceDetectionRpcClient
     {
         /// <summary>
-        /// Stays null when Init fails or after Disconnect; every setter checks it, but IsCVDSP and
-        /// IsCVDSPZeroTouchSupport do not.
+        /// Stays null when Init fails or after Disconnect; every setter checks it, and so do IsCVDSP and
+        /// IsCVDSPZeroTouchSupport.
         /// </summary>
         private HumanPresenceDetection _rpcClient = null;
         /// <summary>
@@ -88,9 +88,12 @@ namespace SmartInteractAddin.ContractHandlers.ZeroTouch
         public bool IsCVDSP()
         {
             //sensortype 4 means CVDSP
+            if (_rpcClient == null)
+            {
+                return false;
+            }
             var result = _rpcClient.GetAllSetting();
-            // Throws NullReferenceException when the inner client is null; nothing here catches
-            // it.
+            // A null inner client gives false above; service exceptions are not caught here.
             return result.SensorType == SensorType.SensorTypeCVDSP;
         }
 
@@ -200,7 +203,11 @@ namespace SmartInteractAddin.ContractHandlers.ZeroTouch
         public bool IsCVDSPZeroTouchSupport()
         {
             bool isSupport = false;
-            // Unlike the setters, this does not check for a null inner client.
+            // Like the setters, this checks for a null inner client.
+            if (_rpcClient == null)
+            {
+                return isSupport;
+            }
             var result = _rpcClient.GetAllSetting();
             if (result.SensorType == SensorType.SensorTypeCVDSP)
             {

@@ -110,8 +110,8 @@ namespace SmartInteractAddin.ContractHandlers.ZeroTouch
             // or no client skips the check.
             if (settingString != string.Empty && _client != null && !_isNeedKeepAlive)
             {
-                // Calls the service a second time, and throws if the inner client became null
-                // after the first read.
+                // Calls the service a second time; an inner client that became null after the
+                // first read gives false.
                 SetZeroTouchKeepAliveStatus(_client.IsCVDSP());
             }
             return settingString;
