@@ -213,7 +213,7 @@ namespace SmartInteractAddin.ContractHandlers.ZeroTouch
             string isrt = GetInstance().HandleRequest(ir.ToJson());
             Logger.Info("ZeroTouch CommandGet_ExtendCapabilities " + ir.ToJson() + " " + isrt);
 
-            if (isrt != null)
+            if (!string.IsNullOrEmpty(isrt))
             {
                 var ret = Evritra.VantageService.Utilities.SerializeUtil.Serialization<InternalResponse>.FromJson(isrt);
                 
@@ -232,7 +232,7 @@ namespace SmartInteractAddin.ContractHandlers.ZeroTouch
             string isrss = GetInstance().HandleRequest(isrs.ToJson());
             Logger.Info("ZeroTouch CommandGet_HPDStatus " + isrs.ToJson() + " " + isrss);
 
-            if (isrss != null)
+            if (!string.IsNullOrEmpty(isrss))
             {
                 var ret = Evritra.VantageService.Utilities.SerializeUtil.Serialization<InternalResponse>.FromJson(isrss);
                 
