@@ -255,6 +255,7 @@ namespace SmartInteractAddin.Toast
 
             GetToastNativeText(ref strTitle, ref strDescription, ref strLearnMore, ref strDismiss);
             string strLaunchProtocol = gMessageInfo.LaunchProtocol;
+            string strQuerySeparator = strLaunchProtocol.Contains("?") ? "&amp;" : "?";
             string strMsgId = gMessageInfo.MsgId;
             string strImagePath = GetOfflineImagePath();
             // Ampersands are written as &amp; because this string is placed inside XML attributes.
@@ -267,8 +268,8 @@ namespace SmartInteractAddin.Toast
             strTemplateData.Append(" activationType=\"protocol\"");
             // Clicking the toast body opens the app with choice=content; the callback later
             // matches that on the argument text.
-            strTemplateData.AppendFormat(" launch=\"{0}?choice=content&amp;{1}&amp;activationType=protocol&amp;buttonClicked=content\">",
-                strLaunchProtocol, strBaseParam);
+            strTemplateData.AppendFormat(" launch=\"{0}{2}choice=content&amp;{1}&amp;activationType=protocol&amp;buttonClicked=content\">",
+                strLaunchProtocol, strBaseParam, strQuerySeparator);
             strTemplateData.Append("<visual><binding template=\"ToastGeneric\">");
             strTemplateData.AppendFormat("<text>{0}</text>", strTitle);
             strTemplateData.AppendFormat("<text>{0}</text>", strDescription);
@@ -276,8 +277,8 @@ namespace SmartInteractAddin.Toast
             strTemplateData.Append("<actions>");
             strTemplateData.Append("<action activationType=\"protocol\"");
             strTemplateData.AppendFormat(" content=\"{0}\"", strLearnMore);
-            strTemplateData.AppendFormat(" arguments=\"{0}?choice=learnMore&amp;{1}&amp;activationType=protocol&amp;buttonClicked=LearnMore\"/>",
-                strLaunchProtocol, strBaseParam);
+            strTemplateData.AppendFormat(" arguments=\"{0}{2}choice=learnMore&amp;{1}&amp;activationType=protocol&amp;buttonClicked=LearnMore\"/>",
+                strLaunchProtocol, strBaseParam, strQuerySeparator);
             strTemplateData.Append("<action activationType=\"background\"");
             strTemplateData.AppendFormat(" content=\"{0}\"", strDismiss);
             // Dismiss uses background activation, so the placeholder PARAM prefix never launches
