@@ -182,6 +182,7 @@ namespace MultimediaAddin.ContractHandlers.Dolby.CoreDolby.DolbyDAX3
             }
             catch
             {
+                Dolby_API = null;
                 IsAvailable = -1;
                 return;
             }
