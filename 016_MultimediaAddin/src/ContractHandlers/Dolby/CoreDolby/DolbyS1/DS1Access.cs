@@ -108,6 +108,7 @@ namespace MultimediaAddin.ContractHandlers.Dolby.CoreDolby.DolbyS1
             }
             catch
             {
+                Dolby_API = null;
                 IsAvailable = -1;
                 return;
             }
