@@ -61,6 +61,7 @@ namespace MultimediaAddin.ContractHandlers.Dolby.DolbyAudio
                 // though.
                 m_hCrash = new EventWaitHandle(false, EventResetMode.AutoReset);
                 System.Threading.Thread thMonitor = new System.Threading.Thread(WaitToReset);
+                thMonitor.IsBackground = true;
                 thMonitor.Start();
                 _client = new DolbyHSAClient();
 
