@@ -109,7 +109,7 @@ namespace Logger
             {
                 using (var archive = new ZipArchive(fsOut, ZipArchiveMode.Create))
                 {
-                    AddDirectoryToArchive(archive, sourceDir, "");
+                    AddDirectoryToArchive(archive, sourceDir, sourceDir.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar);
                 }
             }
         }
@@ -119,8 +119,8 @@ namespace Logger
             // 添加目录中的文件
             foreach (var filePath in Directory.GetFiles(dirPath))
             {
-                // With baseDir "" nothing is stripped, so each entry name is the full file path as
-                // returned by Directory.GetFiles.
+                // The baseDir prefix is stripped, so each entry name is the file path relative to
+                // the top directory.
                 string fileName = filePath.Substring(baseDir.Length);
                 var entry = archive.CreateEntry(fileName);
                 using (FileStream fsIn = new FileStream(filePath, FileMode.Open))
