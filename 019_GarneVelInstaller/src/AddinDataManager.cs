@@ -9,7 +9,7 @@ using System.IO;
 namespace GarneVel.Installer
 {
     /// <summary>
-    /// Creates the add-in data folders for the system-update add-in and gives each new folder owner
+    /// Creates the add-in data folders for the system-update add-in and gives each folder owner
     /// SYSTEM, full control for Administrators and read/execute for Everyone.
     /// </summary>
     internal class AddinDataManager
@@ -32,11 +32,11 @@ namespace GarneVel.Installer
                 if (!Directory.Exists(addinSessionDataFolder))
                 {
                     LogUtil.Logger.Info($"Create SU addin session folder: {addinSessionDataFolder}");
-                    // Permissions are set only when the folder is created here. An existing folder
-                    // keeps whatever ACL it already has.
+                    // Permissions are set below whether or not the folder is created here, so an
+                    // existing folder gets the same owner and ACL.
                     Directory.CreateDirectory(addinSessionDataFolder);
-                    SetSystemPermissionForDirectory(addinSessionDataFolder);
                 }
+                SetSystemPermissionForDirectory(addinSessionDataFolder);
             }
             catch (Exception ex)
             {
@@ -56,7 +56,7 @@ namespace GarneVel.Installer
             {
                 SystemSecureFolder.SetDirectoryOwnerSystem(directory);
                 var directoryInfo = new DirectoryInfo(directory);
-                var accessControl = directoryInfo.GetAccessControl();
+                var accessControl = new DirectorySecurity();
                 // Turns off inheritance and drops inherited rules, so only the two rules below
                 // apply.
                 accessControl.SetAccessRuleProtection(true, false);
@@ -93,8 +93,8 @@ namespace GarneVel.Installer
                 {
                     LogUtil.Logger.Info($"Create AddinData folder: {folderAddin}");
                     Directory.CreateDirectory(folderAddin);
-                    SetSystemPermissionForDirectory(folderAddin);
                 }
+                SetSystemPermissionForDirectory(folderAddin);
             }
             catch (Exception ex)
             {                

@@ -75,9 +75,11 @@ namespace GarneVelInstaller.Tests
         [Fact]
         public void SessionFolderIsMadeWhereOwnersCannotBeSet()
         {
-            // The owner and access list cannot be set here: the first call reports the failure (null), the folder stands.
+            // The owner and access list cannot be set here: each call reports the failure (null), the folder stands.
             Assert.Null(AddinDataManager.GetAddinSessionDataFolder());
-            Assert.True(Directory.Exists(AddinDataManager.GetAddinSessionDataFolder()));
+            Assert.True(Directory.Exists(AddinSession));
+            // A folder that already exists is secured again, not handed out as it is.
+            Assert.Null(AddinDataManager.GetAddinSessionDataFolder());
         }
     }
 }
