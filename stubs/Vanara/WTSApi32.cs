@@ -14,6 +14,7 @@ namespace Vanara.PInvoke
         public struct WTS_SESSION_INFO_1
         {
             public string pUserName;
+            public string pDomainName; // left unset: this machine's user names carry no domain (WindowsIdentity.Name is the bare name)
         }
 
         public static bool WTSEnumerateSessionsEx(HWTSSERVER server, out WTS_SESSION_INFO_1[] sessions)

@@ -116,7 +116,7 @@ namespace Evritra.VantageService.Addin
                 {
                     if (si.pUserName != null)
                     {
-                        yield return si.pUserName;
+                        yield return string.IsNullOrEmpty(si.pDomainName) ? si.pUserName : si.pDomainName + "\\" + si.pUserName;
                     }
                 }
             }
