@@ -36,7 +36,14 @@ namespace Evritra.VantageService.Addin
             var addins = SubscriptionManager.GetAllAddins();
             foreach (var addin in addins)
             {
-                EventAgent.GetAgent(addin.Name).InitializeEventSubscription(false);
+                try
+                {
+                    EventAgent.GetAgent(addin.Name).InitializeEventSubscription(false);
+                }
+                catch (Exception ex)
+                {
+                    LogUtil.Logger.Warn(ex.Message);
+                }
             }
         }
     }
