@@ -155,7 +155,7 @@ namespace Evritra.VantageService.ConfigServiceAgent
         {
             // Matches an extension of exactly 64 hex digits after the dot, e.g. "pkg.0123...ef"
             // with 64 hex characters.
-            return Regex.IsMatch(Path.GetExtension(filePath), @"^[0-9a-fA-F]{64}$");
+            return Regex.IsMatch(Path.GetExtension(filePath), @"^\.[0-9a-fA-F]{64}$");
         }
 
         /// <summary>
