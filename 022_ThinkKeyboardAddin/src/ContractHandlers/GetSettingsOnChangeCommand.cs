@@ -54,15 +54,21 @@ namespace ThinkKeyboardAddin.ContractHandlers
                             EventWaitHandle backlightWaitHandle = new EventWaitHandle(false, EventResetMode.AutoReset, "Selnotra_Backlight_StatusChanged");
                             Keyboard_Core.KeyboardControl hotkeyControl = new Keyboard_Core.KeyboardControl();
                             // The monitor starts before the wait begins and is stopped afterwards.
-                            // An exception from the wait skips StopBackgroundMonitor.
+                            // An exception from the wait still reaches StopBackgroundMonitor.
                             hotkeyControl.StartBackgroundMonitor();
 
                             // This token's wait handle becomes signalled once the duration
                             // elapses.
                             CancellationTokenSource timeout = new CancellationTokenSource(duration);
 
-                            WaitForBacklightChange(progressCallback, req.CancelEventHandle, backlightWaitHandle, timeout.Token.WaitHandle, ref response);
-                            hotkeyControl.StopBackgroundMonitor();
+                            try
+                            {
+                                WaitForBacklightChange(progressCallback, req.CancelEventHandle, backlightWaitHandle, timeout.Token.WaitHandle, ref response);
+                            }
+                            finally
+                            {
+                                hotkeyControl.StopBackgroundMonitor();
+                            }
                         }
                     }
                     else
@@ -92,8 +98,8 @@ namespace ThinkKeyboardAddin.ContractHandlers
                 WaitHandle[] waitHandles = new WaitHandle[3] { cancelEventHandle, backlightHandle, timeoutHandle };
                 while (true)
                 {
-                    // Every 60-second slice with no signal returns WaitTimeout, which ends the
-                    // loop even if the requested duration is longer.
+                    // Every 60-second slice with no signal returns WaitTimeout, and the loop
+                    // keeps waiting until the requested duration elapses.
                     int handle = WaitHandle.WaitAny(waitHandles, 60000);
 
                     if (handle == 0) //User quit
@@ -114,7 +120,7 @@ namespace ThinkKeyboardAddin.ContractHandlers
                         progressCallback?.Invoke(progress);
                     }
                     // After duration, get the value and send it out
-                    else if (handle == 2 || handle == (int)WaitHandle.WaitTimeout)
+                    else if (handle == 2)
                     {
                         break;
                     }
