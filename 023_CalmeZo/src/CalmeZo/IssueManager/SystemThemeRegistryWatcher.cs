@@ -48,7 +48,8 @@ namespace CalmeZo.IssueManager
 
                 _cts = new CancellationTokenSource();
                 // The token is taken inside the lock, before _cts can be replaced.
-                Task.Run(() => WatchLoop(_cts.Token));
+                var token = _cts.Token;
+                Task.Run(() => WatchLoop(token));
             }
         }
 
