@@ -202,7 +202,7 @@ namespace CalmeZo
         {
             FeatureSetInfo body = new FeatureSetInfo();
             var response = new Response();
-            int Status = (int)Microsoft.Win32.Registry.GetValue(UserContractConstants.Get.MFSettingRegPath, UserContractConstants.Get.MFEnableSettingName, 0);
+            int Status = (Microsoft.Win32.Registry.GetValue(UserContractConstants.Get.MFSettingRegPath, UserContractConstants.Get.MFEnableSettingName, 0) as int?) ?? 0;
             
             LogUtil.Logger.Info($"Machine Fix Feature is set to {(Status == 1 ? "Enabled" : "Disabled")} in registry.");
             body.Enable = Status;
@@ -584,14 +584,14 @@ namespace CalmeZo
         /// <summary>
         /// Creates the global mutex used to prevent another driver update popup from opening.
         /// </summary>
-        /// <returns>True if the current process owns the mutex; otherwise false.</returns>
+        /// <returns>True if this call created the mutex; otherwise false.</returns>
         private static bool TryCreateDriverUpdatePopupMutex()
         {
             lock (DriverUpdatePopupMutexLock)
             {
                 if (DriverUpdatePopupMutex != null)
                 {
-                    return true;
+                    return false;
                 }
 
                 try
@@ -736,6 +736,10 @@ namespace CalmeZo
                 if (!TryCreateDriverUpdatePopupMutex())
                 {
                     LogUtil.Logger.Info($"Driver update popup mutex could not be created, return without processing NotificationId={nextIssue.NotificationId}.");
+                    if (IsDriverUpdatePopupMutexOwnedByCurrentProcess())
+                    {
+                        return;
+                    }
 
                     lock (QueueLock)
                     {
