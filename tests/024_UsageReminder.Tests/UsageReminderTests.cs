@@ -119,6 +119,21 @@ namespace UsageReminder.Tests
         }
 
         [Fact]
+        public void DaysSinceLastLaunchStayFromTheAppStateWhenTheRegistryIsFirstSeenEmpty()
+        {
+            Directory.CreateDirectory(Constants.AppLocalState);
+            File.WriteAllText(Constants.AppState, "<AppState><DateOfLastRun>" + DateTime.Now.AddDays(-10).ToString(Constants.DateTimeFormat) + "</DateOfLastRun></AppState>");
+            using (var state = Registry.CurrentUser.CreateSubKey(@"Software\Evritra\Vantage\Addins\EvritraCompanionAppAddin\UsageReminder"))
+            {
+                state.DeleteValue(Constants.RegistryLastAppLaunchDate, false);
+            }
+
+            var agent = new Services.AppStateFileAgent(new InformationStack("test"));
+            Assert.Equal(10, agent.GetDaysSinceLastAppLaunch());
+            Assert.Equal(10, agent.GetDaysSinceLastAppLaunch());
+        }
+
+        [Fact]
         public void AgreeOnTheMetricsToastTurnsMetricsOn()
         {
             var click = new JObject { ["NotificationID"] = MetricsToastResponder.VantageMetricsToastMsgId, ["NotificationArguments"] = "plugin=EvritraCompanionAppPlugin&choice=agree", ["PluginName"] = "EvritraCompanionAppPlugin" };

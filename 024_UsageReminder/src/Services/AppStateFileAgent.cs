@@ -43,10 +43,10 @@ namespace UsageReminder.Services
 
                         if (string.IsNullOrEmpty(lastLaunchDate))
                         {
-                            // The registry date is seeded with now the first time it is seen
-                            // empty, so later calls compare against this seed rather than only the
+                            // The registry date is seeded with the app state date the first time it
+                            // is seen empty, so later calls compare against this seed as well as the
                             // app state date.
-                            registryAgent.SetRegistryValues(Constants.RegistryLastAppLaunchDate, DateTime.Now.ToString(Constants.DateTimeFormat));
+                            registryAgent.SetRegistryValues(Constants.RegistryLastAppLaunchDate, appState.DateOfLastRun);
                             days = appStateDays;
                         }
                         else
