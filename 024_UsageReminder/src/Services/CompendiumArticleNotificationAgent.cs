@@ -51,10 +51,13 @@ namespace UsageReminder.Services
                                 LogUtil.Logger.Log(LogUtil.Logger.Level.Always, "Compendium Article Notification: What's New Policy has been set for this machine");
                                 this._infoStack.Append("Whats New Policy has been set for this machine");
                             }
-                            // This is overwritten on each iteration, so only the last registry
-                            // value decides the result; a match on an earlier value is undone by
-                            // any later non-matching one.
+                            // The loop stops at the first matching value, so a later
+                            // non-matching one cannot undo it.
                             shouldRun = !notify;
+                            if (notify)
+                            {
+                                break;
+                            }
                         }
                     }
                 }
