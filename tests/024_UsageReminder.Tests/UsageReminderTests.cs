@@ -134,6 +134,27 @@ namespace UsageReminder.Tests
         }
 
         [Fact]
+        public void DeviceRefreshPolicyBlocksTheReminderWhateverValueFollowsIt()
+        {
+            Directory.CreateDirectory(Constants.AppLocalState);
+            const string policyKey = @"SOFTWARE\Policies\Evritra\Companion\UsageReminder";
+            using (var policy = Registry.LocalMachine.CreateSubKey(policyKey))
+            {
+                policy.SetValue(Constants.DeviceRefreshFeatureId, "1");
+                policy.SetValue("SomeOtherPolicy", "1");
+            }
+
+            try
+            {
+                Assert.False(new Services.DeviceRefreshAgent(new InformationStack("test")).ShouldRun());
+            }
+            finally
+            {
+                Registry.LocalMachine.DeleteSubKeyTree(policyKey);
+            }
+        }
+
+        [Fact]
         public void AgreeOnTheMetricsToastTurnsMetricsOn()
         {
             var click = new JObject { ["NotificationID"] = MetricsToastResponder.VantageMetricsToastMsgId, ["NotificationArguments"] = "plugin=EvritraCompanionAppPlugin&choice=agree", ["PluginName"] = "EvritraCompanionAppPlugin" };

@@ -117,9 +117,13 @@ namespace UsageReminder.Services
                                 LogUtil.Logger.Log(LogUtil.Logger.Level.Always, "Device Refresh: Device Refresh Policy has been set for this machine");
                                 _infoStack.Append("Device Refresh Policy has been set for this machine");
                             }
-                            // Only the last value in the loop decides the result; an earlier
-                            // policy match is overwritten.
+                            // A policy match ends the loop, so a later value cannot
+                            // overwrite it.
                             shouldRun = !notify;
+                            if (notify)
+                            {
+                                break;
+                            }
                         }
                     }
                 }
