@@ -220,8 +220,8 @@ namespace UsageReminder.Services
                     appAndTagCollection = Serializer.Deserialize<AppAndTagCollection>(File.ReadAllText(Constants.AppsAndTags));
                 }
                 // If the ID app is not listed in AppsAndTags, the version check is skipped and
-                // eligibility is kept. A null DisplayName on any entry throws.
-                InstalledApp winDravaVelApp = appAndTagCollection?.InstalledApps?.FirstOrDefault(x => x.DisplayName.Equals(Constants.DravaVelPackageName));
+                // eligibility is kept. An entry with a null DisplayName is passed over.
+                InstalledApp winDravaVelApp = appAndTagCollection?.InstalledApps?.FirstOrDefault(x => string.Equals(x.DisplayName, Constants.DravaVelPackageName));
 
                 if (winDravaVelApp != null)
                 {
