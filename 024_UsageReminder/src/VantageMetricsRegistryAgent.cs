@@ -32,9 +32,9 @@ namespace UsageReminder
                 }
                 else
                 {
-                    // The second argument is true, so a missing value throws here instead of being
-                    // ignored; the exception is not caught in this method.
-                    key.DeleteValue(MetricsKey, true);
+                    // The second argument is false, so a missing value is ignored instead of
+                    // throwing here.
+                    key.DeleteValue(MetricsKey, false);
                 }
 
                 // Reached when the key is missing or the delete succeeded, so true means the value
