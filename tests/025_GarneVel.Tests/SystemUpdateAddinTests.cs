@@ -225,6 +225,17 @@ namespace SystemUpdateAddin.Tests
         }
 
         [Fact]
+        public void IgnoredDriversRecordedByPackageAloneAreKept()
+        {
+            var store = Path.Combine(Tvsu.Environment.EnvironmentManager.GetAppDataFolder(), "session", "IgnoredDrivers.json");
+            File.WriteAllText(store, "[{\"packageId\":\"SUTEST-DOCK\",\"version\":\"1.0\",\"pnpIds\":null}]");
+            var set = Payload(Send("SetIgnoredDriver", "{\"version\":\"2.0\",\"pnpIds\":[\"USB\\\\VID_17AA&PID_0002\"]}"));
+
+            Assert.Equal((int)Tvsu.Logic.ProgressThread.ResultStatus.SUCCESS, (int)set["status"]);
+            Assert.Contains("SUTEST-DOCK", File.ReadAllText(store));
+        }
+
+        [Fact]
         public void ScheduleIsSavedAndItsWeeklyTaskMade()
         {
             var set = "{\"scheduleList\":[{\"name\":\"SchedulerAbility\",\"value\":\"ON\"},{\"name\":\"Frequency\",\"value\":\"Weekly\"}," +

@@ -97,7 +97,7 @@ namespace GarneVel.SystemUpdateAddin.DriverUpdateFilters
                 // PnP IDs are compared in order and untrimmed, while the hash sorts and trims
                 // them, so lists that differ only in order or spacing share a hash but are not
                 // equal.
-                return x.PnpIds.SequenceEqual(y.PnpIds, StringComparer.OrdinalIgnoreCase);
+                return (x.PnpIds ?? Enumerable.Empty<string>()).SequenceEqual(y.PnpIds ?? Enumerable.Empty<string>(), StringComparer.OrdinalIgnoreCase);
             }
 
             public int GetHashCode(IgnoredDriverRequest obj)
@@ -108,7 +108,7 @@ namespace GarneVel.SystemUpdateAddin.DriverUpdateFilters
                 }
 
                 var versionHash = (string.IsNullOrWhiteSpace(obj.Version) ? string.Empty : obj.Version.Trim().ToUpperInvariant()).GetHashCode();
-                var pnpIdsHash = obj.PnpIds
+                var pnpIdsHash = (obj.PnpIds ?? Enumerable.Empty<string>())
                     .Where(pnpId => !string.IsNullOrWhiteSpace(pnpId))
                     .Select(pnpId => pnpId.Trim().ToUpperInvariant())
                     .OrderBy(pnpId => pnpId, StringComparer.Ordinal)
