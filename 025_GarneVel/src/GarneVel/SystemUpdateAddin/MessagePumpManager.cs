@@ -14,6 +14,7 @@ namespace GarneVel.SystemUpdateAddin
         private OnSystemResumeDelegate _systemResumeDelegate = null;
         private MessageHandlerWnd _messageHandlerWindow = null;
         private bool _messagePumpIsStarted = false;
+        private readonly ManualResetEvent _windowCreated = new ManualResetEvent(false);
         /// <summary>
         /// volatile, together with the double check under lockHelper, keeps other threads from
         /// seeing a partly built instance.
@@ -67,6 +68,7 @@ namespace GarneVel.SystemUpdateAddin
                 // A background thread does not keep the process alive when other threads exit.
                 handlerThread.IsBackground = true;
                 handlerThread.Start();
+                _windowCreated.WaitOne();
                 _messagePumpIsStarted = true;
             }
         }
@@ -124,6 +126,7 @@ namespace GarneVel.SystemUpdateAddin
 
                 _messageHandlerWindow.OnSystemSuspend += this._systemSuspendDelegate;
                 _messageHandlerWindow.OnSystemResume += this._systemResumeDelegate;
+                _windowCreated.Set();
 
                 // Blocks until the loop on this thread exits. Any exception ends the pump without
                 // notice.
@@ -131,6 +134,7 @@ namespace GarneVel.SystemUpdateAddin
             }
             catch (Exception)
             {
+                _windowCreated.Set();
             }
         }
 
