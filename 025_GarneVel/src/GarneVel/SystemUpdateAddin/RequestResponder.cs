@@ -1110,10 +1110,15 @@ namespace GarneVel.SystemUpdateAddin
             catch (Exception ex)
             {
                 LogUtil.LogUtil.Logger.Error("Got exception with (" + payload + "). ErrMsg: " + ex.Message);
+                return new Response
+                {
+                    ErrorCode = 1,
+                    ErrorDesc = ex.Message,
+                    Type = ResponseType.ValueSet
+                };
             }
-            // Every path that reaches here reports ErrorCode 0 and "Succeed", including after an
-            // exception; result is then whatever was assigned before the failure, possibly the
-            // empty default.
+            // Every path that reaches here completed the search and reports ErrorCode 0 and
+            // "Succeed" with the search result.
             return new Response
             {
                 ErrorCode = 0,
