@@ -316,12 +316,14 @@ namespace GarneVel.SystemUpdateAddin.ScheduleUpdate
                 // triggerTime argument.
                 trigger.TriggerTime = startTimeDate;
                 var xmlData = _ScheduleUpdateXMLReader.ReadXMLOrDefault(_ScheduleUpdateXMLReader.UpdateScheduleXmlPath);
-                // The day is only carried over or moved on for the Daily frequency; other
-                // frequencies keep the day picked by GetSchedulerTriggerTime.
-                if (xmlData.ScheduleFrequencyState == ScheduleFrequency.Daily)
+                // The stored days are carried over; only a non-Daily schedule is moved on a day,
+                // and a non-Daily schedule with no stored day keeps the day picked by
+                // GetSchedulerTriggerTime unless a day change is asked for.
+                bool isDaily = xmlData.ScheduleFrequencyState == ScheduleFrequency.Daily;
+                if (isDaily || xmlData.DayOfWeekState != null || addDay)
                 {
                     trigger.DaysOfWeek = xmlData.DayOfWeekState;
-                    if (addDay)
+                    if (addDay && !isDaily)
                     {
                         // Monday is the fallback when no day is stored; otherwise the first stored
                         // day is moved to the next weekday.
