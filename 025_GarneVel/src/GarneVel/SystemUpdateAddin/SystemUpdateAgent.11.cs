@@ -41,8 +41,8 @@ namespace GarneVel.SystemUpdateAddin
         /// Installs a list of package IDs in two passes. It first installs the updates that can go
         /// without asking the user, then prompts before the ones that need a restart or shutdown.
         /// Any exception is logged and swallowed, so callers never see a failure.
-        /// IsCheckingOrInstalling is cleared only on the normal exit path after the try block,
-        /// never on the early return taken after a cancelled first pass.
+        /// IsCheckingOrInstalling is cleared on the normal exit path after the try block,
+        /// and also on the early return taken after a cancelled first pass.
         /// </summary>
         public async Task DownloadAndInstallAction(string[] updatelist, bool supportDefer, bool cleanDeferTask, Action<SystemUpdateOptions>[] systemUpdateOptions, bool supportLater = false, TriggerType triggerType = TriggerType.Unknown, bool autoClose = false, bool downloadBeforeConfirm = false)
         {
@@ -111,8 +111,8 @@ namespace GarneVel.SystemUpdateAddin
                     }
 
                     // If the user cancelled during the first pass, the method returns without
-                    // prompting for the restart-type updates. That return also skips the reset of
-                    // IsCheckingOrInstalling at the end of the method.
+                    // prompting for the restart-type updates. That return resets
+                    // IsCheckingOrInstalling itself before leaving.
                     if (ts != ThreadStatus.BeignCancelled)
                     {
                         List<string> remainingUpdates = new List<string>();
@@ -332,6 +332,7 @@ namespace GarneVel.SystemUpdateAddin
                     }
                     else
                     {
+                        IsCheckingOrInstalling = false;
                         return;
                     }
                 }
@@ -470,8 +471,7 @@ namespace GarneVel.SystemUpdateAddin
 
                     // The success marker differs depending on whether the real-result display is
                     // supported. Comparing against the wrong form would make every package look
-                    // unsuccessful. The Forceshutdownall check below always uses the real-result
-                    // form.
+                    // unsuccessful. All checks below, including Forceshutdownall, use this form.
                     string success_state = EnvironmentManager.Instance.IsShowRealResultSupported ? UpateTaskListDataBase.GetStatusStringForResponse(UpdateTaskStatus.IsSucceeded.ToString()) : DownloadInstallResult.Success.ToString();
 
                     foreach (var update in xml.UpdateResultItem)
@@ -497,7 +497,7 @@ namespace GarneVel.SystemUpdateAddin
 
                         if (updateInfo.Package.Reboot.Type == RebootType.Forceshutdownall)
                         {
-                            if (update.actionResult == UpateTaskListDataBase.GetStatusStringForResponse(UpdateTaskStatus.IsSucceeded.ToString()))
+                            if (update.actionResult == success_state)
                             {
                                 isForceShutdown = true;
                             }
