@@ -561,7 +561,7 @@ namespace GarneVel.SystemUpdateAddin
                             new UpdateAttributeItem
                             {
                                 name = "RebootType",
-                                value = item.Package.Reboot.Type.ToString()
+                                value = item.Package.Reboot?.Type.ToString()
                             }
                         }
                         };
