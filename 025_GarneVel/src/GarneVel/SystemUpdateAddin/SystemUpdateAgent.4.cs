@@ -145,9 +145,9 @@ namespace GarneVel.SystemUpdateAddin
                 }
                 else
                 {
-                    // The saved data is always read from the user schedule path, even when the
-                    // existence check above fell back to the plugin path.
-                    GarneVel.SystemUpdateAddin.ScheduleUpdate.ScheduleUpdateXML.UpdateScheduleXMLData savedXMLData = _ScheduleUpdateXMLReader?.ReadXMLOrDefault(_UpdateScheduleXmlPath) ?? throw new System.Exception("savedXMLData is null");
+                    // The saved data is read from whichever schedule file the existence check
+                    // above selected.
+                    GarneVel.SystemUpdateAddin.ScheduleUpdate.ScheduleUpdateXML.UpdateScheduleXMLData savedXMLData = _ScheduleUpdateXMLReader?.ReadXMLOrDefault(scheduleUpdateXmlFile) ?? throw new System.Exception("savedXMLData is null");
                     // Merge into a clone so savedXMLData stays untouched as the baseline for
                     // Compare.
                     GarneVel.SystemUpdateAddin.ScheduleUpdate.ScheduleUpdateXML.UpdateScheduleXMLData newSavedData = savedXMLData.Clone();
