@@ -91,7 +91,7 @@ namespace GarneVel.SystemUpdateAddin
             }
             checkAvailableUpdateToPackageInfoList(updatelist, availableUpdateList);
             // The two filters run in this order, and each narrows the list passed to the next.
-            updatelist = await confirmOptions.FilterForceListActions(updatelist, availableUpdateList, _DeferUpdatesAgent.ForceInstallQueryActions);
+            updatelist = await confirmOptions.FilterForceListActions(updatelist, availableUpdateList, _DeferUpdatesAgent?.ForceInstallQueryActions);
             updatelist = await confirmOptions.FilterForceRebootList(updatelist, availableUpdateList);
 
             // The dialog task starts here but is awaited later, so the download below runs while
@@ -802,9 +802,12 @@ namespace GarneVel.SystemUpdateAddin
                                     </DownloadAndInstallRequest> ").XmlDocument.FirstChild
                                 ));
 
-                        // Waits up to one minute on the configuration query; Result below then
-                        // reads it.
-                        task.Wait(new TimeSpan(0, 1, 0));
+                        // Waits up to one minute on the configuration query and throws
+                        // TimeoutException if it has not finished; otherwise Result below reads it.
+                        if (!task.Wait(new TimeSpan(0, 1, 0)))
+                        {
+                            throw new TimeoutException("The updates configuration query did not complete within one minute.");
+                        }
 
                         var updateListInformation = task.Result;
 
@@ -1092,7 +1095,7 @@ namespace GarneVel.SystemUpdateAddin
                         else
                         {
                             //Check and wait for the async prefetching is finished and specified prefetchTaskStringID is in prefetchTaskList, or SystemUpdate installer is busy and cannot continue.
-                            PrefetchSessionWaiter prefetchSessionWaiter = new PrefetchSessionWaiter(prefetchSessionId, app, parameters, data => { intermediateResponseFunction(data.toResponse()); });
+                            PrefetchSessionWaiter prefetchSessionWaiter = new PrefetchSessionWaiter(prefetchSessionId, app, parameters, data => { intermediateResponseFunction?.Invoke(data.toResponse()); });
                             prefetchSessionWaiter.ExecuteMore = () => { instance_InstallEvent(wrappedClose, EventArgs.Empty); };
                             if (requestXml.SelectForContractForce.Value)
                             {
