@@ -188,8 +188,8 @@ namespace GarneVel.SystemUpdateAddin
 
 					Int32 exitCode = process.ExitCode;
 
-					// Any exit code outside the known dialog results ends the whole host process
-					// with code 1, so the return below is never reached.
+					// Any exit code outside the known dialog results is logged and the default
+					// result is returned.
 					if (!(exitCode.Equals((Int32)SUMessageBox.Win32DialogResult.YES_OK) ||
 						  exitCode.Equals((Int32)SUMessageBox.Win32DialogResult.YES_OK_Cancel) ||
 						  exitCode.Equals((Int32)SUMessageBox.Win32DialogResult.YES_OK_Later) ||
@@ -201,7 +201,6 @@ namespace GarneVel.SystemUpdateAddin
 						  exitCode.Equals((Int32)SUMessageBox.Win32DialogResult.LaunchVUW)))
 					{
 						LogUtil.Logger.Info("Popup Dialog Exit abnormal with ExitCode: " + exitCode);
-						System.Environment.Exit(1);
 						return result;
 					}
 
@@ -720,7 +719,7 @@ namespace GarneVel.SystemUpdateAddin
                         hasReboot = true;
                         continue;
                     }
-                    hasReboot = FilterCoreqReboot(coreq_upd);
+                    hasReboot |= FilterCoreqReboot(coreq_upd);
                 }
             }
 
