@@ -142,15 +142,15 @@ namespace Tvt.DataTypes
             {
                 string localAppDataPath = Microsoft.Win32.Registry.GetValue(Constants.RegKeyFolders.Replace("<SID>", curUserSid), Constants.RegValueLocalAppData, null) as string;
                 string appDataPath = Microsoft.Win32.Registry.GetValue(Constants.RegKeyFolders.Replace("<SID>", curUserSid), Constants.RegValueAppData, null) as string;
-                // The prefix check ignores case but Replace is case sensitive, so
-                // "%localappdata%\x" passes the check yet is left unreplaced.
+                // The prefix check ignores case, and the prefix is swapped by length, so
+                // "%localappdata%\x" is expanded as well.
                 if (FileName.ToUpper().StartsWith("%LOCALAPPDATA%"))
                 {
-                    filePath = FileName.Replace("%LOCALAPPDATA%", localAppDataPath);
+                    filePath = localAppDataPath + FileName.Substring("%LOCALAPPDATA%".Length);
                 }
                 else if (FileName.ToUpper().StartsWith("%APPDATA%"))
                 {
-                    filePath = FileName.Replace("%APPDATA%", appDataPath);
+                    filePath = appDataPath + FileName.Substring("%APPDATA%".Length);
                 }
                 else
                 {
