@@ -188,8 +188,8 @@ namespace DeviceSettingsHeartbeatAddin
 									if (batteryInfoResponseObj != null && batteryInfoResponseObj.BatteryInformationList.Length > 0)
 									{
 										// The keys are fixed, so with more than one battery the
-										// second item's Add throws on a duplicate key. Only the
-										// first battery is recorded in that case.
+										// loop stops after the first item. Only the first battery
+										// is recorded in that case.
 										foreach (var item in batteryInfoResponseObj.BatteryInformationList)
 										{
 											if (!string.IsNullOrEmpty(item.ManufactureName))
@@ -208,6 +208,8 @@ namespace DeviceSettingsHeartbeatAddin
 
 											if (item.CycleCount > 0)
 												_batteryBigDataDictionary.Add("Features.HardwareSettings.BatteryBigData.BatteryInformation.CycleCount", $"{item.CycleCount}");
+
+											break;
 										}
 									}
 								}
