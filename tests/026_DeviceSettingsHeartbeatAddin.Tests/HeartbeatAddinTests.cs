@@ -106,6 +106,10 @@ namespace DeviceSettingsHeartbeatAddin.Tests
                 policy.SetValue("AllowMetrics", "1");
             }
             Registry.CurrentUser.DeleteSubKeyTree(@"SOFTWARE\Evritra\VantageService\AddinData\DeviceSettingsHeartbeatAddin", false);
+            // A run of an earlier day, while the service endpoint was down.
+            var schedule = new Event { Name = "ScheduleEvent", EventArgs = new ScheduleEventArgs { TaskName = "DeviceSettingsHeartbeat" }.ToJson() };
+            new GarneVel.AddinHost.AddinHost(Addin).Handle(new Request { Contract = "GarneVel.EventHub", Command = "EventRecieved", Payload = schedule.ToJson() });
+            Registry.CurrentUser.DeleteSubKeyTree(@"SOFTWARE\Evritra\VantageService\AddinData\DeviceSettingsHeartbeatAddin", false);
             Send("DeviceSettingsHeartbeat.FileAssistantTag", "Delete-FileAssistantTag");
 
             var server = ServiceAddinHosts.ServeServiceEndpoint();
@@ -141,7 +145,6 @@ namespace DeviceSettingsHeartbeatAddin.Tests
                 Thread.Sleep(2000);
                 Array.ForEach(Directory.Exists(Received) ? Directory.GetFiles(Received) : new string[0], File.Delete);
 
-                var schedule = new Event { Name = "ScheduleEvent", EventArgs = new ScheduleEventArgs { TaskName = "DeviceSettingsHeartbeat" }.ToJson() };
                 new GarneVel.AddinHost.AddinHost(Addin).Handle(new Request { Contract = "GarneVel.EventHub", Command = "EventRecieved", Payload = schedule.ToJson() });
 
                 string package = null;

@@ -58,7 +58,7 @@ namespace DeviceSettingsHeartbeatAddin
         {
             LogUtil.Logger.Info($"UpdateCancelLabel -> Function Name: {functionName}, errorcode: {errorcode}");
             // Sets the label only from 0 to 1, so repeated calls from parallel tasks are harmless.
-            // Nothing here resets it to 0, so once set it stays set for later calls.
+            // MetricsCollection resets it to 0 at the start of each run.
             Interlocked.CompareExchange(ref _cancelCollectionTaskLabel, 1, 0);
         }
 
@@ -73,6 +73,7 @@ namespace DeviceSettingsHeartbeatAddin
                 // If both of them are false, then nothing needs to be sent.
                 _bSendVanMetrics = bSendVanMetrics;
                 _bSendBaiyingMetrics = bSendBaiyingMetrics;
+                Interlocked.Exchange(ref _cancelCollectionTaskLabel, 0);
                 // Both dictionaries are reused across runs and must be cleared first. Otherwise
                 // Add would throw on keys left over from the previous run.
                 _settingsDictionary.Clear();
