@@ -13,7 +13,6 @@ namespace Evritra.Modern.Contracts.APS
         ///     Configure value
         /// </summary>
         [JsonProperty("ErrorCode")]
-        [XmlAttribute("ErrorCode")]
         [XmlText]
         public string Value { get; set; }
 
