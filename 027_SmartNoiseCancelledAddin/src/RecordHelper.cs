@@ -47,7 +47,14 @@ namespace SmartNoiseCancelledAddin
         public void BeginRecord()
         {
             MicrophoneMute = true;
+            if (_capture != null)
+            {
+                _capture.DataAvailable -= RecordAudio_DataAvailable;
+                _capture.RecordingStopped -= Capture_RecordingStopped;
+            }
             _capture?.Dispose();
+            _writer?.Dispose();
+            _writer = null;
             _capture = new WaveInEvent();
             // 16 kHz mono 16-bit PCM is 32000 bytes per second. 48 kHz stereo 32-bit float is
             // 48000 × 2 × 4 = 384000 bytes per second.
@@ -88,6 +95,7 @@ namespace SmartNoiseCancelledAddin
         {
             try
             {
+                _manualResetEvent.Reset();
                 _capture?.StopRecording();
                 if (_capture != null)
                 {
@@ -174,7 +182,6 @@ namespace SmartNoiseCancelledAddin
                 _writer?.Dispose();
                 _writer = null;
                 _manualResetEvent.Set();
-                _manualResetEvent.Reset();
             }
             catch(Exception ex)
             {
