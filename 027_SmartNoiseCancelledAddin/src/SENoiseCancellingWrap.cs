@@ -144,10 +144,11 @@ namespace SmartNoiseCancelledAddin
             {
                 byte* buff = null;
                 int ret1 = se_plugin_action("ability", string.Empty, &buff);
-                string data1 = readString(buff);
+                string data1 = string.Empty;
                 // The plugin allocated this buffer, so it is freed here after reading.
                 if ((IntPtr)buff != IntPtr.Zero)
                 {
+                    data1 = readString(buff);
                     se_plugin_delete((IntPtr)buff);
                 }
             }
