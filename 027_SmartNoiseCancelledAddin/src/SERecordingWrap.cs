@@ -137,7 +137,7 @@ namespace SmartNoiseCancelledAddin
             {
                 byte* buff = null;
                 int ret1 = se_plugin_action("ability", string.Empty, &buff);
-                string data1 = readString(buff);
+                string data1 = (IntPtr)buff != IntPtr.Zero ? readString(buff) : string.Empty;
                 if ((IntPtr)buff != IntPtr.Zero)
                 {
                     se_plugin_delete((IntPtr)buff);
