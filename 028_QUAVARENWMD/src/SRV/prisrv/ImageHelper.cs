@@ -109,8 +109,8 @@ namespace QUAVAREN.WMD.SRV.prisrv
             if (string.IsNullOrEmpty(base64Png))
                 throw new ArgumentException("Base64字符串不能为空", nameof(base64Png));
 
-            // GDI+ needs its source stream to stay open for the bitmap's lifetime, and this stream
-            // is disposed on return.
+            // GDI+ needs its source stream to stay open for the bitmap's lifetime, so the decoded
+            // image is copied before this stream is disposed.
             try
             {
                 // 2. Base64解码为字节数组
@@ -120,7 +120,10 @@ namespace QUAVAREN.WMD.SRV.prisrv
                 using (var ms = new MemoryStream(imageBytes))
                 {
                     // 4. 从MemoryStream创建Bitmap（自动识别PNG格式）
-                    return new Bitmap(ms);
+                    using (var decoded = new Bitmap(ms))
+                    {
+                        return new Bitmap(decoded);
+                    }
                 }
             }
             catch (Exception ex)
