@@ -193,7 +193,14 @@ namespace QUAVAREN.WMD.SRV.prisrv
             // 在调用方线程（此示例中为线程池线程）中执行Action
             _currentTask = task;
             task.Status = TaskStatus.Running;
-            TaskStarted?.Invoke(this, task);
+            try
+            {
+                TaskStarted?.Invoke(this, task);
+            }
+            catch (Exception)
+            {
+                // 事件订阅者的异常不影响任务执行
+            }
             try
             {
                 // 直接执行Action
@@ -202,7 +209,14 @@ namespace QUAVAREN.WMD.SRV.prisrv
                 // 任务成功完成
                 task.Status = TaskStatus.Completed;
                 task.CompletionSource.SetResult(true);
-                TaskCompleted?.Invoke(this, task);
+                try
+                {
+                    TaskCompleted?.Invoke(this, task);
+                }
+                catch (Exception)
+                {
+                    // 事件订阅者的异常不影响任务状态
+                }
             }
             catch (Exception ex)
             {
