@@ -54,7 +54,7 @@ namespace QUAVAREN.WMD.SRV.wmgsrv
             {
                 return;
             }
-            if (channelid < 0 || channelid > 12)
+            if (channelid < 1 || channelid > 13)
             {
                 return;
             }
@@ -67,7 +67,7 @@ namespace QUAVAREN.WMD.SRV.wmgsrv
                 score = -86 - noise;
             }         
 
-            channelScores[channelid].NoiseNegativeScore = score;
+            channelScores[channelid - 1].NoiseNegativeScore = score;
         }
     }
 
