@@ -206,10 +206,15 @@ namespace QUAVAREN.WMD.prisrv
         }
 
         /// <summary>
-        /// Contains uses the model's equality, so the same instance is never queued twice.
+        /// A command for a process replaces the one queued for it. Contains uses the model's
+        /// equality, so the same instance is never queued twice.
         /// </summary>
         private void SetCommand(CommandContextModel command)
         {
+            if (!string.IsNullOrEmpty(command.ProcessName))
+            {
+                m_Commands.RemoveAll(c => c.ProcessName == command.ProcessName);
+            }
             if (!m_Commands.Contains(command))
             {
                 m_Commands.Add(command);
@@ -247,9 +252,8 @@ namespace QUAVAREN.WMD.prisrv
             return null;
         }
         /// <summary>
-        /// Runs the helper with argument "4:" and returns its output. When the exit code is not
-        /// zero, the error-stream text is returned instead. Returns null if the signature check
-        /// fails or the start throws.
+        /// Runs the helper with argument "4:" and returns its output. Returns null when the exit
+        /// code is not zero, if the signature check fails or the start throws.
         /// </summary>
         private string DoGetBoostAppCommand()
         {
@@ -284,7 +288,7 @@ namespace QUAVAREN.WMD.prisrv
                 {
                     //Log Error
                     Log.LogDebug("Exception", outinfo + "__" + outinfo1);
-                    return outinfo1;
+                    return null;
                 }
                 return outinfo;
             }
@@ -377,8 +381,7 @@ namespace QUAVAREN.WMD.prisrv
                     }
                     if (!iscleanup)
                     {
-                        // Results are matched by process name. If a batch holds several commands
-                        // for one name, only the first receives the result.
+                        // Results are matched by process name; a batch holds one command per name.
                         Dictionary<string, CommandContextModel> contextdic = new Dictionary<string, CommandContextModel>();
                         foreach (var command in commands)
                         {
@@ -432,6 +435,12 @@ namespace QUAVAREN.WMD.prisrv
                         continue;
                     string pname = cmdcontext[0];
                     string value = cmdcontext[1];
+                    if (command == 3)
+                    {
+                        if (value == "0")
+                            _PriDic.Clear();
+                        continue;
+                    }
 
                     if (!contextdic.ContainsKey(pname))
                         continue;
