@@ -102,7 +102,7 @@ namespace QUAVAREN.WMD.prisrv
             int total = (priority + temppriority + scenepriority);
             total = CalculatePriority(total);
             // Level 0..3 maps to the values 0, 30, 38 and 46. For example, level 2 gives 38 and
-            // then p2 4, and level 3 gives 46 and then p2 6.
+            // then p2 4, and level 3 gives 46 and then p2 5.
             int pivalue = PriLevels.ConvertLevelToPri(total);
             Log.LogDebug("PriorityManager", "SetPriority:" + pinfo.ProcessName + " priority:" + priority.ToString()
                 + " temppriority:" + temppriority.ToString() + " Total:" + total.ToString());

@@ -98,11 +98,11 @@ namespace QUAVAREN.WMD.prisrv
                 {
                     p2val = 4;
                 }
-                else if (pri > 39 && pri < Level3)
+                else if (pri > 39 && pri < 48)
                 {
                     p2val = 5;
                 }
-                else if (pri > 45 && pri < Level4)
+                else if (pri > 47 && pri < Level4)
                 {
                     p2val = 6;
                 }
