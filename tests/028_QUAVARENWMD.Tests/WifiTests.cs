@@ -99,6 +99,15 @@ namespace QUAVAREN.WMD.Tests
         }
 
         [Fact]
+        public void AHiddenNetworkOfTheRawListIsListedBesideTheOthers()
+        {
+            string raw = @"[ { 'InterfaceGuid': '" + Itf + @"', 'AvailableNetworks': [
+                { 'strProfileName': 'Attic', 'bssEntries': [ { 'ucDot11MacAddress': '02:00:5e:00:00:41', 'lRssi': -50, 'ulChCenterFrequency': 2412000, 'informationElements': '' } ] },
+                { 'ssid': 'Cafe', 'bssEntries': [ { 'ucDot11MacAddress': '02:00:5e:00:00:21', 'lRssi': -67, 'ulChCenterFrequency': 2437000, 'informationElements': '' } ] } ] } ]";
+            Assert.Equal(new[] { "", "Cafe" }, WifiInfoService.GetInstance().GetWifiListV2(raw).Select(a => a.Ssid));
+        }
+
+        [Fact]
         public void WithoutWlanServiceTheListIsEmptyAndTheErrorIsQueued()
         {
             File.Delete(_state);

@@ -48,19 +48,20 @@ namespace QUAVAREN.WMD.wmgsrv
                 if (m_Instance == null)
                 {
                     ExceptionHandler.GetInstance();
-                    // The instance is stored before the operator is initialised. If
+                    // The instance is stored after the operator is initialised. If
                     // InitWifiOperator throws, the exception is only logged and callers still get
                     // this instance with m_WifiOpter possibly null. Calls that use CheckWifiOpt
                     // then fail with "Wifi Operation Instance is NULL!".
-                    m_Instance = new WifiInfoService();
+                    WifiInfoService instance = new WifiInfoService();
                     try
                     {
-                        m_Instance.InitWifiOperator();
+                        instance.InitWifiOperator();
                     }
                     catch (Exception ex)
                     {
                         QUAVAREN.WMD.Logger.LogExcepion.Log(ex);
                     }
+                    System.Threading.Volatile.Write(ref m_Instance, instance);
                     return m_Instance;
                 }
                 else
@@ -143,8 +144,8 @@ namespace QUAVAREN.WMD.wmgsrv
             if(canToStart)
             {
                 // m_CurrentAPScoreManager stays null when the background function is disabled.
-                // Stop tolerates that with ?. and the polling registration paths expect it to
-                // exist.
+                // Stop tolerates that with ?. and the polling registration paths skip it the
+                // same way.
                 m_CurrentAPScoreManager = new CurrentAPScoreManager(this);
                 m_CurrentAPScoreManager.OnTriggerCurrrentScoreChangedHandler += M_CurrentAPScoreManager_OnTriggerCurrrentScoreChangedHandler;
             }
@@ -834,7 +835,7 @@ namespace QUAVAREN.WMD.wmgsrv
             }
             if (value != null)
             {
-                info.Ssid = value.ssid.ToString();
+                info.Ssid = string.IsNullOrEmpty(value.ssid) ? "" : value.ssid.ToString();
 
                 if (!string.IsNullOrEmpty(value.strProfileName))
                 {
@@ -1030,7 +1031,7 @@ namespace QUAVAREN.WMD.wmgsrv
             else
             {
                 m_CurrentAPScoreMode= (int)PollingMode.Polling;
-                m_CurrentAPScoreManager.Start(interval);
+                m_CurrentAPScoreManager?.Start(interval);
             }
         }
 
@@ -1042,7 +1043,7 @@ namespace QUAVAREN.WMD.wmgsrv
         {
             LogDebug("WifiOperator", " UnRegistryCurrentApScoreChanged");
             this.m_WifiApScoreChangedHandlerCallback = null;
-            if(m_CurrentAPScoreMode== (int)PollingMode.Polling) m_CurrentAPScoreManager.Stop();
+            if(m_CurrentAPScoreMode== (int)PollingMode.Polling) m_CurrentAPScoreManager?.Stop();
             else m_WifiOpter.OnSignalQualityChanged -= M_WifiOpter_OnSignalQualityChanged;
         }
 
