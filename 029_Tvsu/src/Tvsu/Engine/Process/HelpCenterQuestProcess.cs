@@ -812,7 +812,7 @@ namespace Tvsu.Engine.Process
 					Uri uri2 = new Uri(uri);
 					if (uri2.Scheme == Uri.UriSchemeFile)
 					{
-						string text = uri.TrimStart("file://".ToCharArray());
+						string text = uri.Substring(uri.IndexOf(Uri.SchemeDelimiter) + Uri.SchemeDelimiter.Length).TrimStart('/');
 						string fileName = Path.GetFileName(text.Replace("/", "\\"));
 						catalogInfo.UrlOfCatalogFile = new Uri(new Uri(environment.SelectionServer + "/"), text).ToString();
 						catalogInfo.LocalCatalogFile = Path.Combine(EnvironmentManager.GetAppDataFolder(), "session\\" + SecurePathSanitizer.SanitizeLocalPath(fileName));
@@ -1023,7 +1023,7 @@ namespace Tvsu.Engine.Process
 						Uri uri = new Uri(descriptor.Url);
 						if (uri.Scheme == Uri.UriSchemeFile)
 						{
-							string text2 = sessionTemp + descriptor.Url.TrimStart("file://".ToCharArray()).Replace("/", "\\");
+							string text2 = sessionTemp + descriptor.Url.Substring(descriptor.Url.IndexOf(Uri.SchemeDelimiter) + Uri.SchemeDelimiter.Length).TrimStart('/').Replace("/", "\\");
 							update.FileName = Path.GetFileName(text2);
 							string text3 = text2.Substring(text2.LastIndexOf("\\") + 1);
 							// The local folder is the file name without "_2_.xml". For example
@@ -1032,7 +1032,7 @@ namespace Tvsu.Engine.Process
 							text3 = EnvironmentManager.GetAppDataFolder() + "session\\Repository\\" + text3 + "\\";
 							text3 = text3.Replace("\\\\", "\\");
 							update.LocalPath = text3;
-							string text4 = new Uri(new Uri(text + "/"), descriptor.Url.TrimStart("file://".ToCharArray())).ToString();
+							string text4 = new Uri(new Uri(text + "/"), descriptor.Url.Substring(descriptor.Url.IndexOf(Uri.SchemeDelimiter) + Uri.SchemeDelimiter.Length).TrimStart('/')).ToString();
 							// ServerURL keeps everything up to and including the last "/", so it
 							// names the package folder rather than the file.
 							update.ServerURL = text4.Substring(0, text4.LastIndexOf("/") + 1);
