@@ -35,6 +35,7 @@ namespace Tvsu.Engine.Process
         private System.Collections.ArrayList InstallUpdates;
         private System.Collections.ArrayList DeferredUpdates;
         private int totalInstall = 0;
+        private int currentInstallIndex = 0;
         private DataBase database;
         private UpateTaskListDataBase updatetasklistdatabase;
         private string currentUpdateName;
@@ -435,10 +436,8 @@ namespace Tvsu.Engine.Process
         {
             LogUtil.Logger.Info("Saving status of the updates for the reboot");
             DataBase db = DataBase.Instance;
-            // Only updates from totalInstall onward get INSTALL_AFTER_REBOOT. totalInstall counts
-            // non-hidden packages, so this index lines up with list positions only when no package
-            // is hidden.
-            for (int i = totalInstall; i < InstallUpdates.Count; i++)
+            // Only updates after the package currently being installed get INSTALL_AFTER_REBOOT.
+            for (int i = currentInstallIndex + 1; i < InstallUpdates.Count; i++)
             {
                 Update upd = (Update)InstallUpdates[i];
                 database.ChangeStatus(upd, UpdateStatus.INSTALL_AFTER_REBOOT);
@@ -711,6 +710,7 @@ namespace Tvsu.Engine.Process
                         if (totalInstall < InstallUpdates.Count)
                         {
                             LogUtil.Logger.Info(string.Format("The package has reboot type forced or shutdown"));
+                            this.currentInstallIndex = i;
                             this.SaveStatus();
                             this.WriteInRegistry();
                         }
@@ -1057,11 +1057,12 @@ namespace Tvsu.Engine.Process
                     System.Environment.CurrentDirectory = preinstallCurrentDir;
                 }
 
-                // isErrorCheckOut is never reset, so after one exception every later package is
-                // also marked installfailed here.
+                // isErrorCheckOut is reset after use, so only the package that threw is marked
+                // installfailed here.
                 if (isErrorCheckOut)
                 {
                     updatetasklistdatabase.ChangeUpdateTaskStatus(upd2.Package.Id, UpdateTaskStatus.installfailed);
+                    isErrorCheckOut = false;
                 }
             }
         }
