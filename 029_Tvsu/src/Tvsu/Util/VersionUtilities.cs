@@ -374,8 +374,8 @@ namespace Tvsu.Util
 
         /// <summary>
         /// A comma-separated ID means every part must appear in any order. For example,
-        /// "ven_8086,dev_1234" becomes "(?=.*?ven_8086)(?=.*?dev_1234)". The parts are put into the
-        /// regex without escaping, so regex metacharacters in them take effect.
+        /// "ven_8086,dev_1234" becomes "(?=.*?ven_8086)(?=.*?dev_1234)". Backslashes in the parts
+        /// are matched literally; other regex metacharacters in them take effect.
         /// </summary>
         public static bool GetVersionAndDateByPnPID(string pnpID,
                                                     StringBuilder version,
@@ -399,7 +399,7 @@ namespace Tvsu.Util
                 {
                     if (item != String.Empty)
                     {
-                        strRegexp += "(?=.*?" + item.ToLower() + ")";
+                        strRegexp += "(?=.*?" + item.ToLower().Replace("\\", "\\\\") + ")";
                     }
                 }
                 reg = new Regex(strRegexp);
