@@ -311,7 +311,7 @@ namespace Tvsu.WMI
 		private ManagementObject SearchById(string id)
 		{
 			// Returns the first match, or null when nothing matches or the query throws.
-			string text = $"select * from {typeof(T).Name} where {KeyPropertyName} = '{Regex.Escape(id).Replace("'", "\\'")}'";
+			string text = $"select * from {typeof(T).Name} where {KeyPropertyName} = '{id.Replace("\\", "\\\\").Replace("'", "\\'")}'";
 			try
 			{
 				using (ManagementObjectSearcher val = new ManagementObjectSearcher("root\\Evritra", text))
