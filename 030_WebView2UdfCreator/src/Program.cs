@@ -2,6 +2,7 @@ using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 using System;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 
 namespace WebView2UdfCreator
@@ -63,10 +64,19 @@ namespace WebView2UdfCreator
                                     Application.ExitThread();
                                 };
 
-                                // Blocking on .Result is done before Application.Run starts, so
-                                // the environment is created with no message loop running.
-                                var env = CoreWebView2Environment.CreateAsync(null, udfPath, null).Result;
-                                webview.EnsureCoreWebView2Async(env);
+                                // The environment is created without blocking; its continuation
+                                // runs on this thread once the message loop below is running.
+                                CoreWebView2Environment.CreateAsync(null, udfPath, null).ContinueWith(t =>
+                                {
+                                    if (t.IsFaulted || t.IsCanceled)
+                                    {
+                                        error = t.Exception?.GetBaseException() ?? new TaskCanceledException(t);
+                                        reset.Set();
+                                        Application.ExitThread();
+                                        return;
+                                    }
+                                    webview.EnsureCoreWebView2Async(t.Result);
+                                }, TaskScheduler.FromCurrentSynchronizationContext());
                                 // The message loop is what lets initialization complete; the
                                 // handler's Application.ExitThread ends it.
                                 Application.Run();
