@@ -178,10 +178,11 @@ public class AopProxy<T> : DispatchProxy
         }
         catch (Exception ex)
         {
-            var msg = $"Invoking Exception in {targetMethod.Name}: " + ex.Message;
+            var msg = $"Invoking Exception in {targetMethod.Name}: " + (ex.InnerException ?? ex).Message;
             // Only the message is logged, without the stack trace.
             Log?.Info(msg);
-            return null;
+            return targetMethod.ReturnType.IsValueType && targetMethod.ReturnType != typeof(void)
+                ? Activator.CreateInstance(targetMethod.ReturnType) : null;
         }
     }
 }
