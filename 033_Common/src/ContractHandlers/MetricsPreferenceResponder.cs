@@ -214,7 +214,7 @@ namespace Common.ContractHandlers
                 var cmdPath = Path.Combine(Environment.SystemDirectory, "cmd.exe");
                 using (var processLauncher = new ProcessLauncher())
                 {
-                    var process = processLauncher.LaunchUserProcess(cmdPath, $"/c \"{fileToRun} com.evritra.LDI {settingValue}\"");
+                    var process = processLauncher.LaunchUserProcess(cmdPath, $"/c \"\"{fileToRun}\" com.evritra.LDI {settingValue}\"");
                     // Waits up to 128 seconds; a timeout does not fail here, and the registry
                     // check below decides the outcome.
                     process.WaitForExit(128000);
