@@ -52,6 +52,9 @@ namespace GarneVel.Net.Pqc
                 {
                     RequestDiagnostics = RequestDiagnostics
                 };
+                request.Credentials = Credentials;
+                // Left unset, the request looks up the system proxy through Impersonation.
+                if (Proxy != WebRequest.DefaultWebProxy) request.Proxy = Proxy;
                 CopyRequestHeaders(request, Headers);
                 return request;
             }
