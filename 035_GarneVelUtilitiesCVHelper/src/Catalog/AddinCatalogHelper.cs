@@ -75,16 +75,15 @@ namespace GarneVel.Utilities.CVHelper.Catalog
         }
 
         /// <summary>
-        /// The search pattern matches any catalog starting with addinName, so other add-ins whose
-        /// names share that prefix match too. With no exceptVersion, "Name_.cat" is the only name
-        /// kept.
+        /// The search pattern matches catalogs starting with addinName followed by an underscore.
+        /// With no exceptVersion, "Name_.cat" is the only name kept.
         /// </summary>
         public static void RemoveAddinCatalogs(string addinName, string exceptVersion = null)
         {
             try
             {
                 Logger.Trace($"Remove {addinName} catalogs except {exceptVersion}");
-                var files = Directory.GetFiles($@"{CatalogFileUtil.RootDir}", addinName + "*.cat");
+                var files = Directory.GetFiles($@"{CatalogFileUtil.RootDir}", addinName + "_*.cat");
                 foreach (var file in files)
                 {
                     var catFileName = Path.GetFileName(file);
