@@ -81,7 +81,7 @@ namespace GarneVel.Utilities.CVHelper.Catalog {
                 [In] int flags);
 
             /// <summary>
-            /// The flags parameter is declared as long, so it marshals as 64 bits in the call.
+            /// The flags parameter is declared as int, so it marshals as 32 bits in the call.
             /// </summary>
             [DllImport(WintrustDll, SetLastError = true, CharSet = CharSet.Unicode)]
             public static extern IntPtr CryptCATAdminAddCatalog(
@@ -90,7 +90,7 @@ namespace GarneVel.Utilities.CVHelper.Catalog {
                 string strFile,
                 [In, MarshalAs(UnmanagedType.LPWStr)]
                 string strBase,
-                [In] long flags);
+                [In] int flags);
 
             [DllImport(WintrustDll, SetLastError = true, CharSet = CharSet.Unicode)]
             public static extern bool CryptCATAdminRemoveCatalog(
