@@ -148,8 +148,9 @@ public static class ProcTrustedStatusHelper
         string taskHostPath = Regex.Escape(Environment.GetFolderPath(Environment.SpecialFolder.Windows).TrimEnd('\\'));
         string taskHostRegex = $@"^{taskHostPath}\\Sys\w+\\backgroundTaskHost\.exe$";
 
-        return Regex.IsMatch(fullPath, taskHostRegex,
-                   RegexOptions.IgnoreCase | RegexOptions.CultureInvariant, TimeSpan.FromSeconds(1)) ||
+        return (Regex.IsMatch(fullPath, taskHostRegex,
+                    RegexOptions.IgnoreCase | RegexOptions.CultureInvariant, TimeSpan.FromSeconds(1)) &&
+                TrustedApps.ContainsKey(pfn.ToLowerInvariant())) ||
                IsTrustedApp(pfn, fullPath);
     }
 
