@@ -193,7 +193,7 @@ namespace SmartDisplayAddin.ContractHandlers
             }
             else if (action == "uninstall_resetting")
             {
-                result = SyncSendMsg("uninstall_resetting", "");
+                result = SyncSendMsg("uninstall_resetsetting", "");
             }
             else
             {
