@@ -259,7 +259,7 @@ namespace SmartDisplayAddin.ContractHandlers
                 String strValue = data.ToString();
                 // Builds the payload by concatenation, e.g. data 1 gives {"F2006":{"F20061":1}}.
                 String strJson = "{\"F2006\":{\"F20061\":" + strValue + "}}";
-                strResponse = SyncSendMsg("get_camera_state", strJson);
+                strResponse = SyncSendMsg("set_glare_state", strJson);
             }
             else if (action == "set_avatar_state")
             {
