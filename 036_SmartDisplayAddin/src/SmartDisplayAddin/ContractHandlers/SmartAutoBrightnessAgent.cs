@@ -101,8 +101,8 @@ namespace SmartDisplayAddin.ContractHandlers
 
         private SmartAutoBrightnessAgent()
         {
-            // Only the x64 file's signature is checked, even though an x86 import exists.
-            string strSmartAutoBrightnessDllfile = AddinCVMgr.Instance.getFullPath(NativeDllName64);
+            // The signature of the DLL matching the process bitness is checked.
+            string strSmartAutoBrightnessDllfile = AddinCVMgr.Instance.getFullPath(Environment.Is64BitProcess ? NativeDllName64 : NativeDllName86);
 
             _bIsSigned = AddinCVMgr.Instance.IfSignedwithEvritraCertificateValidation(strSmartAutoBrightnessDllfile);
             if (!_bIsSigned)
