@@ -134,15 +134,16 @@ namespace SmartDisplayAddin.Tests
         }
 
         /// <summary>
-        /// The performance abilities stop at the unsigned plugins: super resolution reads 0 and the overclock plugin,
-        /// never loaded, fails the ability read. Behind the checks each ability and state is the plugin's.
+        /// The performance abilities stop at the unsigned plugins: super resolution reads 0 and is not set, and the
+        /// overclock plugin, never loaded, fails the ability read. Behind the checks each ability and state is the plugin's.
         /// </summary>
         [Fact]
         public void DisplayAbilitiesAnswerFromThePluginsBehindTheirSignatureChecks()
         {
             File.WriteAllText(Path.Combine(State, "se-adaptivedisplay-state"), "1 0 1\n");
             File.WriteAllText(Path.Combine(State, "se-gpuoc-state"), "ability=1\nstate=2\nxpower=1\nlinkage.1=1\nlinkage.2=0\n");
-            Send("Vantage.SmartEnginePerformance", "SetSRState", "2");
+            File.WriteAllText(Path.Combine(State, "se-sr-state"), "2\n");
+            Send("Vantage.SmartEnginePerformance", "SetSRState", "1");
 
             Assert.Equal("0", Send("Vantage.SmartEnginePerformance", "GetSRState").Payload);
             Assert.NotEqual(0, Send("Vantage.SmartEnginePerformance", "GetAbility").ErrorCode);

@@ -119,6 +119,8 @@ namespace SmartDisplayAddin.ContractHandlers
 
         public void SetSRState(int mode)
         {
+            if (!_bIsSigned)
+                return;
             SetSRState64(mode);
         }
 
@@ -127,6 +129,8 @@ namespace SmartDisplayAddin.ContractHandlers
 
         public int GetSRState()
         {
+            if (!_bIsSigned)
+                return 0;
             return GetSRState64();
         }
 
