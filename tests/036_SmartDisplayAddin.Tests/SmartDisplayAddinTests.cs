@@ -62,6 +62,13 @@ namespace SmartDisplayAddin.Tests
             Assert.Contains(apps, app => (string)app["name"] == "game.exe");
         }
 
+        [Fact]
+        public void BoostTurnedOffIsReportedClosed()
+        {
+            Assert.Equal("{\"status\":\"close\"}", Send("Vantage.SmartWireless", "Set-BoostStatus", "0").Payload);
+            Assert.Equal("{\"status\":\"close\"}", Send("Vantage.SmartWireless", "Get-BoostStatus").Payload);
+        }
+
         /// <summary>
         /// The scene engine's apps to boost (its L1/L2 change) are the auto-boost list until it leaves smart mode.
         /// </summary>

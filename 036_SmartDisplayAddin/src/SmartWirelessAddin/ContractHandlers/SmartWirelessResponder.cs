@@ -192,7 +192,20 @@ namespace SmartWirelessAddin.ContractHandlers
 
             // While another scan is running, a second caller waits for it and shares its result
             // instead of starting a parallel repair.
-            if (ScanResult.IsWorking)
+            bool startScan = false;
+            lock (ScanLock)
+            {
+                // IsWorking is set before StartManualRepair so that concurrent callers already see a
+                // scan in progress. Steps is cleared so results from a previous run do not mix into
+                // the new AND of step results.
+                if (!ScanResult.IsWorking)
+                {
+                    ScanResult.IsWorking = true;
+                    ScanResult.Steps.Clear();
+                    startScan = true;
+                }
+            }
+            if (!startScan)
             {
                 Logger.Warn("Scan is already running ");
 
@@ -201,11 +214,13 @@ namespace SmartWirelessAddin.ContractHandlers
                 {
                     if (!ScanResult.IsWorking)
                     {
+                        string json;
+                        lock (ScanLock) { json = ScanResult.ToJson(); }
                         var response = new Response()
                         {
                             ErrorCode = 0,
                             ErrorDesc = "Succeed",
-                            Payload = ScanResult.ToJson(),
+                            Payload = json,
                             Type = ResponseType.Async
                         };
                         return response;
@@ -227,21 +242,18 @@ namespace SmartWirelessAddin.ContractHandlers
                 return end;
             }
 
-            // IsWorking is set before StartManualRepair so that concurrent callers already see a
-            // scan in progress. Steps is cleared so results from a previous run do not mix into
-            // the new AND of step results.
-            ScanResult.IsWorking = true;
-            ScanResult.Steps.Clear();
             SmartWirelessAgent.GetInstance().StartManualRepair();
 
             {
                 // The returned snapshot normally has few or no steps yet, because steps arrive
                 // asynchronously as events.
+                string json;
+                lock (ScanLock) { json = ScanResult.ToJson(); }
                 var response = new Response()
                 {
                     ErrorCode = 0,
                     ErrorDesc = "Succeed",
-                    Payload = ScanResult.ToJson(),
+                    Payload = json,
                     Type = ResponseType.Async
                 };
                 return response;
@@ -379,9 +391,8 @@ namespace SmartWirelessAddin.ContractHandlers
 
             bool ret = false;
 
-            // The reported status comes from the agent's return value, not from the requested
-            // state. For example, a successful request to turn the switch off ("0") still returns
-            // "open", and any failed call returns "close".
+            // The reported status is the state the switch is left in: the requested state when the
+            // agent call succeeds, and the opposite state when it fails.
             if (payload == "1" || payload == "true")
             {
                 ret = SmartWirelessAgent.GetInstance().SetWifiSwitchStatus(true);
@@ -399,11 +410,11 @@ namespace SmartWirelessAddin.ContractHandlers
                 ret = SmartWirelessAgent.GetInstance().SetWifiSwitchStatus(false);
                 if (ret)
                 {
-                    response.Payload = "{\"status\":\"open\"}";
+                    response.Payload = "{\"status\":\"close\"}";
                 }
                 else
                 {
-                    response.Payload = "{\"status\":\"close\"}";
+                    response.Payload = "{\"status\":\"open\"}";
                 }
             }
             else
@@ -444,8 +455,8 @@ namespace SmartWirelessAddin.ContractHandlers
 
             bool ret = false;
 
-            // Same pattern as SetSwitchStatusCommand. "enable" means SetEnableWifiSwitch returned
-            // true, whichever direction was requested.
+            // SetEnableWifiSwitch returns the state requested, so "enable" or "disable" is the state
+            // the switch is left in.
             if (payload == "1" || payload == "true")
             {
                 ret = SmartWirelessAgent.GetInstance().SetEnableWifiSwitch(true);
@@ -610,8 +621,8 @@ namespace SmartWirelessAddin.ContractHandlers
 
             bool ret = false;
 
-            // Same mapping as SetSwitchStatusCommand: "open" means the agent call returned true,
-            // not that boost is now on.
+            // Same mapping as SetSwitchStatusCommand: the status is the boost state left by the
+            // agent call.
             if (payload == "1" || payload == "true")
             {
                 ret = SmartWirelessAgent.GetInstance().SetWifiBoostStatus(true);
@@ -629,11 +640,11 @@ namespace SmartWirelessAddin.ContractHandlers
                 ret = SmartWirelessAgent.GetInstance().SetWifiBoostStatus(false);
                 if (ret)
                 {
-                    response.Payload = "{\"status\":\"open\"}";
+                    response.Payload = "{\"status\":\"close\"}";
                 }
                 else
                 {
-                    response.Payload = "{\"status\":\"close\"}";
+                    response.Payload = "{\"status\":\"open\"}";
                 }
             }
             else
@@ -922,8 +933,8 @@ namespace SmartWirelessAddin.ContractHandlers
 
             bool ret = false;
 
-            // Same mapping as SetSwitchStatusCommand: "open" reflects a true return from
-            // SetWiFiAutoBoostStatus, not the requested value.
+            // Same mapping as SetSwitchStatusCommand: the status is the auto boost state left by
+            // SetWiFiAutoBoostStatus.
             if (payload == "1" || payload == "true")
             {
                 ret = SmartWirelessAgent.GetInstance().SetWiFiAutoBoostStatus(true);
@@ -941,11 +952,11 @@ namespace SmartWirelessAddin.ContractHandlers
                 ret = SmartWirelessAgent.GetInstance().SetWiFiAutoBoostStatus(false);
                 if (ret)
                 {
-                    response.Payload = "{\"status\":\"open\"}";
+                    response.Payload = "{\"status\":\"close\"}";
                 }
                 else
                 {
-                    response.Payload = "{\"status\":\"close\"}";
+                    response.Payload = "{\"status\":\"open\"}";
                 }
             }
             else
@@ -1021,10 +1032,11 @@ namespace SmartWirelessAddin.ContractHandlers
         }
 
         /// <summary>
-        /// This is shared state between the scan command and the event callback. IsWorking and
-        /// Steps are read and written from both sides without a lock.
+        /// This is shared state between the scan command and the event callback. Claiming a scan
+        /// and every access to Steps are done under ScanLock.
         /// </summary>
         public static SmartDisplayAddin.DiagnoseAndFixResponse ScanResult = new DiagnoseAndFixResponse();
+        private static readonly object ScanLock = new object();
         /// <summary>
         /// Translates agent callbacks into hub events. Type 99 carries the recovery count and type
         /// 10 a recovery status change; both return early. Every other type is treated as a scan
@@ -1071,6 +1083,8 @@ namespace SmartWirelessAddin.ContractHandlers
 
             // Upsert by step number. A repeated event for the same step overwrites its Value
             // rather than adding a second entry, so there is at most one entry per step.
+            lock (ScanLock)
+            {
             var lastTime = ScanResult.Steps.FindLast(t=> t.Step == type);
             if (lastTime != null)
             {
@@ -1266,6 +1280,7 @@ namespace SmartWirelessAddin.ContractHandlers
                 // Clearing IsWorking here releases any caller waiting in DoDiagnoseAndFixCommand,
                 // which then returns the finished ScanResult.
                 ScanResult.IsWorking = false;
+            }
             }
 
             {
