@@ -5,7 +5,7 @@ using Evritra.VantageService.Utilities.SerializeUtil;
 
 namespace Evritra.VantageService.ContractHandler.DeviceFilter.Hypothesis.Diff
 {
-    public class ChoiceDiff : Serialization<Choice>
+    public class ChoiceDiff : Serialization<ChoiceDiff>
     {
         public string[] InsertedChoices { get; private set; }
 
