@@ -77,6 +77,9 @@ namespace GarneVel.ConfigService.ConfigService
             LogUtil.Logger.Debug()?.Invoke(
                 $"ConfigChanged: previousConfig {_selfSelectConfig?.ToIntentedJson()}\n newConfig {config?.ToIntentedJson()}");
             _selfSelectConfig = config;
+            this["SmbRole"] = _selfSelectConfig?.SmbRole;
+            this["Segment"] = _selfSelectConfig?.Segment;
+            this["CustomTags"] = _selfSelectConfig?.CustomTags?.Split(',');
             // Persist before notifying, so listeners that rebuild from disk see the new profile; a
             // null config writes null content.
             CacheConfig();
