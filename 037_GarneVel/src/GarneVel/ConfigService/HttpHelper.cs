@@ -78,6 +78,12 @@ namespace GarneVel.ConfigService
                 return success;
             }
 
+            if (ex is OperationCanceledException)
+            {
+                Logger.Warn($"PQC download {serverUrl} canceled");
+                return false;
+            }
+
             Logger.Warn($"PQC download {serverUrl} failed: {ex.Message}, fallback to legacy");
             var fallbackSuccess = LegacyHttpHelper.Download(serverUrl, savePath, hash);
             
