@@ -58,7 +58,9 @@ namespace GarneVel.ConfigService.InteractivePipe
 
         public void Dispose()
         {
-            // Closing the reader unblocks ReadLine so the Join below can return.
+            // Closing the reader does not end a ReadLine blocked in the reader thread; that ends
+            // when the child closes its end of the pipe, at its exit at the latest, so the Join
+            // below waits for the child.
             _monitoring = false;
             _streamReader.Dispose();
             _stream.Dispose();
