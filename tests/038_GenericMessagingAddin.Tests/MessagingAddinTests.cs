@@ -147,6 +147,28 @@ namespace GenericMessagingAddin.Tests
             Assert.Equal(1, (int)Json(Send("SystemManagement.Messaging", "Queue-Message", "{\"Id\":\"" + Guid.NewGuid() + "\",\"AssociatedApp\":\"" + Companion + "\"}"))["Result"]);
         }
 
+        /// <summary>Queues a message of the addin's own, written beside its dll with the given fields and toast text.</summary>
+        private static Response QueueOwnMessage(string fields, string text)
+        {
+            var id = Guid.NewGuid().ToString();
+            var file = Path.Combine(Path.GetDirectoryName(typeof(Entry.AddinEntry).Assembly.Location), "Messages", id + ".json");
+            File.WriteAllText(file,
+                "{\"Id\":\"" + id + "\",\"Title\":\"" + text + "\",\"Category\":\"Reminder\",\"Association\":\"" + Companion + "\",\"FormatVersion\":\"1.1.0\"," + fields +
+                "\"MessageType\":\"WindowsToastMessage\",\"Aumid\":\"" + Companion + "!App\",\"Pfn\":\"" + Companion + "\"," +
+                "\"TemplateData\":\"<toast><visual><binding template=\\\"ToastGeneric\\\"><text>" + text + "</text></binding></visual></toast>\"}");
+            var response = Send("SystemManagement.Messaging", "Queue-Message", "{\"Id\":\"" + id + "\",\"AssociatedApp\":\"" + Companion + "\"}");
+            File.Delete(file);
+            return response;
+        }
+
+        [Fact]
+        public void QueuedMessageIsShownOnTheLastDayOfItsWindow()
+        {
+            var today = DateTime.Now.ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
+            QueueOwnMessage("\"RequestRequired\":\"true\",\"DisplayStartDate\":\"" + today + "\",\"DisplayEndDate\":\"" + today + "\",", "Today only");
+            Assert.NotNull(WaitForToast("Today only", true));
+        }
+
         [Fact]
         public void EarbudsLowBatteryQueuedAsTheNoiseCancellingAddinQueuesItIsShown()
         {

@@ -36,10 +36,10 @@ namespace GenericMessagingAddin.Services.Evaluation
                 // time throws and ends in the catch.
                 DateTime parsedStartDate = DateTime.ParseExact(displayStartDate, "MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
                 DateTime parsedEndDate = DateTime.ParseExact(displayEndDate, "MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
-                // Both parsed dates fall at midnight, so the end date is shown only up to its
-                // first instant. With start and end both "03/05/2024", only 00:00:00 that day
+                // Both parsed dates fall at midnight, so the window runs up to the midnight that
+                // ends the end date. With start and end both "03/05/2024", that whole day
                 // passes.
-                if (now >= parsedStartDate && now <= parsedEndDate)
+                if (now >= parsedStartDate && now < parsedEndDate.AddDays(1))
                 {
                     return new DisplayDateResult(EvaluationResult.Pass, ReasonType.TimeInDisplayRange);
                 }
