@@ -170,6 +170,14 @@ namespace GenericMessagingAddin.Tests
         }
 
         [Fact]
+        public void QueueGoesOnPastAMessageWithoutRequestRequired()
+        {
+            Assert.Equal(0, (int)Json(QueueOwnMessage(string.Empty, "Not asked for"))["Result"]);
+            QueueOwnMessage("\"RequestRequired\":\"true\",", "Queued after it");
+            Assert.NotNull(WaitForToast("Queued after it", true));
+        }
+
+        [Fact]
         public void EarbudsLowBatteryQueuedAsTheNoiseCancellingAddinQueuesItIsShown()
         {
             var response = Send("SystemManagement.Messaging", "Queue-Message", "{\"id\":\"c55db6fd-e80e-4ee4-9657-5012aed63e7b\",\"associatedApp\":\"" + Companion +

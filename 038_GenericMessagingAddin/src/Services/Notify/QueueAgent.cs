@@ -294,10 +294,17 @@ namespace GenericMessagingAddin.Services.Notify
 
                         LogUtil.Logger.Info($"Get Message {_displayingMsg.Id}, prepare to display, first Evaluate Message");
 
-                        // RequestRequired must hold "true" or "false"; any other value makes
-                        // bool.Parse throw out of this loop.
+                        // RequestRequired must hold "true" or "false"; a message with any other
+                        // value is skipped and not displayed.
+                        if (!bool.TryParse(_displayingMsg.RequestRequired, out var requestRequired))
+                        {
+                            LogUtil.Logger.Warn($"Message {_displayingMsg.Id} has an invalid RequestRequired value, will not display it.");
+                            _displayingMsg = null;
+                            continue;
+                        }
+
                         var evalResult = await _evaluationAgent.EvaluateMessageAsync(_displayingMsg,
-                            bool.Parse(_displayingMsg.RequestRequired), EvaluteActionType.All);
+                            requestRequired, EvaluteActionType.All);
 
                         if (evalResult.OverallResult == EvaluationResult.Pass)
                         {
