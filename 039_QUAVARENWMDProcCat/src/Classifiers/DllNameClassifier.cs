@@ -21,8 +21,8 @@ namespace QUAVAREN.WMD.ProcCat.Classifiers
             List<TzzModel> targetModels = new List<TzzModel>();
             try
             {
-                // Joining with ';' and testing with Contains is a substring test, so a rule name
-                // "ui.dll" also matches "gui.dll", and matching is case-sensitive.
+                // Joining with ';' and testing for the rule name, ignoring case, is a substring test,
+                // so a rule may name a module by part of its name, e.g. "libavcodec".
                 string procDllNameList = string.Join(";",
                     processItem.Process.Modules
                         .Cast<System.Diagnostics.ProcessModule>()
@@ -39,7 +39,7 @@ namespace QUAVAREN.WMD.ProcCat.Classifiers
                         foreach (var dll in ruleDlls)
                         {
                             // 只要进程模块列表中包含规则DLL名即匹配
-                            if (procDllNameList.Contains(dll))
+                            if (procDllNameList.IndexOf(dll, StringComparison.OrdinalIgnoreCase) >= 0)
                             {
                                 targetModels.Add(model);
                                 break;
@@ -162,9 +162,8 @@ namespace QUAVAREN.WMD.ProcCat.Classifiers
         public override void Classify(ProcListItem processItem, List<TzzModel> tzz, ref RecognitionResult result)
         {
             if (string.IsNullOrEmpty(processItem?.SignatureCompany)) return;
-            // An empty SignInfo is contained in every company, so such a rule matches any signed
-            // process.
-            var targetModels = tzz.FindAll(p => p.SignInfo != null && processItem.SignatureCompany.Contains(p.SignInfo));
+            // Rules with a null or empty SignInfo are skipped.
+            var targetModels = tzz.FindAll(p => !string.IsNullOrEmpty(p.SignInfo) && processItem.SignatureCompany.Contains(p.SignInfo));
             if (targetModels == null || targetModels.Count == 0)
                 return;
             ProbalilityCalcultor.CalculateProbability(targetModels, result);
