@@ -215,8 +215,8 @@ namespace QUAVAREN.WMD.ProcCat
         /// <param name="configFilePath">配置文件路径</param>
         public void LoadClassifiersFromConfigFile(string configFilePath)
         {
-            // Every failure, including a missing file, is swallowed here. The manager just keeps
-            // whatever classifiers were added before the failure.
+            // Every failure, including a missing file, is traced and not rethrown. An entry whose
+            // library fails to load is skipped and the remaining entries are still loaded.
             try
             {
                 if (!File.Exists(configFilePath))
@@ -226,7 +226,7 @@ namespace QUAVAREN.WMD.ProcCat
 
                 string configContent = File.ReadAllText(configFilePath);
                 // If the JSON is the literal null, classifierConfigs is null and the foreach
-                // throws. The outer catch swallows it, and no classifiers are added.
+                // throws. The outer catch traces it, and no classifiers are added.
                 var classifierConfigs = JsonConvert.DeserializeObject<List<ClassifierConfig>>(configContent);
 
                 foreach (var config in classifierConfigs)
@@ -237,7 +237,16 @@ namespace QUAVAREN.WMD.ProcCat
                     }
 
                     // 动态加载分类器类型
-                    Type classifierType = Assembly.LoadFrom(config.DllName).GetType(config.TypeName);
+                    Type classifierType;
+                    try
+                    {
+                        classifierType = Assembly.LoadFrom(config.DllName).GetType(config.TypeName);
+                    }
+                    catch (Exception ex)
+                    {
+                        System.Diagnostics.Trace.TraceError("加载分类器失败: " + config.TypeName + " (" + config.DllName + "): " + ex);
+                        continue;
+                    }
                     // 检查类型是否实现了 IProcessClassifier 接口
                     if (classifierType != null && typeof(IProcessClassifier).IsAssignableFrom(classifierType))
                     {
@@ -267,8 +276,9 @@ namespace QUAVAREN.WMD.ProcCat
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                System.Diagnostics.Trace.TraceError("加载分类器配置失败: " + configFilePath + ": " + ex);
             }
         }
     }
