@@ -91,6 +91,7 @@ namespace QUAVAREN.WMD.ProcCat
         private ConcurrentDictionary<string, int> _processClassificationCache;
 
         private bool m_IsRunning = false;
+        private readonly object m_Lock = new object();
 
         public ClassifyTaskManager(ConcurrentDictionary<string, int> processClassificationCache)
         {
@@ -105,37 +106,59 @@ namespace QUAVAREN.WMD.ProcCat
         {
             Log.LogDebug("PriorityManager", "Process Classify AddTask,Process Count:" + needreglist.Count.ToString());
             ClassifyTask task = new ClassifyTask(needreglist, _processClassificationCache);
-            m_ClassifyTasks.Enqueue(task);
+            lock (m_Lock)
+            {
+                m_ClassifyTasks.Enqueue(task);
+            }
             DoTask();
         }
 
         private ClassifyTask GetTask()
         {
-            return m_ClassifyTasks.Dequeue();
+            lock (m_Lock)
+            {
+                return m_ClassifyTasks.Dequeue();
+            }
         }
 
         public void DoTask()
         {
-            if (m_ClassifyTasks.Count == 0)
-                return;
+            lock (m_Lock)
+            {
+                if (m_ClassifyTasks.Count == 0)
+                    return;
 
-            if (m_IsRunning)
-                return;
+                if (m_IsRunning)
+                    return;
+
+                m_IsRunning = true;
+            }
 
             // The whole queue is drained one task at a time: each finished task calls DoTask again
             // if more are queued.
             Task.Factory.StartNew(() =>
             {
-                // m_IsRunning is set inside the task rather than before StartNew, and the queue is
-                // a plain Queue.
-                m_IsRunning = true;
-                Log.LogDebug("PriorityManager", "Process Classify Task Begin Run");
-                GetTask().DoClassifyFromTzz(m_ProcessClassificationRecognizer,m_Dbfilepath);
-                m_IsRunning = false;
+                // m_IsRunning is set under m_Lock before StartNew, and the queue is accessed
+                // under m_Lock.
+                try
+                {
+                    Log.LogDebug("PriorityManager", "Process Classify Task Begin Run");
+                    GetTask().DoClassifyFromTzz(m_ProcessClassificationRecognizer,m_Dbfilepath);
+                }
+                catch (Exception ex)
+                {
+                    Log.LogDebug("PriorityManager", "Process Classify Task Error:" + ex.ToString());
+                }
+                finally
+                {
+                    lock (m_Lock)
+                    {
+                        m_IsRunning = false;
+                    }
+                }
                 Log.LogDebug("PriorityManager", "Process Classify Task Compeleted");
 
-                if (m_ClassifyTasks.Count > 0)
-                    DoTask();
+                DoTask();
 
             });
         }
