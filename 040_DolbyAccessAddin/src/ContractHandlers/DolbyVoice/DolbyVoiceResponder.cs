@@ -33,8 +33,9 @@ namespace DolbyAccessAddin.ContractHandlers.DolbyVoice
                 {
                     if (_singleTongConnection == null)
                     {
-                        _singleTongConnection = new CDolbyFusion();
-                        _singleTongConnection.OpenRPCEndpoint();
+                        var connection = new CDolbyFusion();
+                        connection.OpenRPCEndpoint();
+                        _singleTongConnection = connection;
                     }
                 }
             }
