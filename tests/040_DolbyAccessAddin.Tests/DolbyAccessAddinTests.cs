@@ -27,6 +27,10 @@ namespace DolbyAccessAddin.Tests
         {
             Environment.SetEnvironmentVariable("DOLBY_FUSION_STATE", Path.Combine(StateDir, "dolby-fusion.json"));
             Environment.SetEnvironmentVariable("WINRT_DEVICE_STATE", Path.Combine(StateDir, "winrt-device-state.json"));
+            // Sound focus is off when the addin starts.
+            Directory.CreateDirectory(StateDir);
+            File.WriteAllText(Path.Combine(StateDir, "winrt-device-state.json"), "{'moduleValues':{'{8A0537FD-E1A5-483D-9343-5BC27498EBE3}':1," +
+                "'{CC962E46-3072-4CCF-B4B7-12DEF8EBB192}':0,'{5C169D8E-464D-4276-8601-8E6B9836DCDA}':0}}");
             return GarneVel.AddinHost.AddinHost.LoadAddin("DolbyAccessAddin", typeof(Entry.AddinEntry).Assembly.Location);
         }
 

@@ -25,6 +25,8 @@ namespace DolbyAccessAddin.ContractHandlers.QualcommAudio
             return new QualcommMicClient();
         });
 
+        private static readonly Lazy<Task> _initTask = new Lazy<Task>(() => _instance.Value.init());
+
         public static QualcommMicClient GetInstance()
         {
             // This returns the instance without running init, so modules stay null and every
@@ -39,13 +41,9 @@ namespace DolbyAccessAddin.ContractHandlers.QualcommAudio
 
         private static async Task<QualcommMicClient> GetInstanceTask()
         {
-            // Only the first caller through this path runs init, so instances created with
-            // GetInstance alone never get initialised; two concurrent first callers can both see
-            // IsValueCreated as false and both run init.
-            if (!_instance.IsValueCreated)
-            {
-                await _instance.Value.init();
-            }
+            // Init runs once, on the first call through this path, and concurrent callers all
+            // await that same init; GetInstance alone does not run it.
+            await _initTask.Value;
             return _instance.Value;
         }
         #endregion
@@ -187,9 +185,8 @@ namespace DolbyAccessAddin.ContractHandlers.QualcommAudio
             // when the module is absent, so mode is then null and the SF branch is skipped.
             string mode = await GetSoundFocusModeTask();
             LogUtil.Logger.Info($"currentSoundFocusMode: {mode}");
-            // Sound focus support requires both the module and a readable mode other than "Off",
-            // so a module that reports Off at startup is treated as unsupported.
-            if (IsModuleAvailable(SFModuleClassID) && !string.IsNullOrEmpty(mode) && mode != "Off")
+            // Sound focus support requires both the module and a readable mode.
+            if (IsModuleAvailable(SFModuleClassID) && !string.IsNullOrEmpty(mode))
             {
                 LogUtil.Logger.Info("Qualcomm sf module is available");
                 IsBFSupport = true;
@@ -205,9 +202,8 @@ namespace DolbyAccessAddin.ContractHandlers.QualcommAudio
                 IsFFPSupport = false;
                 IsIVSupport = false;
                 IsNormalSupport = false;
-                // This clears IsSupport even when the EC or NS checks above set it, so overall
-                // support ends up depending only on the sound focus result.
-                IsSupport = false;
+                // Overall support stays set when the EC or NS checks above found a module.
+                IsSupport = IsVESupport || IsKSSupport;
             }
         }
 
@@ -270,8 +266,8 @@ namespace DolbyAccessAddin.ContractHandlers.QualcommAudio
         }
 
         /// <summary>
-        /// Returns null when no module matches or the list is null; otherwise it returns an array
-        /// of outputByteSize bytes, which stays zero-filled if the send fails or reports an error.
+        /// Returns null when no module matches, the list is null, or the send fails or reports an
+        /// error; otherwise it returns an array of outputByteSize bytes.
         /// </summary>
         private async Task<byte[]> SendCommandAsync(string moduleClassID, byte[] inputCommand, int outputByteSize)
         {
@@ -297,7 +293,7 @@ namespace DolbyAccessAddin.ContractHandlers.QualcommAudio
                         isModuleFound = false;
 
                         // Build output buffer
-                        outputCommand = new byte[outputByteSize];
+                        byte[] output = new byte[outputByteSize];
 
                         // Convert input buffer to IBuffer type
                         DataWriter writer = new DataWriter();
@@ -311,9 +307,8 @@ namespace DolbyAccessAddin.ContractHandlers.QualcommAudio
 
                         // Check for the return command status whether it is successfully executed or error
                         LogUtil.Logger.Info($"QualcommMicClient.SendCommand(): Checking send command status.\n");
-                        // On any status other than Success the output array stays all zeros and is
-                        // still returned, so a caller comparing it with SetStatusSuccessBuffer or
-                        // GetStatusOffModeBuffer can read a failure as success or as Off.
+                        // On any status other than Success no output array is returned, so the
+                        // caller gets null.
                         if (resultSendCommand.Status == SendCommandStatus.Success)
                         {
                             LogUtil.Logger.Info($"QualcommMicClient.SendCommand(): Send command status:{resultSendCommand.Status.ToString()}\n");
@@ -321,7 +316,8 @@ namespace DolbyAccessAddin.ContractHandlers.QualcommAudio
                             using (DataReader reader = DataReader.FromBuffer(resultSendCommand.Result))
                             {
                                 // Read output buffer and log it for debugging
-                                reader.ReadBytes(outputCommand);
+                                reader.ReadBytes(output);
+                                outputCommand = output;
                                 LogUtil.Logger.Info($"QualcommMicClient.SendCommand(): Read send command output data:{BitConverter.ToString(outputCommand)}\n");
                             }
                         }
@@ -441,8 +437,8 @@ namespace DolbyAccessAddin.ContractHandlers.QualcommAudio
                 if (EC_Result != null)
                 {
                     LogUtil.Logger.Info("Qualcomm get ec status " + BitConverter.ToString(EC_Result));
-                    // Enabled means the reply exactly matches GetStatusOnBuffer; any other reply,
-                    // including an all-zero one from a failed send, reads as disabled.
+                    // Enabled means the reply exactly matches GetStatusOnBuffer; any other reply
+                    // reads as disabled.
                     IsVEEnabled = EC_Result.SequenceEqual(GetStatusOnBuffer);
                 }
                 if (NS_Result != null)
