@@ -228,9 +228,9 @@ namespace ConfigServiceAgent.OTA.Updater
             }
             catch (Exception e)
             {
-                // After an exception control still reaches the delete below, so a failed
-                // extraction can return true when the cab is deleted without error.
+                // After an exception the extraction is reported as failed and the cab is kept.
                 Logger.Warn($"ServiceUpdate-{Uuid}:Exception during Extracting svc:" + e.Message);
+                return false;
             }
 
             try
