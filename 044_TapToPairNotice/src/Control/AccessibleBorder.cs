@@ -117,8 +117,8 @@ namespace TapToPairNotice.Control
         }
 
         /// <summary>
-        /// Adds peers for logical children on top of the base visual-tree peers, so one element may
-        /// be listed twice.
+        /// Adds peers for logical children on top of the base visual-tree peers, skipping any
+        /// element that is already listed.
         /// </summary>
         protected override List<AutomationPeer> GetChildrenCore()
         {
@@ -132,7 +132,7 @@ namespace TapToPairNotice.Control
                 if (child is UIElement uiChild)
                 {
                     var peer = UIElementAutomationPeer.CreatePeerForElement(uiChild);
-                    if (peer != null)
+                    if (peer != null && !children.Contains(peer))
                     {
                         children.Add(peer);
                     }
