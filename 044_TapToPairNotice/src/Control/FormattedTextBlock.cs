@@ -52,9 +52,24 @@ namespace TapToPairNotice.Control
 
         public FormattedTextBlock()
         {
-            // Static events keep a reference to every instance; nothing here unsubscribes.
+            // Static events are only subscribed while the control is loaded, so it can be collected.
+            Loaded += FormattedTextBlock_Loaded;
+            Unloaded += FormattedTextBlock_Unloaded;
+        }
+
+        private void FormattedTextBlock_Loaded(object sender, RoutedEventArgs e)
+        {
+            ThemeManager.ThemeChanged -= OnThemeChanged;
+            LanguageManager.LanguageChanged -= LanguageManager_LanguageChanged;
             ThemeManager.ThemeChanged += OnThemeChanged;
             LanguageManager.LanguageChanged += LanguageManager_LanguageChanged;
+            UpdateInlines();
+        }
+
+        private void FormattedTextBlock_Unloaded(object sender, RoutedEventArgs e)
+        {
+            ThemeManager.ThemeChanged -= OnThemeChanged;
+            LanguageManager.LanguageChanged -= LanguageManager_LanguageChanged;
         }
 
 
