@@ -56,17 +56,18 @@ namespace TapToPairNotice.Control
         private int _currentRepeat;
 
         /// <summary>
-        /// Pbgra32 canvas sized from the first frame; every frame is drawn into it at its own
-        /// offset.
+        /// Pbgra32 canvas sized from the logical screen (at least the first frame); every frame is
+        /// drawn into it at its own offset.
         /// </summary>
         private WriteableBitmap? _composedFrame;
         private int[]? _frameDelays;
 
         /// <summary>
-        /// All-zero buffer covering the whole canvas, written before a frame whose disposal method
-        /// is 2.
+        /// All-zero buffer covering the whole canvas, written over the area of a frame whose
+        /// disposal method is 2 before the next frame is drawn.
         /// </summary>
         private byte[]? _clearBuffer;
+        private Int32Rect? _disposeRect;
         private FormatConvertedBitmap[]? _convertedFrames;
 
         /// <summary>
@@ -249,7 +250,16 @@ namespace TapToPairNotice.Control
                     return;
 
                 var firstFrame = _decoder.Frames[0];
-                _composedFrame = new WriteableBitmap(firstFrame.PixelWidth, firstFrame.PixelHeight, 96, 96, PixelFormats.Pbgra32, null);
+                int canvasWidth = firstFrame.PixelWidth, canvasHeight = firstFrame.PixelHeight;
+                if (_decoder.Metadata is BitmapMetadata gifMetadata)
+                {
+                    if (gifMetadata.ContainsQuery("/logscrdesc/Width"))
+                        canvasWidth = Math.Max(canvasWidth, (ushort)gifMetadata.GetQuery("/logscrdesc/Width"));
+                    if (gifMetadata.ContainsQuery("/logscrdesc/Height"))
+                        canvasHeight = Math.Max(canvasHeight, (ushort)gifMetadata.GetQuery("/logscrdesc/Height"));
+                }
+                _composedFrame = new WriteableBitmap(canvasWidth, canvasHeight, 96, 96, PixelFormats.Pbgra32, null);
+                _disposeRect = null;
 
                 int stride = _composedFrame.PixelWidth * 4;
                 _clearBuffer = new byte[stride * _composedFrame.PixelHeight];
@@ -278,9 +288,9 @@ namespace TapToPairNotice.Control
 
                 RenderFrame(0);
 
-                // Assigned only when empty; later frames write into the same bitmap, which is
+                // Assigned on every load; later frames write into the same bitmap, which is
                 // already the source.
-                if (_image != null && _image.Source == null)
+                if (_image != null)
                     _image.Source = _composedFrame;
 
                 if (_timer == null)
@@ -329,27 +339,34 @@ namespace TapToPairNotice.Control
                     top = (ushort)frameMetadata.GetQuery("/imgdesc/Top");
             }
 
-            int stride = _composedFrame.PixelWidth * 4;
-
-            // Only disposal value 2 clears the canvas; for any other value the new frame is drawn
-            // over what is already there.
-            if (frameMetadata != null && frameMetadata.ContainsQuery("/grctlext/Disposal") &&
-                (byte)frameMetadata.GetQuery("/grctlext/Disposal") == 2)
+            // Only disposal value 2 clears the frame's own area, after it was shown and before the
+            // next frame; otherwise the next frame is drawn over what is already there.
+            bool disposeToBackground = frameMetadata != null && frameMetadata.ContainsQuery("/grctlext/Disposal") &&
+                (byte)frameMetadata.GetQuery("/grctlext/Disposal") == 2;
+            if (_disposeRect is Int32Rect area)
             {
-                _composedFrame.WritePixels(
-                    new Int32Rect(0, 0, _composedFrame.PixelWidth, _composedFrame.PixelHeight),
-                    _clearBuffer!,
-                    stride, 0);
+                _composedFrame.WritePixels(area, _clearBuffer!, area.Width * 4, 0);
+                _disposeRect = null;
             }
 
             var converted = _convertedFrames![frameIndex];
             int frameStride = converted.PixelWidth * 4;
             var rect = new Int32Rect(left, top, converted.PixelWidth, converted.PixelHeight);
 
+            var blended = new byte[pixels.Length];
+            _composedFrame.CopyPixels(rect, blended, frameStride, 0);
+            for (int i = 0; i + 3 < pixels.Length; i += 4)
+            {
+                if (pixels[i + 3] != 0)
+                    Array.Copy(pixels, i, blended, i, 4);
+            }
+
             _composedFrame.Lock();
-            _composedFrame.WritePixels(rect, pixels, frameStride, 0);
+            _composedFrame.WritePixels(rect, blended, frameStride, 0);
             _composedFrame.AddDirtyRect(rect);
             _composedFrame.Unlock();
+
+            _disposeRect = disposeToBackground ? rect : null;
         }
 
         /// <summary>
