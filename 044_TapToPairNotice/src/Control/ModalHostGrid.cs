@@ -57,6 +57,7 @@ namespace TapToPairNotice.Control
 
         public void InvalidatePeer()
         {
+            base.InvalidatePeer();
             this.RaiseAutomationEvent(System.Windows.Automation.Peers.AutomationEvents.StructureChanged);
         }
     }
