@@ -350,9 +350,9 @@ namespace TapToPairNotice.Product.Vantage
                                 "24h" => (2, 3),
                                 _ => (3, 5)
                             };
-                            // Runs on a worker thread and is not awaited, so Shutdown on the next
-                            // lines may end the process before it completes.
-                            Task.Run(() => { PipeSend.StartedWindowreMindmeButton(isBluetoothEnabled, remindmeIndex); });
+                            // Runs on a worker thread and is waited for, so Shutdown on the next
+                            // lines cannot end the process before it completes.
+                            Task.Run(() => { PipeSend.StartedWindowreMindmeButton(isBluetoothEnabled, remindmeIndex); }).Wait();
                             LogUtil.Logger.Info($"Shutdown: {isBluetoothEnabled} {remindmeIndex}");
                             EventBus.Instance.TelemetryLoggerReport("Click", new Dictionary<string, object> { { "Features.HardwareSettings.TaptopairOOBEClick", DelayButtonIndex } });
                             Application.Current.Shutdown();
