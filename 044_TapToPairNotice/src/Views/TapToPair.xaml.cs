@@ -567,18 +567,18 @@ namespace TapToPairNotice.Views
         private void OpenBluetoothAbnormality()
         {
             BluetoothAbnormality.Visibility = Visibility.Visible;
-            // Unlike the other overlays, this one leaves MainContent non-modal, and closing it
-            // sets modal on. That is the reverse of the other open/close pairs.
-            MainContent.IsModalActive = false;
             if (ChoiceMask.Visibility == Visibility.Visible)
                 CloseMultipleDevices();
+            // Like the other overlays, this one makes MainContent modal (after closing the device
+            // choice, which clears it), and closing it clears modal again.
+            MainContent.IsModalActive = true;
         }
 
         /// <summary> 关闭蓝牙非正常状态弹窗 </summary>
         private void CloseBluetoothAbnormality()
         {
             BluetoothAbnormality.Visibility = Visibility.Collapsed;
-            MainContent.IsModalActive = true;
+            MainContent.IsModalActive = false;
             if (TapToPairViewModels.PairingList.Count > 0)
                 FocusAccessibleBorder(TapToPairViewModels.PairingList.Count - 1);
         }
@@ -748,7 +748,8 @@ namespace TapToPairNotice.Views
                         item.Type = PairType.CancelEnd;
                         EventBus.Instance.TelemetryLoggerReport("Show", new Dictionary<string, object> { { "Features.HardwareSettings.TaptopairOOBEGuildTapCancelShow", 1 } });
                         // The cancelled row stays visible for 30 s and is then removed. The timer
-                        // holds the row object, so it removes that row even if the row has moved.
+                        // holds the row object, so it removes that row even if the row has moved,
+                        // unless the row has since left CancelEnd.
                         DispatcherTimer timer = new DispatcherTimer
                         {
                             Interval = TimeSpan.FromSeconds(30)
@@ -756,7 +757,8 @@ namespace TapToPairNotice.Views
                         timer.Tick += (s, e) =>
                         {
                             timer.Stop();
-                            TapToPairViewModels.PairingList.Remove(item);
+                            if (item.Type == PairType.CancelEnd)
+                                TapToPairViewModels.PairingList.Remove(item);
                         };
                         timer.Start();
                     }
