@@ -8,6 +8,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Security.Cryptography;
+using System.Text;
 using WidgetShared;
 using WidgetShared.Model;
 using WidgetShared.Utilities;
@@ -174,13 +175,13 @@ namespace AlraNix.Entry.Dispatcher
                         {
                             currentEntry = AddinConstant.DefaultEntry;
                         }
-                        param += @" --entry " + currentEntry;
+                        param += @" --entry " + QuoteArgument(currentEntry);
 
                         if (AmoAgent.GetInstance().IsAmo)
                         {
                             param += @" --AMO";
                         }
-                        param += @" --msgNotificationArgs " + notification?.NotificationArguments;
+                        param += @" --msgNotificationArgs " + QuoteArgument(notification?.NotificationArguments);
                         if (!ProcessUtil.StartProcess(processWorkDir, appPath, param))
                         {
                             LogUtil.Logger.Error("restart ObnoRo by status record failed.");
@@ -202,6 +203,37 @@ namespace AlraNix.Entry.Dispatcher
             {
                 LogUtil.Logger.Error("ForwardEventToWidgetHost error, eventName: " + eventName + ", payload: " + payload + ", error: " + ex.Message);
             }
+        }
+
+        private static string QuoteArgument(string arg)
+        {
+            if (arg == null)
+            {
+                return string.Empty;
+            }
+            StringBuilder sb = new StringBuilder("\"");
+            int backslashes = 0;
+            foreach (char c in arg)
+            {
+                if (c == '\\')
+                {
+                    backslashes++;
+                    continue;
+                }
+                if (c == '"')
+                {
+                    sb.Append('\\', backslashes * 2 + 1);
+                }
+                else
+                {
+                    sb.Append('\\', backslashes);
+                }
+                sb.Append(c);
+                backslashes = 0;
+            }
+            sb.Append('\\', backslashes * 2);
+            sb.Append('"');
+            return sb.ToString();
         }
     }
 }
