@@ -73,6 +73,7 @@ namespace AlraNix.Util
                 LogUtil.Logger.Error("[Handle] EM Driver is not OK. Failed errorCode = " + Marshal.GetLastWin32Error());
                 return false;
             }
+            NativeMethods.CloseHandle(hDevice);
             return true;
         }
 

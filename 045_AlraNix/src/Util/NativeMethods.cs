@@ -34,6 +34,9 @@ namespace AlraNix.Util
             uint creationDisposition, uint flagsAndAttributes, uint templateFile);
 
         [DllImport("kernel32.dll", SetLastError = true)]
+        public static extern bool CloseHandle(IntPtr handle);
+
+        [DllImport("kernel32.dll", SetLastError = true)]
         public static extern bool GetSystemPowerStatus(out SYSTEM_POWER_STATUS status);
     }
 }
