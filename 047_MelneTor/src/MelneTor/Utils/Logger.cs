@@ -365,6 +365,9 @@ namespace MelneTor.Utils
                     Message = message
                 };
                 
+                if (_disable_log || (!_isInitialized && !_isInitializing))
+                    return;
+
                 _logQueue.Enqueue(logEntry);
                 _signal.Set(); // 通知处理线程有新日志
             }
