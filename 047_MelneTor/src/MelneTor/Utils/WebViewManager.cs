@@ -36,6 +36,7 @@ namespace MelneTor.Utils
         private bool _isRecoveryInProgress = false;
         private EventHandler<CoreWebView2WebMessageReceivedEventArgs> _domLoadedHandler;
         private EventHandler<CoreWebView2NavigationCompletedEventArgs> _navigationHandler;
+        private EventHandler<CoreWebView2WebMessageReceivedEventArgs> _registeredMessageHandler;
         private int _recoveryAttempts = 0;
         private const int MAX_RECOVERY_ATTEMPTS = 3;
 
@@ -624,7 +625,7 @@ namespace MelneTor.Utils
                 await Task.Delay(500);
                 // These options must match the ones used in Initialize. WebView2 rejects a second
                 // environment on the same user data folder when the options differ.
-                var _environment = await CoreWebView2Environment.CreateAsync(
+                var _environment = _webView?.CoreWebView2?.Environment ?? await CoreWebView2Environment.CreateAsync(
                     browserExecutableFolder: null,
                     userDataFolder: _userDataFolder,
                     options: new CoreWebView2EnvironmentOptions(
@@ -1257,7 +1258,11 @@ namespace MelneTor.Utils
 
             if (_webView?.CoreWebView2 != null)
             {
-                _webView.CoreWebView2.WebMessageReceived += (sender, e) =>
+                if (_registeredMessageHandler != null)
+                {
+                    _webView.CoreWebView2.WebMessageReceived -= _registeredMessageHandler;
+                }
+                _registeredMessageHandler = (sender, e) =>
                 {
                     try
                     {
@@ -1266,7 +1271,10 @@ namespace MelneTor.Utils
                         var webMessage = Newtonsoft.Json.JsonConvert.DeserializeObject<MachineFixNotificationWindow.WebMessage>(e.WebMessageAsJson);
                         if (webMessage != null)
                         {
-                            _messageHandler?.Invoke(webMessage);
+                            if (string.IsNullOrEmpty(webMessage.MessageType))
+                            {
+                                _messageHandler?.Invoke(webMessage);
+                            }
                         }
                         else
                         {
@@ -1278,6 +1286,7 @@ namespace MelneTor.Utils
                         Logger.Log(Logger.Level.Error, $"[RegisterWebViewMessageHandler] Error processing message: {ex.Message}");
                     }
                 };
+                _webView.CoreWebView2.WebMessageReceived += _registeredMessageHandler;
                 
                 Logger.Log(Logger.Level.Info, "[RegisterWebViewMessageHandler] WebView message handler registered");
             }
