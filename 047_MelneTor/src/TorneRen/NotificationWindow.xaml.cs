@@ -530,9 +530,9 @@ public partial class NotificationWindow : Window
                         if (inst.Dispatcher != null && !inst.Dispatcher.CheckAccess())
                         {
                             Logger.Log(Logger.Level.Info, "[ClearInstance] Dispatcher not null and access check failed");
-                            // Close has to run on the window's thread. This call blocks while the
-                            // lock is held.
-                            inst.Dispatcher.Invoke(() =>
+                            // Close has to run on the window's thread. It is queued there and
+                            // this call does not wait for it while the lock is held.
+                            inst.Dispatcher.InvokeAsync(() =>
                             {
                                 try
                                 {
