@@ -330,12 +330,11 @@ namespace QUAVAREN.WMD.PriImpt
         /// </summary>
         private string GetPackageRootFromRegistry(string packageFamilyName, Microsoft.Win32.RegistryHive hive)
         {
-            // This is a prefix match. The first package key that starts with the family name and
-            // whose root folder exists wins, so a family name that is a prefix of another
-            // package's name can match that package.
+            // The first package key that starts with the family name followed by '_' and whose
+            // root folder exists wins.
             foreach (string key in RegistryHelper.GetSubKeyNames(@"Software\Classes\Local Settings\Software\Microsoft\Windows\CurrentVersion\AppModel\Repository\Packages", hive))
             {
-                if (key.StartsWith(packageFamilyName, StringComparison.OrdinalIgnoreCase))
+                if (key.StartsWith(packageFamilyName + "_", StringComparison.OrdinalIgnoreCase))
                 {
                     string root = RegistryHelper.GetValue(
                         $@"Software\Classes\Local Settings\Software\Microsoft\Windows\CurrentVersion\AppModel\Repository\Packages\{key}",
