@@ -1,5 +1,5 @@
 // Stand-in for System.Management.Automation.PowerShell: a pipeline of one command and its parameters, run on an open
-// runspace; no cmdlet runs here, so no object comes back.
+// runspace; no cmdlet runs here, so no object comes back and no error record is written to its streams.
 using System.Collections.ObjectModel;
 using System.Management.Automation.Runspaces;
 
@@ -14,6 +14,8 @@ namespace System.Management.Automation
         }
 
         public Runspace Runspace { get; set; }
+
+        public PSDataStreams Streams { get; } = new PSDataStreams();
 
         public static PowerShell Create()
         {

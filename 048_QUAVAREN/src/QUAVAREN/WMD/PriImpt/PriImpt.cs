@@ -225,9 +225,10 @@ namespace QUAVAREN.WMD.PriImpt
                     }
                     try
                     {
-                        // Pipeline output is discarded. Only a thrown exception turns the result
-                        // into "fail".
+                        // Pipeline output is discarded. A thrown exception or a written error
+                        // turns the result into "fail".
                         PowerShellInstance.Invoke();
+                        if (PowerShellInstance.Streams.Error.Count > 0) return "fail " + PowerShellInstance.Streams.Error[0].ToString();
 
                         return "ok";
                     }
