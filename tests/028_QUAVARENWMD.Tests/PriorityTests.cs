@@ -61,6 +61,7 @@ namespace QUAVAREN.WMD.Tests
                     System.Threading.Thread.Sleep(300);
                     Assert.Equal("0::notepad.exe:0;2::calc:0;", RunHelper("0:notepad.exe,38,4||2:calc||", out int applied));
                     Assert.Equal(0, applied);
+                    Assert.Equal("0::notepad:-1;", RunHelper("0:notepad,high,4||", out _));
                 }
                 finally
                 {

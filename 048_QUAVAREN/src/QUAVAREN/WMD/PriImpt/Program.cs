@@ -188,14 +188,13 @@ namespace QUAVAREN.WMD.PriImpt
                             try
                             {
                                 // Creating and setting need path, CPU priority and I/O priority; a
-                                // missing or non-numeric argument leaves fres empty, which is
-                                // reported as success.
+                                // missing or non-numeric argument is reported as failure.
                                 var pri = int.Parse(command.Args[1], CultureInfo.InvariantCulture);
                                 var io = int.Parse(command.Args[2], CultureInfo.InvariantCulture);
                                 fres = PriImp.DoNewPriWith2p(command.Args[0], pri, io, false);
                             }
                             catch
-                            { }
+                            { fres = "fail"; }
                             break;
 
                         // 设置
@@ -207,17 +206,17 @@ namespace QUAVAREN.WMD.PriImpt
                                 fres = PriImp.DoSetPriWith2p(command.Args[0], pri, io, false);
                             }
                             catch
-                            { }
+                            { fres = "fail"; }
                             break;
 
                         // 移除
                         case 2:
-                            try { fres = PriImp.DoRemovePolicy(command.Args[0]); } catch { }
+                            try { fres = PriImp.DoRemovePolicy(command.Args[0]); } catch { fres = "fail"; }
                             break;
 
                         // 全部移除
                         case 3:
-                            try { fres = PriImp.DoRemoveAllPolicy(); } catch { }
+                            try { fres = PriImp.DoRemoveAllPolicy(); } catch { fres = "fail"; }
                             break;
                     }
 
@@ -305,9 +304,9 @@ namespace QUAVAREN.WMD.PriImpt
                         continue;
 
                     var model = new CommandModel();
-                    // Splits on every ':', so a path like "C:\x" splits at the drive colon and
-                    // only the text before it reaches the arguments.
-                    var comArgs = item.Split(':');
+                    // Splits on the first ':' only, so a path like "C:\x" keeps its drive colon
+                    // in the arguments.
+                    var comArgs = item.Split(new[] { ':' }, 2);
 
                     if (comArgs.Length >= 2)
                     {
