@@ -100,7 +100,7 @@ namespace ObnoRo.Utilities
             // This blocks the WebView2 event thread until the first package load completes.
             _entryInitEvent.WaitOne();
             // Local content is served when offline, on an untrusted network, or for forced
-            // extensions. Any other route-host request gets a 404, even when online.
+            // extensions. Any other route-host request is fetched online by the browser.
             if (!NetworkMonitorService.Instance.IsNetworkAvailable() || UntrustedNetwork || IsAlwaysFromEmbedResource(args.Request?.Uri))
             {
                 if (IsIncludedInOfflinePackage(args.Request?.Uri))
@@ -145,8 +145,7 @@ namespace ObnoRo.Utilities
             }
             else
             {
-                LogUtil.Logger.Info("WebView2RequestInterceptor: Return 404 direct for " + GetSecureLog(args.Request?.Uri));
-                GenerateNotFoundResponse(sender, args);
+                LogUtil.Logger.Info("WebView2RequestInterceptor: Fetch online:  " + GetSecureLog(args.Request?.Uri));
             }
         }
 
@@ -315,9 +314,10 @@ namespace ObnoRo.Utilities
                         using (var stream = zipArchiveEntry.Open())
                         {
                             // The entry is copied into memory so the response outlives the
-                            // disposed entry stream. The stream position is left at the end.
+                            // disposed entry stream. The stream position is reset to the start.
                             var ms = new MemoryStream();
                             stream.CopyTo(ms);
+                            ms.Position = 0;
                             return webView2.Environment?.CreateWebResourceResponse(ms, 200, "OK", "Content-Type: " +  GetContentType(appNameAndPath.Item2));
                         }
                     }
