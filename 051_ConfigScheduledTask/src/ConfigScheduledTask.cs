@@ -191,6 +191,10 @@ namespace ConfigScheduledTask
 
                         temponceXmlDoc.Save(tempOnceXMLPath);
                     }
+                    else
+                    {
+                        File.Delete(tempOnceXMLPath);
+                    }
                 }
             }
             catch (Exception ex)
@@ -447,6 +451,10 @@ namespace ConfigScheduledTask
                     root.SelectSingleNode("//ns:Task//ns:Actions//ns:Exec//ns:Arguments", nsmgr).InnerText = parameter;
 
                     tempXmlDoc.Save(tempXMLPath);
+                }
+                else
+                {
+                    File.Delete(tempXMLPath);
                 }
             }
         }

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using Microsoft.Win32.TaskScheduler;
 using Xunit;
@@ -31,6 +32,20 @@ namespace ConfigScheduledTask.Tests
 
         private static Task Get(string path) => new TaskService().GetTask(path);
 
+        /// <summary>
+        /// Registers the task from its template through schtasks, as the verb does once the template's signature verifies
+        /// (the templates here are unsigned, so the check refuses them).
+        /// </summary>
+        private static void CreateFromTemplate(string path, string template)
+        {
+            var here = Path.GetDirectoryName(typeof(ConfigScheduledTaskTests).Assembly.Location);
+            var arguments = $"/Create /TN \"{path}\" /XML \"{Path.Combine(here, "ConfigScheduleTemplate", template)}\" /F";
+            using (var schtasks = Process.Start(new ProcessStartInfo("schtasks.exe", arguments) { UseShellExecute = false }))
+            {
+                schtasks.WaitForExit();
+            }
+        }
+
         [Fact]
         public void WeeklyTaskIsCreatedWithItsConditionsAndDisabledAndEnabled()
         {
@@ -49,9 +64,12 @@ namespace ConfigScheduledTask.Tests
         }
 
         [Fact]
-        public void RunOnceTaskIsCreatedAndDisabled()
+        public void RunOnceTaskIsNotMadeFromAnUntrustedTemplateAndIsDisabled()
         {
             Tasks.ConfigScheduledTask.Execute(new[] { "CREATEONCE" });
+            Assert.False(Tasks.ConfigScheduledTask.PluginRunOnceTaskExistsAndNeverRan(Tasks.ConfigScheduledTask.RUN_ONCE_SCHEDULER_PATH));
+
+            CreateFromTemplate(Tasks.ConfigScheduledTask.RUN_ONCE_SCHEDULER_PATH, "TVSUUpdateTask_Once.xml");
             Assert.True(Tasks.ConfigScheduledTask.PluginRunOnceTaskExistsAndNeverRan(Tasks.ConfigScheduledTask.RUN_ONCE_SCHEDULER_PATH));
 
             Tasks.ConfigScheduledTask.Execute(new[] { "DISABLERUNONCE" });
