@@ -47,5 +47,16 @@ namespace Evritra.Messaging.Desktop.Agent.Tests
             Assert.True(shown.Wait(5000));
             Assert.Equal(DesktopDisplayResult.DisplayedAndDismissed, shown.Result.DesktopDisplayResult);
         }
+
+        [Fact]
+        public void CancelledOfferStopsWaitingForItsResult()
+        {
+            using (var cancel = new CancellationTokenSource())
+            {
+                var shown = MessageManager.GetInstance().DisplaySLRecsMessageAsync(new SLRecsMessage { Id = Guid.NewGuid() }, cancel.Token);
+                cancel.Cancel();
+                Assert.True(shown.Wait(5000));
+            }
+        }
     }
 }

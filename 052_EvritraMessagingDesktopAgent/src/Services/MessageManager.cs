@@ -106,9 +106,9 @@ namespace Evritra.Messaging.Desktop.Agent.Services
                     msg = new QueuedMessage(desktopMessage, handle);
                     _slRecsQueue.Enqueue(msg);
 
-                    // This wait takes no token. It ends only when SLRecsSetResult releases the
-                    // handle.
-                    await handle.WaitAsync();
+                    // This wait ends when SLRecsSetResult releases the handle or the token is
+                    // cancelled.
+                    await handle.WaitAsync(cancelToken);
                 }
             }
             catch (Exception ex)
