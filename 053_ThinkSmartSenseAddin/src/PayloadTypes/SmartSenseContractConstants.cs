@@ -37,7 +37,7 @@ namespace ThinkSmartSenseAddin.PayloadTypes
                         szCQL = "CQL",
                         szTIO = "TIO",
                         szMYH = "MYH",
-                        szSTP = "STD",
+                        szSTP = "STP",
                         szCQH = "CQH",
                         szDCC = "DCC",
                         szSFN = "SFN",
