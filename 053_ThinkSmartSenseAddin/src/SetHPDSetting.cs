@@ -307,7 +307,7 @@ namespace ThinkSmartSenseAddin
 		public int SetElipticHPDSetting(string parameter)
 		{
 			// Returns 1 when OnBattery is found under neither root and 2 when PluggedIn is
-			// missing. Returns 0 on success and also when an exception is thrown.
+			// missing. Returns 0 on success and -1 when an exception is thrown.
 			RegistryKey hkMachine = null;
 			RegistryKey hpdConfigKeyOB = null;
 			RegistryKey hpdConfigKeyPI = null;
@@ -357,7 +357,7 @@ namespace ThinkSmartSenseAddin
 				return retVal;
 			}
 			catch
-			{}
+			{ retVal = -1; }
 			finally
 			{
 				// Runs on every exit, including the early returns, so each opened handle is closed
@@ -378,7 +378,7 @@ namespace ThinkSmartSenseAddin
 				}
 			}
 
-			return 0;
+			return retVal;
 		}
 
 	}

@@ -196,6 +196,7 @@ namespace ThinkSmartSenseAddin.Tests
             Assert.Equal("0", Reply(Send("Set-IntelligentCoolingSetting", Settings("NoSuchSetting", "1"))));
             // A browsing time that is not a number of minutes is refused before anything is sent.
             Assert.Equal("-1", Reply(Send("Set-SmartSenseSetting", Settings("BrowsingModeTime", "five"))));
+            Assert.Equal("-1", Reply(Send("Set-HPDSetting", Settings("EllipticSetting", "yes"))));
         }
 
         [Fact]
