@@ -179,9 +179,9 @@ internal static class NativeWrap
             // This must be assigned before HPDRpcClientStartCallback, whose thread passes the
             // field's current value to native code.
             HpdCallback = s => { onSettingUpdated(); };
-            // IntPtr.Zero is passed as the callee. The native result is not routed through
-            // ThrowIfError, so rpcClient is whatever the library wrote.
-            NativeMethods.HPDRpcClientInitialize(out rpcClient, IntPtr.Zero);
+            // IntPtr.Zero is passed as the callee. The native result is routed through
+            // ThrowIfError, so a failed initialization throws.
+            ThrowIfError(NativeMethods.HPDRpcClientInitialize(out rpcClient, IntPtr.Zero));
         }
 
         public override void HPDRpcClientStartCallback(IntPtr rpcClient)
@@ -549,7 +549,7 @@ internal static class NativeWrap
             // This only signals that settings changed and drops the native pointer. It must run
             // before HPDRpcClientStartCallback.
             HpdCallback = s => { onSettingUpdated(); };
-            NativeMethods.HPDRpcClientInitialize(out rpcClient, IntPtr.Zero);
+            ThrowIfError(NativeMethods.HPDRpcClientInitialize(out rpcClient, IntPtr.Zero));
         }
 
         public override void HPDRpcClientStartCallback(IntPtr rpcClient)
@@ -886,7 +886,7 @@ internal static class NativeWrap
         {
             // Sends only a change signal and must be set before starting notifications.
             HpdCallback = s => { onSettingUpdated(); };
-            NativeMethods.HPDRpcClientInitialize(out rpcClient, IntPtr.Zero);
+            ThrowIfError(NativeMethods.HPDRpcClientInitialize(out rpcClient, IntPtr.Zero));
         }
 
         public override void HPDRpcClientStartCallback(IntPtr rpcClient)
@@ -1225,7 +1225,7 @@ internal static class NativeWrap
         {
             // Forwards only a change signal and must be assigned before notifications start.
             HpdCallback = s => { onSettingUpdated(); };
-            NativeMethods.HPDRpcClientInitialize(out rpcClient, IntPtr.Zero);
+            ThrowIfError(NativeMethods.HPDRpcClientInitialize(out rpcClient, IntPtr.Zero));
         }
 
         public override void HPDRpcClientStartCallback(IntPtr rpcClient)
