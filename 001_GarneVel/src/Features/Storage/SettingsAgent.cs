@@ -85,8 +85,8 @@ namespace GarneVel.Features.Storage
     {
         /// <summary>
         /// The locks are static, so all containers are serialized together. Each instance still
-        /// holds its own copy loaded at construction; AddData loads the file again before saving,
-        /// so it keeps changes written by another instance.
+        /// holds its own copy loaded at construction; AddData and RemoveData load the file again
+        /// before saving, so they keep changes written by another instance.
         /// </summary>
         private static readonly object LockObj = new object();
         private static readonly object FileLockObj = new object();
@@ -165,6 +165,7 @@ namespace GarneVel.Features.Storage
         {
             lock (LockObj)
             {
+                _defaultDictionary = LoadAllData();
                 if (_defaultDictionary != null && _defaultDictionary.ContainsKey(key))
                 {
                     _defaultDictionary.Remove(key);
