@@ -45,8 +45,8 @@ namespace GarneVel.Protocol.Protocol
 
             GenericTaskHandler.GenericMessageHandler.GetInstance().HandleForegroundRequest(args);
 
-            var targetUrl = GetTargetUrl(args.Uri) ?? ConfigAgent.RouteRoot;
-            return await DependencyAgent.HandleLaunchAsync(targetUrl);
+            var targetUrl = GetTargetUrl(args.Uri);
+            return await DependencyAgent.HandleLaunchAsync(string.IsNullOrEmpty(targetUrl) ? ConfigAgent.RouteRoot : targetUrl);
 
         }
 
