@@ -273,7 +273,7 @@ public partial class WidgetPage : UserControl
             {
                 // A null url falls back to the tray route root, though the support check above
                 // still receives the original url.
-                string url2 = url ?? ConfigAgent.TrayWindowRouteRoot;
+                string targetUrl = url ?? ConfigAgent.TrayWindowRouteRoot;
                 VantageAPI.Instance.StartUpInfo.Wv2NaviTime = DateTimeOffset.Now.ToUnixTimeMilliseconds();
                 // Server-supported urls always load in the webview; other urls are offered to the
                 // shell first and only load here when the shell does not redirect them.
@@ -281,27 +281,27 @@ public partial class WidgetPage : UserControl
                 {
                     if (webView.CoreWebView2 != null)
                     {
-                        webView.CoreWebView2.Navigate(url2);
+                        webView.CoreWebView2.Navigate(targetUrl);
                     }
                     else
                     {
                         // Before CoreWebView2 exists, setting Source lets the WPF control start
                         // init and navigate when ready.
-                        webView.Source = new Uri(url2);
+                        webView.Source = new Uri(targetUrl);
                     }
                 }
-                else if (!VantageAPI.Instance.Shell.RedirectUrl(url2))
+                else if (!VantageAPI.Instance.Shell.RedirectUrl(targetUrl))
                 {
                     if (webView.CoreWebView2 != null)
                     {
-                        webView.CoreWebView2.Navigate(url2);
+                        webView.CoreWebView2.Navigate(targetUrl);
                     }
                     else
                     {
-                        webView.Source = new Uri(url2);
+                        webView.Source = new Uri(targetUrl);
                     }
                 }
-                LogUtil.Logger.Info("WidgetPage NavigateUrl: " + url2 + ", NavigateUrl finished");
+                LogUtil.Logger.Info("WidgetPage NavigateUrl: " + targetUrl + ", NavigateUrl finished");
                 if (timeOut)
                 {
                     StartLoadingTimeOutTimer();
@@ -587,16 +587,16 @@ public partial class WidgetPage : UserControl
 
     private void LoadScript()
     {
-        string text = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "assets", "script", "main.js");
-        if (System.IO.File.Exists(text))
+        string scriptPath = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "assets", "script", "main.js");
+        if (System.IO.File.Exists(scriptPath))
         {
-            string text2 = System.IO.File.ReadAllText(text);
+            string scriptContent = System.IO.File.ReadAllText(scriptPath);
             // Stored statically even when empty, so other code reads the last file loaded by any
             // instance.
-            MainJsScriptContent = text2;
-            if (!string.IsNullOrEmpty(text2))
+            MainJsScriptContent = scriptContent;
+            if (!string.IsNullOrEmpty(scriptContent))
             {
-                webView.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(text2);
+                webView.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(scriptContent);
             }
         }
     }
