@@ -213,7 +213,7 @@ namespace GarneVel.Views
             // 已可见且没有在隐藏时，不重启动画，只把窗口置前并显示菜单，避免位置抖动。
             if (IsVisible && !IsHidingWithAnimation)
             {
-                //issue222情况下，任务栏提前隐藏动画还没完全结束时触发显示，会导致重复触发显示动画，动画位置抖动，因此没有隐藏动画正在执行时跳过显示动画
+                //任务栏提前隐藏动画还没完全结束时触发显示，会导致重复触发显示动画，动画位置抖动，因此没有隐藏动画正在执行时跳过显示动画
                 LogUtil.Logger.Info("ShowWithSlideAnimation skipped because already visible and not hiding, just show context menu");
                 SetWindowFrontState(true);
                 ShowContextMenu();
