@@ -81,7 +81,7 @@ namespace VelleDex.Entry
                     // When machine repair is unsupported, the event is set to 0 and the registry
                     // setting is forced to "0", then this method returns before any manager is
                     // fetched, so every manager field stays null. OnSessionChange and OnPowerEvent
-                    // repeat this check; a logon that passes it calls this method again.
+                    // repeat this check; a logon or resume that passes it calls this method again.
                     if (!CapabilityHelper.IsSupportMachineFix())
                     {
                         LogUtil.Logger.Info("The current user does not have the capability to use the Evritra Machine Fix System");
@@ -389,8 +389,18 @@ namespace VelleDex.Entry
                     Timestamp = DateTime.Now
                 };
 
+                // Set up the managers if they were skipped when the addin was constructed
+                if (_eventCenter == null)
+                {
+                    Initialize();
+                }
+
                 // Dispatch event
-                Task.Run(async () => await _eventCenter.DispatchAsync(sessionEvent));
+                var eventCenter = _eventCenter;
+                if (eventCenter != null)
+                {
+                    Task.Run(async () => await eventCenter.DispatchAsync(sessionEvent));
+                }
             }
         }
 
