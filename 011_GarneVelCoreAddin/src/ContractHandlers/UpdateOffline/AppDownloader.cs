@@ -31,7 +31,7 @@ namespace GarneVel.CoreAddin.ContractHandlers.UpdateOffline
         // The folder name is the composed target version, which after a rollback has a revision
         // one higher than the rollback source.
         Version targetVersion = UpdateManager.ComposeTargetVersion(app);
-        string chinaTargetFolder = string.Format("{0}\\{1}\\Packages\\{2}\\{3}\\", (object) UpdateManager.AppsLocation, (object) clientId, (object) app.Name, (object) targetVersion);
+        string chinaTargetFolder = string.Format("{0}\\{1}\\Packages\\{2}\\{3}\\", UpdateManager.AppsLocation, clientId, app.Name, targetVersion);
         // Files land in a sibling "_temp" folder first, so a partial download never appears under
         // the final version folder.
         string str = chinaTargetFolder.TrimEnd("\\/".ToCharArray()) + "_temp";
@@ -74,7 +74,7 @@ namespace GarneVel.CoreAddin.ContractHandlers.UpdateOffline
       }
       catch (Exception ex)
       {
-        LogUtil.Logger.Error(string.Format("Failed download app :{0}, error:{1}", (object) app, (object) ex.Message));
+        LogUtil.Logger.Error(string.Format("Failed download app :{0}, error:{1}", app, ex.Message));
         return false;
       }
     }
@@ -85,8 +85,8 @@ namespace GarneVel.CoreAddin.ContractHandlers.UpdateOffline
     /// </summary>
     public static string GetFetchServer(string clientId)
     {
-      System.Collections.Generic.Dictionary<string, ClientInfo> clients = Enumerable.ToDictionary<ClientInfo, string>((System.Collections.Generic.IEnumerable<ClientInfo>) UpdateScheduler.GetClientsCloudSettings(), (Func<ClientInfo, string>) (it => it.Id.ToLowerInvariant()));
-      return clients?.ContainsKey(clientId) != true ? (string) null : clients[clientId].FetchServer;
+      System.Collections.Generic.Dictionary<string, ClientInfo> clients = UpdateScheduler.GetClientsCloudSettings().ToDictionary(it => it.Id.ToLowerInvariant());
+      return clients?.ContainsKey(clientId) != true ? null : clients[clientId].FetchServer;
     }
 
     /// <summary>
@@ -104,7 +104,7 @@ namespace GarneVel.CoreAddin.ContractHandlers.UpdateOffline
       {
         LogUtil.Logger.Warn(ex.Message);
       }
-      return (string) null;
+      return null;
     }
 
     /// <summary>

@@ -40,21 +40,21 @@ namespace GarneVel.CoreAddin.ContractHandlers.UpdateOffline
 
     public static void PerformWebAppUpdate(string clientId, Func<AppGroup, bool> groupFilter = null)
     {
-      if (!GarneVel.CoreAddin.ContractHandlers.UpdateOffline.UpdateManager.ShouldUpdate())
+      if (!ShouldUpdate())
         throw new Exception("Offline Update switch is set to false, no updates will be performed.");
-      AutoResetEvent autoResetEvent = GarneVel.CoreAddin.ContractHandlers.UpdateOffline.UpdateManager.GetAutoResetEvent(clientId);
+      AutoResetEvent autoResetEvent = GetAutoResetEvent(clientId);
       // Zero timeout: a second caller fails at once instead of waiting; the event is set again on
       // dispose.
       if (!autoResetEvent.WaitOne(0))
         throw new Exception(clientId + " already updating...");
-      using (new DisposeAction((Action) (() => autoResetEvent.Set())))
+      using (new DisposeAction(() => autoResetEvent.Set()))
       {
         LogUtil.Logger.Info("client:" + clientId + " start to download config for Updating offline resource.");
-        List<AppComponent> appComponents = GarneVel.CoreAddin.ContractHandlers.UpdateOffline.UpdateManager.GetAppComponents(clientId, groupFilter);
+        List<AppComponent> appComponents = GetAppComponents(clientId, groupFilter);
         bool flag = false;
         foreach (AppComponent app in appComponents)
         {
-          if (!GarneVel.CoreAddin.ContractHandlers.UpdateOffline.UpdateManager.NeedDownload(clientId, app))
+          if (!NeedDownload(clientId, app))
           {
             LogUtil.Logger.Info("WebAppsUpdate: No need update " + app.FileName);
           }
@@ -64,18 +64,18 @@ namespace GarneVel.CoreAddin.ContractHandlers.UpdateOffline
             // version file is not rewritten.
             if (!AppDownloader.DownloadApp(clientId, app))
               throw new Exception("WebAppsUpdate: Download apps: " + app.FileName + " failed.");
-            GarneVel.CoreAddin.ContractHandlers.UpdateOffline.UpdateManager.RemoveOldBundle(clientId, app);
+            RemoveOldBundle(clientId, app);
             flag = true;
           }
         }
         // The version file is refreshed even when nothing was downloaded; the completion event and
         // timestamp fire only after a real download.
-        GarneVel.CoreAddin.ContractHandlers.UpdateOffline.UpdateManager.UpdateVersionFile(clientId);
+        UpdateVersionFile(clientId);
         if (!flag)
           return;
         TimeSettings.UpdateLastUpdateTime(clientId, DateTime.Now);
-        GarneVel.CoreAddin.ContractHandlers.UpdateOffline.UpdateManager.AnyUpdate[clientId] = true;
-        Action updateCompleted = GarneVel.CoreAddin.ContractHandlers.UpdateOffline.UpdateManager.WebAppUpdateCompleted;
+        AnyUpdate[clientId] = true;
+        Action updateCompleted = WebAppUpdateCompleted;
         if (updateCompleted != null)
           updateCompleted();
         LogUtil.Logger.Info("client:" + clientId + " finished download!");
@@ -100,9 +100,9 @@ namespace GarneVel.CoreAddin.ContractHandlers.UpdateOffline
     /// </summary>
     public static Dictionary<string, string> GetEffectiveWebAppVersions(string clientId)
     {
-      Dictionary<string, Version> versions = GarneVel.CoreAddin.ContractHandlers.UpdateOffline.UpdateManager.GetPackagedWebAppVersions(clientId);
-      GarneVel.CoreAddin.ContractHandlers.UpdateOffline.UpdateManager.ApplyLocalOtaVersionOverrides(clientId, versions);
-      return versions.ToDictionary<KeyValuePair<string, Version>, string, string>((Func<KeyValuePair<string, Version>, string>) (kv => kv.Key), (Func<KeyValuePair<string, Version>, string>) (kv => kv.Value.ToString()));
+      Dictionary<string, Version> versions = GetPackagedWebAppVersions(clientId);
+      ApplyLocalOtaVersionOverrides(clientId, versions);
+      return versions.ToDictionary(kv => kv.Key, kv => kv.Value.ToString());
     }
 
     private static Dictionary<string, Version> GetPackagedWebAppVersions(string clientId)
@@ -110,7 +110,7 @@ namespace GarneVel.CoreAddin.ContractHandlers.UpdateOffline
       Dictionary<string, Version> packagedVersions = new Dictionary<string, Version>();
       try
       {
-        string offlineFolder = GarneVel.CoreAddin.ContractHandlers.UpdateOffline.Utilities.OfflineFolderHelper.GetForClient(clientId);
+        string offlineFolder = OfflineFolderHelper.GetForClient(clientId);
         if (offlineFolder != null)
         {
           string packagedVersionFile = Path.Combine(offlineFolder, "ui-Versions.json");
@@ -138,10 +138,10 @@ namespace GarneVel.CoreAddin.ContractHandlers.UpdateOffline
     {
       try
       {
-        Dictionary<string, Version> local = GarneVel.CoreAddin.ContractHandlers.UpdateOffline.UpdateManager.ExtractAppVersion(clientId)?.ToDictionary<KeyValuePair<string, string>, string, Version>((Func<KeyValuePair<string, string>, string>) (kv => kv.Key), (Func<KeyValuePair<string, string>, Version>) (kv => AppComponent.ExtractVersionFromString(kv.Value))) ?? new Dictionary<string, Version>();
+        Dictionary<string, Version> local = ExtractAppVersion(clientId)?.ToDictionary(kv => kv.Key, kv => AppComponent.ExtractVersionFromString(kv.Value)) ?? new Dictionary<string, Version>();
         if (local.Count == 0)
           return;
-        Dictionary<string, Version> ota = GarneVel.CoreAddin.ContractHandlers.UpdateOffline.UpdateManager.GetAppVersionsFromDir(Path.Combine(GarneVel.CoreAddin.ContractHandlers.UpdateOffline.UpdateManager.AppsLocation, clientId)).ToDictionary<KeyValuePair<string, string>, string, Version>((Func<KeyValuePair<string, string>, string>) (kv => kv.Key), (Func<KeyValuePair<string, string>, Version>) (kv => AppComponent.ExtractVersionFromString(kv.Value)));
+        Dictionary<string, Version> ota = GetAppVersionsFromDir(Path.Combine(AppsLocation, clientId)).ToDictionary(kv => kv.Key, kv => AppComponent.ExtractVersionFromString(kv.Value));
         foreach (KeyValuePair<string, Version> keyValuePair in local)
         {
           try
@@ -154,7 +154,7 @@ namespace GarneVel.CoreAddin.ContractHandlers.UpdateOffline
             {
               bool hasXmlVersion = ota.TryGetValue(appName, out Version xmlVersion);
               if (hasXmlVersion && xmlVersion < effectiveVersion)
-                LogUtil.Logger.Trace(string.Format("WebAppVersionTag: suspected rollback for client:{0}, app:{1}, packageVersion:{2}, folderVersion:{3}, xmlVersion:{4}", (object) clientId, (object) appName, (object) effectiveVersion, (object) folderVersion, (object) xmlVersion));
+                LogUtil.Logger.Trace(string.Format("WebAppVersionTag: suspected rollback for client:{0}, app:{1}, packageVersion:{2}, folderVersion:{3}, xmlVersion:{4}", clientId, appName, effectiveVersion, folderVersion, xmlVersion));
               versions[appName] = hasXmlVersion ? xmlVersion : folderVersion;
             }
           }
@@ -177,12 +177,12 @@ namespace GarneVel.CoreAddin.ContractHandlers.UpdateOffline
     {
       try
       {
-        Dictionary<string, string> appVersion = GarneVel.CoreAddin.ContractHandlers.UpdateOffline.UpdateManager.ExtractAppVersion(clientId);
+        Dictionary<string, string> appVersion = ExtractAppVersion(clientId);
         if (appVersion == null)
           return;
         string writeContent = appVersion.ToIntentedJson<Dictionary<string, string>>();
-        string destFileName = Path.Combine(GarneVel.CoreAddin.ContractHandlers.UpdateOffline.UpdateManager.AppsLocation, clientId, "ui-Versions.json");
-        GarneVel.CoreAddin.ContractHandlers.UpdateOffline.UpdateManager.WriteIfChanged(writeContent, destFileName);
+        string destFileName = Path.Combine(AppsLocation, clientId, "ui-Versions.json");
+        WriteIfChanged(writeContent, destFileName);
       }
       catch (Exception ex)
       {
@@ -195,8 +195,8 @@ namespace GarneVel.CoreAddin.ContractHandlers.UpdateOffline
       Dictionary<string, Dictionary<string, string>> componentInfo = new Dictionary<string, Dictionary<string, string>>();
       try
       {
-        if (Directory.Exists(GarneVel.CoreAddin.ContractHandlers.UpdateOffline.UpdateManager.AppsLocation))
-          componentInfo = new DirectoryInfo(GarneVel.CoreAddin.ContractHandlers.UpdateOffline.UpdateManager.AppsLocation).GetDirectories().ToDictionary<DirectoryInfo, string, Dictionary<string, string>>((Func<DirectoryInfo, string>) (it => it.Name), (Func<DirectoryInfo, Dictionary<string, string>>) (it => GarneVel.CoreAddin.ContractHandlers.UpdateOffline.UpdateManager.GetAppVersionsFromDir(it.FullName)));
+        if (Directory.Exists(AppsLocation))
+          componentInfo = new DirectoryInfo(AppsLocation).GetDirectories().ToDictionary(it => it.Name, it => GetAppVersionsFromDir(it.FullName));
       }
       catch (Exception ex)
       {
@@ -266,9 +266,9 @@ namespace GarneVel.CoreAddin.ContractHandlers.UpdateOffline
     /// </summary>
     private static bool NeedDownload(string clientId, AppComponent app)
     {
-      Version version = GarneVel.CoreAddin.ContractHandlers.UpdateOffline.UpdateManager.ComposeTargetVersion(app);
-      Version offlinePackageVersion = GarneVel.CoreAddin.ContractHandlers.UpdateOffline.UpdateManager.GetOfflinePackageVersion(clientId, app.Name);
-      Version localAppVersion = GarneVel.CoreAddin.ContractHandlers.UpdateOffline.UpdateManager.GetLocalAppVersion(clientId, app.FileName);
+      Version version = ComposeTargetVersion(app);
+      Version offlinePackageVersion = GetOfflinePackageVersion(clientId, app.Name);
+      Version localAppVersion = GetLocalAppVersion(clientId, app.FileName);
       Version version1 = offlinePackageVersion >= localAppVersion ? offlinePackageVersion : localAppVersion;
       return version > version1;
     }
@@ -281,14 +281,14 @@ namespace GarneVel.CoreAddin.ContractHandlers.UpdateOffline
     {
       try
       {
-        string path = Path.ChangeExtension(Path.Combine(GarneVel.CoreAddin.ContractHandlers.UpdateOffline.UpdateManager.AppsLocation, clientId, appName), ".xml");
+        string path = Path.ChangeExtension(Path.Combine(AppsLocation, clientId, appName), ".xml");
         if (File.Exists(path))
         {
           string directoryName = Path.GetDirectoryName(LinkFileHelper.GetSourceFile(path));
           if (directoryName != null)
             return new Version(Path.GetFileName(directoryName));
         }
-        string fileHash = CvHelper.GetFileHash(Path.Combine(GarneVel.CoreAddin.ContractHandlers.UpdateOffline.UpdateManager.AppsLocation, clientId, appName));
+        string fileHash = CvHelper.GetFileHash(Path.Combine(AppsLocation, clientId, appName));
         Version version;
         if (WebAppValidator.LegacyFilesConfig.TryGetValue(appName + "_" + fileHash, out version))
           return version;
@@ -304,7 +304,7 @@ namespace GarneVel.CoreAddin.ContractHandlers.UpdateOffline
       Version offlineVersion = new Version("0.0.0");
       // Unlike the packaged reader above, this has no catch, so a bad version string throws to the
       // caller.
-      string offlineFolder = GarneVel.CoreAddin.ContractHandlers.UpdateOffline.Utilities.OfflineFolderHelper.GetForClient(clientId);
+      string offlineFolder = OfflineFolderHelper.GetForClient(clientId);
       if (offlineFolder == null)
         return offlineVersion;
       string packagedVersionFile = Path.Combine(offlineFolder, "ui-Versions.json");
@@ -338,7 +338,7 @@ namespace GarneVel.CoreAddin.ContractHandlers.UpdateOffline
     private static bool ShouldUpdate()
     {
       // Updates are skipped only when both conditions hold.
-      if (CvHelper.IsInternalHost() && GarneVel.CoreAddin.ContractHandlers.UpdateOffline.UpdateManager.IsUpdateDisabled())
+      if (CvHelper.IsInternalHost() && IsUpdateDisabled())
       {
         LogUtil.Logger.Info("UpdateDisabled or InternalHost, Should not update!");
         return false;
@@ -351,7 +351,7 @@ namespace GarneVel.CoreAddin.ContractHandlers.UpdateOffline
       try
       {
         // A missing or non-string value, or one that does not parse, means updates are enabled.
-        if (!(Registry.GetValue(VantageCoreAddinSettings, "WebAppOfflineUpdate", (object) null) is string str))
+        if (!(Registry.GetValue(VantageCoreAddinSettings, "WebAppOfflineUpdate", null) is string str))
           return false;
         return !bool.Parse(str);
       }
@@ -370,11 +370,11 @@ namespace GarneVel.CoreAddin.ContractHandlers.UpdateOffline
       lock (StringUtil.StringLocker.GetLockObject(clientName))
       {
         AutoResetEvent eventForClient;
-        if (GarneVel.CoreAddin.ContractHandlers.UpdateOffline.UpdateManager.EventDict.TryGetValue(clientName, out eventForClient))
+        if (EventDict.TryGetValue(clientName, out eventForClient))
           return eventForClient;
         AutoResetEvent autoResetEvent = new AutoResetEvent(true);
-        GarneVel.CoreAddin.ContractHandlers.UpdateOffline.UpdateManager.EventDict.TryAdd(clientName, autoResetEvent);
-        return GarneVel.CoreAddin.ContractHandlers.UpdateOffline.UpdateManager.EventDict[clientName];
+        EventDict.TryAdd(clientName, autoResetEvent);
+        return EventDict[clientName];
       }
     }
 
@@ -383,14 +383,14 @@ namespace GarneVel.CoreAddin.ContractHandlers.UpdateOffline
     /// </summary>
     private static void RemoveOldBundle(string clientId, AppComponent app)
     {
-      string path = GarneVel.CoreAddin.ContractHandlers.UpdateOffline.UpdateManager.AppsLocation + "/" + clientId + "/Packages/" + app.Name + "/";
+      string path = AppsLocation + "/" + clientId + "/Packages/" + app.Name + "/";
       if (!Directory.Exists(path))
         return;
       foreach (DirectoryInfo directory in new DirectoryInfo(path).GetDirectories())
       {
         try
         {
-          Version version = GarneVel.CoreAddin.ContractHandlers.UpdateOffline.UpdateManager.ComposeTargetVersion(app);
+          Version version = ComposeTargetVersion(app);
           if (!directory.Name.Equals(version.ToString()))
           {
             Directory.Delete(directory.FullName, true);
@@ -410,7 +410,7 @@ namespace GarneVel.CoreAddin.ContractHandlers.UpdateOffline
     /// </summary>
     private static Dictionary<string, string> ExtractAppVersion(string clientId)
     {
-      string path = Path.Combine(GarneVel.CoreAddin.ContractHandlers.UpdateOffline.UpdateManager.AppsLocation, clientId);
+      string path = Path.Combine(AppsLocation, clientId);
       FileInfo[] files = new DirectoryInfo(path).GetFiles("*.zip", SearchOption.TopDirectoryOnly);
       string str1 = Path.Combine(path, "subscription.xml");
       bool flag = File.Exists(str1);
@@ -423,14 +423,14 @@ namespace GarneVel.CoreAddin.ContractHandlers.UpdateOffline
           string str2 = fileInfo.FullName.Replace(".zip", ".xml");
           if (File.Exists(str2))
           {
-            GarneVel.CoreAddin.ContractHandlers.UpdateOffline.UpdateManager.GetAppVersionFromSourceLocation(str2, ref appVersions);
+            GetAppVersionFromSourceLocation(str2, ref appVersions);
           }
           else
           {
             if (flag)
             {
               appInLegacy = true;
-              GarneVel.CoreAddin.ContractHandlers.UpdateOffline.UpdateManager.GetAppVersionFromLegacy(fileInfo, ref appVersions);
+              GetAppVersionFromLegacy(fileInfo, ref appVersions);
             }
           }
         }
@@ -441,7 +441,7 @@ namespace GarneVel.CoreAddin.ContractHandlers.UpdateOffline
       }
       // Legacy files are removed once no zip needed the legacy path.
       if (!appInLegacy)
-        GarneVel.CoreAddin.ContractHandlers.UpdateOffline.UpdateManager.RemoveLegacyFiles(clientId, str1);
+        RemoveLegacyFiles(clientId, str1);
       return appVersions;
     }
 
@@ -451,7 +451,7 @@ namespace GarneVel.CoreAddin.ContractHandlers.UpdateOffline
       Version version;
       if (!WebAppValidator.LegacyFilesConfig.TryGetValue(zipFile.Name + "_" + fileHash, out version))
         return;
-      string appName = GarneVel.CoreAddin.ContractHandlers.UpdateOffline.UpdateManager.ExtractAppName(zipFile.Name);
+      string appName = ExtractAppName(zipFile.Name);
       if (appName == null)
         return;
       appVersions[appName] = version.ToString();
@@ -495,7 +495,7 @@ namespace GarneVel.CoreAddin.ContractHandlers.UpdateOffline
     {
       // Takes the text after the second hyphen. Example: "a-b-name.zip" gives "name".
       Match match = new Regex("[^-]+-[^-]+-(.*?)\\.zip").Match(fileName);
-      return match.Success ? match.Groups[1].Value : (string) null;
+      return match.Success ? match.Groups[1].Value : null;
     }
   }
 }
