@@ -31,13 +31,13 @@ namespace GarneVel.CoreAddin.ContractHandlers.UpdateOffline
         // The folder name is the composed target version, which after a rollback has a revision
         // one higher than the rollback source.
         Version targetVersion = UpdateManager.ComposeTargetVersion(app);
-        string chinaTargetFolder = string.Format("{0}\\{1}\\Packages\\{2}\\{3}\\", UpdateManager.AppsLocation, clientId, app.Name, targetVersion);
+        string targetFolder = string.Format("{0}\\{1}\\Packages\\{2}\\{3}\\", UpdateManager.AppsLocation, clientId, app.Name, targetVersion);
         // Files land in a sibling "_temp" folder first, so a partial download never appears under
         // the final version folder.
-        string str = chinaTargetFolder.TrimEnd("\\/".ToCharArray()) + "_temp";
-        if (!FileSystemUtil.SystemSecureFolder.CreateFolder(str))
+        string tempFolder = targetFolder.TrimEnd("\\/".ToCharArray()) + "_temp";
+        if (!FileSystemUtil.SystemSecureFolder.CreateFolder(tempFolder))
         {
-          LogUtil.Logger.Error("Failed to create " + app.Name + " Folder: " + str);
+          LogUtil.Logger.Error("Failed to create " + app.Name + " Folder: " + tempFolder);
           return false;
         }
         string fetchServer = AppDownloader.GetFetchServer(clientId);
@@ -45,7 +45,7 @@ namespace GarneVel.CoreAddin.ContractHandlers.UpdateOffline
           fetchServer = AppDownloader.GetSecondaryServerUrl();
         if (fetchServer != null)
           AppDownloader._packageBaseUrl = fetchServer + "/enm/vantage30/packages/apps/";
-        string appFileName = Path.Combine(str, app.FileName);
+        string appFileName = Path.Combine(tempFolder, app.FileName);
         string appUrl = AppDownloader._packageBaseUrl + clientId + "/" + app.Name + "-app-" + app.Version + ".zip";
         // The hash check is passed to the download, so a mismatching package returns false here.
         if (!HttpHelper.Download(appUrl, appFileName, app.Hash))
@@ -62,12 +62,12 @@ namespace GarneVel.CoreAddin.ContractHandlers.UpdateOffline
         }
         // The move happens only after both files downloaded, and it throws if the target folder
         // already exists, which is caught below.
-        Directory.Move(str, chinaTargetFolder);
-        AppDownloader.CreateLink(clientId, chinaTargetFolder);
+        Directory.Move(tempFolder, targetFolder);
+        AppDownloader.CreateLink(clientId, targetFolder);
         // Validation runs after linking because it checks the linked file path, and on failure it
         // removes the links and the version folder.
-        AppDownloader.ValidateApp(clientId, app.FileName, chinaTargetFolder);
-        if (!Directory.Exists(chinaTargetFolder))
+        AppDownloader.ValidateApp(clientId, app.FileName, targetFolder);
+        if (!Directory.Exists(targetFolder))
           return false;
         LogUtil.Logger.Info("WebAppsUpdate: Download apps: " + app.FileName);
         return true;

@@ -51,7 +51,7 @@ namespace GarneVel.CoreAddin.ContractHandlers.UpdateOffline
       {
         LogUtil.Logger.Info("client:" + clientId + " start to download config for Updating offline resource.");
         List<AppComponent> appComponents = GetAppComponents(clientId, groupFilter);
-        bool flag = false;
+        bool anyDownloaded = false;
         foreach (AppComponent app in appComponents)
         {
           if (!NeedDownload(clientId, app))
@@ -65,13 +65,13 @@ namespace GarneVel.CoreAddin.ContractHandlers.UpdateOffline
             if (!AppDownloader.DownloadApp(clientId, app))
               throw new Exception("WebAppsUpdate: Download apps: " + app.FileName + " failed.");
             RemoveOldBundle(clientId, app);
-            flag = true;
+            anyDownloaded = true;
           }
         }
         // The version file is refreshed even when nothing was downloaded; the completion event and
         // timestamp fire only after a real download.
         UpdateVersionFile(clientId);
-        if (!flag)
+        if (!anyDownloaded)
           return;
         TimeSettings.UpdateLastUpdateTime(clientId, DateTime.Now);
         AnyUpdate[clientId] = true;
@@ -211,18 +211,18 @@ namespace GarneVel.CoreAddin.ContractHandlers.UpdateOffline
     private static Dictionary<string, string> GetAppVersionsFromDir(string clientDir)
     {
       Dictionary<string, string> appVersions = new Dictionary<string, string>();
-      foreach (string str in Directory.GetFiles(clientDir, "*.xml", SearchOption.TopDirectoryOnly))
+      foreach (string manifestFile in Directory.GetFiles(clientDir, "*.xml", SearchOption.TopDirectoryOnly))
       {
         try
         {
           string error;
-          if (!CvHelper.IsXmlStringTrusted(str, out error))
+          if (!CvHelper.IsXmlStringTrusted(manifestFile, out error))
           {
             LogUtil.Logger.Debug(error);
           }
           else
           {
-            AppComponent appComponent = Evritra.VantageService.Utilities.SerializeUtil.Serialization<AppComponent>.FromXml(File.ReadAllText(str));
+            AppComponent appComponent = Evritra.VantageService.Utilities.SerializeUtil.Serialization<AppComponent>.FromXml(File.ReadAllText(manifestFile));
             appVersions[appComponent.Name] = AppComponent.ExtractVersionFromString(appComponent.Version).ToString();
           }
         }
@@ -269,8 +269,8 @@ namespace GarneVel.CoreAddin.ContractHandlers.UpdateOffline
       Version version = ComposeTargetVersion(app);
       Version offlinePackageVersion = GetOfflinePackageVersion(clientId, app.Name);
       Version localAppVersion = GetLocalAppVersion(clientId, app.FileName);
-      Version version1 = offlinePackageVersion >= localAppVersion ? offlinePackageVersion : localAppVersion;
-      return version > version1;
+      Version installedVersion = offlinePackageVersion >= localAppVersion ? offlinePackageVersion : localAppVersion;
+      return version > installedVersion;
     }
 
     /// <summary>
@@ -351,9 +351,9 @@ namespace GarneVel.CoreAddin.ContractHandlers.UpdateOffline
       try
       {
         // A missing or non-string value, or one that does not parse, means updates are enabled.
-        if (!(Registry.GetValue(VantageCoreAddinSettings, "WebAppOfflineUpdate", null) is string str))
+        if (!(Registry.GetValue(VantageCoreAddinSettings, "WebAppOfflineUpdate", null) is string setting))
           return false;
-        return !bool.Parse(str);
+        return !bool.Parse(setting);
       }
       catch
       {
@@ -412,22 +412,22 @@ namespace GarneVel.CoreAddin.ContractHandlers.UpdateOffline
     {
       string path = Path.Combine(AppsLocation, clientId);
       FileInfo[] files = new DirectoryInfo(path).GetFiles("*.zip", SearchOption.TopDirectoryOnly);
-      string str1 = Path.Combine(path, "subscription.xml");
-      bool flag = File.Exists(str1);
+      string subscriptionFile = Path.Combine(path, "subscription.xml");
+      bool hasSubscription = File.Exists(subscriptionFile);
       bool appInLegacy = false;
       Dictionary<string, string> appVersions = new Dictionary<string, string>();
       foreach (FileInfo fileInfo in files)
       {
         try
         {
-          string str2 = fileInfo.FullName.Replace(".zip", ".xml");
-          if (File.Exists(str2))
+          string manifestFile = fileInfo.FullName.Replace(".zip", ".xml");
+          if (File.Exists(manifestFile))
           {
-            GetAppVersionFromSourceLocation(str2, ref appVersions);
+            GetAppVersionFromSourceLocation(manifestFile, ref appVersions);
           }
           else
           {
-            if (flag)
+            if (hasSubscription)
             {
               appInLegacy = true;
               GetAppVersionFromLegacy(fileInfo, ref appVersions);
@@ -441,7 +441,7 @@ namespace GarneVel.CoreAddin.ContractHandlers.UpdateOffline
       }
       // Legacy files are removed once no zip needed the legacy path.
       if (!appInLegacy)
-        RemoveLegacyFiles(clientId, str1);
+        RemoveLegacyFiles(clientId, subscriptionFile);
       return appVersions;
     }
 
@@ -467,22 +467,22 @@ namespace GarneVel.CoreAddin.ContractHandlers.UpdateOffline
       if (sourceDirectory == null)
         return;
       DirectoryInfo dirInfo = new DirectoryInfo(sourceDirectory);
-      string name1 = dirInfo.Name;
+      string version = dirInfo.Name;
       if (dirInfo.Parent == null)
         return;
-      string name2 = dirInfo.Parent.Name;
-      appVersions[name2] = name1;
+      string appName = dirInfo.Parent.Name;
+      appVersions[appName] = version;
     }
 
     private static void RemoveLegacyFiles(string clientId, string legacyConfigFile)
     {
       try
       {
-        string str = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\Evritra\\Vantage\\WebApps\\" + clientId + "\\Packages\\Legacy\\";
-        if (!Directory.Exists(str))
+        string legacyFolder = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\Evritra\\Vantage\\WebApps\\" + clientId + "\\Packages\\Legacy\\";
+        if (!Directory.Exists(legacyFolder))
           return;
-        WebAppValidator.ReleaseLockedFolder(str);
-        Directory.Delete(str, true);
+        WebAppValidator.ReleaseLockedFolder(legacyFolder);
+        Directory.Delete(legacyFolder, true);
         LinkFileHelper.RemoveSymbolicLink(legacyConfigFile);
       }
       catch (Exception ex)
