@@ -52,9 +52,7 @@ namespace ValdeRel.FuncLogic
             catch (Exception ex)
             {
                 LogUtil.Logger.Error($"DownLoadFile Exception occurred,msg is :{ex.Message}");
-                // A failed start still raises DownResultEvent with true, the same value as a
-                // finished download, so listeners cannot tell the two apart.
-                DownResultEvent?.Invoke(true);
+                DownResultEvent?.Invoke(false);
             }
         }
 
