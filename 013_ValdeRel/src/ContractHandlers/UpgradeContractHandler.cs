@@ -54,10 +54,9 @@ namespace ValdeRel.ContractHandlers
                     // The returned task is not awaited. This thread sits in the loop below until
                     // DownloadCompleted becomes true, which CheckUpdateRequest sets in its finally
                     // block on every path.
+                    MyDLLState.DownloadCompleted = false;
                     CheckUpdateRequest(payload);
-                    // The loop has no timeout. If DownloadCompleted was already true from an
-                    // earlier run, it exits at once; nothing shown here resets the flag before the
-                    // check starts.
+                    // The loop has no timeout.
                     while (MyDLLState.DownloadCompleted != true)
                     {
                         GC.KeepAlive(MyDLLState.DownloadCompleted);//没用，只为避免下载失败
