@@ -103,7 +103,7 @@ namespace ValdeRel.ContractHandlers
             XmlDocument doc = CreateXml(messageInfo);
             // The launch and button arguments come from the caller and are placed as XML
             // attributes; XmlDocument escapes them during serialization.
-            payload2.TemplateData = doc.OuterXml.ToString();
+            payload2.TemplateData = doc.OuterXml;
 
             Request notifiRequest = new Request
             {

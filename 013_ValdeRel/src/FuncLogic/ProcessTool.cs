@@ -78,7 +78,7 @@ namespace ValdeRel.FuncLogic
                 {
                     // Windows reuses process IDs and parent IDs are not updated, so a process
                     // that started before the parent is skipped even if its stale parent ID matches.
-                    if ((long)pe32.th32ParentProcessID == parentPid)
+                    if (pe32.th32ParentProcessID == parentPid)
                     {
                         DateTime? childStart = GetStartTime((int)pe32.th32ProcessID);
                         if (parentStart.HasValue && childStart.HasValue && childStart.Value < parentStart.Value)
