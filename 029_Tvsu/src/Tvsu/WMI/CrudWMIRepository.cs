@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Management;
 using System.Reflection;
-using System.Text.RegularExpressions;
 using Evritra.VantageService.Utilities;
 
 namespace Tvsu.WMI
@@ -336,7 +335,7 @@ namespace Tvsu.WMI
 
 		private ManagementObjectCollection SearchByProperty(string propertyName, string propertyValue)
 		{
-			string text = $"select * from {typeof(T).Name} where {propertyName} = '{Regex.Escape(propertyValue).Replace("'", "\\'")}'";
+			string text = $"select * from {typeof(T).Name} where {propertyName} = '{propertyValue.Replace("\\", "\\\\").Replace("'", "\\'")}'";
 			try
 			{
 				using (ManagementObjectSearcher val = new ManagementObjectSearcher("root\\Evritra", text))
