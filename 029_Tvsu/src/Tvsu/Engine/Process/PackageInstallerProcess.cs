@@ -707,7 +707,7 @@ namespace Tvsu.Engine.Process
                         // Another package still follows this reboot package. The remaining
                         // statuses are saved, and the after-reboot setup is written before the
                         // installer runs.
-                        if (totalInstall < InstallUpdates.Count)
+                        if (i + 1 < InstallUpdates.Count)
                         {
                             LogUtil.Logger.Info(string.Format("The package has reboot type forced or shutdown"));
                             this.currentInstallIndex = i;
