@@ -36,7 +36,7 @@ namespace GarneVel.SystemUpdateAddin
 {
     public partial class SystemUpdateAgent
     {
-        // getAvailableUpdatesDelegate and downloadAndinstallDelegate: the ones built are in SystemUpdateAgent.14.cs (Response callbacks, as .3 and .14 make them).
+        // getAvailableUpdatesDelegate and downloadAndinstallDelegate: the ones built are in SystemUpdateAgent.DownloadAndInstallUpdates.cs (Response callbacks, as the search in SystemUpdateAgent.SearchAndIgnore.cs and that file make them).
 
         private TriggerType _triggerType;
 
