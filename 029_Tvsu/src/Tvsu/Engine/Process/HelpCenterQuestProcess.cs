@@ -809,12 +809,12 @@ namespace Tvsu.Engine.Process
 				if (uri.IndexOf(Uri.SchemeDelimiter) > -1)
 				{
 					uri = SecurePathSanitizer.SanitizeUri(uri);
-					Uri uri2 = new Uri(uri);
-					if (uri2.Scheme == Uri.UriSchemeFile)
+					Uri locationUri = new Uri(uri);
+					if (locationUri.Scheme == Uri.UriSchemeFile)
 					{
-						string text = uri.Substring(uri.IndexOf(Uri.SchemeDelimiter) + Uri.SchemeDelimiter.Length).TrimStart('/');
-						string fileName = Path.GetFileName(text.Replace("/", "\\"));
-						catalogInfo.UrlOfCatalogFile = new Uri(new Uri(environment.SelectionServer + "/"), text).ToString();
+						string catalogPath = uri.Substring(uri.IndexOf(Uri.SchemeDelimiter) + Uri.SchemeDelimiter.Length).TrimStart('/');
+						string fileName = Path.GetFileName(catalogPath.Replace("/", "\\"));
+						catalogInfo.UrlOfCatalogFile = new Uri(new Uri(environment.SelectionServer + "/"), catalogPath).ToString();
 						catalogInfo.LocalCatalogFile = Path.Combine(EnvironmentManager.GetAppDataFolder(), "session\\" + SecurePathSanitizer.SanitizeLocalPath(fileName));
 					}
 					else
@@ -1011,7 +1011,7 @@ namespace Tvsu.Engine.Process
 		private void SetUpdates(List<Descriptor> list)
 		{
 			updates = new Update[list.Count];
-			string text = environment.HTTPSPackageServerName;
+			string packageServer = environment.HTTPSPackageServerName;
 			for (int i = 0; i < list.Count; i++)
 			{
 				Update update = new Update();
@@ -1023,29 +1023,29 @@ namespace Tvsu.Engine.Process
 						Uri uri = new Uri(descriptor.Url);
 						if (uri.Scheme == Uri.UriSchemeFile)
 						{
-							string text2 = sessionTemp + descriptor.Url.Substring(descriptor.Url.IndexOf(Uri.SchemeDelimiter) + Uri.SchemeDelimiter.Length).TrimStart('/').Replace("/", "\\");
-							update.FileName = Path.GetFileName(text2);
-							string text3 = text2.Substring(text2.LastIndexOf("\\") + 1);
+							string sessionDescriptorPath = sessionTemp + descriptor.Url.Substring(descriptor.Url.IndexOf(Uri.SchemeDelimiter) + Uri.SchemeDelimiter.Length).TrimStart('/').Replace("/", "\\");
+							update.FileName = Path.GetFileName(sessionDescriptorPath);
+							string repositoryFolder = sessionDescriptorPath.Substring(sessionDescriptorPath.LastIndexOf("\\") + 1);
 							// The local folder is the file name without "_2_.xml". For example
 							// "n1abc_2_.xml" gives "<appdata>session\Repository\n1abc\".
-							text3 = text3.Replace("_2_.xml", "");
-							text3 = EnvironmentManager.GetAppDataFolder() + "session\\Repository\\" + text3 + "\\";
-							text3 = text3.Replace("\\\\", "\\");
-							update.LocalPath = text3;
-							string text4 = new Uri(new Uri(text + "/"), descriptor.Url.Substring(descriptor.Url.IndexOf(Uri.SchemeDelimiter) + Uri.SchemeDelimiter.Length).TrimStart('/')).ToString();
+							repositoryFolder = repositoryFolder.Replace("_2_.xml", "");
+							repositoryFolder = EnvironmentManager.GetAppDataFolder() + "session\\Repository\\" + repositoryFolder + "\\";
+							repositoryFolder = repositoryFolder.Replace("\\\\", "\\");
+							update.LocalPath = repositoryFolder;
+							string descriptorUrl = new Uri(new Uri(packageServer + "/"), descriptor.Url.Substring(descriptor.Url.IndexOf(Uri.SchemeDelimiter) + Uri.SchemeDelimiter.Length).TrimStart('/')).ToString();
 							// ServerURL keeps everything up to and including the last "/", so it
 							// names the package folder rather than the file.
-							update.ServerURL = text4.Substring(0, text4.LastIndexOf("/") + 1);
+							update.ServerURL = descriptorUrl.Substring(0, descriptorUrl.LastIndexOf("/") + 1);
 						}
 						else
 						{
-							string text5 = sessionTemp + uri.AbsolutePath.Replace("/", "\\");
-							update.FileName = Path.GetFileName(text5);
-							string text6 = text5.Substring(text5.LastIndexOf("\\") + 1);
-							text6 = text6.Replace("_2_.xml", "");
-							text6 = EnvironmentManager.GetAppDataFolder() + "session\\Repository\\" + text6 + "\\";
-							text6 = text6.Replace("\\\\", "\\");
-							update.LocalPath = text6;
+							string sessionDescriptorPath = sessionTemp + uri.AbsolutePath.Replace("/", "\\");
+							update.FileName = Path.GetFileName(sessionDescriptorPath);
+							string repositoryFolder = sessionDescriptorPath.Substring(sessionDescriptorPath.LastIndexOf("\\") + 1);
+							repositoryFolder = repositoryFolder.Replace("_2_.xml", "");
+							repositoryFolder = EnvironmentManager.GetAppDataFolder() + "session\\Repository\\" + repositoryFolder + "\\";
+							repositoryFolder = repositoryFolder.Replace("\\\\", "\\");
+							update.LocalPath = repositoryFolder;
 							update.ServerURL = uri.ToString().Substring(0, uri.ToString().LastIndexOf("/") + 1);
 						}
 					}
@@ -1055,28 +1055,28 @@ namespace Tvsu.Engine.Process
 						{
 							descriptor.Url = descriptor.Url.TrimStart('/');
 						}
-						string text7 = sessionTemp + descriptor.Url.Replace("/", "\\");
-						update.FileName = Path.GetFileName(text7);
-						update.LocalPath = text7.Substring(0, text7.LastIndexOf("\\") + 1);
-						string text8 = text7.Substring(text7.LastIndexOf("\\") + 1);
-						text8 = text8.Replace("_2_.xml", "");
-						text8 = EnvironmentManager.GetAppDataFolder() + "session\\Repository\\" + text8 + "\\";
-						text8 = text8.Replace("\\\\", "\\");
+						string sessionDescriptorPath = sessionTemp + descriptor.Url.Replace("/", "\\");
+						update.FileName = Path.GetFileName(sessionDescriptorPath);
+						update.LocalPath = sessionDescriptorPath.Substring(0, sessionDescriptorPath.LastIndexOf("\\") + 1);
+						string repositoryFolder = sessionDescriptorPath.Substring(sessionDescriptorPath.LastIndexOf("\\") + 1);
+						repositoryFolder = repositoryFolder.Replace("_2_.xml", "");
+						repositoryFolder = EnvironmentManager.GetAppDataFolder() + "session\\Repository\\" + repositoryFolder + "\\";
+						repositoryFolder = repositoryFolder.Replace("\\\\", "\\");
 						// This overwrites the LocalPath set a few lines up, so all three branches
 						// use the same Repository folder rule.
-						update.LocalPath = text8;
-						update.ServerURL = new Uri(new Uri(text + "/"), descriptor.Url.Substring(0, descriptor.Url.LastIndexOf("/") + 1)).ToString();
+						update.LocalPath = repositoryFolder;
+						update.ServerURL = new Uri(new Uri(packageServer + "/"), descriptor.Url.Substring(0, descriptor.Url.LastIndexOf("/") + 1)).ToString();
 					}
 				}
 				catch (Exception)
 				{
 					update.FileName = "NonExist.foo";
 					update.LocalPath = sessionTemp + "NonExist\\";
-					update.ServerURL = text + "/";
+					update.ServerURL = packageServer + "/";
 				}
 				update.Category = descriptor.Category;
 				update.XMLFileSize = descriptor.Size;
-				update.RepositoryLocation = text;
+				update.RepositoryLocation = packageServer;
 				update.XMLSHA256 = descriptor.SHA256;
 				update.Source = descriptor.Source;
 				updates[i] = update;
