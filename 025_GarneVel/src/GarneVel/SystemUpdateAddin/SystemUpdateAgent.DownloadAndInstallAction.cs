@@ -63,12 +63,12 @@ namespace GarneVel.SystemUpdateAddin
                 bool containsMsECriticalPackage = false;
                 bool containsRebootRequiredPackage = false;
                 bool needsDetect = false;
-                string[] towUserSelections = null;
+                string[] normalUpdates = null;
                 // SeparateListByRebootType returns an ID-keyed map of the available updates.
                 // Through its ref parameter it also returns the subset that can be installed
                 // without the restart prompt. needsDetect decides whether the restart-delayed
                 // dialog is offered later.
-                var AvailableupdateList = SeparateListByRebootType(updatelist, ref towUserSelections, ref needsDetect, ref containsMsECriticalPackage, ref containsRebootRequiredPackage);
+                var AvailableupdateList = SeparateListByRebootType(updatelist, ref normalUpdates, ref needsDetect, ref containsMsECriticalPackage, ref containsRebootRequiredPackage);
 
                 // The disk space check runs before any branch downloads, so both the confirm-first
                 // path and the two-pass path are covered by it.
@@ -103,7 +103,6 @@ namespace GarneVel.SystemUpdateAddin
                     // Starting from 0 means that when there are no normal updates, ts never equals
                     // BeignCancelled, so the second pass still runs.
                     ThreadStatus ts = 0;
-                    var normalUpdates = towUserSelections;
                     if (normalUpdates != null && normalUpdates.Length > 0)
                     {
                         LogUtil.Logger.Info($"Start to download and install normal updates");
@@ -118,10 +117,10 @@ namespace GarneVel.SystemUpdateAddin
                         List<string> remainingUpdates = new List<string>();
                         foreach (var package in updatelist)
                         {
-                            // towUserSelections is assumed non-null here. The length check above
+                            // normalUpdates is assumed non-null here. The length check above
                             // guards only the first install, not this lookup, so a null would
                             // throw and be caught by the outer handler.
-                            if (!towUserSelections.Contains(package))
+                            if (!normalUpdates.Contains(package))
                             {
                                 remainingUpdates.Add(package);
                             }
