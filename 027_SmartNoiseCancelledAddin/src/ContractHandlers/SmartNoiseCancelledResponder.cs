@@ -140,19 +140,19 @@ namespace SmartNoiseCancelledAddin.ContractHandlers
             {
                 // Value<Int32> throws if the field is present but not convertible to an integer.
                 // Only parsing itself is guarded, not conversion.
-                inMicMode = j["set_microphone_status".ToString()].Value<Int32>();
+                inMicMode = j["set_microphone_status"].Value<Int32>();
             }
             if (j?.ContainsKey("set_speaker_status") == true)
             {
-                inSpeakMode = j["set_speaker_status".ToString()].Value<Int32>();
+                inSpeakMode = j["set_speaker_status"].Value<Int32>();
             }
             if (j?.ContainsKey("set_enhance_status") == true)
             {
-                inAiEnhance = j["set_enhance_status".ToString()].Value<Int32>();
+                inAiEnhance = j["set_enhance_status"].Value<Int32>();
             }
             if (j?.ContainsKey("reset") == true)
             {
-                resetLevel = j["reset".ToString()].Value<Int32>();
+                resetLevel = j["reset"].Value<Int32>();
             }
 
             bool isSuccess = false;
