@@ -266,7 +266,7 @@ namespace SmartDisplayAddin.ContractHandlers
             }
             else if (action == "uninstall_resetting")
             {
-                strResponse = SyncSendMsg("uninstall_resetting", "");
+                strResponse = SyncSendMsg("uninstall_resetsetting", "");
             }
             else
             {
