@@ -691,16 +691,14 @@ namespace SmartWirelessAddin.ContractHandlers
         /// </summary>
         private bool _isInited = false;
         /// <summary>
-        /// Private constructor, reached only through the Lazy singleton. If the x64 DLL fails the
+        /// Private constructor, reached only through the Lazy singleton. If the plugin DLL fails the
         /// signature check, it returns early without initialising. _isInited then stays false and
         /// no native callbacks are registered, although the version is also left unset.
         /// </summary>
         private SmartWirelessAgent()
         {
             // check Evritra wifi signature
-            string path = AddinCVMgr.Instance.getFullPath(NativeDllName64);
-            // The signature is checked on the x64 DLL path even in a 32-bit process, which loads
-            // the x86 DLL.
+            string path = AddinCVMgr.Instance.getFullPath(Environment.Is64BitProcess ? NativeDllName64 : NativeDllName86);
             _bIsSigned = AddinCVMgr.Instance.IfSignedwithEvritraCertificateValidation(path);
             if (_bIsSigned == false)
             {
