@@ -811,7 +811,6 @@ namespace GenericMessagingAddin
                     var result = NotificationCenterAgent.GetInstance().GetNotifications(request.Data.Category.Value, Constants.SearchNotificationMessageType.All);
 
                     // @if feature toggle is enabled
-                    // @redmine #43927
                     if (!NotificationCenterAgent.GetInstance().NeedMessageCenterPromoTile())
                     {
                         // The filter is lazy and applies when SerializeObject enumerates the
@@ -1464,7 +1463,6 @@ namespace GenericMessagingAddin
                 return ret;
             }
 
-            // @redmine #33225 - Various improvements to Messaging Platform usage of resource-agent.
             foreach (var resource in resources)
             {
                 ret.Add(new ResourceItem(new Guid(id), ResourceType.Substitution, resource.Key, resource.Value));
