@@ -261,6 +261,10 @@ namespace ConfigScheduledTask
 
                         tempweekXmlDoc.Save(tempWeeklyXMLPath);
                     }
+                    else
+                    {
+                        File.Delete(tempWeeklyXMLPath);
+                    }
                 }
             }
             catch (Exception ex)

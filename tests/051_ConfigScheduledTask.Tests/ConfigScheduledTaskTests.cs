@@ -47,10 +47,13 @@ namespace ConfigScheduledTask.Tests
         }
 
         [Fact]
-        public void WeeklyTaskIsCreatedWithItsConditionsAndDisabledAndEnabled()
+        public void WeeklyTaskIsNotMadeFromAnUntrustedTemplateAndTakesItsConditionsAndIsDisabledAndEnabled()
         {
             Tasks.ConfigScheduledTask.Execute(new[] { "CREATEWEEK", "2026-12-18T10:00:00", "Friday", "true" });
+            Assert.False(Tasks.Tool_Schedule.IsExists("EvritraSystemUpdateAddin_WeeklyTask", Folder));
 
+            CreateFromTemplate(Weekly, "TVSUUpdateTask_Weekly.xml");
+            Tasks.ConfigScheduledTask.UpdateScheduleTaskConditions(Weekly);
             Assert.True(Tasks.Tool_Schedule.IsExists("EvritraSystemUpdateAddin_WeeklyTask", Folder));
             var task = Get(Weekly);
             Assert.True(task.Enabled);
