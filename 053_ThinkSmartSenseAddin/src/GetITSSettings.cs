@@ -523,7 +523,7 @@ namespace ThinkSmartSenseAddin
                         // A missing preference is written back as 1, so the first read also
                         // persists the default.
                         useLocalRegistryKEY.SetValue("CurrentSetting", 1);
-                        preference = (int)1;
+                        preference = 1;
                     }
 
                     settingStr = Convert.ToUInt32(preference).ToString();
