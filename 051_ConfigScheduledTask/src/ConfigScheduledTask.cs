@@ -180,7 +180,7 @@ namespace ConfigScheduledTask
                         string time = datetime1.ToString("s");
 
 
-                        DateTime datetime2 = datetime1.AddHours((double)(12));
+                        DateTime datetime2 = datetime1.AddHours(12);
                         string enddatetime = datetime2.ToString("s");
 
                         root.SelectSingleNode("//ns:Task//ns:RegistrationInfo//ns:Date", nsmgr).InnerText = time;
