@@ -73,6 +73,7 @@ namespace MultimediaAddin.ContractHandlers.Dolby.DolbyAudio
 
                     // start the thread which monitor the callback function.
                     System.Threading.Thread thwait = new System.Threading.Thread(WaitForCallback);
+                    thwait.IsBackground = true;
                     thwait.Start();
                 }
             }
@@ -104,6 +105,7 @@ namespace MultimediaAddin.ContractHandlers.Dolby.DolbyAudio
 
                         // start the thread which monitor the callback function.
                         System.Threading.Thread thwait = new System.Threading.Thread(WaitForCallback);
+                        thwait.IsBackground = true;
                         thwait.Start();
                         break;
                     }
