@@ -154,10 +154,9 @@ namespace GarneVel.Installer.PluginMigration
             try
             {
                 //Create the System Session directory
-                if (Directory.Exists(folderAddin)) return;
                 var directoryInfo = Directory.CreateDirectory(folderAddin);
                 SystemSecureFolder.SetDirectoryOwnerSystem(folderAddin);
-                var accessControl = directoryInfo.GetAccessControl();
+                var accessControl = new DirectorySecurity();
                 // Break the inheritance and remove all the inherited permissions.
                 accessControl.SetAccessRuleProtection(true, false);
                 //Add any other ACLs as needed to below array.
