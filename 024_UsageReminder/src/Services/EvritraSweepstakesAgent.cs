@@ -343,7 +343,7 @@ namespace UsageReminder.Services
                     var minCompanionAppPluginVersion = new Version("3.66.1.0");
                     // If the companion app is not listed, this check is skipped. The version must
                     // be strictly greater than 3.66.1.0.
-                    InstalledApp installedApp = appAndTagCollection?.InstalledApps?.FirstOrDefault(x => x.DisplayName.Equals(Constants.CompanionPackageName));
+                    InstalledApp installedApp = appAndTagCollection?.InstalledApps?.FirstOrDefault(x => string.Equals(x.DisplayName, Constants.CompanionPackageName));
                     if (installedApp != null)
                     {
                         if (Version.Parse(installedApp.Version).CompareTo(minCompanionAppPluginVersion) > 0)
@@ -360,7 +360,7 @@ namespace UsageReminder.Services
                     if (shouldRun)
                     {
                         var minDravaVelVersion = new Version("2.0.20.0");
-                        InstalledApp dravaVelInstalledApp = appAndTagCollection?.InstalledApps?.FirstOrDefault(x => x.DisplayName.Equals(Constants.DravaVelPackageName));
+                        InstalledApp dravaVelInstalledApp = appAndTagCollection?.InstalledApps?.FirstOrDefault(x => string.Equals(x.DisplayName, Constants.DravaVelPackageName));
                         if (dravaVelInstalledApp != null)
                         {
                             string dravaVelversion = dravaVelInstalledApp.Version;
