@@ -27,10 +27,10 @@ namespace UsageReminder
         /// These are const rather than static readonly so the switch in OnReceivePrivacyMsgAction
         /// can use them as case labels.
         /// </summary>
-        private const string _vttPrivacyWorkStrength = "D971231A-2525-45DB-8372-5A2AFFD024E3";
+        private const string _vttPrivacyCalculate = "D971231A-2525-45DB-8372-5A2AFFD024E3";
         private const string _vttPrivacyBreachcheck = "863A8C52-30EB-4BEA-8B40-5DBCD354FDFA";
-        private const string _vttPrivacyPwStrength = "97501F0D-DE1C-4274-B518-E8D745C193C9";
-        private const string _vttPrivacyFacialDetect = "29E9679E-5147-46FD-9C45-A7A52ECCAC34";
+        private const string _vttPrivacyTrackingTool = "97501F0D-DE1C-4274-B518-E8D745C193C9";
+        private const string _vttPrivacyPassword = "29E9679E-5147-46FD-9C45-A7A52ECCAC34";
 
         /// <summary>
         /// Created lazily on a pool thread in SendMetricsData and shared by every instance.
@@ -81,10 +81,10 @@ namespace UsageReminder
                 && !string.Equals(action.NotificationID, _VttNewOsMessageId, StringComparison.InvariantCultureIgnoreCase))
             {
                 Logger.Log(Logger.Level.Info, "VTT - OnReceiveMessageAction error: illegal NotificationID, judge if it is privacy notificationID.");
-                if (string.Equals(action.NotificationID, _vttPrivacyWorkStrength, StringComparison.InvariantCultureIgnoreCase)
+                if (string.Equals(action.NotificationID, _vttPrivacyCalculate, StringComparison.InvariantCultureIgnoreCase)
                     || string.Equals(action.NotificationID, _vttPrivacyBreachcheck, StringComparison.InvariantCultureIgnoreCase)
-                    || string.Equals(action.NotificationID, _vttPrivacyPwStrength, StringComparison.InvariantCultureIgnoreCase)
-                    || string.Equals(action.NotificationID, _vttPrivacyFacialDetect, StringComparison.InvariantCultureIgnoreCase))
+                    || string.Equals(action.NotificationID, _vttPrivacyTrackingTool, StringComparison.InvariantCultureIgnoreCase)
+                    || string.Equals(action.NotificationID, _vttPrivacyPassword, StringComparison.InvariantCultureIgnoreCase))
                 {
                     Logger.Log(Logger.Level.Info, "OnReceiveMessageAction, it is a privacy message.");
                     OnReceivePrivacyMsgAction(action);
@@ -127,18 +127,15 @@ namespace UsageReminder
                 switch (action.NotificationID)
                 {
                     case _vttPrivacyBreachcheck:
-                        // The counter names do not line up with the toast names; for example, the
-                        // work-strength toast bumps the calculate counter. Each case writes
-                        // exactly the key it names.
                         UpdateRegistryPrivacyInfo(Constants.PrivacyBreachReminderLaterCount);
                         break;
-                    case _vttPrivacyWorkStrength:
+                    case _vttPrivacyCalculate:
                         UpdateRegistryPrivacyInfo(Constants.PrivacyCalculateReminderLaterCount);
                         break;
-                    case _vttPrivacyPwStrength:
+                    case _vttPrivacyTrackingTool:
                         UpdateRegistryPrivacyInfo(Constants.PrivacyTrackerReminderLaterCount);
                         break;
-                    case _vttPrivacyFacialDetect:
+                    case _vttPrivacyPassword:
                         UpdateRegistryPrivacyInfo(Constants.PrivacyPasswordReminderLaterCount);
                         break;
                     default:
