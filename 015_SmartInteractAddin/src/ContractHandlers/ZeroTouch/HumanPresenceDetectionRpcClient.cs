@@ -102,7 +102,7 @@ namespace SmartInteractAddin.ContractHandlers.ZeroTouch
             // Doubled braces are literal braces under string.Format; values are pasted in raw, so
             // text arguments must already be valid JSON tokens such as true, false, null or a
             // number.
-            string fomartString = "{{\"capacity\": {0}," +
+            string formatString = "{{\"capacity\": {0}," +
                                     "\"capability\": {1}," +
                                     "\"sensorType\":{2}," +
                                     "\"approachEnabled\":{3}," +
@@ -127,7 +127,7 @@ namespace SmartInteractAddin.ContractHandlers.ZeroTouch
                     HumanPresenceDetectionSetting result = _rpcClient.GetAllSetting();
                     // Nullable fields become the literal null so the output stays valid JSON; the
                     // errorCode slot is 0 here.
-                    return string.Format(fomartString,
+                    return string.Format(formatString,
                             result.Capacity == true ? "true" : "false",
                             (int)_rpcClient.Capability,
                             result.SensorType.HasValue ? ((int)result.SensorType).ToString() : "null",
@@ -150,7 +150,7 @@ namespace SmartInteractAddin.ContractHandlers.ZeroTouch
                 {
                     // No client: same shape with everything null and errorCode -255, so callers
                     // always get the same keys.
-                    return string.Format(fomartString,
+                    return string.Format(formatString,
                             "false",
                             0,
                             "null",
@@ -175,7 +175,7 @@ namespace SmartInteractAddin.ContractHandlers.ZeroTouch
                 Logger.Error($"Failed to GetAllSetting " + e.Message);
                 // Exception path: same shape with errorCode -1, telling it apart from a missing
                 // client.
-                return string.Format(fomartString,
+                return string.Format(formatString,
                             "false",
                             0,
                             "null",
@@ -578,7 +578,7 @@ namespace SmartInteractAddin.ContractHandlers.ZeroTouch
                 {
                     // This layout has no videoAutoPauseResumeVersion, so the indexes shift from
                     // GetAllSetting: yoga mode is 13 and errorCode is 14.
-                    string fomartString = "{{\"capacity\": {0}," +
+                    string formatString = "{{\"capacity\": {0}," +
                                     "\"capability\": {1}," +
                                     "\"sensorType\":{2}," +
                                     "\"approachEnabled\":{3}," +
@@ -593,7 +593,7 @@ namespace SmartInteractAddin.ContractHandlers.ZeroTouch
                                     "\"faceIdRegistered\":{12}, " +
                                     "\"enabledYogaMode\":{13}, " +
                                     "\"errorCode\":{14}}}";
-                    var updateSetting = string.Format(fomartString,
+                    var updateSetting = string.Format(formatString,
                             e.Capacity == true ? "true" : "false",
                             (int)_rpcClient.Capability,
                             e.SensorType.HasValue ? ((int)e.SensorType).ToString() : "null",
