@@ -276,12 +276,12 @@ namespace SmartInteractAddin.ContractHandlers.PrivacyProtection
                     key.SetValue("PrivacyProtectionAbility", _privacyProtectionAbility);
                     // The cast to int assumes the values are stored as DWORD. A value of another
                     // type throws InvalidCastException here, and this method does not catch it.
-                    _privacyProtectionStatus = Convert.ToInt32((int)key.GetValue("PrivacyProtection", (int)PRIVACY_PROTECTION_STATE.OFF));
-                    _antiPeepingStatus = Convert.ToInt32((int)key.GetValue("AntiPeeping", (int)ANTI_PEEPING_STATE.ON));
-                    _privacyAlertStatus = Convert.ToInt32((int)key.GetValue("PrivacyAlert", (int)PRIVACY_ALERT_STATE.ON));
-                    _privacyAlertSnooze = Convert.ToInt32((int)key.GetValue("PrivacyAlertSnooze", (int)PRIVACY_ALERT_SNOOZE_STATE.CLOSE));
-                    _screenBlurStatus = Convert.ToInt32((int)key.GetValue("ScreenBlur", (int)SCREEN_BLUR_STATE.OFF));
-                    _privateLoginStatus = Convert.ToInt32((int)key.GetValue("PrivateLogin", (int)PRIVATE_LOGIN_STATE.OFF));
+                    _privacyProtectionStatus = (int)key.GetValue("PrivacyProtection", (int)PRIVACY_PROTECTION_STATE.OFF);
+                    _antiPeepingStatus = (int)key.GetValue("AntiPeeping", (int)ANTI_PEEPING_STATE.ON);
+                    _privacyAlertStatus = (int)key.GetValue("PrivacyAlert", (int)PRIVACY_ALERT_STATE.ON);
+                    _privacyAlertSnooze = (int)key.GetValue("PrivacyAlertSnooze", (int)PRIVACY_ALERT_SNOOZE_STATE.CLOSE);
+                    _screenBlurStatus = (int)key.GetValue("ScreenBlur", (int)SCREEN_BLUR_STATE.OFF);
+                    _privateLoginStatus = (int)key.GetValue("PrivateLogin", (int)PRIVATE_LOGIN_STATE.OFF);
                     key.Close();
                 }
                 else
