@@ -181,7 +181,7 @@ namespace MultimediaAddin.ContractHandlers.Dolby.DolbyAudio
 
             _client.GetVersionNumber(ref ver, ref rev, ref spr, ref eng);
 
-            return String.Format($"{ver}.{rev}.{spr}.{eng}");
+            return $"{ver}.{rev}.{spr}.{eng}";
         }
 
         public int GetDolbyEnabled()
