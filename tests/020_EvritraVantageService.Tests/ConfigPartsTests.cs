@@ -104,6 +104,29 @@ namespace ServiceParts.Tests
         }
 
         [Fact]
+        public void ConfigServiceRefusesACachedConfigThatFailsTheTrustCheck()
+        {
+            var cacheFile = Path.Combine(Evritra.VantageService.Utilities.VantageConfigUtil.ConfigurationRoot, "SystemData", "ConfigService", "ConfigCache.json");
+            Directory.CreateDirectory(Path.GetDirectoryName(cacheFile));
+            File.WriteAllText(cacheFile, Newtonsoft.Json.JsonConvert.SerializeObject(new
+            {
+                Cache = "<VantageConfig genTime=\"2030-01-01 00:00:00\"><SupportedApps><App>Other</App></SupportedApps>" +
+                    "<Components><Component name=\"OtherAddin\" version=\"1.0.0.0\" percent=\"100\" /></Components></VantageConfig>",
+            }));
+            try
+            {
+                using (var service = new VantageConfigService())
+                {
+                    Assert.Equal(new[] { "ThinkKeyboardAddin" }, service.GetApplicableAddins());
+                }
+            }
+            finally
+            {
+                File.Delete(cacheFile);
+            }
+        }
+
+        [Fact]
         public void FileHashesAreSha256AndBlake3()
         {
             var file = Path.Combine(ServiceTestEnvironment.ProgramData, "abc.txt");

@@ -30,7 +30,7 @@ namespace GarneVel.ConfigService.ConfigService
         public VantageConfigService()
         {
             _cache = LoadConfigFromCache(CacheConfigLocation);
-            // With no cache file parsed, the config is the one Cache holds (the built-in XML).
+            // With no cache file parsed, or one refused, the config is the one Cache holds (the built-in XML).
             _config = _cache?.CachedConfig ?? SerializeUtil.Serialization<VantageConfig>.FromXml(_cache.Cache);
         }
 
@@ -185,8 +185,8 @@ namespace GarneVel.ConfigService.ConfigService
                 if (File.Exists(cacheConfigLocation))
                 {
                     cache = SerializeUtil.Serialization<VantageConfigCache>.FromJson(File.ReadAllText(cacheConfigLocation)) ?? cache;
-                    // CachedConfig comes from the stored XML before validation; validation below
-                    // only replaces Cache, so the two can differ.
+                    // CachedConfig comes from the stored XML before validation; it is dropped below
+                    // when validation replaces Cache, so the two never differ.
                     cache.CachedConfig = SerializeUtil.Serialization<VantageConfig>.FromXml(cache.Cache);
                 }
             }
@@ -196,7 +196,12 @@ namespace GarneVel.ConfigService.ConfigService
             }
 
             //%%%%%%%%%%%%%%Load resource%%%%%%%%%%%%%%%
-            cache.Cache = EnsureValidConfig(cache.Cache);
+            var validConfig = EnsureValidConfig(cache.Cache);
+            if (validConfig != cache.Cache)
+            {
+                cache.Cache = validConfig;
+                cache.CachedConfig = null;
+            }
             return cache;
         }
 
