@@ -213,6 +213,25 @@ namespace ServiceParts.Tests
         }
 
         [Fact]
+        public void TheNetworkCheckEndsWhenTheServerNeverAnswers()
+        {
+            // Connections are taken into the backlog and never answered.
+            var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 18734);
+            listener.Start();
+            try
+            {
+                var checking = System.Threading.Tasks.Task.Run(() => GarneVel.ConfigService.HttpHelper.IsNetworkConnected("http://127.0.0.1:18734/config/"));
+
+                Assert.True(checking.Wait(TimeSpan.FromSeconds(60)));
+                Assert.False(checking.Result);
+            }
+            finally
+            {
+                listener.Stop();
+            }
+        }
+
+        [Fact]
         public void PqcHttpClientGetsFromALocalServer()
         {
             var listener = new HttpListener();

@@ -4,6 +4,7 @@ using System.Net;
 using System.Net.Http;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading;
+using System.Threading.Tasks;
 
 using GarneVel.Net.Pqc;
 using GarneVel.Utilities.CVHelper.Validation;
@@ -261,7 +262,15 @@ namespace GarneVel.ConfigService
                         request.Headers.IfNoneMatch.ParseAdd(lastEtag);
                     }
 
-                    using (var response = _httpClient.SendAsync(request).GetAwaiter().GetResult())
+                    var sending = _httpClient.SendAsync(request);
+                    // The PQC handler never stops a transfer it has started, so the wait is bounded
+                    // as the legacy path's is (WebClient's 100 s).
+                    if (Task.WaitAny(new[] { sending }, TimeSpan.FromSeconds(100)) < 0)
+                    {
+                        return new TimeoutException($"No answer from {url}");
+                    }
+
+                    using (var response = sending.GetAwaiter().GetResult())
                     {
                         if (response.StatusCode == HttpStatusCode.NotModified)
                         {
@@ -299,7 +308,14 @@ namespace GarneVel.ConfigService
                 using (var request = new HttpRequestMessage(HttpMethod.Head, testUrl))
                 {
                     request.Headers.Add("User-Agent", UserAgent);
-                    using (var response = _httpClient.SendAsync(request).GetAwaiter().GetResult())
+                    var sending = _httpClient.SendAsync(request);
+                    // Bounded as the legacy check is (3 s), for the same reason as in GetXmlString.
+                    if (Task.WaitAny(new[] { sending }, TimeSpan.FromSeconds(3)) < 0)
+                    {
+                        return new TimeoutException($"No answer from {testUrl}");
+                    }
+
+                    using (var response = sending.GetAwaiter().GetResult())
                     {
                         connected = response.IsSuccessStatusCode;
                         return null;
