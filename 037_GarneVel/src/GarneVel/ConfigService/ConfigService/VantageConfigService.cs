@@ -281,9 +281,9 @@ namespace GarneVel.ConfigService.ConfigService
             {
                 LogUtil.Logger.Warn($"Shell's cache is not new format, will skip ConfigCache update from {cacheFile}");
             }
-            else if (string.Compare(offLineCache.CachedConfig.GenTime, _config.GenTime, StringComparison.Ordinal) >= 0)
+            else if (string.Compare(offLineCache.CachedConfig.GenTime, _config.GenTime, StringComparison.Ordinal) <= 0)
             {
-                LogUtil.Logger.Warn($"Shell's cache is not older than the online config, will skip ConfigCache update from {cacheFile}");
+                LogUtil.Logger.Warn($"Shell's cache is not newer than the online config, will skip ConfigCache update from {cacheFile}");
             }
             else
             {
