@@ -65,11 +65,16 @@ namespace GarneVel.ConfigService.ConfigService
             var isNetAvailable = HttpHelper.IsNetworkConnected(configDownloadLink);
 
             // The ETag is sent and refreshed by ref; a null result, such as not-modified or a
-            // failure, falls back to the cached XML.
+            // failure, and a config that the cache's checks refuse fall back to the cached XML.
             var newEtag = _cache.ETag;
             var latestContent =
                 HttpHelper.GetXmlString(configDownloadLink, ref newEtag)
                 ?? _cache.Cache;
+            if (EnsureValidConfig(latestContent) != latestContent)
+            {
+                latestContent = _cache.Cache;
+                newEtag = _cache.ETag;
+            }
             _cache.ETag = newEtag;
 
 
