@@ -89,16 +89,16 @@ namespace Evritra.VantageService.EventPump
             // Start event sources one by one in async thread
             new Thread(() =>
             {
-                try
+                foreach (var knownEventSource in _knownEventSources)
                 {
-                    foreach (var knownEventSource in _knownEventSources)
+                    try
                     {
                         knownEventSource.Start();
                     }
-                }
-                catch (Exception e)
-                {
-                    Logger.Error(e.Message);
+                    catch (Exception e)
+                    {
+                        Logger.Error(e.Message);
+                    }
                 }
             })
             { IsBackground = true, Name = "EventSourceStart" }.Start();
