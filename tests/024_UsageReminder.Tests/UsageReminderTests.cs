@@ -155,6 +155,35 @@ namespace UsageReminder.Tests
         }
 
         [Fact]
+        public void SweepstakesPolicyBlocksTheReminderWhateverValueComesBeforeIt()
+        {
+            // Past every later gate: an authentication plugin newer than 1.2.82 (any assembly of a later file version) and a
+            // DravaVel user who has signed in.
+            Directory.CreateDirectory(Constants.AppLocalState);
+            Directory.CreateDirectory(Path.GetDirectoryName(Constants.EvritraAuthenticationDllPath));
+            File.Copy(typeof(JObject).Assembly.Location, Constants.EvritraAuthenticationDllPath, true);
+            Directory.CreateDirectory(Constants.DravaVelAppLocalState);
+            File.WriteAllText(Constants.DravaVelUserSettingspath, "<UserSettings><Behaviors><DateFirstSignin>2024-01-01</DateFirstSignin></Behaviors></UserSettings>");
+            const string policyKey = @"SOFTWARE\Policies\Evritra\Companion\UsageReminder";
+            using (var policy = Registry.LocalMachine.CreateSubKey(policyKey))
+            {
+                policy.SetValue("SomeOtherPolicy", "1");
+                policy.SetValue(Constants.EvritraSweepstakesFeatureId, "1");
+            }
+
+            try
+            {
+                Assert.False(new Services.EvritraSweepstakesAgent(new InformationStack("test")).ShouldRun());
+            }
+            finally
+            {
+                Registry.LocalMachine.DeleteSubKeyTree(policyKey);
+                Directory.Delete(Constants.DravaVelAppLocalState, true);
+                File.Delete(Constants.EvritraAuthenticationDllPath);
+            }
+        }
+
+        [Fact]
         public void AgreeOnTheMetricsToastTurnsMetricsOn()
         {
             var click = new JObject { ["NotificationID"] = MetricsToastResponder.VantageMetricsToastMsgId, ["NotificationArguments"] = "plugin=EvritraCompanionAppPlugin&choice=agree", ["PluginName"] = "EvritraCompanionAppPlugin" };

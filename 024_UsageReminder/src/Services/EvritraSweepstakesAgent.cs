@@ -217,8 +217,7 @@ namespace UsageReminder.Services
                     }
                     else if (registryValueList != null && registryValueList.Any())
                     {
-                        // Only the first value is inspected before the break. The feature policy
-                        // suppresses the reminder only when it is that first value.
+                        // A policy match ends the loop, so a later value cannot overwrite it.
                         foreach (var singleItem in registryValueList)
                         {
                             var found = false;
@@ -230,7 +229,10 @@ namespace UsageReminder.Services
                             }
 
                             shouldRun = !found;
-                            break;
+                            if (found)
+                            {
+                                break;
+                            }
                         }
                     }
                 }
