@@ -313,6 +313,19 @@ namespace GarneVel.CoreAddin.Tests
         }
 
         [Fact]
+        public void AppsOfEveryZoneThatAppliesAreChosen()
+        {
+            var subscription = WebAppConfig.FromXml("<WebAppConfig>" +
+                "<DeployZone name=\"all\"><Apps level=\"0\"><App name=\"home\" version=\"1.1.0\" fileName=\"wui-home.zip\" hash=\"00\" manifestHash=\"00\" /></Apps></DeployZone>" +
+                "<DeployZone name=\"more\"><Apps level=\"0\"><App name=\"settings\" version=\"2.0.0\" fileName=\"wui-settings.zip\" hash=\"00\" manifestHash=\"00\" /></Apps></DeployZone>" +
+                "</WebAppConfig>");
+
+            var apps = subscription.GetValidSubscription("zones", null);
+
+            Assert.Equal(new[] { "home 1.1.0", "settings 2.0.0" }, apps.Select(app => app.Name + " " + app.Version).OrderBy(app => app));
+        }
+
+        [Fact]
         public void PowerSourceChangeAndResumeAreFiredToTheEventHub()
         {
             Addin.OnPowerEvent(new PowerEventArgs { Trigger = PowerTrigger.PowerSettingChange });

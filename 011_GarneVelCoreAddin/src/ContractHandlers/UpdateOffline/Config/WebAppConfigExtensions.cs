@@ -24,9 +24,6 @@ namespace GarneVel.CoreAddin.ContractHandlers.UpdateOffline.Config
                     if (!subscription.Applicable()) continue;
                     if (subscription.AppGroup?.Apps == null) continue;
                     if (groupFilter != null && !groupFilter(subscription.AppGroup)) continue;
-                    // Cleared on each applicable group, so only apps from the last matching
-                    // subscription reach the selector.
-                    components.Clear();
 
                     foreach (var app in subscription.AppGroup.Apps.Where(app => app.Applicable()))
                     {
