@@ -162,6 +162,16 @@ namespace GarneVel.CoreAddin.Tests
         }
 
         [Fact]
+        public void SystemMetricsReadBackKeepTheirNetworksAndGpu()
+        {
+            var json = "{\"networks\":[{\"name\":\"eth0\",\"isWlan\":false,\"authenticationType\":null,\"encryptionType\":null,\"connectivityLevel\":null," +
+                "\"signalBars\":null,\"category\":null,\"speed\":1000000,\"downloadSpeedBps\":10.0,\"uploadSpeedBps\":2.0}]," +
+                "\"memoryUsage\":{\"totalSizeInBytes\":8000,\"avaliableSize\":4000},\"cpuLoad\":12.5,\"cpuGhz\":2.4,\"gpu\":{\"name\":\"iGPU\",\"utilization\":30.0}}";
+
+            Assert.Equal(json, PayloadTypes.DeviceInfo.SystemMetrics.FromJson(json).ToJson());
+        }
+
+        [Fact]
         public void MonitoredBleDeviceStartsTheScanAndReleasingItStopsIt()
         {
             Assert.Equal("[\"aa:bb\"]", Send("Vantage.BleDeviceMonitor", "Start", "[\"aa:bb\"]").Payload);

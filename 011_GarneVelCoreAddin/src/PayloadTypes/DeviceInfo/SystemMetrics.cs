@@ -43,9 +43,9 @@ namespace GarneVel.CoreAddin.PayloadTypes.DeviceInfo
         [JsonProperty("gpu")]
         public Gpu Gpu { get; set; }
 
-        public static SystemPerformanceMetrics FromJson(string jsonPayload)
+        public static SystemMetrics FromJson(string jsonPayload)
         {
-            return JsonConvert.DeserializeObject<SystemPerformanceMetrics>(jsonPayload);
+            return JsonConvert.DeserializeObject<SystemMetrics>(jsonPayload);
         }
 
         public override string ToString()
