@@ -46,16 +46,16 @@ namespace SmartPanelAddin.ContractHandlers
         static extern IntPtr se_plugin_new(int length);
 
         /// <summary>
-        /// Reads a NUL-terminated UTF-8 buffer owned by the plugin; the pointer must not be null,
-        /// since the first byte is read before any check.
+        /// Reads a NUL-terminated UTF-8 buffer owned by the plugin; a null pointer (no reply) reads
+        /// as an empty string.
         /// </summary>
         static unsafe string readString(byte* bp)
         {
             IntPtr bip = (IntPtr)bp;
 
-            // An empty native string yields string.Empty, which SendMsg uses to decide whether to
-            // free the buffer.
-            if (Marshal.ReadByte(bip) == 0)
+            // An empty native string or no reply yields string.Empty, which SendMsg uses to decide
+            // whether to free the buffer.
+            if (bp == null || Marshal.ReadByte(bip) == 0)
                 return string.Empty;
 
             // calculate the bytes array size
