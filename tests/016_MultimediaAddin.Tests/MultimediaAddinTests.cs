@@ -250,6 +250,38 @@ namespace MultimediaAddin.Tests
         }
 
         [Fact]
+        public void CapabilityIsAnsweredInFullWhenTheDax2CapabilityQueryAndItsVersionFail()
+        {
+            // A host of its own, on a DAX2 engine whose capability query fails (its version can't be read either).
+            var state = Path.Combine(StateDir, "dolby-dax2.json");
+            Directory.CreateDirectory(StateDir);
+            File.WriteAllText(state, "{\"engine\":\"DAX2\",\"mediaIntelligence\":\"unreadable\"}");
+            var endpoint = "multimedia." + Guid.NewGuid().ToString("N");
+            var start = new System.Diagnostics.ProcessStartInfo("mono", $"\"{Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "GarneVel.AddinHost.exe")}\" MultimediaAddin \"{typeof(Entry.AddinEntry).Assembly.Location}\" {endpoint}") { UseShellExecute = false };
+            start.EnvironmentVariables["DOLBY_AUDIO_STATE"] = state;
+            Func<string, Response> send = command =>
+                Response.FromJson(new GarneVel.RpcClient(endpoint).MakeRequest(new Request { Contract = "SystemManagement.AudioProfile", Command = command, Payload = "" }.ToJson()));
+            using (var host = System.Diagnostics.Process.Start(start))
+            {
+                try
+                {
+                    var capability = send("Get-Capability");
+                    for (var i = 0; i < 60 && capability.ErrorCode == 1722; i++)
+                    {
+                        Task.Delay(500).Wait();
+                        capability = send("Get-Capability");
+                    }
+
+                    Assert.Equal("Music,Movie,Games,Voip,Personalize", Values(capability, "CapabilityList", "Capability")["AudioProfilesSupported"]);
+                }
+                finally
+                {
+                    host.Kill();
+                }
+            }
+        }
+
+        [Fact]
         public void UnknownCommandIsNotSupported()
         {
             Assert.Equal(404, Send("SystemManagement.Camera", "Get-Foo").ErrorCode);

@@ -217,15 +217,21 @@ namespace MultimediaAddin.ContractHandlers.Dolby.CoreDolby.DolbyAudioX2
             }
             catch
             {
-                // "2.0.1" maps to 0 and "2.1.1" to 1. Any other version leaves the previous value,
-                // which is -1 if this is the first query.
-                if (Dolby_API.DAPVersion == "2.0.1")
+                // "2.0.1" maps to 0 and "2.1.1" to 1. Any other version, or one that can't be read,
+                // leaves the previous value, which is -1 if this is the first query.
+                try
                 {
-                    MediaIntelligenceEnabled = 0;
+                    if (Dolby_API.DAPVersion == "2.0.1")
+                    {
+                        MediaIntelligenceEnabled = 0;
+                    }
+                    else if (Dolby_API.DAPVersion == "2.1.1")
+                    {
+                        MediaIntelligenceEnabled = 1;
+                    }
                 }
-                else if (Dolby_API.DAPVersion == "2.1.1")
+                catch
                 {
-                    MediaIntelligenceEnabled = 1;
                 }
             }
 
