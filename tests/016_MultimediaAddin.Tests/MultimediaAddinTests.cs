@@ -282,6 +282,30 @@ namespace MultimediaAddin.Tests
         }
 
         [Fact]
+        public void Dax2AnswersAgainOnceARebuildSucceedsAfterOneFailed()
+        {
+            var state = Path.Combine(StateDir, "dolby-audio.json");
+            var saved = File.Exists(state) ? File.ReadAllText(state) : null;
+            Directory.CreateDirectory(StateDir);
+            try
+            {
+                // A read fails while the engine restarts, and so does the rebuild after it (its class is not registered).
+                File.WriteAllText(state, "{\"engine\":\"DAX3\",\"dolbyEnable\":\"restarting\"}");
+                Assert.Equal(-1, ContractHandlers.Dolby.CoreDolby.DolbyAudioX2.Dax2Access.Instance.GetDolbyEnabled());
+
+                File.WriteAllText(state, "{\"engine\":\"DAX2\",\"dolbyEnable\":false}");
+                Assert.Equal(0, ContractHandlers.Dolby.CoreDolby.DolbyAudioX2.Dax2Access.Instance.GetDolbyEnabled());
+            }
+            finally
+            {
+                if (saved == null)
+                    File.Delete(state);
+                else
+                    File.WriteAllText(state, saved);
+            }
+        }
+
+        [Fact]
         public void UnknownCommandIsNotSupported()
         {
             Assert.Equal(404, Send("SystemManagement.Camera", "Get-Foo").ErrorCode);

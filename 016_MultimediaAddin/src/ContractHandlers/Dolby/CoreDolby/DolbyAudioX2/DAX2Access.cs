@@ -159,9 +159,8 @@ namespace MultimediaAddin.ContractHandlers.Dolby.CoreDolby.DolbyAudioX2
         }
 
         /// <summary>
-        /// Unlike the constructor, success here does not set IsAvailable back to 0. An instance
-        /// that started unavailable therefore keeps returning -1 from the getters and setters even
-        /// after a successful rebuild.
+        /// Like the constructor, success sets IsAvailable back to 0; a failure drops the interface
+        /// object, so the next getter or setter rebuilds it again.
         /// </summary>
         private void RestructObj()
         {
@@ -177,8 +176,11 @@ namespace MultimediaAddin.ContractHandlers.Dolby.CoreDolby.DolbyAudioX2
             }
             catch
             {
+                Dolby_API = null;
                 IsAvailable = -1;
+                return;
             }
+            IsAvailable = 0;
         }
 
         /// <summary>
