@@ -90,8 +90,8 @@ namespace MultimediaAddin.ContractHandlers.Dolby.DolbyAudio
                 if(_client == null)
                     _client = new DolbyHSAClient();
 
-                // Two attempts, one second apart. If both fail, bHSASupported stays false until
-                // another crash signal.
+                // Two attempts, one second apart. If both fail, bHSASupported stays false and the
+                // crash event is set again, so the monitor retries after its pause.
                 int RestructTime = 2;
                 while (RestructTime > 0)
                 {
@@ -117,6 +117,8 @@ namespace MultimediaAddin.ContractHandlers.Dolby.DolbyAudio
             {
 
             }
+            if (!bHSASupported)
+                m_hCrash.Set();
         }
 
         void RegisterCallback()
