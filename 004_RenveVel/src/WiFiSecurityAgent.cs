@@ -380,15 +380,14 @@ namespace RenveVel
                             var network = messageHistory.Networks.FirstOrDefault(x => x.Ssid == wifiName);
                             if (network != null)
                             {
-                                // FindAll never returns null; it returns an empty list. In that
-                                // case records.Last() throws InvalidOperationException, so the
-                                // null checks that follow do not cover an empty history.
+                                // FindAll never returns null; it returns an empty list, and then
+                                // LastOrDefault() gives null and nothing is marked.
                                 var records = network.Records.FindAll(x => x.Level.Value == AssessmentLevel.Yellow);
                                 if (records != null)
                                 {
-                                    // Records with no No value sort first, so Last() picks the
-                                    // yellow record with the highest number; that is the alert
-                                    // being answered.
+                                    // Records with no No value sort first, so LastOrDefault()
+                                    // picks the yellow record with the highest number; that is the
+                                    // alert being answered.
                                     records.Sort((x, y) =>
                                     {
                                         if (!x.No.HasValue && !y.No.HasValue) return 0;
@@ -397,7 +396,7 @@ namespace RenveVel
                                         return x.No.Value.CompareTo(y.No.Value);
                                     });
 
-                                    var record = records.Last();
+                                    var record = records.LastOrDefault();
                                     if (record != null)
                                     {
                                         // Only the newest yellow record is marked Ignore. Older

@@ -120,5 +120,26 @@ namespace SmartDisplayAddin.Tests
             var records = UserDataAgent.Instance.GetMessageHistory().Networks.Single().Records;
             Assert.Equal(new MessageAction?[] { null, MessageAction.Ignore }, records.Select(r => r.Action));
         }
+
+        /// <summary>
+        /// "Don't warn me" on a yellow toast for a network whose history holds no yellow toast marks nothing.
+        /// </summary>
+        [Fact]
+        public void IgnoredYellowToastWithNoYellowRecordMarksNothing()
+        {
+            var history = new MessageHistory();
+            history.Networks.Add(new MessageNetwork { Ssid = "CafeFree" });
+            history.Networks[0].Records.Add(new MessageRecord { Level = AssessmentLevel.Red, No = 1 });
+            UserDataAgent.Instance.SaveMessageHistory(history);
+
+            _service.WiFiSecurity.Addin.OnCustomEvents(new Event
+            {
+                Name = "RenveVel_MessagingNotification",
+                EventArgs = "{\"notificationId\":\"" + PluginConstants.Get.NotificationIDYellowNetworkConnected +
+                    "\",\"notificationArguments\":\"PARAM?choice=cancel&network=CafeFree&plugin=RenveVel\",\"plugin\":\"RenveVel\"}",
+            });
+
+            Assert.Null(UserDataAgent.Instance.GetMessageHistory().Networks.Single().Records.Single().Action);
+        }
     }
 }
