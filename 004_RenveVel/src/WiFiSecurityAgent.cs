@@ -462,7 +462,7 @@ namespace RenveVel
                                         return x.No.Value.CompareTo(y.No.Value);
                                     });
 
-                                    var record = records.Last();
+                                    var record = records.LastOrDefault();
                                     if (record != null)
                                     {
                                         // Same selection as in the yellow branch: only the red

@@ -141,5 +141,26 @@ namespace SmartDisplayAddin.Tests
 
             Assert.Null(UserDataAgent.Instance.GetMessageHistory().Networks.Single().Records.Single().Action);
         }
+
+        /// <summary>
+        /// "Trust" on a red toast for a network whose history holds no red toast marks nothing.
+        /// </summary>
+        [Fact]
+        public void TrustedRedToastWithNoRedRecordMarksNothing()
+        {
+            var history = new MessageHistory();
+            history.Networks.Add(new MessageNetwork { Ssid = "FreeAirport" });
+            history.Networks[0].Records.Add(new MessageRecord { Level = AssessmentLevel.Yellow, No = 1 });
+            UserDataAgent.Instance.SaveMessageHistory(history);
+
+            _service.WiFiSecurity.Addin.OnCustomEvents(new Event
+            {
+                Name = "RenveVel_MessagingNotification",
+                EventArgs = "{\"notificationId\":\"" + PluginConstants.Get.NotificationIDRedNetworkConnected +
+                    "\",\"notificationArguments\":\"PARAM?choice=trust&network=FreeAirport&plugin=RenveVel\",\"plugin\":\"RenveVel\"}",
+            });
+
+            Assert.Null(UserDataAgent.Instance.GetMessageHistory().Networks.Single().Records.Single().Action);
+        }
     }
 }
