@@ -106,15 +106,16 @@ namespace AudioDeviceChangeWindow
         }
 
         /// <summary>
-        /// Returns at once. Parsing and showing happen later on the UI thread, so a bad payload
-        /// throws there and not to the caller.
+        /// Returns at once. Parsing and showing happen later on the UI thread; a payload that does
+        /// not parse shows nothing.
         /// </summary>
         public void ShowAudioDeviceChanged(string payload)
         {
             EnsureUiDispatcher();
             _uiDispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
             {
-                var notify = JsonConvert.DeserializeObject<VelleDex.ContractHandlers.IssueNotification>(payload);
+                VelleDex.ContractHandlers.IssueNotification notify;
+                try { notify = JsonConvert.DeserializeObject<VelleDex.ContractHandlers.IssueNotification>(payload); } catch { return; }
                 // Opacity starts at 0 so the window stays invisible until the stacking position is
                 // known; the Loaded handler in SetupAndShow sets it to 1.
                 var win = new AudioDeviceChangeWindow(notify) { UseDefaultBottomRightPosition = false, Opacity = 0 };
@@ -123,7 +124,8 @@ namespace AudioDeviceChangeWindow
             }));
         }
 
-        // Blocking variant: queues UI work then blocks the calling thread until the window is hidden or closed
+        // Blocking variant: queues UI work then blocks the calling thread until the window is hidden or closed,
+        // or the payload fails to parse
         public void ShowAudioDeviceChangedAndWait(string payload)
         {
             EnsureUiDispatcher();
@@ -132,7 +134,8 @@ namespace AudioDeviceChangeWindow
             var windowInvisibleEvent = new ManualResetEvent(false);
             _uiDispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
             {
-                var notify = JsonConvert.DeserializeObject<VelleDex.ContractHandlers.IssueNotification>(payload);
+                VelleDex.ContractHandlers.IssueNotification notify;
+                try { notify = JsonConvert.DeserializeObject<VelleDex.ContractHandlers.IssueNotification>(payload); } catch { windowInvisibleEvent.Set(); return; }
                 var win = new AudioDeviceChangeWindow(notify) { UseDefaultBottomRightPosition = false, Opacity = 0 };
                 try { win.Theme.SetDarkMode(_isDarkModeValue); } catch { }
 
