@@ -177,11 +177,11 @@ namespace AudioDeviceChangeWindow
 
         private void SetupAndShow(Window w)
         {
-            // Re-queues itself onto the UI thread when called from elsewhere, so the window list
-            // and WPF objects are touched on one thread only.
-            if (_uiDispatcher != null && !_uiDispatcher.CheckAccess())
+            // Re-queues itself onto the window's own thread when called from elsewhere, so the
+            // window is touched only on the thread that owns it.
+            if (w.Dispatcher != null && !w.Dispatcher.CheckAccess())
             {
-                _uiDispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() => SetupAndShow(w)));
+                w.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() => SetupAndShow(w)));
                 return;
             }
 
@@ -250,10 +250,10 @@ namespace AudioDeviceChangeWindow
             double width = !double.IsNaN(w.Width) && w.Width > 0 ? w.Width : w.ActualWidth > 0 ? w.ActualWidth : 320;
             double height = !double.IsNaN(w.Height) && w.Height > 0 ? w.Height : w.ActualHeight > 0 ? w.ActualHeight : 120;
 
-            // The most recently added visible window is the top of the stack. The new one goes
-            // above it, one Margin apart. For example, a notice at Top 910 puts a 120-high one at
-            // 780.
-            var lastWindow = _activeWindows.Where(x => x != w && x.IsVisible).LastOrDefault();
+            // The most recently added visible window of this thread is the top of the stack. The
+            // new one goes above it, one Margin apart. For example, a notice at Top 910 puts a
+            // 120-high one at 780.
+            var lastWindow = _activeWindows.Where(x => x != w && x.CheckAccess() && x.IsVisible).LastOrDefault();
 
             double left;
             double top;
@@ -297,7 +297,7 @@ namespace AudioDeviceChangeWindow
 
             var workArea = SystemParameters.WorkArea;
 
-            var lastWindow = _activeWindows.Where(x => x != w && x.IsVisible).LastOrDefault();
+            var lastWindow = _activeWindows.Where(x => x != w && x.CheckAccess() && x.IsVisible).LastOrDefault();
 
             double left;
             double top;
