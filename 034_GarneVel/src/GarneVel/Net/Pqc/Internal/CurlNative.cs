@@ -208,7 +208,7 @@ namespace GarneVel.Net.Pqc.Internal
             /// Search this directory when loading a DLL that has dependencies. 
             /// Your application must ensure that all dependencies can be found, or the load operation will fail.
             /// </summary>
-            LOAD_LIBRARY_SEARCH_DLL_LOAD_DIR = 0x200,
+            LOAD_LIBRARY_SEARCH_DLL_LOAD_DIR = 0x100,
 
             /// <summary>
             /// If this value is used, %windows%\system32 is searched for dependencies 
