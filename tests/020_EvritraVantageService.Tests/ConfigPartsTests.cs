@@ -258,5 +258,36 @@ namespace ServiceParts.Tests
                 listener.Close();
             }
         }
+
+        [Fact]
+        public void PqcWebRequestSendsItsCredentialsToAServerThatAsksForThem()
+        {
+            var listener = new HttpListener { AuthenticationSchemes = AuthenticationSchemes.Basic };
+            listener.Prefixes.Add("http://127.0.0.1:18734/");
+            listener.Start();
+            var serving = System.Threading.Tasks.Task.Run(() =>
+            {
+                var context = listener.GetContext();
+                var identity = (HttpListenerBasicIdentity)context.User.Identity;
+                var body = Encoding.UTF8.GetBytes(identity.Name + ":" + identity.Password);
+                context.Response.OutputStream.Write(body, 0, body.Length);
+                context.Response.Close();
+            });
+            try
+            {
+                var request = new PqcWebRequest(new Uri("http://127.0.0.1:18734/private")) { Proxy = null, Credentials = new NetworkCredential("agent", "s3cret") };
+                using (var response = request.GetResponse())
+                using (var reader = new StreamReader(response.GetResponseStream()))
+                {
+                    Assert.Equal("agent:s3cret", reader.ReadToEnd());
+                }
+
+                serving.Wait(TimeSpan.FromSeconds(10));
+            }
+            finally
+            {
+                listener.Close();
+            }
+        }
     }
 }

@@ -144,6 +144,8 @@ namespace GarneVel.Net.Pqc
                 PqcResolvedProxy resolvedProxy = ResolveProxy();
                 client.SetRequestUri(_requestUri, null);
                 client.ConfigureProxy(resolvedProxy);
+                NetworkCredential credential = _credentials == null ? null : PqcProxyResolver.TryGetNetworkCredential(_credentials, _requestUri);
+                if (credential != null) client.SetServerCredentials(PqcProxyResolver.BuildUserName(credential), credential.Password ?? string.Empty);
                 client.SetMethod(_method);
                 client.EnablePostQuantumMode(PqcCurlClient.DefaultCurves);
                 ApplyHeaders(client);

@@ -43,6 +43,9 @@ namespace GarneVel.Net.Pqc.Internal
         internal const int CURLOPT_PROXYAUTH = 111;
         internal const int CURLOPT_PROXYUSERNAME = 10175;
         internal const int CURLOPT_PROXYPASSWORD = 10176;
+        internal const int CURLOPT_HTTPAUTH = 107;
+        internal const int CURLOPT_USERNAME = 10173;
+        internal const int CURLOPT_PASSWORD = 10174;
         internal const int CURLOPT_FOLLOWLOCATION = 52;
         internal const int CURLOPT_MAXREDIRS = 68;
         internal const int CURLOPT_HTTP_VERSION = 84;
@@ -54,8 +57,8 @@ namespace GarneVel.Net.Pqc.Internal
         internal const int CURLOPT_TCP_KEEPALIVE = 213;
 
         /// <summary>
-        /// Sets every authentication bit except one, so the proxy may pick any scheme the library
-        /// supports other than that one.
+        /// Sets every authentication bit except one, so the proxy or server may pick any scheme the
+        /// library supports other than that one.
         /// </summary>
         internal const long CURLAUTH_ANY = 4294967279L;
 

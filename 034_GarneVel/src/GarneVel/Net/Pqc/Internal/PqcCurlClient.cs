@@ -142,6 +142,14 @@ namespace GarneVel.Net.Pqc.Internal
             }
         }
 
+        internal void SetServerCredentials(string userName, string password)
+        {
+            ThrowIfDisposed();
+            SetOption((int)CurlNative.CURLOPT_HTTPAUTH, CurlNative.CURLAUTH_ANY);
+            SetOptionWithOwnedAnsiString((int)CurlNative.CURLOPT_USERNAME, userName);
+            SetOptionWithOwnedAnsiString((int)CurlNative.CURLOPT_PASSWORD, password);
+        }
+
         internal void SetMethod(string method)
         {
             ThrowIfDisposed();

@@ -163,7 +163,7 @@ namespace GarneVel.Net.Pqc.Internal
                 true);
         }
 
-        private static NetworkCredential TryGetNetworkCredential(ICredentials credentials, Uri proxyUri)
+        internal static NetworkCredential TryGetNetworkCredential(ICredentials credentials, Uri proxyUri)
         {
             foreach (string authType in ProxyAuthTypes)
             {
@@ -184,7 +184,7 @@ namespace GarneVel.Net.Pqc.Internal
                    ReferenceEquals(credentials, CredentialCache.DefaultNetworkCredentials);
         }
 
-        private static string BuildUserName(NetworkCredential credential)
+        internal static string BuildUserName(NetworkCredential credential)
         {
             // Whitespace-only names count as absent, and the domain is then dropped too.
             if (string.IsNullOrWhiteSpace(credential.UserName))
