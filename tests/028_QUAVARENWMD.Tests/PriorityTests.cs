@@ -6,6 +6,7 @@ using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
 using QUAVAREN.WMD.Models;
 using QUAVAREN.WMD.prisrv;
+using QUAVAREN.WMD.SRV.prisrv;
 using Xunit;
 
 namespace QUAVAREN.WMD.Tests
@@ -67,6 +68,19 @@ namespace QUAVAREN.WMD.Tests
                 {
                     garneVel.Kill();
                 }
+            }
+        }
+
+        [Fact]
+        public void AFinishedPriorityTaskReportsHowItEnded()
+        {
+            using (var scheduler = new PriorityTaskScheduler())
+            {
+                string done = scheduler.AddTaskAsync(new PriorityTask(t => { })).GetAwaiter().GetResult();
+                string failed = scheduler.AddTaskAsync(new PriorityTask(t => throw new InvalidOperationException())).GetAwaiter().GetResult();
+                Assert.True(System.Threading.SpinWait.SpinUntil(() => !scheduler.IsRunning, 5000));
+                Assert.Equal(TaskStatus.Completed, scheduler.GetTaskStatusAsync(done).GetAwaiter().GetResult());
+                Assert.Equal(TaskStatus.Faulted, scheduler.GetTaskStatusAsync(failed).GetAwaiter().GetResult());
             }
         }
 

@@ -8,12 +8,13 @@ namespace QUAVAREN.WMD.SRV.prisrv
 {
     /// <summary>
     /// Runs queued tasks strictly one at a time in FIFO order on a single background loop;
-    /// _queueLock guards the queue and the id map.
+    /// _queueLock guards the queue and the id maps.
     /// </summary>
     public class PriorityTaskScheduler:IDisposable
     {
         private readonly Queue<PriorityTask> _taskQueue;
         private readonly Dictionary<string, PriorityTask> _taskMap;
+        private readonly Dictionary<string, TaskStatus> _finishedStatus;
         private readonly SemaphoreSlim _queueLock;
         private Task _processingTask;
         private bool _isRunning;
@@ -32,6 +33,7 @@ namespace QUAVAREN.WMD.SRV.prisrv
         {
             _taskQueue = new Queue<PriorityTask>();
             _taskMap = new Dictionary<string, PriorityTask>();
+            _finishedStatus = new Dictionary<string, TaskStatus>();
             _queueLock = new SemaphoreSlim(1, 1);
         }
 
@@ -116,7 +118,7 @@ namespace QUAVAREN.WMD.SRV.prisrv
                 {
                     return task.Status;
                 }
-                return TaskStatus.Pending;
+                return _finishedStatus.TryGetValue(taskId, out var status) ? status : TaskStatus.Pending;
             }
             finally
             {
@@ -235,6 +237,7 @@ namespace QUAVAREN.WMD.SRV.prisrv
                 try
                 {
                     _taskMap.Remove(task.Id);
+                    _finishedStatus[task.Id] = task.Status;
                 }
                 finally
                 {
