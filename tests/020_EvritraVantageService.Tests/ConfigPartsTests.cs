@@ -260,6 +260,31 @@ namespace ServiceParts.Tests
         }
 
         [Fact]
+        public void PqcWebRequestThrowsTheServersErrorStatus()
+        {
+            var listener = new HttpListener();
+            listener.Prefixes.Add("http://127.0.0.1:18735/");
+            listener.Start();
+            var serving = System.Threading.Tasks.Task.Run(() =>
+            {
+                var context = listener.GetContext();
+                context.Response.StatusCode = 404;
+                context.Response.Close();
+            });
+            try
+            {
+                var request = new PqcWebRequest(new Uri("http://127.0.0.1:18735/missing")) { Proxy = null };
+                var error = Assert.Throws<WebException>(() => request.GetResponse());
+                Assert.Equal(WebExceptionStatus.ProtocolError, error.Status);
+                serving.Wait(TimeSpan.FromSeconds(10));
+            }
+            finally
+            {
+                listener.Close();
+            }
+        }
+
+        [Fact]
         public void PqcWebRequestSendsItsCredentialsToAServerThatAsksForThem()
         {
             var listener = new HttpListener { AuthenticationSchemes = AuthenticationSchemes.Basic };

@@ -154,11 +154,15 @@ namespace GarneVel.Net.Pqc
                 client.Perform();
                 RaiseDiagnostics(resolvedProxy, client);
 
-                return new PqcWebResponse(
+                PqcWebResponse response = new PqcWebResponse(
                     client.EffectiveRequestUri ?? _requestUri,
                     client.ResponseHeaders,
                     responseBuffer.ToArray(),
                     client.ResponseBodyWasAutoDecoded);
+                // As with HttpWebRequest, an error status is thrown as a protocol error carrying the response.
+                if (client.ResponseStatusCode >= 400)
+                    throw new WebException("The remote server returned an error: (" + client.ResponseStatusCode + ") " + client.ResponseReasonPhrase + ".", null, WebExceptionStatus.ProtocolError, response);
+                return response;
             }
         }
 
