@@ -122,42 +122,26 @@ namespace SmartDisplayAddin.Tests
         }
 
         /// <summary>
-        /// "Don't warn me" on a yellow toast for a network whose history holds no yellow toast marks nothing.
+        /// "Don't warn me" on a yellow toast, or "Trust" on a red one, for a network whose history holds no toast
+        /// of that level marks nothing.
         /// </summary>
-        [Fact]
-        public void IgnoredYellowToastWithNoYellowRecordMarksNothing()
+        [Theory]
+        [InlineData(AssessmentLevel.Red, "Yellow", "cancel")]
+        [InlineData(AssessmentLevel.Yellow, "Red", "trust")]
+        public void ToastChoiceForANetworkWithNoRecordOfItsLevelMarksNothing(AssessmentLevel recorded, string toastLevel, string choice)
         {
             var history = new MessageHistory();
             history.Networks.Add(new MessageNetwork { Ssid = "CafeFree" });
-            history.Networks[0].Records.Add(new MessageRecord { Level = AssessmentLevel.Red, No = 1 });
+            history.Networks[0].Records.Add(new MessageRecord { Level = recorded, No = 1 });
             UserDataAgent.Instance.SaveMessageHistory(history);
 
+            var notificationId = toastLevel == "Red" ? PluginConstants.Get.NotificationIDRedNetworkConnected
+                : PluginConstants.Get.NotificationIDYellowNetworkConnected;
             _service.WiFiSecurity.Addin.OnCustomEvents(new Event
             {
                 Name = "RenveVel_MessagingNotification",
-                EventArgs = "{\"notificationId\":\"" + PluginConstants.Get.NotificationIDYellowNetworkConnected +
-                    "\",\"notificationArguments\":\"PARAM?choice=cancel&network=CafeFree&plugin=RenveVel\",\"plugin\":\"RenveVel\"}",
-            });
-
-            Assert.Null(UserDataAgent.Instance.GetMessageHistory().Networks.Single().Records.Single().Action);
-        }
-
-        /// <summary>
-        /// "Trust" on a red toast for a network whose history holds no red toast marks nothing.
-        /// </summary>
-        [Fact]
-        public void TrustedRedToastWithNoRedRecordMarksNothing()
-        {
-            var history = new MessageHistory();
-            history.Networks.Add(new MessageNetwork { Ssid = "FreeAirport" });
-            history.Networks[0].Records.Add(new MessageRecord { Level = AssessmentLevel.Yellow, No = 1 });
-            UserDataAgent.Instance.SaveMessageHistory(history);
-
-            _service.WiFiSecurity.Addin.OnCustomEvents(new Event
-            {
-                Name = "RenveVel_MessagingNotification",
-                EventArgs = "{\"notificationId\":\"" + PluginConstants.Get.NotificationIDRedNetworkConnected +
-                    "\",\"notificationArguments\":\"PARAM?choice=trust&network=FreeAirport&plugin=RenveVel\",\"plugin\":\"RenveVel\"}",
+                EventArgs = "{\"notificationId\":\"" + notificationId + "\",\"notificationArguments\":\"PARAM?choice=" + choice +
+                    "&network=CafeFree&plugin=RenveVel\",\"plugin\":\"RenveVel\"}",
             });
 
             Assert.Null(UserDataAgent.Instance.GetMessageHistory().Networks.Single().Records.Single().Action);
