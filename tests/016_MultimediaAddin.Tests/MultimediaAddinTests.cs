@@ -223,22 +223,40 @@ namespace MultimediaAddin.Tests
             Assert.Equal("False", Values(Send("SystemManagement.AppScenario", "Get-FeatureStatus"))["FeatureStatus"]);
         }
 
+        private static Response SendTo(string endpoint, string contract, string command) =>
+            Response.FromJson(new GarneVel.RpcClient(endpoint).MakeRequest(new Request { Contract = contract, Command = command, Payload = "" }.ToJson()));
+
+        /// <summary>
+        /// Starts a host of its own on the addin, as the service would (on the given Dolby device state, else the tests'
+        /// one), and hands back its first answer to the capability query once it serves.
+        /// </summary>
+        private static System.Diagnostics.Process StartHost(string endpoint, string dolbyState, out Response capability)
+        {
+            var start = new System.Diagnostics.ProcessStartInfo("mono",
+                $"\"{Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "GarneVel.AddinHost.exe")}\" MultimediaAddin \"{typeof(Entry.AddinEntry).Assembly.Location}\" {endpoint}") { UseShellExecute = false };
+            if (dolbyState != null)
+                start.EnvironmentVariables["DOLBY_AUDIO_STATE"] = dolbyState;
+            var host = System.Diagnostics.Process.Start(start);
+            capability = SendTo(endpoint, "SystemManagement.AudioProfile", "Get-Capability");
+            for (var i = 0; i < 60 && capability.ErrorCode == 1722; i++)
+            {
+                Task.Delay(500).Wait();
+                capability = SendTo(endpoint, "SystemManagement.AudioProfile", "Get-Capability");
+            }
+
+            return host;
+        }
+
         [Fact]
         public void HostProcessEndsOnTerminatingThoughTheDolbyResetMonitorRuns()
         {
             var endpoint = "multimedia." + Guid.NewGuid().ToString("N");
-            var hostExe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "GarneVel.AddinHost.exe");
-            Func<string, string, Response> send = (contract, command) =>
-                Response.FromJson(new GarneVel.RpcClient(endpoint).MakeRequest(new Request { Contract = contract, Command = command, Payload = "" }.ToJson()));
-            using (var host = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono",
-                $"\"{hostExe}\" MultimediaAddin \"{typeof(Entry.AddinEntry).Assembly.Location}\" {endpoint}") { UseShellExecute = false }))
+            // The capability query starts the Dolby HSA control, whose reset monitor is a foreground thread.
+            using (var host = StartHost(endpoint, null, out _))
             {
                 try
                 {
-                    // The capability query starts the Dolby HSA control, whose reset monitor is a foreground thread.
-                    for (var i = 0; i < 60 && send("SystemManagement.AudioProfile", "Get-Capability").ErrorCode == 1722; i++)
-                        Task.Delay(500).Wait();
-                    send("AddinHost.Terminating", null);
+                    SendTo(endpoint, "AddinHost.Terminating", null);
                     Assert.True(host.WaitForExit(5000));
                 }
                 finally
@@ -256,22 +274,10 @@ namespace MultimediaAddin.Tests
             var state = Path.Combine(StateDir, "dolby-dax2.json");
             Directory.CreateDirectory(StateDir);
             File.WriteAllText(state, "{\"engine\":\"DAX2\",\"mediaIntelligence\":\"unreadable\"}");
-            var endpoint = "multimedia." + Guid.NewGuid().ToString("N");
-            var start = new System.Diagnostics.ProcessStartInfo("mono", $"\"{Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "GarneVel.AddinHost.exe")}\" MultimediaAddin \"{typeof(Entry.AddinEntry).Assembly.Location}\" {endpoint}") { UseShellExecute = false };
-            start.EnvironmentVariables["DOLBY_AUDIO_STATE"] = state;
-            Func<string, Response> send = command =>
-                Response.FromJson(new GarneVel.RpcClient(endpoint).MakeRequest(new Request { Contract = "SystemManagement.AudioProfile", Command = command, Payload = "" }.ToJson()));
-            using (var host = System.Diagnostics.Process.Start(start))
+            using (var host = StartHost("multimedia." + Guid.NewGuid().ToString("N"), state, out var capability))
             {
                 try
                 {
-                    var capability = send("Get-Capability");
-                    for (var i = 0; i < 60 && capability.ErrorCode == 1722; i++)
-                    {
-                        Task.Delay(500).Wait();
-                        capability = send("Get-Capability");
-                    }
-
                     Assert.Equal("Music,Movie,Games,Voip,Personalize", Values(capability, "CapabilityList", "Capability")["AudioProfilesSupported"]);
                 }
                 finally
